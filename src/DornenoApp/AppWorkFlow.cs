@@ -529,7 +529,7 @@ namespace Dorneno.DornenoApp
                 case 5:
                     return WorkFlow.LinkType.Wait;
                 case 7:
-                    return WorkFlow.LinkType.Merge;
+                    return WorkFlow.LinkType.Collect;
                 case 8:
                     return WorkFlow.LinkType.Split;
                 case 9:

@@ -72,7 +72,7 @@ namespace Dorneno.DornenoDoc
             IDornenoItem diNew = null;
             try
             {
-                IDornenoItemWFLinkInstance oWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(m_sComputeractionLinkInstance, m_App, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                IDornenoItemWFLinkInstance oWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(m_sComputeractionLinkInstance, m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                 if (oWFLinkInstance != null
                     && oWFLinkInstance.Exists)
                 {
@@ -275,7 +275,7 @@ namespace Dorneno.DornenoDoc
                 {
                     // The link is made only for DOCUMENT items, so workflow readback into the
                     // document works; other types get no link.
-                    di.LinkItemByKey(m_sComputeractionLinkInstance, "WORKFLOWLINKINSTANCEDOC1", true, -1, false, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE);
+                    di.LinkItemByKey(m_sComputeractionLinkInstance, "WORKFLOWLINKINSTANCEDOC1", true, -1, false, DornenoItemType.WORKFLOWLINKINSTANCE);
                 }
             }
             catch(Exception e)
@@ -293,7 +293,7 @@ namespace Dorneno.DornenoDoc
             bool success = false;
             try
             {
-                IDornenoItemWFLinkInstance oWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(m_sComputeractionLinkInstance, m_App, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                IDornenoItemWFLinkInstance oWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(m_sComputeractionLinkInstance, m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                 if (oWFLinkInstance != null
                     && oWFLinkInstance.Exists)
                 {

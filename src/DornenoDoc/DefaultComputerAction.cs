@@ -526,10 +526,10 @@ namespace Dorneno.DornenoDoc
       {
         switch (oFieldToSet.FieldType)
         {
-          case App.FieldType.BLOB:
+          case App.FieldType.Memo:
             oValue = DornenoGlobal.ConvertNullAndTrim(oValueToSet);
             break;
-          case App.FieldType.DATE:
+          case App.FieldType.Date:
             sValue = oValueToSet.ToString();
             if (DornenoGlobal.IsTimestamp(sValue))
             {
@@ -541,7 +541,7 @@ namespace Dorneno.DornenoDoc
               oValue = DornenoDate.StringToDate(oValueToSet);
             }
             break;
-          case App.FieldType.NUMERIC:
+          case App.FieldType.Number:
             oValue = DornenoGlobal.ConvertNumToStr(oValueToSet);
             break;
           default:
@@ -604,7 +604,7 @@ namespace Dorneno.DornenoDoc
             {
               // A workflow is handled asynchronously unless it is explicitly set to Sync. A
               // missing workflow key, or one that cannot be found, also counts as async.
-              bAsync = (diWorkflow.ASyncStartSetting != WorkFlow.ASyncSettings.Sync);
+              bAsync = (diWorkflow.ASyncStartSetting != WorkFlow.ASyncSettings.Synchronous);
             }
           }
 

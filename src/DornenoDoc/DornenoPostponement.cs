@@ -149,7 +149,7 @@ namespace Dorneno.DornenoDoc
                 if (m_WFLinkInstance == null)
                 {
                     m_WFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(
-                        WFLinkInstanceKey, Application, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                        WFLinkInstanceKey, Application, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                 }
                 return m_WFLinkInstance;
             }

@@ -56,7 +56,7 @@ namespace Dorneno.DornenoDoc
         /// <summary>
         /// Application object database connection
         /// </summary>
-        private DornenoApp.IDornenoDataConn Conn
+        private DornenoApp.Db.IDornenoDataConn Conn
         {
             get { return m_app.DataConn; }
         }
@@ -732,7 +732,7 @@ namespace Dorneno.DornenoDoc
                                                             // A date value is rewritten in timestamp format when
                                                             // it parses. A value that does not parse
                                                             // (DateTime.MinValue) is left as typed.
-                                                            if ((App.ItemFieldType(saParams[3]) == App.FieldType.DLL_DATE))
+                                                            if ((App.ItemFieldType(saParams[3]) == App.FieldType.Date))
                                                             {
                                                                 DateTime dt = DornenoGlobal.StringToDate(saParams[4]);
                                                                 if (dt != DateTime.MinValue)

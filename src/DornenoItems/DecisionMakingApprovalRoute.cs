@@ -130,7 +130,7 @@ namespace Dorneno.DornenoItems
             sNotes = sNotes + sNoteToAdd; 
 
             // The text is XML-encoded before it is stored as a note.
-            diPendingItem.AddNote(DornenoGlobal.XmlEncode(sNotes), Note.enNoteType.enNtText);
+            diPendingItem.AddNote(DornenoGlobal.XmlEncode(sNotes), Note.enNoteType.User);
 
             //Update Text 5 to 1 if bInitiateNextApproval otherwise if false 0
             //TEXT5 of the Activity is used as the 'Outcome'

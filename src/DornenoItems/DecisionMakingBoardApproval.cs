@@ -4,7 +4,7 @@ using Dorneno.DornenoItem;
 using Dorneno.DornenoDoc;
 using System.Data;
 using System.Diagnostics;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.Ztc.ComputerActions;
 
 namespace Dorneno.DornenoItems
@@ -120,7 +120,7 @@ namespace Dorneno.DornenoItems
             {
                 if (!string.IsNullOrEmpty(sNotes))
                 {
-                    diPendingItem.AddNote(DornenoGlobal.XmlEncode(sNotes), Note.enNoteType.enNtText);
+                    diPendingItem.AddNote(DornenoGlobal.XmlEncode(sNotes), Note.enNoteType.User);
                 }
                 diPendingItem.ItemDataRow[Const.C_ITEM_COLUMN_TEXT5] = sOutcome;
                 diPendingItem.Commit();
@@ -145,7 +145,7 @@ namespace Dorneno.DornenoItems
                 // get the WF instance key
                 string sWFInstanceKey = m_App.WorkFlow.GetWorkflowFromItem(diPendingItem.MainItemKey);
 
-                IDornenoItemWFInstance diWFInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sWFInstanceKey, m_App, Const.C_ITEM_TYPE_WORKFLOWINSTANCE) as IDornenoItemWFInstance;
+                IDornenoItemWFInstance diWFInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sWFInstanceKey, m_App, DornenoItemType.WORKFLOWINSTANCE) as IDornenoItemWFInstance;
                 if (diWFInstance != null)
                 {
                     DataSet dsAllLinks = diWFInstance.GetVisibleWorkflowLinkInstances(false);
@@ -259,7 +259,7 @@ namespace Dorneno.DornenoItems
             if (diMainItem != null)
             {
                 string sAgenderenOutCome = m_App.LoadString(("DECISION_" + eBAO.ToString()).ToUpper(), "NL");
-                if (m_App.DataConn.DbType == Dorneno.DornenoApp.Db.DbProvider.SQLServer)
+                if (m_App.DataConn.DbType == Dorneno.DornenoApp.Db.DbProvider.SqlServer)
                 {
                     diMainItem.ItemDataRow["DFUNCTION"] = sAgenderenOutCome;
                 }

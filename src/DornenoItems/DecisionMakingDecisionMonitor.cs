@@ -64,7 +64,7 @@ namespace Dorneno.DornenoItems
                         dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONMONITOR'";
                         if (dvBoardApprovalSteps != null && dvBoardApprovalSteps.Count > 0)
                         {
-                            diDecisionMakingWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dvBoardApprovalSteps[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, Const.C_ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
+                            diDecisionMakingWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dvBoardApprovalSteps[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
 
 
                             if (dvBoardApprovalSteps.Count > 1)
@@ -104,7 +104,7 @@ namespace Dorneno.DornenoItems
                         {
                             foreach (DataRowView row in dvActiveDecisionMonitors)
                             {
-                                IDornenoItemWFLinkInstance wfInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(row[Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, Const.C_ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                                IDornenoItemWFLinkInstance wfInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(row[Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                                 // Items that cannot be loaded or no longer exist are skipped.
                                 if ( wfInstance != null && wfInstance.Exists)
                                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;

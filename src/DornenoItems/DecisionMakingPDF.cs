@@ -114,7 +114,7 @@ namespace Dorneno.DornenoItems
                 if (diMainItem != null)
                 {
                     // Step 1,read the HTML content of the decision PDF
-                    string sPdfTempateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "proposaltemplate.html");
+                    string sPdfTempateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "proposaltemplate.html", string.Empty);
                     pdfHtml.Append(m_App.WorkFlow.GetDecisionMakingPdfTemplateHtml(sPdfTempateFile, "proposaltemplate.html"));
                     KeepTempCopy(sTempPath, sPdfTempateFile);
 
@@ -156,7 +156,7 @@ namespace Dorneno.DornenoItems
                     GetRelItemKeysParameters parametersChaptersMetaData = new GetRelItemKeysParameters();
 
                     //Get pdf chaptermetadata template
-                    string sChapterTemplateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "chaptertemplate.html");
+                    string sChapterTemplateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "chaptertemplate.html", string.Empty);
                     string chapterTemplate = m_App.WorkFlow.GetDecisionMakingPdfTemplateHtml(sChapterTemplateFile, "chaptertemplate.html");
                     KeepTempCopy(sTempPath, sChapterTemplateFile);
 
@@ -344,7 +344,7 @@ namespace Dorneno.DornenoItems
 
                                     // Genereer de PDF met Aspose.Pdf
                                     sFilePath = DornenoGlobal.AssemblePath(sTempPath, GetFileName(diMainItem, diBlob));
-                                    string sHeaderLogoPath = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "decisionheaderlogo.png");
+                                    string sHeaderLogoPath = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "decisionheaderlogo.png", string.Empty);
                                     string sHeaderTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionheadertemplate.html");
                                     string sFooterTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionfootertemplate.html");
 
@@ -590,7 +590,7 @@ namespace Dorneno.DornenoItems
             {
                 if (diMainItem != null)
                 {
-                    string sTemplateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, diMainItem, sTemplateName);
+                    string sTemplateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, diMainItem, sTemplateName, string.Empty);
                     sTemplate = m_App.WorkFlow.GetDecisionMakingPdfTemplateHtml(sTemplateFile, sTemplateName);
                     KeepTempCopy(sTempPath, sTemplateFile);
 

@@ -32,8 +32,8 @@ namespace Dorneno.DornenoItems
                 // The link instance is created before the secretary role name is written to it, so
                 // the role lands on the new activity and Commit persists both together. A null
                 // main item makes the whole call a no-op.
-                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.dmlDecisionMakingSecretary);
-                wfli.ItemDataRow[WFLINKINSTANCE.FIELD_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(m_App.Config.ZTCSecretaryRole(diMainItem as IDornenoItemDocument), m_App);
+                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.SecretaryApproval);
+                wfli.ItemDataRow[Const.C_ITEM_COLUMN_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(m_App.Config.ZTCSecretaryRole(diMainItem as IDornenoItemDocument), m_App);
                 wfli.Commit();
             }
         }
@@ -60,7 +60,7 @@ namespace Dorneno.DornenoItems
                         dv.Sort = "ITEM_CREATED DESC";
                         if (dv != null && dv.Count > 0)
                         {
-                            iMonitor = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dv[0][DECOSCOMMON.FIELD_ITEM_KEY]), m_App, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
+                            iMonitor = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dv[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
 
                             // Duplicates are only reported when profiling is on; otherwise extra
                             // monitors are silently ignored.
@@ -101,12 +101,12 @@ namespace Dorneno.DornenoItems
                         // Setting RowFilter changes the caller's DataView, which stays filtered to
                         // unprocessed secretary monitors after this returns. Rows with PROCESSED
                         // null count as unprocessed.
-                        dvWFLinkInstances.RowFilter = $"ITEMTYPE_KEY2 like '{DornenoWFParticipant.Type.SecretaryMonitor.ToString().ToUpper()}' AND ({WFLINKINSTANCE.FIELD_PROCESSED}='N' OR {WFLINKINSTANCE.FIELD_PROCESSED} IS NULL)";
+                        dvWFLinkInstances.RowFilter = $"ITEMTYPE_KEY2 like '{DornenoWFParticipant.Type.SecretaryMonitor.ToString().ToUpper()}' AND ({Const.C_ITEM_COLUMN_PROCESSED}='N' OR {Const.C_ITEM_COLUMN_PROCESSED} IS NULL)";
                         if (dvWFLinkInstances != null && dvWFLinkInstances.Count > 0)
                         {
                             foreach (DataRowView drv in dvWFLinkInstances)
                             {
-                                IDornenoItemWFLinkInstance WFLi = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(drv[DECOSCOMMON.FIELD_ITEM_KEY]), m_App, DECOSCOMMON.ITEM_TYPE_WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                                IDornenoItemWFLinkInstance WFLi = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(drv[Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                                 // Keys that no longer resolve to an existing link instance are
                                 // skipped; the other rows are still handled.
                                 if (WFLi != null && WFLi.Exists)
@@ -137,8 +137,8 @@ namespace Dorneno.DornenoItems
                 // The main item's TEXT5 is set in memory only; it is not committed here, so it is
                 // saved only if the caller or a later commit saves the main item.
                 diMainItem.ItemDataRow["TEXT5"] = "Agenderen";
-                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.dmlAgenderen);
-                wfli.ItemDataRow[WFLINKINSTANCE.FIELD_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(m_App.Config.ZTCSecretaryRole(diMainItem as IDornenoItemDocument), m_App);
+                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.Agenderen);
+                wfli.ItemDataRow[Const.C_ITEM_COLUMN_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(m_App.Config.ZTCSecretaryRole(diMainItem as IDornenoItemDocument), m_App);
                 wfli.Commit();
             }
         }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Diagnostics;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoDoc.Ztc;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
@@ -14,7 +14,7 @@ using Dorneno.DornenoItem;
 namespace Dorneno.DornenoItems
 {
   // ReSharper disable once InconsistentNaming
-  public abstract partial class ODornenoItemWFLinkInstance : ODornenoItem, IDornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem, INotificationItem
+  public abstract partial class ODornenoItemWFLinkInstance : ODornenoItem, IDornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem
   {
     /// <summary>Sets form field properties after form fields have been loaded.</summary>
     /// <param name="drField">Form field data row.</param>
@@ -93,7 +93,7 @@ namespace Dorneno.DornenoItems
             { // remark
               // The remark can only be entered on a manual activity whose BOL1 flag is set; in
               // every other case it is read-only.
-              if (LinkInstanceType != LinkType.ManualActivity || !DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"])) {
+              if (LinkInstanceType != LinkType.Manual || !DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"])) {
                 drField["READONLY"] = "1";
               } else {
                 drField["READONLY"] = (CanHandleActivity()) ? "0" : "1";
@@ -146,7 +146,7 @@ namespace Dorneno.DornenoItems
               // partner-role check at 125 still applies after that.
               if (
                 Application.User.CheckActionButtonRight(DornenoUser.DornenoActionButtonRights.ERightWorkflowAction)
-                && (LinkInstanceType != LinkType.ManualActivity || Application.Item.HasRelItems(ItemKey, "ACTION", true, "WFINSTANCELINKACTION"))
+                && (LinkInstanceType != LinkType.Manual || Application.Item.HasRelItems(ItemKey, "ACTION", true, "WFINSTANCELINKACTION"))
                 && (LinkInstanceType != LinkType.Action && CanHandlePartnerWorkflowActivity)
                 || string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_CREATED_BY"]), Application.User.UserName) == 0
                   ) {
@@ -409,7 +409,7 @@ namespace Dorneno.DornenoItems
         // Only decision links whose decision type is ByLibrary take their result from the
         // sub-workflow's end link. Any other link is left unchanged.
         if (decisionLink != null && sWorkflowInstanceKey.Length > 0) {
-          if ((decisionLink != null) && (decisionLink.DecisionType == LinkDecisionType.ByLibrary)) {
+          if ((decisionLink != null) && (decisionLink.DecisionType == LinkDecisionType.SubWorkflow)) {
             IDornenoItemEndLinkInstance item = Application.WorkFlow.GetEndLinkInstance(sWorkflowInstanceKey);
             if (item != null) {
               // An empty ResultTableValueKey leaves the decision result empty, but the link is
@@ -624,7 +624,7 @@ namespace Dorneno.DornenoItems
         if (LinkInstanceType == LinkType.Action)
           return true;
 
-        if (LinkInstanceType == LinkType.StartWorkflow) {
+        if (LinkInstanceType == LinkType.Start) {
           return false;
         }
 
@@ -827,7 +827,7 @@ namespace Dorneno.DornenoItems
       string sRemark = DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["TEXT5", DataRowVersion.Current]);
       // A changed, non-empty remark on a manual activity that is not a checklist counts as
       // handling it.
-      if ((this.LinkInstanceType == LinkType.ManualActivity) &&
+      if ((this.LinkInstanceType == LinkType.Manual) &&
           (string.Compare(this.ItemType2, "CHECKLIST") != 0) &&
           sRemark.Length > 0 &&
           string.Compare(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["TEXT5", DataRowVersion.Original]), sRemark) != 0) {

@@ -11,7 +11,7 @@ using System.Reflection;
 using System.Web;
 
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;

@@ -100,7 +100,7 @@ namespace Dorneno.DornenoItems
 
             // NewItem must run before CreateLinks and the field writes, because they need the new
             // item and its key.
-            newDMActivity.NewItem(this.ItemKey, Const.C_ITEM_TYPE_WORKFLOWLINKINSTANCE);
+            newDMActivity.NewItem(this.ItemKey, DornenoItemType.WORKFLOWLINKINSTANCE);
             newDMActivity.CreateLinks(ItemKey, "");
 
             // Copy Macro values to the new WorkFlow Activity
@@ -136,7 +136,7 @@ namespace Dorneno.DornenoItems
         private void UpdateDecisionMakingDecisionFields(IDecisionMakingWFLinkInstance dmLinkInst, DecisionMakingLinkType eDMLinkType)
         {
             if (dmLinkInst != null
-                && eDMLinkType != DecisionMakingLinkType.Unknown)
+                && eDMLinkType != DecisionMakingLinkType.Undefined)
             {
                 dmLinkInst.ItemDataRow[Const.C_ITEM_COLUMN_ITEMTYPE_KEY2] = eDMLinkType.ToString().ToUpper();
                 // Approval, board approval and meeting outcome activities are flagged with BOL1 =

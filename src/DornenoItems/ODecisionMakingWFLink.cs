@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.Extensions;
 using System.Data;
 using Dorneno.DornenoDoc; // DornenoGlobal, DornenoUser
 using Dorneno.DornenoItem;
-using Dorneno.DornenoItem.Ztc;
 
 namespace Dorneno.DornenoItems
 {
@@ -77,7 +75,7 @@ namespace Dorneno.DornenoItems
                     {
                         foreach (string sUser in asUsers)
                         {
-                            PendingItem = base.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.FEEDBACK);
+                            PendingItem = base.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.Feedback);
                             PendingItem.ItemDataRow["TEXT3"] = sUser;
                             // The edit flag is stored as "1" or "0" in the field named by
                             // configuration.
@@ -257,7 +255,7 @@ namespace Dorneno.DornenoItems
                 // The concept task is assigned to the login name that created the main item,
                 // stored by full name in TEXT3.
                 DornenoUser user = base.Application.User.FromLoginName(DornenoGlobal.ConvertNullAndTrim(diMainItem.ItemDataRow["ITEM_CREATED_BY"]));
-                IDecisionMakingWFLinkInstance PendingItem = base.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.CONCEPT);
+                IDecisionMakingWFLinkInstance PendingItem = base.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.Concept);
                 PendingItem.ItemDataRow["TEXT3"] = user.FullName;
                 PendingItem.Commit();
             }
@@ -326,7 +324,7 @@ namespace Dorneno.DornenoItems
                     string sFunction = string.Empty;
                     // The function field is named DFUNCTION on MSSQL and FUNCTION on other
                     // providers.
-                    if (base.Application.DataConn.DbType == DornenoApp.Db.DbProvider.MSSQL)
+                    if (base.Application.DataConn.DbType == DornenoApp.Db.DbProvider.SqlServer)
                     {
                         sFunction = DornenoGlobal.ConvertNullAndTrim(diPendingItem.MainItem.ItemDataRow["DFUNCTION"]);
                     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using System.Linq;
@@ -251,7 +251,7 @@ namespace Dorneno.DornenoItems
 
                                         sNote = this.Application.LoadString("APPROVALROUTELINKEDAUDIT_COMMENT");
                                         sNote = sNote.Replace("%name", "\"" + sApprovalRoute + "\"");
-                                        this.Application.AuditRecord("ITEM", this.MainItem.ItemKey, App.AuditType.Modified, string.Empty, Index.None, "<COMMENT>" + sNote + "</COMMENT>", true);
+                                        this.Application.AuditRecord("ITEM", this.MainItem.ItemKey, App.AuditType.Update, string.Empty, Index.None, "<COMMENT>" + sNote + "</COMMENT>", true);
                                         this.MainItem.Commit();
                                     }
 

@@ -1,7 +1,7 @@
 using System;
 
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoDoc;
 

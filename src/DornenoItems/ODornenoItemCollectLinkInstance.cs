@@ -3,7 +3,7 @@ using System.Data;
 
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 

@@ -1079,7 +1079,7 @@ namespace Dorneno.DornenoItems
                     /* "Cancel" any previous state, essentially setting this decision to unhandled */
                     SetUnhandled();
                     return Dorneno.DornenoApp.WFCompleteResult.Unhandled;
-                case Dorneno.DornenoApp.WFCompleteMode.Automatic:
+                case Dorneno.DornenoApp.WFCompleteMode.NoUserInteraction:
                     // Automatic completion ticks every check that is not optional after the
                     // automatic checks are evaluated. The result depends on whether the commit
                     // left the instance processed.

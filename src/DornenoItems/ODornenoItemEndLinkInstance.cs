@@ -3,7 +3,7 @@ using System.Data;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {
@@ -80,7 +80,7 @@ namespace Dorneno.DornenoItems
 				// before use.
 				if (this.MainItem == null)
 				{
-					this.MainItem = DornenoItem.GetIDornenoItemFromExpiringCache(this.MainItemKey, this.Application, null);
+					this.MainItem = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(this.MainItemKey, this.Application, null);
 				}
 				if (!this.Application.WorkFlow.HasActiveWorkflowLinks(this.MainItem.ItemKey, true))
 				{
@@ -110,7 +110,7 @@ namespace Dorneno.DornenoItems
 				// An empty parent key means this workflow was not started from a decision step.
 				if (sDecisionInstKey.Length > 0)
 				{
-					IDornenoItemDecisionLinkInstance itemDLInstance = (IDornenoItemDecisionLinkInstance)DornenoItem.GetIDornenoItemFromExpiringCache(sDecisionInstKey, this.Application, "WORKFLOWLINKINSTANCE");
+					IDornenoItemDecisionLinkInstance itemDLInstance = (IDornenoItemDecisionLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(sDecisionInstKey, this.Application, "WORKFLOWLINKINSTANCE");
 					if (itemDLInstance != null && itemDLInstance.Exists)
 					{
 						string sResult = string.Empty;
@@ -118,7 +118,7 @@ namespace Dorneno.DornenoItems
 						// left as it was.
 						if (sWFResultTablevalueKey.Length > 0)
 						{
-							 sResult = DornenoGlobal.ConvertNullAndTrim(DornenoItem.GetIDornenoItemFromExpiringCache(sWFResultTablevalueKey, this.Application, "TABLECON").ItemDataRow["TEXT1"]);
+							 sResult = DornenoGlobal.ConvertNullAndTrim(DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(sWFResultTablevalueKey, this.Application, "TABLECON").ItemDataRow["TEXT1"]);
 						}
 						itemDLInstance.DecisionResult = sResult;
 						itemDLInstance.ItemDataRow["MARK"] = "Afgehandeld";

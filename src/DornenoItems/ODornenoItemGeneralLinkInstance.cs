@@ -1,7 +1,7 @@
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {

@@ -2,7 +2,7 @@ using System;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {
@@ -53,7 +53,7 @@ namespace Dorneno.DornenoItems
 			Application.DataConn.SqlExec("UPDATE ITEM SET DATE3=" + Application.DataConn.DateToSql(System.DateTime.Now, true) + " WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sWFInstanceKey));
 			if (this.MainItem == null)
 			{
-				this.MainItem = DornenoItem.GetIDornenoItemFromExpiringCache(this.MainItemKey, this.Application, null);
+				this.MainItem = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(this.MainItemKey, this.Application, null);
 			}
 			this.MainItem.SetItemAsProcessed(true);
 			base.Handle(sWFInstanceKey); // Handle moved to after SetItemAsProcessed, to prevent processing loop... See also WFI-15132

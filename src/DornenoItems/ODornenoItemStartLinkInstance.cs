@@ -1,7 +1,7 @@
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {
@@ -37,7 +37,7 @@ namespace Dorneno.DornenoItems
 		}
 		public override LinkType LinkInstanceType
 		{
-			get { return LinkType.Begin; }
+			get { return LinkType.Start; }
 		}
 
 		#endregion

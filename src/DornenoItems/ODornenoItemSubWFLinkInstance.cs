@@ -2,8 +2,9 @@ using System;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
+using Db = Dorneno.DornenoApp.Db;
 namespace Dorneno.DornenoItems
 {
     /// <summary>

@@ -229,7 +229,7 @@ namespace Dorneno.DornenoItems {
 							// Flag the parent workflow link so that activity handling can tell the
 							// call comes from an unlink.
 							workflowLink.DisplayContext["UNLINKWORKFLOW"] = true;
-							Application.EditFormService.HandleAcivity(du.UserName, du, sKeys.Replace("\'", "").ToString(), false, true);
+							Application.EditFormService.HandleActivity(du.UserName, du, sKeys.Replace("\'", "").ToString(), false, true);
 						}
 					}
 					else {
@@ -408,8 +408,8 @@ namespace Dorneno.DornenoItems {
 									if (string.Compare(type, DecisionMakingLinkType.ADVICE.ToString(), true) == 0) {
 										dr["TEXT5"] = Application.WorkFlow.TranslateOutcome(DecisionMakingLinkType.ADVICE, outcome);
 									}
-									else if (string.Compare(type, DecisionMakingLinkType.APPROVAL.ToString(), true) == 0) {
-										dr["TEXT5"] = Application.WorkFlow.TranslateOutcome(DecisionMakingLinkType.APPROVAL, outcome);
+									else if (string.Compare(type, DecisionMakingLinkType.Approval.ToString(), true) == 0) {
+										dr["TEXT5"] = Application.WorkFlow.TranslateOutcome(DecisionMakingLinkType.Approval, outcome);
 									}
 									else if (string.Compare(type, DecisionMakingLinkType.SUGGESTION.ToString(), true) == 0) {
 										dr["TEXT5"] = Application.WorkFlow.TranslateOutcome(DecisionMakingLinkType.SUGGESTION, outcome);

@@ -21,7 +21,7 @@ namespace Dorneno.DornenoItems
 		private string m_sUserItemKey;
 		private bool m_bDataLoaded;
 		private string m_sItemKey = String.Empty;
-		private LinkType m_ltype = LinkType.LinkTypeUnknown;
+		private LinkType m_ltype = LinkType.Unknown;
 		private string m_sTableKey = String.Empty;
 		private string m_sUserRoleKey = String.Empty;
 		private string m_sUserRoleName = String.Empty;
@@ -43,7 +43,7 @@ namespace Dorneno.DornenoItems
 		/// </summary>
 		/// <param name="sItemKey">Key to a WorkflowLink item</param>
 		public ODornenoItemWFLink( string sItemKey )
-			:this (sItemKey, LinkType.LinkTypeUnknown, null)
+			:this (sItemKey, LinkType.Unknown, null)
 		{
 		}
 
@@ -53,7 +53,7 @@ namespace Dorneno.DornenoItems
 		/// <param name="sItemKey">Key to a WorkflowLink item</param>
 		/// <param name="app">Dorneno Object dealing with application</param>
 		public ODornenoItemWFLink( string sItemKey, App app )
-			:this (sItemKey, LinkType.LinkTypeUnknown, app)
+			:this (sItemKey, LinkType.Unknown, app)
 		{
 		}
 
@@ -79,7 +79,7 @@ namespace Dorneno.DornenoItems
 		{
 			get { 
 				// Read from NUM1 on first use and cached; a type set explicitly is never replaced.
-				if (m_ltype == LinkType.LinkTypeUnknown && ItemDataRow != null)
+				if (m_ltype == LinkType.Unknown && ItemDataRow != null)
 				{
 					int itype = DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM1"]);
 					m_ltype = (LinkType)itype;
@@ -126,7 +126,7 @@ namespace Dorneno.DornenoItems
 				// again on every get.
 				if (m_sTableKey.Length == 0)
 				{
-					if (LinkType == LinkType.LinkTypeDecision)
+					if (LinkType == LinkType.Decision)
 					{
 						if (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]))
 						{
@@ -148,7 +148,7 @@ namespace Dorneno.DornenoItems
 		{
 			string sQuery;
 			string sAlias = "";
-			if (LinkType == LinkType.LinkTypeDecision)
+			if (LinkType == LinkType.Decision)
 			{
 				// For a decision, the following links hang below its DECISION children and NUM1
 				// comes from the link item. R1 is passed as the alias used with the index.
@@ -194,13 +194,13 @@ namespace Dorneno.DornenoItems
 			sEveryoneLinkInstsPath = String.Empty;
 
 			// Skip collector links
-			if (LinkType == LinkType.LinkTypeCollect)
+			if (LinkType == LinkType.Collect)
 				return true;
 
 			// Determine whether the WorkFlow will be continued in case a previous link instance
 			// ended with the distributionalgorithm 'Iedereen'.
 			if (diWFLinkInstance != null 
-				&& diWFLinkInstance.LinkInstanceType == LinkType.LinkTypeStandard
+				&& diWFLinkInstance.LinkInstanceType == LinkType.Main
 				&& diWFLinkInstance.WorkflowLink.UsesDistAlgoEveryone
 				&& !diWFLinkInstance.EveryoneLinkInstancesHandled(out sEveryoneLinkInstsPath))
 			{
@@ -277,7 +277,7 @@ namespace Dorneno.DornenoItems
 			// When instantiating from a WorkflowLinkInstance all previous links should be completed and/or skipped
 			if (sSourceWfLinkInstanceKey.Length == 0 || CanCreateInstance(sWFInstanceKey, diWflSourceItem, out sEveryoneLinkInstsPath))
 			{
-				if (LinkType == LinkType.LinkTypeUnknown) 
+				if (LinkType == LinkType.Unknown) 
 				{
 					LinkType = Application.WorkFlow.GetLinkType(DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM1"]));
 				}
@@ -294,7 +294,7 @@ namespace Dorneno.DornenoItems
 						diNewWFLinkInstance.WorkflowLink = this;
 						diNewWFLinkInstance.WorkflowInstance = diWorkflowInstance;				
 				
-						if(LinkType == LinkType.LinkTypeWaitPoint)
+						if(LinkType == LinkType.Wait)
 						{
 							DateTime dtDueDate = ((IDornenoItemWaitPointLinkInstance)diNewWFLinkInstance).CalculateDueDate();
 							// A wait that falls due today creates no instance for the wait point.
@@ -308,7 +308,7 @@ namespace Dorneno.DornenoItems
 							}
 						}
 					
-						if(LinkType == LinkType.LinkTypeCollect)
+						if(LinkType == LinkType.Collect)
 						{
 							//Kijk of er al een linkinstance bestaat zonder einddatum
 							string sQuery = "SELECT CHILD_KEY, MARK FROM ITEM, ITEMREL WHERE ITEM_KEY=CHILD_KEY AND PARENT_KEY=" + Application.DataConn.SqlEncode(sWFInstanceKey)
@@ -335,7 +335,7 @@ namespace Dorneno.DornenoItems
 							}
 						}
 
-						if (LinkType != LinkType.LinkTypeCollect || sCollectorLinkInstanceKey.Length == 0)
+						if (LinkType != LinkType.Collect || sCollectorLinkInstanceKey.Length == 0)
 						{
 							CreateNewLinkInstance(sWFInstanceKey, diMainItem, diWflSourceItem, diNewWFLinkInstance, sEveryoneLinkInstsPath, bInstantiatedFromForwardedAction);
 						}
@@ -761,7 +761,7 @@ namespace Dorneno.DornenoItems
 					//Determine the time for this new link
 					dMaxTime = new DornenoItemWFLink(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]), Application).GetTotalTime(sWFInstanceKey, bIncludeTooLate, bIncludeSubLinks, ref sPreviousKeys);
 					//Determine if we should use the max time or the normal time
-					if (LinkType == LinkType.LinkTypeDecision)
+					if (LinkType == LinkType.Decision)
 					{
 						//Use the maximum time	
 						if (dMaxTime > dChildTime)
@@ -776,7 +776,7 @@ namespace Dorneno.DornenoItems
 						dNormalTime += dMaxTime;
 					}
 				}
-				if (LinkType == LinkType.LinkTypeDecision)
+				if (LinkType == LinkType.Decision)
 				{
 					//Add all children 
 					dNormalTime += dChildTime;
@@ -794,26 +794,26 @@ namespace Dorneno.DornenoItems
 		{
 			get 
 			{
-				if (LinkType == LinkType.LinkTypeDecision)
+				if (LinkType == LinkType.Decision)
 				{
 					if (string.Compare(ItemType2, "CHECKLIST", true) == 0)
 					{
-						return LinkDecisionType.LinkDecisionTypeChecklist;
+						return LinkDecisionType.Checklist;
 					}
 					else if (string.Compare(ItemType2, "WORKFLOWINSTANCE", true) == 0)
 					{
-						return LinkDecisionType.LinkDecisionTypeWFI;
+						return LinkDecisionType.SubWorkflow;
 					}
 					else if (string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["BOL1"]), "1") == 0)
 					{
-						return LinkDecisionType.LinkDecisionTypeTrue;
+						return LinkDecisionType.Manual;
 					}
 					else if (string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["BOL1"]), "0") == 0)
 					{
-						return LinkDecisionType.LinkDecisionTypeFalse;
+						return LinkDecisionType.Automatic;
 					}
 				}
-				return LinkDecisionType.LinkDecisionTypeUnknown; 
+				return LinkDecisionType.None; 
 			}
 		}
 

@@ -13,8 +13,7 @@ using Dorneno.DornenoApp.Cache;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
-using Dorneno.DornenoApp.WorkFlow;
-using mx = Dorneno.DornenoDoc.Mx;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {
@@ -224,7 +223,7 @@ namespace Dorneno.DornenoItems
 							{
 								foreach (DataRow r in dsRel.Tables[0].Rows)
 								{
-									IDornenoItemWFLinkInstance iLinkInstance = DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(r["CHILD_KEY"]), Application, "WORKFLOWLINKINSTANCE") as IDornenoItemWFLinkInstance;
+									IDornenoItemWFLinkInstance iLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(r["CHILD_KEY"]), Application, "WORKFLOWLINKINSTANCE") as IDornenoItemWFLinkInstance;
 
 									sHandlingUserKey = iLinkInstance.ActionHandlerKey;
 									if (sHandlingUserKey.Length > 0)
@@ -273,7 +272,7 @@ namespace Dorneno.DornenoItems
 					string sHandlerField = DornenoGlobal.ConvertNullAndTrim(WorkflowLink.ItemDataRow["TEXT2"]);
 					DornenoField actionTypeField = null;
 					// Get the main item action handler
-					IDornenoItem mainItem = DornenoItem.GetIDornenoItemFromExpiringCache(MainItemKey, Application, null);
+					IDornenoItem mainItem = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(MainItemKey, Application, null);
 					if (sHandlerField.Length > 0)
 					{
 						actionTypeField = mainItem.FormFields.FindField(sHandlerField);
@@ -318,7 +317,7 @@ namespace Dorneno.DornenoItems
 								// The previous role is copied when that step went to a whole role,
 								// or when this step has no role of its own. The assignee is copied
 								// along with it so that the role assignment stays the same.
-								if (iLinkInstance.ActionHandlerType == WFActionHandlerType.USERROLEHANDLER || UserRoleKey.Length == 0)
+								if (iLinkInstance.ActionHandlerType == WFActionHandlerType.UserRole || UserRoleKey.Length == 0)
 								{
 									UserRoleKey = iLinkInstance.UserRoleKey;
 									// Copy the assigned user role from the previos link to this link instance
@@ -349,7 +348,7 @@ namespace Dorneno.DornenoItems
 				string userRoleItemKey = UserRoleKey;
 				if (userRoleItemKey.Length > 0)
 				{
-					iUserRoleItem = DornenoItem.GetIDornenoItemFromExpiringCache(userRoleItemKey, Application, "USRROLE") as IDornenoItemUserRole;
+					iUserRoleItem = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(userRoleItemKey, Application, "USRROLE") as IDornenoItemUserRole;
 				}
 			}
 			catch (Exception ex)
@@ -428,7 +427,7 @@ namespace Dorneno.DornenoItems
 						// Exclude forwarded links
 						if (sForwardedLinks.Length == 0 || (sForwardedLinks.Length > 0 && sForwardedLinks.IndexOf(lstLinkInstances[line - 1].Trim()) == -1))
 						{
-							IDornenoItemWFLinkInstance linkInstance = DornenoItem.GetIDornenoItemFromExpiringCache(lstLinkInstances[line - 1], Application, "WORKFLOWLINKINSTANCE") as IDornenoItemWFLinkInstance;
+							IDornenoItemWFLinkInstance linkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(lstLinkInstances[line - 1], Application, "WORKFLOWLINKINSTANCE") as IDornenoItemWFLinkInstance;
 							if (linkInstance != null && linkInstance.ActionHandlerKey.Length > 0)
 							{
 								return linkInstance;
@@ -580,7 +579,7 @@ namespace Dorneno.DornenoItems
 					// date in this branch.
 					CalculateDueDateInternal(false);
 					// Alleen bij actielijnen de conversietijd opslaan in het document
-					if (this.LinkInstanceType == LinkType.ActionLink)
+					if (this.LinkInstanceType == LinkType.Action)
 					{
 						if (actionDataRow!=null)
 						{
@@ -649,7 +648,7 @@ namespace Dorneno.DornenoItems
 				}
 				// Only action links, and node actions that are flagged in BOL1 or are checklists,
 				// get a handler.
-				if (LinkInstanceType == LinkType.ActionLink || (LinkInstanceType == LinkType.NodeActionLink && (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]) || string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEMTYPE_KEY2"]), "CHECKLIST", true) == 0)))
+				if (LinkInstanceType == LinkType.Action || (LinkInstanceType == LinkType.NodeActionLink && (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]) || string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEMTYPE_KEY2"]), "CHECKLIST", true) == 0)))
 				{
 					if (base.Application.WorkFlow.IsManualDistribution(this.ParentItem))
 					{
@@ -685,7 +684,7 @@ namespace Dorneno.DornenoItems
 									userrole.CreateActionBooks();
 								}
 								base.ItemDataRow[HANDLERFIELD] = UserRoleName;
-								LinkHandler(handlingUserKey, WFActionHandlerType.USERROLEHANDLER, string.Empty, string.Empty);
+								LinkHandler(handlingUserKey, WFActionHandlerType.UserRole, string.Empty, string.Empty);
 								sUserKey18 = base.Application.UserRole.ToUserRoleKey18(UserRoleName);
 								base.LinkItemByKey(AB_ACTIVE_ + sUserKey18, "WFPENDINGITEM", true);
 								// On an existing item the step is moved out of the inactive book.
@@ -699,7 +698,7 @@ namespace Dorneno.DornenoItems
 								if (userhandlingdatarow != null)
 								{
 									string sTokenKey = DornenoGlobal.ConvertNullAndTrim(userhandlingdatarow["TEXT7"]);
-									LinkHandler(handlingUserKey, WFActionHandlerType.USERHANDLER, string.Empty, string.Empty);								
+									LinkHandler(handlingUserKey, WFActionHandlerType.User, string.Empty, string.Empty);								
 									string userName = DornenoUser.GetFullNameFromDataRow(base.Application, userhandlingdatarow, null);
 									base.ItemDataRow[HANDLERFIELD] = userName;
 									// A user without a TEXT7 token gets the handler link and name
@@ -768,7 +767,7 @@ namespace Dorneno.DornenoItems
 				{
 					foreach (DataRow dr in dtbl.Rows)
 					{						
-						LinkHandler(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), WFActionHandlerType.USERHANDLER, string.Empty, string.Empty);
+						LinkHandler(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), WFActionHandlerType.User, string.Empty, string.Empty);
 						base.LinkItemByKey(AB_ACTIVE_ + DornenoUser.ToUserKey18(DornenoGlobal.ConvertNullAndTrim(dr["TEXT7"])), "WFPENDINGITEM", true);
 					}
 				}

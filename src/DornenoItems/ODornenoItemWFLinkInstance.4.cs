@@ -12,7 +12,7 @@ using Dorneno.DornenoItem;
 
 namespace Dorneno.DornenoItems
 {
-    abstract public partial class ODornenoItemWFLinkInstance : ODornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem, INotificationItem
+    abstract public partial class ODornenoItemWFLinkInstance : ODornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem
     {
         #region Properties
 
@@ -165,7 +165,7 @@ namespace Dorneno.DornenoItems
                         LinkItemByKey(sBookKey, sRelType, true, "CONTAINER");
                         UpdateCachedPendingItemsCount(sUserKey18, iRecordCount, false);
                         if (Application.Config.EnableNotifications && bSendNotification)
-                            Application.WorkFlow.SendNotification(WFActionHandlerType.WFUserRole, NotificationType.TaskAssigned, ItemKey, MainItemKey, UserRoleName, string.Empty, sUserName);
+                            Application.WorkFlow.SendNotification(WFActionHandlerType.UserRole, NotificationType.TaskAssigned, ItemKey, MainItemKey, UserRoleName, string.Empty, sUserName);
                     }
                 }
             }
@@ -187,7 +187,7 @@ namespace Dorneno.DornenoItems
                 if (bSendNotification && Application.Config.EnableNotifications)
                 {
                     // Verstuur notificatie bij grouptaak
-                    Application.WorkFlow.SendNotification(WFActionHandlerType.WFUserRole, NotificationType.TaskCanceled, ItemKey, MainItemKey, UserRoleName, string.Empty, "");
+                    Application.WorkFlow.SendNotification(WFActionHandlerType.UserRole, NotificationType.TaskCanceled, ItemKey, MainItemKey, UserRoleName, string.Empty, "");
                     // Reads the original version because the current assignee was just cleared
                     // above; this is the user who loses the task and gets the cancel notice.
                     string sUserItemKey = GetUserItemKeyFromHandlerFullName(DornenoGlobal.ConvertNullAndTrim(ItemDataRow[ASSIGNEEFIELD, DataRowVersion.Original]), false);
@@ -195,7 +195,7 @@ namespace Dorneno.DornenoItems
                     {
                         string sUserName = Application.User.UserNameFromItemKey(sUserItemKey);
                         if (!String.IsNullOrEmpty(sUserName))
-                            Application.WorkFlow.SendNotification(WFActionHandlerType.WFUser, NotificationType.TaskCanceled, ItemKey, MainItemKey, sUserName, string.Empty, "");
+                            Application.WorkFlow.SendNotification(WFActionHandlerType.User, NotificationType.TaskCanceled, ItemKey, MainItemKey, sUserName, string.Empty, "");
                     }
                 }
             }

@@ -6,13 +6,9 @@ using System.Xml;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoApp.Msg;
-using Dorneno.DornenoApp.Utility;
 using Dorneno.DornenoDoc;
-using Dorneno.DornenoDoc.Data;
-using Dorneno.DornenoDoc.DornenoProfile;
-using Dorneno.DornenoItem.Application;
 using System.Text;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.DornenoItems
 {
@@ -494,7 +490,7 @@ namespace Dorneno.DornenoItems
                         }
                         if (sbRollbackItemKeys.Length > 0)
                         {
-                            Application.AuditRecord("WFLINKINSTANCE", MainItemKey, DornenoApp.App.AuditType.RollbackWorkFlowActivity, string.Empty, Index.NONE, sbRollbackItemKeys.ToString(), true);
+                            Application.AuditRecord("WFLINKINSTANCE", MainItemKey, DornenoApp.App.AuditType.RollbackWorkFlowActivity, string.Empty, Index.None, sbRollbackItemKeys.ToString(), true);
                         }
                         // Once following activities were found, the result is true even if none of
                         // them was actually rolled back.
@@ -632,7 +628,7 @@ namespace Dorneno.DornenoItems
                 {
                     // The function table has a different name on SQL Server than on other
                     // providers.
-                    string functionTable = (Application.DataConn.DbType == DbProvider.SQLSERVER) ? "DFUNCTION" : "FUNCTION";
+                    string functionTable = (Application.DataConn.DbType == DbProvider.SqlServer) ? "DFUNCTION" : "FUNCTION";
                     return Application.WorkFlow.ClearFieldWithTableInMainItem(MainItem, functionTable);
                 }
             }
@@ -750,7 +746,7 @@ namespace Dorneno.DornenoItems
                         // Authorise links are cast to the decision interface. A checklist is
                         // rolled back and its XML stored again in XmlData.
                         Dorneno.DornenoItem.IDornenoItemDecisionLinkInstance iGWT = (Dorneno.DornenoItem.IDornenoItemDecisionLinkInstance)this;
-                        if (iGWT.DecisionType == Dorneno.DornenoItem.LinkDecisionType.CheckList)
+                        if (iGWT.DecisionType == Dorneno.DornenoItem.LinkDecisionType.Checklist)
                         {
                             iGWT.ChecklistInstance.Rollback(false);
                             XmlData = Dorneno.DornenoDoc.DornenoGlobal.XmlEncode(iGWT.ChecklistInstance.ChecklistNode.OuterXml);
@@ -863,8 +859,8 @@ namespace Dorneno.DornenoItems
                 // this used not to be needed, but we need this in case of creating 
                 // a Gewone taak or voeg checklist toe activity
                 case DornenoApp.WorkFlow.LinkType.Authorise:
-                    bool bCurrentLinkIsChecklist = string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(this.ItemType2), Dorneno.DornenoItem.LinkDecisionType.CheckList.ToString(), true) == 0;
-                    bool bParentLinkIsChecklist = string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(diHandledItem.ItemType2), Dorneno.DornenoItem.LinkDecisionType.CheckList.ToString(), true) == 0;
+                    bool bCurrentLinkIsChecklist = string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(this.ItemType2), Dorneno.DornenoItem.LinkDecisionType.Checklist.ToString(), true) == 0;
+                    bool bParentLinkIsChecklist = string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(diHandledItem.ItemType2), Dorneno.DornenoItem.LinkDecisionType.Checklist.ToString(), true) == 0;
                     // note that we verify if only one of the parents is a checklist otherwise there will the same actioncode for this workflow activity
                     if ((bCurrentLinkIsChecklist && !bParentLinkIsChecklist) || (!bCurrentLinkIsChecklist && bParentLinkIsChecklist))
                     {

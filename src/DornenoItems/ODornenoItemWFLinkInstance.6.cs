@@ -16,7 +16,6 @@ namespace Dorneno.DornenoItems
 
   using Dorneno.DornenoItem;
 
-  using HtmlSanitizationLibrary;
 
   public abstract partial class ODornenoItemWFLinkInstance : ODornenoItem, IDornenoItem, IDornenoItemWFLinkInstance
   {
@@ -573,7 +572,7 @@ namespace Dorneno.DornenoItems
         if (string.Compare("Afgehandeld", Application.WorkFlow.TranslateStatus(sStatus), true) != 0)
         {
           // Applies to non-manual links, and to manual links only when TEXT5 is filled.
-          if (LinkInstanceType != LinkType.LINKTYPE_MANUAL || ItemDataRow["TEXT5"].ConvertNullAndTrim().Length != 0)
+          if (LinkInstanceType != LinkType.Manual || ItemDataRow["TEXT5"].ConvertNullAndTrim().Length != 0)
           {
             if (HandleAfterSigning)
             {
@@ -636,7 +635,7 @@ namespace Dorneno.DornenoItems
           // get all sister-linkinstances from relation
           sSql = "SELECT CHILD_KEY FROM ITEMREL WHERE PARENT_KEY='%1' AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND RELTYPE_KEY='WFLINKINSTDISTEVERYONE' AND ITEMREL_DELETED IS NULL";
           sSql = sSql.Replace("%1", sRelation.Replace("'", "''"));
-          Application.DataConn.SqlQuery(sSql, ds, "WFLINKINSTANCES", Index.ITEMREL);
+          Application.DataConn.SqlQuery(sSql, ds, "WFLINKINSTANCES", Index.ItemRel);
 
           if (ds != null && ds.Tables.Count > 0 && ds.Tables["WFLINKINSTANCES"].Rows.Count > 0)
           {
@@ -714,7 +713,7 @@ namespace Dorneno.DornenoItems
     {
       get
       {
-        WFActionHandlerType wfaType = WFActionHandlerType.NONE;
+        WFActionHandlerType wfaType = WFActionHandlerType.None;
 
         if (LinkTypeCanHaveActionHandler(LinkInstanceType))
         {
@@ -723,7 +722,7 @@ namespace Dorneno.DornenoItems
           if (sActionHandler.Length > 0)
           {
             // This comparison is case-sensitive, unlike the one in ActionHandlerKey.
-            wfaType = string.Compare(sActionHandler, UserRoleName) == 0 ? WFActionHandlerType.USERROLE : WFActionHandlerType.USER;
+            wfaType = string.Compare(sActionHandler, UserRoleName) == 0 ? WFActionHandlerType.UserRole : WFActionHandlerType.User;
           }
         }
         return wfaType;
@@ -790,7 +789,7 @@ namespace Dorneno.DornenoItems
         if (WorkflowInstance != null && ((DornenoItem)WorkflowInstance.Workflow).ItemDataRow != null && ((DornenoItem)WorkflowInstance.Workflow).ItemDataRow["BOL8"].ConvertNullToBool())
         {
           var app = Application;
-          string sMemoField = app.Item.GetMemoDataFromXml(this.ItemKey, Item.MemoNode.OLEDB_MEMO, this.Timestamp);
+          string sMemoField = app.Item.GetMemoDataFromXml(this.ItemKey, DornenoApp.Item.MemoNode.OLEDB_MEMO, this.Timestamp);
           sMemoField = DornenoGlobal.XmlDecode(sMemoField);
           if (!string.IsNullOrEmpty(sMemoField))
           {
@@ -829,11 +828,11 @@ namespace Dorneno.DornenoItems
           string sKeyInIndexType, sLinkType;
           switch (type)
           {
-            case WFActionHandlerType.USER:
+            case WFActionHandlerType.User:
               sLinkType = "USRINFO";
               sKeyInIndexType = "WFINSTANCELINKHANDLER";
               break;
-            case WFActionHandlerType.USERROLE:
+            case WFActionHandlerType.UserRole:
               sLinkType = "USRROLE";
               sKeyInIndexType = "WFINSTANCELINKUSERROLE";
               break;
@@ -841,12 +840,12 @@ namespace Dorneno.DornenoItems
               sLinkType = Application.Item.GetItemType(sHandlerKey);
               if (String.Compare(sLinkType, "USRROLE") == 0)
               {
-                type = WFActionHandlerType.USERROLE;
+                type = WFActionHandlerType.UserRole;
                 sKeyInIndexType = "WFINSTANCELINKUSERROLE";
               }
               else
               {
-                type = WFActionHandlerType.USER;
+                type = WFActionHandlerType.User;
                 sKeyInIndexType = "WFINSTANCELINKHANDLER";
               }
               break;
@@ -866,7 +865,7 @@ namespace Dorneno.DornenoItems
       {
         Trace.Write(ex);
       }
-      return WFActionHandlerType.NONE;
+      return WFActionHandlerType.None;
     }
 
     /// <summary>
@@ -879,7 +878,7 @@ namespace Dorneno.DornenoItems
       // If this is a new handler on edit, the previous handler is empty
       // in this the new-handler is notified
       NotificationType ntNotificationType = sOldHandler.Length == 0 ? NotificationType.NEW_NOTIFICATION : NotificationType.MODIFY_NOTIFICATION;
-      WFActionHandlerType OldHandlerType = WFActionHandlerType.USER;
+      WFActionHandlerType OldHandlerType = WFActionHandlerType.User;
 
       string sUserName = Application.User.UserName;
 
@@ -887,7 +886,7 @@ namespace Dorneno.DornenoItems
       {
         if (Application.UserRole.UserRoleExists(sOldHandler))
         {
-          OldHandlerType = WFActionHandlerType.USERROLE;
+          OldHandlerType = WFActionHandlerType.UserRole;
         }
 
         // Send delegated or forwarded notifications
@@ -965,7 +964,7 @@ namespace Dorneno.DornenoItems
       {
         // Only workflow and manual link types notify. A role assignment goes to the role name,
         // with the assignee's user name passed along.
-        if (LinkInstanceType == LinkType.LINKTYPE_WORKFLOW || LinkInstanceType == LinkType.LINKTYPE_MANUAL)
+        if (LinkInstanceType == LinkType.LINKTYPE_WORKFLOW || LinkInstanceType == LinkType.Manual)
         {
           if (!IsProcessed)
           {
@@ -973,12 +972,12 @@ namespace Dorneno.DornenoItems
             {
               string sUserItemKey = GetUserItemKeyFromHandlerFullName(ItemDataRow[ASSIGNEEFIELD, DataRowVersion.Current].ConvertNullAndTrim(), false);
               string userName = Application.User.UserNameFromItemKey(sUserItemKey);
-              Application.WorkFlow.SendNotification(WFActionHandlerType.USERROLE, ntType, ItemKey, MainItemKey, UserRoleName, string.Empty, userName);
+              Application.WorkFlow.SendNotification(WFActionHandlerType.UserRole, ntType, ItemKey, MainItemKey, UserRoleName, string.Empty, userName);
             }
             else
             {
               string userName = Application.User.UserNameFromItemKey(Application.User.ItemKeyFromFullName(ItemDataRow[HANDLERFIELD].ConvertNullAndTrim()));
-              Application.WorkFlow.SendNotification(WFActionHandlerType.USER, ntType, ItemKey, MainItemKey, userName, string.Empty, "");
+              Application.WorkFlow.SendNotification(WFActionHandlerType.User, ntType, ItemKey, MainItemKey, userName, string.Empty, "");
             }
           }
         }
@@ -1025,12 +1024,12 @@ namespace Dorneno.DornenoItems
           // Methodelimiet 2 Overdracht mag handler nog wijzigen na vanuit bulkwindow
           bCanChangeHandler = true; // eerste
         }
-        else if (bInitiatorHasSpecialRightsToChangeHandler && WorkflowLink != null && WorkflowLink.LinkType != LinkType.LINKTYPE_ACTION)
+        else if (bInitiatorHasSpecialRightsToChangeHandler && WorkflowLink != null && WorkflowLink.LinkType != LinkType.Action)
         {
           // BOBA 155 + overdracht na niet afgehandeld
           // BOBA 284: handler mag gewijzigd worden nadat de actie is overgedragen
 
-          if (WorkflowLink.ForwardType == ForwardType.FORWARDTYPE_RESTRICTED || userIsHandlerOrDelegated && AssignedToUserRole && WorkflowLink.ForwardType == ForwardType.FORWARDTYPE_ALWAYS)
+          if (WorkflowLink.ForwardType == ForwardType.AllowedWithinUserRole || userIsHandlerOrDelegated && AssignedToUserRole && WorkflowLink.ForwardType == ForwardType.AllAllowed)
           {
             bCanChangeHandler = true; // derde
           }

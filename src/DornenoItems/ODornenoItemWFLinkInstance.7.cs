@@ -6,7 +6,7 @@ using System.Diagnostics;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
 using Dorneno.DornenoApp.Db;
 
 namespace Dorneno.DornenoItems

@@ -16,7 +16,7 @@ namespace Dorneno.DornenoItems
 	using static Dorneno.DornenoApp.WorkFlow;
 	#endregion using		
 
-	public abstract partial class ODornenoItemWFLinkInstance: ODornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem, INotificationItem
+	public abstract partial class ODornenoItemWFLinkInstance: ODornenoItem, IDornenoItemWFLinkInstance, Dorneno.DornenoItem.INotificationItem
 
 	{
 
@@ -221,7 +221,7 @@ namespace Dorneno.DornenoItems
 				if (this is IDornenoItemDecisionLinkInstance)
 				{
 					IDornenoItemDecisionLinkInstance iDecision = (IDornenoItemDecisionLinkInstance)this;
-					if (iDecision.DecisionType != DecisionType.None)
+					if (iDecision.DecisionType != LinkDecisionType.None)
 					{
 						return true;
 					}
@@ -524,7 +524,7 @@ namespace Dorneno.DornenoItems
 							if (string.IsNullOrEmpty(sActionCodeKey) || DornenoGlobal.ConvertNullToBool(Application.Item.QueryField("BOL3", sActionCodeKey)) == false)
 							{
 								if (string.Compare(sActionCodeKey, "REJECTEDCASEACTIONCODEKEY0000000") == 0)
-                                    MainItem.ItemDataRow[Application.DataConn.DbType == DbProvider.MsSqlServer ? "DFUNCTION" : "FUNCTION"] = "Geweigerd";
+                                    MainItem.ItemDataRow[Application.DataConn.DbType == DbProvider.SqlServer ? "DFUNCTION" : "FUNCTION"] = "Geweigerd";
 								this.MainItem.SetItemAsProcessed(true);
 							}
 						}
@@ -901,7 +901,7 @@ namespace Dorneno.DornenoItems
 							return false;
 
 						default:
-							return ActionHandlerType == WFActionHandlerType.BasedOnActionRole;
+							return ActionHandlerType == WFActionHandlerType.UserRole;
 					}
 				}
                 return false;

@@ -4,7 +4,8 @@ using Dorneno.DornenoDoc;
 using TelneTix;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoApp;
-using Dorneno.DornenoApp.WorkFlow;
+using static Dorneno.DornenoApp.WorkFlow;
+using Db = Dorneno.DornenoApp.Db;
 
 namespace Dorneno.DornenoItems
 {
@@ -123,7 +124,7 @@ namespace Dorneno.DornenoItems
 							break;
 						case WaitingType.UntilNextWeekOfDay:
 							Workflow.DayOfWeek eDayOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(this.WorkflowLink.ItemDataRow["NUM6"]);
-							WeekOfMonth eWhichWeek = (WeekOfMonth) iValue;
+							Workflow.WeekOfMonth eWhichWeek = (Workflow.WeekOfMonth) iValue;
 							dtDueDate = CalcDueDateForTypeUntilNextWeekOfDay(dtStart, eDayOfWeek, eWhichWeek);
 							break;
 						case WaitingType.UntilDateInDatefield:
@@ -298,7 +299,7 @@ namespace Dorneno.DornenoItems
 							// CalculateDueDate, which rolls to next month.
 							return dtComparisonDateTime.Day == iDayOfMonth;
 						case WaitingType.UntilNextWeekOfDay:
-							WeekOfMonth eWeekOfMonth = (WeekOfMonth) DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
+							Workflow.WeekOfMonth eWeekOfMonth = (Workflow.WeekOfMonth) DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
 							dtOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(dr["NUM6"]);
 							return IsWeekdayOfWeekInMonth(dtComparisonDateTime, dtOfWeek, eWeekOfMonth);
 						case WaitingType.UntilDateInDatefield:
@@ -394,7 +395,7 @@ namespace Dorneno.DornenoItems
 			return dtReturn;
 		}
 
-		public static DateTime CalcDueDateForTypeUntilNextDayOfWeek(DateTime dtStartDate, TelneTix.DayOfWeek dayOfWeek)
+		public static DateTime CalcDueDateForTypeUntilNextDayOfWeek(DateTime dtStartDate, Workflow.DayOfWeek dayOfWeek)
 		{
             return dtStartDate.GetNextDateForDay(dayOfWeek.ToSystemDayOfWeek());
 		}
@@ -466,7 +467,7 @@ namespace Dorneno.DornenoItems
 
 		public override LinkType LinkInstanceType
 		{
-			get { return LinkType.WaitPoint; }
+			get { return LinkType.Wait; }
 		}
 
 		#endregion

@@ -10,6 +10,7 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using static Dorneno.DornenoApp.WorkFlow;
+using Db = Dorneno.DornenoApp.Db;
 
 namespace Dorneno.DornenoItems
 {
@@ -152,7 +153,7 @@ namespace Dorneno.DornenoItems
                             // check the archived workflows too
                             if (!bIsZtcWorkflow && !this.Application.IsAdminApp)
                             {
-                                string[] sArrayOfArchivedWorkflowKeys = this.Application.WorkFlow.GetArchivedWorkflowKeys(sLatestWorkflow);
+                                List<string> sArrayOfArchivedWorkflowKeys = this.Application.WorkFlow.GetArchivedWorkflowKeys(sLatestWorkflow);
                                 foreach (string sArchivedWorkflowKey in sArrayOfArchivedWorkflowKeys)
                                 {
                                     bIsZtcWorkflow = this.Application.Item.MappedInZtcDataSet("casetype", "workflowitemkey", sArchivedWorkflowKey, null, true);
@@ -641,7 +642,7 @@ namespace Dorneno.DornenoItems
             {
                 return 0;
             }
-            return new DornenoItemWFLink(sStartLink, LinkType.ltUnknown, this.Application).GetTotalTime(sWFInstanceKey, bIncludeTooLate, true);
+            return new DornenoItemWFLink(sStartLink, LinkType.Unknown, this.Application).GetTotalTime(sWFInstanceKey, bIncludeTooLate, true);
         }
 
         /// <summary>
@@ -1015,7 +1016,7 @@ namespace Dorneno.DornenoItems
 
                                 if (!string.IsNullOrWhiteSpace(sZtcWorkflowInformation)) { this.Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sZtcWorkflowInformation); }
 
-                                if (typeLink.Equals(LinkType.ltDecision))
+                                if (typeLink.Equals(LinkType.Decision))
                                 {
                                     SetFieldValueFromAttribute(diWFLink.ItemDataRow, xnLink.Attributes["ManualDecision"], "BOL1", false);
                                     SetFieldValueFromAttribute(diWFLink.ItemDataRow, xnLink.Attributes["ProfileKey"], "TEXT5", true);
@@ -1032,7 +1033,7 @@ namespace Dorneno.DornenoItems
                                     
                                 }
                             }
-                            else if (typeLink.Equals(LinkType.ltComputerAction))
+                            else if (typeLink.Equals(LinkType.ComputerAction))
                             {
                                 XmlNode xnCompActionInfo = xnLink.SelectSingleNode("CompActionInfo");
                                 if (xnCompActionInfo != null)
@@ -1047,7 +1048,7 @@ namespace Dorneno.DornenoItems
                             else
                             {
                                 //specific link type fields
-                                if (typeLink.Equals(LinkType.ltWait))
+                                if (typeLink.Equals(LinkType.Wait))
                                 {
                                     SetFieldValueFromAttribute(diWFLink.ItemDataRow, xnLink.Attributes["WaitType"], "NUM4", false);
                                     SetFieldValueFromAttribute(diWFLink.ItemDataRow, xnLink.Attributes["WaitPeriod"], "NUM5", false);
@@ -1102,7 +1103,7 @@ namespace Dorneno.DornenoItems
 
                             // The decision description is stored only for decision and computer
                             // action links, and is cleared to null when absent.
-                            if (typeLink.Equals(LinkType.ltDecision) || typeLink.Equals(LinkType.ltComputerAction))
+                            if (typeLink.Equals(LinkType.Decision) || typeLink.Equals(LinkType.ComputerAction))
                             {
                                 SetFieldValueFromAttribute(diWFLink.ItemDataRow, xnLink.Attributes["DecisionDescription"], "TEXT7", true);
                             }
@@ -1208,14 +1209,14 @@ namespace Dorneno.DornenoItems
                     {
                         switch (ftFieldType)
                         {
-                            case App.FieldType.ftNumber:
+                            case App.FieldType.Number:
                                 drDataRow[sColumnName] = DornenoGlobal.ConvertStrToNum(oAttribute.Value);
                                 break;
-                            case App.FieldType.ftDate:
+                            case App.FieldType.Date:
                                 drDataRow[sColumnName] = DornenoGlobal.StringToDate(sAttributeValue);
                                 break;
-                            case App.FieldType.ftString:
-                            case App.FieldType.ftMemo:
+                            case App.FieldType.Char:
+                            case App.FieldType.Memo:
                                 drDataRow[sColumnName] = sAttributeValue;
                                 break;
                             default:
@@ -1226,12 +1227,12 @@ namespace Dorneno.DornenoItems
                     {
                         switch (ftFieldType)
                         {
-                            case App.FieldType.ftNumber:
+                            case App.FieldType.Number:
                                 drDataRow[sColumnName] = 0;
                                 break;
-                            case App.FieldType.ftString:
-                            case App.FieldType.ftDate:
-                            case App.FieldType.ftMemo:
+                            case App.FieldType.Char:
+                            case App.FieldType.Date:
+                            case App.FieldType.Memo:
                                 drDataRow[sColumnName] = DBNull.Value;
                                 break;
                             default:
@@ -2241,8 +2242,8 @@ namespace Dorneno.DornenoItems
                                 switch (iLinkType)
                                 {
                                     // Add action and decision information to task link
-                                    case ((int)LinkType.ltDecision):
-                                    case ((int)LinkType.ltAction):
+                                    case ((int)LinkType.Decision):
+                                    case ((int)LinkType.Action):
                                         xmlLink.SetAttribute("DefaultTerm", DornenoGlobal.ConvertNumToStr(drLayoutLinkData["NUM5"]));
                                         xmlLink.SetAttribute("CountWeekdays", DornenoGlobal.ConvertNullToBool(drLayoutLinkData["BOL6"]) ? "1" : "0");
                                         xmlLink.SetAttribute("CanForward", DornenoGlobal.ConvertNullToBool(drLayoutLinkData["BOL7"]) ? "1" : "0");
@@ -2252,7 +2253,7 @@ namespace Dorneno.DornenoItems
                                         xmlLink.SetAttribute("HandlerField", DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT2"]));
 
                                         // Additional info for decision links
-                                        if (iLinkType == (int)LinkType.ltDecision)
+                                        if (iLinkType == (int)LinkType.Decision)
                                         {
                                             xmlLink.SetAttribute("ManualDecision", DornenoGlobal.ConvertNullToBool(drLayoutLinkData["BOL1"]) ? "1" : "0");
                                             xmlLink.SetAttribute("DecisionDescription", DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT7"]));
@@ -2277,7 +2278,7 @@ namespace Dorneno.DornenoItems
                                         }
                                         break;
                                     // Add wait/pause information to task link
-                                    case ((int)LinkType.ltWait):
+                                    case ((int)LinkType.Wait):
                                         xmlLink.SetAttribute("WaitType", DornenoGlobal.ConvertNumToStr(drLayoutLinkData["NUM4"]));
                                         xmlLink.SetAttribute("WaitPeriod", DornenoGlobal.ConvertNumToStr(drLayoutLinkData["NUM5"]));
                                         xmlLink.SetAttribute("WaitWorkdays", DornenoGlobal.ConvertNumToStr(drLayoutLinkData["NUM6"]));
@@ -2311,7 +2312,7 @@ namespace Dorneno.DornenoItems
                                         #endregion
                                         break;
                                     // Add decision information to task link for computer action...
-                                    case ((int)LinkType.ltComputerAction):
+                                    case ((int)LinkType.ComputerAction):
                                         xmlLink.SetAttribute("DecisionDescription", DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT7"]));
 
                                         string sComputerActionValues = this.Application.Item.GetMemoDataFromXml(sLinkKey, Dorneno.DornenoApp.Item.MemoNode.xmlLinkCalculationAction, string.Empty);

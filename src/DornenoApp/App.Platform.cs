@@ -1,0 +1,276 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using Dorneno.DornenoApp.Msg;
+using Dorneno.DornenoDoc;
+using Dorneno.Search.Entities;
+
+namespace Dorneno.DornenoApp
+{
+    /// <summary>
+    /// The services of the application that the engine reaches through <see cref="App"/>.
+    /// </summary>
+    public partial class App
+    {
+        /// <summary>
+        /// Kind of change an audit record tells of.
+        /// </summary>
+        public enum AuditType
+        {
+            /// <summary>The item was changed.</summary>
+            Update = 0,
+            /// <summary>An activity of the workflow was rolled back.</summary>
+            RollbackWorkFlowActivity,
+            /// <summary>A computer action found a cycle in the workflow.</summary>
+            WFComputerActionEvaluationCycle,
+            /// <summary>An activity was postponed.</summary>
+            atPostPoned,
+            /// <summary>A postponed activity was resumed.</summary>
+            atResume
+        }
+
+        /// <summary>
+        /// Properties of a book (container).
+        /// </summary>
+        public enum BookProperty
+        {
+            /// <summary>The items of the book are preprocessed in the background.</summary>
+            BOOK_PROP_BACKGROUND_PREPROCESS
+        }
+
+        /// <summary>
+        /// Whether an item may be checked out or in.
+        /// </summary>
+        public enum CheckInOutStatus
+        {
+            /// <summary>The item is not checked out and may be.</summary>
+            Allowed = 0,
+            /// <summary>The current user has checked the item out.</summary>
+            AlreadyCheckedByCurrentUser,
+            /// <summary>Another user has checked the item out.</summary>
+            AlreadyCheckedByOtherUser,
+            /// <summary>The item may not be checked out.</summary>
+            NotAllowed
+        }
+
+        /// <summary>
+        /// Type of a column of ITEM.
+        /// </summary>
+        public enum FieldType
+        {
+            /// <summary>Text (TEXT*, SUBJECT1, ...).</summary>
+            Char = 0,
+            /// <summary>Number (NUM*).</summary>
+            Number,
+            /// <summary>Date (DATE*).</summary>
+            Date,
+            /// <summary>Yes/no (BOL*).</summary>
+            Boolean,
+            /// <summary>Long text (the memo).</summary>
+            Memo
+        }
+
+        private AppItem m_Item;
+        private AppUserRole m_UserRole;
+        private AppWorkFlow m_WorkFlow;
+        private AppLock m_Lock;
+        private AppBlob m_Blob;
+        private MessageBus m_Bus;
+        private AppEmail m_Email;
+        private AppDBXML m_DBXML;
+        private EditFormServiceClient m_EditFormService;
+        private IExternalSearchEngineServiceClient m_ExternalSearchEngineServiceClient;
+        private PerformanceCounters m_Performance;
+        private readonly List<string> m_lstItemDeleted = new List<string>();
+
+        /// <summary>
+        /// Item services: queries and updates on ITEM and ITEMREL.
+        /// </summary>
+        public IAppItem Item
+        {
+            get { return m_Item ?? (m_Item = new AppItem(this)); }
+        }
+
+        /// <summary>
+        /// The user the application works for.
+        /// </summary>
+        public DornenoUser User { get; set; }
+
+        /// <summary>
+        /// User role services.
+        /// </summary>
+        public IAppUserRole UserRole
+        {
+            get { return m_UserRole ?? (m_UserRole = new AppUserRole(this)); }
+        }
+
+        /// <summary>
+        /// Workflow services.
+        /// </summary>
+        public IAppWorkFlow WorkFlow
+        {
+            get
+            {
+                if (m_WorkFlow == null)
+                {
+                    m_WorkFlow = new AppWorkFlow();
+                    m_WorkFlow.Init(this);
+                }
+                return m_WorkFlow;
+            }
+        }
+
+        /// <summary>
+        /// Locks, sequences and counts.
+        /// </summary>
+        public IAppLock Lock
+        {
+            get { return m_Lock ?? (m_Lock = new AppLock(this)); }
+        }
+
+        /// <summary>
+        /// File (blob) services.
+        /// </summary>
+        public IAppBlob Blob
+        {
+            get { return m_Blob ?? (m_Blob = new AppBlob(this)); }
+        }
+
+        /// <summary>
+        /// The message bus that delivers notifications.
+        /// </summary>
+        public IAppBus Bus
+        {
+            get { return m_Bus ?? (m_Bus = new MessageBus(this)); }
+        }
+
+        /// <summary>
+        /// Mail services.
+        /// </summary>
+        public IAppEmail Email
+        {
+            get { return m_Email ?? (m_Email = new AppEmail(this)); }
+        }
+
+        /// <summary>
+        /// XML queries on items.
+        /// </summary>
+        public IAppDBXML DBXML
+        {
+            get { return m_DBXML ?? (m_DBXML = new AppDBXML(this)); }
+        }
+
+        /// <summary>
+        /// Handles activities as the edit form would.
+        /// </summary>
+        public EditFormServiceClient EditFormService
+        {
+            get { return m_EditFormService ?? (m_EditFormService = new EditFormServiceClient(this)); }
+        }
+
+        /// <summary>
+        /// Client of the external search engine that indexes the activities.
+        /// </summary>
+        public IExternalSearchEngineServiceClient ExternalSearchEngineServiceClient
+        {
+            get { return m_ExternalSearchEngineServiceClient ?? (m_ExternalSearchEngineServiceClient = new Search.ExternalSearchEngineServiceClient(this)); }
+        }
+
+        /// <summary>
+        /// Performance counters.
+        /// </summary>
+        public PerformanceCounters Performance
+        {
+            get { return m_Performance ?? (m_Performance = new PerformanceCounters(this)); }
+        }
+
+        /// <summary>
+        /// True when this application is the administration application.
+        /// </summary>
+        public bool IsAdminApp { get; set; }
+
+        /// <summary>
+        /// Keys of the items deleted in this application whose removal from the search index is
+        /// postponed.
+        /// </summary>
+        public List<string> ItemDeleted
+        {
+            get { return m_lstItemDeleted; }
+        }
+
+        /// <summary>
+        /// Item types (a '|' list) whose items can hold a file.
+        /// </summary>
+        public string FileMainItemTypes
+        {
+            get { throw new NotImplementedException("issue #4"); }
+        }
+
+        /// <summary>
+        /// Item types (a '|' list) that workflows can be linked to.
+        /// </summary>
+        public string WorkflowMainItemTypes
+        {
+            get { throw new NotImplementedException("issue #4"); }
+        }
+
+        /// <summary>
+        /// The name of the current user, or the <see cref="AppId"/> when the application works
+        /// without a user (for example in a background process).
+        /// </summary>
+        public string UserNameOrAppId
+        {
+            get { throw new NotImplementedException("issue #4"); }
+        }
+
+        /// <summary>
+        /// Type of a column of ITEM.
+        /// </summary>
+        public static FieldType ItemFieldType(string sField)
+        {
+            throw new NotImplementedException("issue #3");
+        }
+
+        /// <summary>
+        /// A new, empty item of a type, bound to this application.
+        /// </summary>
+        public DornenoItem.DornenoItem GetItemOfType(string sItemType)
+        {
+            throw new NotImplementedException("issue #3");
+        }
+
+        /// <summary>
+        /// Writes an audit record on an item. sField names the changed field, if any; sTrail holds
+        /// the details. bImmediate writes the record at once; sUserName overrides the current user.
+        /// </summary>
+        public void AuditRecord(string sTable, string sItemKey, AuditType eAuditType, string sField, Db.Index eIndex, string sTrail, bool bImmediate = false, string sUserName = null)
+        {
+            throw new NotImplementedException("issue #4");
+        }
+
+        /// <summary>
+        /// True when sWFCrc is the CRC of the workflow XML sWFXml for the licensed company.
+        /// </summary>
+        public bool ValidCRC(string sWFXml, string sWFCrc)
+        {
+            throw new NotImplementedException("issue #4");
+        }
+
+        /// <summary>
+        /// Marks the cached notification count of a user or user role as outdated.
+        /// </summary>
+        public void UpdateNotificationCountCacheKey(string sUserNameOrRoleName)
+        {
+            throw new NotImplementedException("issue #9");
+        }
+
+        /// <summary>
+        /// True when the host name is an IP address.
+        /// </summary>
+        public bool IsIPAddress(string sServiceHost)
+        {
+            IPAddress ipAddress;
+            return !string.IsNullOrEmpty(sServiceHost) && IPAddress.TryParse(sServiceHost, out ipAddress);
+        }
+    }
+}

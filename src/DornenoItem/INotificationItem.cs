@@ -1,0 +1,9 @@
+namespace Dorneno.DornenoItem
+{
+    /// <summary>
+    /// An item that notifications can be about.
+    /// </summary>
+    public interface INotificationItem
+    {
+    }
+}
