@@ -199,20 +199,16 @@ namespace Dorneno.DornenoApp
         }
 
         /// <summary>
-        /// Item types (a '|' list) whose items can hold a file.
+        /// Item types (a '|' list with '|' at both ends) whose items can hold a file; the host may
+        /// set others.
         /// </summary>
-        public string FileMainItemTypes
-        {
-            get { throw new NotImplementedException("issue #4"); }
-        }
+        public string FileMainItemTypes { get; set; } = "|DOCUMENT|FOLDER|";
 
         /// <summary>
-        /// Item types (a '|' list) that workflows can be linked to.
+        /// Item types (a '|' list with '|' at both ends) that workflows can be linked to; the host
+        /// may set others.
         /// </summary>
-        public string WorkflowMainItemTypes
-        {
-            get { throw new NotImplementedException("issue #4"); }
-        }
+        public string WorkflowMainItemTypes { get; set; } = "|ADDRESS|DOCUMENT|FOLDER|";
 
         /// <summary>
         /// The name of the current user, or the <see cref="AppId"/> when the application works
@@ -220,7 +216,7 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public string UserNameOrAppId
         {
-            get { throw new NotImplementedException("issue #4"); }
+            get { return string.IsNullOrEmpty(User?.UserName) ? AppId : User.UserName; }
         }
 
         /// <summary>
@@ -236,16 +232,25 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public DornenoItem.DornenoItem GetItemOfType(string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            DornenoItem.DornenoItem diItem = (DornenoItem.DornenoItem)DornenoItem.DornenoItem.GetIDornenoItemFromType(sItemType);
+            diItem.Application = this;
+            return diItem;
         }
 
         /// <summary>
-        /// Writes an audit record on an item. sField names the changed field, if any; sTrail holds
-        /// the details. bImmediate writes the record at once; sUserName overrides the current user.
+        /// Writes an audit record on an item (a row of AUDITTRAIL) when Config.AuditEnabled allows
+        /// its type. sTable names what the key belongs to, sField the changed field, if any; sTrail
+        /// holds the details; sUserName overrides the current user. Records are always written at
+        /// once, whatever bImmediate asks.
         /// </summary>
         public void AuditRecord(string sTable, string sItemKey, AuditType eAuditType, string sField, Db.Index eIndex, string sTrail, bool bImmediate = false, string sUserName = null)
         {
-            throw new NotImplementedException("issue #4");
+            if (Config.AuditEnabled(eAuditType))
+            {
+                DataConn.SqlExec("INSERT INTO AUDITTRAIL (TABLENAME, ITEM_KEY, AUDITTYPE, FIELDNAME, TRAIL, USERNAME, AUDIT_DATE) VALUES (" + DataConn.SqlEncode(sTable) + ", "
+                    + DataConn.SqlEncode(sItemKey) + ", " + DataConn.SqlEncode(eAuditType.ToString()) + ", " + DataConn.SqlEncode(sField) + ", " + DataConn.SqlEncode(sTrail) + ", "
+                    + DataConn.SqlEncode(string.IsNullOrEmpty(sUserName) ? UserNameOrAppId : sUserName) + ", " + DataConn.SqlEncode(DateTime.Now) + ")");
+            }
         }
 
         /// <summary>
@@ -253,15 +258,22 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public bool ValidCRC(string sWFXml, string sWFCrc)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sWFXml) || string.IsNullOrEmpty(sWFCrc))
+            {
+                return false;
+            }
+            // As the export writes it: the CRC as an int, in hexadecimal.
+            int iCrc = (int)DornenoGlobal.XMLCrc32(sWFXml, Config.License.CompanyName);
+            return string.Compare(string.Format("{0:X2}", iCrc), sWFCrc, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
         /// <summary>
-        /// Marks the cached notification count of a user or user role as outdated.
+        /// Marks the cached notification count of a user or user role as outdated: drops
+        /// NOTIFICATIONCOUNT_&lt;NAME&gt; (the name in upper case) from the expiring cache.
         /// </summary>
         public void UpdateNotificationCountCacheKey(string sUserNameOrRoleName)
         {
-            throw new NotImplementedException("issue #9");
+            Cache.ExpiringCache.Remove("NOTIFICATIONCOUNT_" + sUserNameOrRoleName.ToUpperInvariant());
         }
 
         /// <summary>

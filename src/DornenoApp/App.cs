@@ -76,10 +76,10 @@ namespace Dorneno.DornenoApp
             return sResourceKey;
         }
 
-        /// <summary>The language strings are loaded in when the caller names none.</summary>
+        /// <summary>The language strings are loaded in when the caller names none: the current user's.</summary>
         private string CurrentLanguage
         {
-            get { return Config.DefaultLanguage; }
+            get { return User != null ? User.Language : Config.DefaultLanguage; }
         }
 
         /// <summary>The strings file embedded in the assembly: key, then language (EN, NL), then text.</summary>

@@ -1,6 +1,11 @@
 using System;
 using System.Data;
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoApp.Item;
+using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 
 namespace Dorneno.DornenoApp
@@ -10,6 +15,12 @@ namespace Dorneno.DornenoApp
     /// </summary>
     public class AppItem : IAppItem
     {
+        /// <summary>The activity statuses as MARK stores them (Dutch).</summary>
+        private static readonly string[] s_asActivityStatuses = { "Actief", "Wacht", "Afgehandeld", "Doorgestuurd" };
+
+        /// <summary>The languages the strings file holds.</summary>
+        private static readonly string[] s_asLanguages = { "EN", "NL" };
+
         private App m_App;
 
         /// <summary>
@@ -23,97 +34,154 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public string RootItemTypes
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                string sItemTypes = string.Empty;
+                try
+                {
+                    DataTable dt = m_App.DataConn.GetDataTable("SELECT DISTINCT PARENT_TYPE FROM RELTYPE WHERE CHILD_TYPE='WORKFLOWINSTANCE' ORDER BY PARENT_TYPE", Index.RelTypeParentType, "RELTYPE");
+                    foreach (DataRow dr in dt.Rows)
+                    {
+                        sItemTypes += "|" + DornenoGlobal.ConvertNullAndTrim(dr["PARENT_TYPE"]);
+                    }
+                    if (sItemTypes.Length > 0)
+                    {
+                        sItemTypes += "|";
+                    }
+                }
+                catch (Exception e)
+                {
+                    Trace.WriteLine(e);
+                }
+                return sItemTypes;
+            }
         }
 
         /// <inheritdoc/>
         public string GetItemType(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return QueryField("ITEMTYPE_KEY", sItemKey);
         }
 
         /// <inheritdoc/>
         public string GetItemType2(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return QueryField("ITEMTYPE_KEY2", sItemKey);
         }
 
         /// <inheritdoc/>
         public string GetItemParent(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return QueryField("IT_PARENT_KEY", sItemKey);
         }
 
         /// <inheritdoc/>
         public string QueryField(string sField, string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            FunctionDFunction(ref sField);
+            return m_App.DataConn.SqlFirstString("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
         }
 
         /// <inheritdoc/>
         public int QueryNumericField(string sField, string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            FunctionDFunction(ref sField);
+            return m_App.DataConn.SqlFirstNum("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
         }
 
         /// <inheritdoc/>
         public void UpdateItemField(string sItemKey, string sField, string sValue)
         {
-            throw new NotImplementedException("issue #3");
+            FunctionDFunction(ref sField);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET " + sField + "=" + (string.IsNullOrEmpty(sValue) ? "NULL" : m_App.DataConn.SqlEncode(sValue))
+                + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
         }
 
         /// <inheritdoc/>
         public bool ItemExists(string sItemKey, bool bIncludeDeleted)
         {
-            throw new NotImplementedException("issue #3");
+            string sQuery = "SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty);
+            if (!bIncludeDeleted)
+            {
+                sQuery += " AND ITEM_DELETED IS NULL";
+            }
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ITEM_PRIMKEY_IX) > 0;
         }
 
         /// <inheritdoc/>
         public IDornenoItem CreateItem(string sParentKey, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            IDornenoItem diItem = DornenoItem.DornenoItem.GetIDornenoItemFromType(sItemType);
+            if (diItem != null)
+            {
+                diItem.Application = m_App;
+                if (!diItem.NewItem(sParentKey, sItemType))
+                {
+                    diItem = null;
+                }
+            }
+            return diItem;
         }
 
         /// <inheritdoc/>
         public IDornenoItem InstantiateLinkInstanceObject(string sLinkInstanceKey, int iLinkType)
         {
-            throw new NotImplementedException("issue #3");
+            IDornenoItemWFLinkInstance wfLinkInstance = WorkFlow.GetLinkInstanceFromLinkType((WorkFlow.LinkType)iLinkType);
+            if (wfLinkInstance != null)
+            {
+                wfLinkInstance.Application = m_App;
+                wfLinkInstance.ItemKey = sLinkInstanceKey;
+            }
+            return wfLinkInstance;
         }
 
         /// <inheritdoc/>
         public bool ItemRelExists(string sParentKey, string sChildKey, string sParentType = null, string sChildType = null, string sRelType = null)
         {
-            throw new NotImplementedException("issue #3");
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty)
+                + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty) + " AND ITEMREL_DELETED IS NULL"
+                + RelCondition("PARENT_TYPE", sParentType) + RelCondition("CHILD_TYPE", sChildType) + RelCondition("RELTYPE_KEY", sRelType);
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey) > 0;
         }
 
         /// <inheritdoc/>
         public bool HasRelItems(string sItemKey, string sRelItemType, bool bChildren, string sRelType)
         {
-            throw new NotImplementedException("issue #3");
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE " + (bChildren ? "PARENT_KEY=" : "CHILD_KEY=") + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty)
+                + " AND ITEMREL_DELETED IS NULL" + RelCondition(bChildren ? "CHILD_TYPE" : "PARENT_TYPE", sRelItemType) + RelCondition("RELTYPE_KEY", sRelType);
+            return m_App.DataConn.SqlFirstNum(sQuery, bChildren ? Index.ItemRelationParentKey : Index.ItemRelationChildKey) > 0;
         }
 
         /// <inheritdoc/>
         public string GetRelParentKey(string sChildKey, string sParentType, string sRelType)
         {
-            throw new NotImplementedException("issue #3");
+            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty)
+                + " AND ITEMREL_DELETED IS NULL" + RelCondition("PARENT_TYPE", sParentType) + RelCondition("RELTYPE_KEY", sRelType) + " ORDER BY SEQUENCE";
+            return m_App.DataConn.SqlFirstString(sQuery, Index.ItemRelationChildKey);
         }
 
         /// <inheritdoc/>
         public string GetRelType(string sParentType, string sChildType)
         {
-            throw new NotImplementedException("issue #3");
+            return m_App.DataConn.SqlFirstString("SELECT RELTYPE_KEY FROM RELTYPE WHERE PARENT_TYPE=" + m_App.DataConn.SqlEncode(sParentType ?? string.Empty)
+                + " AND CHILD_TYPE=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty) + " ORDER BY RELTYPE_KEY", Index.RelTypeParentType);
         }
 
         /// <inheritdoc/>
         public string FindChildItem(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted)
         {
-            throw new NotImplementedException("issue #3");
+            return m_App.DataConn.SqlFirstString("SELECT R.CHILD_KEY" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted) + " ORDER BY R.SEQUENCE", Index.ItemRelationParentKey, "R");
         }
 
         /// <inheritdoc/>
         public int CountChildren(string sParentKey, string sChildType, string sRelType, string sFilter = null, bool bIncludeDeleted = false)
         {
-            throw new NotImplementedException("issue #3");
+            string sQuery = "SELECT COUNT(*)" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted);
+            if (!string.IsNullOrEmpty(sFilter))
+            {
+                sQuery += " AND (" + sFilter + ")";
+            }
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey, "R");
         }
 
         /// <inheritdoc/>
@@ -161,121 +229,288 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public string GetItemTimeStamp(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return QueryField("ITEM_TIMESTAMP", sItemKey);
         }
 
         /// <inheritdoc/>
         public void SetItemTimeStamp(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            UpdateItemField(sItemKey, "ITEM_TIMESTAMP", DornenoGlobal.TimestampString());
         }
 
         /// <inheritdoc/>
         public string GetActionInfo(string sActionName, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            string sActionInfo = string.Empty;
+            try
+            {
+                sActionName = DornenoGlobal.ConvertNullAndTrim(sActionName);
+                if (sActionName.Length > 0)
+                {
+                    string sNameCondition = m_App.DataConn.UpperWhenNeeded("SUBJECT1") + "=" + m_App.DataConn.SqlEncode(sActionName.ToUpper());
+                    if (!string.IsNullOrEmpty(sItemType))
+                    {
+                        sNameCondition += " AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sItemType + "ACTION");
+                    }
+                    DataRow drAction = m_App.DataConn.SqlFirstRow("SELECT ITEM_KEY, SUBJECT1, NUM3, BOL1, NUM1, TEXT2, ITEMPROFILE_KEY, BOL2, BOL4 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND ITEM_DELETED IS NULL AND (ITEM_KEY="
+                        + m_App.DataConn.SqlEncode(sActionName) + " OR (" + sNameCondition + ")) ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey);
+                    if (drAction != null)
+                    {
+                        sActionInfo = string.Join("|", new string[]
+                        {
+                            DornenoGlobal.ConvertNullAndTrim(drAction["ITEM_KEY"]),
+                            DornenoGlobal.ConvertNullAndTrim(drAction["SUBJECT1"]),
+                            DornenoGlobal.ConvertNullToInt32(drAction["NUM3"]).ToString(),
+                            DornenoGlobal.ConvertNullToBool(drAction["BOL1"]) ? "1" : "0",
+                            DornenoGlobal.ConvertNullAndTrim(drAction["NUM1"]),
+                            DornenoGlobal.ConvertNullAndTrim(drAction["TEXT2"]),
+                            DornenoGlobal.ConvertNullAndTrim(drAction["ITEMPROFILE_KEY"]),
+                            DornenoGlobal.ConvertNullToBool(drAction["BOL2"]) ? "1" : "0",
+                            DornenoGlobal.ConvertNullToBool(drAction["BOL4"]) ? "1" : "0"
+                        });
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return sActionInfo;
         }
 
         /// <inheritdoc/>
         public bool ActionTypeforManualDecisionExists(string sActionType, out string sActionCode)
         {
-            throw new NotImplementedException("issue #3");
+            sActionCode = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND TEXT1=" + m_App.DataConn.SqlEncode(sActionType ?? string.Empty)
+                + " AND ITEM_DELETED IS NULL ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey);
+            return sActionCode.Length > 0;
         }
 
         /// <inheritdoc/>
         public string DefaultProfile(IDornenoItemWFLinkInstance wfLinkInstance)
         {
-            throw new NotImplementedException("issue #3");
+            return DornenoItemType.WORKFLOWLINKINSTANCE;
         }
 
         /// <inheritdoc/>
-        public void InitActionBook(string sBookType, string sBookTitle, string sUserName, bool bForwardBook)
+        public void InitActionBook(string sBookType, string sBookTitle, string sName, bool bUserRole)
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                if (!string.IsNullOrEmpty(sName))
+                {
+                    string sBookKey = "AB_" + sBookType.ToUpper() + "_" + (bUserRole ? m_App.UserRole.ToUserRoleKey18(sName) : DornenoUser.ToUserKey18(sName));
+                    if (!ItemExists(sBookKey, true))
+                    {
+                        DornenoItemContainer diBook = new DornenoItemContainer(null, m_App);
+                        if (diBook.NewItem(DornenoItemContainer.C_ACTIONBOOK_PARENT, DECOSCOMMON.ITEM_TYPE_CONTAINER, sBookKey))
+                        {
+                            diBook.ItemDataRow["TEXT1"] = sBookTitle;
+                            diBook.ItemDataRow["ITEMTYPE_KEY2"] = DornenoItemType.WORKFLOWLINKINSTANCE;
+                            diBook.Commit();
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <inheritdoc/>
         public string BookName(string sContainerItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return QueryField("TEXT1", sContainerItemKey);
         }
 
         /// <inheritdoc/>
         public string GetFullNameFromUserName(string sUserName, string sNameOrder = null)
         {
-            throw new NotImplementedException("issue #3");
+            string sFullName = string.Empty;
+            try
+            {
+                DataRow drUser = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=" + m_App.DataConn.SqlEncode(sUserName ?? string.Empty)
+                    + " AND ITEM_DELETED IS NULL", Index.ItemTypeKey);
+                if (drUser != null)
+                {
+                    sFullName = DornenoUser.GetFullNameFromDataRow(m_App, drUser, sNameOrder);
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return sFullName;
         }
 
         /// <inheritdoc/>
         public string NormalizeHandlerName(string sFullName)
         {
-            throw new NotImplementedException("issue #3");
+            return Regex.Replace(sFullName ?? string.Empty, @"\s+", " ").Trim();
         }
 
         /// <inheritdoc/>
         public string TranslateActivityStatus(string sActivityStatus)
         {
-            throw new NotImplementedException("issue #3");
+            string sStatus = DornenoGlobal.ConvertNullAndTrim(sActivityStatus);
+            foreach (string sDutchStatus in s_asActivityStatuses)
+            {
+                if (string.Compare(sStatus, sDutchStatus, true) == 0)
+                {
+                    return sDutchStatus;
+                }
+                foreach (string sLanguage in s_asLanguages)
+                {
+                    if (string.Compare(sStatus, m_App.LoadString("ACTIVITYSTATUS_" + sDutchStatus.ToUpper(), sLanguage), true) == 0)
+                    {
+                        return sDutchStatus;
+                    }
+                }
+            }
+            return sStatus;
         }
 
         /// <inheritdoc/>
         public void UpdateActionCodeInMemo(string sOldActionCode, string sNewActionCode, IDornenoItemWFLinkInstance wfLinkInstance)
         {
-            throw new NotImplementedException("issue #3");
+            AppendChangeToMemo(wfLinkInstance, "MEMO_ACTIONCODE_CHANGED", sOldActionCode, sNewActionCode);
         }
 
         /// <inheritdoc/>
-        public void UpdateHandledByInMemo(string sHandlerItemKey, string sNewStatus, IDornenoItemWFLinkInstance wfLinkInstance, string sHandleNote)
+        public void UpdateHandledByInMemo(string sHandler, string sNewStatus, IDornenoItemWFLinkInstance wfLinkInstance, string sHandleNote)
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                string sLine = m_App.LoadString("MEMO_ACTIVITY_HANDLEDBY").Replace("%1", m_App.WorkFlow.TranslateStatus(sNewStatus, CurrentLanguage)).Replace("%2", NormalizeHandlerName(sHandler));
+                if (!string.IsNullOrEmpty(sHandleNote))
+                {
+                    sLine += " " + m_App.LoadString("WITH_COMMENT").Replace("%COMMENT%", ": \"" + sHandleNote + "\"");
+                }
+                AppendLineToMemo(wfLinkInstance, sLine);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <inheritdoc/>
         public void WriteActionStatusUpdateToMemo(string sOriginalStatus, string sCurrentStatus, IDornenoItemWFLinkInstance wfLinkInstance)
         {
-            throw new NotImplementedException("issue #3");
+            AppendChangeToMemo(wfLinkInstance, "MEMO_ACTIVITYSTATUS_CHANGED", m_App.WorkFlow.TranslateStatus(sOriginalStatus, CurrentLanguage), m_App.WorkFlow.TranslateStatus(sCurrentStatus, CurrentLanguage));
         }
 
         /// <inheritdoc/>
         public void WriteHandlerUpdateToMemo(string sOldHandler, string sNewHandler, IDornenoItemWFLinkInstance wfLinkInstance)
         {
-            throw new NotImplementedException("issue #3");
+            AppendChangeToMemo(wfLinkInstance, "MEMO_HANDLER_CHANGED", NormalizeHandlerName(sOldHandler), NormalizeHandlerName(sNewHandler));
         }
 
         /// <inheritdoc/>
         public void FunctionDFunction(ref string sFieldName)
         {
-            throw new NotImplementedException("issue #3");
+            if (string.Compare(sFieldName, "FUNCTION", true) == 0 || string.Compare(sFieldName, "DFUNCTION", true) == 0)
+            {
+                sFieldName = FunctionColumn;
+            }
         }
 
         /// <inheritdoc/>
         public void ReplaceFunctionWithDFunction(ref string sSql)
         {
-            throw new NotImplementedException("issue #3");
+            if (!string.IsNullOrEmpty(sSql))
+            {
+                sSql = Regex.Replace(sSql, @"\bD?FUNCTION\b", FunctionColumn, RegexOptions.IgnoreCase);
+            }
         }
 
         /// <inheritdoc/>
         public string GetMappingKeyForZTCRootAttributes(string sAttributeName)
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #10");
         }
 
         /// <inheritdoc/>
         public bool MappedInZtcDataSet(string sTableName, string sColumnName, string sValue, string sOrganizationalUnitId, bool bIgnoreCase)
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #9");
         }
 
         /// <inheritdoc/>
         public string GetOrganizationalUnitNameFromCode(string sUnitCode)
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #10");
         }
 
         /// <inheritdoc/>
         public void CreateorUpdateFileConfidentiality(IDornenoItemBlob diBlob, IDornenoItemDocument diDocument, IDornenoItem diConfidentialityRow, bool bUpdateExisting)
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #10");
+        }
+
+        /// <summary>
+        /// The name of the FUNCTION column in the database in use: FUNCTION on MariaDB, DFUNCTION
+        /// on the others.
+        /// </summary>
+        private string FunctionColumn
+        {
+            get { return m_App.DataConn.DbType == DbProvider.MySql ? "FUNCTION" : "DFUNCTION"; }
+        }
+
+        /// <summary>
+        /// The language of the texts written into memos: the current user's, else the default one.
+        /// </summary>
+        private string CurrentLanguage
+        {
+            get { return m_App.User != null ? m_App.User.Language : m_App.Config.DefaultLanguage; }
+        }
+
+        /// <summary>
+        /// " AND column=value" when a value is given; empty otherwise.
+        /// </summary>
+        private string RelCondition(string sColumn, string sValue)
+        {
+            return string.IsNullOrEmpty(sValue) ? string.Empty : " AND " + sColumn + "=" + m_App.DataConn.SqlEncode(sValue);
+        }
+
+        /// <summary>
+        /// FROM and WHERE of the children (ITEMREL R, their ITEM rows I) of an item of a type,
+        /// through a relation type when one is given.
+        /// </summary>
+        private string ChildrenFromWhere(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted)
+        {
+            return " FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty) + " AND I.ITEM_KEY=R.CHILD_KEY"
+                + RelCondition("R.CHILD_TYPE", sChildType) + RelCondition("R.RELTYPE_KEY", sRelType)
+                + (bIncludeDeleted ? string.Empty : " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL");
+        }
+
+        /// <summary>
+        /// Adds the line of a string (%1 the old value, %2 the new one, %3 the current user) to the
+        /// memo of an activity.
+        /// </summary>
+        private void AppendChangeToMemo(IDornenoItemWFLinkInstance wfLinkInstance, string sResourceKey, string sOldValue, string sNewValue)
+        {
+            try
+            {
+                string sUser = m_App.User != null ? m_App.User.FullName : m_App.AppId;
+                AppendLineToMemo(wfLinkInstance, m_App.LoadString(sResourceKey).Replace("%1", sOldValue).Replace("%2", sNewValue).Replace("%3", NormalizeHandlerName(sUser)));
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+        }
+
+        /// <summary>
+        /// Adds a line, with the time, to the memo of an activity and stores the memo.
+        /// </summary>
+        private void AppendLineToMemo(IDornenoItemWFLinkInstance wfLinkInstance, string sLine)
+        {
+            string sMemo = wfLinkInstance.Memo ?? string.Empty;
+            sLine += " (" + DateTime.Now.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture) + ")";
+            wfLinkInstance.Memo = sMemo.Length > 0 ? sMemo + "\r\n" + sLine : sLine;
+            wfLinkInstance.CommitMemo();
         }
     }
 }

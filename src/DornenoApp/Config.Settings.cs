@@ -1,4 +1,8 @@
 using System;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Xml;
 using Dorneno.DornenoItem;
 
 namespace Dorneno.DornenoApp
@@ -12,6 +16,8 @@ namespace Dorneno.DornenoApp
         private bool? m_bDisableItemEvents;
         private bool? m_bDisableWriteFTIndex;
         private bool m_bAuditingSuspended;
+        private LicenseInfo m_License;
+        private Db.IDornenoDataConn m_GlobalVarConn;
 
         /// <summary>
         /// True in the JoinNow edition, which starts every workflow asynchronously.
@@ -318,23 +324,50 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public string GetGlobalVar(string sGlobalVar, string sDefault)
         {
-            throw new NotImplementedException("issue #4");
+            DataRow drVar = GlobalVarConn.SqlFirstRow("SELECT VARVALUE FROM GLOBALVAR WHERE VARNAME=" + GlobalVarConn.SqlEncode(sGlobalVar));
+            return drVar == null ? sDefault : Convert.ToString(drVar["VARVALUE"], CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// Sets a global variable of the application.
+        /// Sets a global variable of the application (a row of GLOBALVAR).
         /// </summary>
         public void SetGlobalVar(string sGlobalVar, string sValue)
         {
-            throw new NotImplementedException("issue #4");
+            GlobalVarConn.SqlExec("INSERT INTO GLOBALVAR (VARNAME, VARVALUE) VALUES (" + GlobalVarConn.SqlEncode(sGlobalVar) + ", " + GlobalVarConn.SqlEncode(sValue)
+                + ") ON DUPLICATE KEY UPDATE VARVALUE=VALUES(VARVALUE)");
         }
 
         /// <summary>
-        /// The licence of the program.
+        /// The connection to the database that holds the global variables.
+        /// </summary>
+        private Db.IDornenoDataConn GlobalVarConn
+        {
+            get { return m_GlobalVarConn ?? (m_GlobalVarConn = new Db.DataConn(ConnectionString)); }
+        }
+
+        /// <summary>
+        /// The licence of the program, read from the licence file (setting LicenseFile, relative to
+        /// the folder of the settings file; Dorneno.license by default):
+        /// &lt;license&gt;&lt;company&gt;name&lt;/company&gt;&lt;/license&gt;.
         /// </summary>
         public LicenseInfo License
         {
-            get { throw new NotImplementedException("issue #4"); }
+            get
+            {
+                if (m_License == null)
+                {
+                    XmlDocument xdLicense = new XmlDocument();
+                    xdLicense.XmlResolver = null;
+                    xdLicense.Load(Path.Combine(SettingsFolder, GetSetting("LicenseFile", "Dorneno.license")));
+                    XmlNode xnCompany = xdLicense.SelectSingleNode("/license/company");
+                    if (xnCompany == null || xnCompany.InnerText.Trim().Length == 0)
+                    {
+                        throw new InvalidDataException("The licence file names no company.");
+                    }
+                    m_License = new LicenseInfo(xnCompany.InnerText.Trim());
+                }
+                return m_License;
+            }
         }
 
         /// <summary>

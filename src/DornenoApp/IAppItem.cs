@@ -157,10 +157,11 @@ namespace Dorneno.DornenoApp
         string DefaultProfile(IDornenoItemWFLinkInstance wfLinkInstance);
 
         /// <summary>
-        /// Creates the action book of a user (for example "ASSIGN" or "FORWARDED") when it does
-        /// not exist yet.
+        /// Creates the action book of a type (for example "ASSIGN" or "FORWARDED") of a user, or of
+        /// a user role when bUserRole is set, when it does not exist yet: the CONTAINER item
+        /// "AB_&lt;type&gt;_&lt;18-character key of the name&gt;" with the title in TEXT1.
         /// </summary>
-        void InitActionBook(string sBookType, string sBookTitle, string sUserName, bool bForwardBook);
+        void InitActionBook(string sBookType, string sBookTitle, string sName, bool bUserRole);
 
         /// <summary>
         /// Name (title) of a book.
@@ -188,9 +189,10 @@ namespace Dorneno.DornenoApp
         void UpdateActionCodeInMemo(string sOldActionCode, string sNewActionCode, IDornenoItemWFLinkInstance wfLinkInstance);
 
         /// <summary>
-        /// Writes who handled an activity, its new status and the handling note into its memo.
+        /// Writes who handled an activity (the handler's name), its new status and the handling
+        /// note into its memo.
         /// </summary>
-        void UpdateHandledByInMemo(string sHandlerItemKey, string sNewStatus, IDornenoItemWFLinkInstance wfLinkInstance, string sHandleNote);
+        void UpdateHandledByInMemo(string sHandler, string sNewStatus, IDornenoItemWFLinkInstance wfLinkInstance, string sHandleNote);
 
         /// <summary>
         /// Writes a change of the status of an activity into its memo.

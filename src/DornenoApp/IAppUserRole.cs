@@ -9,7 +9,8 @@ namespace Dorneno.DornenoApp
     public interface IAppUserRole
     {
         /// <summary>
-        /// All user roles below a parent (for example "USERROLES").
+        /// All user roles (ITEM_KEY, SUBJECT1) whose item parent is sParentKey; the roles hang
+        /// below "ROLES".
         /// </summary>
         DataTable GetAllUserRoles(string sParentKey);
 
@@ -19,7 +20,8 @@ namespace Dorneno.DornenoApp
         bool UserRoleExists(string sUserRoleName);
 
         /// <summary>
-        /// The 18-character key form of a user role name, as used in action book keys.
+        /// The 18-character key form of a user role name, as used in action book keys: the same as
+        /// <see cref="DornenoDoc.DornenoUser.ToUserKey18"/> of the name.
         /// </summary>
         string ToUserRoleKey18(string sUserRoleName);
 
@@ -29,8 +31,8 @@ namespace Dorneno.DornenoApp
         string FromUserRoleKey18(string sUserRoleKey18);
 
         /// <summary>
-        /// Item key of the user of that name when the user is a member of the user role; empty
-        /// otherwise.
+        /// Item key of the member of the user role whose full name sUserName is; null when the
+        /// role has no such member. bAllowLockedUser finds locked members too.
         /// </summary>
         string GetUserItemKeyLinkedWithRole(string sUserName, string sUserRoleKey, bool bAllowLockedUser = false);
 

@@ -1,7 +1,8 @@
-using System;
 using System.Data;
 using Dorneno.DornenoDoc;
+using Dorneno.DornenoDoc.Ztc;
 using Dorneno.DornenoItem;
+using Dorneno.DornenoItems;
 
 namespace Dorneno.DornenoApp
 {
@@ -191,63 +192,188 @@ namespace Dorneno.DornenoApp
         }
 
         /// <summary>
+        /// Columns of a link instance that the workflow fills itself and that
+        /// <see cref="FillEmptyWorkflowLinkInstanceTextFieldsFromMainItem"/> leaves alone.
+        /// </summary>
+        private const string C_WORKFLOW_TEXT_FIELDS = "|ITEM_KEY|ITEMTYPE_KEY|ITEMTYPE_KEY2|IT_PARENT_KEY|ITEMPROFILE_KEY|ITEMPROFILE_KEY2|ITEM_CREATED_BY|ITEM_TIMESTAMP|TEXT1|TEXT2|TEXT3|TEXT5|TEXT6|TEXT7|TEXT8|TEXT9|MARK|PROCESSED|URL|INITIALS|PHONE3|MEMO|";
+
+        /// <summary>
         /// Fills the empty text fields of a new link instance with the values of the same fields of
-        /// its main item.
+        /// its main item: the text fields of the link instance's form that the workflow does not
+        /// fill itself (handler, title, result, path, ...). bOverwriteFilledFields fills the
+        /// filled fields too.
         /// </summary>
         /// <returns>True when a field was filled.</returns>
         public static bool FillEmptyWorkflowLinkInstanceTextFieldsFromMainItem(App application, DataRow drLinkInstance, DornenoFieldCollection formFields, bool bOverwriteFilledFields, DataRow drMainItem, string sMainItemType)
         {
-            throw new NotImplementedException("issue #4");
+            bool bFilled = false;
+            if (drLinkInstance == null || formFields == null || drMainItem == null)
+            {
+                return false;
+            }
+            foreach (DornenoField field in formFields)
+            {
+                string sField = field.Field ?? string.Empty;
+                if (field.FieldType != App.FieldType.Char || C_WORKFLOW_TEXT_FIELDS.IndexOf("|" + sField.ToUpperInvariant() + "|") >= 0
+                    || string.Compare(sField, application.Config.WorkflowDelayField, true) == 0 || string.Compare(sField, application.Config.WorkflowExtensionField, true) == 0
+                    || !drLinkInstance.Table.Columns.Contains(sField) || !drMainItem.Table.Columns.Contains(sField))
+                {
+                    continue;
+                }
+                string sMainValue = DornenoGlobal.ConvertNullAndTrim(drMainItem[sField]);
+                if (sMainValue.Length > 0 && (bOverwriteFilledFields || DornenoGlobal.ConvertNullAndTrim(drLinkInstance[sField]).Length == 0)
+                    && string.Compare(DornenoGlobal.ConvertNullAndTrim(drLinkInstance[sField]), sMainValue) != 0)
+                {
+                    int iMaxLength = drLinkInstance.Table.Columns[sField].MaxLength;
+                    drLinkInstance[sField] = iMaxLength > 0 && sMainValue.Length > iMaxLength ? sMainValue.Substring(0, iMaxLength) : sMainValue;
+                    bFilled = true;
+                }
+            }
+            return bFilled;
         }
 
         /// <summary>
-        /// Creates the new, not yet stored link instance object for a link type, or null for a
-        /// link type that has no instance class.
+        /// Creates the new, not yet stored link instance object for a link type, of the class the
+        /// item factory gives for that type: start, decision, action (manual activities too), end,
+        /// wait point, collect, computer action, set processed (stop), decade, decision-making
+        /// activity, else general.
         /// </summary>
         public static IDornenoItemWFLinkInstance GetLinkInstanceFromLinkType(LinkType linkType)
         {
-            throw new NotImplementedException("issue #3");
+            string sInterface;
+            switch (linkType)
+            {
+                case LinkType.Start:
+                    sInterface = "IDornenoItemStartLinkInstance";
+                    break;
+                case LinkType.Decision:
+                    sInterface = "IDornenoItemDecisionLinkInstance";
+                    break;
+                case LinkType.Action:
+                case LinkType.Manual:
+                    sInterface = "IDornenoItemActionLinkInstance";
+                    break;
+                case LinkType.End:
+                    sInterface = "IDornenoItemEndLinkInstance";
+                    break;
+                case LinkType.Wait:
+                    sInterface = "IDornenoItemWaitPointLinkInstance";
+                    break;
+                case LinkType.Collect:
+                    sInterface = "IDornenoItemCollectLinkInstance";
+                    break;
+                case LinkType.ComputerAction:
+                    sInterface = "IDornenoItemComputerActionLinkInstance";
+                    break;
+                case LinkType.Stop:
+                    sInterface = "IDornenoItemSetProcessedLinkInstance";
+                    break;
+                case LinkType.Decade:
+                    sInterface = "IDornenoItemDecadeLinkInstance";
+                    break;
+                case LinkType.DecisionMakingLink:
+                    sInterface = "IDecisionMakingWFLinkInstance";
+                    break;
+                default:
+                    sInterface = "IDornenoItemGeneralLinkInstance";
+                    break;
+            }
+            return new WfItemFactory().CreateItemInstance(sInterface) as IDornenoItemWFLinkInstance;
         }
 
         /// <summary>
-        /// Key of the user role that a rejected case goes back to.
+        /// The role a rejected case goes back to: the RejectionTo of the case type status that the
+        /// main item (a case) is in (its TITLE); empty when there is none.
         /// </summary>
         public static string GetRejectionToUserRole(IDornenoItemWFLinkInstance wfLinkInstance)
         {
-            throw new NotImplementedException("issue #4");
+            ODornenoItemWFLinkInstance oLinkInstance = wfLinkInstance as ODornenoItemWFLinkInstance;
+            IDornenoItemFolder diCase = wfLinkInstance == null ? null : wfLinkInstance.MainItem as IDornenoItemFolder;
+            if (oLinkInstance == null || diCase == null || diCase.CaseType == null)
+            {
+                return string.Empty;
+            }
+            CaseTypeStatus[] aStatuses = oLinkInstance.GetCaseTypeStatuses(diCase.CaseType);
+            string sCurrentStatus = DornenoGlobal.ConvertNullAndTrim(((IDornenoItem)diCase).ItemDataRow["TITLE"]);
+            if (aStatuses != null)
+            {
+                foreach (CaseTypeStatus status in aStatuses)
+                {
+                    if (string.Compare(DornenoGlobal.ConvertNullAndTrim(status.Description), sCurrentStatus, true) == 0)
+                    {
+                        return DornenoGlobal.ConvertNullAndTrim(status.RejectionTo);
+                    }
+                }
+            }
+            return string.Empty;
         }
 
         /// <summary>
-        /// Key of the workflow instance of a link instance.
+        /// Key of the workflow instance of a link instance (the parent of its WFINSTANCELINK
+        /// relation, which stays when the link instance is deleted); empty when there is none.
         /// </summary>
         public static string GetWorkflowInstanceKeyFromLinkInstanceKey(App application, string sLinkInstanceKey)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sLinkInstanceKey))
+            {
+                return string.Empty;
+            }
+            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=" + application.DataConn.SqlEncode(sLinkInstanceKey)
+                + " AND RELTYPE_KEY='WFINSTANCELINK' ORDER BY CASE WHEN ITEMREL_DELETED IS NULL THEN 0 ELSE 1 END";
+            return application.DataConn.SqlFirstString(sQuery, Db.Index.ItemRelationChildKey);
         }
 
         /// <summary>
-        /// Key of the main item of the workflow of a link instance row.
+        /// Key of the main item of the workflow of a link instance row: its URL, else the main item
+        /// of its workflow instance.
         /// </summary>
         public static string GetWorkflowMainItemKeyFromDataRow(App application, DataRow drLinkInstance)
         {
-            throw new NotImplementedException("issue #4");
+            string sMainItemKey = DornenoGlobal.ConvertNullAndTrim(drLinkInstance["URL"]);
+            if (sMainItemKey.Length == 0)
+            {
+                string sInstanceKey = GetWorkflowInstanceKeyFromLinkInstanceKey(application, DornenoGlobal.ConvertNullAndTrim(drLinkInstance["ITEM_KEY"]));
+                if (sInstanceKey.Length > 0)
+                {
+                    sMainItemKey = application.WorkFlow.GetItemFromWorkFlowInstance(sInstanceKey);
+                }
+            }
+            return sMainItemKey;
         }
 
         /// <summary>
         /// True when the link instance belongs to a workflow instance that was unlinked from its
-        /// main item.
+        /// main item: the main item relates to the instance as '&lt;MAINTYPE&gt;ARCHIVEWF'.
         /// </summary>
         public static bool IsLinkInstanceForUnlinkedWorkflow(App application, string sLinkInstanceKey)
         {
-            throw new NotImplementedException("issue #4");
+            string sInstanceKey = GetWorkflowInstanceKeyFromLinkInstanceKey(application, sLinkInstanceKey);
+            if (sInstanceKey.Length == 0)
+            {
+                return false;
+            }
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE CHILD_KEY=" + application.DataConn.SqlEncode(sInstanceKey)
+                + " AND CHILD_TYPE='WORKFLOWINSTANCE' AND RELTYPE_KEY LIKE '%ARCHIVEWF' AND ITEMREL_DELETED IS NULL";
+            return application.DataConn.SqlFirstNum(sQuery, Db.Index.ItemRelationChildKey) > 0;
         }
 
         /// <summary>
-        /// True when links of this type get a handler (a user or a user role).
+        /// True when links of this type get a handler (a user or a user role): actions, manual
+        /// activities, decisions (a manual decision is handled by a user) and decision-making
+        /// activities.
         /// </summary>
         public static bool LinkTypeCanHaveActionHandler(LinkType linkType)
         {
-            throw new NotImplementedException("issue #4");
+            switch (linkType)
+            {
+                case LinkType.Action:
+                case LinkType.Manual:
+                case LinkType.Decision:
+                case LinkType.DecisionMakingLink:
+                    return true;
+                default:
+                    return false;
+            }
         }
     }
 }

@@ -1,9 +1,12 @@
 using System;
+using System.Globalization;
 
 namespace Dorneno.DornenoDoc
 {
     /// <summary>
-    /// A date written and read in the formats of the application's languages.
+    /// A date written and read in the formats of the application's languages: NL writes
+    /// dd-MM-yyyy (long: d MMMM yyyy in Dutch), EN writes MM/dd/yyyy (long: MMMM d, yyyy); the time
+    /// is HH:mm (HH:mm:ss with seconds).
     /// </summary>
     public class DornenoDate
     {
@@ -22,7 +25,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public string ToString(string sLanguage, bool bIncludeTime)
         {
-            throw new NotImplementedException("issue #4");
+            return DateFormat(m_dtDate, false, bIncludeTime, sLanguage, false);
         }
 
         /// <summary>
@@ -34,12 +37,12 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// The date in a value (a date, or a text in one of the application's formats);
-        /// DateTime.MinValue when it holds no date.
+        /// The date in a value (a date, or a text in one of the application's formats, an item
+        /// timestamp or a database date); DateTime.MinValue when it holds no date.
         /// </summary>
         public static DateTime StringToDate(object oValue)
         {
-            throw new NotImplementedException("issue #4");
+            return DornenoGlobal.ConvertNullToDate(oValue);
         }
 
         /// <summary>
@@ -47,7 +50,9 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static DateTime StringToDate(object oValue, ref bool bInvalidDate)
         {
-            throw new NotImplementedException("issue #4");
+            DateTime dtDate = StringToDate(oValue);
+            bInvalidDate = dtDate == DateTime.MinValue && DornenoGlobal.ConvertNullAndTrim(oValue).Length > 0;
+            return dtDate;
         }
 
         /// <summary>
@@ -55,7 +60,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string CustomDateFormat(DateTime dtDate, string sLanguage, bool bIncludeTime)
         {
-            throw new NotImplementedException("issue #4");
+            return DateFormat(dtDate, true, bIncludeTime, sLanguage, false);
         }
 
         /// <summary>
@@ -68,7 +73,21 @@ namespace Dorneno.DornenoDoc
         /// <param name="bIncludeSeconds">Write the seconds of the time.</param>
         public static string DateFormat(DateTime dtDate, bool bLongDate, bool bIncludeTime, string sLanguage, bool bIncludeSeconds)
         {
-            throw new NotImplementedException("issue #4");
+            bool bDutch = string.Compare(sLanguage, "NL", true) == 0;
+            string sFormat;
+            if (bLongDate)
+            {
+                sFormat = bDutch ? "d MMMM yyyy" : "MMMM d, yyyy";
+            }
+            else
+            {
+                sFormat = bDutch ? "dd-MM-yyyy" : "MM/dd/yyyy";
+            }
+            if (bIncludeTime)
+            {
+                sFormat += bIncludeSeconds ? " HH:mm:ss" : " HH:mm";
+            }
+            return dtDate.ToString(sFormat, bDutch ? CultureInfo.GetCultureInfo("nl-NL") : CultureInfo.GetCultureInfo("en-US"));
         }
     }
 }

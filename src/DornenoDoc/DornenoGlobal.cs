@@ -1,11 +1,18 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Dorneno.DornenoApp;
+using Dorneno.DornenoItem;
 
 namespace Dorneno.DornenoDoc
 {
@@ -27,7 +34,34 @@ namespace Dorneno.DornenoDoc
             NotEquals
         }
 
+        /// <summary>The format of an item timestamp (ITEM_TIMESTAMP, <see cref="TimestampString"/>).</summary>
+        internal const string C_TIMESTAMP_FORMAT = "yyyyMMddHHmmssfff";
+
+        /// <summary>The most keys one IN list holds (Oracle's limit).</summary>
+        private const int C_KEY_BATCH_SIZE = 1000;
+
+        /// <summary>The characters a folder name may not hold on any system the program runs on.</summary>
+        private const string C_ILLEGAL_DIR_CHARS = "\\/:*?\"<>|";
+
+        /// <summary>The background processes <see cref="StartBackgroundProcess"/> runs.</summary>
+        private static readonly string[] s_asBackgroundProcesses = { "STARTWORKFLOW", "CREATEANDLINKPDF", "CREATEITEMANDSTARTWORKFLOW", "SendDocumentsDigitally", "POSTPONEMENTAUTORESUME" };
+
         private static readonly IFileSystem s_FileSystem = new DornenoFileSystem();
+
+        /// <summary>The background processes started and not yet seen finished.</summary>
+        private static readonly List<Task> s_lstBackgroundProcesses = new List<Task>();
+
+        /// <summary>The applications of the background processes, with their process names.</summary>
+        private static readonly ConditionalWeakTable<App, string> s_BackgroundApps = new ConditionalWeakTable<App, string>();
+
+        /// <summary>The CRC-32 value of each byte (<see cref="XMLCrc32"/>).</summary>
+        private static readonly uint[] s_auCrc32Table = CreateCrc32Table();
+
+        /// <summary>One entry LANGUAGE[index]=value of a translation list (<see cref="TranslateValue"/>).</summary>
+        private static readonly Regex s_rxTranslation = new Regex(@"([A-Za-z]{2})\[(\d+)\]=(.*?)(?=\||[A-Za-z]{2}\[\d+\]=|$)", RegexOptions.Compiled);
+
+        /// <summary>The Dutch date formats a date text may have (the NL format of <see cref="DornenoDate"/>).</summary>
+        private static readonly string[] s_asDutchDateFormats = { "d-M-yyyy", "d-M-yyyy H:mm", "d-M-yyyy H:mm:ss" };
 
         #region Conversions
 
@@ -75,19 +109,21 @@ namespace Dorneno.DornenoDoc
 
         /// <summary>
         /// The value as an integer; 0 for null, DBNull and text that is no number. Fractions are
-        /// rounded.
+        /// dropped: a duration of 2.52 days is 2 days (and 0.52 * 25 = 13 hours, as
+        /// ODornenoItemWFLinkInstance reads it).
         /// </summary>
         public static int ConvertNullToInt32(object oValue)
         {
-            return (int)Math.Round(ConvertNullToDouble(oValue));
+            return (int)Math.Truncate(ConvertNullToDouble(oValue));
         }
 
         /// <summary>
-        /// The value as a long integer; 0 for null, DBNull and text that is no number.
+        /// The value as a long integer; 0 for null, DBNull and text that is no number. Fractions
+        /// are dropped.
         /// </summary>
         public static long ConvertNullToInt64(object oValue)
         {
-            return (long)Math.Round(ConvertNullToDouble(oValue));
+            return (long)Math.Truncate(ConvertNullToDouble(oValue));
         }
 
         /// <summary>
@@ -134,13 +170,30 @@ namespace Dorneno.DornenoDoc
                 return (DateTime)oValue;
             }
             DateTime dtValue;
-            string sValue = ConvertNullAndTrim(oValue);
-            if (DateTime.TryParse(sValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtValue)
-                || DateTime.TryParse(sValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out dtValue))
+            return TryParseDate(ConvertNullAndTrim(oValue), out dtValue) ? dtValue : DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// Reads a date from a text: an item timestamp (<see cref="C_TIMESTAMP_FORMAT"/>), a Dutch
+        /// date (d-M-yyyy, with or without H:mm[:ss]), or what the invariant culture reads (the
+        /// database's yyyy-MM-dd HH:mm:ss, ISO 8601, and M/d/yyyy as ConvertNullAndTrim writes a
+        /// date).
+        /// </summary>
+        internal static bool TryParseDate(string sValue, out DateTime dtValue)
+        {
+            dtValue = DateTime.MinValue;
+            if (string.IsNullOrEmpty(sValue))
             {
-                return dtValue;
+                return false;
             }
-            return DateTime.MinValue;
+            sValue = sValue.Trim();
+            if (IsTimestamp(sValue))
+            {
+                dtValue = DateTime.ParseExact(sValue, C_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
+                return true;
+            }
+            return DateTime.TryParseExact(sValue, s_asDutchDateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dtValue)
+                || DateTime.TryParse(sValue, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dtValue);
         }
 
         /// <summary>
@@ -185,7 +238,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static DateTime StringToDate(string sValue)
         {
-            throw new NotImplementedException("issue #4");
+            return ConvertNullToDate(sValue);
         }
 
         /// <summary>
@@ -209,7 +262,9 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static bool IsTimestamp(string sValue)
         {
-            throw new NotImplementedException("issue #4");
+            DateTime dtValue;
+            return sValue != null && sValue.Length == C_TIMESTAMP_FORMAT.Length
+                && DateTime.TryParseExact(sValue, C_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtValue);
         }
 
         /// <summary>
@@ -217,7 +272,10 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static void GetDaysAndHoursFromProcessingTime(double dProcessingTime, ref int iDays, ref int iHours)
         {
-            throw new NotImplementedException("issue #4");
+            // The fraction counts hours in steps of 0.04 (fraction * 25), as the action durations
+            // are read in ODornenoItemWFLinkInstance: 2.08 is 2 days and 2 hours.
+            iDays = (int)Math.Truncate(dProcessingTime);
+            iHours = (int)Math.Round((dProcessingTime - iDays) * 25);
         }
 
         /// <summary>
@@ -225,7 +283,23 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string Parse(string sColumnName, object oValue)
         {
-            throw new NotImplementedException("issue #4");
+            if (oValue == null || oValue == DBNull.Value)
+            {
+                return string.Empty;
+            }
+            if (oValue is DateTime)
+            {
+                return ((DateTime)oValue).ToString(C_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
+            }
+            if (oValue is bool)
+            {
+                return (bool)oValue ? "1" : "0";
+            }
+            if (oValue is IConvertible && !(oValue is string) && !(oValue is char))
+            {
+                return ConvertNumToStr(oValue);
+            }
+            return Convert.ToString(oValue, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -233,7 +307,28 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static void TextValueToDataColumn(string sColumnName, string sValue, DataRow drItem)
         {
-            throw new NotImplementedException("issue #4");
+            Type tColumn = drItem.Table.Columns[sColumnName].DataType;
+            if (string.IsNullOrEmpty(sValue))
+            {
+                drItem[sColumnName] = DBNull.Value;
+            }
+            else if (tColumn == typeof(DateTime))
+            {
+                DateTime dtValue = ConvertNullToDate(sValue);
+                drItem[sColumnName] = dtValue == DateTime.MinValue ? (object)DBNull.Value : dtValue;
+            }
+            else if (tColumn == typeof(bool))
+            {
+                drItem[sColumnName] = ConvertNullToBool(sValue);
+            }
+            else if (tColumn == typeof(string) || tColumn == typeof(object))
+            {
+                drItem[sColumnName] = sValue;
+            }
+            else
+            {
+                drItem[sColumnName] = Convert.ChangeType(ConvertNullToDouble(sValue), tColumn, CultureInfo.InvariantCulture);
+            }
         }
 
         /// <summary>
@@ -242,7 +337,33 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string TranslateValue(string sTranslations, string sValue, string sTargetLanguage)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sTranslations) || string.IsNullOrEmpty(sValue) || string.IsNullOrEmpty(sTargetLanguage))
+            {
+                return sValue;
+            }
+            // An entry ends at its '|' or where the next LANGUAGE[n]= begins, so a list with a
+            // missing '|' ("EN[3]=FORWARDEDNL[0]=ACTIEF") still reads.
+            MatchCollection mcEntries = s_rxTranslation.Matches(sTranslations);
+            string sIndex = null;
+            foreach (Match mEntry in mcEntries)
+            {
+                if (string.Compare(mEntry.Groups[3].Value.Trim(), sValue.Trim(), true) == 0)
+                {
+                    sIndex = mEntry.Groups[2].Value;
+                    break;
+                }
+            }
+            if (sIndex != null)
+            {
+                foreach (Match mEntry in mcEntries)
+                {
+                    if (string.Compare(mEntry.Groups[1].Value, sTargetLanguage.Trim(), true) == 0 && mEntry.Groups[2].Value == sIndex)
+                    {
+                        return mEntry.Groups[3].Value;
+                    }
+                }
+            }
+            return sValue;
         }
 
         #endregion
@@ -298,7 +419,20 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string CorrectXML(string sValue, bool bEncode)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sValue))
+            {
+                return string.Empty;
+            }
+            StringBuilder sbValue = new StringBuilder(sValue.Length);
+            foreach (char cValue in sValue)
+            {
+                // Only the characters that XML 1.0 allows are kept.
+                if (cValue == '\t' || cValue == '\n' || cValue == '\r' || (cValue >= ' ' && cValue != '\uFFFE' && cValue != '\uFFFF'))
+                {
+                    sbValue.Append(cValue);
+                }
+            }
+            return bEncode ? XmlEncode(sbValue.ToString()) : sbValue.ToString();
         }
 
         /// <summary>
@@ -306,7 +440,14 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string GetVB6CompatibleXML(string sOuterXml)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sOuterXml))
+            {
+                return string.Empty;
+            }
+            // The former program closed an empty element as <name/>, where .NET writes
+            // <name />; text and attribute values cannot hold " />", because '>' and '<' in them
+            // are written as entities.
+            return sOuterXml.Replace(" />", "/>");
         }
 
         /// <summary>
@@ -314,7 +455,40 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static long XMLCrc32(string sXml, string sCompanyName)
         {
-            throw new NotImplementedException("issue #4");
+            uint uCrc = 0xFFFFFFFF;
+            uCrc = UpdateCrc32(uCrc, Encoding.UTF8.GetBytes(sCompanyName ?? string.Empty));
+            uCrc = UpdateCrc32(uCrc, Encoding.UTF8.GetBytes(sXml ?? string.Empty));
+            return uCrc ^ 0xFFFFFFFF;
+        }
+
+        /// <summary>
+        /// Runs bytes through the CRC-32 (IEEE 802.3, reflected polynomial 0xEDB88320).
+        /// </summary>
+        private static uint UpdateCrc32(uint uCrc, byte[] abData)
+        {
+            foreach (byte bData in abData)
+            {
+                uCrc = s_auCrc32Table[(uCrc ^ bData) & 0xFF] ^ (uCrc >> 8);
+            }
+            return uCrc;
+        }
+
+        /// <summary>
+        /// The CRC-32 value of each byte.
+        /// </summary>
+        private static uint[] CreateCrc32Table()
+        {
+            uint[] auTable = new uint[256];
+            for (uint uByte = 0; uByte < 256; uByte++)
+            {
+                uint uCrc = uByte;
+                for (int iBit = 0; iBit < 8; iBit++)
+                {
+                    uCrc = (uCrc & 1) != 0 ? 0xEDB88320 ^ (uCrc >> 1) : uCrc >> 1;
+                }
+                auTable[uByte] = uCrc;
+            }
+            return auTable;
         }
 
         /// <summary>
@@ -352,27 +526,47 @@ namespace Dorneno.DornenoDoc
         #region Lists
 
         /// <summary>
-        /// Adds a value to a list text, with sSeparator between the values.
+        /// Adds a value to a list text, with sSeparator (a comma when none is given) between the
+        /// values. An empty value adds nothing.
         /// </summary>
         public static void AddStringToList(ref string sList, string sValue, string sSeparator = null)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sValue))
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(sList))
+            {
+                sList = sValue;
+            }
+            else
+            {
+                sList = sList + (sSeparator ?? ",") + sValue;
+            }
         }
 
         /// <summary>
-        /// Adds a field (or another value) to a comma list of fields.
+        /// Adds a field (or another value) to a comma list of fields, as for an SQL IN list.
         /// </summary>
         public static void AddFieldToFieldList(ref string sFieldList, string sField)
         {
-            throw new NotImplementedException("issue #4");
+            AddStringToList(ref sFieldList, sField, ",");
         }
 
         /// <summary>
-        /// The values of one column of the first table of a data set as a comma list.
+        /// The non-empty values of one column of the first table of a data set as a '|' list.
         /// </summary>
         public static string GetStringFromDataSet(this DataSet ds, string sColumn)
         {
-            throw new NotImplementedException("issue #4");
+            string sList = string.Empty;
+            if (ds != null && ds.Tables.Count > 0)
+            {
+                foreach (DataRow dr in ds.Tables[0].Rows)
+                {
+                    AddStringToList(ref sList, ConvertNullAndTrim(dr[sColumn]), "|");
+                }
+            }
+            return sList;
         }
 
         /// <summary>
@@ -387,15 +581,71 @@ namespace Dorneno.DornenoDoc
         /// <param name="sTableAlias">Alias of the table of the column, if any.</param>
         public static string GetFilterQueryFromKeyBatch(List<string> lstKeys, DornenoApp.Db.DbProvider dbType, bool bEncodeKeys, string sColumnName, FilterQueryOperator eOperator = FilterQueryOperator.Equals, string sTableAlias = null)
         {
-            throw new NotImplementedException("issue #4");
+            bool bEquals = eOperator == FilterQueryOperator.Equals;
+            if (lstKeys == null || lstKeys.Count == 0)
+            {
+                // No key: nothing equals one, everything differs from all.
+                return bEquals ? "1=0" : "1=1";
+            }
+            string sColumn = string.IsNullOrEmpty(sTableAlias) ? sColumnName : sTableAlias + "." + sColumnName;
+            List<string> lstConditions = new List<string>();
+            for (int iStart = 0; iStart < lstKeys.Count; iStart += C_KEY_BATCH_SIZE)
+            {
+                List<string> lstBatch = new List<string>();
+                for (int i = iStart; i < Math.Min(iStart + C_KEY_BATCH_SIZE, lstKeys.Count); i++)
+                {
+                    lstBatch.Add(bEncodeKeys ? SqlEncodeKey(lstKeys[i], dbType) : lstKeys[i]);
+                }
+                lstConditions.Add(sColumn + (bEquals ? " IN (" : " NOT IN (") + string.Join(",", lstBatch) + ")");
+            }
+            return "(" + string.Join(bEquals ? " OR " : " AND ", lstConditions) + ")";
         }
 
         /// <summary>
-        /// A copy of a table with one row per value of a column.
+        /// A key as an SQL string literal of the database.
+        /// </summary>
+        private static string SqlEncodeKey(string sKey, DornenoApp.Db.DbProvider dbType)
+        {
+            string sEncoded = (sKey ?? string.Empty).Replace("'", "''");
+            if (dbType == DornenoApp.Db.DbProvider.MySql)
+            {
+                // MySQL reads a backslash as an escape character in a literal.
+                sEncoded = sEncoded.Replace("\\", "\\\\");
+            }
+            return "'" + sEncoded + "'";
+        }
+
+        /// <summary>
+        /// A copy of a table with one row per value of a column: the first row of each value when
+        /// bKeepFirst is set, else the last.
         /// </summary>
         public static DataTable DeduplicateDataTable(string sColumnName, DataTable dtTable, bool bKeepFirst)
         {
-            throw new NotImplementedException("issue #4");
+            if (dtTable == null)
+            {
+                return null;
+            }
+            DataTable dtResult = dtTable.Clone();
+            Dictionary<string, DataRow> dicRows = new Dictionary<string, DataRow>(StringComparer.OrdinalIgnoreCase);
+            List<string> lstValues = new List<string>();
+            foreach (DataRow dr in dtTable.Rows)
+            {
+                string sValue = ConvertNullAndTrim(dr[sColumnName]);
+                if (!dicRows.ContainsKey(sValue))
+                {
+                    lstValues.Add(sValue);
+                    dicRows[sValue] = dr;
+                }
+                else if (!bKeepFirst)
+                {
+                    dicRows[sValue] = dr;
+                }
+            }
+            foreach (string sValue in lstValues)
+            {
+                dtResult.ImportRow(dicRows[sValue]);
+            }
+            return dtResult;
         }
 
         #endregion
@@ -423,7 +673,17 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string AssembleURL(string sBaseUrl, string sLink)
         {
-            throw new NotImplementedException("issue #4");
+            sBaseUrl = sBaseUrl ?? string.Empty;
+            sLink = sLink ?? string.Empty;
+            if (sBaseUrl.Length == 0 || sLink.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || sLink.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            {
+                return sLink;
+            }
+            if (sLink.Length == 0)
+            {
+                return sBaseUrl;
+            }
+            return sBaseUrl.TrimEnd('/') + "/" + sLink.TrimStart('/');
         }
 
         /// <summary>
@@ -431,7 +691,19 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string StripIlligalDirChars(string sValue)
         {
-            throw new NotImplementedException("issue #4");
+            if (string.IsNullOrEmpty(sValue))
+            {
+                return string.Empty;
+            }
+            StringBuilder sbValue = new StringBuilder(sValue.Length);
+            foreach (char cValue in sValue)
+            {
+                if (cValue >= ' ' && C_ILLEGAL_DIR_CHARS.IndexOf(cValue) < 0 && Array.IndexOf(Path.GetInvalidFileNameChars(), cValue) < 0)
+                {
+                    sbValue.Append(cValue);
+                }
+            }
+            return sbValue.ToString();
         }
 
         /// <summary>
@@ -447,24 +719,25 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static bool RunningInContainer()
         {
-            throw new NotImplementedException("issue #4");
+            // The .NET container images set DOTNET_RUNNING_IN_CONTAINER=true.
+            return string.Compare(GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER"), "true", true) == 0;
         }
 
         /// <summary>
-        /// True when the application runs as the background service.
+        /// True when the application is the application of a background process that
+        /// <see cref="StartBackgroundProcess"/> started.
         /// </summary>
         public static bool RunningOnBackgroundService(App application)
         {
-            throw new NotImplementedException("issue #4");
+            string sProcessName;
+            return application != null && s_BackgroundApps.TryGetValue(application, out sProcessName);
         }
 
         /// <summary>
-        /// True when the program runs in test mode.
+        /// True when the program runs in test mode: a completed activity of a case then goes
+        /// through the case handling even when the case has no case type. Off unless set.
         /// </summary>
-        public static bool TestMode
-        {
-            get { throw new NotImplementedException("issue #4"); }
-        }
+        public static bool TestMode { get; set; }
 
         /// <summary>
         /// A new unique key: 32 hexadecimal characters.
@@ -486,7 +759,188 @@ namespace Dorneno.DornenoDoc
         /// <returns>True when the process was started.</returns>
         public static bool StartBackgroundProcess(string sProcessName, string sParams, App application, string sUserName, string sItemKey, string sDescription)
         {
-            throw new NotImplementedException("issue #4");
+            if (application == null || Array.FindIndex(s_asBackgroundProcesses, s => string.Compare(s, sProcessName, true) == 0) < 0)
+            {
+                Trace.WriteLine("Unknown background process: " + sProcessName, "WARNING");
+                return false;
+            }
+            // The process runs as the given user, else as the caller's user; the automatic resume
+            // runs as itself.
+            string sSettingsFile = application.Config.SettingsFile;
+            if (string.IsNullOrEmpty(sUserName) && application.User != null)
+            {
+                sUserName = application.User.UserName;
+            }
+            Task tProcess = Task.Factory.StartNew(() => RunBackgroundProcess(sProcessName, sParams, sSettingsFile, sUserName),
+                CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            lock (s_lstBackgroundProcesses)
+            {
+                s_lstBackgroundProcesses.Add(tProcess);
+            }
+            Trace.WriteLine("Started background process " + sProcessName + " (" + sParams + ") for item " + sItemKey + ": " + sDescription);
+            return true;
+        }
+
+        /// <summary>
+        /// Waits until every background process started so far, and every process these start,
+        /// has finished.
+        /// </summary>
+        /// <returns>False when processes still run after the timeout.</returns>
+        public static bool WaitForBackgroundProcesses(TimeSpan tsTimeout)
+        {
+            DateTime dtUntil = DateTime.Now.Add(tsTimeout);
+            while (true)
+            {
+                Task[] atRunning;
+                lock (s_lstBackgroundProcesses)
+                {
+                    s_lstBackgroundProcesses.RemoveAll(t => t.IsCompleted);
+                    atRunning = s_lstBackgroundProcesses.ToArray();
+                }
+                if (atRunning.Length == 0)
+                {
+                    return true;
+                }
+                TimeSpan tsLeft = dtUntil - DateTime.Now;
+                if (tsLeft <= TimeSpan.Zero || !Task.WaitAll(atRunning, tsLeft))
+                {
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs a background process with an application of its own (its id is the process name,
+        /// over the caller's settings file) through the code that does its work. Errors are traced.
+        /// </summary>
+        private static void RunBackgroundProcess(string sProcessName, string sParams, string sSettingsFile, string sUserName)
+        {
+            try
+            {
+                App app = new App(sProcessName, sSettingsFile);
+                s_BackgroundApps.Add(app, sProcessName);
+                if (!string.IsNullOrEmpty(sUserName) && string.Compare(sProcessName, "POSTPONEMENTAUTORESUME", true) != 0)
+                {
+                    app.User = new DornenoUser(app, sUserName);
+                }
+                switch (sProcessName.ToUpperInvariant())
+                {
+                    case "STARTWORKFLOW":
+                        StartWorkflow(app, sParams);
+                        break;
+                    case "CREATEITEMANDSTARTWORKFLOW":
+                        string[] asParams = (sParams ?? string.Empty).Split('|');
+                        Array.Resize(ref asParams, Math.Max(asParams.Length, 5));
+                        if (!new DefaultComputerAction(app, true).CreateItemAndStartWorkflow(asParams[0] ?? string.Empty, asParams[1] ?? string.Empty, asParams[2] ?? string.Empty, asParams[3] ?? string.Empty, asParams[4] ?? string.Empty))
+                        {
+                            Trace.WriteLine("CREATEITEMANDSTARTWORKFLOW did not create the item: " + sParams, "WARNING");
+                        }
+                        break;
+                    case "CREATEANDLINKPDF":
+                        IDornenoItem diDocument = DornenoItem.DornenoItem.GetIDornenoItemFromKey(GetProcessParameters(sParams)["DMDKEY"], app);
+                        new DornenoItems.DecisionMakingPDF(app).CreateandLinkPdf(diDocument);
+                        break;
+                    case "SENDDOCUMENTSDIGITALLY":
+                        SendDocumentsDigitally(app, sParams);
+                        break;
+                    case "POSTPONEMENTAUTORESUME":
+                        ResumePostponements(app);
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+        }
+
+        /// <summary>
+        /// STARTWORKFLOW "mainKey|workflowKey[|FromCreateNewItemAndStartWorkflow]": links the
+        /// workflow to the main item synchronously.
+        /// </summary>
+        private static void StartWorkflow(App app, string sParams)
+        {
+            string[] asParams = sParams.Split('|');
+            IDornenoItem diMainItem = DornenoItem.DornenoItem.GetIDornenoItemFromKey(asParams[0], app);
+            DornenoItems.ODornenoItemWorkFlow diWorkflow = DornenoItem.DornenoItem.GetIDornenoItemFromKey(asParams[1], app, "WORKFLOW") as DornenoItems.ODornenoItemWorkFlow;
+            if (diMainItem == null || diWorkflow == null)
+            {
+                Trace.WriteLine("STARTWORKFLOW: no main item or workflow: " + sParams, "WARNING");
+                return;
+            }
+            if (asParams.Length > 2 && string.Compare(asParams[2], "FromCreateNewItemAndStartWorkflow", true) == 0)
+            {
+                ((IDictionary)diMainItem.DisplayContext)["IsFromCreateNewItemAndStartWorkflow"] = true;
+            }
+            WorkFlow.WorkflowLinkError eError;
+            if (diWorkflow.AddInstanceToItem(diMainItem, out eError, WorkFlow.DefaultWorklowASyncSettings.Synchronous) == null)
+            {
+                Trace.WriteLine("STARTWORKFLOW: the workflow was not linked (" + eError + "): " + sParams, "WARNING");
+            }
+        }
+
+        /// <summary>
+        /// SendDocumentsDigitally: mails the file (FILES, a <see cref="SendDigitallyFile"/> in JSON)
+        /// of the main item (MainItemKey) to the e-mail address of the address item (ADDRESSES).
+        /// </summary>
+        private static void SendDocumentsDigitally(App app, string sParams)
+        {
+            Dictionary<string, string> dicParams = GetProcessParameters(sParams);
+            IDornenoItem diMainItem = DornenoItem.DornenoItem.GetIDornenoItemFromKey(dicParams["MainItemKey"], app);
+            IDornenoItem diAddress = DornenoItem.DornenoItem.GetIDornenoItemFromKey(dicParams["ADDRESSES"], app);
+            SendDigitallyFile sdFile = Newtonsoft.Json.JsonConvert.DeserializeObject<SendDigitallyFile>(dicParams["FILES"]);
+            string sTo = diAddress == null ? string.Empty : ConvertNullAndTrim(diAddress.ItemDataRow["EMAIL1"]);
+            if (diMainItem == null || sTo.Length == 0 || sdFile == null)
+            {
+                Trace.WriteLine("SendDocumentsDigitally: no item, address or file: " + sParams, "WARNING");
+                return;
+            }
+            string sFileUrl = AssembleURL(app.Config.BaseUrl, "img.ashx?I=" + sdFile.FileKey);
+            app.Email.SendEmail(new Email.SendEmailParameter
+            {
+                To = sTo,
+                From = app.Email.DornenoMailBoxAddress(),
+                Subject = ConvertNullAndTrim(diMainItem.ItemDataRow["SUBJECT1"]),
+                HtmlBodyText = "<a href=\"" + HtmlEncode(sFileUrl) + "\">" + HtmlEncode(sdFile.FileName) + "</a>"
+            });
+        }
+
+        /// <summary>
+        /// POSTPONEMENTAUTORESUME: resumes the activities whose postponement is to end by itself
+        /// (AUTORESUME) and whose expected end date has come.
+        /// </summary>
+        private static void ResumePostponements(App app)
+        {
+            string sQuery = "SELECT WFLINKINSTANCE_KEY, ITEM_KEY FROM POSTPONEMENT WHERE ENDDATE IS NULL AND AUTORESUME=1 AND EXPECTED_ENDDATE <= "
+                + app.DataConn.DateToSql(DateTime.Now, true);
+            foreach (DataRow dr in app.DataConn.GetDataTable(sQuery, DornenoApp.Db.Index.Postponement, "POSTPONEMENT").Rows)
+            {
+                IDornenoPostponement postponement = (IDornenoPostponement)DornenoObjectManager.InstantiatePluggableObject(typeof(IDornenoPostponement));
+                postponement.Application = app;
+                postponement.WFLinkInstanceKey = ConvertNullAndTrim(dr["WFLINKINSTANCE_KEY"]);
+                postponement.MainItemKey = ConvertNullAndTrim(dr["ITEM_KEY"]);
+                if (!postponement.Resume())
+                {
+                    Trace.WriteLine("POSTPONEMENTAUTORESUME: activity " + postponement.WFLinkInstanceKey + " was not resumed", "WARNING");
+                }
+            }
+        }
+
+        /// <summary>
+        /// The KEY and VALUE of each PARAMETER of a "&lt;PARAMETERS&gt;&lt;PARAMETER KEY='..'
+        /// VALUE='..'/&gt;...&lt;/PARAMETERS&gt;" text.
+        /// </summary>
+        private static Dictionary<string, string> GetProcessParameters(string sParams)
+        {
+            Dictionary<string, string> dicParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            XmlDocument xdParams = new XmlDocument();
+            xdParams.XmlResolver = null;
+            xdParams.LoadXml(sParams);
+            foreach (XmlNode xnParam in xdParams.SelectNodes("/PARAMETERS/PARAMETER"))
+            {
+                dicParams[GetAttributeValueFromNode(xnParam, "KEY", string.Empty)] = GetAttributeValueFromNode(xnParam, "VALUE", string.Empty);
+            }
+            return dicParams;
         }
 
         /// <summary>

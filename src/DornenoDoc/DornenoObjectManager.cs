@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Dorneno.DornenoDoc
 {
@@ -7,12 +8,24 @@ namespace Dorneno.DornenoDoc
     /// </summary>
     public static class DornenoObjectManager
     {
+        /// <summary>The class of the program that implements each pluggable interface.</summary>
+        private static readonly Dictionary<Type, Type> s_PluggableClasses = new Dictionary<Type, Type>
+        {
+            { typeof(IDornenoPostponement), typeof(DornenoPostponement) }
+        };
+
         /// <summary>
-        /// A new object of the class that implements the interface, or null.
+        /// A new object of the class that implements the interface, or null. The caller sets what
+        /// the object works on (for a postponement: Application, WFLinkInstanceKey, MainItemKey).
         /// </summary>
         public static object InstantiatePluggableObject(Type tInterface)
         {
-            throw new NotImplementedException("issue #4");
+            Type tClass;
+            if (tInterface == null || !s_PluggableClasses.TryGetValue(tInterface, out tClass))
+            {
+                return null;
+            }
+            return Activator.CreateInstance(tClass);
         }
     }
 }

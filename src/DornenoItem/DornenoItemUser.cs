@@ -1,5 +1,5 @@
-using System;
 using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
 
 namespace Dorneno.DornenoItem
 {
@@ -21,15 +21,16 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public string FullName()
         {
-            throw new NotImplementedException("issue #4");
+            return DornenoUser.GetFullNameFromDataRow(Application, ItemDataRow);
         }
 
         /// <summary>
-        /// Creates the book of the actions forwarded to the user when it does not exist yet.
+        /// Creates the book of the actions forwarded to the user (AB_FORWARDED_&lt;key18&gt;) when it
+        /// does not exist yet.
         /// </summary>
         public void InitForwardActionBook()
         {
-            throw new NotImplementedException("issue #4");
+            Application.Item.InitActionBook("FORWARDED", "Doorgestuurd", DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7"]), true);
         }
     }
 }

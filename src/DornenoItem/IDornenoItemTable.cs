@@ -5,7 +5,8 @@ using System.Data;
 namespace Dorneno.DornenoItem
 {
     /// <summary>
-    /// A table: a TABLE item with its values (TABLECON items), possibly in levels.
+    /// A table: a CONTAINER item below 'TABLEMENU' with its values (TABLECON items), possibly in
+    /// levels (see <see cref="DornenoItemTable"/>).
     /// </summary>
     public interface IDornenoItemTable : IDornenoItem
     {
@@ -25,7 +26,12 @@ namespace Dorneno.DornenoItem
         ItemFilter Filter { get; }
 
         /// <summary>
-        /// The values of the table.
+        /// Creates a new table with the given key (a new one when empty) and name, and stores it.
+        /// </summary>
+        bool NewItem(string sTableKey, string sTableName);
+
+        /// <summary>
+        /// The values of the table (ITEM_KEY, DISPLAYMEMBER, VALUEMEMBER, ...).
         /// </summary>
         DataSet GetTableValues();
 

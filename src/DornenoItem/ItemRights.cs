@@ -1,9 +1,8 @@
-using System;
-
 namespace Dorneno.DornenoItem
 {
     /// <summary>
-    /// The rights of the current user on an item.
+    /// The rights of the current user on an item: every user may view an item that exists and
+    /// edit it while it is not processed.
     /// </summary>
     public class ItemRights
     {
@@ -18,19 +17,19 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// The user may see the item.
+        /// The user may see the item: it exists (and is not deleted).
         /// </summary>
         public bool MayView
         {
-            get { throw new NotImplementedException("issue #4"); }
+            get { return m_diItem.Exists; }
         }
 
         /// <summary>
-        /// The user may change the item.
+        /// The user may change the item: it exists and is not processed.
         /// </summary>
         public bool MayEdit
         {
-            get { throw new NotImplementedException("issue #4"); }
+            get { return MayView && !m_diItem.IsProcessed; }
         }
     }
 }
