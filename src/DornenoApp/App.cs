@@ -51,7 +51,7 @@ namespace Dorneno.DornenoApp
         /// <summary>
         /// The string of the resource key in the language (EN or NL; null: the current user's
         /// language). A key without a text in that language gives the English text, and an unknown
-        /// key gives the key itself.
+        /// key gives "" (callers fall back to another key on an empty text).
         /// </summary>
         public string LoadString(string sResourceKey, string sLanguage = null)
         {
@@ -66,14 +66,14 @@ namespace Dorneno.DornenoApp
             Dictionary<string, string> texts;
             if (!Strings.TryGetValue(sResourceKey, out texts))
             {
-                return sResourceKey;
+                return string.Empty;
             }
             string sText;
             if (texts.TryGetValue(sLanguage.ToUpperInvariant(), out sText) || texts.TryGetValue("EN", out sText))
             {
                 return sText;
             }
-            return sResourceKey;
+            return string.Empty;
         }
 
         /// <summary>The language strings are loaded in when the caller names none: the current user's.</summary>

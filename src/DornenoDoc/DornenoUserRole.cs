@@ -53,10 +53,10 @@ namespace Dorneno.DornenoDoc
             string sUserRoleName = GetUserRoleNameFromKey(m_sUserRoleKey, m_App);
             if (sUserRoleName.Length > 0)
             {
-                m_App.Item.InitActionBook("ACTIVE", "Actief", sUserRoleName, false);
-                m_App.Item.InitActionBook("INACTIVE", "Wacht", sUserRoleName, false);
-                m_App.Item.InitActionBook("ASSIGN", "Toegewezen", sUserRoleName, false);
-                m_App.Item.InitActionBook("HANDLED", "Afgehandeld", sUserRoleName, false);
+                m_App.Item.InitActionBook("ACTIVE", "Actief", sUserRoleName, true);
+                m_App.Item.InitActionBook("INACTIVE", "Wacht", sUserRoleName, true);
+                m_App.Item.InitActionBook("ASSIGN", "Toewijzen", sUserRoleName, true);
+                m_App.Item.InitActionBook("HANDLED", "Afgehandeld", sUserRoleName, true);
             }
         }
 

@@ -30,7 +30,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public void InitForwardActionBook()
         {
-            Application.Item.InitActionBook("FORWARDED", "Doorgestuurd", DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7"]), true);
+            Application.Item.InitActionBook("FORWARDED", "Doorgestuurd", DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7"]), false);
         }
     }
 }
