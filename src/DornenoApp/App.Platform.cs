@@ -224,7 +224,7 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public static FieldType ItemFieldType(string sField)
         {
-            throw new NotImplementedException("issue #3");
+            return DornenoField.ColumnFieldType(sField);
         }
 
         /// <summary>

@@ -34,6 +34,7 @@ namespace Dorneno.DornenoApp
             Config = new Config(sSettingsFile);
             DataConn = new DataConn(Config.ConnectionString);
             Cache = new AppCache(m_sInstanceId, Config.CacheSlidingMinutes);
+            Dorneno.DornenoItem.ItemFactory.Register(new Dorneno.DornenoItems.WfItemFactory());
         }
 
         /// <summary>The id of the host that created the application.</summary>

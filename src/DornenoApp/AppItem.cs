@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml;
 using Dorneno.DornenoApp.Db;
 using Dorneno.DornenoApp.Item;
 using Dorneno.DornenoDoc;
@@ -20,6 +21,15 @@ namespace Dorneno.DornenoApp
 
         /// <summary>The languages the strings file holds.</summary>
         private static readonly string[] s_asLanguages = { "EN", "NL" };
+
+        /// <summary>Element of the XML memo that holds the path of an activity (MemoNode.Path).</summary>
+        public const string C_PATH_NODE = "PATH";
+
+        /// <summary>Root element of the XML data that <see cref="AppendXmlDataInToMemo"/> adds to.</summary>
+        public const string C_XMLDATA_ROOT = "xmldata";
+
+        /// <summary>Prefix of the cache keys of the memo nodes read with a timestamp.</summary>
+        private const string C_MEMONODE_CACHE_PREFIX = "MEMONODE_";
 
         private App m_App;
 
@@ -163,8 +173,7 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public string GetRelType(string sParentType, string sChildType)
         {
-            return m_App.DataConn.SqlFirstString("SELECT RELTYPE_KEY FROM RELTYPE WHERE PARENT_TYPE=" + m_App.DataConn.SqlEncode(sParentType ?? string.Empty)
-                + " AND CHILD_TYPE=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty) + " ORDER BY RELTYPE_KEY", Index.RelTypeParentType);
+            return DornenoItem.DornenoItem.GetRelType(m_App, sParentType, sChildType);
         }
 
         /// <inheritdoc/>
@@ -187,43 +196,70 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public string GetSelectedRoleItems(DataSet dsRoles, string sRoleKey, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #8");
         }
 
         /// <inheritdoc/>
         public string GetItemMemo(string sItemKey)
         {
-            throw new NotImplementedException("issue #3");
+            return MemoNodeText(ReadMemoDocument(sItemKey), DornenoItem.DornenoItem.C_MEMO_NODE);
         }
 
         /// <inheritdoc/>
         public void SetItemMemo(string sItemKey, string sMemo)
         {
-            throw new NotImplementedException("issue #3");
+            WriteMemoNode(sItemKey, DornenoItem.DornenoItem.C_MEMO_NODE, sMemo);
         }
 
         /// <inheritdoc/>
         public void AppendXmlDataInToMemo(string sItemKey, string sXmlData)
         {
-            throw new NotImplementedException("issue #3");
+            XmlDocument xdMemo = ReadMemoDocument(sItemKey);
+            string sCurrent = MemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE);
+            XmlDocument xdXmlData = new XmlDocument();
+            xdXmlData.LoadXml(sCurrent.Length > 0 ? sCurrent : "<" + C_XMLDATA_ROOT + "/>");
+            XmlDocumentFragment xfAppended = xdXmlData.CreateDocumentFragment();
+            xfAppended.InnerXml = sXmlData ?? string.Empty;
+            xdXmlData.DocumentElement.AppendChild(xfAppended);
+            SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE, xdXmlData.OuterXml);
+            WriteMemoDocument(sItemKey, xdMemo);
         }
 
         /// <inheritdoc/>
         public string CreateMemoXml(string sNodeName, string sValue, bool bXmlEncode)
         {
-            throw new NotImplementedException("issue #3");
+            return "<" + sNodeName + ">" + (bXmlEncode ? DornenoGlobal.XmlEncode(sValue) : sValue ?? string.Empty) + "</" + sNodeName + ">";
         }
 
         /// <inheritdoc/>
         public string GetMemoDataFromXml(string sItemKey, MemoNode eMemoNode, string sTimestamp)
         {
-            throw new NotImplementedException("issue #3");
+            string sCacheKey = C_MEMONODE_CACHE_PREFIX + sItemKey + "_" + eMemoNode.ToString();
+            if (!string.IsNullOrEmpty(sTimestamp))
+            {
+                string[] asCached = m_App.Cache.ExpiringCache[sCacheKey] as string[];
+                if (asCached != null && asCached[0] == sTimestamp)
+                {
+                    return asCached[1];
+                }
+            }
+            string sValue = MemoNodeText(ReadMemoDocument(sItemKey), MemoNodeName(eMemoNode));
+            if (eMemoNode == MemoNode.MemoData)
+            {
+                sValue = MemoDataValue(sValue);
+            }
+            if (!string.IsNullOrEmpty(sTimestamp))
+            {
+                m_App.Cache.ExpiringCache[sCacheKey] = new string[] { sTimestamp, sValue };
+            }
+            return sValue;
         }
 
         /// <inheritdoc/>
         public void SetMemoDataInXml(string sItemKey, MemoNode eMemoNode, string sValue)
         {
-            throw new NotImplementedException("issue #3");
+            WriteMemoNode(sItemKey, MemoNodeName(eMemoNode), sValue);
+            m_App.Cache.ExpiringCache.Remove(C_MEMONODE_CACHE_PREFIX + sItemKey + "_" + eMemoNode.ToString());
         }
 
         /// <inheritdoc/>
@@ -362,7 +398,8 @@ namespace Dorneno.DornenoApp
                 }
                 foreach (string sLanguage in s_asLanguages)
                 {
-                    if (string.Compare(sStatus, m_App.LoadString("ACTIVITYSTATUS_" + sDutchStatus.ToUpper(), sLanguage), true) == 0)
+                    string sTranslation = m_App.LoadString("ACTIVITYSTATUS_" + sDutchStatus.ToUpper(), sLanguage);
+                    if (sTranslation.Length > 0 && string.Compare(sStatus, sTranslation, true) == 0)
                     {
                         return sDutchStatus;
                     }
@@ -511,6 +548,134 @@ namespace Dorneno.DornenoApp
             sLine += " (" + DateTime.Now.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture) + ")";
             wfLinkInstance.Memo = sMemo.Length > 0 ? sMemo + "\r\n" + sLine : sLine;
             wfLinkInstance.CommitMemo();
+        }
+
+        /// <summary>
+        /// The element of the XML memo (see <see cref="DornenoItem.DornenoItem.C_MEMO_ROOT"/>) that
+        /// holds a memo node: MemoData the memo text (MEMO), Path the path of an activity (PATH),
+        /// the computer-action definition (WEBCALL, xmlLinkCalculationAction) and OLEDB_MEMO the
+        /// XML data (XMLDATA).
+        /// </summary>
+        private static string MemoNodeName(MemoNode eMemoNode)
+        {
+            switch (eMemoNode)
+            {
+                case MemoNode.MemoData:
+                    return DornenoItem.DornenoItem.C_MEMO_NODE;
+                case MemoNode.Path:
+                    return C_PATH_NODE;
+                default:
+                    return DornenoItem.DornenoItem.C_XMLDATA_NODE;
+            }
+        }
+
+        /// <summary>
+        /// The memo text as MemoData gives it: the text held by the element of a memo made by
+        /// <see cref="CreateMemoXml"/> (such as &lt;htmldata&gt;), else the text itself.
+        /// </summary>
+        private static string MemoDataValue(string sMemo)
+        {
+            if (sMemo.StartsWith("<"))
+            {
+                try
+                {
+                    XmlDocument xdValue = new XmlDocument();
+                    xdValue.LoadXml(sMemo);
+                    XmlElement xeValue = xdValue.DocumentElement;
+                    foreach (XmlNode xnChild in xeValue.ChildNodes)
+                    {
+                        if (xnChild.NodeType == XmlNodeType.Element)
+                        {
+                            return xeValue.InnerXml;
+                        }
+                    }
+                    return xeValue.InnerText;
+                }
+                catch (XmlException)
+                {
+                }
+            }
+            return sMemo;
+        }
+
+        /// <summary>
+        /// The XML memo of an item as stored in its MEMO column (an empty one when there is no
+        /// memo; a MEMO column that is no XML memo is the memo text).
+        /// </summary>
+        private XmlDocument ReadMemoDocument(string sItemKey)
+        {
+            string sStored = m_App.DataConn.SqlFirstString("SELECT MEMO FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            XmlDocument xdMemo = new XmlDocument();
+            if (sStored.Length > 0)
+            {
+                try
+                {
+                    xdMemo.LoadXml(sStored);
+                    if (xdMemo.DocumentElement != null && xdMemo.DocumentElement.Name == DornenoItem.DornenoItem.C_MEMO_ROOT)
+                    {
+                        return xdMemo;
+                    }
+                }
+                catch (XmlException)
+                {
+                }
+                xdMemo = new XmlDocument();
+                xdMemo.AppendChild(xdMemo.CreateElement(DornenoItem.DornenoItem.C_MEMO_ROOT));
+                SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_MEMO_NODE, sStored);
+                return xdMemo;
+            }
+            xdMemo.AppendChild(xdMemo.CreateElement(DornenoItem.DornenoItem.C_MEMO_ROOT));
+            return xdMemo;
+        }
+
+        /// <summary>
+        /// Stores the XML memo of an item, with a new ITEM_TIMESTAMP.
+        /// </summary>
+        private void WriteMemoDocument(string sItemKey, XmlDocument xdMemo)
+        {
+            string sMemoXml = xdMemo.DocumentElement.HasChildNodes ? xdMemo.DocumentElement.OuterXml : null;
+            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=" + m_App.DataConn.SqlEncode(sMemoXml) + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(DornenoGlobal.TimestampString())
+                + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+        }
+
+        /// <summary>
+        /// Stores the text of one element of the XML memo of an item; the other elements stay.
+        /// </summary>
+        private void WriteMemoNode(string sItemKey, string sNode, string sText)
+        {
+            XmlDocument xdMemo = ReadMemoDocument(sItemKey);
+            SetMemoNodeText(xdMemo, sNode, sText);
+            WriteMemoDocument(sItemKey, xdMemo);
+        }
+
+        /// <summary>
+        /// The text of an element of an XML memo; empty when it is not there.
+        /// </summary>
+        private static string MemoNodeText(XmlDocument xdMemo, string sNode)
+        {
+            XmlElement xeNode = xdMemo.DocumentElement[sNode];
+            return xeNode == null ? string.Empty : xeNode.InnerText;
+        }
+
+        /// <summary>
+        /// Sets the text of an element of an XML memo; an empty text removes it.
+        /// </summary>
+        private static void SetMemoNodeText(XmlDocument xdMemo, string sNode, string sText)
+        {
+            XmlElement xeNode = xdMemo.DocumentElement[sNode];
+            if (string.IsNullOrEmpty(sText))
+            {
+                if (xeNode != null)
+                {
+                    xdMemo.DocumentElement.RemoveChild(xeNode);
+                }
+                return;
+            }
+            if (xeNode == null)
+            {
+                xeNode = (XmlElement)xdMemo.DocumentElement.AppendChild(xdMemo.CreateElement(sNode));
+            }
+            xeNode.InnerText = sText;
         }
     }
 }

@@ -11,7 +11,8 @@ namespace Dorneno.DornenoApp
     public interface IAppItem
     {
         /// <summary>
-        /// Item types (a '|' list) whose items are roots: items that workflows are linked to.
+        /// Item types (a '|' list, "|A|B|") whose items are roots: items that workflows are linked
+        /// to, the parent types of the relation types (RELTYPE) to WORKFLOWINSTANCE.
         /// </summary>
         string RootItemTypes { get; }
 
@@ -78,17 +79,21 @@ namespace Dorneno.DornenoApp
         string GetRelParentKey(string sChildKey, string sParentType, string sRelType);
 
         /// <summary>
-        /// Relation type that relates items of a parent type to items of a child type.
+        /// Relation type that relates items of a parent type to items of a child type
+        /// (<see cref="DornenoItem.DornenoItem.GetRelType"/>).
         /// </summary>
         string GetRelType(string sParentType, string sChildType);
 
         /// <summary>
-        /// Key of the first child of an item of a type, through a relation type when one is given.
+        /// Key of the first child (by the SEQUENCE of the relation) of an item of a type, through a
+        /// relation type when one is given; bIncludeDeleted counts deleted relations and items.
         /// </summary>
         string FindChildItem(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted);
 
         /// <summary>
-        /// Number of children of an item of a type through a relation type.
+        /// Number of children of an item of a type, through a relation type when one is given;
+        /// sFilter is SQL on the children's ITEM rows; bIncludeDeleted counts deleted relations
+        /// and items.
         /// </summary>
         int CountChildren(string sParentKey, string sChildType, string sRelType, string sFilter = null, bool bIncludeDeleted = false);
 
@@ -99,33 +104,40 @@ namespace Dorneno.DornenoApp
         string GetSelectedRoleItems(DataSet dsRoles, string sRoleKey, string sItemType);
 
         /// <summary>
-        /// Memo text of an item.
+        /// Memo text of an item (<see cref="IDornenoItem.Memo"/>: the MEMO element of the XML memo
+        /// in the MEMO column, see <see cref="DornenoItem.DornenoItem.C_MEMO_ROOT"/>).
         /// </summary>
         string GetItemMemo(string sItemKey);
 
         /// <summary>
-        /// Stores the memo text of an item.
+        /// Stores the memo text of an item; the other parts of its XML memo stay.
         /// </summary>
         void SetItemMemo(string sItemKey, string sMemo);
 
         /// <summary>
-        /// Adds XML data to the XML memo of an item.
+        /// Adds XML (elements) to the XML data of an item (<see cref="IDornenoItem.XmlData"/>),
+        /// inside its root element; XML data that is empty becomes &lt;xmldata&gt;...&lt;/xmldata&gt;.
+        /// Stored at once.
         /// </summary>
         void AppendXmlDataInToMemo(string sItemKey, string sXmlData);
 
         /// <summary>
-        /// Builds memo XML with one node of the given name that holds a value.
+        /// Builds memo XML with one node of the given name that holds a value (XML-encoded when
+        /// bXmlEncode is set): &lt;name&gt;value&lt;/name&gt;.
         /// </summary>
         string CreateMemoXml(string sNodeName, string sValue, bool bXmlEncode);
 
         /// <summary>
-        /// Value of one node of the XML memo of an item. A timestamp of the item, when given, lets
-        /// a cached value be used.
+        /// Value of one node of the XML memo of an item: MemoData the memo text (the value of a
+        /// memo made by <see cref="CreateMemoXml"/>), Path the path of an activity (element PATH),
+        /// WEBCALL, xmlLinkCalculationAction and OLEDB_MEMO the XML data. A timestamp of the item
+        /// (ITEM_TIMESTAMP), when given, lets the value read before at that timestamp be used.
         /// </summary>
         string GetMemoDataFromXml(string sItemKey, MemoNode eMemoNode, string sTimestamp);
 
         /// <summary>
-        /// Stores the value of one node of the XML memo of an item.
+        /// Stores the value of one node of the XML memo of an item (see
+        /// <see cref="GetMemoDataFromXml"/>); the other nodes stay.
         /// </summary>
         void SetMemoDataInXml(string sItemKey, MemoNode eMemoNode, string sValue);
 
@@ -135,24 +147,28 @@ namespace Dorneno.DornenoApp
         string GetItemTimeStamp(string sItemKey);
 
         /// <summary>
-        /// Sets the timestamp of an item to now.
+        /// Sets the timestamp of an item to now (<see cref="DornenoDoc.DornenoGlobal.TimestampString"/>).
         /// </summary>
         void SetItemTimeStamp(string sItemKey);
 
         /// <summary>
-        /// Information on an action as a '|' list: [2] execution type (1 = manual step), [3] count
-        /// from the previous activity, [4] number of days or months, [5] unit ("N" = none),
-        /// [6] profile key, [7] week days, [8] authentication required.
+        /// Information on an action (an ACTION item below "&lt;item type&gt;ACTION", by key or name
+        /// SUBJECT1) as a '|' list: [0] key, [1] name, [2] execution type NUM3 (1 = manual step,
+        /// 0 = automatic), [3] count from the previous activity BOL1, [4] number of days or months
+        /// NUM1, [5] unit TEXT2 ("N" = none), [6] profile key ITEMPROFILE_KEY, [7] week days BOL2,
+        /// [8] authentication required BOL4; flags as "1"/"0". Empty when there is no such action.
         /// </summary>
         string GetActionInfo(string sActionName, string sItemType);
 
         /// <summary>
-        /// True when an action for the given kind of manual (decision-making) activity exists.
+        /// True when an action (ACTION item) for the given kind of manual (decision-making)
+        /// activity exists: TEXT1 of the action holds the kind, such as "DECISIONMAKING_CONCEPT";
+        /// sActionCode is its key.
         /// </summary>
         bool ActionTypeforManualDecisionExists(string sActionType, out string sActionCode);
 
         /// <summary>
-        /// Key of the default item profile of a link instance.
+        /// Key of the default item profile of a link instance: WORKFLOWLINKINSTANCE.
         /// </summary>
         string DefaultProfile(IDornenoItemWFLinkInstance wfLinkInstance);
 
@@ -164,22 +180,27 @@ namespace Dorneno.DornenoApp
         void InitActionBook(string sBookType, string sBookTitle, string sName, bool bUserRole);
 
         /// <summary>
-        /// Name (title) of a book.
+        /// Name (title, TEXT1) of a book.
         /// </summary>
         string BookName(string sContainerItemKey);
 
         /// <summary>
-        /// Full name of a user; sNameOrder (for example "FIRSTNAME") tells which part comes first.
+        /// Full name of a user (USRINFO item, user name in TEXT7) as
+        /// <see cref="DornenoDoc.DornenoUser.GetFullNameFromDataRow"/> gives it; sNameOrder (for
+        /// example "FIRSTNAME") tells which part comes first. Empty when there is no such user.
         /// </summary>
         string GetFullNameFromUserName(string sUserName, string sNameOrder = null);
 
         /// <summary>
-        /// A handler's full name in the form that notes and comments show.
+        /// A handler's full name in the form that notes and comments show: trimmed, with single
+        /// spaces.
         /// </summary>
         string NormalizeHandlerName(string sFullName);
 
         /// <summary>
-        /// The status of an activity in the user's language.
+        /// The status of an activity as MARK stores it, in Dutch ("Actief", "Wacht",
+        /// "Afgehandeld", "Doorgestuurd"), from the status in Dutch or in a language of the
+        /// strings (keys ACTIVITYSTATUS_ACTIEF, ...); another text is given back as it is.
         /// </summary>
         string TranslateActivityStatus(string sActivityStatus);
 
@@ -205,12 +226,14 @@ namespace Dorneno.DornenoApp
         void WriteHandlerUpdateToMemo(string sOldHandler, string sNewHandler, IDornenoItemWFLinkInstance wfLinkInstance);
 
         /// <summary>
-        /// Turns a FUNCTION column name into DFUNCTION (or back) as the database in use needs it.
+        /// Turns a FUNCTION or DFUNCTION column name into the name of the database in use
+        /// (FUNCTION on MariaDB).
         /// </summary>
         void FunctionDFunction(ref string sFieldName);
 
         /// <summary>
-        /// Replaces the FUNCTION column in a SQL text by DFUNCTION where the database needs it.
+        /// Replaces the FUNCTION or DFUNCTION column in a SQL text by the name of the database in
+        /// use (FUNCTION on MariaDB).
         /// </summary>
         void ReplaceFunctionWithDFunction(ref string sSql);
 

@@ -1,7 +1,11 @@
+using System.Data;
+using Dorneno.DornenoApp;
+
 namespace Dorneno.DornenoDoc
 {
     /// <summary>
-    /// A field of the item profile of an item: a column of ITEM as the forms show it.
+    /// A field of the item profile of an item: a column of ITEM as the forms show it, a row of
+    /// ITEMPROFILEFIELD.
     /// </summary>
     public class DornenoField
     {
@@ -18,7 +22,7 @@ namespace Dorneno.DornenoDoc
         /// <summary>
         /// Type of the column.
         /// </summary>
-        public DornenoApp.App.FieldType FieldType { get; set; }
+        public App.FieldType FieldType { get; set; }
 
         /// <summary>
         /// Length of the column that the field uses.
@@ -49,5 +53,53 @@ namespace Dorneno.DornenoDoc
         /// The field is shown on the form.
         /// </summary>
         public bool ShowInForm { get; set; }
+
+        /// <summary>
+        /// The field of a row of ITEMPROFILEFIELD (FIELD, DESCRIPTION, USED_LEN, TABLE_KEY,
+        /// TABLELEVEL, DEFAULTVALUE, DEFAULT_IS_MACRO, SHOW_IN_FORM).
+        /// </summary>
+        public static DornenoField FromProfileRow(DataRow drField)
+        {
+            string sField = DornenoGlobal.ConvertNullAndTrim(drField["FIELD"]).ToUpperInvariant();
+            return new DornenoField
+            {
+                Field = sField,
+                Description = DornenoGlobal.ConvertNullAndTrim(drField["DESCRIPTION"]),
+                FieldType = ColumnFieldType(sField),
+                UsedLen = DornenoGlobal.ConvertNullToInt32(drField["USED_LEN"]),
+                TableKey = DornenoGlobal.ConvertNullAndTrim(drField["TABLE_KEY"]),
+                TableLevel = DornenoGlobal.ConvertNullToInt32(drField["TABLELEVEL"]),
+                DefaultValue = DornenoGlobal.ConvertNullAndTrim(drField["DEFAULTVALUE"]),
+                DefaultIsMacro = DornenoGlobal.ConvertNullToBool(drField["DEFAULT_IS_MACRO"]),
+                ShowInForm = DornenoGlobal.ConvertNullToBool(drField["SHOW_IN_FORM"])
+            };
+        }
+
+        /// <summary>
+        /// The type of a column of ITEM by its name: MEMO a memo; DATE*, ITEM_CREATED,
+        /// ITEM_DELETED, RECEIVED_DATE and DOCUMENT_DATE dates; NUM* and IT_SEQUENCE numbers; BOL*
+        /// yes/no; any other text.
+        /// </summary>
+        public static App.FieldType ColumnFieldType(string sField)
+        {
+            string sName = (sField ?? string.Empty).Trim().ToUpperInvariant();
+            if (sName == "MEMO")
+            {
+                return App.FieldType.Memo;
+            }
+            if (sName.StartsWith("DATE") || sName == "ITEM_CREATED" || sName == "ITEM_DELETED" || sName == "RECEIVED_DATE" || sName == "DOCUMENT_DATE")
+            {
+                return App.FieldType.Date;
+            }
+            if (sName.StartsWith("NUM") || sName == "IT_SEQUENCE")
+            {
+                return App.FieldType.Number;
+            }
+            if (sName.StartsWith("BOL"))
+            {
+                return App.FieldType.Boolean;
+            }
+            return App.FieldType.Char;
+        }
     }
 }

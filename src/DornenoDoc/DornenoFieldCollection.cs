@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
@@ -50,15 +49,19 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public DornenoField this[string sFieldName, bool bIncludeHidden]
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                DornenoField field = FindField(sFieldName);
+                return field != null && (bIncludeHidden || field.ShowInForm) ? field : null;
+            }
         }
 
         /// <summary>
-        /// The field that shows a level of a table.
+        /// The first field that shows a level (TableLevel) of a table; null when there is none.
         /// </summary>
         public DornenoField GetFieldFromTableKey(string sTableKey, int iTableLevel = 0)
         {
-            throw new NotImplementedException("issue #3");
+            return m_lstFields.Find(field => string.Compare(field.TableKey, sTableKey, true) == 0 && field.TableLevel == iTableLevel);
         }
 
         /// <summary>
@@ -66,15 +69,34 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public List<DornenoField> GetMacroFields(string sMacro)
         {
-            throw new NotImplementedException("issue #3");
+            string sWanted = (sMacro ?? string.Empty).Trim().TrimStart('=').Replace(" ", string.Empty);
+            return m_lstFields.FindAll(field => field.DefaultIsMacro && string.Compare((field.DefaultValue ?? string.Empty).Trim().TrimStart('=').Replace(" ", string.Empty), sWanted, true) == 0);
         }
 
         /// <summary>
-        /// The fields that show a lower level of a table, with the columns TABLEKEY and the level.
+        /// The fields that show a lower level of a table: a row per field with TABLEKEY, its
+        /// TABLELEVEL, its FIELD and DEPENDENT_FIELD, the field that shows the level above (of
+        /// the same table).
         /// </summary>
         public DataView GetDependentTableLevelInfo()
         {
-            throw new NotImplementedException("issue #3");
+            DataTable dtLevels = new DataTable("DEPENDENTTABLELEVELS");
+            dtLevels.Columns.Add("TABLEKEY", typeof(string));
+            dtLevels.Columns.Add("TABLELEVEL", typeof(int));
+            dtLevels.Columns.Add("FIELD", typeof(string));
+            dtLevels.Columns.Add("DEPENDENT_FIELD", typeof(string));
+            foreach (DornenoField field in m_lstFields)
+            {
+                if (!string.IsNullOrEmpty(field.TableKey))
+                {
+                    DornenoField fieldAbove = GetFieldFromTableKey(field.TableKey, field.TableLevel - 1);
+                    if (fieldAbove != null)
+                    {
+                        dtLevels.Rows.Add(field.TableKey, field.TableLevel, field.Field, fieldAbove.Field);
+                    }
+                }
+            }
+            return dtLevels.DefaultView;
         }
 
         /// <summary>

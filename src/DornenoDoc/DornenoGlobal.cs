@@ -246,15 +246,15 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string TimestampString(DateTime dtDate = default)
         {
-            throw new NotImplementedException("issue #4");
+            return (dtDate == default(DateTime) ? DateTime.Now : dtDate).ToString(C_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// The date of a timestamp text.
+        /// The date of a timestamp text; DateTime.MinValue when the text is no timestamp.
         /// </summary>
         public static DateTime TimestampToDate(string sValue)
         {
-            throw new NotImplementedException("issue #4");
+            return IsTimestamp(sValue) ? DateTime.ParseExact(sValue, C_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture) : DateTime.MinValue;
         }
 
         /// <summary>

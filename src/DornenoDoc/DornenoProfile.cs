@@ -1,10 +1,10 @@
-using System;
 using Dorneno.DornenoApp;
 
 namespace Dorneno.DornenoDoc
 {
     /// <summary>
-    /// Item profiles: the forms (fields) of the items of a type.
+    /// Item profiles: the forms (fields) of the items of a type, rows of ITEMPROFILE with their
+    /// fields in ITEMPROFILEFIELD.
     /// </summary>
     public class DornenoProfile
     {
@@ -22,11 +22,12 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// The item type that an item profile is for.
+        /// The item type that an item profile is for (ITEMTYPE_KEY of its ITEMPROFILE row); empty
+        /// when there is no such profile.
         /// </summary>
         public static string GetItemProfileType(string sItemProfileKey, App application)
         {
-            throw new NotImplementedException("issue #3");
+            return application.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEMPROFILE WHERE ITEMPROFILE_KEY=" + application.DataConn.SqlEncode(sItemProfileKey ?? string.Empty));
         }
     }
 }

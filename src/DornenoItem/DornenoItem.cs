@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
+using System.Globalization;
+using System.Xml;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 
@@ -14,10 +18,74 @@ namespace Dorneno.DornenoItem
     /// </summary>
     public class DornenoItem : IDornenoItem
     {
+        /// <summary>
+        /// Root element of the XML memo in the MEMO column. The memo is one XML document:
+        /// &lt;ITEMMEMO&gt;&lt;MEMO&gt;the memo text&lt;/MEMO&gt;&lt;XMLDATA&gt;the XML data as text&lt;/XMLDATA&gt;&lt;/ITEMMEMO&gt;;
+        /// other children of the root (such as the path of an activity) are kept as they are. A
+        /// MEMO column that is no such document is the memo text itself.
+        /// </summary>
+        public const string C_MEMO_ROOT = "ITEMMEMO";
+
+        /// <summary>
+        /// Element of the XML memo whose text is <see cref="Memo"/>.
+        /// </summary>
+        public const string C_MEMO_NODE = "MEMO";
+
+        /// <summary>
+        /// Element of the XML memo whose text is <see cref="XmlData"/>.
+        /// </summary>
+        public const string C_XMLDATA_NODE = "XMLDATA";
+
+        /// <summary>
+        /// Prefix of the keys under which <see cref="GetIDornenoItemFromExpiringCache"/> keeps the
+        /// item objects in the application's expiring cache (the prefix and the item key).
+        /// </summary>
+        public const string C_CACHE_PREFIX = "DORNENOITEM_";
+
+        /// <summary>
+        /// Type given to a parent or child of a relation that is no item.
+        /// </summary>
+        private const string C_NO_ITEM_TYPE = "CONTAINER";
+
+        /// <summary>
+        /// The relation types that <see cref="NewItem"/> gives the relation of a parent to a new
+        /// child, by "PARENTTYPE|CHILDTYPE": the relation types the code reads these relations by.
+        /// </summary>
+        private static readonly Dictionary<string, string> s_DefaultRelTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "WORKFLOW|WORKFLOWLINK", "WFLINK" },
+            { "WORKFLOW|WORKFLOWINSTANCE", "WFORIGINAL" },
+            { "WORKFLOWLINK|WORKFLOWLINKINSTANCE", "WFLINKORIGINAL" },
+            { "WORKFLOWLINK|DECISION", "WFLINKDECISION" },
+            { "WORKFLOWINSTANCE|WORKFLOWLINKINSTANCE", "WFINSTANCELINK" },
+            { "DOCUMENT|DECISIONCHAPTER", "DOCUMENTCHAPTER" },
+            { "CONTAINER|TABLECON", "TABLEVALUE" }
+        };
+
+        /// <summary>
+        /// A function macro such as DATE(PROCESSED): evaluated where its event happens, not with
+        /// the math macros.
+        /// </summary>
+        private static readonly System.Text.RegularExpressions.Regex s_rxFunctionMacro = new System.Text.RegularExpressions.Regex(@"^\s*=?\s*[A-Za-z_]\w*\s*\(.*\)\s*$");
+
+        private static readonly object s_ColumnsLock = new object();
+        private static string[] s_asItemColumns;
+
         private App m_App;
         private string m_sItemKey;
         private IDornenoItemDisplayContext m_DisplayContext;
         private ItemFilter m_Filter;
+        private DataRow m_drItem;
+        private bool m_bFetched;
+        private DataSet m_dsItem;
+        private bool m_bMemoRead;
+        private string m_sMemo = string.Empty;
+        private string m_sXmlData = string.Empty;
+        private bool m_bMemoChanged;
+        private bool m_bXmlDataChanged;
+        private DornenoFieldCollection m_FormFields;
+        private string m_sFormFieldsProfileKey;
+        private IDornenoItemContainer m_Container;
 
         /// <summary>
         /// Which rows a list of related items holds.
@@ -70,20 +138,69 @@ namespace Dorneno.DornenoItem
 
         /// <summary>
         /// The item object, of the class of its item type, of a key; null when there is no such
-        /// item. The item type is looked up when it is not given.
+        /// item (deleted items are given). The item type is looked up when it is not given; a
+        /// given type chooses the class (such as "TABLE" or "DECISIONMAKINGWFINSTANCE"), and an
+        /// activity (WORKFLOWLINKINSTANCE) gets the class of its link type (NUM1).
         /// </summary>
         public static IDornenoItem GetIDornenoItemFromKey(string sItemKey, App app, string sItemType = null)
         {
-            throw new NotImplementedException("issue #3");
+            IDornenoItem diItem = null;
+            try
+            {
+                sItemKey = DornenoGlobal.ConvertNullAndTrim(sItemKey);
+                if (sItemKey.Length > 0 && app != null)
+                {
+                    DataRow drType = app.DataConn.SqlFirstRow("SELECT ITEMTYPE_KEY, ITEMTYPE_KEY2, NUM1 FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                    if (drType != null)
+                    {
+                        string sType = string.IsNullOrEmpty(sItemType) ? DornenoGlobal.ConvertNullAndTrim(drType["ITEMTYPE_KEY"]) : sItemType;
+                        int iLinkType = drType.IsNull("NUM1") ? -1 : DornenoGlobal.ConvertNullToInt32(drType["NUM1"]);
+                        diItem = ItemFactory.CreateItem(ItemFactory.GetInterfaceName(sType, DornenoGlobal.ConvertNullAndTrim(drType["ITEMTYPE_KEY2"]), iLinkType));
+                        if (diItem != null)
+                        {
+                            diItem.Application = app;
+                            diItem.ItemKey = sItemKey;
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return diItem;
         }
 
         /// <summary>
-        /// The item object of a key from the application's expiring cache; it is loaded and
-        /// cached when it is not there. The object is shared by all who ask for it.
+        /// The item object of a key from the application's expiring cache (under
+        /// <see cref="C_CACHE_PREFIX"/> + the key); it is loaded and cached when it is not there,
+        /// with "cached" set in its display context. The object is shared by all who ask for it.
         /// </summary>
         public static IDornenoItem GetIDornenoItemFromExpiringCache(string sItemKey, App app, string sItemType = null)
         {
-            throw new NotImplementedException("issue #3");
+            IDornenoItem diItem = null;
+            try
+            {
+                sItemKey = DornenoGlobal.ConvertNullAndTrim(sItemKey);
+                if (sItemKey.Length > 0 && app != null)
+                {
+                    diItem = app.Cache.ExpiringCache[C_CACHE_PREFIX + sItemKey] as IDornenoItem;
+                    if (diItem == null)
+                    {
+                        diItem = GetIDornenoItemFromKey(sItemKey, app, sItemType);
+                        if (diItem != null)
+                        {
+                            diItem.DisplayContext["cached"] = true;
+                            app.Cache.ExpiringCache.Insert(C_CACHE_PREFIX + sItemKey, diItem);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return diItem;
         }
 
         /// <summary>
@@ -91,23 +208,48 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public static void RemoveIDornenoItemFromExpiringCache(string sItemKey, App application)
         {
-            throw new NotImplementedException("issue #3");
+            if (application != null && !string.IsNullOrEmpty(sItemKey))
+            {
+                application.Cache.ExpiringCache.Remove(C_CACHE_PREFIX + sItemKey.Trim());
+            }
         }
 
         /// <summary>
-        /// A new, empty item object of the class of an item type.
+        /// A new, empty item object of the class of an item type (an activity of no known link
+        /// type is a general activity); its Application is not set.
         /// </summary>
         public static IDornenoItem GetIDornenoItemFromType(string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            return ItemFactory.CreateItem(ItemFactory.GetInterfaceName(sItemType, null, -1));
         }
 
         /// <summary>
-        /// A new, empty item object of an item type that has no class of its own.
+        /// A new, empty item object of an item type, as <see cref="DornenoItem"/>; its
+        /// Application is not set.
         /// </summary>
         public static DornenoItem GetItemFromType(string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            return (GetIDornenoItemFromType(sItemType) as DornenoItem) ?? new DornenoItemGeneral();
+        }
+
+        /// <summary>
+        /// The relation type that relates an item of a parent type to an item of a child type:
+        /// the one the code reads that pair by (WORKFLOWLINK to WORKFLOWLINKINSTANCE
+        /// WFLINKORIGINAL, WORKFLOWINSTANCE to WORKFLOWLINKINSTANCE WFINSTANCELINK, WORKFLOWLINK
+        /// to DECISION WFLINKDECISION, WORKFLOW to WORKFLOWLINK WFLINK, WORKFLOW to
+        /// WORKFLOWINSTANCE WFORIGINAL, DOCUMENT to DECISIONCHAPTER DOCUMENTCHAPTER, a table
+        /// (CONTAINER) to TABLECON TABLEVALUE), else the first of RELTYPE; empty when there is
+        /// none.
+        /// </summary>
+        public static string GetRelType(App app, string sParentType, string sChildType)
+        {
+            string sRelType;
+            if (s_DefaultRelTypes.TryGetValue((sParentType ?? string.Empty) + "|" + (sChildType ?? string.Empty), out sRelType))
+            {
+                return sRelType;
+            }
+            return app.DataConn.SqlFirstString("SELECT RELTYPE_KEY FROM RELTYPE WHERE PARENT_TYPE=" + app.DataConn.SqlEncode(sParentType ?? string.Empty)
+                + " AND CHILD_TYPE=" + app.DataConn.SqlEncode(sChildType ?? string.Empty) + " ORDER BY RELTYPE_KEY");
         }
 
         /// <summary>
@@ -120,29 +262,52 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Key of the item. Setting another key makes the object that item: its data is loaded
-        /// anew.
+        /// Key of the item. Setting a key makes the object that item: the loaded data is dropped
+        /// (<see cref="Reset"/>) and loaded anew on use.
         /// </summary>
         public virtual string ItemKey
         {
             get { return m_sItemKey; }
-            set { m_sItemKey = value; }
+            set
+            {
+                m_sItemKey = value;
+                Reset();
+            }
         }
 
         /// <summary>
-        /// The ITEM row, loaded on first use, with its Original and Current versions.
+        /// The ITEM row (all columns of ITEM), loaded on first use, with its Original and Current
+        /// versions: changes make it Modified until <see cref="Commit"/>. Null when the item does
+        /// not exist. A null or an empty text set in a column that holds no text is stored as
+        /// DBNull.
         /// </summary>
         public virtual DataRow ItemDataRow
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                if (m_drItem == null && !m_bFetched && !string.IsNullOrEmpty(m_sItemKey) && m_App != null)
+                {
+                    m_bFetched = true;
+                    try
+                    {
+                        FetchItemData();
+                    }
+                    catch (Exception e)
+                    {
+                        Trace.WriteLine(e);
+                    }
+                }
+                return m_drItem;
+            }
         }
 
         /// <summary>
-        /// The data set of the items that <see cref="SetItemFromParent"/> loaded.
+        /// The data set of the items that <see cref="SetItemFromParent"/> loaded, its table
+        /// "ITEM"; empty before.
         /// </summary>
         public virtual DataSet ItemDataSet
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return m_dsItem ?? (m_dsItem = new DataSet()); }
         }
 
         /// <summary>
@@ -150,7 +315,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual string ItemType
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return Field("ITEMTYPE_KEY"); }
         }
 
         /// <summary>
@@ -158,7 +323,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual string ItemType2
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return Field("ITEMTYPE_KEY2"); }
         }
 
         /// <summary>
@@ -166,7 +331,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual string ParentItem
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return Field("IT_PARENT_KEY"); }
         }
 
         /// <summary>
@@ -174,7 +339,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual bool Exists
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return ItemDataRow != null && ItemDataRow.IsNull("ITEM_DELETED"); }
         }
 
         /// <summary>
@@ -182,49 +347,84 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual bool IsDeleted
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return ItemDataRow != null && !ItemDataRow.IsNull("ITEM_DELETED"); }
         }
 
         /// <summary>
-        /// The item is processed (PROCESSED).
+        /// The item is processed: PROCESSED is 'J', 'Y' or '1'.
         /// </summary>
         public virtual bool IsProcessed
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return "|J|Y|1|".IndexOf("|" + Field("PROCESSED").ToUpperInvariant() + "|") >= 0 && Field("PROCESSED").Length > 0; }
         }
 
         /// <summary>
-        /// The timestamp (ITEM_TIMESTAMP) of the item.
+        /// The timestamp (ITEM_TIMESTAMP) of the item: the time of its last change, as
+        /// <see cref="DornenoGlobal.TimestampString"/> writes it.
         /// </summary>
         public virtual string Timestamp
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return Field("ITEM_TIMESTAMP"); }
         }
 
         /// <summary>
-        /// The memo (notes and status text) of the item.
+        /// The memo (notes and status text) of the item: the text of the MEMO element of the XML
+        /// memo (&lt;ITEMMEMO&gt;&lt;MEMO&gt;text&lt;/MEMO&gt;...&lt;/ITEMMEMO&gt; in the MEMO column, see
+        /// <see cref="C_MEMO_ROOT"/>). Setting it stores it at once when the item is stored (else
+        /// with <see cref="NewItem"/> or <see cref="Commit"/>); the other parts of the XML memo
+        /// stay as they are.
         /// </summary>
         public virtual string Memo
         {
-            get { throw new NotImplementedException("issue #3"); }
-            set { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                ReadMemo();
+                return m_sMemo;
+            }
+            set
+            {
+                ReadMemo();
+                m_sMemo = value ?? string.Empty;
+                m_bMemoChanged = true;
+                if (ItemDataRow != null)
+                {
+                    WriteMemo();
+                }
+            }
         }
 
         /// <summary>
-        /// The XML data of the memo, XML-encoded.
+        /// The XML data of the item: the text of the XMLDATA element of the XML memo
+        /// (&lt;ITEMMEMO&gt;...&lt;XMLDATA&gt;text&lt;/XMLDATA&gt;&lt;/ITEMMEMO&gt; in the MEMO column, see
+        /// <see cref="C_MEMO_ROOT"/>), given back as it was set: an XML document (such as the
+        /// &lt;xmldata&gt; with the WEBCALL_* nodes of a computer-action link) or XML-encoded XML (the
+        /// checklist of a decision). It is stored by <see cref="CommitMemo"/> or
+        /// <see cref="Commit"/>.
         /// </summary>
         public virtual string XmlData
         {
-            get { throw new NotImplementedException("issue #3"); }
-            set { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                ReadMemo();
+                return m_sXmlData;
+            }
+            set
+            {
+                ReadMemo();
+                if (string.CompareOrdinal(m_sXmlData, value ?? string.Empty) != 0)
+                {
+                    m_sXmlData = value ?? string.Empty;
+                    m_bXmlDataChanged = true;
+                }
+            }
         }
 
         /// <summary>
-        /// The XML data changed since it was loaded.
+        /// The XML data changed since it was loaded or stored.
         /// </summary>
         public virtual bool XmlDataChanged
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return m_bXmlDataChanged; }
         }
 
         /// <summary>
@@ -232,7 +432,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual XmlExport Xml
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return new XmlExport(this); }
         }
 
         /// <summary>
@@ -244,11 +444,22 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// The fields of the item profile of the item.
+        /// The fields of the item profile of the item: the rows of ITEMPROFILEFIELD of its
+        /// profile (ITEMPROFILE_KEY, or the item type when it has none), in FORM_SEQUENCE order;
+        /// empty when the profile has no fields.
         /// </summary>
         public virtual DornenoFieldCollection FormFields
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                string sProfileKey = FormProfileKey;
+                if (m_FormFields == null || string.Compare(m_sFormFieldsProfileKey, sProfileKey, true) != 0)
+                {
+                    m_FormFields = LoadFormFields(sProfileKey);
+                    m_sFormFieldsProfileKey = sProfileKey;
+                }
+                return m_FormFields;
+            }
         }
 
         /// <summary>
@@ -261,7 +472,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public ItemRights Rights
         {
-            get { throw new NotImplementedException("issue #4"); }
+            get { return new ItemRights(this); }
         }
 
         /// <summary>
@@ -269,28 +480,36 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public ItemFilter Filter
         {
-            get { return m_Filter ?? (m_Filter = new ItemFilter()); }
+            get { return m_Filter ?? (m_Filter = new ItemFilter(this)); }
         }
 
         /// <summary>
-        /// ORDER BY of the lists of children.
+        /// ORDER BY of the lists of children (over I, the ITEM rows, and R, the ITEMREL rows).
         /// </summary>
         public virtual string OrderBy { get; set; }
 
         /// <summary>
-        /// The book (container) of the item.
+        /// The book (container) of the item: the item of <see cref="ContainerItemKey"/>.
         /// </summary>
         public virtual IDornenoItemContainer Container
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get
+            {
+                string sContainerKey = ContainerItemKey;
+                if (m_Container == null || string.Compare(m_Container.ItemKey, sContainerKey, true) != 0)
+                {
+                    m_Container = new DornenoItemContainer(sContainerKey, Application);
+                }
+                return m_Container;
+            }
         }
 
         /// <summary>
-        /// Key of the book (container) of the item.
+        /// Key of the book (container) of the item: its parent (IT_PARENT_KEY).
         /// </summary>
         public virtual string ContainerItemKey
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return ParentItem; }
         }
 
         /// <summary>
@@ -298,7 +517,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual string OrganizationalUnitId
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { throw new NotImplementedException("issue #8"); }
         }
 
         /// <summary>
@@ -317,43 +536,82 @@ namespace Dorneno.DornenoItem
         public virtual bool DoNotUpdateItemCreatedNullValue { get; set; }
 
         /// <summary>
-        /// Key of the role whose related items are copied with the item.
+        /// Keys (a comma list) of the items whose relations <see cref="NewItemFrom"/> copies; empty
+        /// for all.
         /// </summary>
         public virtual string RefCopySelectedRoleLinkedItems { get; set; }
 
         /// <summary>
-        /// Item types (a '|' list) whose related items are not copied with the item.
+        /// Item types (a '|' list) whose relations <see cref="NewItemFrom"/> does not copy.
         /// </summary>
         public virtual string RefCopySkipItemTypes { get; set; }
 
         /// <summary>
-        /// Loads the ITEM row of <see cref="ItemKey"/>.
+        /// Key of the item profile whose fields are <see cref="FormFields"/>: ITEMPROFILE_KEY, or
+        /// the item type when it has none.
+        /// </summary>
+        protected virtual string FormProfileKey
+        {
+            get
+            {
+                string sProfileKey = Field("ITEMPROFILE_KEY");
+                return sProfileKey.Length > 0 ? sProfileKey : ItemType;
+            }
+        }
+
+        /// <summary>
+        /// Loads the ITEM row of <see cref="ItemKey"/> (all columns of ITEM) as
+        /// <see cref="ItemDataRow"/>, unchanged.
         /// </summary>
         /// <returns>True when the row was loaded.</returns>
         protected virtual bool FetchItemData()
         {
-            throw new NotImplementedException("issue #3");
+            return LoadRow();
         }
 
         /// <summary>
-        /// Drops the loaded data, so that it is read again.
+        /// Drops the loaded data (the row, the memo, the form fields, the book), so that it is
+        /// read again.
         /// </summary>
         public virtual void Reset()
         {
-            throw new NotImplementedException("issue #3");
+            m_drItem = null;
+            m_bFetched = false;
+            m_dsItem = null;
+            m_bMemoRead = false;
+            m_sMemo = string.Empty;
+            m_sXmlData = string.Empty;
+            m_bMemoChanged = false;
+            m_bXmlDataChanged = false;
+            m_FormFields = null;
+            m_sFormFieldsProfileKey = null;
+            m_Container = null;
         }
 
         /// <summary>
-        /// True when a column changed since the row was loaded.
+        /// True when a column changed since the row was loaded or stored (its Current value is
+        /// not its Original one).
         /// </summary>
         public virtual bool ItemFieldChanged(string sField)
         {
-            throw new NotImplementedException("issue #3");
+            DataRow dr = ItemDataRow;
+            if (dr == null || !dr.Table.Columns.Contains(sField))
+            {
+                return false;
+            }
+            if (dr.RowState != DataRowState.Modified)
+            {
+                return dr.RowState == DataRowState.Added;
+            }
+            return !object.Equals(dr[sField, DataRowVersion.Original], dr[sField, DataRowVersion.Current]);
         }
 
         /// <summary>
-        /// Creates a new item of a type below a parent, with the relation from the parent, and
-        /// leaves its row stored and unchanged.
+        /// Creates a new item of a type below a parent and stores it: the row (a new key,
+        /// IT_PARENT_KEY, ITEMTYPE_KEY, IT_SEQUENCE the next one of the type below the parent
+        /// (App.Lock), ITEM_CREATED, ITEM_CREATED_BY the user or the application, ITEM_TIMESTAMP)
+        /// and the relation from the parent (of the relation type of <see cref="GetRelType"/>,
+        /// with the same SEQUENCE). The row is left loaded and unchanged.
         /// </summary>
         /// <param name="sParentKey">Key of the parent.</param>
         /// <param name="sItemType">Item type of the new item.</param>
@@ -361,158 +619,430 @@ namespace Dorneno.DornenoItem
         /// <returns>True when the item was created.</returns>
         public virtual bool NewItem(string sParentKey, string sItemType, string sNewItemKey = null)
         {
-            throw new NotImplementedException("issue #3");
+            return CreateItem(sParentKey, sItemType, sNewItemKey, null);
         }
 
         /// <summary>
-        /// Creates a new item of a type below a parent as a copy of another item.
+        /// Creates a new item of a type below a parent as a copy of another item: its columns
+        /// (all but the key, type, parent, sequence and the creation, deletion and timestamp
+        /// columns) and its relations to other items (both ways), except those of the types of
+        /// <see cref="RefCopySkipItemTypes"/>, only those to the items of
+        /// <see cref="RefCopySelectedRoleLinkedItems"/> when that is set, and none that the new
+        /// item has already. The row is left loaded and unchanged.
         /// </summary>
         public virtual bool NewItemFrom(string sSourceItemKey, string sParentKey, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            bool bResult = false;
+            try
+            {
+                DataRow drSource = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sSourceItemKey ?? string.Empty), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                if (drSource != null && CreateItem(sParentKey, sItemType, null, drSource))
+                {
+                    CopyRelations(sSourceItemKey);
+                    bResult = true;
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return bResult;
         }
 
         /// <summary>
-        /// Stores the changed columns and the memo.
+        /// Stores the changed columns (Current not Original) with a new ITEM_TIMESTAMP, and
+        /// ITEM_CREATED when it is empty (unless <see cref="DoNotUpdateItemCreatedNullValue"/>),
+        /// and the memo; the row is then unchanged. When the item's profile has math macro
+        /// fields they are recalculated, unless <see cref="DisableMathMacros"/>.
         /// </summary>
         public virtual void Commit()
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                DataRow dr = ItemDataRow;
+                if (dr == null)
+                {
+                    return;
+                }
+                if (dr.RowState == DataRowState.Modified)
+                {
+                    if (!DoNotUpdateItemCreatedNullValue && dr.IsNull("ITEM_CREATED"))
+                    {
+                        dr["ITEM_CREATED"] = DateTime.Now;
+                    }
+                    dr["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
+                    List<string> lstSet = new List<string>();
+                    foreach (DataColumn dc in dr.Table.Columns)
+                    {
+                        if (string.Compare(dc.ColumnName, "ITEM_KEY", true) != 0 && !object.Equals(dr[dc, DataRowVersion.Original], dr[dc, DataRowVersion.Current]))
+                        {
+                            lstSet.Add("`" + dc.ColumnName + "`=" + m_App.DataConn.SqlEncode(dr[dc]));
+                        }
+                    }
+                    m_App.DataConn.SqlExec("UPDATE ITEM SET " + string.Join(", ", lstSet) + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                    dr.AcceptChanges();
+                }
+                if (m_bMemoChanged || m_bXmlDataChanged)
+                {
+                    WriteMemo();
+                }
+                if (!DisableMathMacros && MathMacroFields().Count > 0)
+                {
+                    RecalcAndCommitMathMacros();
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Stores the memo only.
+        /// Stores the memo and the XML data only, when they changed.
         /// </summary>
         public virtual void CommitMemo()
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                if (ItemDataRow != null && (m_bMemoChanged || m_bXmlDataChanged))
+                {
+                    WriteMemo();
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Deletes the item (sets ITEM_DELETED).
+        /// Deletes the item now (see <see cref="DeleteItem(DateTime)"/>).
         /// </summary>
         public virtual void DeleteItem()
         {
-            throw new NotImplementedException("issue #3");
+            DeleteItem(DateTime.Now);
         }
 
         /// <summary>
-        /// Deletes the item with the time of deletion.
+        /// Deletes the item: ITEM_DELETED and the ITEMREL_DELETED of its relations (both ways)
+        /// that are not deleted yet get the time of deletion (now when none is given); the
+        /// relations of a workflow instance to its activities (WFINSTANCELINK) stay, as the
+        /// workflow code keeps them, so that a deleted activity stays counted in its instance.
         /// </summary>
         public virtual void DeleteItem(DateTime dTSOfDelete = default)
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                if (dTSOfDelete == default(DateTime))
+                {
+                    dTSOfDelete = DateTime.Now;
+                }
+                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
+                string sDeleted = m_App.DataConn.SqlEncode(dTSOfDelete);
+                string sTimestamp = DornenoGlobal.TimestampString();
+                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=" + sDeleted + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey);
+                m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=" + sDeleted + " WHERE (PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey + ") AND ITEMREL_DELETED IS NULL"
+                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY<>'WFINSTANCELINK')");
+                SetStoredValues(new DateTime(dTSOfDelete.Year, dTSOfDelete.Month, dTSOfDelete.Day, dTSOfDelete.Hour, dTSOfDelete.Minute, dTSOfDelete.Second), sTimestamp);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Undoes the deletion of the item.
+        /// Undoes the deletion of the item: ITEM_DELETED is cleared, and so is the ITEMREL_DELETED
+        /// of its relations that were deleted with it (at the same time).
         /// </summary>
         public virtual void UndeleteItem()
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
+                DateTime dtDeleted = m_App.DataConn.SqlFirstDate("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY=" + sKey);
+                if (dtDeleted != DateTime.MinValue)
+                {
+                    m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=NULL WHERE (PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey + ") AND ITEMREL_DELETED=" + m_App.DataConn.SqlEncode(dtDeleted));
+                }
+                string sTimestamp = DornenoGlobal.TimestampString();
+                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=NULL, ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey);
+                SetStoredValues(DBNull.Value, sTimestamp);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Removes the item and its relations from the database.
+        /// Removes the item and its relations (both ways) from the database.
         /// </summary>
         /// <returns>True when the item was removed.</returns>
         public virtual bool DestroyItem()
         {
-            throw new NotImplementedException("issue #3");
+            bool bResult = false;
+            try
+            {
+                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
+                m_App.DataConn.SqlExec("DELETE FROM ITEMREL WHERE PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey);
+                bResult = m_App.DataConn.SqlExec("DELETE FROM ITEM WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX) > 0;
+                Reset();
+                m_bFetched = true;
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return bResult;
         }
 
         /// <summary>
-        /// Sets the item processed (or not) and stores it.
+        /// Sets the item processed (PROCESSED 'Y' for an English user, else 'J') or not ('N') and
+        /// stores it.
         /// </summary>
         public virtual void SetItemAsProcessed(bool bProcessed)
         {
-            throw new NotImplementedException("issue #3");
+            if (ItemDataRow != null)
+            {
+                string sLanguage = Application.User != null ? Application.User.Language : Application.Config.DefaultLanguage;
+                ItemDataRow["PROCESSED"] = bProcessed ? (string.Compare(sLanguage, "EN", true) == 0 ? "Y" : "J") : "N";
+                Commit();
+            }
         }
 
         /// <summary>
-        /// Relates the item to another item. bKeyIsParent makes the other item the parent of the
-        /// relation; sItemType is the other item's type.
+        /// Relates the item to another item, with the next sequence of the children of that type
+        /// below the parent. bKeyIsParent makes the other item the parent of the relation (so the
+        /// two-argument form puts this item below the given one); else this item is the parent.
+        /// sItemType is the other item's type, looked up when not given.
         /// </summary>
-        public virtual void LinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent = false, string sItemType = null)
+        public virtual void LinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent = true, string sItemType = null)
         {
-            throw new NotImplementedException("issue #3");
+            LinkItemByKey(sItemKey, sRelType, bKeyIsParent, -1L, false, sItemType);
         }
 
         /// <summary>
-        /// Relates the item to another item with a sequence number; bCheckExisting does nothing
-        /// when the relation exists.
+        /// Relates the item to another item with a sequence number (the next one of the children
+        /// of that type below the parent when it is not above 0); bCheckExisting does nothing
+        /// when the relation (not deleted) exists. bKeyIsParent makes the other item the parent
+        /// of the relation; sItemType is the other item's type, looked up when not given.
         /// </summary>
         public virtual void LinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent, long lSequence, bool bCheckExisting, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                if (string.IsNullOrEmpty(sItemKey) || ItemDataRow == null)
+                {
+                    return;
+                }
+                string sOtherType = string.IsNullOrEmpty(sItemType) ? ItemTypeOf(m_App, sItemKey) : sItemType;
+                string sParentKey = bKeyIsParent ? sItemKey : m_sItemKey;
+                string sParentType = bKeyIsParent ? sOtherType : ItemType;
+                string sChildKey = bKeyIsParent ? m_sItemKey : sItemKey;
+                string sChildType = bKeyIsParent ? ItemType : sOtherType;
+                if (bCheckExisting && m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey)
+                    + " AND RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType ?? string.Empty) + " AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey) > 0)
+                {
+                    return;
+                }
+                if (lSequence <= 0)
+                {
+                    lSequence = m_App.Lock.SetNextSequence(sParentKey, sChildType, 0);
+                }
+                InsertRelation(sParentKey, sParentType, sChildKey, sChildType, sRelType, lSequence);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Removes the relation to another item.
+        /// Removes the relation of a type to another item (bKeyIsParent: the other item is the
+        /// parent), and lowers the count of the children of the parent (App.Lock).
         /// </summary>
         public virtual void UnlinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent)
         {
-            throw new NotImplementedException("issue #3");
+            try
+            {
+                string sParentKey = bKeyIsParent ? sItemKey : m_sItemKey;
+                string sChildKey = bKeyIsParent ? m_sItemKey : sItemKey;
+                string sWhere = " WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty);
+                if (!string.IsNullOrEmpty(sRelType))
+                {
+                    sWhere += " AND RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                }
+                DataTable dtRels = m_App.DataConn.GetDataTable("SELECT CHILD_TYPE, SEQUENCE FROM ITEMREL" + sWhere, DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL");
+                if (dtRels.Rows.Count > 0)
+                {
+                    m_App.DataConn.SqlExec("DELETE FROM ITEMREL" + sWhere);
+                    foreach (DataRow drRel in dtRels.Rows)
+                    {
+                        m_App.Lock.DecrementLockValue(sParentKey, DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_TYPE"]), string.Empty, DornenoGlobal.ConvertNullToInt64(drRel["SEQUENCE"]));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
-        /// Keys of the related items of a type, through a relation type when it is given;
-        /// bChildren takes the children (else the parents); sFilter is SQL on the related ITEM
-        /// and ITEMREL rows.
+        /// Keys of the related items of a type (any type when empty), through a relation type when
+        /// it is given, neither the items nor the relations deleted, in the order of the
+        /// relations (SEQUENCE); bChildren takes the children, else the parents; sFilter is an SQL
+        /// condition over the columns of the related ITEM row and of ITEMREL (SEQUENCE), without
+        /// alias (or with I for ITEM and R for ITEMREL).
         /// </summary>
-        /// <returns>The keys; null or empty when there are none.</returns>
+        /// <returns>The keys; empty when there are none.</returns>
         public virtual string[] GetRelItemKeys(string sRelItemType, string sRelType = null, bool bChildren = false, string sFilter = null)
         {
-            throw new NotImplementedException("issue #3");
+            return GetRelItemKeys(sRelItemType, sRelType, bChildren, new GetRelItemKeysParameters { ItemFilterCondition = sFilter });
         }
 
         /// <summary>
-        /// Keys of the related items of a type, with filter, order and count in the parameters.
+        /// Keys of the related items of a type, with the filter (an SQL condition as in the other
+        /// form), the ORDER BY (over I and R, for example "SEQUENCE DESC") and the largest number
+        /// of keys (0 for all) of the parameters.
         /// </summary>
         public virtual string[] GetRelItemKeys(string sRelItemType, string sRelType, bool bChildren, GetRelItemKeysParameters getRelItemKeysParameters)
         {
-            throw new NotImplementedException("issue #3");
+            List<string> lstKeys = new List<string>();
+            try
+            {
+                GetRelItemKeysParameters parameters = getRelItemKeysParameters ?? new GetRelItemKeysParameters();
+                string sQuery = "SELECT I.ITEM_KEY FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=" + (bChildren ? "R.CHILD_KEY" : "R.PARENT_KEY")
+                    + " WHERE " + (bChildren ? "R.PARENT_KEY=" : "R.CHILD_KEY=") + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty)
+                    + " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL";
+                if (!string.IsNullOrEmpty(sRelItemType))
+                {
+                    sQuery += " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelItemType);
+                }
+                if (!string.IsNullOrEmpty(sRelType))
+                {
+                    sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                }
+                if (!string.IsNullOrWhiteSpace(parameters.ItemFilterCondition))
+                {
+                    sQuery += " AND (" + parameters.ItemFilterCondition + ")";
+                }
+                sQuery += " ORDER BY " + (string.IsNullOrWhiteSpace(parameters.OrderBy) ? "R.SEQUENCE" : parameters.OrderBy);
+                DataTable dtKeys = m_App.DataConn.GetDataTable(sQuery, bChildren ? DornenoApp.Db.Index.ItemRelationParentKey : DornenoApp.Db.Index.ItemRelationChildKey, "ITEM");
+                foreach (DataRow drKey in dtKeys.Rows)
+                {
+                    string sKey = DornenoGlobal.ConvertNullAndTrim(drKey["ITEM_KEY"]);
+                    if (!lstKeys.Contains(sKey))
+                    {
+                        lstKeys.Add(sKey);
+                    }
+                    if (parameters.MaxKeys > 0 && lstKeys.Count >= parameters.MaxKeys)
+                    {
+                        break;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return lstKeys.ToArray();
         }
 
         /// <summary>
-        /// Keys of the related items of a type, of all relation types.
+        /// Keys of the related items of a type, of all relation types; bChildren takes the
+        /// children, else the parents.
         /// </summary>
         public virtual string[] GetRelItemKeys(string sRelItemType, bool bChildren)
         {
-            throw new NotImplementedException("issue #3");
+            return GetRelItemKeys(sRelItemType, null, bChildren, (string)null);
         }
 
         /// <summary>
-        /// The relation type between the item and another item.
+        /// The relation type from an item (sItemKey, the parent) to items of a type (the
+        /// children): <see cref="GetRelType"/> of their types; empty when there is none.
         /// </summary>
         public virtual RelTypeInfo GetRelTypeInfo(string sItemKey, string sItemType)
         {
-            throw new NotImplementedException("issue #3");
+            string sRelType = string.Empty;
+            try
+            {
+                string sParentType = string.Compare(sItemKey, m_sItemKey, true) == 0 ? ItemType : ItemTypeOf(m_App, sItemKey);
+                sRelType = GetRelType(m_App, sParentType, sItemType);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return new RelTypeInfo(sRelType);
         }
 
         /// <summary>
-        /// Loads the children of a type through a relation type into <see cref="ItemDataSet"/>,
-        /// limited by <see cref="Filter"/> and sorted by <see cref="OrderBy"/>.
+        /// Loads the children of a type through a relation type (any when empty) into
+        /// <see cref="ItemDataSet"/> (table "ITEM": the ITEM columns, with IT_SEQUENCE the
+        /// SEQUENCE of the relation, and RELTYPE_KEY, ITEMREL_KEY and ITEMREL_DELETED), the
+        /// deleted ones (item or relation) or not as asked, limited by <see cref="Filter"/> (over
+        /// I and R) and sorted by <see cref="OrderBy"/> (R.SEQUENCE when empty).
         /// </summary>
         public virtual void SetItemFromParent(string sChildType, string sRelType, ItemIncludeDeletedRecords eIncludeDeletedRecords)
         {
-            throw new NotImplementedException("issue #3");
+            DataSet dsItems = new DataSet();
+            try
+            {
+                List<string> lstColumns = new List<string>();
+                foreach (string sColumn in ItemColumns(m_App))
+                {
+                    lstColumns.Add(string.Compare(sColumn, "IT_SEQUENCE", true) == 0 ? "R.SEQUENCE AS IT_SEQUENCE" : "I.`" + sColumn + "`");
+                }
+                string sQuery = "SELECT " + string.Join(", ", lstColumns) + ", R.RELTYPE_KEY, R.ITEMREL_KEY, R.ITEMREL_DELETED FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY"
+                    + " WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty) + " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty);
+                if (!string.IsNullOrEmpty(sRelType))
+                {
+                    sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                }
+                bool bLatest = (eIncludeDeletedRecords & ItemIncludeDeletedRecords.Latest) != 0;
+                bool bDeleted = (eIncludeDeletedRecords & ItemIncludeDeletedRecords.Deleted) != 0;
+                if (bLatest && !bDeleted)
+                {
+                    sQuery += " AND I.ITEM_DELETED IS NULL AND R.ITEMREL_DELETED IS NULL";
+                }
+                else if (bDeleted && !bLatest)
+                {
+                    sQuery += " AND (I.ITEM_DELETED IS NOT NULL OR R.ITEMREL_DELETED IS NOT NULL)";
+                }
+                string sFilter = Filter.GetFilterSQL("I");
+                if (!string.IsNullOrWhiteSpace(sFilter))
+                {
+                    sQuery += " AND (" + sFilter + ")";
+                }
+                sQuery += " ORDER BY " + (string.IsNullOrWhiteSpace(OrderBy) ? "R.SEQUENCE" : OrderBy);
+                m_App.DataConn.SqlQuery(sQuery, dsItems, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey, "R");
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            m_dsItem = dsItems;
         }
 
         /// <summary>
-        /// True when the item has children of a type through a relation type.
+        /// True when the item has children of a type through a relation type (any when empty),
+        /// neither the children nor the relations deleted.
         /// </summary>
         public virtual bool HasChildren(string sChildType, string sRelType)
         {
-            throw new NotImplementedException("issue #3");
+            return CountChildRelations(sChildType, sRelType, true) > 0;
         }
 
         /// <summary>
-        /// Number of children of a type through a relation type.
+        /// Number of children of a type through a relation type (any when empty) whose relation
+        /// is not deleted: a deleted activity whose relation to its workflow instance stays (see
+        /// <see cref="DeleteItem(DateTime)"/>) is counted.
         /// </summary>
         public virtual int CountChildren(string sChildType, string sRelType)
         {
-            throw new NotImplementedException("issue #3");
+            return CountChildRelations(sChildType, sRelType, false);
         }
 
         /// <summary>
@@ -520,32 +1050,93 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual DataSet GetRoleDataSet()
         {
-            throw new NotImplementedException("issue #3");
+            throw new NotImplementedException("issue #8");
         }
 
         /// <summary>
-        /// The reference text of the item as activities show it.
+        /// The reference text of the item as activities show it (their TEXT9): the title of its
+        /// book (TEXT1 of the parent), " - " and its sequence (IT_SEQUENCE, right-aligned in 8
+        /// with at most 5 spaces below 100000), or for a FOLDER with the setting UseMark its MARK.
         /// </summary>
         public virtual string GetActItemReference()
         {
-            throw new NotImplementedException("issue #3");
+            string sReference = string.Empty;
+            try
+            {
+                string sBookTitle = m_App.DataConn.SqlFirstString("SELECT TEXT1 FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(ParentItem), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                string sNumber;
+                if (m_App.Config.UseMark && string.Compare(ItemType, "FOLDER", true) == 0)
+                {
+                    sNumber = Field("MARK");
+                }
+                else
+                {
+                    long lSequence = DornenoGlobal.ConvertNullToInt64(ItemDataRow["IT_SEQUENCE"]);
+                    sNumber = lSequence.ToString(CultureInfo.InvariantCulture);
+                    if (lSequence < 100000)
+                    {
+                        sNumber = "     " + sNumber;
+                        sNumber = sNumber.Substring(Math.Max(0, sNumber.Length - 8));
+                    }
+                }
+                sReference = sBookTitle.Length > 0 ? sBookTitle + " - " + sNumber : sNumber.Trim();
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return sReference;
         }
 
         /// <summary>
-        /// Turns a FUNCTION column name into DFUNCTION (or back) as the database in use needs it.
+        /// Turns a column name DFUNCTION into FUNCTION: the column of ITEM on this database.
         /// </summary>
         public virtual void FunctionDFunction(ref string sName)
         {
-            throw new NotImplementedException("issue #3");
+            if (string.Compare(sName, "DFUNCTION", true) == 0)
+            {
+                sName = "FUNCTION";
+            }
         }
 
         /// <summary>
-        /// Recalculates the math macros of the item and stores it; bForce does so even when no
-        /// field changed.
+        /// Recalculates the math macros of the item (the fields of its profile whose default is
+        /// a math macro, not a function macro such as DATE(PROCESSED)) with
+        /// <see cref="DornenoMacro"/> and stores the item when a value changed, or always with
+        /// bForce.
         /// </summary>
         public virtual void RecalcAndCommitMathMacros(bool bForce = false)
         {
-            throw new NotImplementedException("issue #4");
+            bool bDisabled = DisableMathMacros;
+            try
+            {
+                DataRow dr = ItemDataRow;
+                if (dr == null)
+                {
+                    return;
+                }
+                DornenoMacro macro = new DornenoMacro(m_App);
+                foreach (DornenoField field in MathMacroFields())
+                {
+                    double dResult = 0;
+                    string sResult = macro.EvalItemMathMacro(field.DefaultValue.Trim().TrimStart('='), this, ref dResult);
+                    DornenoGlobal.TextValueToDataColumn(field.Field, sResult, dr);
+                }
+                if (bForce && dr.RowState == DataRowState.Unchanged)
+                {
+                    dr["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
+                }
+                DisableMathMacros = true;
+                Commit();
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            finally
+            {
+                DisableMathMacros = bDisabled;
+            }
         }
 
         /// <summary>
@@ -615,6 +1206,382 @@ namespace Dorneno.DornenoItem
         public virtual void UpdateCheckInOutStatus(bool bCheckOut)
         {
             throw new NotImplementedException("issue #10");
+        }
+
+        /// <summary>
+        /// Number of the relations (not deleted) to children of a type through a relation type
+        /// (any when empty); bOnlyExisting counts only the children that are not deleted.
+        /// </summary>
+        private int CountChildRelations(string sChildType, string sRelType, bool bOnlyExisting)
+        {
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty)
+                + " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty) + " AND R.ITEMREL_DELETED IS NULL";
+            if (bOnlyExisting)
+            {
+                sQuery += " AND I.ITEM_DELETED IS NULL";
+            }
+            if (!string.IsNullOrEmpty(sRelType))
+            {
+                sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+            }
+            return m_App.DataConn.SqlFirstNum(sQuery, DornenoApp.Db.Index.ItemRelationParentKey, "R");
+        }
+
+        /// <summary>
+        /// The type (ITEMTYPE_KEY) of the item of a key. A key of no item is WORKFLOW for
+        /// 'DECOSMANUALWORKFLOW' (the workflow of the manual workflow instances, which the code
+        /// looks up as their parent of type WORKFLOW), else CONTAINER (a menu of items such as
+        /// 'ROLES' or '&lt;TYPE&gt;WORKFLOWS').
+        /// </summary>
+        internal static string ItemTypeOf(App app, string sItemKey)
+        {
+            string sType = app.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sItemKey ?? string.Empty), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            if (sType.Length > 0)
+            {
+                return sType;
+            }
+            return string.Compare(sItemKey, "DECOSMANUALWORKFLOW", true) == 0 ? "WORKFLOW" : C_NO_ITEM_TYPE;
+        }
+
+        /// <summary>
+        /// The names of the columns of ITEM.
+        /// </summary>
+        internal static string[] ItemColumns(App app)
+        {
+            lock (s_ColumnsLock)
+            {
+                if (s_asItemColumns == null)
+                {
+                    DataTable dtItem = app.DataConn.GetDataTable("SELECT * FROM ITEM WHERE 1=0", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "ITEM");
+                    List<string> lstColumns = new List<string>();
+                    foreach (DataColumn dc in dtItem.Columns)
+                    {
+                        lstColumns.Add(dc.ColumnName);
+                    }
+                    s_asItemColumns = lstColumns.ToArray();
+                }
+                return s_asItemColumns;
+            }
+        }
+
+        /// <summary>
+        /// The value of a column of the row as trimmed text; empty when there is no row.
+        /// </summary>
+        private string Field(string sColumn)
+        {
+            DataRow dr = ItemDataRow;
+            return dr == null ? string.Empty : DornenoGlobal.ConvertNullAndTrim(dr[sColumn]);
+        }
+
+        /// <summary>
+        /// Reads the ITEM row of the key into <see cref="ItemDataRow"/>, unchanged.
+        /// </summary>
+        private bool LoadRow()
+        {
+            m_bFetched = true;
+            m_drItem = null;
+            m_bMemoRead = false;
+            if (string.IsNullOrEmpty(m_sItemKey) || m_App == null)
+            {
+                return false;
+            }
+            DataTable dtItem = m_App.DataConn.GetDataTable("SELECT * FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "ITEM");
+            if (dtItem.Rows.Count == 0)
+            {
+                return false;
+            }
+            dtItem.AcceptChanges();
+            dtItem.ColumnChanging += OnItemColumnChanging;
+            m_drItem = dtItem.Rows[0];
+            return true;
+        }
+
+        /// <summary>
+        /// Puts the ITEM_DELETED and ITEM_TIMESTAMP just stored into the loaded row; a row
+        /// without changes of its own stays unchanged.
+        /// </summary>
+        private void SetStoredValues(object oDeleted, string sTimestamp)
+        {
+            if (m_drItem != null)
+            {
+                bool bUnchanged = m_drItem.RowState == DataRowState.Unchanged;
+                m_drItem["ITEM_DELETED"] = oDeleted;
+                m_drItem["ITEM_TIMESTAMP"] = sTimestamp;
+                if (bUnchanged)
+                {
+                    m_drItem.AcceptChanges();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A null, or an empty text in a column that holds no text, is DBNull.
+        /// </summary>
+        private static void OnItemColumnChanging(object sender, DataColumnChangeEventArgs e)
+        {
+            if (e.ProposedValue == null)
+            {
+                e.ProposedValue = DBNull.Value;
+            }
+            else if (e.Column.DataType != typeof(string) && e.ProposedValue is string && ((string)e.ProposedValue).Trim().Length == 0)
+            {
+                e.ProposedValue = DBNull.Value;
+            }
+        }
+
+        /// <summary>
+        /// Inserts a new item (a copy of the columns of drSource when given) and its relation from
+        /// the parent, and loads it.
+        /// </summary>
+        private bool CreateItem(string sParentKey, string sItemType, string sNewItemKey, DataRow drSource)
+        {
+            bool bResult = false;
+            try
+            {
+                if (m_App == null || string.IsNullOrEmpty(sItemType))
+                {
+                    return false;
+                }
+                sParentKey = sParentKey ?? string.Empty;
+                string sKey = string.IsNullOrEmpty(sNewItemKey) ? DornenoGlobal.DornenoGetUID() : sNewItemKey;
+                ItemKey = sKey;
+                long lSequence = m_App.Lock.SetNextSequence(sParentKey, sItemType, 0);
+
+                Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                if (drSource != null)
+                {
+                    foreach (DataColumn dc in drSource.Table.Columns)
+                    {
+                        if (!drSource.IsNull(dc) && "|ITEM_KEY|ITEMTYPE_KEY|IT_PARENT_KEY|IT_SEQUENCE|ITEM_CREATED|ITEM_CREATED_BY|ITEM_DELETED|ITEM_TIMESTAMP|".IndexOf("|" + dc.ColumnName.ToUpperInvariant() + "|") < 0)
+                        {
+                            values[dc.ColumnName] = drSource[dc];
+                        }
+                    }
+                }
+                values["ITEM_KEY"] = sKey;
+                values["ITEMTYPE_KEY"] = sItemType;
+                values["IT_PARENT_KEY"] = sParentKey;
+                values["IT_SEQUENCE"] = lSequence;
+                values["ITEM_CREATED"] = DateTime.Now;
+                values["ITEM_CREATED_BY"] = m_App.UserNameOrAppId;
+                values["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
+                List<string> lstColumns = new List<string>();
+                List<string> lstValues = new List<string>();
+                foreach (KeyValuePair<string, object> value in values)
+                {
+                    lstColumns.Add("`" + value.Key + "`");
+                    lstValues.Add(m_App.DataConn.SqlEncode(value.Value));
+                }
+                m_App.DataConn.SqlExec("INSERT INTO ITEM (" + string.Join(", ", lstColumns) + ") VALUES (" + string.Join(", ", lstValues) + ")");
+
+                if (sParentKey.Length > 0)
+                {
+                    string sParentType = ItemTypeOf(m_App, sParentKey);
+                    InsertRelation(sParentKey, sParentType, sKey, sItemType, GetRelType(m_App, sParentType, sItemType), lSequence);
+                }
+                bResult = LoadRow();
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return bResult;
+        }
+
+        /// <summary>
+        /// Inserts a relation.
+        /// </summary>
+        private void InsertRelation(string sParentKey, string sParentType, string sChildKey, string sChildType, string sRelType, long lSequence)
+        {
+            m_App.DataConn.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, SEQUENCE) VALUES ("
+                + m_App.DataConn.SqlEncode(DornenoGlobal.DornenoGetUID()) + ", " + m_App.DataConn.SqlEncode(sParentKey) + ", " + m_App.DataConn.SqlEncode(sParentType)
+                + ", " + m_App.DataConn.SqlEncode(sChildKey) + ", " + m_App.DataConn.SqlEncode(sChildType) + ", " + m_App.DataConn.SqlEncode(string.IsNullOrEmpty(sRelType) ? null : sRelType)
+                + ", " + m_App.DataConn.SqlEncode((object)lSequence) + ")");
+        }
+
+        /// <summary>
+        /// Copies the relations (not deleted) of the source item to this item, as
+        /// <see cref="NewItemFrom"/> tells.
+        /// </summary>
+        private void CopyRelations(string sSourceItemKey)
+        {
+            string sSource = m_App.DataConn.SqlEncode(sSourceItemKey);
+            DataTable dtRels = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY FROM ITEMREL WHERE (PARENT_KEY=" + sSource + " OR CHILD_KEY=" + sSource
+                + ") AND ITEMREL_DELETED IS NULL ORDER BY SEQUENCE", DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL");
+            string sSkipTypes = "|" + (RefCopySkipItemTypes ?? string.Empty).ToUpperInvariant() + "|";
+            string sSelected = (RefCopySelectedRoleLinkedItems ?? string.Empty).Replace("'", string.Empty).Replace(" ", string.Empty);
+            string sSelectedKeys = sSelected.Length > 0 ? "," + sSelected.ToUpperInvariant() + "," : string.Empty;
+            foreach (DataRow drRel in dtRels.Rows)
+            {
+                bool bSourceIsParent = string.Compare(DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"]), sSourceItemKey, true) == 0;
+                string sOtherKey = DornenoGlobal.ConvertNullAndTrim(drRel[bSourceIsParent ? "CHILD_KEY" : "PARENT_KEY"]);
+                string sOtherType = DornenoGlobal.ConvertNullAndTrim(drRel[bSourceIsParent ? "CHILD_TYPE" : "PARENT_TYPE"]);
+                string sRelType = DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]);
+                if (sSkipTypes.IndexOf("|" + sOtherType.ToUpperInvariant() + "|") >= 0
+                    || (sSelectedKeys.Length > 0 && sSelectedKeys.IndexOf("," + sOtherKey.ToUpperInvariant() + ",") < 0))
+                {
+                    continue;
+                }
+                string sParentKey = bSourceIsParent ? m_sItemKey : sOtherKey;
+                string sChildKey = bSourceIsParent ? sOtherKey : m_sItemKey;
+                if (m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey)
+                    + " AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey) == 0)
+                {
+                    LinkItemByKey(sOtherKey, sRelType, !bSourceIsParent, -1L, false, sOtherType);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the memo and the XML data from the row, once.
+        /// </summary>
+        private void ReadMemo()
+        {
+            if (!m_bMemoRead)
+            {
+                DataRow dr = ItemDataRow;
+                XmlDocument xdMemo = MemoDocument(dr == null ? null : dr["MEMO"] as string);
+                m_sMemo = MemoNodeText(xdMemo, C_MEMO_NODE);
+                m_sXmlData = MemoNodeText(xdMemo, C_XMLDATA_NODE);
+                m_bMemoChanged = false;
+                m_bXmlDataChanged = false;
+                m_bMemoRead = true;
+            }
+        }
+
+        /// <summary>
+        /// Stores the memo and the XML data that changed in the XML memo as it is in the
+        /// database (its other parts kept), with a new ITEM_TIMESTAMP.
+        /// </summary>
+        private void WriteMemo()
+        {
+            string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
+            DataRow drStored = m_App.DataConn.SqlFirstRow("SELECT MEMO FROM ITEM WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            XmlDocument xdMemo = MemoDocument(drStored == null ? null : drStored["MEMO"] as string);
+            if (m_bMemoChanged)
+            {
+                SetMemoNodeText(xdMemo, C_MEMO_NODE, m_sMemo);
+            }
+            if (m_bXmlDataChanged)
+            {
+                SetMemoNodeText(xdMemo, C_XMLDATA_NODE, m_sXmlData);
+            }
+            string sMemoXml = xdMemo.DocumentElement.HasChildNodes ? xdMemo.DocumentElement.OuterXml : null;
+            string sTimestamp = DornenoGlobal.TimestampString();
+            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=" + m_App.DataConn.SqlEncode(sMemoXml) + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            m_bMemoChanged = false;
+            m_bXmlDataChanged = false;
+            if (m_drItem != null && m_drItem.RowState == DataRowState.Unchanged)
+            {
+                m_drItem["MEMO"] = sMemoXml;
+                m_drItem["ITEM_TIMESTAMP"] = sTimestamp;
+                m_drItem.AcceptChanges();
+            }
+        }
+
+        /// <summary>
+        /// The XML memo of a MEMO column: its document, or a new one (with the text as its memo
+        /// when the column holds no XML memo).
+        /// </summary>
+        private static XmlDocument MemoDocument(string sStored)
+        {
+            XmlDocument xdMemo = new XmlDocument();
+            if (!string.IsNullOrEmpty(sStored))
+            {
+                try
+                {
+                    xdMemo.LoadXml(sStored);
+                    if (xdMemo.DocumentElement != null && xdMemo.DocumentElement.Name == C_MEMO_ROOT)
+                    {
+                        return xdMemo;
+                    }
+                }
+                catch (XmlException)
+                {
+                }
+                xdMemo = new XmlDocument();
+                xdMemo.AppendChild(xdMemo.CreateElement(C_MEMO_ROOT));
+                SetMemoNodeText(xdMemo, C_MEMO_NODE, sStored);
+                return xdMemo;
+            }
+            xdMemo.AppendChild(xdMemo.CreateElement(C_MEMO_ROOT));
+            return xdMemo;
+        }
+
+        /// <summary>
+        /// The text of an element of the XML memo; empty when it is not there.
+        /// </summary>
+        private static string MemoNodeText(XmlDocument xdMemo, string sNode)
+        {
+            XmlElement xeNode = xdMemo.DocumentElement[sNode];
+            return xeNode == null ? string.Empty : xeNode.InnerText;
+        }
+
+        /// <summary>
+        /// Sets the text of an element of the XML memo; an empty text removes it.
+        /// </summary>
+        private static void SetMemoNodeText(XmlDocument xdMemo, string sNode, string sText)
+        {
+            XmlElement xeNode = xdMemo.DocumentElement[sNode];
+            if (string.IsNullOrEmpty(sText))
+            {
+                if (xeNode != null)
+                {
+                    xdMemo.DocumentElement.RemoveChild(xeNode);
+                }
+                return;
+            }
+            if (xeNode == null)
+            {
+                xeNode = (XmlElement)xdMemo.DocumentElement.AppendChild(xdMemo.CreateElement(sNode));
+            }
+            xeNode.InnerText = sText;
+        }
+
+        /// <summary>
+        /// The fields of the item profile of a key, from ITEMPROFILEFIELD.
+        /// </summary>
+        private DornenoFieldCollection LoadFormFields(string sProfileKey)
+        {
+            DornenoFieldCollection fields = new DornenoFieldCollection();
+            try
+            {
+                if (m_App != null && !string.IsNullOrEmpty(sProfileKey))
+                {
+                    DataTable dtFields = m_App.DataConn.GetDataTable("SELECT * FROM ITEMPROFILEFIELD WHERE ITEMPROFILE_KEY=" + m_App.DataConn.SqlEncode(sProfileKey)
+                        + " ORDER BY FORM_SEQUENCE, FIELD", DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD");
+                    foreach (DataRow drField in dtFields.Rows)
+                    {
+                        fields.Add(DornenoField.FromProfileRow(drField));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            return fields;
+        }
+
+        /// <summary>
+        /// The fields of the profile whose default is a math macro (not a function macro).
+        /// </summary>
+        private List<DornenoField> MathMacroFields()
+        {
+            List<DornenoField> lstFields = new List<DornenoField>();
+            DataRow dr = ItemDataRow;
+            if (dr != null)
+            {
+                foreach (DornenoField field in FormFields)
+                {
+                    if (field.DefaultIsMacro && !string.IsNullOrWhiteSpace(field.DefaultValue) && !s_rxFunctionMacro.IsMatch(field.DefaultValue)
+                        && dr.Table.Columns.Contains(field.Field))
+                    {
+                        lstFields.Add(field);
+                    }
+                }
+            }
+            return lstFields;
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Dorneno.DornenoApp;
 
 namespace Dorneno.DornenoItem
@@ -21,7 +20,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public bool ExistsOrDeleted
         {
-            get { throw new NotImplementedException("issue #3"); }
+            get { return ItemDataRow != null; }
         }
     }
 }

@@ -203,7 +203,8 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Adds a value to the top level of this table, after its other values, and stores it:
+        /// Adds a value to the top level of this table (NewItem gives it the next IT_SEQUENCE, after
+        /// the other values) and stores it:
         /// SUBJECT1 = sValue, TEXT1 = sValue2 (its code), BOL1 = bDisabled.
         /// </summary>
         public void AddTableValue(string sValue, string sValue2, bool bDisabled)
@@ -217,8 +218,6 @@ namespace Dorneno.DornenoItem
                     diValue.ItemDataRow["TEXT1"] = sValue2;
                     diValue.ItemDataRow["BOL1"] = bDisabled ? 1 : 0;
                     diValue.ItemDataRow["NUM1"] = 1;
-                    diValue.ItemDataRow["IT_SEQUENCE"] = Application.DataConn.SqlFirstNum("SELECT MAX(IT_SEQUENCE) FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey)
-                        + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "'") + 1;
                     diValue.Commit();
                 }
             }

@@ -169,7 +169,7 @@ namespace Dorneno.DornenoItem
         /// Relates the item to another item. bKeyIsParent makes the other item the parent of the
         /// relation; sItemType is the other item's type.
         /// </summary>
-        void LinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent = false, string sItemType = null);
+        void LinkItemByKey(string sItemKey, string sRelType, bool bKeyIsParent = true, string sItemType = null);
 
         /// <summary>
         /// Relates the item to another item with a sequence number; bCheckExisting does nothing
