@@ -193,16 +193,33 @@ namespace Dorneno.DornenoApp
             return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey, "R");
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Keys (a comma list) of the items that have the role (a relation type) in the role
+        /// data set of an item (<see cref="DornenoItem.DornenoItem.GetRoleDataSet"/>), of the
+        /// item type when one is given.
+        /// </summary>
         public string GetSelectedRoleItems(DataSet dsRoles, string sRoleKey, string sItemType)
         {
-            throw new NotImplementedException("issue #8");
+            System.Collections.Generic.List<string> lstKeys = new System.Collections.Generic.List<string>();
+            if (dsRoles != null && dsRoles.Tables.Count > 0)
+            {
+                foreach (DataRow drRole in dsRoles.Tables[0].Rows)
+                {
+                    string sKey = DornenoGlobal.ConvertNullAndTrim(drRole["ITEM_KEY"]);
+                    if (string.Compare(DornenoGlobal.ConvertNullAndTrim(drRole["ROLE_KEY"]), sRoleKey, true) == 0 && !lstKeys.Contains(sKey)
+                        && (string.IsNullOrEmpty(sItemType) || string.Compare(DornenoGlobal.ConvertNullAndTrim(drRole["ITEMTYPE_KEY"]), sItemType, true) == 0))
+                    {
+                        lstKeys.Add(sKey);
+                    }
+                }
+            }
+            return string.Join(",", lstKeys);
         }
 
         /// <inheritdoc/>
         public string GetItemMemo(string sItemKey)
         {
-            return MemoNodeText(ReadMemoDocument(sItemKey), DornenoItem.DornenoItem.C_MEMO_NODE);
+            return DornenoItem.DornenoItem.MemoNodeText(ReadMemoDocument(sItemKey), DornenoItem.DornenoItem.C_MEMO_NODE);
         }
 
         /// <inheritdoc/>
@@ -215,13 +232,13 @@ namespace Dorneno.DornenoApp
         public void AppendXmlDataInToMemo(string sItemKey, string sXmlData)
         {
             XmlDocument xdMemo = ReadMemoDocument(sItemKey);
-            string sCurrent = MemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE);
+            string sCurrent = DornenoItem.DornenoItem.MemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE);
             XmlDocument xdXmlData = new XmlDocument();
             xdXmlData.LoadXml(sCurrent.Length > 0 ? sCurrent : "<" + C_XMLDATA_ROOT + "/>");
             XmlDocumentFragment xfAppended = xdXmlData.CreateDocumentFragment();
             xfAppended.InnerXml = sXmlData ?? string.Empty;
             xdXmlData.DocumentElement.AppendChild(xfAppended);
-            SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE, xdXmlData.OuterXml);
+            DornenoItem.DornenoItem.SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_XMLDATA_NODE, xdXmlData.OuterXml);
             WriteMemoDocument(sItemKey, xdMemo);
         }
 
@@ -243,7 +260,7 @@ namespace Dorneno.DornenoApp
                     return asCached[1];
                 }
             }
-            string sValue = MemoNodeText(ReadMemoDocument(sItemKey), MemoNodeName(eMemoNode));
+            string sValue = DornenoItem.DornenoItem.MemoNodeText(ReadMemoDocument(sItemKey), MemoNodeName(eMemoNode));
             if (eMemoNode == MemoNode.MemoData)
             {
                 sValue = MemoDataValue(sValue);
@@ -471,7 +488,7 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public bool MappedInZtcDataSet(string sTableName, string sColumnName, string sValue, string sOrganizationalUnitId, bool bIgnoreCase)
         {
-            throw new NotImplementedException("issue #9");
+            return DornenoDoc.Ztc.ZtcCommon.MappedInZtcDataSet(m_App, sTableName, sColumnName, sValue, sOrganizationalUnitId, bIgnoreCase);
         }
 
         /// <inheritdoc/>
@@ -621,7 +638,7 @@ namespace Dorneno.DornenoApp
                 }
                 xdMemo = new XmlDocument();
                 xdMemo.AppendChild(xdMemo.CreateElement(DornenoItem.DornenoItem.C_MEMO_ROOT));
-                SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_MEMO_NODE, sStored);
+                DornenoItem.DornenoItem.SetMemoNodeText(xdMemo, DornenoItem.DornenoItem.C_MEMO_NODE, sStored);
                 return xdMemo;
             }
             xdMemo.AppendChild(xdMemo.CreateElement(DornenoItem.DornenoItem.C_MEMO_ROOT));
@@ -644,38 +661,8 @@ namespace Dorneno.DornenoApp
         private void WriteMemoNode(string sItemKey, string sNode, string sText)
         {
             XmlDocument xdMemo = ReadMemoDocument(sItemKey);
-            SetMemoNodeText(xdMemo, sNode, sText);
+            DornenoItem.DornenoItem.SetMemoNodeText(xdMemo, sNode, sText);
             WriteMemoDocument(sItemKey, xdMemo);
-        }
-
-        /// <summary>
-        /// The text of an element of an XML memo; empty when it is not there.
-        /// </summary>
-        private static string MemoNodeText(XmlDocument xdMemo, string sNode)
-        {
-            XmlElement xeNode = xdMemo.DocumentElement[sNode];
-            return xeNode == null ? string.Empty : xeNode.InnerText;
-        }
-
-        /// <summary>
-        /// Sets the text of an element of an XML memo; an empty text removes it.
-        /// </summary>
-        private static void SetMemoNodeText(XmlDocument xdMemo, string sNode, string sText)
-        {
-            XmlElement xeNode = xdMemo.DocumentElement[sNode];
-            if (string.IsNullOrEmpty(sText))
-            {
-                if (xeNode != null)
-                {
-                    xdMemo.DocumentElement.RemoveChild(xeNode);
-                }
-                return;
-            }
-            if (xeNode == null)
-            {
-                xeNode = (XmlElement)xdMemo.DocumentElement.AppendChild(xdMemo.CreateElement(sNode));
-            }
-            xeNode.InnerText = sText;
         }
     }
 }

@@ -722,7 +722,7 @@ namespace Dorneno.DornenoApp
                     sUserName = DornenoGlobal.ConvertNullAndTrim(drUser["TEXT7"]);
                     CheckAndReindexPendingActivity(DornenoUser.ToUserKey18(sUserName), false);
                 }
-                foreach (DataRow drUserRole in m_App.UserRole.GetAllUserRoles("USERROLES").Rows)
+                foreach (DataRow drUserRole in m_App.UserRole.GetAllUserRoles("ROLES").Rows)
                 {
                     sUserRoleName = DornenoGlobal.ConvertNullAndTrim(drUserRole["SUBJECT1"]);
                     CheckAndReindexPendingActivity(m_App.UserRole.ToUserRoleKey18(sUserRoleName), true);
@@ -828,14 +828,14 @@ namespace Dorneno.DornenoApp
                 "WHERE A.CHILD_TYPE='USRINFO' AND A.PARENT_TYPE='WORKFLOWLINKINSTANCE' AND A.CHILD_KEY=C.ITEM_KEY AND A.PARENT_KEY=B.ITEM_KEY AND C.FIRSTNAME IS NULL AND C.SURNAME IS NOT NULL AND (B.TEXT3 <> C.SURNAME OR B.TEXT3 IS NULL)",
                 "TEXT3", "C.SURNAME, B.ITEM_KEY", "ITEM", "ITEM_KEY", "", false);
             m_App.DataConn.UpdateSqlView("B", "ITEMREL A, ITEM B, ITEM C", "SET B.TEXT3 = C.FIRSTNAME",
-                "WHERE A.CHILD_TYPE='USRINFO' AND A.PARENT_TYPE='WORKFLOWLINKINSTANCE' AND A.CHILD_KEY=C.ITEM_KEY AND A.PARENT_KEY=B.ITEM_KEY AND C.FIRSTNAME IS NOT NULL AND C.SURNAME IS NULL AND (B.TEXT8 <> C.FIRSTNAME OR B.TEXT8 IS NULL)",
+                "WHERE A.CHILD_TYPE='USRINFO' AND A.PARENT_TYPE='WORKFLOWLINKINSTANCE' AND A.CHILD_KEY=C.ITEM_KEY AND A.PARENT_KEY=B.ITEM_KEY AND C.FIRSTNAME IS NOT NULL AND C.SURNAME IS NULL AND (B.TEXT3 <> C.FIRSTNAME OR B.TEXT3 IS NULL)",
                 "TEXT3", "C.FIRSTNAME, B.ITEM_KEY", "ITEM", "ITEM_KEY", "", false);
             // MySQL has no concatenation operator, so CONCAT is used there and the generic
             // statement below is skipped.
             if (m_App.DataConn.DbType == Db.DbProvider.MySql)
             {
                 m_App.DataConn.UpdateSqlView("B", "ITEMREL A, ITEM B, ITEM C", "SET B.TEXT3 = CONCAT(C.FIRSTNAME, ' ', C.SURNAME)",
-                    "WHERE A.CHILD_TYPE='USRINFO' AND A.PARENT_TYPE='WORKFLOWLINKINSTANCE' AND A.CHILD_KEY=C.ITEM_KEY AND A.PARENT_KEY=B.ITEM_KEY AND C.FIRSTNAME IS NOT NULL AND C.SURNAME IS NOT NULL AND (B.TEXT8 <> CONCAT(C.FIRSTNAME, ' ', C.SURNAME) OR B.TEXT8 IS NULL)",
+                    "WHERE A.CHILD_TYPE='USRINFO' AND A.PARENT_TYPE='WORKFLOWLINKINSTANCE' AND A.CHILD_KEY=C.ITEM_KEY AND A.PARENT_KEY=B.ITEM_KEY AND C.FIRSTNAME IS NOT NULL AND C.SURNAME IS NOT NULL AND (B.TEXT3 <> CONCAT(C.FIRSTNAME, ' ', C.SURNAME) OR B.TEXT3 IS NULL)",
                     "TEXT3", "CONCAT(C.FIRSTNAME, ' ', C.SURNAME) AS USRNAME, B.ITEM_KEY", "ITEM", "ITEM_KEY", "", false);
                 return;
             }
@@ -902,7 +902,7 @@ namespace Dorneno.DornenoApp
             GetItemRefForActivity(ref sSmallSeq, ref sBigSeq);
             if (m_App.Config.UseMark)
             {
-                RecalcActivityItemReferencesMark(sSmallSeq, sBigSeq);
+                RecalcActivityItemReferencesMark(sBigSeq, sSmallSeq);
                 return;
             }
             sHints = "INDEX(B) INDEX(C) INDEX(D)";
@@ -3672,9 +3672,9 @@ namespace Dorneno.DornenoApp
                         if (!string.IsNullOrWhiteSpace(sRemark))
                         {
                             sRemarks = sRemarks + " " + m_App.LoadString("WITH_COMMENT").Replace("%COMMENT%", ": \"" + DornenoGlobal.ConvertNullAndTrim(sRemark) + "\"");
-                            WFLinkInstance.DisplayContext["PendingItemHistoryAudit"] = true;
+                            WFLinkInstance.MainItem.DisplayContext["PendingItemHistoryAudit"] = true;
                             WFLinkInstance.MainItem.AddNote(sRemarks, enType);
-                            WFLinkInstance.DisplayContext.Remove("PendingItemHistoryAudit");
+                            WFLinkInstance.MainItem.DisplayContext.Remove("PendingItemHistoryAudit");
                             WFLinkInstance.MainItem.DisplayContext["POSTPONE"] = true;
                             WFLinkInstance.MainItem.Commit();
                         }

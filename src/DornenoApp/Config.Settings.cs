@@ -60,6 +60,17 @@ namespace Dorneno.DornenoApp
         public string DMIntermediateFilesFolder => GetSetting("DMIntermediateFilesFolder", "%TEMP%");
 
         /// <summary>
+        /// Folder of the file store, where the files of the BLOB items are (relative to the
+        /// settings folder).
+        /// </summary>
+        public string BlobFolder => Path.GetFullPath(Path.Combine(SettingsFolder, GetSetting("BlobFolder", "files")));
+
+        /// <summary>
+        /// URL of the PDF conversion server: it is posted a file and answers with the file as PDF.
+        /// </summary>
+        public string PdfConversionUrl => GetSetting("PdfConversionUrl", "http://127.0.0.1:8095/DornenoPDFConversion/");
+
+        /// <summary>
         /// Keep the intermediate files of decision-making PDFs.
         /// </summary>
         public bool DMKeepIntermediateFiles => GetBoolSetting("DMKeepIntermediateFiles", false);
@@ -210,6 +221,27 @@ namespace Dorneno.DornenoApp
         /// Documents may be sent digitally.
         /// </summary>
         public bool DigitallySendEnabled => GetBoolSetting("DigitallySendEnabled", false);
+
+        /// <summary>
+        /// Address of the program's own mailbox, the sender of its mails.
+        /// </summary>
+        public string MailBoxAddress => GetSetting("MailBoxAddress", "dorneno@localhost");
+
+        /// <summary>
+        /// Folder (relative to the settings folder) that mails are written to as .eml files
+        /// instead of being sent to <see cref="SmtpServer"/>; empty to send them.
+        /// </summary>
+        public string MailPickupFolder => GetSetting("MailPickupFolder", string.Empty).Length == 0 ? string.Empty : Path.GetFullPath(Path.Combine(SettingsFolder, GetSetting("MailPickupFolder", string.Empty)));
+
+        /// <summary>
+        /// SMTP server that mails are sent through.
+        /// </summary>
+        public string SmtpServer => GetSetting("SmtpServer", "127.0.0.1");
+
+        /// <summary>
+        /// Port of <see cref="SmtpServer"/>.
+        /// </summary>
+        public int SmtpPort => GetIntSetting("SmtpPort", 25);
 
         /// <summary>
         /// Activities are indexed by the external search engine.

@@ -49,7 +49,8 @@ namespace Dorneno.DornenoApp
         public string RelItemKey { get; set; }
 
         /// <summary>
-        /// Bulk insert that the notification is added to; null to insert it at once.
+        /// Bulk insert of the distribution the notification belongs to; the row is inserted at
+        /// once either way.
         /// </summary>
         public IDornenoBulkInsert BulkInsert { get; set; }
 
@@ -64,11 +65,15 @@ namespace Dorneno.DornenoApp
         public string Handler { get; set; }
 
         /// <summary>
-        /// Stores the notification as a row of NOTIFICATIONS.
+        /// Stores the notification as a row of NOTIFICATIONS (NOTIFICATIONTYPE = the number of
+        /// <see cref="Type"/>, CREATED = now).
         /// </summary>
         public void Add()
         {
-            throw new NotImplementedException("issue #9");
+            m_App.DataConn.SqlExec("INSERT INTO NOTIFICATIONS (ITEMKEY, MAINITEMKEY, RELITEMKEY, RECEIVER, USERROLEKEY, SENDER, HANDLER, NOTIFICATIONTYPE, CREATED) VALUES ("
+                + m_App.DataConn.SqlEncode(ItemKey) + ", " + m_App.DataConn.SqlEncode(MainItemKey) + ", " + m_App.DataConn.SqlEncode(RelItemKey) + ", "
+                + m_App.DataConn.SqlEncode(Receiver) + ", " + m_App.DataConn.SqlEncode(UserRoleKey) + ", " + m_App.DataConn.SqlEncode(Sender) + ", "
+                + m_App.DataConn.SqlEncode(Handler) + ", " + m_App.DataConn.SqlEncode((int)Type) + ", " + m_App.DataConn.SqlEncode(DateTime.Now) + ")", Db.Index.NOTIFICATIONS);
         }
     }
 }

@@ -158,22 +158,24 @@ namespace Dorneno.DornenoApp
         }
 
         /// <summary>
-        /// Why a workflow could not be linked to an item.
+        /// Why a workflow could not be linked to an item, or what is missing for it; the
+        /// validation of the links combines the flags.
         /// </summary>
+        [System.Flags]
         public enum WorkflowLinkError
         {
             /// <summary>The workflow was linked.</summary>
             NoError = 0,
             /// <summary>The workflow cannot be linked to the item.</summary>
-            CannotLinkWorkflow,
-            /// <summary>The workflow names no initial user.</summary>
-            InitialUserNotDefined,
-            /// <summary>The case type names no field for the initial user.</summary>
-            CaseTypeInitialUserFieldNotDefined,
-            /// <summary>The workflow names no initial user role.</summary>
-            InitialUserRoleNotDefined,
-            /// <summary>The case type names no field for the initial user role.</summary>
-            CaseTypeInitialUserRoleFieldNotDefined
+            CannotLinkWorkflow = 1,
+            /// <summary>The item has no initial user (%HANDLER%) in its user field.</summary>
+            InitialUserNotDefined = 2,
+            /// <summary>The item has no user field for the initial user.</summary>
+            CaseTypeInitialUserFieldNotDefined = 4,
+            /// <summary>The item has no initial user role (%USERROLE%) in its role field.</summary>
+            InitialUserRoleNotDefined = 8,
+            /// <summary>The item has no role field for the initial user role.</summary>
+            CaseTypeInitialUserRoleFieldNotDefined = 16
         }
 
         /// <summary>

@@ -1,28 +1,29 @@
 namespace Dorneno.DornenoDoc
 {
     /// <summary>
-    /// Kinds of notification.
+    /// Kinds of notification, one bit each: UNSUBSCRIBEDNOTIFICATIONS.UNSUBSCRIBEDNOTIFICATIONTYPE
+    /// is a mask of them.
     /// </summary>
     public enum NotificationType
     {
         /// <summary>A handler got a new activity.</summary>
-        NEW_NOTIFICATION = 0,
+        NEW_NOTIFICATION = 1,
         /// <summary>The handler of an activity changed.</summary>
-        MODIFY_NOTIFICATION,
+        MODIFY_NOTIFICATION = 2,
         /// <summary>An activity was assigned to a member of a user role.</summary>
-        TaskAssigned,
+        TaskAssigned = 4,
         /// <summary>The assignment of an activity was cancelled.</summary>
-        TaskCanceled,
+        TaskCanceled = 8,
         /// <summary>An activity was handled.</summary>
-        ActionHandled,
+        ActionHandled = 16,
         /// <summary>An activity was forwarded.</summary>
-        ActionForwarded,
+        ActionForwarded = 32,
         /// <summary>A pending item was forwarded to a user.</summary>
-        ForwardPendingItem,
+        ForwardPendingItem = 64,
         /// <summary>A pending item was forwarded within a user role.</summary>
-        ForwardPendingItemInUserRole,
+        ForwardPendingItemInUserRole = 128,
         /// <summary>The macro values of a workflow instance changed.</summary>
-        WFInstanceMacroValuesChanged
+        WFInstanceMacroValuesChanged = 256
     }
 
     /// <summary>

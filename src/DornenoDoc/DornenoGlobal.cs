@@ -944,22 +944,94 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// Has the PDF conversion server convert the file of an item into a new PDF item.
+        /// Has the PDF conversion server convert the file of an item into a new PDF item (a copy,
+        /// see the other form).
         /// </summary>
-        /// <returns>The result of the conversion.</returns>
+        /// <returns>The key of the PDF file (BLOB); empty when there was no conversion.</returns>
         public static string SendCallToConvertToPdf(App dornenoApplication, string sSourceKey, string sTargetFileDesc, string sUserName, bool bSignPDF)
         {
-            throw new NotImplementedException("issue #8");
+            return SendCallToConvertToPdf(dornenoApplication, sSourceKey, sTargetFileDesc, sUserName, true, false, bSignPDF);
         }
 
         /// <summary>
-        /// Has the PDF conversion server convert the file of an item into a PDF in place, or into
-        /// a copy when bCreateCopy is set; bScanPdf has the PDF scanned (OCR).
+        /// Has the PDF conversion server (Config.PdfConversionUrl: it is posted the file and
+        /// answers with it as PDF) convert the file of an item (the source when it is a BLOB, else
+        /// the first stored file of the source item) into a PDF in place (a new version of the
+        /// file, named .pdf), or into a copy (a new BLOB of the item, made by sUserName) when
+        /// bCreateCopy is set; sTargetFileDesc is the title of the PDF, bScanPdf has the PDF
+        /// scanned (OCR) and bSignPDF signed.
         /// </summary>
-        /// <returns>The result of the conversion.</returns>
+        /// <returns>The key of the PDF file (BLOB); empty when there was no conversion.</returns>
         public static string SendCallToConvertToPdf(App dornenoApplication, string sSourceKey, string sTargetFileDesc, string sUserName, bool bCreateCopy, bool bScanPdf, bool bSignPDF)
         {
-            throw new NotImplementedException("issue #8");
+            string sResult = string.Empty;
+            string sTempFolder = Path.Combine(dornenoApplication.Config.TempPath, DornenoGetUID());
+            try
+            {
+                IDornenoItemBlob diSource = null;
+                string[] asBlobKeys = string.Compare(dornenoApplication.Item.GetItemType(sSourceKey), "BLOB", true) == 0 ? new string[] { sSourceKey }
+                    : new DornenoItem.DornenoItem(sSourceKey, dornenoApplication).GetRelItemKeys("BLOB", string.Empty, true);
+                foreach (string sBlobKey in asBlobKeys)
+                {
+                    diSource = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sBlobKey, dornenoApplication, "BLOB") as IDornenoItemBlob;
+                    if (diSource != null && diSource.FileExists)
+                    {
+                        break;
+                    }
+                    diSource = null;
+                }
+                if (diSource == null)
+                {
+                    Trace.WriteLine("SendCallToConvertToPdf: no file to convert for " + sSourceKey, "WARNING");
+                    return sResult;
+                }
+
+                string sUrl = dornenoApplication.Config.PdfConversionUrl + "?file=" + Uri.EscapeDataString(diSource.FileName) + "&sign=" + (bSignPDF ? "1" : "0") + "&scan=" + (bScanPdf ? "1" : "0");
+                byte[] abPdf;
+                using (System.Net.WebClient client = new System.Net.WebClient())
+                {
+                    abPdf = client.UploadData(sUrl, "POST", File.ReadAllBytes(diSource.FilePath));
+                }
+                string sPdfName = Path.GetFileNameWithoutExtension(diSource.FileName) + ".pdf";
+                string sPdfFile = Path.Combine(sTempFolder, sPdfName);
+                Directory.CreateDirectory(sTempFolder);
+                File.WriteAllBytes(sPdfFile, abPdf);
+
+                IDornenoItemBlob diPdf = diSource;
+                if (bCreateCopy)
+                {
+                    diPdf = new DornenoItemBlob { Application = dornenoApplication };
+                    diPdf.NewItem(diSource.ParentItem, "BLOB");
+                    if (!string.IsNullOrEmpty(sUserName))
+                    {
+                        diPdf.ItemDataRow["ITEM_CREATED_BY"] = sUserName;
+                    }
+                    diPdf.StoreFile(diSource.ParentItem, sPdfFile, sPdfName);
+                }
+                else
+                {
+                    diPdf.ItemDataRow["SUBJECT2"] = sPdfName;
+                    diPdf.Update(sPdfFile, true);
+                }
+                if (!string.IsNullOrEmpty(sTargetFileDesc))
+                {
+                    diPdf.ItemDataRow["TEXT1"] = sTargetFileDesc;
+                    diPdf.Commit();
+                }
+                sResult = diPdf.ItemKey;
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
+            finally
+            {
+                if (Directory.Exists(sTempFolder))
+                {
+                    Directory.Delete(sTempFolder, true);
+                }
+            }
+            return sResult;
         }
 
         #endregion

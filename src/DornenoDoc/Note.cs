@@ -1,9 +1,11 @@
 using System;
+using System.Globalization;
 
 namespace Dorneno.DornenoDoc
 {
     /// <summary>
-    /// A note in the history of an item.
+    /// A note in the history of an item. The history is the memo of the item: each note is one
+    /// line of it (<see cref="MemoLine"/>), added by <see cref="Dorneno.DornenoItem.DornenoItem.AddNote"/>.
     /// </summary>
     public class Note
     {
@@ -18,6 +20,24 @@ namespace Dorneno.DornenoDoc
             System,
             /// <summary>A note a user wrote.</summary>
             User
+        }
+
+        /// <summary>
+        /// Creates an empty note.
+        /// </summary>
+        public Note()
+        {
+        }
+
+        /// <summary>
+        /// Creates a note of a kind that a user writes now.
+        /// </summary>
+        public Note(enNoteType eNoteType, string sUserName, string sText)
+        {
+            NoteType = eNoteType;
+            Date = DateTime.Now;
+            UserName = sUserName ?? string.Empty;
+            Text = sText ?? string.Empty;
         }
 
         /// <summary>
@@ -39,5 +59,17 @@ namespace Dorneno.DornenoDoc
         /// Text of the note.
         /// </summary>
         public string Text { get; set; }
+
+        /// <summary>
+        /// The note as a line of the memo of an item: "dd-MM-yyyy HH:mm user: text".
+        /// </summary>
+        public string MemoLine
+        {
+            get
+            {
+                string sUser = string.IsNullOrEmpty(UserName) ? string.Empty : " " + UserName;
+                return Date.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture) + sUser + ": " + Text;
+            }
+        }
     }
 }

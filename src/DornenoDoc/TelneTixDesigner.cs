@@ -320,7 +320,7 @@ namespace Dorneno.DornenoDoc
                     // Handlers are the user and role relations of each step.
                     sSql = "SELECT R.CHILD_KEY AS CHILD_KEY, R.PARENT_KEY AS PARENT_KEY FROM ITEMREL R " +
                             "WHERE R.PARENT_KEY IN (" + sWFLinkKeys + ") AND R.CHILD_TYPE IN " +
-                            " ('USRINFO','USRROLE') " +
+                            " ('USRINFO','USRROLE') AND R.RELTYPE_KEY='WFLINKHANDLINGUSR' " +
                             "AND R.ITEMREL_DELETED IS NULL ORDER BY R.PARENT_KEY, R.CHILD_TYPE";
 
                     Application.DataConn.SqlQuery(sSql, m_dsWorkflow, "HANDLERS", DornenoDbIndex.DbCONSTRAINT_PK, "R");
@@ -989,7 +989,7 @@ namespace Dorneno.DornenoDoc
                             BackUpOriginalWorkflow(this.ItemKey);
                             // The original-version link is removed because the new version does
                             // not replace the old one.
-                            diWorkFlow.UnlinkItemByKey(this.ItemKey, "WFORIGINALVERSION", true);
+                            diWorkFlow.UnlinkItemByKey(this.ItemKey, "WFORIGINALVERSION", false);
                         }
                     }
 
@@ -1078,19 +1078,19 @@ namespace Dorneno.DornenoDoc
                             XmlNode xnParam = xdParams.SelectSingleNode("subworkflow/workflow");
                             if (xnParam != null)
                             {                                
-                                diWFLink.ItemDataRow["TEXT1"] = DornenoGlobal.ConvertNullAndTrim(xnParam.InnerText);
+                                drChanges["TEXT1"] = DornenoGlobal.ConvertNullAndTrim(xnParam.InnerText);
                             }
                             xnParam = xdParams.SelectSingleNode("subworkflow/book");
                             if (xnParam != null)
                             {
-                                diWFLink.ItemDataRow["TEXT2"] = DornenoGlobal.ConvertNullAndTrim(xnParam.InnerText);
+                                drChanges["TEXT2"] = DornenoGlobal.ConvertNullAndTrim(xnParam.InnerText);
                             }
                         }
 
                         // The type change happens even without parameters, so a sub-workflow step
                         // is never saved as a webcall.
                         drChanges["NUM1"] = (int)WFDocType.WF_WORKFLOWLINK;
-                        diWFLink.ItemDataRow["BOL1"] = "1";
+                        drChanges["BOL1"] = "1";
                         diWFLink.ItemDataRow["ITEMTYPE_KEY2"] = "WORKFLOWINSTANCE";
                     }
                 }

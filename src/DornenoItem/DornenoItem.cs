@@ -513,11 +513,11 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Id of the organisational unit of the item.
+        /// Id of the organisational unit of the item: its department (DEPARTMENT).
         /// </summary>
         public virtual string OrganizationalUnitId
         {
-            get { throw new NotImplementedException("issue #8"); }
+            get { return Field("DEPARTMENT"); }
         }
 
         /// <summary>
@@ -1046,11 +1046,18 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// The roles of the item and the items related to them.
+        /// The roles of the item and the items related to them: table "ROLES", a row for each
+        /// relation (not deleted) of the item with another item, either way: ROLE_KEY (the
+        /// relation type: the role the other item has for this one), ITEM_KEY and ITEMTYPE_KEY
+        /// of the other item.
         /// </summary>
         public virtual DataSet GetRoleDataSet()
         {
-            throw new NotImplementedException("issue #8");
+            DataSet dsRoles = new DataSet();
+            string sKey = m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty);
+            m_App.DataConn.SqlQuery("SELECT RELTYPE_KEY AS ROLE_KEY, CHILD_KEY AS ITEM_KEY, CHILD_TYPE AS ITEMTYPE_KEY FROM ITEMREL WHERE PARENT_KEY=" + sKey + " AND ITEMREL_DELETED IS NULL"
+                + " UNION SELECT RELTYPE_KEY, PARENT_KEY, PARENT_TYPE FROM ITEMREL WHERE CHILD_KEY=" + sKey + " AND ITEMREL_DELETED IS NULL", dsRoles, "ROLES");
+            return dsRoles;
         }
 
         /// <summary>
@@ -1140,11 +1147,33 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Adds a note to the history of the item.
+        /// Adds a note of the current user to the history of the item: a line of its memo
+        /// (<see cref="Note.MemoLine"/>), stored at once. With
+        /// DisplayContext["PendingItemHistoryAudit"] set (a note on an activity of the item) the
+        /// note also goes into the audit trail of the item as a COMMENT, as the activity actions
+        /// without a note write it.
         /// </summary>
         public virtual void AddNote(string sNote, Note.enNoteType eNoteType = Note.enNoteType.Custom)
         {
-            throw new NotImplementedException("issue #7");
+            try
+            {
+                if (string.IsNullOrWhiteSpace(sNote) || ItemDataRow == null)
+                {
+                    return;
+                }
+                string sUserName = m_App.User != null && m_App.User.FullName.Length > 0 ? m_App.User.FullName : m_App.UserNameOrAppId;
+                Note note = new Note(eNoteType, sUserName, sNote.Trim());
+                string sMemo = Memo;
+                Memo = sMemo.Length > 0 ? sMemo + "\r\n" + note.MemoLine : note.MemoLine;
+                if (DornenoGlobal.ConvertNullToBool(DisplayContext["PendingItemHistoryAudit"]))
+                {
+                    m_App.AuditRecord("ITEM", ItemKey, App.AuditType.Update, string.Empty, DornenoApp.Db.Index.System, "<COMMENT>" + note.Text + "</COMMENT>");
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
@@ -1152,7 +1181,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual bool CanLinkWorkflow(bool bAutomatic)
         {
-            throw new NotImplementedException("issue #5");
+            return Exists;
         }
 
         /// <summary>
@@ -1161,7 +1190,8 @@ namespace Dorneno.DornenoItem
         /// <returns>Key of the workflow instance.</returns>
         public virtual string LinkAutomaticWorkflow(string sWorkflowItemKey)
         {
-            throw new NotImplementedException("issue #5");
+            WorkFlow.WorkflowLinkError linkError;
+            return LinkAutomaticWorkflow(sWorkflowItemKey, out linkError);
         }
 
         /// <summary>
@@ -1171,7 +1201,24 @@ namespace Dorneno.DornenoItem
         /// <returns>Key of the workflow instance.</returns>
         public virtual string LinkAutomaticWorkflow(string sWorkflowItemKey, out WorkFlow.WorkflowLinkError linkError)
         {
-            throw new NotImplementedException("issue #5");
+            linkError = WorkFlow.WorkflowLinkError.CannotLinkWorkflow;
+            DornenoItems.ODornenoItemWorkFlow diWorkflow = GetIDornenoItemFromKey(sWorkflowItemKey, m_App, "WORKFLOW") as DornenoItems.ODornenoItemWorkFlow;
+            if (diWorkflow == null || !diWorkflow.Exists)
+            {
+                return string.Empty;
+            }
+            // A workflow started in the background gives no instance; the start sets "startwf".
+            DisplayContext.Remove("startwf");
+            IDornenoItemWFInstance diInstance = diWorkflow.AddInstanceToItem(this, out linkError);
+            if (diInstance != null)
+            {
+                return ((IDornenoItem)diInstance).ItemKey;
+            }
+            if (linkError == WorkFlow.WorkflowLinkError.NoError && !DisplayContext.Contains("startwf"))
+            {
+                linkError = WorkFlow.WorkflowLinkError.CannotLinkWorkflow;
+            }
+            return string.Empty;
         }
 
         /// <summary>
@@ -1179,25 +1226,65 @@ namespace Dorneno.DornenoItem
         /// </summary>
         public virtual void ClearWorkflowSingleton()
         {
-            throw new NotImplementedException("issue #5");
         }
 
         /// <summary>
-        /// Recalculates the planned service end date of a case; bIncludeDays counts
-        /// iExtendUntilDays (-1 for no extension).
+        /// Recalculates the planned service end date of a case (DATE1) from the service term of
+        /// its case type (NUM1 of the metadata item of its book), see
+        /// <see cref="CalculatePlannedEndDate"/>. The row is not stored.
         /// </summary>
         public virtual void CalculatePlannedServiceEndDate(bool bIncludeDays, int iExtendUntilDays)
         {
-            throw new NotImplementedException("issue #7");
+            CalculatePlannedEndDate("DATE1", "NUM1", bIncludeDays, iExtendUntilDays);
         }
 
         /// <summary>
-        /// Recalculates the planned legal end date of a case; bIncludeDays counts
-        /// iExtendUntilDays (-1 for no extension).
+        /// Recalculates the planned legal end date of a case (DATE2) from the legal term of its
+        /// case type (NUM2 of the metadata item of its book), see
+        /// <see cref="CalculatePlannedEndDate"/>. The row is not stored.
         /// </summary>
         public virtual void CalculatePlannedLegalEndDate(bool bIncludeDays, int iExtendUntilDays)
         {
-            throw new NotImplementedException("issue #7");
+            CalculatePlannedEndDate("DATE2", "NUM2", bIncludeDays, iExtendUntilDays);
+        }
+
+        /// <summary>
+        /// Sets a planned end date of a case: its start (DOCUMENT_DATE, else ITEM_CREATED) plus
+        /// the term (days) in a column of the metadata item of its book (the case type data),
+        /// plus the days its activities were postponed (the ended postponements that move due
+        /// dates, and the expected term of the running ones), plus, when the case is extended
+        /// (bIncludeDays), iExtendUntilDays, or the extension term of the case type (NUM3) when
+        /// that is -1. A case whose case type has no such term keeps its date.
+        /// </summary>
+        private void CalculatePlannedEndDate(string sDateField, string sTermField, bool bIncludeDays, int iExtendUntilDays)
+        {
+            try
+            {
+                DataRow dr = ItemDataRow;
+                IDornenoItem diCaseType = Container == null ? null : Container.MetaDataItem;
+                if (dr == null || diCaseType == null || diCaseType.ItemDataRow == null || diCaseType.ItemDataRow.IsNull(sTermField))
+                {
+                    return;
+                }
+                DateTime dtStart = DornenoGlobal.ConvertNullToDate(dr["DOCUMENT_DATE"]);
+                if (dtStart == DateTime.MinValue)
+                {
+                    dtStart = DornenoGlobal.ConvertNullToDate(dr["ITEM_CREATED"]);
+                }
+                int iDays = DornenoGlobal.ConvertNullToInt32(diCaseType.ItemDataRow[sTermField]);
+                iDays += m_App.DataConn.SqlFirstNum("SELECT SUM(POSTPONED_DAYS) FROM POSTPONEMENT WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(ItemKey)
+                    + " AND ENDDATE IS NOT NULL AND (DONOTUPDATEDUEDATE IS NULL OR DONOTUPDATEDUEDATE=0)", DornenoApp.Db.Index.IDX_POSTPONEMENT_1);
+                iDays += m_App.WorkFlow.GetActivePostponementTerm(ItemKey);
+                if (bIncludeDays)
+                {
+                    iDays += iExtendUntilDays >= 0 ? iExtendUntilDays : DornenoGlobal.ConvertNullToInt32(diCaseType.ItemDataRow["NUM3"]);
+                }
+                dr[sDateField] = dtStart.Date.AddDays(iDays);
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e);
+            }
         }
 
         /// <summary>
@@ -1511,7 +1598,7 @@ namespace Dorneno.DornenoItem
         /// <summary>
         /// The text of an element of the XML memo; empty when it is not there.
         /// </summary>
-        private static string MemoNodeText(XmlDocument xdMemo, string sNode)
+        internal static string MemoNodeText(XmlDocument xdMemo, string sNode)
         {
             XmlElement xeNode = xdMemo.DocumentElement[sNode];
             return xeNode == null ? string.Empty : xeNode.InnerText;
@@ -1520,7 +1607,7 @@ namespace Dorneno.DornenoItem
         /// <summary>
         /// Sets the text of an element of the XML memo; an empty text removes it.
         /// </summary>
-        private static void SetMemoNodeText(XmlDocument xdMemo, string sNode, string sText)
+        internal static void SetMemoNodeText(XmlDocument xdMemo, string sNode, string sText)
         {
             XmlElement xeNode = xdMemo.DocumentElement[sNode];
             if (string.IsNullOrEmpty(sText))

@@ -18,6 +18,11 @@ namespace Dorneno.DornenoItem
         string FileName { get; }
 
         /// <summary>
+        /// Full path of the file in the file store; empty when no file is stored.
+        /// </summary>
+        string FilePath { get; }
+
+        /// <summary>
         /// Who locked the file; empty when it is not locked.
         /// </summary>
         string LockedBy { get; }

@@ -271,8 +271,8 @@ namespace Dorneno.DornenoItems
 			// In V.9 several computer-actions have been extended in such a way
 			// that a parameter has been added to the end of the existing parameter list.
 			// In those cases we can safely add the parameter at the end of the existing parameter-list.
-			if (string.Compare(sMethodName, "CreateNewItemAndHtmlEmailingUsingRole") == 0 ||
-				string.Compare(sMethodName, "CreateNewItemAndHtmlEmailing") == 0)
+			if ((string.Compare(sMethodName, "CreateNewItemAndHtmlEmailingUsingRole") == 0 ||
+				string.Compare(sMethodName, "CreateNewItemAndHtmlEmailing") == 0) && parlist.Length < m_tDefaultComputerAction.GetMethod(sMethodName).GetParameters().Length)
 			{
 				// The new list has one more slot than the old one. Example: 9 stored lines become
 				// 10, with "0" at index 7 and old indexes 7 and 8 moved to 8 and 9. The stored
@@ -280,11 +280,9 @@ namespace Dorneno.DornenoItems
 				// leaves Parameters unchanged.
 				string[] parlistnew = new string[parlist.Length + 1];
 
-				// But first, we need to insert a new parameter on the 8th position,
-				// containing the global constant for "Use collection of employees 
-				// (metadata) pointed to by cc_employee (string list) in new item.".
-				// Although this parameter is string-typed (it accepts a string-enumeration),
-				// the existing parameters after that position need to be correctly 
+				// But first, a list shorter than the method's parameters lacks the include-file
+				// flag on the 8th position (bIncludeFile): "0" is inserted there, and the
+				// existing parameters after that position need to be correctly
 				// shifted, otherwise the wrong globals will be used.
 				parlistnew[0] = parlist[0];
 				parlistnew[1] = parlist[1];

@@ -56,7 +56,7 @@ namespace Dorneno.DornenoItems
 		{
 			get
 			{
-				return WorkFlow.LinkType.Action;
+				return IsManual ? WorkFlow.LinkType.Manual : WorkFlow.LinkType.Action;
 			}
 		}
         

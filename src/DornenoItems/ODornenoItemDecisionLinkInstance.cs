@@ -23,11 +23,13 @@ namespace Dorneno.DornenoItems
 			{
 				DecisionResult = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT5",System.Data.DataRowVersion.Current]);
 			}
-			// A manual decision marked handled but without a result goes back to Actief. Forwarded
-			// actions are exempt.
+			// A manual decision marked handled but without a result goes back to Actief, with its
+			// handled date and processed flag as stored. Forwarded actions are exempt.
 			if (string.Compare(Application.WorkFlow.TranslateStatus(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["MARK",System.Data.DataRowVersion.Current]),"NL"),"AFGEHANDELD",true) == 0 && Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT5",System.Data.DataRowVersion.Current]).Length == 0 && DecisionType == Dorneno.DornenoItem.LinkDecisionType.Manual && !IsForwardedAction)
 			{ //When we set mark of decisionlinkinstance to AFGEHANDELD but did not have a decision result, set mark to Actief while saving
 				ItemDataRow["MARK"] = "Actief";
+				ItemDataRow["DATE2"] = ItemDataRow["DATE2", System.Data.DataRowVersion.Original];
+				ItemDataRow["PROCESSED"] = ItemDataRow["PROCESSED", System.Data.DataRowVersion.Original];
 			}
 			base.Commit();			
 		}

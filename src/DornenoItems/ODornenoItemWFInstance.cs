@@ -628,9 +628,9 @@ namespace Dorneno.DornenoItems {
 							// A missing DATE1 stays DateTime.MinValue. Only the day additions
 							// below are applied to it.
 							if (dt != DateTime.MinValue) {
-								// BOL6 sends the days and hours through CalculateWeekDate instead
-								// of plain calendar addition.
-								if (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL6"])) {
+								// BOL6 of the workflow (count weekdays) sends the days and hours
+								// through CalculateWeekDate instead of plain calendar addition.
+								if (DornenoGlobal.ConvertNullToBool(Workflow.ItemDataRow["BOL6"])) {
 									dt = Application.WorkFlow.CalculateWeekDate(dt, days, hours);
 								}
 								else {

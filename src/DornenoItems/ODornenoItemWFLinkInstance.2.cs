@@ -646,9 +646,9 @@ namespace Dorneno.DornenoItems
 				{
 					ItemDataRow["BOL8"] = "0";
 				}
-				// Only action links, and node actions that are flagged in BOL1 or are checklists,
-				// get a handler.
-				if (LinkInstanceType == LinkType.Action || (LinkInstanceType == LinkType.NodeActionLink && (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]) || string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEMTYPE_KEY2"]), "CHECKLIST", true) == 0)))
+				// Only action links, and decisions that are manual (BOL1) or checklists, get a
+				// handler.
+				if (LinkInstanceType == LinkType.Action || (LinkInstanceType == LinkType.Decision && (DornenoGlobal.ConvertNullToBool(ItemDataRow["BOL1"]) || string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEMTYPE_KEY2"]), "CHECKLIST", true) == 0)))
 				{
 					if (base.Application.WorkFlow.IsManualDistribution(this.ParentItem))
 					{

@@ -1067,7 +1067,7 @@ namespace Dorneno.DornenoItems
                                 // Links without handlers always have weekday counting and
                                 // forwarding switched off.
                                 diWFLink.ItemDataRow["BOL6"] = '0';
-                                diWFLink.ItemDataRow["BOL7"] = '0';
+                                diWFLink.ItemDataRow["BOL7"] = "0";
                             }
 
                             // Status and result values are matched by their TEXT1 text inside the
@@ -1201,7 +1201,7 @@ namespace Dorneno.DornenoItems
                 if (drDataRow != null && sColumnName.Length > 0)
                 {
                     // The value is converted according to the column's field type. Types other
-                    // than number, date, string and memo are ignored.
+                    // than number, date, string, yes/no and memo are ignored.
                     App.FieldType ftFieldType = App.ItemFieldType(sColumnName);
                     string sAttributeValue = oAttribute != null ? DornenoGlobal.ConvertNullAndTrim(oAttribute.Value) : string.Empty;
 
@@ -1216,6 +1216,7 @@ namespace Dorneno.DornenoItems
                                 drDataRow[sColumnName] = DornenoGlobal.StringToDate(sAttributeValue);
                                 break;
                             case App.FieldType.Char:
+                            case App.FieldType.Boolean:
                             case App.FieldType.Memo:
                                 drDataRow[sColumnName] = sAttributeValue;
                                 break;
@@ -1696,7 +1697,7 @@ namespace Dorneno.DornenoItems
                             }
                             else if (!this.Application.Item.ItemRelExists(diWFLink.ItemKey, sUserKey, diWFLink.ItemType))
                             {
-                                diWFLink.LinkItemByKey(sUserKey, "WFLINKHANDLINGUSR", false, "USRINFO");
+                                diWFLink.LinkItemByKey(sUserKey, "WFLINKHANDLINGUSR", false, string.Compare(sUserKey, "%USERROLE%", true) == 0 ? "USRROLE" : "USRINFO");
                             }
                         }
                     }
@@ -2689,7 +2690,7 @@ namespace Dorneno.DornenoItems
                             //Create table here.
                             DornenoItemTable diTable = new DornenoItemTable();
                             diTable.Application = this.Application;
-                            if (((DornenoItem.DornenoItem)diTable).NewItem(xnTable.Attributes["Key"].Value, xnTable.Attributes["Name"].Value))
+                            if (diTable.NewItem(xnTable.Attributes["Key"].Value, xnTable.Attributes["Name"].Value))
                             {
                                 sTableKey = diTable.ItemKey;
                                 //Create containervalues here
@@ -2751,11 +2752,12 @@ namespace Dorneno.DornenoItems
                 string sSqlQueryText = "SELECT BOL1 FROM ITEM WHERE ITEM_KEY = " + this.Application.DataConn.SqlEncode(sWFItemKey) + " AND ITEM_DELETED IS NULL";
                 bool bArchived = DornenoGlobal.ConvertNullToBool(this.Application.DataConn.SqlFirstString(sSqlQueryText));
                 // Only archived workflows, where BOL1 is set, have a descendant through
-                // WFORIGINALVERSION. Others return an empty key.
+                // WFORIGINALVERSION: the newer version, the parent of that relation. Others
+                // return an empty key.
                 if (bArchived)
                 {
-                    sSqlQueryText = "SELECT R.CHILD_KEY FROM ITEMREL R WHERE R.PARENT_KEY = " + this.Application.DataConn.SqlEncode(sWFItemKey)
-                                     + " AND R.CHILD_TYPE = 'WORKFLOW' AND R.RELTYPE_KEY = 'WFORIGINALVERSION' AND R.ITEMREL_DELETED IS NULL";
+                    sSqlQueryText = "SELECT R.PARENT_KEY FROM ITEMREL R WHERE R.CHILD_KEY = " + this.Application.DataConn.SqlEncode(sWFItemKey)
+                                     + " AND R.PARENT_TYPE = 'WORKFLOW' AND R.RELTYPE_KEY = 'WFORIGINALVERSION' AND R.ITEMREL_DELETED IS NULL";
                     sWorkflowKey = this.Application.DataConn.SqlFirstString(sSqlQueryText, Db.Index.W, "R");
                 }
             }

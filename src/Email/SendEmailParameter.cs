@@ -29,5 +29,15 @@ namespace Email
         /// The mail is not checked for spam.
         /// </summary>
         public bool SkipSpamDetection { get; set; }
+
+        /// <summary>
+        /// Address that replies go to; empty for the sender.
+        /// </summary>
+        public string ReplyTo { get; set; }
+
+        /// <summary>
+        /// Paths of the files attached to the mail.
+        /// </summary>
+        public System.Collections.Generic.List<string> Attachments { get; } = new System.Collections.Generic.List<string>();
     }
 }

@@ -207,3 +207,23 @@ CREATE TABLE ITEMPROFILEFIELD (
     LIST_SEQUENCE INT NULL,
     PRIMARY KEY (ITEMPROFILE_KEY, FIELD)
 );
+
+-- The distribution algorithms a workflow link can hand its activities out by (WFLINKDISTALGO).
+INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, SUBJECT1, SUBJECT2) VALUES
+    ('DISTALGOROUNDROBIN', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Round robin', 'Each member of the role in turn'),
+    ('DISTALGOEMPTYQUEUE', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Empty queue', 'The member with the fewest pending activities'),
+    ('DISTALGOPREVIOUSHANDLER', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Previous handler', 'The member who handled the earlier activity of the role'),
+    ('DISTALGOMANUAL', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Manual', 'The previous handler chooses the member'),
+    ('DISTALGOEVERYONE', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Everyone', 'Every member of the role gets the activity'),
+    ('DISTALGOASSIGNTOUSERROLE', 'DISTRIBUTIONALGORITHM', 'DISTALGOS', 'Assign to role', 'The role keeps the activity');
+
+-- A user unsubscribes from notifications per user or user role (UNSUBSCRIBEDUSERS, its key18):
+-- one row each, so USERNAME alone is no key.
+ALTER TABLE UNSUBSCRIBEDNOTIFICATIONS DROP PRIMARY KEY, ADD KEY UNSUBSCRIBEDNOTIFICATIONS_IDX1 (USERNAME);
+
+-- The workflow designer writes the relations of a saved workflow with a primary flag (0 or 1).
+ALTER TABLE ITEMREL ADD PRIMARY_REL SMALLINT NULL;
+
+-- The workflow of the manual workflow instances (the ad-hoc activities of an item).
+INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, SUBJECT1) VALUES
+    ('DECOSMANUALWORKFLOW', 'WORKFLOW', 'WORKFLOWS', 'Manual workflow');

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Dorneno.Search.Entities
 {
     /// <summary>
@@ -24,5 +26,15 @@ namespace Dorneno.Search.Entities
         /// The child records of the item are indexed too.
         /// </summary>
         public bool IndexChildRecords { get; set; }
+
+        /// <summary>
+        /// Key of the book of the item (its parent).
+        /// </summary>
+        public string ContainerKey { get; set; }
+
+        /// <summary>
+        /// Keys of the books the item is pending in (for an activity: its action books).
+        /// </summary>
+        public List<string> PendingItemContainerKeys { get; set; }
     }
 }

@@ -1,0 +1,60 @@
+using System;
+using System.Data;
+using System.Linq;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
+using Dorneno.DornenoItem;
+using Xunit;
+using static Dorneno.DornenoApp.WorkFlow;
+
+namespace Dorneno.Tests
+{
+    /// <summary>
+    /// Notifications into the inbox of users and the mails of running workflows.
+    /// </summary>
+    public class NotificationTests
+    {
+        private readonly App m_App = TestApp.Create();
+
+        [Fact]
+        public void ANewActivityOfARoleGoesToTheInboxOfTheMembersWhoDidNotUnsubscribe()
+        {
+            string sRoleName = Unique("Team ");
+            string sRoleKey = WorkflowBuilder.Role(m_App, sRoleName);
+            string sReader = Unique("u");
+            string sUnsubscribed = Unique("u");
+            WorkflowBuilder.User(m_App, sReader, Unique("Smit"), sRoleKey);
+            WorkflowBuilder.User(m_App, sUnsubscribed, Unique("Jansen"), sRoleKey);
+            m_App.DataConn.SqlExec("INSERT INTO UNSUBSCRIBEDNOTIFICATIONS (USERNAME, UNSUBSCRIBEDUSERS, UNSUBSCRIBEDNOTIFICATIONTYPE) VALUES ("
+                + m_App.DataConn.SqlEncode(sUnsubscribed) + ", " + m_App.DataConn.SqlEncode(m_App.UserRole.ToUserRoleKey18(sRoleName)) + ", " + m_App.DataConn.SqlEncode((int)NotificationType.NEW_NOTIFICATION) + ")");
+            string sStarter = Unique("u");
+            WorkflowBuilder.User(m_App, sStarter, Unique("Visser"));
+            m_App.User = new DornenoUser(m_App, sStarter);
+
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Review "));
+            DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
+            wf.HandledByRole(diAction, sRoleKey);
+            wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
+            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Roof "));
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+            string sActivityKey = DornenoGlobal.ConvertNullAndTrim(Engine.GetActiveWorkflowLinkInstances(diCase.ItemKey).Rows[0]["ITEM_KEY"]);
+
+            DataRow drNotification = Assert.Single(m_App.DataConn.GetDataTable("SELECT RECEIVER, NOTIFICATIONTYPE, USERROLEKEY, SENDER FROM NOTIFICATIONS WHERE ITEMKEY="
+                + m_App.DataConn.SqlEncode(sActivityKey), DornenoApp.Db.Index.NOTIFICATIONS, "NOTIFICATIONS").Rows.Cast<DataRow>());
+            Assert.Equal(new object[] { sReader, (int)NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sStarter }, drNotification.ItemArray);
+            string sText = Engine.GetNotificationText(NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sReader, sActivityKey, diCase.ItemKey, string.Empty, string.Empty);
+            Assert.Contains(">Check the case<", sText);
+            Assert.Contains(">" + sRoleName + "<", sText);
+        }
+
+        private AppWorkFlow Engine
+        {
+            get { return (AppWorkFlow)m_App.WorkFlow; }
+        }
+
+        private static string Unique(string sPrefix)
+        {
+            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+    }
+}
