@@ -59,8 +59,6 @@ namespace Dorneno.DornenoApp
             LinkTypeNotification,
             /// <summary>Link instance of a workflow, as opposed to a manual one.</summary>
             LINKTYPE_WORKFLOW,
-            /// <summary>Action of a node.</summary>
-            NodeActionLink,
             /// <summary>Action of an event node.</summary>
             EventNodeActionLink,
             /// <summary>Button link.</summary>

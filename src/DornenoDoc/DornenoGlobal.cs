@@ -881,7 +881,7 @@ namespace Dorneno.DornenoDoc
 
         /// <summary>
         /// SendDocumentsDigitally: mails the file (FILES, a <see cref="SendDigitallyFile"/> in JSON)
-        /// of the main item (MainItemKey) to the e-mail address of the address item (ADDRESSES).
+        /// of the main item (MainItemKey), attached, to the e-mail address of the address item (ADDRESSES).
         /// </summary>
         private static void SendDocumentsDigitally(App app, string sParams)
         {
@@ -895,14 +895,21 @@ namespace Dorneno.DornenoDoc
                 Trace.WriteLine("SendDocumentsDigitally: no item, address or file: " + sParams, "WARNING");
                 return;
             }
-            string sFileUrl = AssembleURL(app.Config.BaseUrl, "img.ashx?I=" + sdFile.FileKey);
-            app.Email.SendEmail(new Email.SendEmailParameter
+            IDornenoItemBlob diFile = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sdFile.FileKey, app, "BLOB") as IDornenoItemBlob;
+            if (diFile == null || !diFile.FileExists)
+            {
+                Trace.WriteLine("SendDocumentsDigitally: no file to send: " + sParams, "WARNING");
+                return;
+            }
+            Email.SendEmailParameter sendEmailParameter = new Email.SendEmailParameter
             {
                 To = sTo,
                 From = app.Email.DornenoMailBoxAddress(),
                 Subject = ConvertNullAndTrim(diMainItem.ItemDataRow["SUBJECT1"]),
-                HtmlBodyText = "<a href=\"" + HtmlEncode(sFileUrl) + "\">" + HtmlEncode(sdFile.FileName) + "</a>"
-            });
+                HtmlBodyText = HtmlEncode(sdFile.FileName)
+            };
+            sendEmailParameter.Attachments.Add(diFile.FilePath);
+            app.Email.SendEmail(sendEmailParameter);
         }
 
         /// <summary>

@@ -110,9 +110,10 @@ namespace Dorneno.DornenoDoc
         /// <summary>
         /// Copies the macro values of the main item to a new activity: each field of the
         /// activity's form whose default is a math macro gets the macro's value on diMainItem.
-        /// bCommit stores the activity.
+        /// bFromHandler: diMainItem is the activity's new handler (a user item), as the activity's
+        /// Commit passes it before it stores the row; the activity is not stored here.
         /// </summary>
-        public void CopyMacroValues(IDornenoItem diMainItem, IDornenoItemWFLinkInstance wfLinkInstance, bool bCommit = false)
+        public void CopyMacroValues(IDornenoItem diMainItem, IDornenoItemWFLinkInstance wfLinkInstance, bool bFromHandler = false)
         {
             if (diMainItem == null || wfLinkInstance == null || wfLinkInstance.ItemDataRow == null || wfLinkInstance.FormFields == null)
             {
@@ -136,10 +137,6 @@ namespace Dorneno.DornenoDoc
                 {
                     Trace.WriteLine(e);
                 }
-            }
-            if (bCommit)
-            {
-                wfLinkInstance.Commit();
             }
         }
 

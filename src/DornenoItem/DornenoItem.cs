@@ -1177,7 +1177,8 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// True when a workflow may be linked to the item; bAutomatic for an automatic workflow.
+        /// True when a workflow may be linked to the item (bAutomatic for an automatic workflow):
+        /// when the item is stored and not deleted.
         /// </summary>
         public virtual bool CanLinkWorkflow(bool bAutomatic)
         {
@@ -1185,9 +1186,10 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Links the automatic workflow to the item and starts it.
+        /// Links the automatic workflow to the item and starts it, see
+        /// <see cref="LinkAutomaticWorkflow(string, out WorkFlow.WorkflowLinkError)"/>.
         /// </summary>
-        /// <returns>Key of the workflow instance.</returns>
+        /// <returns>Key of the workflow instance; empty when it was not linked or is started in the background.</returns>
         public virtual string LinkAutomaticWorkflow(string sWorkflowItemKey)
         {
             WorkFlow.WorkflowLinkError linkError;
@@ -1195,10 +1197,13 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Links the automatic workflow to the item and starts it; linkError tells why it could
-        /// not.
+        /// Links the workflow (a WORKFLOW key) to the item and starts it through
+        /// <see cref="DornenoItems.ODornenoItemWorkFlow.AddInstanceToItem(IDornenoItem, out WorkFlow.WorkflowLinkError)"/>,
+        /// in the background when the workflow says so; linkError tells why it could not
+        /// (<see cref="WorkFlow.WorkflowLinkError.CannotLinkWorkflow"/> when no workflow was
+        /// linked or started for another reason).
         /// </summary>
-        /// <returns>Key of the workflow instance.</returns>
+        /// <returns>Key of the workflow instance; empty when it was not linked or is started in the background.</returns>
         public virtual string LinkAutomaticWorkflow(string sWorkflowItemKey, out WorkFlow.WorkflowLinkError linkError)
         {
             linkError = WorkFlow.WorkflowLinkError.CannotLinkWorkflow;
@@ -1222,7 +1227,8 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Forgets the workflow of the item that was looked up once.
+        /// Forgets the workflow of the item that was looked up once; the item keeps none (its
+        /// workflow instances are read from the database each time), so there is nothing to forget.
         /// </summary>
         public virtual void ClearWorkflowSingleton()
         {

@@ -200,7 +200,7 @@ namespace Dorneno.DornenoItems
 			// Determine whether the WorkFlow will be continued in case a previous link instance
 			// ended with the distributionalgorithm 'Iedereen'.
 			if (diWFLinkInstance != null 
-				&& diWFLinkInstance.LinkInstanceType == LinkType.Main
+				&& diWFLinkInstance.LinkInstanceType == LinkType.Action
 				&& diWFLinkInstance.WorkflowLink.UsesDistAlgoEveryone
 				&& !diWFLinkInstance.EveryoneLinkInstancesHandled(out sEveryoneLinkInstsPath))
 			{

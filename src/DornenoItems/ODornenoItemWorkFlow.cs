@@ -1066,7 +1066,7 @@ namespace Dorneno.DornenoItems
                                 }
                                 // Links without handlers always have weekday counting and
                                 // forwarding switched off.
-                                diWFLink.ItemDataRow["BOL6"] = '0';
+                                diWFLink.ItemDataRow["BOL6"] = "0";
                                 diWFLink.ItemDataRow["BOL7"] = "0";
                             }
 

@@ -35,7 +35,6 @@ namespace Dorneno.Tests
 
         public ComputerActionTests()
         {
-            if (System.Diagnostics.Trace.Listeners.Count < 2) { System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener("/tmp/catrace.log")); System.Diagnostics.Trace.AutoFlush = true; }
             m_App = CreateApp("TESTS");
         }
 
@@ -218,7 +217,7 @@ namespace Dorneno.Tests
         {
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
 
-            IDornenoItem diStep = Run(diCase, C_DEFAULT, "CreateItemAndStartWorkflow", C_CONTEXT + "=ITEM_KEY", StartWorkflow());
+            IDornenoItem diStep = Run(diCase, C_DEFAULT, "CreateItemAndStartWorkflow", C_CONTEXT + "=ITEM_KEY\r\n", StartWorkflow());
 
             Assert.Equal("False", Result(diStep));
         }
@@ -228,14 +227,14 @@ namespace Dorneno.Tests
         {
             IDornenoItem diDossier = Dossier();
             string sAddress = Address(diDossier, "CAADDRESSEE", Unique("Jansen"));
-            string sFile = StoreFile(diDossier.ItemKey, "decision.txt", "The decision");
+            StoreFile(diDossier.ItemKey, "decision.txt", "The decision");
 
             IDornenoItem diStep = Run(diDossier, C_DEFAULT, "SendDocumentsDigitally", "=ITEM_KEY");
 
             Assert.Equal("True", Result(diStep));
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromMinutes(2)));
             string sMail = Assert.Single(Mails(sAddress));
-            Assert.Contains(sFile, sMail);
+            Assert.Contains("content-disposition: attachment; filename=decision.txt", sMail, StringComparison.OrdinalIgnoreCase);
         }
 
         [Fact]

@@ -153,14 +153,16 @@ namespace Dorneno.Tests
                 .Decision("D", "D1", C_IS_YES, "E").Decision("D", "D2", C_OTHER, "SUB")
                 .Rel("D", sTable, "WFOUTCOMETABLE", "WORKFLOWLINK", "CONTAINER")
                 .Handler("A", sUser).Child("A", sRole, "USRROLE").Child("A", sAction, "ACTION").Child("A", "DISTALGOROUNDROBIN", "DISTRIBUTIONALGORITHM").Data;
+            ds.Tables["GENERALINFO"].Rows[0]["NUM2"] = (int)WFOrientation.WFHORIZONTAL;
             Assert.True(designer.Save(ds));
             string sSecond = designer.ItemKey;
             Assert.NotEqual(sFirst, sSecond);
             Assert.Equal("1", m_App.Item.QueryField("BOL1", sFirst));
             Assert.Equal(new List<string> { sFirst }, m_App.WorkFlow.GetArchivedWorkflowKeys(sSecond));
 
+            DataRow drGeneral = new TelneTixDesigner { Application = m_App }.LoadGeneralInfo(sSecond).Tables["GENERALINFO"].Rows[0];
+            Assert.Equal(new[] { "Permit", "1" }, new[] { Field(drGeneral, "SUBJECT1"), Field(drGeneral, "NUM2") });
             DataSet dsLoaded = new TelneTixDesigner().Load(sSecond, m_App);
-            Assert.Equal("Permit", Field(dsLoaded.Tables["GENERALINFO"].Rows[0], "SUBJECT1"));
             Dictionary<string, DataRow> links = dsLoaded.Tables["WORKFLOWLINKS"].Rows.Cast<DataRow>().ToDictionary(dr => Field(dr, "ITEM_KEY"));
             Func<string, string> code = sKey => Field(links[sKey], "NUM1");
             Assert.Equal(new[] { "0", "1", "102", "2", "3", "9" }, links.Values.Select(dr => Field(dr, "NUM1")).OrderBy(s => s));

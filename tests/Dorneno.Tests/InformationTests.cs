@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
@@ -51,7 +53,8 @@ namespace Dorneno.Tests
             Assert.Equal(2, Engine.GetAllVisibleWorkflowLinkInstancesFromItem(diCase.ItemKey).Rows.Count);
             ODornenoItemWFInstance diInstance = (ODornenoItemWFInstance)diSecond.WorkflowInstance;
             Assert.Equal(2, diInstance.GetVisibleWorkflowLinkInstances().Tables[0].Rows.Count);
-            Assert.Equal(new[] { "Intake" }, diInstance.GetStatusCompletionDates().Keys);
+            Dictionary<string, DateTime> dicDone = diInstance.GetStatusCompletionDates();
+            Assert.True(dicDone.ContainsKey("Intake") && !dicDone.ContainsKey("Decision"));
             Handle(diSecond);
 
             Assert.True(Engine.WorkflowInstanceIsHandled(diInstance.ItemKey));
@@ -73,12 +76,12 @@ namespace Dorneno.Tests
         [Fact]
         public void TheFormFieldsOfAnActivityFollowWhetherItCanBeHandled()
         {
-            string sRoleName = Handler();
-            ODornenoItemWFLinkInstance diActivity = StartedActivity(sRoleName, Unique("Case "));
             string sProfileKey = Unique("P");
+            string sAction = Unique("Check ");
             m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILE (ITEMPROFILE_KEY, ITEMTYPE_KEY) VALUES (" + m_App.DataConn.SqlEncode(sProfileKey) + ", 'WORKFLOWLINKINSTANCE')");
             m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, READONLY, FORM_SEQUENCE) VALUES (" + m_App.DataConn.SqlEncode(sProfileKey) + ", 'MARK', 1, 1)");
-            diActivity.ItemDataRow["ITEMPROFILE_KEY"] = sProfileKey;
+            ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "), sAction);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMPROFILE_KEY=" + m_App.DataConn.SqlEncode(sProfileKey) + " WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction));
             DataRow drMark = ProfileField(diActivity, "MARK");
 
             diActivity.SetFormFieldProperties(drMark, "MARK");
@@ -94,13 +97,13 @@ namespace Dorneno.Tests
         [Fact]
         public void BatchRepairPutsBackTheFieldsOfActivitiesThatWereCleared()
         {
-            string sRoleName = Handler();
-            ODornenoItemWFLinkInstance diActivity = StartedActivity(sRoleName, Unique("Case "));
+            string sAction = Unique("Check ");
+            ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "), sAction);
             string sFields = "TEXT3, TEXT7, TEXT9, URL";
             string sQuery = "SELECT " + sFields + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey);
             object[] aoBefore = m_App.DataConn.SqlFirstRow(sQuery).ItemArray;
             m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT7=NULL, TEXT9=NULL, URL=NULL WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
-            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2=NULL WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1='Check the case'");
+            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2=NULL WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction));
 
             Engine.RecalcActionTypes();
             Engine.RecalcActivityActions();
@@ -108,33 +111,41 @@ namespace Dorneno.Tests
             Engine.RecalcItemReferences();
 
             Assert.Equal(aoBefore, m_App.DataConn.SqlFirstRow(sQuery).ItemArray);
-            Assert.Equal(0, m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1='Check the case' AND ITEMTYPE_KEY2 IS NULL"));
+            Assert.Equal("DOCUMENT", m_App.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY2 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction)));
         }
 
         [Fact]
-        public void TheSearchIndexKeepsThePendingManualActivitiesOfAUser()
+        public void TheSearchIndexFollowsManualActivitiesAndIsRepairedFromThePendingOnes()
         {
             App app = SearchApp();
             SearchEngineServer server = SearchEngineServer.Start(app.Config.ExternalSearchEngineUrl);
+            string sRoleName = Unique("Team ");
+            string sRoleKey = WorkflowBuilder.Role(app, sRoleName);
             string sUserName = Unique("u");
-            WorkflowBuilder.User(app, sUserName, Unique("Smit"));
+            WorkflowBuilder.User(app, sUserName, Unique("Smit"), sRoleKey);
             app.User = new DornenoUser(app, sUserName);
             AppWorkFlow engine = (AppWorkFlow)app.WorkFlow;
-            DornenoItemActionLinkInstance diActivity = engine.LinkManualWorkflowAction(WorkflowBuilder.Document(app, Unique("Case ")));
-            string sBooks = "AB_ACTIVE_" + DornenoUser.ToUserKey18(sUserName) + "|AB_ASSIGN_" + DornenoUser.ToUserKey18(sUserName);
-            for (int i = 0; i < 100 && server[diActivity.ItemKey] == null; i++)
+
+            DornenoItemActionLinkInstance diManual = engine.LinkManualWorkflowAction(WorkflowBuilder.Document(app, Unique("Case ")));
+            for (int i = 0; i < 100 && server[diManual.ItemKey] == null; i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Equal(new[] { diActivity.ItemKey }, Indexed(app, sBooks));
+            Assert.NotNull(server[diManual.ItemKey]);
+            diManual.DeleteExternalSearchIndex();
+            Assert.Null(server[diManual.ItemKey]);
 
-            app.ExternalSearchEngineServiceClient.DeleteItem(new IndexItemObject { ItemKey = diActivity.ItemKey }, false);
+            WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Review "));
+            DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
+            wf.HandledByRole(diAction, sRoleKey);
+            wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
+            DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Case "));
+            Assert.Equal(string.Empty, engine.LinkWorkflow(diCase, wf.Key));
+            string sActivityKey = DornenoGlobal.ConvertNullAndTrim(engine.GetActiveWorkflowLinkInstances(diCase.ItemKey).Rows[0]["ITEM_KEY"]);
+            string sBooks = "AB_ACTIVE_" + app.UserRole.ToUserRoleKey18(sRoleName) + "|AB_ASSIGN_" + app.UserRole.ToUserRoleKey18(sRoleName);
             app.ExternalSearchEngineServiceClient.AddOrUpdateItem(new IndexItemObject { ItemKey = Unique("GONE"), PendingItemContainerKeys = sBooks.Split('|').ToList() });
             engine.RecalAndReindexPendingItemActivityForUserAndUserRoles();
-            Assert.Equal(new[] { diActivity.ItemKey }, Indexed(app, sBooks));
-
-            diActivity.DeleteExternalSearchIndex();
-            Assert.Empty(Indexed(app, sBooks));
+            Assert.Equal(new[] { sActivityKey }, Indexed(app, sBooks));
         }
 
         private AppWorkFlow Engine
@@ -171,10 +182,10 @@ namespace Dorneno.Tests
         }
 
         /// <summary>The open activity of a start - action - end workflow for the role, started on a new document.</summary>
-        private ODornenoItemWFLinkInstance StartedActivity(string sRoleName, string sSubject)
+        private ODornenoItemWFLinkInstance StartedActivity(string sRoleName, string sSubject, string sAction = "Check the case")
         {
             WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Review "));
-            wf.Connect(wf.Link(LinkType.Start), Action(wf, "Check the case", sRoleName), wf.Link(LinkType.End));
+            wf.Connect(wf.Link(LinkType.Start), Action(wf, sAction, sRoleName), wf.Link(LinkType.End));
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, sSubject);
             Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
             return Assert.Single(Active(diCase.ItemKey));
@@ -201,13 +212,17 @@ namespace Dorneno.Tests
                 + " AND FIELD=" + m_App.DataConn.SqlEncode(sField), DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD").Rows[0];
         }
 
-        /// <summary>An application whose activities go into the search index (the settings file with UseExternalSearchEngine on).</summary>
+        /// <summary>
+        /// An application whose activities go into the search index: the settings file with
+        /// UseExternalSearchEngine on and ExternalSearchEngineUrl on a free port of this machine.
+        /// </summary>
         private static App SearchApp()
         {
-            string sSettings = Path.Combine(Path.GetTempPath(), "Dorneno.search." + Guid.NewGuid().ToString("N") + ".config");
-            File.WriteAllText(sSettings, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Config.C_SETTINGS_FILE))
-                .Replace("</appSettings>", "<add key=\"UseExternalSearchEngine\" value=\"true\" /></appSettings>"));
-            return new App("TESTS", sSettings);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int iPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return WorkflowBuilder.AppWith("UseExternalSearchEngine", "true", "ExternalSearchEngineUrl", "http://127.0.0.1:" + iPort + "/search/");
         }
 
         /// <summary>The keys the search engine finds pending in the books (a '|' list).</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
@@ -45,6 +46,35 @@ namespace Dorneno.Tests
             string sText = Engine.GetNotificationText(NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sReader, sActivityKey, diCase.ItemKey, string.Empty, string.Empty);
             Assert.Contains(">Check the case<", sText);
             Assert.Contains(">" + sRoleName + "<", sText);
+        }
+
+        [Fact]
+        public void ANewActivityAndAFeedbackRequestAreMailedToTheirUsers()
+        {
+            string sFolder = Path.Combine(Path.GetTempPath(), Unique("mails"));
+            App app = WorkflowBuilder.AppWith("MailPickupFolder", sFolder);
+            string sRoleKey = WorkflowBuilder.Role(app, Unique("Team "));
+            string sUserName = Unique("u");
+            string sUserKey = WorkflowBuilder.User(app, sUserName, Unique("Smit"), sRoleKey);
+            app.DataConn.SqlExec("UPDATE ITEM SET BOL3=1 WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sUserKey));
+            app.User = new DornenoUser(app, sUserName);
+
+            WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Review "));
+            DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
+            wf.HandledByRole(diAction, sRoleKey);
+            wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
+            DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Roof "));
+            Assert.Equal(string.Empty, ((AppWorkFlow)app.WorkFlow).LinkWorkflow(diCase, wf.Key));
+            string sMail = File.ReadAllText(Assert.Single(Directory.GetFiles(sFolder)));
+            Assert.Contains(sUserName + "@example.org", sMail);
+            Assert.Contains("Check the case", sMail);
+
+            IDecisionMakingWFLinkInstance diRequest = app.WorkFlow.LinkDecisionMakingWorkflowAction(diCase, DecisionMakingLinkType.Feedback);
+            app.WorkFlow.SendEmailNotification(app.User.FullName, diRequest, "DecisionMaking_FeedbackEmailTemplate_", "Feedback from %1", "Please look at the roof");
+            sMail = File.ReadAllText(Directory.GetFiles(sFolder).OrderBy(f => File.GetLastWriteTimeUtc(f)).Last());
+            Assert.Contains("asks for your feedback", sMail);
+            Assert.Contains("Please look at the roof", sMail);
+            Assert.Contains("DecisionMakingDetails.aspx?I=" + diRequest.ItemKey, sMail);
         }
 
         private AppWorkFlow Engine

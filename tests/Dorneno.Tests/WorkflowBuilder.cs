@@ -217,5 +217,24 @@ namespace Dorneno.Tests
             diFolder.Commit();
             return diFolder;
         }
+
+        /// <summary>An application over the settings file beside the tests with more settings (key, value, key, value, ...).</summary>
+        public static App AppWith(params string[] asSettings)
+        {
+            string sSettings = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Dorneno." + System.Guid.NewGuid().ToString("N") + ".config");
+            System.Xml.XmlDocument xdSettings = new System.Xml.XmlDocument();
+            xdSettings.Load(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, Config.C_SETTINGS_FILE));
+            for (int i = 0; i + 1 < asSettings.Length; i += 2)
+            {
+                System.Xml.XmlElement xeSetting = xdSettings.CreateElement("add");
+                xeSetting.SetAttribute("key", asSettings[i]);
+                xeSetting.SetAttribute("value", asSettings[i + 1]);
+                xdSettings.SelectSingleNode("/configuration/appSettings").AppendChild(xeSetting);
+            }
+            xdSettings.Save(sSettings);
+            App app = new App("TESTS", sSettings);
+            System.IO.File.Delete(sSettings);
+            return app;
+        }
     }
 }

@@ -59,7 +59,8 @@ namespace Dorneno.Tests
             string sChecked = diStatus.FindTableValueKey(null, 1, "Checked");
             TelneTixDesigner designer = DesignerData.NewDesigner(m_App, sType, "Export");
             DataSet ds = new DesignerData(designer.Load()).Step("S", 0).Step("A", 2, "TITLE", sChecked).Step("D", 1, "BOL1", "1").Step("W", 5).Step("B", 2)
-                .Step("E", 3).Next("S", "A").Next("A", "D").Decision("D", "D1", C_IS_YES, "E").Decision("D", "D2", C_IS_NO, "W").Next("W", "B").Next("B", "E")
+                .Step("C", 9, "WEBCALL_TYPE", "0", "WEBCALL_URL", "/DefaultComputerActions.asmx", "WEBCALL_METHODNAME", "ChangeItemFieldValue", "WEBCALL_PARAMETERS", "a\r\nb")
+                .Step("E", 3).Next("S", "A").Next("A", "D").Decision("D", "D1", C_IS_YES, "E").Decision("D", "D2", C_IS_NO, "W").Next("W", "C").Next("C", "B").Next("B", "E")
                 .Child("A", sRole, "USRROLE").Child("A", sAction, "ACTION").Handler("B", "%USERROLE%").Data;
             ds.Tables["GENERALINFO"].Rows[0]["TITLE"] = diStatus.ItemKey;
             Assert.True(designer.Save(ds));
@@ -73,9 +74,12 @@ namespace Dorneno.Tests
             Assert.False(File.Exists(sFile));
             Assert.Equal("Export", diImported.WorkflowName);
             Assert.Equal(Connections(sWorkflow), Connections(diImported.ItemKey));
-            Assert.Equal(new[] { "0>2", "2>1", "2>3", "5>2", C_IS_NO + ">5", C_IS_YES + ">3" }, Connections(diImported.ItemKey));
+            Assert.Equal(new[] { "0>2", "2>1", "2>3", "5>9", "9>2", C_IS_NO + ">5", C_IS_YES + ">3" }, Connections(diImported.ItemKey));
             Assert.Equal("1", m_App.Item.QueryField("BOL1", Steps(diImported.ItemKey, "I.NUM1=1").Single()));
             Assert.Equal("0", m_App.Item.QueryField("BOL6", Steps(diImported.ItemKey, "I.NUM1=5").Single()));
+            string sWebcall = m_App.Item.GetMemoDataFromXml(Steps(diImported.ItemKey, "I.NUM1=9").Single(), DornenoApp.Item.MemoNode.WEBCALL, null);
+            Assert.Contains("<WEBCALL_METHODNAME>ChangeItemFieldValue</WEBCALL_METHODNAME>", sWebcall);
+            Assert.Equal(m_App.Item.GetMemoDataFromXml(Steps(sWorkflow, "I.NUM1=9").Single(), DornenoApp.Item.MemoNode.WEBCALL, null), sWebcall);
             DornenoItemWFLink diAction = new DornenoItemWFLink(Steps(diImported.ItemKey, "I.NUM1=2 AND I.TITLE IS NOT NULL").Single(), m_App);
             DornenoItemWFLink diByItemRole = new DornenoItemWFLink(Steps(diImported.ItemKey, "I.NUM1=2 AND I.TITLE IS NULL").Single(), m_App);
             Assert.Equal(new[] { sRole, sAction, "%USERROLE%", string.Empty }, new[] { diAction.UserRoleKey, diAction.ActionCodeKey, diByItemRole.UserRoleKey, diByItemRole.UserItemKey });

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
@@ -13,8 +14,6 @@ namespace Dorneno.Tests
     public class WorkflowRunTests
     {
         private readonly App m_App = TestApp.Create();
-
-        static WorkflowRunTests() { System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener("/tmp/wftrace.log")); System.Diagnostics.Trace.AutoFlush = true; } // DEBUGTMP
 
         private static string Unique(string sPrefix)
         {
@@ -82,19 +81,40 @@ namespace Dorneno.Tests
 
             string sMessage = Engine.LinkWorkflow(diCase, wf.Key);
 
-            Assert.Equal(DornenoItem.DornenoItemWorkFlow.GetWorkflowLinkErrorMessage(WorkflowLinkError.CannotLinkWorkflow, "DOCUMENT", m_App), sMessage);
-            Assert.NotEqual(string.Empty, sMessage);
+            Assert.Equal(m_App.LoadString("WORKFLOWLINKERROR_CANNOTLINKWORKFLOW").Replace("%1", "document"), sMessage);
             Assert.Equal(0, m_App.Item.CountChildren(diCase.ItemKey, "WORKFLOWINSTANCE", "DOCUMENTWF", string.Empty, false));
         }
 
         [Fact]
-        public void WorkflowLinkErrorMessageNamesEachMissingPart()
+        public void ValidationWhileLinkingNamesEachMissingHandlerFieldAndStillStartsTheWorkflow()
         {
-            string sMessage = DornenoItem.DornenoItemWorkFlow.GetWorkflowLinkErrorMessage(WorkflowLinkError.InitialUserNotDefined | WorkflowLinkError.CaseTypeInitialUserRoleFieldNotDefined, "FOLDER", m_App);
+            string sSettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Unique("Dorneno.validate.") + ".config");
+            File.WriteAllText(sSettingsFile, File.ReadAllText(m_App.Config.SettingsFile)
+                .Replace("</appSettings>", "<add key=\"ValidateWorkflowWhileLinking\" value=\"true\" /></appSettings>"));
+            try
+            {
+                App app = new App("TESTS", sSettingsFile);
+                string sUserName = Unique("u");
+                WorkflowBuilder.User(app, sUserName, Unique("Smit"));
+                app.User = new DornenoUser(app, sUserName);
+                WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Validated "));
+                DornenoItemWFLink diByHandler = wf.Link(LinkType.Action, "For the handler of the case");
+                DornenoItemWFLink diByRole = wf.Link(LinkType.Action, "For the role of the case");
+                wf.HandledByUser(diByHandler, "%HANDLER%");
+                wf.HandledByRole(diByRole, "%USERROLE%");
+                wf.Connect(wf.Link(LinkType.Start), diByHandler, diByRole, wf.Link(LinkType.End));
+                DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Case "));
 
-            Assert.Equal(m_App.LoadString("WORKFLOWLINKERROR_INITIALUSERNOTDEFINED").Replace("%1", "folder") + "\r\n"
-                + m_App.LoadString("WORKFLOWLINKERROR_CASETYPEINITIALUSERROLEFIELDNOTDEFINED").Replace("%1", "folder"), sMessage);
-            Assert.Equal(string.Empty, DornenoItem.DornenoItemWorkFlow.GetWorkflowLinkErrorMessage(WorkflowLinkError.NoError, "FOLDER", m_App));
+                string sMessage = ((AppWorkFlow)app.WorkFlow).LinkWorkflow(diCase, wf.Key);
+
+                Assert.Equal(app.LoadString("WORKFLOWLINKERROR_CASETYPEINITIALUSERFIELDNOTDEFINED").Replace("%1", "document") + "\r\n"
+                    + app.LoadString("WORKFLOWLINKERROR_CASETYPEINITIALUSERROLEFIELDNOTDEFINED").Replace("%1", "document"), sMessage);
+                Assert.NotNull(((AppWorkFlow)app.WorkFlow).GetActiveWorkflowLinkInstances(diCase.ItemKey));
+            }
+            finally
+            {
+                File.Delete(sSettingsFile);
+            }
         }
 
         [Fact]

@@ -227,3 +227,6 @@ ALTER TABLE ITEMREL ADD PRIMARY_REL SMALLINT NULL;
 -- The workflow of the manual workflow instances (the ad-hoc activities of an item).
 INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, SUBJECT1) VALUES
     ('DECOSMANUALWORKFLOW', 'WORKFLOW', 'WORKFLOWS', 'Manual workflow');
+
+-- A cancelled case keeps the second cancel result text in EMAIL2 (AppWorkFlow.CancelItem).
+ALTER TABLE ITEM ADD EMAIL2 VARCHAR(255) NULL;
