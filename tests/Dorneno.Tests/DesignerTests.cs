@@ -195,7 +195,7 @@ namespace Dorneno.Tests
         public void PickListsAndClearingTheTableValuesOfTheSteps()
         {
             string sType = DesignerData.Unique("T");
-            string sOldAction = DesignerData.NewItem(m_App, sType + "ACTION", "ACTION", "SUBJECT1", "Check", "ITEM_TIMESTAMP", "20000101000000");
+            m_App.Item.UpdateItemField(DesignerData.NewItem(m_App, sType + "ACTION", "ACTION", "SUBJECT1", "Check"), "ITEM_TIMESTAMP", "20000101000000000");
             string sNewAction = DesignerData.NewItem(m_App, sType + "ACTION", "ACTION", "SUBJECT1", "Check");
             string sUser = DesignerData.NewItem(m_App, "USERMENU", "USRINFO", "SURNAME", "Jansen", "TEXT7", DesignerData.Unique("jan"));
             string sAlgorithm = DesignerData.NewItem(m_App, "DISTALGOS", "DISTRIBUTIONALGORITHM", "SUBJECT1", "Lottery");

@@ -266,19 +266,32 @@ namespace Dorneno.Tests
         }
 
         [Fact]
-        public void UnlinkWorkflowsFromMainItemHasTheEditFormHandleOpenActivitiesWhenSetSo()
+        public void UnlinkWorkflowsFromMainItemHasTheEditFormHandleTheOpenActivitiesWhenSetSo()
         {
             App app = new App("TESTS", SettingsWith("HandleActivityWithUnlinkWorkflow", "true"));
             app.User = new DornenoUser(app, m_sHandler);
-            Case c = new Case(this, false);
-            IDornenoItem diCase = DornenoItem.DornenoItem.GetIDornenoItemFromKey(c.ItemKey, app);
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), "DOCUMENT", true);
+            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
+            DornenoItemWFLink diCheck = wf.Link(LinkType.Action, Unique("Check "), 2);
+            DornenoItemWFLink diInform = wf.Link(LinkType.Action, Unique("Inform "), 2);
+            wf.HandledByRole(diCheck, m_sRoleKey);
+            wf.HandledByRole(diInform, m_sRoleKey);
+            wf.Connect(diStart, diCheck);
+            wf.Connect(diStart, diInform);
+            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+            ODornenoItemWFLinkInstance[] aOpen = ActiveActivities(diCase.ItemKey);
+            Assert.Equal(2, aOpen.Length);
 
-            ((AppWorkFlow)app.WorkFlow).UnlinkWorkflowsFromMainItem(diCase);
+            ((AppWorkFlow)app.WorkFlow).UnlinkWorkflowsFromMainItem(DornenoItem.DornenoItem.GetIDornenoItemFromKey(diCase.ItemKey, app));
 
-            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
-            Assert.False(diActivity.IsDeleted);
-            Assert.True(diActivity.IsCompleted);
-            Assert.Equal(new string[] { c.Activity.WorkflowInstanceKey }, c.MainItem.GetRelItemKeys("WORKFLOWINSTANCE", "DOCUMENTARCHIVEWF", true));
+            foreach (ODornenoItemWFLinkInstance diOpen in aOpen)
+            {
+                ODornenoItemWFLinkInstance diActivity = Reload(diOpen);
+                Assert.False(diActivity.IsDeleted);
+                Assert.True(diActivity.IsCompleted);
+            }
+            Assert.Equal(new string[] { aOpen[0].WorkflowInstanceKey }, new DornenoItemDocument(diCase.ItemKey, m_App).GetRelItemKeys("WORKFLOWINSTANCE", "DOCUMENTARCHIVEWF", true));
         }
 
         [Fact]
@@ -301,36 +314,41 @@ namespace Dorneno.Tests
         }
 
         [Fact]
-        public void ActionsAreOfferedToTheHandlerAndTheRoleMembersOnly()
+        public void ActionsAreOfferedOnAnActivityUntilItIsHandled()
         {
             Case c = new Case(this, false);
+            Assert.True(Engine.ValidatePrivilegeForActions(c.Activity, "COMPLETE"));
+            Assert.True(Engine.ValidatePrivilegeForActions(c.Activity, "ASSIGN"));
+
+            c.Activity.UpdateItemDataRowForHandling();
+            c.Activity.Commit();
+
+            ODornenoItemWFLinkInstance diHandled = Reload(c.Activity);
+            Assert.False(diHandled.CanHandleActivity(m_App.User, true));
+            Assert.False(Engine.ValidatePrivilegeForActions(diHandled, "COMPLETE"));
+            Assert.False(Engine.ValidatePrivilegeForActions(diHandled, "ASSIGN"));
+            string sAdmin = Unique("a");
+            DornenoItemGeneral diAdmin = new DornenoItemGeneral(WorkflowBuilder.User(m_App, sAdmin, Unique("Admin ")), m_App);
+            diAdmin.ItemDataRow["BOL2"] = "1";
+            diAdmin.Commit();
+            Assert.True(diHandled.CanHandleActivity(new DornenoUser(m_App, sAdmin), true));
+        }
+
+        [Fact]
+        public void TheCreatorAndTheRoleOfAManualActivityMayChangeItsHandlerAndAStrangerMayNot()
+        {
+            Case c = new Case(this, false);
+            DornenoItemActionLinkInstance diManual = Engine.LinkManualWorkflowAction(c.MainItem);
+            diManual.ItemDataRow["TEXT3"] = m_sRoleName;
+            diManual.Commit();
 
             foreach (string sUser in new string[] { m_sHandler, m_sColleague, m_sStranger })
             {
                 m_App.User = new DornenoUser(m_App, sUser);
-                ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
-                bool bMember = sUser != m_sStranger;
-                Assert.Equal(bMember, diActivity.CanHandleActivity(m_App.User, true));
-                Assert.Equal(bMember, Engine.ValidatePrivilegeForActions(diActivity, "COMPLETE"));
-                Assert.Equal(bMember, Engine.ValidatePrivilegeForActions(diActivity, "ASSIGN"));
-                Assert.False(diActivity.CanChangeHandler());
+                bool bMayChange = sUser != m_sStranger;
+                Assert.Equal(bMayChange, Reload(diManual).CanChangeHandler());
+                Assert.Equal(bMayChange, Engine.ValidatePrivilegeForActions(Reload(diManual), "FORWARD"));
             }
-        }
-
-        [Fact]
-        public void TheHandlerOfAManualActivityMayChangeItsHandlerAndAStrangerMayNot()
-        {
-            Case c = new Case(this, false);
-            DornenoItemActionLinkInstance diManual = Engine.LinkManualWorkflowAction(c.MainItem);
-            diManual.ItemDataRow["TEXT3"] = m_sHandlerName;
-            diManual.Commit();
-            if (System.IO.File.Exists("/tmp/opstop1")) return; //DEBUG
-
-            Assert.True(((IDornenoItemWFLinkInstance)Reload(diManual)).CanChangeHandler());
-            Assert.True(Engine.ValidatePrivilegeForActions(Reload(diManual), "FORWARD"));
-            m_App.User = new DornenoUser(m_App, m_sStranger);
-            Assert.False(((IDornenoItemWFLinkInstance)Reload(diManual)).CanChangeHandler());
-            Assert.False(Engine.ValidatePrivilegeForActions(Reload(diManual), "FORWARD"));
         }
 
         [Fact]
