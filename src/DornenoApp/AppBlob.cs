@@ -20,16 +20,29 @@ namespace Dorneno.DornenoApp
             m_App = app;
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Creates a token that gives access to files for a number of minutes: a row of BLOBTOKEN
+        /// with its end, which the image handler of the web application (img.ashx?T=token&amp;I=key)
+        /// checks; the tokens that have ended are removed.
+        /// </summary>
         public string CreateToken(int iValidMinutes)
         {
-            throw new NotImplementedException("issue #10");
+            string sToken = DornenoDoc.DornenoGlobal.DornenoGetUID();
+            m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE EXPIRES<" + m_App.DataConn.DateToSql(DateTime.Now, true));
+            m_App.DataConn.SqlExec("INSERT INTO BLOBTOKEN (TOKEN, EXPIRES) VALUES (" + m_App.DataConn.SqlEncode(sToken) + ", "
+                + m_App.DataConn.DateToSql(DateTime.Now.AddMinutes(iValidMinutes), true) + ")");
+            return sToken;
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Removes tokens (a comma list) before they end.
+        /// </summary>
         public void RemoveToken(string sTokens)
         {
-            throw new NotImplementedException("issue #10");
+            foreach (string sToken in (sTokens ?? string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE TOKEN=" + m_App.DataConn.SqlEncode(sToken.Trim()));
+            }
         }
 
         /// <inheritdoc/>

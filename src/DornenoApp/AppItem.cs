@@ -479,10 +479,19 @@ namespace Dorneno.DornenoApp
             }
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Key of the table that a root attribute of the ZTC (such as "CONFIDENTIALITYTABLE" or
+        /// "ORGANIZATIONALUNITTABLE") is mapped on: the table (below TABLEMENU) with that key or
+        /// that name; empty when there is none.
+        /// </summary>
         public string GetMappingKeyForZTCRootAttributes(string sAttributeName)
         {
-            throw new NotImplementedException("issue #10");
+            if (string.IsNullOrEmpty(sAttributeName))
+            {
+                return string.Empty;
+            }
+            return m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(DornenoItem.DornenoItemTable.C_TABLE_PARENT)
+                + " AND (ITEM_KEY=" + m_App.DataConn.SqlEncode(sAttributeName) + " OR TEXT1=" + m_App.DataConn.SqlEncode(sAttributeName) + ") AND ITEM_DELETED IS NULL ORDER BY ITEM_KEY=" + m_App.DataConn.SqlEncode(sAttributeName) + " DESC");
         }
 
         /// <inheritdoc/>
@@ -491,16 +500,42 @@ namespace Dorneno.DornenoApp
             return DornenoDoc.Ztc.ZtcCommon.MappedInZtcDataSet(m_App, sTableName, sColumnName, sValue, sOrganizationalUnitId, bIgnoreCase);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Name of an organisational unit: the text (SUBJECT1) of the value with that code (TEXT1)
+        /// in the table the ZTC root attribute ORGANIZATIONALUNITTABLE is mapped on; the code itself
+        /// when there is none.
+        /// </summary>
         public string GetOrganizationalUnitNameFromCode(string sUnitCode)
         {
-            throw new NotImplementedException("issue #10");
+            string sTableKey = GetMappingKeyForZTCRootAttributes("ORGANIZATIONALUNITTABLE");
+            if (string.IsNullOrEmpty(sUnitCode) || sTableKey.Length == 0)
+            {
+                return sUnitCode;
+            }
+            string sName = m_App.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sTableKey) + " AND ITEMTYPE_KEY="
+                + m_App.DataConn.SqlEncode(DornenoItem.DornenoItemTable.C_VALUE_TYPE) + " AND TEXT1=" + m_App.DataConn.SqlEncode(sUnitCode) + " AND ITEM_DELETED IS NULL", DornenoApp.Db.Index.ItemITParentKeyNumeric);
+            return sName.Length > 0 ? sName : sUnitCode;
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Gives a file of a document its confidentiality (TITLE): the text of the row of the
+        /// confidentiality table, else the confidentiality of the document; a file that has one
+        /// keeps it unless bUpdateExisting.
+        /// </summary>
         public void CreateorUpdateFileConfidentiality(IDornenoItemBlob diBlob, IDornenoItemDocument diDocument, IDornenoItem diConfidentialityRow, bool bUpdateExisting)
         {
-            throw new NotImplementedException("issue #10");
+            if (diBlob == null || diBlob.ItemDataRow == null)
+            {
+                return;
+            }
+            string sConfidentiality = diConfidentialityRow != null && diConfidentialityRow.ItemDataRow != null
+                ? DornenoGlobal.ConvertNullAndTrim(diConfidentialityRow.ItemDataRow["SUBJECT1"])
+                : (diDocument == null || diDocument.ItemDataRow == null ? string.Empty : DornenoGlobal.ConvertNullAndTrim(diDocument.ItemDataRow["TITLE"]));
+            if (sConfidentiality.Length > 0 && (bUpdateExisting || DornenoGlobal.ConvertNullAndTrim(diBlob.ItemDataRow["TITLE"]).Length == 0))
+            {
+                diBlob.ItemDataRow["TITLE"] = sConfidentiality;
+                diBlob.Commit();
+            }
         }
 
         /// <summary>

@@ -2638,16 +2638,16 @@ namespace Dorneno.DornenoApp
                     Trace.WriteLine(string.Format("Decision Table [{0}] not found or deleted in database, Please upgrade the database to get rid of this warning", sTableItemKey), "WARNING");
                     switch (eLinkType)
                     {
-                        case Dorneno.DornenoItem.DecisionMakingLinkType.Bezwaar:
+                        case Dorneno.DornenoItem.DecisionMakingLinkType.ApproveReject:
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("REJECT_TITLE"), "0"));
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("DECISION_APPROVE"), "1"));
                             break;
-                        case Dorneno.DornenoItem.DecisionMakingLinkType.Accorderen:
+                        case Dorneno.DornenoItem.DecisionMakingLinkType.None:
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("DECISION_APPROVE"), "1"));
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("DECISION_DISCUSS"), "2"));
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("DECISION_NOTPRESENT"), "0"));
                             break;
-                        case Dorneno.DornenoItem.DecisionMakingLinkType.Hoorzitting:
+                        case Dorneno.DornenoItem.DecisionMakingLinkType.ProcessMeeting:
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("PROCESSMEETINGOUTCOME_APPROVEDWITHOUTCHANGES"), "0"));
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("PROCESSMEETINGOUTCOME_APPROVEDWITHCHANGES"), "1"));
                             items.Add(new System.Web.UI.WebControls.ListItem(m_App.LoadString("PROCESSMEETINGOUTCOME_POSTPONE"), "2"));

@@ -308,43 +308,92 @@ namespace Dorneno.DornenoApp
         public string QuillTableGridlineStyle => GetSetting("QuillTableGridlineStyle", string.Empty);
 
         /// <summary>
-        /// The chapters of a decision-making document, a '|' list.
+        /// The chapters of a decision-making document, a '|' list ending in '|' (for example
+        /// "Inleiding|Standpunt|Ondertekening|"): the values (SUBJECT1, in their order, not
+        /// disabled) of the table that is the chapter set of the document's book (its key in TEXT3
+        /// of the book); empty when the book names none.
         /// </summary>
         public string GetChapters(IDornenoItemDocument diDocument)
         {
-            throw new NotImplementedException("issue #10");
+            string sChapters = string.Empty;
+            try
+            {
+                if (diDocument != null && diDocument.Container != null && diDocument.Container.ChapterSetId.Length > 0)
+                {
+                    Db.IDornenoDataConn conn = diDocument.Application.DataConn;
+                    DataTable dtChapters = conn.GetDataTable("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=" + conn.SqlEncode(diDocument.Container.ChapterSetId)
+                        + " AND ITEMTYPE_KEY=" + conn.SqlEncode(DornenoItemTable.C_VALUE_TYPE) + " AND ITEM_DELETED IS NULL AND (BOL1 IS NULL OR BOL1=0) ORDER BY IT_SEQUENCE, SUBJECT1", Db.Index.ItemITParentKeyNumeric, "ITEM");
+                    foreach (DataRow drChapter in dtChapters.Rows)
+                    {
+                        sChapters += Convert.ToString(drChapter["SUBJECT1"], CultureInfo.InvariantCulture).Trim() + "|";
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(e);
+            }
+            return sChapters;
         }
 
         /// <summary>
-        /// Key of the global memo that holds the default text of a chapter.
+        /// Key of the global memo that holds the default text of a chapter (sChapterName, such as
+        /// "DEFAULTTEXTInleiding") of a chapter set: "ZTCCHAPTERS|&lt;unit&gt;|&lt;set&gt;|&lt;name&gt;" of the
+        /// organisational unit when that memo exists, else the one of all units
+        /// ("ZTCCHAPTERS||&lt;set&gt;|&lt;name&gt;").
         /// </summary>
         public string GetZTCChaptersMemoKey(string sOrganizationalUnitId, string sChapterSetId, string sChapterName)
         {
-            throw new NotImplementedException("issue #10");
+            string sMemoKey = "ZTCCHAPTERS|" + (sOrganizationalUnitId ?? string.Empty) + "|" + (sChapterSetId ?? string.Empty) + "|" + sChapterName;
+            if (string.IsNullOrEmpty(sOrganizationalUnitId)
+                || GlobalVarConn.SqlFirstNum("SELECT COUNT(*) FROM GLOBALMEMO WHERE MEMO_KEY=" + GlobalVarConn.SqlEncode(sMemoKey)) > 0)
+            {
+                return sMemoKey;
+            }
+            return "ZTCCHAPTERS||" + (sChapterSetId ?? string.Empty) + "|" + sChapterName;
         }
 
         /// <summary>
-        /// Text of a global memo; bXmlEncoded asks for it XML-encoded.
+        /// Text of a global memo (a row of GLOBALMEMO); bXmlEncoded asks for it XML-encoded; empty
+        /// when there is none.
         /// </summary>
         public string GetGlobalMemo(string sMemoKey, bool bXmlEncoded)
         {
-            throw new NotImplementedException("issue #10");
+            string sMemo = GlobalVarConn.SqlFirstString("SELECT MEMO FROM GLOBALMEMO WHERE MEMO_KEY=" + GlobalVarConn.SqlEncode(sMemoKey ?? string.Empty));
+            return bXmlEncoded ? DornenoDoc.DornenoGlobal.XmlEncode(sMemo) : sMemo;
         }
 
         /// <summary>
-        /// Key of the user role of the secretary of a decision-making document.
+        /// Key of the user role of the secretary of decision-making documents: the role (USRROLE)
+        /// that the setting ZTCSecretaryRole names; empty when it is not set or there is no such
+        /// role.
         /// </summary>
         public string ZTCSecretaryRole(IDornenoItemDocument diDocument)
         {
-            throw new NotImplementedException("issue #10");
+            return RoleKeyOfSetting("ZTCSecretaryRole", diDocument);
         }
 
         /// <summary>
-        /// Key of the user role of the process meeting of a decision-making document.
+        /// Key of the user role of the process meeting of decision-making documents: the role
+        /// (USRROLE) that the setting ZTCProcessMeetingRole names; empty when it is not set or
+        /// there is no such role.
         /// </summary>
         public string ZTCProcessMeetingRole(IDornenoItemDocument diDocument)
         {
-            throw new NotImplementedException("issue #10");
+            return RoleKeyOfSetting("ZTCProcessMeetingRole", diDocument);
+        }
+
+        /// <summary>
+        /// Key of the user role whose name a setting holds; empty when there is none.
+        /// </summary>
+        private string RoleKeyOfSetting(string sSetting, IDornenoItemDocument diDocument)
+        {
+            string sRoleName = GetSetting(sSetting, string.Empty);
+            if (sRoleName.Length == 0 || diDocument == null || diDocument.Application == null)
+            {
+                return string.Empty;
+            }
+            return DornenoDoc.DornenoUserRole.GetUserRoleKeyFromName(sRoleName, diDocument.Application, false);
         }
 
         #endregion

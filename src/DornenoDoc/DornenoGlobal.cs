@@ -819,7 +819,11 @@ namespace Dorneno.DornenoDoc
             {
                 App app = new App(sProcessName, sSettingsFile);
                 s_BackgroundApps.Add(app, sProcessName);
-                if (!string.IsNullOrEmpty(sUserName) && string.Compare(sProcessName, "POSTPONEMENTAUTORESUME", true) != 0)
+                if (string.Compare(sProcessName, "POSTPONEMENTAUTORESUME", true) == 0)
+                {
+                    app.User = new DornenoUser(app, sProcessName);
+                }
+                else if (!string.IsNullOrEmpty(sUserName))
                 {
                     app.User = new DornenoUser(app, sUserName);
                 }

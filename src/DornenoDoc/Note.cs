@@ -61,15 +61,12 @@ namespace Dorneno.DornenoDoc
         public string Text { get; set; }
 
         /// <summary>
-        /// The note as a line of the memo of an item: "dd-MM-yyyy HH:mm user: text".
+        /// The note as a line of the memo of an item, as the other lines of a memo are written:
+        /// "text (dd-MM-yyyy HH:mm)". The texts of the program name their user themselves.
         /// </summary>
         public string MemoLine
         {
-            get
-            {
-                string sUser = string.IsNullOrEmpty(UserName) ? string.Empty : " " + UserName;
-                return Date.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture) + sUser + ": " + Text;
-            }
+            get { return Text + " (" + Date.ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture) + ")"; }
         }
     }
 }

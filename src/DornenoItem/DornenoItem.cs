@@ -1161,8 +1161,7 @@ namespace Dorneno.DornenoItem
                 {
                     return;
                 }
-                string sUserName = m_App.User != null && m_App.User.FullName.Length > 0 ? m_App.User.FullName : m_App.UserNameOrAppId;
-                Note note = new Note(eNoteType, sUserName, sNote.Trim());
+                Note note = new Note(eNoteType, m_App.UserNameOrAppId, sNote.Trim());
                 string sMemo = Memo;
                 Memo = sMemo.Length > 0 ? sMemo + "\r\n" + note.MemoLine : note.MemoLine;
                 if (DornenoGlobal.ConvertNullToBool(DisplayContext["PendingItemHistoryAudit"]))
@@ -1294,11 +1293,19 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// Checks the item out (true) or in (false).
+        /// Checks the item out (true) to the current user or in (false), and stores it. A
+        /// checked-out item holds who has it in TEXT8 (the login name) and since when in DATE8, as
+        /// a locked file (BLOB) does.
         /// </summary>
         public virtual void UpdateCheckInOutStatus(bool bCheckOut)
         {
-            throw new NotImplementedException("issue #10");
+            if (ItemDataRow == null)
+            {
+                return;
+            }
+            ItemDataRow["TEXT8"] = bCheckOut ? m_App.User.UserName : null;
+            ItemDataRow["DATE8"] = bCheckOut ? (object)DateTime.Now : null;
+            Commit();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
 using Dorneno.DornenoDoc.Ztc;
 
 namespace Dorneno.DornenoItem
@@ -20,27 +21,58 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// The folder (case) of an exclusive document book that the document is in.
+        /// The folder (case) that the document of an exclusive document book is in: the first
+        /// FOLDER it is related to as a child; null when there is none or the book is not
+        /// exclusive.
         /// </summary>
         public IDornenoItemFolder ExclusiveParentFolderItem
         {
-            get { throw new NotImplementedException("issue #10"); }
+            get
+            {
+                if (Container == null || !Container.IsExclusiveDocumentBook)
+                {
+                    return null;
+                }
+                string[] asFolders = GetRelItemKeys(DornenoObjectType.Folder, false);
+                return asFolders.Length == 0 ? null : GetIDornenoItemFromKey(asFolders[0], Application, DornenoObjectType.Folder) as IDornenoItemFolder;
+            }
         }
 
         /// <summary>
-        /// The files (BLOB items) of the document of a file type, such as "PDF".
+        /// The files of the document of a file type (the extension of the file name, such as
+        /// "PDF"): its BLOB children (not deleted), in the order of the relations, with all
+        /// columns of ITEM (table "ITEM").
         /// </summary>
         public DataSet GetBlobItems(string sFileType)
         {
-            throw new NotImplementedException("issue #10");
+            DataSet dsBlobs = new DataSet();
+            string sQuery = "SELECT I.* FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty)
+                + " AND I.ITEMTYPE_KEY=" + Application.DataConn.SqlEncode(DornenoObjectType.Blob) + " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL";
+            if (!string.IsNullOrEmpty(sFileType))
+            {
+                sQuery += " AND UPPER(I.SUBJECT2) LIKE " + Application.DataConn.SqlEncode("%." + sFileType.TrimStart('.').ToUpperInvariant());
+            }
+            Application.DataConn.SqlQuery(sQuery + " ORDER BY R.SEQUENCE", dsBlobs, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey);
+            return dsBlobs;
         }
 
         /// <summary>
-        /// Whether the current user may check the document in or out.
+        /// Whether the current user may check the document out or in: who has it checked out is
+        /// in TEXT8 (see <see cref="DornenoItem.UpdateCheckInOutStatus"/>); a document that does
+        /// not exist may not.
         /// </summary>
         public App.CheckInOutStatus MayCheckInOutItem()
         {
-            throw new NotImplementedException("issue #10");
+            if (!Exists)
+            {
+                return App.CheckInOutStatus.NotAllowed;
+            }
+            string sCheckedOutBy = DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT8"]);
+            if (sCheckedOutBy.Length == 0)
+            {
+                return App.CheckInOutStatus.Allowed;
+            }
+            return string.Compare(sCheckedOutBy, Application.User.UserName, true) == 0 ? App.CheckInOutStatus.AlreadyCheckedByCurrentUser : App.CheckInOutStatus.AlreadyCheckedByOtherUser;
         }
     }
 

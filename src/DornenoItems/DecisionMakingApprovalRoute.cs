@@ -30,7 +30,7 @@ namespace Dorneno.DornenoItems
                     && diDMD != null
                     && !string.IsNullOrEmpty(sUserRoleKey))
                 {
-                    IDecisionMakingWFLinkInstance wFLinkInstance = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.DecisionApproval);
+                    IDecisionMakingWFLinkInstance wFLinkInstance = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.ApproveReject);
                     // TEXT3 holds the role name, because every member of the role may handle this
                     // activity.
                     wFLinkInstance.ItemDataRow[Const.C_ITEM_COLUMN_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(sUserRoleKey, m_App);
@@ -95,7 +95,7 @@ namespace Dorneno.DornenoItems
                 else
                 {
                     // last user role in the Approval Route
-                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.BoardApproval, true, true, false);
+                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.None, true, true, false);
                 }
             }
         }

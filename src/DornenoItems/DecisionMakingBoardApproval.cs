@@ -65,7 +65,7 @@ namespace Dorneno.DornenoItems
                                 if (dsRoleMembers.Tables[0].Rows[iIndex] != null)
                                 {
                                     sUser = DornenoUser.GetFullNameFromDataRow(m_App, dsRoleMembers.Tables[0].Rows[iIndex], null);
-                                    diWFLink = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.BoardApproval);
+                                    diWFLink = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.None);
 
                                     diWFLink.ItemDataRow[Const.C_ITEM_COLUMN_TEXT3] = sUser;
                                     diWFLink.Commit();
@@ -153,7 +153,7 @@ namespace Dorneno.DornenoItems
                     {
                         DataView dvBoardApprovalSteps = dsAllLinks.Tables[0].DefaultView;
                         // Filters on the stored link type text; deleted votes are left out.
-                        dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = '" + DecisionMakingLinkType.BoardApproval.ToString().ToUpper() + "' AND " + Const.C_ITEM_COLUMN_ITEM_DELETED + " IS NULL";
+                        dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = '" + DecisionMakingLinkType.None.ToString().ToUpper() + "' AND " + Const.C_ITEM_COLUMN_ITEM_DELETED + " IS NULL";
                         dvBoardApprovalSteps.Sort = Const.C_ITEM_COLUMN_IT_SEQUENCE;
 
                         if (dvBoardApprovalSteps != null &&
@@ -225,7 +225,7 @@ namespace Dorneno.DornenoItems
                                 DecisionMakingSecretaryApproval decisionMakingSecretaryApproval = new DecisionMakingSecretaryApproval(m_App);
                                 decisionMakingSecretaryApproval.HandleDecisionMonitorActivity(diPendingItem.MainItem, dsAllLinks.Tables[0].DefaultView);
 
-                                diPendingItem.InstantiateNextStep(DecisionMakingLinkType.SecretaryApproval, false, false, false);
+                                diPendingItem.InstantiateNextStep(DecisionMakingLinkType.SecretaryMonitor, false, false, false);
                                 return;
                             }
                         }

@@ -61,7 +61,7 @@ namespace Dorneno.DornenoItems
                     if (dsAllLinks != null && dsAllLinks.Tables.Count > 0 && dsAllLinks.Tables[0].Rows.Count > 0)
                     {
                         DataView dvBoardApprovalSteps = dsAllLinks.Tables[0].DefaultView;
-                        dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONMONITOR'";
+                        dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONFINALMONITOR'";
                         if (dvBoardApprovalSteps != null && dvBoardApprovalSteps.Count > 0)
                         {
                             diDecisionMakingWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dvBoardApprovalSteps[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
@@ -99,7 +99,7 @@ namespace Dorneno.DornenoItems
                     {
                         DataView dvActiveDecisionMonitors = dsAllLinks.Tables[0].DefaultView;
                         // Only monitors with mark 'Actief' are handled; handled ones are skipped.
-                        dvActiveDecisionMonitors.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONMONITOR' AND " + Const.C_ITEM_COLUMN_MARK + " = 'Actief'";
+                        dvActiveDecisionMonitors.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONFINALMONITOR' AND " + Const.C_ITEM_COLUMN_MARK + " = 'Actief'";
                         if (dvActiveDecisionMonitors != null && dvActiveDecisionMonitors.Count > 0)
                         {
                             foreach (DataRowView row in dvActiveDecisionMonitors)

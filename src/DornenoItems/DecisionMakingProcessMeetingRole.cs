@@ -27,7 +27,7 @@ namespace Dorneno.DornenoItems
 
                 if (m_App != null && diDMD != null)
                 {
-                    IDecisionMakingWFLinkInstance oProcessMeeting = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.ProcessMeetingItem);
+                    IDecisionMakingWFLinkInstance oProcessMeeting = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.ProcessMeeting);
                     oProcessMeeting.ItemDataRow["TEXT3"] = DornenoUserRole.GetUserRoleNameFromKey(sHandler, m_App);
                     oProcessMeeting.Commit();
                 }

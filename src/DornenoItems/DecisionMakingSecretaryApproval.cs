@@ -32,7 +32,7 @@ namespace Dorneno.DornenoItems
                 // The link instance is created before the secretary role name is written to it, so
                 // the role lands on the new activity and Commit persists both together. A null
                 // main item makes the whole call a no-op.
-                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.SecretaryApproval);
+                IDecisionMakingWFLinkInstance wfli = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diMainItem, DecisionMakingLinkType.SecretaryMonitor);
                 wfli.ItemDataRow[Const.C_ITEM_COLUMN_TEXT3] = DornenoUserRole.GetUserRoleNameFromKey(m_App.Config.ZTCSecretaryRole(diMainItem as IDornenoItemDocument), m_App);
                 wfli.Commit();
             }

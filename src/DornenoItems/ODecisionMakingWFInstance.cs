@@ -34,7 +34,7 @@ namespace Dorneno.DornenoItems
             {
                 // The chapter activity is linked before the action type check, so it exists even
                 // when no concept action type is configured.
-                IDecisionMakingWFLinkInstance wFLinkInstance = this.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.DecisionChapter);
+                IDecisionMakingWFLinkInstance wFLinkInstance = this.Application.WorkFlow.LinkDecisionMakingWorkflowAction(diDMD, DecisionMakingLinkType.Concept);
                 string sActionCode = string.Empty;
                 // Only when a manual concept action type is configured are the user, title and
                 // chapter items filled in.
@@ -129,7 +129,7 @@ namespace Dorneno.DornenoItems
         #region private methods
 
         /// <summary>
-        /// ITEMTYPE_KEY2 stores the upper-cased link type name, for example "BOARDAPPROVAL"; the
+        /// ITEMTYPE_KEY2 stores the upper-cased link type name, for example "APPROVEREJECT"; the
         /// board and monitor views filter on that text, so renaming enum members changes the stored
         /// value.
         /// </summary>
@@ -141,9 +141,9 @@ namespace Dorneno.DornenoItems
                 dmLinkInst.ItemDataRow[Const.C_ITEM_COLUMN_ITEMTYPE_KEY2] = eDMLinkType.ToString().ToUpper();
                 // Approval, board approval and meeting outcome activities are flagged with BOL1 =
                 // 1.
-                if (eDMLinkType == DecisionMakingLinkType.DecisionApproval
-                    || eDMLinkType == DecisionMakingLinkType.BoardApproval
-                    || eDMLinkType == DecisionMakingLinkType.DecisionProcessOutcome)
+                if (eDMLinkType == DecisionMakingLinkType.ApproveReject
+                    || eDMLinkType == DecisionMakingLinkType.None
+                    || eDMLinkType == DecisionMakingLinkType.ProcessMeeting)
                 {
                     dmLinkInst.ItemDataRow["BOL1"] = 1;
                 }
@@ -161,7 +161,7 @@ namespace Dorneno.DornenoItems
 
             switch (eDMLinkType)
             {
-                case DecisionMakingLinkType.DecisionChapter:
+                case DecisionMakingLinkType.Concept:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_CONCEPT", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
@@ -173,43 +173,43 @@ namespace Dorneno.DornenoItems
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.DecisionApproval:
+                case DecisionMakingLinkType.ApproveReject:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_APPROVAL", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.BoardApproval:
+                case DecisionMakingLinkType.None:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_BOARDAPPROVAL", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.DecisionProcessOutcome:
+                case DecisionMakingLinkType.ProcessMeeting:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_PROCESSMEETINGOUTCOME", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.BoardApprovalMonitor:
+                case DecisionMakingLinkType.SecretaryMonitor:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_BOARDAPPROVALMONITOR", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.SecretaryApproval:
+                case DecisionMakingLinkType.Agenderen:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_SECRETARYMEETING", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.DecisionMonitor:
+                case DecisionMakingLinkType.Feedback:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_FEEDBACK", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);
                     }
                     break;
-                case DecisionMakingLinkType.DecisionFinalOutcome:
+                case DecisionMakingLinkType.FinalOutcome:
                     if (Application.Item.ActionTypeforManualDecisionExists("DECISIONMAKING_FINALOUTCOME", out sActionCode))
                     {
                         sActionCodeDescription = Application.Item.QueryField("SUBJECT1", sActionCode);

@@ -337,7 +337,7 @@ namespace Dorneno.DornenoItems
                     if (string.Compare(sFunction, base.Application.LoadString("DECISION_APPROVE", "NL"), true) == 0 ||
                        string.Compare(sFunction, base.Application.LoadString("DECISION_DISCUSS", "NL"), true) == 0)
                     {
-                        diPendingItem.InstantiateNextStep(DecisionMakingLinkType.DEFINITION);
+                        diPendingItem.InstantiateNextStep(DecisionMakingLinkType.ProcessMeeting);
                     }
                     // The main item is committed even when no next step was started.
                     diPendingItem.MainItem.Commit();
@@ -358,7 +358,7 @@ namespace Dorneno.DornenoItems
                 // 0-Approved, 1-Discuss
                 if ("|0|1|".IndexOf("|" + sMeetingType + "|") >= 0)
                 {
-                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.AUTHORIZE);
+                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.FinalOutcome);
                 }
                 else if (sMeetingType == "2") //2-Postponed
                 {
@@ -370,12 +370,12 @@ namespace Dorneno.DornenoItems
                     // Delete all pending activities
                     DeleteActivitiesforPostpone(diPendingItem);
                     //Initiate PendingAfterPostponed activity
-                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.PENDINGAFTERPOSTPONED, true, true, true);
+                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.ProcessMeeting, true, true, true);
                 }
                 else if (sMeetingType == "3") //3-Retracted
                 {
                     // A retracted proposal still moves to AUTHORIZE but is flagged PROCESSED.
-                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.AUTHORIZE);
+                    diPendingItem.InstantiateNextStep(DecisionMakingLinkType.FinalOutcome);
                     diPendingItem.MainItem.ItemDataRow["PROCESSED"] = 1;
                 }
                 // Any other code changes no step, but the main item is still committed.

@@ -223,7 +223,8 @@ namespace Dorneno.DornenoItems {
 				if (sKeys.Length > 0) {
 					if (Application.Config.HandleActivityWithUnlinkWorkflow) {
 						DornenoUser du = Application.User;
-						IDornenoItemWFLinkInstance wfl = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(sKeys.Replace("\'", "").ToString(), Application, Dorneno.DornenoDoc.DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+						// The first of the open activities (sKeys is a list) gives the workflow link.
+						IDornenoItemWFLinkInstance wfl = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(sKeys.Replace("\'", "").Split(',')[0], Application, Dorneno.DornenoDoc.DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
 						if (wfl != null && wfl.ItemDataRow != null) {
 							var workflowLink = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(wfl.ParentItem, Application, Dorneno.DornenoDoc.DornenoItemType.WORKFLOWLINK) as IDornenoItemWFLink;
 							// Flag the parent workflow link so that activity handling can tell the

@@ -113,13 +113,14 @@ namespace Dorneno.DornenoItems
 								}
 							}
 							// The pick is written back to TEXT1 so that the next distribution
-							// continues from this user. The cached iUserRoleDataRow is not
-							// refreshed here.
+							// continues from this user; the role's cached item is dropped so that
+							// the next distribution reads it.
 							if (sHandlingUserKey.Length > 0)
 							{
 								// Remember the chosen user on the user role for the next distribution
 								string sUpdateSQL = "UPDATE ITEM SET TEXT1=" + Application.DataConn.SqlEncode(sHandlingUserKey) + " WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]));
 								Application.DataConn.SqlExec(sUpdateSQL);
+								DornenoItem.DornenoItem.RemoveIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]), Application);
 							}
 							break;
 						case "DISTALGOEMPTYQUEUE":

@@ -689,7 +689,8 @@ namespace Dorneno.DornenoItems
         {
             try
             {
-                Application.Item.UpdateHandledByInMemo(sActionHandlerItemKey, sNewActionStatus, this, m_sHandleNote);
+                // The reason the workflow operations give (PendingItemComment) is the note when none was set.
+                Application.Item.UpdateHandledByInMemo(sActionHandlerItemKey, sNewActionStatus, this, m_sHandleNote.Length > 0 ? m_sHandleNote : DornenoGlobal.ConvertNullAndTrim(DisplayContext["PendingItemComment"]));
             }
             catch (Exception ex)
             {

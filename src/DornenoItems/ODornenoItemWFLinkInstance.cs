@@ -198,7 +198,8 @@ namespace Dorneno.DornenoItems
 				}
 				else
 				{
-					return null;
+					// A new instance that is not stored yet has the link it was given.
+					return m_WorkflowLink;
 				}
 			}
 			set

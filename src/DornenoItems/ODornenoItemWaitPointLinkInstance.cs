@@ -71,6 +71,7 @@ namespace Dorneno.DornenoItems
 					if (itemWFI != null)
 					{
 						itemWFI.ItemDataRow["DATE2"] = dtDueDate;
+						itemWFI.Commit();
 					}
 				}
 			}
@@ -192,7 +193,7 @@ namespace Dorneno.DornenoItems
 		}
 
 		/// <summary>
-		/// Finds the latest other instance of this link (NUM1=4) under the same workflow instance
+		/// Finds the latest other instance of this link (NUM1=5) under the same workflow instance
 		/// that started or completed after dtComparison. Any query error also gives true, so
 		/// completion is then held back.
 		/// </summary>
@@ -209,7 +210,7 @@ namespace Dorneno.DornenoItems
 			{
                 // TOP 1 is added only on SQL Server; other providers rely on taking the first row
                 // of the ordered result.
-                string sSQL = string.Format("SELECT {0}I.ITEM_KEY, I.DATE2 FROM ITEM I, ITEMREL R WHERE R.PARENT_KEY={1} AND R.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R.ITEMREL_DELETED IS NULL AND R.CHILD_KEY<>{2} AND I.ITEM_KEY=R.CHILD_KEY AND I.ITEM_DELETED IS NULL AND I.NUM1=4 AND (I.DATE1 > {3} OR I.DATE2 > {3}) AND I.IT_PARENT_KEY={4} ORDER BY R.SEQUENCE DESC",
+                string sSQL = string.Format("SELECT {0}I.ITEM_KEY, I.DATE2 FROM ITEM I, ITEMREL R WHERE R.PARENT_KEY={1} AND R.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R.ITEMREL_DELETED IS NULL AND R.CHILD_KEY<>{2} AND I.ITEM_KEY=R.CHILD_KEY AND I.ITEM_DELETED IS NULL AND I.NUM1=5 AND (I.DATE1 > {3} OR I.DATE2 > {3}) AND I.IT_PARENT_KEY={4} ORDER BY R.SEQUENCE DESC",
 					(this.Application.DataConn.DbType == Db.DbProvider.SqlServer) ? "TOP 1 " : string.Empty,
 					this.Application.DataConn.SqlEncode(this.WorkflowInstanceKey),
 					this.Application.DataConn.SqlEncode(this.ItemKey),

@@ -98,11 +98,13 @@ namespace Dorneno.Tests
         public void BatchRepairPutsBackTheFieldsOfActivitiesThatWereCleared()
         {
             string sAction = Unique("Check ");
-            ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "), sAction);
-            string sFields = "TEXT3, TEXT7, TEXT9, URL";
-            string sQuery = "SELECT " + sFields + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey);
+            string sUserName = Unique("u");
+            string sUserKey = WorkflowBuilder.User(m_App, sUserName, Unique("Smit"));
+            m_App.User = new DornenoUser(m_App, sUserName);
+            ODornenoItemWFLinkInstance diActivity = StartedActivity(null, Unique("Case "), sAction, sUserKey);
+            string sQuery = "SELECT TEXT3, TEXT7, TEXT9, URL FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey);
             object[] aoBefore = m_App.DataConn.SqlFirstRow(sQuery).ItemArray;
-            m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT7=NULL, TEXT9=NULL, URL=NULL WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
+            m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT3=NULL, TEXT7=NULL, TEXT9=NULL, URL=NULL WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
             m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2=NULL WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction));
 
             Engine.RecalcActionTypes();
@@ -137,13 +139,16 @@ namespace Dorneno.Tests
 
             WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Review "));
             DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
-            wf.HandledByRole(diAction, sRoleKey);
+            wf.HandledByRole(diAction, sRoleKey, "DISTALGOASSIGNTOUSERROLE");
             wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
             DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Case "));
             Assert.Equal(string.Empty, engine.LinkWorkflow(diCase, wf.Key));
             string sActivityKey = DornenoGlobal.ConvertNullAndTrim(engine.GetActiveWorkflowLinkInstances(diCase.ItemKey).Rows[0]["ITEM_KEY"]);
             string sBooks = "AB_ACTIVE_" + app.UserRole.ToUserRoleKey18(sRoleName) + "|AB_ASSIGN_" + app.UserRole.ToUserRoleKey18(sRoleName);
-            app.ExternalSearchEngineServiceClient.AddOrUpdateItem(new IndexItemObject { ItemKey = Unique("GONE"), PendingItemContainerKeys = sBooks.Split('|').ToList() });
+            for (int i = 0; i < 2; i++)
+            {
+                app.ExternalSearchEngineServiceClient.AddOrUpdateItem(new IndexItemObject { ItemKey = Unique("GONE"), PendingItemContainerKeys = sBooks.Split('|').ToList() });
+            }
             engine.RecalAndReindexPendingItemActivityForUserAndUserRoles();
             Assert.Equal(new[] { sActivityKey }, Indexed(app, sBooks));
         }
@@ -172,7 +177,7 @@ namespace Dorneno.Tests
         private DornenoItemWFLink Action(WorkflowBuilder wf, string sName, string sRoleName, string sStatusKey = null)
         {
             DornenoItemWFLink diLink = wf.Link(LinkType.Action, sName, 2);
-            wf.HandledByRole(diLink, DornenoUserRole.GetUserRoleKeyFromName(sRoleName, m_App, false));
+            wf.HandledByRole(diLink, DornenoUserRole.GetUserRoleKeyFromName(sRoleName, m_App, false), "DISTALGOASSIGNTOUSERROLE");
             if (sStatusKey != null)
             {
                 diLink.ItemDataRow["TITLE"] = sStatusKey;
@@ -181,11 +186,16 @@ namespace Dorneno.Tests
             return diLink;
         }
 
-        /// <summary>The open activity of a start - action - end workflow for the role, started on a new document.</summary>
-        private ODornenoItemWFLinkInstance StartedActivity(string sRoleName, string sSubject, string sAction = "Check the case")
+        /// <summary>The open activity of a start - action - end workflow for the role (or the user), started on a new document.</summary>
+        private ODornenoItemWFLinkInstance StartedActivity(string sRoleName, string sSubject, string sAction = "Check the case", string sUserKey = null)
         {
             WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Review "));
-            wf.Connect(wf.Link(LinkType.Start), Action(wf, sAction, sRoleName), wf.Link(LinkType.End));
+            DornenoItemWFLink diAction = sUserKey == null ? Action(wf, sAction, sRoleName) : wf.Link(LinkType.Action, sAction, 2);
+            if (sUserKey != null)
+            {
+                wf.HandledByUser(diAction, sUserKey);
+            }
+            wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, sSubject);
             Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
             return Assert.Single(Active(diCase.ItemKey));

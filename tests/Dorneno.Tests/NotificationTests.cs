@@ -23,26 +23,30 @@ namespace Dorneno.Tests
             string sRoleName = Unique("Team ");
             string sRoleKey = WorkflowBuilder.Role(m_App, sRoleName);
             string sReader = Unique("u");
-            string sUnsubscribed = Unique("u");
-            WorkflowBuilder.User(m_App, sReader, Unique("Smit"), sRoleKey);
-            WorkflowBuilder.User(m_App, sUnsubscribed, Unique("Jansen"), sRoleKey);
-            m_App.DataConn.SqlExec("INSERT INTO UNSUBSCRIBEDNOTIFICATIONS (USERNAME, UNSUBSCRIBEDUSERS, UNSUBSCRIBEDNOTIFICATIONTYPE) VALUES ("
-                + m_App.DataConn.SqlEncode(sUnsubscribed) + ", " + m_App.DataConn.SqlEncode(m_App.UserRole.ToUserRoleKey18(sRoleName)) + ", " + m_App.DataConn.SqlEncode((int)NotificationType.NEW_NOTIFICATION) + ")");
+            string sNoAssignments = Unique("u");
+            string sNoNews = Unique("u");
+            foreach (string sMember in new[] { sReader, sNoAssignments, sNoNews })
+            {
+                WorkflowBuilder.User(m_App, sMember, Unique("Smit"), sRoleKey);
+            }
+            Unsubscribe(sNoAssignments, sRoleName, NotificationType.TaskAssigned);
+            Unsubscribe(sNoNews, sRoleName, NotificationType.NEW_NOTIFICATION);
             string sStarter = Unique("u");
             WorkflowBuilder.User(m_App, sStarter, Unique("Visser"));
             m_App.User = new DornenoUser(m_App, sStarter);
 
             WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Review "));
             DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
-            wf.HandledByRole(diAction, sRoleKey);
+            wf.HandledByRole(diAction, sRoleKey, "DISTALGOASSIGNTOUSERROLE");
             wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Roof "));
             Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
             string sActivityKey = DornenoGlobal.ConvertNullAndTrim(Engine.GetActiveWorkflowLinkInstances(diCase.ItemKey).Rows[0]["ITEM_KEY"]);
 
-            DataRow drNotification = Assert.Single(m_App.DataConn.GetDataTable("SELECT RECEIVER, NOTIFICATIONTYPE, USERROLEKEY, SENDER FROM NOTIFICATIONS WHERE ITEMKEY="
-                + m_App.DataConn.SqlEncode(sActivityKey), DornenoApp.Db.Index.NOTIFICATIONS, "NOTIFICATIONS").Rows.Cast<DataRow>());
-            Assert.Equal(new object[] { sReader, (int)NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sStarter }, drNotification.ItemArray);
+            DataRow[] adrNotifications = m_App.DataConn.GetDataTable("SELECT RECEIVER, NOTIFICATIONTYPE, USERROLEKEY, SENDER FROM NOTIFICATIONS WHERE ITEMKEY="
+                + m_App.DataConn.SqlEncode(sActivityKey) + " ORDER BY RECEIVER", DornenoApp.Db.Index.NOTIFICATIONS, "NOTIFICATIONS").Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { sReader, sNoAssignments }.OrderBy(s => s, StringComparer.Ordinal), adrNotifications.Select(dr => (string)dr["RECEIVER"]));
+            Assert.Equal(new object[] { sReader, (int)NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sStarter }, adrNotifications.First(dr => (string)dr["RECEIVER"] == sReader).ItemArray);
             string sText = Engine.GetNotificationText(NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sReader, sActivityKey, diCase.ItemKey, string.Empty, string.Empty);
             Assert.Contains(">Check the case<", sText);
             Assert.Contains(">" + sRoleName + "<", sText);
@@ -61,7 +65,7 @@ namespace Dorneno.Tests
 
             WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Review "));
             DornenoItemWFLink diAction = wf.Link(LinkType.Action, "Check the case", 2);
-            wf.HandledByRole(diAction, sRoleKey);
+            wf.HandledByRole(diAction, sRoleKey, "DISTALGOASSIGNTOUSERROLE");
             wf.Connect(wf.Link(LinkType.Start), diAction, wf.Link(LinkType.End));
             DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Roof "));
             Assert.Equal(string.Empty, ((AppWorkFlow)app.WorkFlow).LinkWorkflow(diCase, wf.Key));
@@ -71,10 +75,17 @@ namespace Dorneno.Tests
 
             IDecisionMakingWFLinkInstance diRequest = app.WorkFlow.LinkDecisionMakingWorkflowAction(diCase, DecisionMakingLinkType.Feedback);
             app.WorkFlow.SendEmailNotification(app.User.FullName, diRequest, "DecisionMaking_FeedbackEmailTemplate_", "Feedback from %1", "Please look at the roof");
-            sMail = File.ReadAllText(Directory.GetFiles(sFolder).OrderBy(f => File.GetLastWriteTimeUtc(f)).Last());
-            Assert.Contains("asks for your feedback", sMail);
+            sMail = Assert.Single(Directory.GetFiles(sFolder).Select(File.ReadAllText), m => m.Contains("asks for your feedback"));
             Assert.Contains("Please look at the roof", sMail);
             Assert.Contains("DecisionMakingDetails.aspx?I=" + diRequest.ItemKey, sMail);
+            Directory.Delete(sFolder, true);
+        }
+
+        /// <summary>The user unsubscribes from notifications of a kind about the work of the role.</summary>
+        private void Unsubscribe(string sUserName, string sRoleName, NotificationType eType)
+        {
+            m_App.DataConn.SqlExec("INSERT INTO UNSUBSCRIBEDNOTIFICATIONS (USERNAME, UNSUBSCRIBEDUSERS, UNSUBSCRIBEDNOTIFICATIONTYPE) VALUES ("
+                + m_App.DataConn.SqlEncode(sUserName) + ", " + m_App.DataConn.SqlEncode(m_App.UserRole.ToUserRoleKey18(sRoleName)) + ", " + m_App.DataConn.SqlEncode((int)eType) + ")");
         }
 
         private AppWorkFlow Engine

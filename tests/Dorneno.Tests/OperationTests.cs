@@ -39,6 +39,9 @@ namespace Dorneno.Tests
         [Fact]
         public void CompleteProcessOpensTheResultLinkAndReportsTheCaseHandled()
         {
+            Case cDocument = new Case(this, false);
+            Assert.Equal(WFCompleteResult.Continue, Engine.CompleteProcess(cDocument.Activity, "A document has no process"));
+            Assert.False(Reload(cDocument.Activity).IsCompleted);
             Case c = new Case(this, true);
             DornenoItemGeneral diTable = new DornenoItemGeneral(null, m_App);
             diTable.NewItem("TABLEMENU", "CONTAINER");
@@ -85,6 +88,7 @@ namespace Dorneno.Tests
             Assert.True(diActivity.IsSuspended);
             Assert.True(m_App.Item.ItemRelExists("AB_INACTIVE_" + sRoleKey18, diActivity.ItemKey));
             Assert.False(m_App.Item.ItemRelExists("AB_ACTIVE_" + sRoleKey18, diActivity.ItemKey));
+            Assert.Contains("Waiting for papers", diActivity.Memo);
 
             Assert.True(Engine.ChangeStatus(diActivity, string.Empty, "RESUME"));
             diActivity = Reload(diActivity);
@@ -118,6 +122,7 @@ namespace Dorneno.Tests
             DataRow drPostponement = m_App.DataConn.SqlFirstRow("SELECT ENDDATE, POSTPONED_DAYS FROM POSTPONEMENT WHERE WFLINKINSTANCE_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
             Assert.NotEqual(DateTime.MinValue, DornenoGlobal.ConvertNullToDate(drPostponement["ENDDATE"]));
             Assert.Equal(0, DornenoGlobal.ConvertNullToInt32(drPostponement["POSTPONED_DAYS"]));
+            Assert.False(diActivity.Postponement.Resume());
         }
 
         [Fact]
@@ -177,7 +182,7 @@ namespace Dorneno.Tests
         [Fact]
         public void ForwardAndAssignActivityTakesAMemberOfTheNewRoleOnly()
         {
-            Case c = new Case(this, false);
+            Case c = new Case(this, false, false, ForwardType.AutoStartVnUser);
             string sOtherRoleName = Unique("Lawyers ");
             string sOtherRoleKey = WorkflowBuilder.Role(m_App, sOtherRoleName);
             string sLawyer = Unique("l");
@@ -213,6 +218,7 @@ namespace Dorneno.Tests
             Assert.Equal(string.Empty, DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT6"]));
             Assert.False(m_App.Item.ItemRelExists("AB_ASSIGN_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
             Assert.Contains("On holiday", c.MainItem.Memo);
+            Assert.False(Engine.BackToUserRole(diActivity, string.Empty));
         }
 
         [Fact]
@@ -268,14 +274,16 @@ namespace Dorneno.Tests
         [Fact]
         public void UnlinkWorkflowsFromMainItemHasTheEditFormHandleTheOpenActivitiesWhenSetSo()
         {
-            App app = new App("TESTS", SettingsWith("HandleActivityWithUnlinkWorkflow", "true"));
+            string sSettingsFile = SettingsWith("HandleActivityWithUnlinkWorkflow", "true");
+            App app = new App("TESTS", sSettingsFile);
+            File.Delete(sSettingsFile);
             app.User = new DornenoUser(app, m_sHandler);
             WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), "DOCUMENT", true);
             DornenoItemWFLink diStart = wf.Link(LinkType.Start);
             DornenoItemWFLink diCheck = wf.Link(LinkType.Action, Unique("Check "), 2);
             DornenoItemWFLink diInform = wf.Link(LinkType.Action, Unique("Inform "), 2);
-            wf.HandledByRole(diCheck, m_sRoleKey);
-            wf.HandledByRole(diInform, m_sRoleKey);
+            wf.HandledByRole(diCheck, m_sRoleKey, "DISTALGOASSIGNTOUSERROLE");
+            wf.HandledByRole(diInform, m_sRoleKey, "DISTALGOASSIGNTOUSERROLE");
             wf.Connect(diStart, diCheck);
             wf.Connect(diStart, diInform);
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
@@ -446,14 +454,15 @@ namespace Dorneno.Tests
         /// A case with a running workflow start - check (role, 2 days) - approve (role) - end: a
         /// document, or a folder of a case type (service term 10 days, legal term 20, extension
         /// 7, extensible) with its status "In behandeling"; bWeekdays counts the terms of the
-        /// workflow (1 day) and the check (1 day) in weekdays.
+        /// workflow (1 day) and the check (1 day) in weekdays; eForward is how the check may be
+        /// forwarded.
         /// </summary>
         private class Case
         {
             private readonly OperationTests m_Tests;
             private readonly string m_sStatusKey;
 
-            public Case(OperationTests tests, bool bFolder, bool bWeekdays = false)
+            public Case(OperationTests tests, bool bFolder, bool bWeekdays = false, ForwardType eForward = ForwardType.DoNotForward)
             {
                 m_Tests = tests;
                 App app = tests.m_App;
@@ -465,9 +474,11 @@ namespace Dorneno.Tests
                 Check = Workflow.Link(LinkType.Action, CheckAction, bWeekdays ? 1 : 2);
                 DornenoItemWFLink diApprove = Workflow.Link(LinkType.Action, ApproveAction, 2);
                 End = Workflow.Link(LinkType.End);
-                Workflow.HandledByRole(Check, tests.m_sRoleKey);
-                Workflow.HandledByRole(diApprove, tests.m_sRoleKey);
+                Workflow.HandledByRole(Check, tests.m_sRoleKey, "DISTALGOASSIGNTOUSERROLE");
+                Workflow.HandledByRole(diApprove, tests.m_sRoleKey, "DISTALGOASSIGNTOUSERROLE");
                 Workflow.Connect(diStart, Check, diApprove, End);
+                Check.ItemDataRow["NUM6"] = (int)eForward;
+                Check.Commit();
                 if (bWeekdays)
                 {
                     Workflow.Workflow.ItemDataRow["BOL6"] = "1";

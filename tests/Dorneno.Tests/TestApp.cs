@@ -1,4 +1,9 @@
 using Dorneno.DornenoApp;
+using Xunit;
+
+// The tests share one database, and some jobs (the batch repairs) update every activity in it:
+// the test classes run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Dorneno.Tests
 {

@@ -230,3 +230,18 @@ INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY, SUBJECT1) VALUES
 
 -- A cancelled case keeps the second cancel result text in EMAIL2 (AppWorkFlow.CancelItem).
 ALTER TABLE ITEM ADD EMAIL2 VARCHAR(255) NULL;
+
+-- Global memos: named texts of the application, such as the default text of a decision-making
+-- chapter (Config.GetGlobalMemo; keys "ZTCCHAPTERS|<unit>|<chapter set>|DEFAULTTEXT<chapter>").
+CREATE TABLE GLOBALMEMO (
+    MEMO_KEY VARCHAR(255) NOT NULL,
+    MEMO LONGTEXT NULL,
+    PRIMARY KEY (MEMO_KEY)
+);
+
+-- Tokens that give access to files for a while (App.Blob.CreateToken, img.ashx?T=<token>&I=<key>).
+CREATE TABLE BLOBTOKEN (
+    TOKEN VARCHAR(32) NOT NULL,
+    EXPIRES DATETIME NOT NULL,
+    PRIMARY KEY (TOKEN)
+);

@@ -1,0 +1,365 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
+using Dorneno.DornenoItem;
+using Dorneno.DornenoItems;
+using Xunit;
+
+namespace Dorneno.Tests
+{
+    public class DecisionMakingTests : IDisposable
+    {
+        private readonly App m_App = TestApp.Create();
+
+        private readonly List<string> m_lstSettingsFiles = new List<string>();
+
+        public void Dispose()
+        {
+            DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(120));
+            m_lstSettingsFiles.ForEach(System.IO.File.Delete);
+        }
+
+        private static string Unique(string sPrefix)
+        {
+            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        [Fact]
+        public void ConceptActivityAndChaptersWithTheirDefaultTextAreLinkedToTheProposal()
+        {
+            NewCurrentUser(m_App);
+            DornenoItemTable diChapterSet = ChapterSet(m_App, "Inleiding", "Besluit");
+            m_App.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + m_App.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXTInleiding")
+                + ", " + m_App.DataConn.SqlEncode("<p>Het college besluit</p>") + ")");
+            DecisionActions(m_App);
+            DornenoItemDocument diProposal = Proposal(m_App, diChapterSet.ItemKey, null, false);
+
+            new ODecisionMakingWFInstance(null, m_App).LinkManualWFandChapters(diProposal);
+
+            IDecisionMakingWFLinkInstance diConcept = Assert.Single(Activities(diProposal));
+            Assert.Equal(DecisionMakingLinkType.Concept, diConcept.DecisionMakingLinkInstanceType);
+            Assert.Equal(m_App.User.FullName, Field(diConcept, "TEXT3"));
+            Assert.Equal(Title(m_App, "DECISIONMAKING_CONCEPT"), Field(diConcept, "TEXT7"));
+            string[] asChapters = diProposal.GetRelItemKeys("DECISIONCHAPTER", null, true);
+            Assert.Equal(new[] { "Inleiding", "Besluit" }, asChapters.Select(k => m_App.Item.QueryField("TEXT1", k)).ToArray());
+            Assert.Contains("Het college besluit", m_App.Item.GetMemoDataFromXml(asChapters[0], Dorneno.DornenoApp.Item.MemoNode.MemoData, string.Empty));
+            Assert.Equal(string.Empty, m_App.Item.GetItemMemo(asChapters[1]));
+        }
+
+        [Fact]
+        public void EachRoleOfTheRouteApprovesInTurnAndARejectionGivesTheCreatorANewConcept()
+        {
+            string sCreator = NewCurrentUser(m_App);
+            DecisionActions(m_App);
+            string sFirst = Member(m_App, Unique("Approvers "), out string sFirstKey), sSecond = Member(m_App, Unique("Approvers "), out string sSecondKey);
+            DornenoItemDocument diProposal = Proposal(m_App, null, null, false);
+            string sRoute = ApprovalRoute(m_App, sFirstKey, sSecondKey);
+            IDecisionMakingWFLinkInstance diConcept = m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
+
+            ((ODecisionMakingWFLinkInstance)diConcept).InitiateApprovalRouteAndHandleConcept(sRoute);
+            IDecisionMakingWFLinkInstance diApproval = Open(m_App, diProposal, DecisionMakingLinkType.ApproveReject).Single();
+            Assert.Equal(DornenoUserRole.GetUserRoleNameFromKey(sFirstKey, m_App), Field(diApproval, "TEXT3"));
+            Assert.Equal("Afgehandeld", m_App.Item.QueryField("MARK", diConcept.ItemKey));
+            Assert.Equal("Accorderen", Stage(m_App, diProposal));
+            Handle(m_App, diApproval, sFirst, "1");
+            diApproval = Open(m_App, diProposal, DecisionMakingLinkType.ApproveReject).Single();
+            Assert.Equal(DornenoUserRole.GetUserRoleNameFromKey(sSecondKey, m_App), Field(diApproval, "TEXT3"));
+            Handle(m_App, diApproval, sSecond, "0");
+
+            IDecisionMakingWFLinkInstance diNewConcept = Open(m_App, diProposal, null).Single();
+            Assert.Equal(DecisionMakingLinkType.Concept, diNewConcept.DecisionMakingLinkInstanceType);
+            Assert.Equal(new DornenoUser(m_App, sCreator).FullName, Field(diNewConcept, "TEXT3"));
+            Assert.Equal("Concept", Stage(m_App, diProposal));
+            Assert.Empty(diProposal.GetRelItemKeys("APPROVALROUTE", "APPROVALROUTEINSTANCE", true));
+        }
+
+        [Fact]
+        public void EveryBoardMemberVotesAndADiscussionOutweighsTheOtherVotes()
+        {
+            NewCurrentUser(m_App);
+            DecisionActions(m_App);
+            string sFirst = Member(m_App, Unique("Board "), out string sBoardKey), sSecond = Member(m_App, sBoardKey), sThird = Member(m_App, sBoardKey);
+            DornenoItemDocument diProposal = Proposal(m_App, null, sBoardKey, true);
+            string sCreator = m_App.User.UserName;
+            Handle(m_App, m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept), sCreator, null);
+            Assert.Equal(3, Open(m_App, diProposal, DecisionMakingLinkType.None).Count);
+
+            Vote(m_App, diProposal, sFirst, "1", "Agreed");
+            Vote(m_App, diProposal, sSecond, "0", null);
+            Assert.Equal(string.Empty, m_App.Item.QueryField("FUNCTION", diProposal.ItemKey));
+            Vote(m_App, diProposal, sThird, "2", null);
+
+            Assert.Empty(Open(m_App, diProposal, DecisionMakingLinkType.None));
+            Assert.Equal(m_App.LoadString("DECISION_DISCUSS", "NL"), m_App.Item.QueryField("FUNCTION", diProposal.ItemKey));
+            Assert.Contains("Agreed", string.Join(" ", Activities(diProposal).Where(a => a.DecisionMakingLinkInstanceType == DecisionMakingLinkType.None).Select(a => a.Memo)));
+        }
+
+        [Fact]
+        public void TheSecretaryMonitorsTheBoardThenSetsTheAgendaAndTheDecisionMonitorStaysUntilTheMeetingDecides()
+        {
+            string sSecretaries = Unique("Secretaries "), sMeeting = Unique("Meeting ");
+            App app = AppWith("ZTCSecretaryRole", sSecretaries, "ZTCProcessMeetingRole", sMeeting);
+            string sCreator = NewCurrentUser(app);
+            DecisionActions(app);
+            string sBoardMember = Member(app, Unique("Board "), out string sBoardKey), sSecretary = Member(app, sSecretaries, out _), sChair = Member(app, sMeeting, out _);
+            DornenoItemDocument diProposal = Proposal(app, null, sBoardKey, true);
+            Handle(app, app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept), sCreator, null);
+            Assert.Equal(sSecretaries, Field(Open(app, diProposal, DecisionMakingLinkType.SecretaryMonitor).Single(), "TEXT3"));
+            Assert.Single(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
+
+            Vote(app, diProposal, sBoardMember, "1", null);
+            Assert.Empty(Open(app, diProposal, DecisionMakingLinkType.SecretaryMonitor));
+            IDecisionMakingWFLinkInstance diAgenda = Open(app, diProposal, DecisionMakingLinkType.Agenderen).Single();
+            Assert.Equal(sSecretaries, Field(diAgenda, "TEXT3"));
+            Handle(app, diAgenda, sSecretary, null);
+            Assert.Single(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
+            Handle(app, Open(app, diProposal, DecisionMakingLinkType.ProcessMeeting).Single(), sChair, "1");
+
+            Assert.Empty(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
+            Assert.Equal(DecisionMakingLinkType.FinalOutcome, Open(app, diProposal, null).Single().DecisionMakingLinkInstanceType);
+        }
+
+        [Fact]
+        public void APostponedMeetingComesBackAtTheNextMeetingAndItsOutcomeEndsTheProposal()
+        {
+            string sMeeting = Unique("Meeting ");
+            App app = AppWith("ZTCProcessMeetingRole", sMeeting);
+            string sCreator = NewCurrentUser(app);
+            DecisionActions(app);
+            string sChair = Member(app, sMeeting, out _);
+            DornenoItemDocument diProposal = Proposal(app, null, null, true);
+            Handle(app, app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept), sCreator, null);
+            IDecisionMakingWFLinkInstance diMeeting = Open(app, diProposal, DecisionMakingLinkType.ProcessMeeting).Single();
+            Assert.Equal(sMeeting, Field(diMeeting, "TEXT3"));
+            Assert.Equal("Vergaderen", Stage(app, diProposal));
+
+            Handle(app, diMeeting, sChair, "2");
+            IDecisionMakingWFLinkInstance diNextMeeting = Open(app, diProposal, DecisionMakingLinkType.ProcessMeeting).Single();
+            Assert.NotEqual(diMeeting.ItemKey, diNextMeeting.ItemKey);
+            Assert.Single(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
+            Assert.Equal(app.LoadString("PROCESSMEETINGOUTCOME_POSTPONE", "NL"), app.Item.QueryField("TEXT4", diProposal.ItemKey));
+            Handle(app, diNextMeeting, sChair, "0");
+
+            Assert.Equal(app.LoadString("PROCESSMEETINGOUTCOME_APPROVEDWITHOUTCHANGES", "NL"), app.Item.QueryField("TEXT4", diProposal.ItemKey));
+            Assert.Equal("Besluit definitief", Stage(app, diProposal));
+            Assert.Equal(DecisionMakingLinkType.FinalOutcome, Open(app, diProposal, null).Single().DecisionMakingLinkInstanceType);
+        }
+
+        [Fact]
+        public void ProposalGoesFromConceptThroughApprovalBoardAndMeetingToTheFinalDecision()
+        {
+            string sSecretaries = Unique("Secretaries "), sMeeting = Unique("Meeting ");
+            App app = AppWith("ZTCSecretaryRole", sSecretaries, "ZTCProcessMeetingRole", sMeeting);
+            string sCreator = NewCurrentUser(app);
+            DecisionActions(app);
+            string sApprover = Member(app, Unique("Approvers "), out string sApproversKey);
+            string sBoard1 = Member(app, Unique("Board "), out string sBoardKey), sBoard2 = Member(app, sBoardKey);
+            string sSecretary = Member(app, sSecretaries, out _), sChair = Member(app, sMeeting, out _);
+            DornenoItemDocument diProposal = Proposal(app, ChapterSet(app, "Besluit").ItemKey, sBoardKey, false);
+            DornenoItemDocument diCaseDocument = InCase(app, diProposal);
+            diCaseDocument.UpdateCheckInOutStatus(true);
+            IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
+
+            ((ODecisionMakingWFLinkInstance)diConcept).InitiateApprovalRouteAndHandleConcept(ApprovalRoute(app, sApproversKey));
+            Handle(app, Open(app, diProposal, DecisionMakingLinkType.ApproveReject).Single(), sApprover, "1");
+            Assert.Equal(2, Open(app, diProposal, DecisionMakingLinkType.None).Count);
+            Vote(app, diProposal, sBoard1, "1", null);
+            Vote(app, diProposal, sBoard2, "1", null);
+            Assert.Equal(app.LoadString("DECISION_APPROVED", "NL"), app.Item.QueryField("FUNCTION", diProposal.ItemKey));
+            Handle(app, Open(app, diProposal, DecisionMakingLinkType.Agenderen).Single(), sSecretary, null);
+            Handle(app, Open(app, diProposal, DecisionMakingLinkType.ProcessMeeting).Single(), sChair, "0");
+
+            Assert.Equal("Besluit definitief", Stage(app, diProposal));
+            Assert.True(new DornenoItemDocument(diProposal.ItemKey, app).IsProcessed);
+            DataRow drPdf = new DornenoItemDocument(diProposal.ItemKey, app).GetBlobItems("PDF").Tables[0].Rows.Cast<DataRow>().Single();
+            Assert.Equal(app.LoadString("DECISION_FINALPDF_TITLE"), Field(drPdf, "TEXT1"));
+            Assert.StartsWith("%PDF", System.IO.File.ReadAllText(app.Blob.GetFilePath(Field(drPdf, "URL"))));
+            Handle(app, Open(app, diProposal, DecisionMakingLinkType.FinalOutcome).Single(), sCreator, null);
+            Assert.Empty(Open(app, diProposal, null));
+            Assert.Equal(App.CheckInOutStatus.Allowed, new DornenoItemDocument(diCaseDocument.ItemKey, app).MayCheckInOutItem());
+        }
+
+        /// <summary>A new user who becomes the current user of the application; returns the login name.</summary>
+        private static string NewCurrentUser(App app, string sRoleKey = null)
+        {
+            string sUserName = Unique("u");
+            WorkflowBuilder.User(app, sUserName, Unique("Smit"), sRoleKey);
+            app.User = new DornenoUser(app, sUserName);
+            return sUserName;
+        }
+
+        /// <summary>The board member votes (on the vote of theirs) as the board form does.</summary>
+        private static void Vote(App app, IDornenoItem diProposal, string sUserName, string sOutcome, string sNotes)
+        {
+            app.User = new DornenoUser(app, sUserName);
+            IDecisionMakingWFLinkInstance diVote = Open(app, diProposal, DecisionMakingLinkType.None).Single(v => Field(v, "TEXT3") == app.User.FullName);
+            new DecisionMakingWFLink(app).HandleCurrentBoardActivity(diVote, sOutcome, sNotes);
+        }
+
+        /// <summary>Puts the proposal in a new case (FOLDER) of its own with another document; returns that document.</summary>
+        private static DornenoItemDocument InCase(App app, DornenoItemDocument diProposal)
+        {
+            DornenoItemFolder diCase = WorkflowBuilder.Folder(app, Unique("Case "), null);
+            DornenoItemDocument diDocument = WorkflowBuilder.Document(app, Unique("Letter "));
+            diCase.LinkItemByKey(diProposal.ItemKey, "FOLDERDOCUMENT", false, "DOCUMENT");
+            diCase.LinkItemByKey(diDocument.ItemKey, "FOLDERDOCUMENT", false, "DOCUMENT");
+            return diDocument;
+        }
+
+        /// <summary>A new user in a new role (by name); returns the login name.</summary>
+        private static string Member(App app, string sRoleName, out string sRoleKey)
+        {
+            sRoleKey = WorkflowBuilder.Role(app, sRoleName);
+            return Member(app, sRoleKey);
+        }
+
+        /// <summary>A new user in the role; returns the login name.</summary>
+        private static string Member(App app, string sRoleKey)
+        {
+            string sUserName = Unique("u");
+            WorkflowBuilder.User(app, sUserName, Unique("Jansen"), sRoleKey);
+            return sUserName;
+        }
+
+        /// <summary>An approval route of the roles in that order; returns its key.</summary>
+        private static string ApprovalRoute(App app, params string[] asRoleKeys)
+        {
+            DornenoItemGeneral diRoute = new DornenoItemGeneral(null, app);
+            diRoute.NewItem("APPROVALROUTES", "APPROVALROUTE");
+            diRoute.ItemDataRow["TEXT1"] = Unique("Route ");
+            diRoute.ItemDataRow["BOL1"] = 1;
+            diRoute.Commit();
+            foreach (string sRoleKey in asRoleKeys)
+            {
+                diRoute.LinkItemByKey(sRoleKey, "APPROVALROUTEDETAILS", false, "USRROLE");
+            }
+            return diRoute.ItemKey;
+        }
+
+        /// <summary>The user handles the activity (with the outcome in TEXT5 when given) as the edit form does.</summary>
+        private static void Handle(App app, IDecisionMakingWFLinkInstance diActivity, string sUserName, string sOutcome)
+        {
+            app.User = new DornenoUser(app, sUserName);
+            IDecisionMakingWFLinkInstance diLoaded = (IDecisionMakingWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(diActivity.ItemKey, app, "WORKFLOWLINKINSTANCE");
+            if (sOutcome != null)
+            {
+                diLoaded.ItemDataRow["TEXT5"] = sOutcome;
+            }
+            diLoaded.UpdateItemDataRowForHandling();
+            diLoaded.Commit();
+        }
+
+        /// <summary>The stage of the proposal (TEXT5).</summary>
+        private static string Stage(App app, IDornenoItem diProposal)
+        {
+            return app.Item.QueryField("TEXT5", diProposal.ItemKey);
+        }
+
+        /// <summary>An application over the settings file beside the tests with more settings (key, value, ...); the file stays until the test ends, for the background processes.</summary>
+        private App AppWith(params string[] asSettings)
+        {
+            string sSettings = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Unique("Dorneno.dm.") + ".config");
+            string sText = System.IO.File.ReadAllText(m_App.Config.SettingsFile);
+            for (int i = 0; i + 1 < asSettings.Length; i += 2)
+            {
+                sText = sText.Replace("</appSettings>", "<add key=\"" + asSettings[i] + "\" value=\"" + asSettings[i + 1] + "\" /></appSettings>");
+            }
+            System.IO.File.WriteAllText(sSettings, sText);
+            m_lstSettingsFiles.Add(sSettings);
+            return new App("TESTS", sSettings);
+        }
+
+        /// <summary>A table of chapter names (a chapter set).</summary>
+        private static DornenoItemTable ChapterSet(App app, params string[] asChapters)
+        {
+            DornenoItemTable diTable = new DornenoItemTable(null, app);
+            diTable.NewItem(null, Unique("Chapters "));
+            foreach (string sChapter in asChapters)
+            {
+                diTable.AddTableValue(sChapter, sChapter, false);
+            }
+            return diTable;
+        }
+
+        /// <summary>
+        /// The actions of the manual decision-making steps (TEXT1 the step, SUBJECT1 the title), done by hand (NUM3 1),
+        /// so that an open step does not hold back the next one.
+        /// </summary>
+        private static void DecisionActions(App app)
+        {
+            foreach (string sStep in new[] { "CONCEPT", "APPROVAL", "BOARDAPPROVAL", "BOARDAPPROVALMONITOR", "SECRETARYMEETING", "PROCESSMEETINGOUTCOME", "FINALOUTCOME", "DECISIONMONITOR", "FEEDBACK" })
+            {
+                DornenoItemGeneral diAction = new DornenoItemGeneral(null, app);
+                diAction.NewItem("DOCUMENTACTION", "ACTION");
+                diAction.ItemDataRow["TEXT1"] = "DECISIONMAKING_" + sStep;
+                diAction.ItemDataRow["SUBJECT1"] = Unique(sStep.ToLowerInvariant() + " ");
+                diAction.ItemDataRow["NUM3"] = 1;
+                diAction.Commit();
+            }
+        }
+
+        /// <summary>The title of the action of a manual decision-making step.</summary>
+        private static string Title(App app, string sStep)
+        {
+            app.Item.ActionTypeforManualDecisionExists(sStep, out string sActionKey);
+            return app.Item.QueryField("SUBJECT1", sActionKey);
+        }
+
+        /// <summary>A proposal (DOCUMENT) in a new decision-making book with the chapter set and board role.</summary>
+        private static DornenoItemDocument Proposal(App app, string sChapterSetKey, string sBoardRoleKey, bool bSkipApproval)
+        {
+            DornenoItemGeneral diBook = new DornenoItemGeneral(null, app);
+            diBook.NewItem("DOCUMENTMENU", "CONTAINER");
+            diBook.ItemDataRow["TEXT1"] = Unique("Proposals ");
+            diBook.ItemDataRow["ITEMTYPE_KEY2"] = "DOCUMENT";
+            diBook.ItemDataRow["BOL2"] = 1;
+            diBook.ItemDataRow["BOL3"] = bSkipApproval ? 1 : 0;
+            diBook.ItemDataRow["TEXT3"] = sChapterSetKey;
+            diBook.ItemDataRow["TEXT5"] = sBoardRoleKey;
+            diBook.Commit();
+            DornenoItemDocument diProposal = new DornenoItemDocument(null, app);
+            diProposal.NewItem(diBook.ItemKey, "DOCUMENT");
+            diProposal.ItemDataRow["SUBJECT1"] = Unique("Proposal ");
+            diProposal.Commit();
+            return diProposal;
+        }
+
+        private static string Field(IDornenoItem di, string sField)
+        {
+            return Field(di.ItemDataRow, sField);
+        }
+
+        private static string Field(DataRow dr, string sField)
+        {
+            return DornenoGlobal.ConvertNullAndTrim(dr[sField]);
+        }
+
+        /// <summary>The decision-making activities of the proposal, in the order they were made.</summary>
+        private List<IDecisionMakingWFLinkInstance> Activities(IDornenoItem diProposal)
+        {
+            return Activities(m_App, diProposal);
+        }
+
+        private static List<IDecisionMakingWFLinkInstance> Activities(App app, IDornenoItem diProposal)
+        {
+            List<IDecisionMakingWFLinkInstance> lstActivities = new List<IDecisionMakingWFLinkInstance>();
+            string sInstanceKey = app.WorkFlow.GetWorkflowFromItem(diProposal.ItemKey);
+            IDornenoItemWFInstance diInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sInstanceKey, app, "WORKFLOWINSTANCE") as IDornenoItemWFInstance;
+            DataSet ds = diInstance.GetVisibleWorkflowLinkInstances(false);
+            foreach (DataRow dr in ds.Tables[0].Rows)
+            {
+                lstActivities.Add((IDecisionMakingWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), app, "WORKFLOWLINKINSTANCE"));
+            }
+            return lstActivities;
+        }
+
+        /// <summary>The open (active) activities of a step of the proposal; of every step when null.</summary>
+        private static List<IDecisionMakingWFLinkInstance> Open(App app, IDornenoItem diProposal, DecisionMakingLinkType? eStep)
+        {
+            return Activities(app, diProposal).Where(a => Field(a, "MARK") == "Actief" && (eStep == null || a.DecisionMakingLinkInstanceType == eStep)).ToList();
+        }
+    }
+}
