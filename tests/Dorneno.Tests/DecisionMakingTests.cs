@@ -182,6 +182,104 @@ namespace Dorneno.Tests
             Assert.Equal(App.CheckInOutStatus.Allowed, new DornenoItemDocument(diCaseDocument.ItemKey, app).MayCheckInOutItem());
         }
 
+        [Fact]
+        public void ColleaguesAreAskedForFeedbackByMailAndTheirOpenFeedbackIsClosedWithoutMail()
+        {
+            string sMail = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Unique("mail-dm-"));
+            App app = AppWith("MailPickupFolder", sMail);
+            string sCreator = NewCurrentUser(app);
+            DecisionActions(app);
+            string sFirst = new DornenoUser(app, Member(app, null)).FullName, sSecond = new DornenoUser(app, Member(app, null)).FullName;
+            DornenoItemDocument diProposal = Proposal(app, null, null, false);
+            IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
+
+            Assert.True(((AppWorkFlow)app.WorkFlow).AssignFeedBackActivity(diConcept, sFirst + ";" + sSecond, "Please look", true));
+            List<IDecisionMakingWFLinkInstance> lstFeedback = Open(app, diProposal, DecisionMakingLinkType.Feedback);
+            Assert.Equal(new[] { sFirst, sSecond }, lstFeedback.Select(f => Field(f, "TEXT3")).OrderBy(n => n == sSecond).ToArray());
+            Assert.All(lstFeedback, f => Assert.Equal("1", Field(f, app.Config.AllowEditProposalField)));
+            Assert.Equal(2, Mails(sMail, "Please look").Count);
+            Assert.Contains(sSecond, new DornenoItemDocument(diProposal.ItemKey, app).Memo);
+            Handle(app, lstFeedback.Single(f => Field(f, "TEXT3") == sFirst), DornenoUser.GetUserFromFullName(sFirst, app).UserName, null);
+            ((ODecisionMakingWFLinkInstance)diConcept).HandleFeedbackActivities();
+
+            Assert.Empty(Open(app, diProposal, DecisionMakingLinkType.Feedback));
+            Assert.Single(Mails(sMail, "To: " + new DornenoUser(app, sCreator).EmailAddress));
+        }
+
+        [Fact]
+        public void ProposalPdfHoldsTheChaptersWithTheirImagesAndTheBackgroundProcessLinksIt()
+        {
+            System.Net.Sockets.TcpListener tlPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            tlPort.Start();
+            string sSite = "http://127.0.0.1:" + ((System.Net.IPEndPoint)tlPort.LocalEndpoint).Port + "/dorneno/";
+            tlPort.Stop();
+            App app = AppWith("AspxSite", sSite, "DMKeepIntermediateFiles", "true");
+            NewCurrentUser(app);
+            DornenoItemTable diChapterSet = ChapterSet(app, "Inleiding");
+            app.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + app.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXTInleiding")
+                + ", " + app.DataConn.SqlEncode("<p>Het college besluit</p><img src=\"img.ashx?I=LOGO\" />") + ")");
+            DornenoItemDocument diProposal = Proposal(app, diChapterSet.ItemKey, null, false);
+            new DecisionMakingWFLink(app).CreateDecisionChapterItems(diProposal);
+            List<string> lstTokens = new List<string>();
+            string sPdf;
+            using (System.Net.HttpListener hlImages = new System.Net.HttpListener())
+            {
+                hlImages.Prefixes.Add(sSite);
+                hlImages.Start();
+                System.Threading.Tasks.Task.Run(() => ServeImages(app, hlImages, lstTokens));
+                sPdf = ((AppWorkFlow)app.WorkFlow).CreateProposalPdf(diProposal.ItemKey);
+            }
+
+            Assert.StartsWith("%PDF", System.IO.File.ReadAllText(sPdf));
+            string sHtml = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(sPdf), diProposal.ItemKey + ".html"), System.Text.Encoding.Unicode);
+            Assert.Contains("Inleiding", sHtml);
+            Assert.Contains("Het college besluit", sHtml);
+            Assert.Contains(sSite + "img.ashx?T=" + lstTokens.First() + "&I=LOGO", sHtml);
+            Assert.Equal(0, app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=" + app.DataConn.SqlEncode(lstTokens.First())));
+            DornenoGlobal.StartBackgroundProcess("CREATEANDLINKPDF", "<PARAMETERS><PARAMETER KEY='DMDKEY' VALUE='" + diProposal.ItemKey + "'/></PARAMETERS>", app, null, diProposal.ItemKey, "test");
+            Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(120)));
+            DataRow drPdf = diProposal.GetBlobItems("PDF").Tables[0].Rows.Cast<DataRow>().Single();
+            Assert.Equal("PROPOSALPDF", Field(drPdf, "ITEMTYPE_KEY2"));
+            Assert.StartsWith("%PDF", System.IO.File.ReadAllText(app.Blob.GetFilePath(Field(drPdf, "URL"))));
+        }
+
+        [Fact]
+        public void NotesEditRightsAndAttachmentLocksFollowTheSteps()
+        {
+            App app = AppWith("EnableFileLocking", "true");
+            NewCurrentUser(app);
+            DecisionActions(app);
+            string sApprover = Member(app, Unique("Approvers "), out string sApproversKey), sBoardMember = Member(app, Unique("Board "), out string sBoardKey);
+            DornenoItemDocument diProposal = Proposal(app, null, sBoardKey, false);
+            DornenoItemBlob diAttachment = new DornenoItemBlob { Application = app };
+            diAttachment.NewItem(diProposal.ItemKey, "BLOB");
+            diProposal.LinkItemByKey(diAttachment.ItemKey, "DECISIONATTACHMENT", false, "BLOB");
+            IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
+            diProposal.UpdateCheckInOutStatus(true);
+
+            ((ODecisionMakingWFLinkInstance)diConcept).InitiateApprovalRouteAndHandleConcept(ApprovalRoute(app, sApproversKey));
+            Assert.Equal("~DMD", new DornenoItemBlob { Application = app, ItemKey = diAttachment.ItemKey }.LockedBy);
+            Assert.Equal(App.CheckInOutStatus.Allowed, new DornenoItemDocument(diProposal.ItemKey, app).MayCheckInOutItem());
+            ODecisionMakingWFLinkInstance diApproval = (ODecisionMakingWFLinkInstance)Open(app, diProposal, DecisionMakingLinkType.ApproveReject).Single();
+            Assert.False(diApproval.AllowedToEdit(out string sRole, "Accorderen"));
+            app.User = new DornenoUser(app, sApprover);
+            Assert.True(diApproval.AllowedToEdit(out sRole, "Accorderen"));
+            Assert.Equal(sApproversKey, sRole);
+            diApproval.ItemDataRow["TEXT5"] = "1";
+            diApproval.Memo = "Well written";
+            diApproval.Commit();
+            Assert.Equal(string.Empty, new EditFormServiceClient(app).HandleActivity(diApproval.ItemKey));
+            Vote(app, diProposal, sBoardMember, "2", "Discuss the costs");
+
+            List<Note> lstNotes = ((ODecisionMakingWFLinkInstance)diConcept).LoadDecisionMakingActivityNotes();
+            Assert.Equal(2, lstNotes.Count);
+            Assert.Contains("Well written", lstNotes[0].Text);
+            Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Text);
+            Assert.Contains("Discuss the costs", lstNotes[1].Text);
+            diApproval.LockUnLockAttachments(false);
+            Assert.Equal(string.Empty, new DornenoItemBlob { Application = app, ItemKey = diAttachment.ItemKey }.LockedBy);
+        }
+
         /// <summary>A new user who becomes the current user of the application; returns the login name.</summary>
         private static string NewCurrentUser(App app, string sRoleKey = null)
         {
@@ -214,6 +312,47 @@ namespace Dorneno.Tests
         {
             sRoleKey = WorkflowBuilder.Role(app, sRoleName);
             return Member(app, sRoleKey);
+        }
+
+        /// <summary>The mails in the pickup folder with the text.</summary>
+        private static List<string> Mails(string sFolder, string sText)
+        {
+            return !System.IO.Directory.Exists(sFolder) ? new List<string>()
+                : System.IO.Directory.GetFiles(sFolder, "*.eml").Select(System.IO.File.ReadAllText).Where(m => m.Contains(sText)).ToList();
+        }
+
+        /// <summary>
+        /// Serves img.ashx of the web application: a small image for a token of the application that has not ended, else
+        /// 404; notes each token asked.
+        /// </summary>
+        private static void ServeImages(App app, System.Net.HttpListener hlImages, List<string> lstTokens)
+        {
+            byte[] abImage = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+            while (hlImages.IsListening)
+            {
+                System.Net.HttpListenerContext context;
+                try
+                {
+                    context = hlImages.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                string sToken = context.Request.QueryString["T"] ?? string.Empty;
+                lock (lstTokens)
+                {
+                    lstTokens.Add(sToken);
+                }
+                bool bValid = app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=" + app.DataConn.SqlEncode(sToken) + " AND EXPIRES>" + app.DataConn.DateToSql(DateTime.Now, true)) > 0;
+                context.Response.StatusCode = bValid ? 200 : 404;
+                context.Response.ContentType = "image/png";
+                if (bValid)
+                {
+                    context.Response.OutputStream.Write(abImage, 0, abImage.Length);
+                }
+                context.Response.Close();
+            }
         }
 
         /// <summary>A new user in the role; returns the login name.</summary>
