@@ -472,9 +472,9 @@ namespace Dorneno.DornenoItems
 
                             break;
                         case DecisionMakingLinkType.ApproveReject:
-                            // Here the outcome goes through ConvertNullToBool. The text list used
-                            // in Handle is not applied.
-                            if (DornenoGlobal.ConvertNullToBool(this.ItemDataRow["TEXT5"]))
+                            // The outcome counts as approval as in Handle: "1", "AKKOORD" or
+                            // "APPROVE" (the code, or its text after FetchItemData).
+                            if ("|1|AKKOORD|APPROVE|".IndexOf("|" + DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["TEXT5"]).ToUpper() + "|") >= 0)
                             {
                                 sProcessAction = this.Application.LoadString("DECISION_APPROVE");
                             }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using System.Xml;
 using Dorneno.DornenoApp;
@@ -154,27 +156,19 @@ namespace Dorneno.DornenoItems
             bool bResult = false;
             try
             {
-                DataRow dr = ItemDataRow;
-                if (dr == null || xdItemData == null || xdItemData.DocumentElement == null)
+                if (ItemDataRow == null || xdItemData == null || xdItemData.DocumentElement == null)
                 {
                     return false;
                 }
-                foreach (XmlNode xnField in xdItemData.DocumentElement.ChildNodes)
+                foreach (XmlNode xnField in ChangedEditFormFields(xdItemData))
                 {
-                    if (xnField.NodeType != XmlNodeType.Element)
-                    {
-                        continue;
-                    }
                     if (string.Compare(xnField.Name, "MEMO", true) == 0)
                     {
-                        if (string.CompareOrdinal(Memo, xnField.InnerText) != 0)
-                        {
-                            Memo = xnField.InnerText;
-                        }
+                        Memo = xnField.InnerText;
                     }
-                    else if (IsFormColumn(dr, xnField.Name) && ValueDiffers(dr, xnField.Name, xnField.InnerText))
+                    else
                     {
-                        DornenoGlobal.TextValueToDataColumn(dr.Table.Columns[xnField.Name].ColumnName, xnField.InnerText.Trim(), dr);
+                        DornenoGlobal.TextValueToDataColumn(ItemDataRow.Table.Columns[xnField.Name].ColumnName, xnField.InnerText.Trim(), ItemDataRow);
                     }
                 }
                 bResult = true;
@@ -192,11 +186,20 @@ namespace Dorneno.DornenoItems
         /// </summary>
         public virtual bool EditFormXmlIsChanged(XmlDocument xdItemData)
         {
-            DataRow dr = ItemDataRow;
-            if (dr == null || xdItemData == null || xdItemData.DocumentElement == null)
+            if (ItemDataRow == null || xdItemData == null || xdItemData.DocumentElement == null)
             {
                 return false;
             }
+            return ChangedEditFormFields(xdItemData).Any();
+        }
+
+        /// <summary>
+        /// The elements of the edit form's XML whose value differs from the item's: the memo, and
+        /// the columns of ITEM that the edit form may set.
+        /// </summary>
+        private IEnumerable<XmlNode> ChangedEditFormFields(XmlDocument xdItemData)
+        {
+            DataRow dr = ItemDataRow;
             foreach (XmlNode xnField in xdItemData.DocumentElement.ChildNodes)
             {
                 if (xnField.NodeType != XmlNodeType.Element)
@@ -207,15 +210,14 @@ namespace Dorneno.DornenoItems
                 {
                     if (string.CompareOrdinal(Memo, xnField.InnerText) != 0)
                     {
-                        return true;
+                        yield return xnField;
                     }
                 }
                 else if (IsFormColumn(dr, xnField.Name) && ValueDiffers(dr, xnField.Name, xnField.InnerText))
                 {
-                    return true;
+                    yield return xnField;
                 }
             }
-            return false;
         }
 
         /// <summary>

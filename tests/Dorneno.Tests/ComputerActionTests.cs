@@ -11,6 +11,7 @@ using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.Stubs;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -495,11 +496,6 @@ namespace Dorneno.Tests
             string sFolder = m_App.Config.MailPickupFolder;
             return !Directory.Exists(sFolder) ? new List<string>()
                 : Directory.GetFiles(sFolder, "*.eml").Select(File.ReadAllText).Where(s => s.Contains("To: " + sAddress)).ToList();
-        }
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
         /// <summary>

@@ -254,8 +254,8 @@ namespace Dorneno.Tests
             DornenoItemBlob diAttachment = new DornenoItemBlob { Application = app };
             diAttachment.NewItem(diProposal.ItemKey, "BLOB");
             diProposal.LinkItemByKey(diAttachment.ItemKey, "DECISIONATTACHMENT", false, "BLOB");
-            IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
             diProposal.UpdateCheckInOutStatus(true);
+            IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
 
             ((ODecisionMakingWFLinkInstance)diConcept).InitiateApprovalRouteAndHandleConcept(ApprovalRoute(app, sApproversKey));
             Assert.Equal("~DMD", new DornenoItemBlob { Application = app, ItemKey = diAttachment.ItemKey }.LockedBy);
@@ -274,7 +274,7 @@ namespace Dorneno.Tests
             List<Note> lstNotes = ((ODecisionMakingWFLinkInstance)diConcept).LoadDecisionMakingActivityNotes();
             Assert.Equal(2, lstNotes.Count);
             Assert.Contains("Well written", lstNotes[0].Text);
-            Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Text);
+Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Text);
             Assert.Contains("Discuss the costs", lstNotes[1].Text);
             diApproval.LockUnLockAttachments(false);
             Assert.Equal(string.Empty, new DornenoItemBlob { Application = app, ItemKey = diAttachment.ItemKey }.LockedBy);

@@ -14,6 +14,7 @@ using Dorneno.DornenoItems;
 using Dorneno.Search.Entities;
 using Dorneno.Stubs;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -156,11 +157,6 @@ namespace Dorneno.Tests
         private AppWorkFlow Engine
         {
             get { return (AppWorkFlow)m_App.WorkFlow; }
-        }
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
         /// <summary>A role with the current user as its member; returns the role name.</summary>

@@ -6,6 +6,7 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -91,11 +92,6 @@ namespace Dorneno.Tests
         private AppWorkFlow Engine
         {
             get { return (AppWorkFlow)m_App.WorkFlow; }
-        }
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
     }
 }

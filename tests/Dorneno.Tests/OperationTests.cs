@@ -7,6 +7,7 @@ using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoItems;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -395,11 +396,6 @@ namespace Dorneno.Tests
         private AppWorkFlow Engine
         {
             get { return (AppWorkFlow)m_App.WorkFlow; }
-        }
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
         /// <summary>The activity as it is stored now.</summary>

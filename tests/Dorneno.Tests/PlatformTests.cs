@@ -2,17 +2,13 @@ using System;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 
 namespace Dorneno.Tests
 {
     public class PlatformTests
     {
         private readonly App m_App = TestApp.Create();
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 12);
-        }
 
         /// <summary>Inserts an ITEM row; sColumns/sValues name the other columns and their values.</summary>
         private string NewItem(string sItemType, string sParentKey, string sColumns = null, params object[] aoValues)

@@ -1,3 +1,4 @@
+using System;
 using Dorneno.DornenoApp;
 using Xunit;
 
@@ -13,6 +14,12 @@ namespace Dorneno.Tests
     /// </summary>
     internal static class TestApp
     {
+        /// <summary>A name or key that no other test uses: the prefix and ten hex digits.</summary>
+        public static string Unique(string sPrefix)
+        {
+            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
         public static App Create(string sAppId = "TESTS")
         {
             return new App(sAppId);

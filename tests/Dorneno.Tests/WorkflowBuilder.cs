@@ -165,20 +165,29 @@ namespace Dorneno.Tests
             return diRole.ItemKey;
         }
 
-        /// <summary>A main item of the type in a book of its own; returns the item.</summary>
+        /// <summary>A main item (DOCUMENT) in a book of its own; returns the item.</summary>
         public static DornenoItemDocument Document(App app, string sSubject)
         {
-            DornenoItemGeneral diBook = new DornenoItemGeneral(null, app);
-            diBook.NewItem("DOCUMENTMENU", "CONTAINER");
+            return MainItem(new DornenoItemDocument(null, app), sSubject, "DOCUMENT", null);
+        }
+
+        /// <summary>The new main item of the type in a book of its own (TEXT4 = its metadata item, if given).</summary>
+        private static T MainItem<T>(T diItem, string sSubject, string sItemType, string sMetaDataKey) where T : DornenoItem.DornenoItem
+        {
+            DornenoItemGeneral diBook = new DornenoItemGeneral(null, diItem.Application);
+            diBook.NewItem(sItemType + "MENU", "CONTAINER");
             diBook.ItemDataRow["TEXT1"] = "Book " + sSubject;
-            diBook.ItemDataRow["ITEMTYPE_KEY2"] = "DOCUMENT";
+            diBook.ItemDataRow["ITEMTYPE_KEY2"] = sItemType;
+            if (sMetaDataKey != null)
+            {
+                diBook.ItemDataRow["TEXT4"] = sMetaDataKey;
+            }
             diBook.Commit();
-            DornenoItemDocument diDocument = new DornenoItemDocument(null, app);
-            diDocument.NewItem(diBook.ItemKey, "DOCUMENT");
-            diDocument.ItemDataRow["SUBJECT1"] = sSubject;
-            diDocument.ItemDataRow["TEXT1"] = sSubject;
-            diDocument.Commit();
-            return diDocument;
+            diItem.NewItem(diBook.ItemKey, sItemType);
+            diItem.ItemDataRow["SUBJECT1"] = sSubject;
+            diItem.ItemDataRow["TEXT1"] = sSubject;
+            diItem.Commit();
+            return diItem;
         }
 
         /// <summary>A ZTC case type (CASETYPE item) with its statuses (CASETYPESTATUS items, in that order); returns its key and the status keys.</summary>
@@ -204,18 +213,7 @@ namespace Dorneno.Tests
         /// <summary>A case (FOLDER) in a book of its own whose metadata item is the case type; returns the case.</summary>
         public static DornenoItemFolder Folder(App app, string sSubject, string sCaseTypeKey)
         {
-            DornenoItemGeneral diBook = new DornenoItemGeneral(null, app);
-            diBook.NewItem("FOLDERMENU", "CONTAINER");
-            diBook.ItemDataRow["TEXT1"] = "Book " + sSubject;
-            diBook.ItemDataRow["ITEMTYPE_KEY2"] = "FOLDER";
-            diBook.ItemDataRow["TEXT4"] = sCaseTypeKey;
-            diBook.Commit();
-            DornenoItemFolder diFolder = new DornenoItemFolder(null, app);
-            diFolder.NewItem(diBook.ItemKey, "FOLDER");
-            diFolder.ItemDataRow["SUBJECT1"] = sSubject;
-            diFolder.ItemDataRow["TEXT1"] = sSubject;
-            diFolder.Commit();
-            return diFolder;
+            return MainItem(new DornenoItemFolder(null, app), sSubject, "FOLDER", sCaseTypeKey);
         }
 
         /// <summary>An application over the settings file beside the tests with more settings (key, value, key, value, ...).</summary>

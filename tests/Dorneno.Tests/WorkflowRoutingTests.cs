@@ -5,6 +5,7 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -355,11 +356,6 @@ namespace Dorneno.Tests
             diCase.ItemDataRow[sField] = sValue;
             diCase.Commit();
             return diCase;
-        }
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
         private AppWorkFlow Engine

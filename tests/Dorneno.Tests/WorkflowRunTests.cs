@@ -7,6 +7,7 @@ using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoItems;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 using static Dorneno.DornenoApp.WorkFlow;
 
 namespace Dorneno.Tests
@@ -14,11 +15,6 @@ namespace Dorneno.Tests
     public class WorkflowRunTests
     {
         private readonly App m_App = TestApp.Create();
-
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-        }
 
         [Fact]
         public void WorkflowStartsOnAnItemAndRoutesToTheEnd()
