@@ -7,6 +7,7 @@ using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
 using Dorneno.DornenoItems;
 using Xunit;
+using static Dorneno.Tests.TestApp;
 
 namespace Dorneno.Tests
 {
@@ -22,24 +23,18 @@ namespace Dorneno.Tests
             m_lstSettingsFiles.ForEach(System.IO.File.Delete);
         }
 
-        private static string Unique(string sPrefix)
-        {
-            return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
-        }
-
         [Fact]
         public void ConceptActivityAndChaptersWithTheirDefaultTextAreLinkedToTheProposal()
         {
             NewCurrentUser(m_App);
             DornenoItemTable diChapterSet = ChapterSet(m_App, "Inleiding", "Besluit");
-            m_App.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + m_App.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXTInleiding")
-                + ", " + m_App.DataConn.SqlEncode("<p>Het college besluit</p>") + ")");
+            DefaultText(m_App, diChapterSet, "Inleiding", "<p>Het college besluit</p>");
             DecisionActions(m_App);
             DornenoItemDocument diProposal = Proposal(m_App, diChapterSet.ItemKey, null, false);
 
             new ODecisionMakingWFInstance(null, m_App).LinkManualWFandChapters(diProposal);
 
-            IDecisionMakingWFLinkInstance diConcept = Assert.Single(Activities(diProposal));
+            IDecisionMakingWFLinkInstance diConcept = Assert.Single(Activities(m_App, diProposal));
             Assert.Equal(DecisionMakingLinkType.Concept, diConcept.DecisionMakingLinkInstanceType);
             Assert.Equal(m_App.User.FullName, Field(diConcept, "TEXT3"));
             Assert.Equal(Title(m_App, "DECISIONMAKING_CONCEPT"), Field(diConcept, "TEXT7"));
@@ -79,11 +74,10 @@ namespace Dorneno.Tests
         [Fact]
         public void EveryBoardMemberVotesAndADiscussionOutweighsTheOtherVotes()
         {
-            NewCurrentUser(m_App);
+            string sCreator = NewCurrentUser(m_App);
             DecisionActions(m_App);
             string sFirst = Member(m_App, Unique("Board "), out string sBoardKey), sSecond = Member(m_App, sBoardKey), sThird = Member(m_App, sBoardKey);
             DornenoItemDocument diProposal = Proposal(m_App, null, sBoardKey, true);
-            string sCreator = m_App.User.UserName;
             Handle(m_App, m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept), sCreator, null);
             Assert.Equal(3, Open(m_App, diProposal, DecisionMakingLinkType.None).Count);
 
@@ -94,7 +88,7 @@ namespace Dorneno.Tests
 
             Assert.Empty(Open(m_App, diProposal, DecisionMakingLinkType.None));
             Assert.Equal(m_App.LoadString("DECISION_DISCUSS", "NL"), m_App.Item.QueryField("FUNCTION", diProposal.ItemKey));
-            Assert.Contains("Agreed", string.Join(" ", Activities(diProposal).Where(a => a.DecisionMakingLinkInstanceType == DecisionMakingLinkType.None).Select(a => a.Memo)));
+            Assert.Contains("Agreed", string.Join(" ", Activities(m_App, diProposal).Where(a => a.DecisionMakingLinkInstanceType == DecisionMakingLinkType.None).Select(a => a.Memo)));
         }
 
         [Fact]
@@ -164,6 +158,7 @@ namespace Dorneno.Tests
             IDecisionMakingWFLinkInstance diConcept = app.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Concept);
 
             ((ODecisionMakingWFLinkInstance)diConcept).InitiateApprovalRouteAndHandleConcept(ApprovalRoute(app, sApproversKey));
+            Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(120)));
             Handle(app, Open(app, diProposal, DecisionMakingLinkType.ApproveReject).Single(), sApprover, "1");
             Assert.Equal(2, Open(app, diProposal, DecisionMakingLinkType.None).Count);
             Vote(app, diProposal, sBoard1, "1", null);
@@ -216,8 +211,7 @@ namespace Dorneno.Tests
             App app = AppWith("AspxSite", sSite, "DMKeepIntermediateFiles", "true");
             NewCurrentUser(app);
             DornenoItemTable diChapterSet = ChapterSet(app, "Inleiding");
-            app.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + app.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXTInleiding")
-                + ", " + app.DataConn.SqlEncode("<p>Het college besluit</p><img src=\"img.ashx?I=LOGO\" />") + ")");
+            DefaultText(app, diChapterSet, "Inleiding", "<p>Het college besluit</p><img src=\"img.ashx?I=LOGO\" />");
             DornenoItemDocument diProposal = Proposal(app, diChapterSet.ItemKey, null, false);
             new DecisionMakingWFLink(app).CreateDecisionChapterItems(diProposal);
             List<string> lstTokens = new List<string>();
@@ -274,7 +268,7 @@ namespace Dorneno.Tests
             List<Note> lstNotes = ((ODecisionMakingWFLinkInstance)diConcept).LoadDecisionMakingActivityNotes();
             Assert.Equal(2, lstNotes.Count);
             Assert.Contains("Well written", lstNotes[0].Text);
-Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Text);
+            Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Text);
             Assert.Contains("Discuss the costs", lstNotes[1].Text);
             diApproval.LockUnLockAttachments(false);
             Assert.Equal(string.Empty, new DornenoItemBlob { Application = app, ItemKey = diAttachment.ItemKey }.LockedBy);
@@ -423,6 +417,13 @@ Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Te
             return diTable;
         }
 
+        /// <summary>The default text of a chapter of the chapter set, for all organisational units (a global memo).</summary>
+        private static void DefaultText(App app, DornenoItemTable diChapterSet, string sChapter, string sHtml)
+        {
+            app.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + app.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXT" + sChapter)
+                + ", " + app.DataConn.SqlEncode(sHtml) + ")");
+        }
+
         /// <summary>
         /// The actions of the manual decision-making steps (TEXT1 the step, SUBJECT1 the title), done by hand (NUM3 1),
         /// so that an open step does not hold back the next one.
@@ -450,20 +451,14 @@ Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Te
         /// <summary>A proposal (DOCUMENT) in a new decision-making book with the chapter set and board role.</summary>
         private static DornenoItemDocument Proposal(App app, string sChapterSetKey, string sBoardRoleKey, bool bSkipApproval)
         {
-            DornenoItemGeneral diBook = new DornenoItemGeneral(null, app);
-            diBook.NewItem("DOCUMENTMENU", "CONTAINER");
-            diBook.ItemDataRow["TEXT1"] = Unique("Proposals ");
-            diBook.ItemDataRow["ITEMTYPE_KEY2"] = "DOCUMENT";
+            DornenoItemDocument diProposal = WorkflowBuilder.Document(app, Unique("Proposal "));
+            DornenoItemGeneral diBook = new DornenoItemGeneral(diProposal.ParentItem, app);
             diBook.ItemDataRow["BOL2"] = 1;
             diBook.ItemDataRow["BOL3"] = bSkipApproval ? 1 : 0;
             diBook.ItemDataRow["TEXT3"] = sChapterSetKey;
             diBook.ItemDataRow["TEXT5"] = sBoardRoleKey;
             diBook.Commit();
-            DornenoItemDocument diProposal = new DornenoItemDocument(null, app);
-            diProposal.NewItem(diBook.ItemKey, "DOCUMENT");
-            diProposal.ItemDataRow["SUBJECT1"] = Unique("Proposal ");
-            diProposal.Commit();
-            return diProposal;
+            return new DornenoItemDocument(diProposal.ItemKey, app);
         }
 
         private static string Field(IDornenoItem di, string sField)
@@ -477,11 +472,6 @@ Assert.Contains("\"" + app.LoadString("DECISION_APPROVE") + "\"", lstNotes[0].Te
         }
 
         /// <summary>The decision-making activities of the proposal, in the order they were made.</summary>
-        private List<IDecisionMakingWFLinkInstance> Activities(IDornenoItem diProposal)
-        {
-            return Activities(m_App, diProposal);
-        }
-
         private static List<IDecisionMakingWFLinkInstance> Activities(App app, IDornenoItem diProposal)
         {
             List<IDecisionMakingWFLinkInstance> lstActivities = new List<IDecisionMakingWFLinkInstance>();
