@@ -493,9 +493,7 @@ namespace Dorneno.Tests
         /// <summary>The mails to an address in the pickup folder.</summary>
         private List<string> Mails(string sAddress)
         {
-            string sFolder = m_App.Config.MailPickupFolder;
-            return !Directory.Exists(sFolder) ? new List<string>()
-                : Directory.GetFiles(sFolder, "*.eml").Select(File.ReadAllText).Where(s => s.Contains("To: " + sAddress)).ToList();
+            return TestApp.Mails(m_App.Config.MailPickupFolder, "To: " + sAddress);
         }
 
         /// <summary>

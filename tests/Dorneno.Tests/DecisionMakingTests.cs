@@ -308,13 +308,6 @@ namespace Dorneno.Tests
             return Member(app, sRoleKey);
         }
 
-        /// <summary>The mails in the pickup folder with the text.</summary>
-        private static List<string> Mails(string sFolder, string sText)
-        {
-            return !System.IO.Directory.Exists(sFolder) ? new List<string>()
-                : System.IO.Directory.GetFiles(sFolder, "*.eml").Select(System.IO.File.ReadAllText).Where(m => m.Contains(sText)).ToList();
-        }
-
         /// <summary>
         /// Serves img.ashx of the web application: a small image for a token of the application that has not ended, else
         /// 404; notes each token asked.

@@ -200,9 +200,7 @@ namespace Dorneno.Tests
         /// <summary>The open activities of the main item, as the engine lists them.</summary>
         private ODornenoItemWFLinkInstance[] Active(string sMainItemKey)
         {
-            DataTable dt = Engine.GetActiveWorkflowLinkInstances(sMainItemKey);
-            return dt == null ? new ODornenoItemWFLinkInstance[0] : dt.Rows.Cast<DataRow>()
-                .Select(dr => (ODornenoItemWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), m_App, "WORKFLOWLINKINSTANCE")).ToArray();
+            return WorkflowBuilder.ActiveActivities(m_App, sMainItemKey).ToArray();
         }
 
         private static void Handle(IDornenoItemWFLinkInstance diActivity)

@@ -407,17 +407,7 @@ namespace Dorneno.Tests
         /// <summary>The open activities of the main item, as the engine lists them.</summary>
         private ODornenoItemWFLinkInstance[] ActiveActivities(string sMainItemKey)
         {
-            DataTable dt = Engine.GetActiveWorkflowLinkInstances(sMainItemKey);
-            if (dt == null)
-            {
-                return new ODornenoItemWFLinkInstance[0];
-            }
-            ODornenoItemWFLinkInstance[] aActive = new ODornenoItemWFLinkInstance[dt.Rows.Count];
-            for (int i = 0; i < aActive.Length; i++)
-            {
-                aActive[i] = (ODornenoItemWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(dt.Rows[i]["ITEM_KEY"]), m_App, "WORKFLOWLINKINSTANCE");
-            }
-            return aActive;
+            return WorkflowBuilder.ActiveActivities(m_App, sMainItemKey).ToArray();
         }
 
         /// <summary>The audit trail of an item: the trails of its audit records, one a line.</summary>

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Dorneno.DornenoApp;
 using Xunit;
 
@@ -18,6 +21,13 @@ namespace Dorneno.Tests
         public static string Unique(string sPrefix)
         {
             return sPrefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        /// <summary>The mails (.eml files) in the pickup folder that hold the text.</summary>
+        public static List<string> Mails(string sFolder, string sText)
+        {
+            return !Directory.Exists(sFolder) ? new List<string>()
+                : Directory.GetFiles(sFolder, "*.eml").Select(File.ReadAllText).Where(s => s.Contains(sText)).ToList();
         }
 
         public static App Create(string sAppId = "TESTS")

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Data;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoItem;
@@ -163,6 +165,26 @@ namespace Dorneno.Tests
             diRole.ItemDataRow["SUBJECT1"] = sRoleName;
             diRole.Commit();
             return diRole.ItemKey;
+        }
+
+        /// <summary>The open activities of the main item, as the engine lists them.</summary>
+        public static List<ODornenoItemWFLinkInstance> ActiveActivities(App app, string sMainItemKey)
+        {
+            return Activities(app, ((AppWorkFlow)app.WorkFlow).GetActiveWorkflowLinkInstances(sMainItemKey));
+        }
+
+        /// <summary>The activities whose keys (ITEM_KEY) the table lists; none for no table.</summary>
+        public static List<ODornenoItemWFLinkInstance> Activities(App app, DataTable dt)
+        {
+            List<ODornenoItemWFLinkInstance> lstActivities = new List<ODornenoItemWFLinkInstance>();
+            if (dt != null)
+            {
+                foreach (DataRow dr in dt.Rows)
+                {
+                    lstActivities.Add((ODornenoItemWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), app, "WORKFLOWLINKINSTANCE"));
+                }
+            }
+            return lstActivities;
         }
 
         /// <summary>A main item (DOCUMENT) in a book of its own; returns the item.</summary>

@@ -392,16 +392,7 @@ namespace Dorneno.Tests
         /// <summary>The open activities of the main item, as the engine lists them.</summary>
         private List<IDornenoItemWFLinkInstance> Active(IDornenoItem diMainItem)
         {
-            List<IDornenoItemWFLinkInstance> lstActive = new List<IDornenoItemWFLinkInstance>();
-            DataTable dt = Engine.GetActiveWorkflowLinkInstances(diMainItem.ItemKey);
-            if (dt != null)
-            {
-                foreach (DataRow dr in dt.Rows)
-                {
-                    lstActive.Add(Load(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"])));
-                }
-            }
-            return lstActive;
+            return WorkflowBuilder.ActiveActivities(m_App, diMainItem.ItemKey).ConvertAll(d => (IDornenoItemWFLinkInstance)d);
         }
 
         /// <summary>The one open activity of the main item with that title.</summary>

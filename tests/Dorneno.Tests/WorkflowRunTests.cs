@@ -286,15 +286,7 @@ namespace Dorneno.Tests
 
         private List<IDornenoItemWFLinkInstance> Load(DataTable dt)
         {
-            List<IDornenoItemWFLinkInstance> lstActivities = new List<IDornenoItemWFLinkInstance>();
-            if (dt != null)
-            {
-                foreach (DataRow dr in dt.Rows)
-                {
-                    lstActivities.Add((IDornenoItemWFLinkInstance)DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), m_App, "WORKFLOWLINKINSTANCE"));
-                }
-            }
-            return lstActivities;
+            return WorkflowBuilder.Activities(m_App, dt).ConvertAll(d => (IDornenoItemWFLinkInstance)d);
         }
     }
 }
