@@ -2178,11 +2178,11 @@ namespace Dorneno.DornenoApp
                     string sToUser = Application.Item.GetFullNameFromUserName(decUser.UserName, "FIRSTNAME");
 
                     // Make replacements
-                    sSubject = sSubject.Replace("%1", sFromUser);
-                    sSubject = sSubject.Replace("%2", sSubjectDetails);
-                    sSubject = sSubject.Replace("%USER%", sToUser);
+                    string sMailSubject = sSubject.Replace("%1", sFromUser);
+                    sMailSubject = sMailSubject.Replace("%2", sSubjectDetails);
+                    sMailSubject = sMailSubject.Replace("%USER%", sToUser);
 
-                    sendEmailParameterReturn.Subject = sSubject;
+                    sendEmailParameterReturn.Subject = sMailSubject;
                     sendEmailParameterReturn.SkipSpamDetection = true;
 
                     string sHTMLEMailBody = string.Empty;

@@ -197,11 +197,11 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// The number in a text as an integer; 0 when the text is no number.
+        /// The number in a text, fraction included; 0 when the text is no number.
         /// </summary>
-        public static int ConvertStrToNum(string sValue)
+        public static double ConvertStrToNum(string sValue)
         {
-            return ConvertNullToInt32(sValue);
+            return ConvertNullToDouble(sValue);
         }
 
         /// <summary>
@@ -415,7 +415,8 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// Makes a text valid as XML content; bEncode XML-encodes it.
+        /// Makes a text valid as XML content that its writer encodes (bEncode), as the designer's
+        /// DataSet is written: the characters that XML 1.0 cannot hold are dropped, the rest stays.
         /// </summary>
         public static string CorrectXML(string sValue, bool bEncode)
         {
@@ -432,7 +433,7 @@ namespace Dorneno.DornenoDoc
                     sbValue.Append(cValue);
                 }
             }
-            return bEncode ? XmlEncode(sbValue.ToString()) : sbValue.ToString();
+            return sbValue.ToString();
         }
 
         /// <summary>

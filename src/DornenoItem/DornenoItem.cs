@@ -652,7 +652,8 @@ namespace Dorneno.DornenoItem
         /// <summary>
         /// Stores the changed columns (Current not Original) with a new ITEM_TIMESTAMP, and
         /// ITEM_CREATED when it is empty (unless <see cref="DoNotUpdateItemCreatedNullValue"/>),
-        /// and the memo; the row is then unchanged. When the item's profile has math macro
+        /// and the memo; the row is then unchanged, and another copy of the item in the expiring
+        /// cache is dropped. When the item's profile has math macro
         /// fields they are recalculated, unless <see cref="DisableMathMacros"/>.
         /// </summary>
         public virtual void Commit()
@@ -685,6 +686,10 @@ namespace Dorneno.DornenoItem
                 if (m_bMemoChanged || m_bXmlDataChanged)
                 {
                     WriteMemo();
+                }
+                if (!ReferenceEquals(m_App.Cache.ExpiringCache[C_CACHE_PREFIX + m_sItemKey], this))
+                {
+                    RemoveIDornenoItemFromExpiringCache(m_sItemKey, m_App);
                 }
                 if (!DisableMathMacros && MathMacroFields().Count > 0)
                 {

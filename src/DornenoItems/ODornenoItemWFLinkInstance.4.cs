@@ -852,7 +852,7 @@ namespace Dorneno.DornenoItems
                     }
                     if (sActionInfoSet.Length >= 5)
                     {
-                        iDays = DornenoGlobal.ConvertStrToNum(sActionInfoSet[4]); //Aantal dagen/maanden
+                        iDays = (int)DornenoGlobal.ConvertStrToNum(sActionInfoSet[4]); //Aantal dagen/maanden
                     }
                     // The stored due date (DATE3) is used only when the time unit is not "N", the
                     // step does not count from the previous step, and a due date is set; in all

@@ -311,11 +311,13 @@ namespace Dorneno.Tests
         public void ComputerActionAtAnotherUrlCallsTheSoapServiceOfItsWsdl()
         {
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            diCase.ItemDataRow["NUM1"] = 80.5;
+            diCase.Commit();
             using (Listener service = new Listener(request => request.HttpMethod == "GET" ? Wsdl(request.Url) : SoapAnswer(request)))
             {
-                IDornenoItem diStep = Run(diCase, service.Url + "Greeter.asmx", "Greet", "=SUBJECT1\r\n3");
+                IDornenoItem diStep = Run(diCase, service.Url + "Greeter.asmx", "Greet", "=SUBJECT1\r\n3\r\n=NUM1");
 
-                Assert.Equal("Hello " + Subject(diCase) + " x3", Result(diStep));
+                Assert.Equal("Hello " + Subject(diCase) + " x3 80.5", Result(diStep));
                 Assert.Contains(" - OK", diStep.Memo);
                 Assert.Contains("SOAPAction: \"urn:greeter/Greet\"", service.Requests.Last());
             }
@@ -538,13 +540,13 @@ namespace Dorneno.Tests
             return iPort;
         }
 
-        /// <summary>The WSDL of the greeter service: Greet(string name, int count) gives a string.</summary>
+        /// <summary>The WSDL of the greeter service: Greet(string name, int count, double fee) gives a string.</summary>
         private static string Wsdl(Uri uri)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
                 + "<wsdl:definitions xmlns:wsdl=\"http://schemas.xmlsoap.org/wsdl/\" xmlns:soap=\"http://schemas.xmlsoap.org/wsdl/soap/\" xmlns:s=\"http://www.w3.org/2001/XMLSchema\" xmlns:tns=\"urn:greeter\" targetNamespace=\"urn:greeter\">"
                 + "<wsdl:types><s:schema elementFormDefault=\"qualified\" targetNamespace=\"urn:greeter\">"
-                + "<s:element name=\"Greet\"><s:complexType><s:sequence><s:element minOccurs=\"0\" name=\"name\" type=\"s:string\"/><s:element name=\"count\" type=\"s:int\"/></s:sequence></s:complexType></s:element>"
+                + "<s:element name=\"Greet\"><s:complexType><s:sequence><s:element minOccurs=\"0\" name=\"name\" type=\"s:string\"/><s:element name=\"count\" type=\"s:int\"/><s:element name=\"fee\" type=\"s:double\"/></s:sequence></s:complexType></s:element>"
                 + "<s:element name=\"GreetResponse\"><s:complexType><s:sequence><s:element minOccurs=\"0\" name=\"GreetResult\" type=\"s:string\"/></s:sequence></s:complexType></s:element>"
                 + "</s:schema></wsdl:types>"
                 + "<wsdl:message name=\"GreetSoapIn\"><wsdl:part name=\"parameters\" element=\"tns:Greet\"/></wsdl:message>"
@@ -556,7 +558,7 @@ namespace Dorneno.Tests
                 + "</wsdl:definitions>";
         }
 
-        /// <summary>The answer of the greeter service to a posted Greet: "Hello name xcount".</summary>
+        /// <summary>The answer of the greeter service to a posted Greet: "Hello name xcount fee".</summary>
         private static string SoapAnswer(HttpListenerRequest request)
         {
             XmlDocument xdRequest = new XmlDocument();
@@ -564,7 +566,7 @@ namespace Dorneno.Tests
             XmlNamespaceManager ns = new XmlNamespaceManager(xdRequest.NameTable);
             ns.AddNamespace("soap", "http://schemas.xmlsoap.org/soap/envelope/");
             ns.AddNamespace("g", "urn:greeter");
-            string sResult = "Hello " + xdRequest.SelectSingleNode("//g:Greet/g:name", ns).InnerText + " x" + xdRequest.SelectSingleNode("//g:Greet/g:count", ns).InnerText;
+            string sResult = "Hello " + xdRequest.SelectSingleNode("//g:Greet/g:name", ns).InnerText + " x" + xdRequest.SelectSingleNode("//g:Greet/g:count", ns).InnerText + " " + xdRequest.SelectSingleNode("//g:Greet/g:fee", ns).InnerText;
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
                 + "<GreetResponse xmlns=\"urn:greeter\"><GreetResult>" + DornenoGlobal.XmlEncode(sResult) + "</GreetResult></GreetResponse></soap:Body></soap:Envelope>";
         }

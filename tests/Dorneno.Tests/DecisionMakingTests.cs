@@ -42,6 +42,11 @@ namespace Dorneno.Tests
             Assert.Equal(new[] { "Inleiding", "Besluit" }, asChapters.Select(k => m_App.Item.QueryField("TEXT1", k)).ToArray());
             Assert.Contains("Het college besluit", m_App.Item.GetMemoDataFromXml(asChapters[0], Dorneno.DornenoApp.Item.MemoNode.MemoData, string.Empty));
             Assert.Equal(string.Empty, m_App.Item.GetItemMemo(asChapters[1]));
+
+            diProposal.ItemDataRow["PROCESSED"] = "1";
+            diProposal.Commit();
+            m_App.WorkFlow.LinkDecisionMakingWorkflowAction(diProposal, DecisionMakingLinkType.Feedback);
+            Assert.Equal("N", m_App.Item.QueryField("PROCESSED", diProposal.ItemKey));
         }
 
         [Fact]

@@ -189,6 +189,8 @@ namespace Dorneno.Tests
             string sThirdActionStep = new DornenoItemWorkFlow(designer.ItemKey, m_App).GetRelItemKeys("WORKFLOWLINK", "WFLINK", true, "I.NUM1=2").Single();
             DornenoItemWFLink diActionStep = new DornenoItemWFLink(sThirdActionStep, m_App);
             Assert.Equal(new[] { sUser, sRole }, new[] { diActionStep.UserItemKey, diActionStep.UserRoleKey });
+            string[] asThirdDecisionSteps = new DornenoItemWorkFlow(designer.ItemKey, m_App).GetRelItemKeys("WORKFLOWLINK", "WFLINK", true, "I.NUM1=1");
+            Assert.Equal(new[] { C_OTHER, C_IS_YES }, asThirdDecisionSteps.SelectMany(k => new DornenoItemWFLink(k, m_App).GetRelItemKeys("DECISION", "WFLINKDECISION", true)).Select(m_App.Item.GetItemMemo).OrderBy(s => s));
         }
 
         [Fact]

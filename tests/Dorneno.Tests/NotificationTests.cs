@@ -75,8 +75,12 @@ namespace Dorneno.Tests
             Assert.Contains("Check the case", sMail);
 
             IDecisionMakingWFLinkInstance diRequest = app.WorkFlow.LinkDecisionMakingWorkflowAction(diCase, DecisionMakingLinkType.Feedback);
-            app.WorkFlow.SendEmailNotification(app.User.FullName, diRequest, "DecisionMaking_FeedbackEmailTemplate_", "Feedback from %1", "Please look at the roof");
-            sMail = Assert.Single(Directory.GetFiles(sFolder).Select(File.ReadAllText), m => m.Contains("asks for your feedback"));
+            string sOther = Unique("u");
+            WorkflowBuilder.User(app, sOther, Unique("Geel"));
+            string sOtherName = new DornenoUser(app, sOther).FullName;
+            app.WorkFlow.SendEmailNotification(app.User.FullName + "||" + sOtherName + "|", diRequest, "DecisionMaking_FeedbackEmailTemplate_", "Dear %USER%, from %1", "Please look at the roof");
+            sMail = Assert.Single(Directory.GetFiles(sFolder).Select(File.ReadAllText), m => m.Contains("asks for your feedback") && m.Contains(sOther + "@example.org"));
+            Assert.Contains("Subject: Dear " + sOtherName + ", from " + app.User.FullName, sMail);
             Assert.Contains("Please look at the roof", sMail);
             Assert.Contains("DecisionMakingDetails.aspx?I=" + diRequest.ItemKey, sMail);
             Directory.Delete(sFolder, true);

@@ -118,9 +118,11 @@ namespace Dorneno.Tests
             Assert.False(diWaitPoint.WaitCompleted());
             Assert.Empty(Active(diWait.MainItem));
 
-            diWait.MainItem.ItemDataRow["TEXT4"] = "Ready";
-            diWait.MainItem.Commit();
-            Assert.True(diWaitPoint.WaitCompleted());
+            DornenoItemDocument diCase = new DornenoItemDocument(diWait.MainItemKey, m_App);
+            diCase.ItemDataRow["TEXT4"] = "Ready";
+            diCase.Commit();
+            diWait = Load(diWait.ItemKey);
+            Assert.True(((Dorneno.DornenoItems.ODornenoItemWaitPointLinkInstance)diWait).WaitCompleted());
             Handle(diWait);
             Assert.Equal(new[] { "After the wait" }, Titles(Active(diWait.MainItem)));
         }
