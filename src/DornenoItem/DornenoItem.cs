@@ -732,7 +732,9 @@ namespace Dorneno.DornenoItem
         /// Deletes the item: ITEM_DELETED and the ITEMREL_DELETED of its relations (both ways)
         /// that are not deleted yet get the time of deletion (now when none is given); the
         /// relations of a workflow instance to its activities (WFINSTANCELINK) stay, as the
-        /// workflow code keeps them, so that a deleted activity stays counted in its instance.
+        /// workflow code keeps them, so that a deleted activity stays counted in its instance, and
+        /// so do those of a decision link to its outcome table (WFOUTCOMETABLE), which the workflow
+        /// code restores by undeleting the table alone.
         /// </summary>
         public virtual void DeleteItem(DateTime dTSOfDelete = default)
         {
@@ -747,7 +749,7 @@ namespace Dorneno.DornenoItem
                 string sTimestamp = DornenoGlobal.TimestampString();
                 m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=" + sDeleted + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey);
                 m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=" + sDeleted + " WHERE (PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey + ") AND ITEMREL_DELETED IS NULL"
-                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY<>'WFINSTANCELINK')");
+                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY NOT IN ('WFINSTANCELINK', 'WFOUTCOMETABLE'))");
                 SetStoredValues(new DateTime(dTSOfDelete.Year, dTSOfDelete.Month, dTSOfDelete.Day, dTSOfDelete.Hour, dTSOfDelete.Minute, dTSOfDelete.Second), sTimestamp);
             }
             catch (Exception e)

@@ -333,7 +333,7 @@ namespace Dorneno.DornenoItems
                         sFunction = DornenoGlobal.ConvertNullAndTrim(diPendingItem.MainItem.ItemDataRow["FUNCTION"]);
                     }
 
-                    // Next activity DEFINITION Or DISCUSS triggered after Approving or Discussing in the board
+                    // Next activity, the meeting (ProcessMeeting), after Approving or Discussing in the board
                     if (string.Compare(sFunction, base.Application.LoadString("DECISION_APPROVE", "NL"), true) == 0 ||
                        string.Compare(sFunction, base.Application.LoadString("DECISION_DISCUSS", "NL"), true) == 0)
                     {
@@ -363,18 +363,18 @@ namespace Dorneno.DornenoItems
                 else if (sMeetingType == "2") //2-Postponed
                 {
                     // Order matters on postpone: attachments are locked and the assignee in TEXT3
-                    // cleared, the earlier activities removed, and only then is the
-                    // PENDINGAFTERPOSTPONED step started.
+                    // cleared, the earlier activities removed, and only then is the next meeting
+                    // (ProcessMeeting) started.
                     diPendingItem.LockUnLockAttachments(true);
                     diPendingItem.MainItem.ItemDataRow["TEXT3"] = System.DBNull.Value;
                     // Delete all pending activities
                     DeleteActivitiesforPostpone(diPendingItem);
-                    //Initiate PendingAfterPostponed activity
+                    //Initiate the next meeting activity
                     diPendingItem.InstantiateNextStep(DecisionMakingLinkType.ProcessMeeting, true, true, true);
                 }
                 else if (sMeetingType == "3") //3-Retracted
                 {
-                    // A retracted proposal still moves to AUTHORIZE but is flagged PROCESSED.
+                    // A retracted proposal still moves to the final outcome but is flagged PROCESSED.
                     diPendingItem.InstantiateNextStep(DecisionMakingLinkType.FinalOutcome);
                     diPendingItem.MainItem.ItemDataRow["PROCESSED"] = 1;
                 }

@@ -152,7 +152,9 @@ namespace Dorneno.DornenoItems
                         decisionMakingBoardApproval.CalculateFinalOutCome(this);
                         break;
 
-                    case DecisionMakingLinkType.SecretaryMonitor:
+                    case DecisionMakingLinkType.Agenderen:
+                        // The secretary's agenda activity takes the board outcome to the meeting;
+                        // the secretary monitor, closed after the votes, starts no step.
                         decisionMakingWFLink.ProcessBoardOutcome(this);
                         break;
                     case DecisionMakingLinkType.ProcessMeeting:

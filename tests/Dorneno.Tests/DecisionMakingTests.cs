@@ -110,11 +110,13 @@ namespace Dorneno.Tests
             Assert.Single(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
 
             Vote(app, diProposal, sBoardMember, "1", null);
-            Assert.Empty(Open(app, diProposal, DecisionMakingLinkType.SecretaryMonitor));
+            Assert.Equal(new[] { DecisionMakingLinkType.Agenderen, DecisionMakingLinkType.DecisionFinalMonitor }, Open(app, diProposal, null).Select(a => a.DecisionMakingLinkInstanceType).OrderBy(t => t).ToArray());
+            Assert.Equal("Agenderen", Stage(app, diProposal));
             IDecisionMakingWFLinkInstance diAgenda = Open(app, diProposal, DecisionMakingLinkType.Agenderen).Single();
             Assert.Equal(sSecretaries, Field(diAgenda, "TEXT3"));
             Handle(app, diAgenda, sSecretary, null);
             Assert.Single(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));
+            Assert.Equal("Vergaderen", Stage(app, diProposal));
             Handle(app, Open(app, diProposal, DecisionMakingLinkType.ProcessMeeting).Single(), sChair, "1");
 
             Assert.Empty(Open(app, diProposal, DecisionMakingLinkType.DecisionFinalMonitor));

@@ -157,6 +157,8 @@ namespace Dorneno.Tests
             Assert.Equal(string.Empty, m_App.Item.QueryField("ITEM_DELETED", diVersion1.ItemKey));
             Assert.Equal(string.Empty, m_App.Item.QueryField("ITEM_DELETED", sYesValue));
             Assert.Equal(new[] { "Nee", "No", "Yes" }, diVersion1.GetTableValuesWithKey(diVersion1.ItemKey).Tables[0].Rows.Cast<DataRow>().Select(dr => dr["SUBJECT1"].ToString()).OrderBy(s => s));
+            WorkFlow.UpdateDecisionsForChangedTableValue(diVersion1.ItemKey, "Nee", "Denied");
+            Assert.Equal(C_IS_NO.Replace("No", "Denied"), m_App.Item.GetItemMemo(sNo));
         }
     }
 }
