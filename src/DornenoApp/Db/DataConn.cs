@@ -70,8 +70,14 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>Runs a query and returns its rows as a table named sTableName.</summary>
         public DataTable GetDataTable(string sQuery, Index eIndex, string sTableName)
         {
+            return GetDataTable(sQuery, eIndex, sTableName, new object[0]);
+        }
+
+        /// <summary>Runs a query with parameters and returns its rows as a table named sTableName.</summary>
+        public DataTable GetDataTable(string sQuery, Index eIndex, string sTableName, params object[] aoParameters)
+        {
             DataTable dt = new DataTable(string.IsNullOrEmpty(sTableName) ? "Table" : sTableName);
-            Fill(sQuery, dt);
+            Fill(sQuery, dt, aoParameters);
             return dt;
         }
 
@@ -127,8 +133,14 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>Runs a statement; returns the number of rows it changed.</summary>
         public int SqlExec(string sQuery, Index eIndex = Index.A1_IX)
         {
+            return SqlExec(sQuery, eIndex, new object[0]);
+        }
+
+        /// <summary>Runs a statement with parameters; returns the number of rows it changed.</summary>
+        public int SqlExec(string sQuery, Index eIndex, params object[] aoParameters)
+        {
             using (MySqlConnection conn = Open())
-            using (MySqlCommand cmd = new MySqlCommand(sQuery, conn))
+            using (MySqlCommand cmd = Command(sQuery, conn, aoParameters))
             {
                 return cmd.ExecuteNonQuery();
             }
@@ -137,7 +149,13 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>The first column of the first row as a date; DateTime.MinValue when there is none.</summary>
         public DateTime SqlFirstDate(string sQuery)
         {
-            object oValue = FirstValue(sQuery);
+            return SqlFirstDate(sQuery, Index.A1_IX, new object[0]);
+        }
+
+        /// <summary>The first column of the first row of a query with parameters as a date; DateTime.MinValue when there is none.</summary>
+        public DateTime SqlFirstDate(string sQuery, Index eIndex, params object[] aoParameters)
+        {
+            object oValue = FirstValue(sQuery, aoParameters);
             if (oValue == null || oValue is DBNull)
             {
                 return DateTime.MinValue;
@@ -148,7 +166,13 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>The first column of the first row as a number; 0 when there is none.</summary>
         public int SqlFirstNum(string sQuery, Index eIndex = Index.A1_IX, string sTableAlias = null)
         {
-            object oValue = FirstValue(sQuery);
+            return SqlFirstNum(sQuery, eIndex, new object[0]);
+        }
+
+        /// <summary>The first column of the first row of a query with parameters as a number; 0 when there is none.</summary>
+        public int SqlFirstNum(string sQuery, Index eIndex, params object[] aoParameters)
+        {
+            object oValue = FirstValue(sQuery, aoParameters);
             if (oValue == null || oValue is DBNull)
             {
                 return 0;
@@ -159,14 +183,26 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>The first row; null when there is none.</summary>
         public DataRow SqlFirstRow(string sQuery, Index eIndex = Index.A1_IX, string sTableAlias = null)
         {
-            DataTable dt = GetDataTable(sQuery, eIndex, "Table");
+            return SqlFirstRow(sQuery, eIndex, new object[0]);
+        }
+
+        /// <summary>The first row of a query with parameters; null when there is none.</summary>
+        public DataRow SqlFirstRow(string sQuery, Index eIndex, params object[] aoParameters)
+        {
+            DataTable dt = GetDataTable(sQuery, eIndex, "Table", aoParameters);
             return dt.Rows.Count > 0 ? dt.Rows[0] : null;
         }
 
         /// <summary>The first column of the first row as a trimmed string; "" when there is none.</summary>
         public string SqlFirstString(string sQuery, Index eIndex = Index.A1_IX, string sTableAlias = null)
         {
-            object oValue = FirstValue(sQuery);
+            return SqlFirstString(sQuery, eIndex, new object[0]);
+        }
+
+        /// <summary>The first column of the first row of a query with parameters as a trimmed string; "" when there is none.</summary>
+        public string SqlFirstString(string sQuery, Index eIndex, params object[] aoParameters)
+        {
+            object oValue = FirstValue(sQuery, aoParameters);
             if (oValue == null || oValue is DBNull)
             {
                 return string.Empty;
@@ -181,18 +217,24 @@ namespace Dorneno.DornenoApp.Db
         /// <summary>The first column of the first row as a trimmed string, with the index named; "" when there is none.</summary>
         public string SqlFirstString(string sQuery, string sIndexName)
         {
-            return SqlFirstString(sQuery, Index.A1_IX, null);
+            return SqlFirstString(sQuery, Index.A1_IX, new object[0]);
         }
 
         /// <summary>Runs a query and adds its rows to the table sTableName of the DataSet.</summary>
         public void SqlQuery(string sQuery, DataSet ds, string sTableName, Index eIndex = Index.A1_IX, string sTableAlias = null)
+        {
+            SqlQuery(sQuery, ds, sTableName, eIndex, new object[0]);
+        }
+
+        /// <summary>Runs a query with parameters and adds its rows to the table sTableName of the DataSet.</summary>
+        public void SqlQuery(string sQuery, DataSet ds, string sTableName, Index eIndex, params object[] aoParameters)
         {
             if (string.IsNullOrEmpty(sTableName))
             {
                 sTableName = "Table";
             }
             DataTable dt = ds.Tables.Contains(sTableName) ? ds.Tables[sTableName] : ds.Tables.Add(sTableName);
-            Fill(sQuery, dt);
+            Fill(sQuery, dt, aoParameters);
         }
 
         /// <summary>
@@ -218,21 +260,36 @@ namespace Dorneno.DornenoApp.Db
             return conn;
         }
 
-        private object FirstValue(string sQuery)
+        /// <summary>
+        /// The command of the query on the connection, with the parameters of aoParameters (names
+        /// and values in turn; null is passed as NULL).
+        /// </summary>
+        private static MySqlCommand Command(string sQuery, MySqlConnection conn, object[] aoParameters)
+        {
+            MySqlCommand cmd = new MySqlCommand(sQuery, conn);
+            for (int i = 0; i + 1 < aoParameters.Length; i += 2)
+            {
+                cmd.Parameters.AddWithValue((string)aoParameters[i], aoParameters[i + 1] ?? DBNull.Value);
+            }
+            return cmd;
+        }
+
+        private object FirstValue(string sQuery, object[] aoParameters)
         {
             using (MySqlConnection conn = Open())
-            using (MySqlCommand cmd = new MySqlCommand(sQuery, conn))
+            using (MySqlCommand cmd = Command(sQuery, conn, aoParameters))
             {
                 return cmd.ExecuteScalar();
             }
         }
 
-        private void Fill(string sQuery, DataTable dt)
+        private void Fill(string sQuery, DataTable dt, object[] aoParameters)
         {
             try
             {
                 using (MySqlConnection conn = Open())
-                using (MySqlDataAdapter da = new MySqlDataAdapter(sQuery, conn))
+                using (MySqlCommand cmd = Command(sQuery, conn, aoParameters))
+                using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
                 {
                     da.Fill(dt);
                 }

@@ -71,5 +71,29 @@ namespace Dorneno.DornenoApp.Db
 
         /// <summary>The column expression in upper case, where the database compares case-sensitively.</summary>
         string UpperWhenNeeded(string sColumn);
+
+        // The forms below take the values of the query as parameters: aoParameters holds names and
+        // values in turn ("@key", sKey, "@date", dtDate, ...), each name written as @name in the text.
+
+        /// <summary>Runs a statement with parameters; returns the number of rows it changed.</summary>
+        int SqlExec(string sQuery, Index eIndex, params object[] aoParameters);
+
+        /// <summary>Runs a query with parameters and returns its rows as a table named sTableName.</summary>
+        DataTable GetDataTable(string sQuery, Index eIndex, string sTableName, params object[] aoParameters);
+
+        /// <summary>Runs a query with parameters and adds its rows to the table sTableName of the DataSet.</summary>
+        void SqlQuery(string sQuery, DataSet ds, string sTableName, Index eIndex, params object[] aoParameters);
+
+        /// <summary>The first column of the first row of a query with parameters as a date; DateTime.MinValue when there is none.</summary>
+        DateTime SqlFirstDate(string sQuery, Index eIndex, params object[] aoParameters);
+
+        /// <summary>The first column of the first row of a query with parameters as a number; 0 when there is none.</summary>
+        int SqlFirstNum(string sQuery, Index eIndex, params object[] aoParameters);
+
+        /// <summary>The first row of a query with parameters; null when there is none.</summary>
+        DataRow SqlFirstRow(string sQuery, Index eIndex, params object[] aoParameters);
+
+        /// <summary>The first column of the first row of a query with parameters as a trimmed string; "" when there is none.</summary>
+        string SqlFirstString(string sQuery, Index eIndex, params object[] aoParameters);
     }
 }
