@@ -150,7 +150,7 @@ namespace Dorneno.DornenoItem
                 sItemKey = DornenoGlobal.ConvertNullAndTrim(sItemKey);
                 if (sItemKey.Length > 0 && app != null)
                 {
-                    DataRow drType = app.DataConn.SqlFirstRow("SELECT ITEMTYPE_KEY, ITEMTYPE_KEY2, NUM1 FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                    DataRow drType = app.DataConn.SqlFirstRow("SELECT ITEMTYPE_KEY, ITEMTYPE_KEY2, NUM1 FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", sItemKey);
                     if (drType != null)
                     {
                         string sType = string.IsNullOrEmpty(sItemType) ? DornenoGlobal.ConvertNullAndTrim(drType["ITEMTYPE_KEY"]) : sItemType;
@@ -248,8 +248,8 @@ namespace Dorneno.DornenoItem
             {
                 return sRelType;
             }
-            return app.DataConn.SqlFirstString("SELECT RELTYPE_KEY FROM RELTYPE WHERE PARENT_TYPE=" + app.DataConn.SqlEncode(sParentType ?? string.Empty)
-                + " AND CHILD_TYPE=" + app.DataConn.SqlEncode(sChildType ?? string.Empty) + " ORDER BY RELTYPE_KEY");
+            return app.DataConn.SqlFirstString("SELECT RELTYPE_KEY FROM RELTYPE WHERE PARENT_TYPE=@parenttype"
+                + " AND CHILD_TYPE=@childtype ORDER BY RELTYPE_KEY", DornenoApp.Db.Index.A1_IX, "@parenttype", sParentType ?? string.Empty, "@childtype", sChildType ?? string.Empty);
         }
 
         /// <summary>
@@ -635,7 +635,7 @@ namespace Dorneno.DornenoItem
             bool bResult = false;
             try
             {
-                DataRow drSource = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sSourceItemKey ?? string.Empty), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                DataRow drSource = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", sSourceItemKey ?? string.Empty);
                 if (drSource != null && CreateItem(sParentKey, sItemType, null, drSource))
                 {
                     CopyRelations(sSourceItemKey);
@@ -673,14 +673,20 @@ namespace Dorneno.DornenoItem
                     }
                     dr["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
                     List<string> lstSet = new List<string>();
+                    List<object> lstParameters = new List<object>();
                     foreach (DataColumn dc in dr.Table.Columns)
                     {
                         if (string.Compare(dc.ColumnName, "ITEM_KEY", true) != 0 && !object.Equals(dr[dc, DataRowVersion.Original], dr[dc, DataRowVersion.Current]))
                         {
-                            lstSet.Add("`" + dc.ColumnName + "`=" + m_App.DataConn.SqlEncode(dr[dc]));
+                            string sName = "@v" + lstSet.Count.ToString(CultureInfo.InvariantCulture);
+                            lstSet.Add("`" + dc.ColumnName + "`=" + sName);
+                            lstParameters.Add(sName);
+                            lstParameters.Add(dr[dc]);
                         }
                     }
-                    m_App.DataConn.SqlExec("UPDATE ITEM SET " + string.Join(", ", lstSet) + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                    lstParameters.Add("@key");
+                    lstParameters.Add(m_sItemKey);
+                    m_App.DataConn.SqlExec("UPDATE ITEM SET " + string.Join(", ", lstSet) + " WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, lstParameters.ToArray());
                     dr.AcceptChanges();
                 }
                 if (m_bMemoChanged || m_bXmlDataChanged)
@@ -744,12 +750,11 @@ namespace Dorneno.DornenoItem
                 {
                     dTSOfDelete = DateTime.Now;
                 }
-                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
-                string sDeleted = m_App.DataConn.SqlEncode(dTSOfDelete);
+                DateTime dtDeleted = new DateTime(dTSOfDelete.Ticks - dTSOfDelete.Ticks % TimeSpan.TicksPerSecond);
                 string sTimestamp = DornenoGlobal.TimestampString();
-                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=" + sDeleted + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey);
-                m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=" + sDeleted + " WHERE (PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey + ") AND ITEMREL_DELETED IS NULL"
-                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY NOT IN ('WFINSTANCELINK', 'WFOUTCOMETABLE'))");
+                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=@deleted, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@deleted", dtDeleted, "@timestamp", sTimestamp, "@key", m_sItemKey);
+                m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=@deleted WHERE (PARENT_KEY=@key OR CHILD_KEY=@key) AND ITEMREL_DELETED IS NULL"
+                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY NOT IN ('WFINSTANCELINK', 'WFOUTCOMETABLE'))", DornenoApp.Db.Index.A1_IX, "@deleted", dtDeleted, "@key", m_sItemKey);
                 SetStoredValues(new DateTime(dTSOfDelete.Year, dTSOfDelete.Month, dTSOfDelete.Day, dTSOfDelete.Hour, dTSOfDelete.Minute, dTSOfDelete.Second), sTimestamp);
             }
             catch (Exception e)
@@ -766,14 +771,13 @@ namespace Dorneno.DornenoItem
         {
             try
             {
-                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
-                DateTime dtDeleted = m_App.DataConn.SqlFirstDate("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY=" + sKey);
+                DateTime dtDeleted = m_App.DataConn.SqlFirstDate("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey);
                 if (dtDeleted != DateTime.MinValue)
                 {
-                    m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=NULL WHERE (PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey + ") AND ITEMREL_DELETED=" + m_App.DataConn.SqlEncode(dtDeleted));
+                    m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=NULL WHERE (PARENT_KEY=@key OR CHILD_KEY=@key) AND ITEMREL_DELETED=@deleted", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey, "@deleted", new DateTime(dtDeleted.Ticks - dtDeleted.Ticks % TimeSpan.TicksPerSecond));
                 }
                 string sTimestamp = DornenoGlobal.TimestampString();
-                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=NULL, ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey);
+                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=NULL, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@timestamp", sTimestamp, "@key", m_sItemKey);
                 SetStoredValues(DBNull.Value, sTimestamp);
             }
             catch (Exception e)
@@ -791,9 +795,8 @@ namespace Dorneno.DornenoItem
             bool bResult = false;
             try
             {
-                string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
-                m_App.DataConn.SqlExec("DELETE FROM ITEMREL WHERE PARENT_KEY=" + sKey + " OR CHILD_KEY=" + sKey);
-                bResult = m_App.DataConn.SqlExec("DELETE FROM ITEM WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX) > 0;
+                m_App.DataConn.SqlExec("DELETE FROM ITEMREL WHERE PARENT_KEY=@key OR CHILD_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey);
+                bResult = m_App.DataConn.SqlExec("DELETE FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", m_sItemKey) > 0;
                 Reset();
                 m_bFetched = true;
             }
@@ -848,8 +851,8 @@ namespace Dorneno.DornenoItem
                 string sParentType = bKeyIsParent ? sOtherType : ItemType;
                 string sChildKey = bKeyIsParent ? m_sItemKey : sItemKey;
                 string sChildType = bKeyIsParent ? ItemType : sOtherType;
-                if (bCheckExisting && m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey)
-                    + " AND RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType ?? string.Empty) + " AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey) > 0)
+                if (bCheckExisting && m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=@parent AND CHILD_KEY=@child"
+                    + " AND RELTYPE_KEY=@reltype AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey, "@parent", sParentKey, "@child", sChildKey, "@reltype", sRelType ?? string.Empty) > 0)
                 {
                     return;
                 }
@@ -875,15 +878,18 @@ namespace Dorneno.DornenoItem
             {
                 string sParentKey = bKeyIsParent ? sItemKey : m_sItemKey;
                 string sChildKey = bKeyIsParent ? m_sItemKey : sItemKey;
-                string sWhere = " WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty);
+                string sWhere = " WHERE PARENT_KEY=@parent AND CHILD_KEY=@child";
+                List<object> lstParameters = new List<object> { "@parent", sParentKey ?? string.Empty, "@child", sChildKey ?? string.Empty };
                 if (!string.IsNullOrEmpty(sRelType))
                 {
-                    sWhere += " AND RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                    sWhere += " AND RELTYPE_KEY=@reltype";
+                    lstParameters.Add("@reltype");
+                    lstParameters.Add(sRelType);
                 }
-                DataTable dtRels = m_App.DataConn.GetDataTable("SELECT CHILD_TYPE, SEQUENCE FROM ITEMREL" + sWhere, DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL");
+                DataTable dtRels = m_App.DataConn.GetDataTable("SELECT CHILD_TYPE, SEQUENCE FROM ITEMREL" + sWhere, DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL", lstParameters.ToArray());
                 if (dtRels.Rows.Count > 0)
                 {
-                    m_App.DataConn.SqlExec("DELETE FROM ITEMREL" + sWhere);
+                    m_App.DataConn.SqlExec("DELETE FROM ITEMREL" + sWhere, DornenoApp.Db.Index.A1_IX, lstParameters.ToArray());
                     foreach (DataRow drRel in dtRels.Rows)
                     {
                         m_App.Lock.DecrementLockValue(sParentKey, DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_TYPE"]), string.Empty, DornenoGlobal.ConvertNullToInt64(drRel["SEQUENCE"]));
@@ -921,22 +927,27 @@ namespace Dorneno.DornenoItem
             {
                 GetRelItemKeysParameters parameters = getRelItemKeysParameters ?? new GetRelItemKeysParameters();
                 string sQuery = "SELECT I.ITEM_KEY FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=" + (bChildren ? "R.CHILD_KEY" : "R.PARENT_KEY")
-                    + " WHERE " + (bChildren ? "R.PARENT_KEY=" : "R.CHILD_KEY=") + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty)
+                    + " WHERE " + (bChildren ? "R.PARENT_KEY=" : "R.CHILD_KEY=") + "@key"
                     + " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL";
+                List<object> lstParameters = new List<object> { "@key", m_sItemKey ?? string.Empty };
                 if (!string.IsNullOrEmpty(sRelItemType))
                 {
-                    sQuery += " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelItemType);
+                    sQuery += " AND I.ITEMTYPE_KEY=@type";
+                    lstParameters.Add("@type");
+                    lstParameters.Add(sRelItemType);
                 }
                 if (!string.IsNullOrEmpty(sRelType))
                 {
-                    sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                    sQuery += " AND R.RELTYPE_KEY=@reltype";
+                    lstParameters.Add("@reltype");
+                    lstParameters.Add(sRelType);
                 }
                 if (!string.IsNullOrWhiteSpace(parameters.ItemFilterCondition))
                 {
                     sQuery += " AND (" + parameters.ItemFilterCondition + ")";
                 }
                 sQuery += " ORDER BY " + (string.IsNullOrWhiteSpace(parameters.OrderBy) ? "R.SEQUENCE" : parameters.OrderBy);
-                DataTable dtKeys = m_App.DataConn.GetDataTable(sQuery, bChildren ? DornenoApp.Db.Index.ItemRelationParentKey : DornenoApp.Db.Index.ItemRelationChildKey, "ITEM");
+                DataTable dtKeys = m_App.DataConn.GetDataTable(sQuery, bChildren ? DornenoApp.Db.Index.ItemRelationParentKey : DornenoApp.Db.Index.ItemRelationChildKey, "ITEM", lstParameters.ToArray());
                 foreach (DataRow drKey in dtKeys.Rows)
                 {
                     string sKey = DornenoGlobal.ConvertNullAndTrim(drKey["ITEM_KEY"]);
@@ -1003,10 +1014,13 @@ namespace Dorneno.DornenoItem
                     lstColumns.Add(string.Compare(sColumn, "IT_SEQUENCE", true) == 0 ? "R.SEQUENCE AS IT_SEQUENCE" : "I.`" + sColumn + "`");
                 }
                 string sQuery = "SELECT " + string.Join(", ", lstColumns) + ", R.RELTYPE_KEY, R.ITEMREL_KEY, R.ITEMREL_DELETED FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY"
-                    + " WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty) + " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty);
+                    + " WHERE R.PARENT_KEY=@key AND I.ITEMTYPE_KEY=@type";
+                List<object> lstParameters = new List<object> { "@key", m_sItemKey ?? string.Empty, "@type", sChildType ?? string.Empty };
                 if (!string.IsNullOrEmpty(sRelType))
                 {
-                    sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                    sQuery += " AND R.RELTYPE_KEY=@reltype";
+                    lstParameters.Add("@reltype");
+                    lstParameters.Add(sRelType);
                 }
                 bool bLatest = (eIncludeDeletedRecords & ItemIncludeDeletedRecords.Latest) != 0;
                 bool bDeleted = (eIncludeDeletedRecords & ItemIncludeDeletedRecords.Deleted) != 0;
@@ -1024,7 +1038,7 @@ namespace Dorneno.DornenoItem
                     sQuery += " AND (" + sFilter + ")";
                 }
                 sQuery += " ORDER BY " + (string.IsNullOrWhiteSpace(OrderBy) ? "R.SEQUENCE" : OrderBy);
-                m_App.DataConn.SqlQuery(sQuery, dsItems, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey, "R");
+                m_App.DataConn.SqlQuery(sQuery, dsItems, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey, lstParameters.ToArray());
             }
             catch (Exception e)
             {
@@ -1061,9 +1075,8 @@ namespace Dorneno.DornenoItem
         public virtual DataSet GetRoleDataSet()
         {
             DataSet dsRoles = new DataSet();
-            string sKey = m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty);
-            m_App.DataConn.SqlQuery("SELECT RELTYPE_KEY AS ROLE_KEY, CHILD_KEY AS ITEM_KEY, CHILD_TYPE AS ITEMTYPE_KEY FROM ITEMREL WHERE PARENT_KEY=" + sKey + " AND ITEMREL_DELETED IS NULL"
-                + " UNION SELECT RELTYPE_KEY, PARENT_KEY, PARENT_TYPE FROM ITEMREL WHERE CHILD_KEY=" + sKey + " AND ITEMREL_DELETED IS NULL", dsRoles, "ROLES");
+            m_App.DataConn.SqlQuery("SELECT RELTYPE_KEY AS ROLE_KEY, CHILD_KEY AS ITEM_KEY, CHILD_TYPE AS ITEMTYPE_KEY FROM ITEMREL WHERE PARENT_KEY=@key AND ITEMREL_DELETED IS NULL"
+                + " UNION SELECT RELTYPE_KEY, PARENT_KEY, PARENT_TYPE FROM ITEMREL WHERE CHILD_KEY=@key AND ITEMREL_DELETED IS NULL", dsRoles, "ROLES", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey ?? string.Empty);
             return dsRoles;
         }
 
@@ -1077,7 +1090,7 @@ namespace Dorneno.DornenoItem
             string sReference = string.Empty;
             try
             {
-                string sBookTitle = m_App.DataConn.SqlFirstString("SELECT TEXT1 FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(ParentItem), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                string sBookTitle = m_App.DataConn.SqlFirstString("SELECT TEXT1 FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", ParentItem);
                 string sNumber;
                 if (m_App.Config.UseMark && string.Compare(ItemType, "FOLDER", true) == 0)
                 {
@@ -1284,8 +1297,8 @@ namespace Dorneno.DornenoItem
                     dtStart = DornenoGlobal.ConvertNullToDate(dr["ITEM_CREATED"]);
                 }
                 int iDays = DornenoGlobal.ConvertNullToInt32(diCaseType.ItemDataRow[sTermField]);
-                iDays += m_App.DataConn.SqlFirstNum("SELECT SUM(POSTPONED_DAYS) FROM POSTPONEMENT WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(ItemKey)
-                    + " AND ENDDATE IS NOT NULL AND (DONOTUPDATEDUEDATE IS NULL OR DONOTUPDATEDUEDATE=0)", DornenoApp.Db.Index.IDX_POSTPONEMENT_1);
+                iDays += m_App.DataConn.SqlFirstNum("SELECT SUM(POSTPONED_DAYS) FROM POSTPONEMENT WHERE ITEM_KEY=@key"
+                    + " AND ENDDATE IS NOT NULL AND (DONOTUPDATEDUEDATE IS NULL OR DONOTUPDATEDUEDATE=0)", DornenoApp.Db.Index.IDX_POSTPONEMENT_1, "@key", ItemKey);
                 iDays += m_App.WorkFlow.GetActivePostponementTerm(ItemKey);
                 if (bIncludeDays)
                 {
@@ -1321,17 +1334,20 @@ namespace Dorneno.DornenoItem
         /// </summary>
         private int CountChildRelations(string sChildType, string sRelType, bool bOnlyExisting)
         {
-            string sQuery = "SELECT COUNT(*) FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey ?? string.Empty)
-                + " AND I.ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sChildType ?? string.Empty) + " AND R.ITEMREL_DELETED IS NULL";
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=@key"
+                + " AND I.ITEMTYPE_KEY=@type AND R.ITEMREL_DELETED IS NULL";
+            List<object> lstParameters = new List<object> { "@key", m_sItemKey ?? string.Empty, "@type", sChildType ?? string.Empty };
             if (bOnlyExisting)
             {
                 sQuery += " AND I.ITEM_DELETED IS NULL";
             }
             if (!string.IsNullOrEmpty(sRelType))
             {
-                sQuery += " AND R.RELTYPE_KEY=" + m_App.DataConn.SqlEncode(sRelType);
+                sQuery += " AND R.RELTYPE_KEY=@reltype";
+                lstParameters.Add("@reltype");
+                lstParameters.Add(sRelType);
             }
-            return m_App.DataConn.SqlFirstNum(sQuery, DornenoApp.Db.Index.ItemRelationParentKey, "R");
+            return m_App.DataConn.SqlFirstNum(sQuery, DornenoApp.Db.Index.ItemRelationParentKey, lstParameters.ToArray());
         }
 
         /// <summary>
@@ -1342,7 +1358,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         internal static string ItemTypeOf(App app, string sItemKey)
         {
-            string sType = app.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sItemKey ?? string.Empty), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            string sType = app.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", sItemKey ?? string.Empty);
             if (sType.Length > 0)
             {
                 return sType;
@@ -1392,7 +1408,7 @@ namespace Dorneno.DornenoItem
             {
                 return false;
             }
-            DataTable dtItem = m_App.DataConn.GetDataTable("SELECT * FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(m_sItemKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "ITEM");
+            DataTable dtItem = m_App.DataConn.GetDataTable("SELECT * FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "ITEM", "@key", m_sItemKey);
             if (dtItem.Rows.Count == 0)
             {
                 return false;
@@ -1474,12 +1490,16 @@ namespace Dorneno.DornenoItem
                 values["ITEM_TIMESTAMP"] = DornenoGlobal.TimestampString();
                 List<string> lstColumns = new List<string>();
                 List<string> lstValues = new List<string>();
+                List<object> lstParameters = new List<object>();
                 foreach (KeyValuePair<string, object> value in values)
                 {
+                    string sName = "@v" + lstValues.Count.ToString(CultureInfo.InvariantCulture);
                     lstColumns.Add("`" + value.Key + "`");
-                    lstValues.Add(m_App.DataConn.SqlEncode(value.Value));
+                    lstValues.Add(sName);
+                    lstParameters.Add(sName);
+                    lstParameters.Add(value.Value);
                 }
-                m_App.DataConn.SqlExec("INSERT INTO ITEM (" + string.Join(", ", lstColumns) + ") VALUES (" + string.Join(", ", lstValues) + ")");
+                m_App.DataConn.SqlExec("INSERT INTO ITEM (" + string.Join(", ", lstColumns) + ") VALUES (" + string.Join(", ", lstValues) + ")", DornenoApp.Db.Index.A1_IX, lstParameters.ToArray());
 
                 if (sParentKey.Length > 0)
                 {
@@ -1501,9 +1521,8 @@ namespace Dorneno.DornenoItem
         private void InsertRelation(string sParentKey, string sParentType, string sChildKey, string sChildType, string sRelType, long lSequence)
         {
             m_App.DataConn.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, SEQUENCE) VALUES ("
-                + m_App.DataConn.SqlEncode(DornenoGlobal.DornenoGetUID()) + ", " + m_App.DataConn.SqlEncode(sParentKey) + ", " + m_App.DataConn.SqlEncode(sParentType)
-                + ", " + m_App.DataConn.SqlEncode(sChildKey) + ", " + m_App.DataConn.SqlEncode(sChildType) + ", " + m_App.DataConn.SqlEncode(string.IsNullOrEmpty(sRelType) ? null : sRelType)
-                + ", " + m_App.DataConn.SqlEncode((object)lSequence) + ")");
+                + "@relkey, @parent, @parenttype, @child, @childtype, @reltype, @sequence)", DornenoApp.Db.Index.A1_IX, "@relkey", DornenoGlobal.DornenoGetUID(), "@parent", sParentKey, "@parenttype", sParentType,
+                "@child", sChildKey, "@childtype", sChildType, "@reltype", string.IsNullOrEmpty(sRelType) ? null : sRelType, "@sequence", lSequence);
         }
 
         /// <summary>
@@ -1512,9 +1531,8 @@ namespace Dorneno.DornenoItem
         /// </summary>
         private void CopyRelations(string sSourceItemKey)
         {
-            string sSource = m_App.DataConn.SqlEncode(sSourceItemKey);
-            DataTable dtRels = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY FROM ITEMREL WHERE (PARENT_KEY=" + sSource + " OR CHILD_KEY=" + sSource
-                + ") AND ITEMREL_DELETED IS NULL ORDER BY SEQUENCE", DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL");
+            DataTable dtRels = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY FROM ITEMREL WHERE (PARENT_KEY=@source OR CHILD_KEY=@source"
+                + ") AND ITEMREL_DELETED IS NULL ORDER BY SEQUENCE", DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL", "@source", sSourceItemKey);
             string sSkipTypes = "|" + (RefCopySkipItemTypes ?? string.Empty).ToUpperInvariant() + "|";
             string sSelected = (RefCopySelectedRoleLinkedItems ?? string.Empty).Replace("'", string.Empty).Replace(" ", string.Empty);
             string sSelectedKeys = sSelected.Length > 0 ? "," + sSelected.ToUpperInvariant() + "," : string.Empty;
@@ -1531,8 +1549,8 @@ namespace Dorneno.DornenoItem
                 }
                 string sParentKey = bSourceIsParent ? m_sItemKey : sOtherKey;
                 string sChildKey = bSourceIsParent ? sOtherKey : m_sItemKey;
-                if (m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey) + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey)
-                    + " AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey) == 0)
+                if (m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=@parent AND CHILD_KEY=@child"
+                    + " AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.ItemRelationParentKey, "@parent", sParentKey, "@child", sChildKey) == 0)
                 {
                     LinkItemByKey(sOtherKey, sRelType, !bSourceIsParent, -1L, false, sOtherType);
                 }
@@ -1562,8 +1580,7 @@ namespace Dorneno.DornenoItem
         /// </summary>
         private void WriteMemo()
         {
-            string sKey = m_App.DataConn.SqlEncode(m_sItemKey);
-            DataRow drStored = m_App.DataConn.SqlFirstRow("SELECT MEMO FROM ITEM WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            DataRow drStored = m_App.DataConn.SqlFirstRow("SELECT MEMO FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", m_sItemKey);
             XmlDocument xdMemo = MemoDocument(drStored == null ? null : drStored["MEMO"] as string);
             if (m_bMemoChanged)
             {
@@ -1575,7 +1592,7 @@ namespace Dorneno.DornenoItem
             }
             string sMemoXml = xdMemo.DocumentElement.HasChildNodes ? xdMemo.DocumentElement.OuterXml : null;
             string sTimestamp = DornenoGlobal.TimestampString();
-            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=" + m_App.DataConn.SqlEncode(sMemoXml) + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(sTimestamp) + " WHERE ITEM_KEY=" + sKey, DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=@memo, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@memo", sMemoXml, "@timestamp", sTimestamp, "@key", m_sItemKey);
             m_bMemoChanged = false;
             m_bXmlDataChanged = false;
             if (m_drItem != null && m_drItem.RowState == DataRowState.Unchanged)
@@ -1655,8 +1672,8 @@ namespace Dorneno.DornenoItem
             {
                 if (m_App != null && !string.IsNullOrEmpty(sProfileKey))
                 {
-                    DataTable dtFields = m_App.DataConn.GetDataTable("SELECT * FROM ITEMPROFILEFIELD WHERE ITEMPROFILE_KEY=" + m_App.DataConn.SqlEncode(sProfileKey)
-                        + " ORDER BY FORM_SEQUENCE, FIELD", DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD");
+                    DataTable dtFields = m_App.DataConn.GetDataTable("SELECT * FROM ITEMPROFILEFIELD WHERE ITEMPROFILE_KEY=@profile"
+                        + " ORDER BY FORM_SEQUENCE, FIELD", DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD", "@profile", sProfileKey);
                     foreach (DataRow drField in dtFields.Rows)
                     {
                         fields.Add(DornenoField.FromProfileRow(drField));
