@@ -247,9 +247,9 @@ namespace Dorneno.DornenoApp
         {
             if (Config.AuditEnabled(eAuditType))
             {
-                DataConn.SqlExec("INSERT INTO AUDITTRAIL (TABLENAME, ITEM_KEY, AUDITTYPE, FIELDNAME, TRAIL, USERNAME, AUDIT_DATE) VALUES (" + DataConn.SqlEncode(sTable) + ", "
-                    + DataConn.SqlEncode(sItemKey) + ", " + DataConn.SqlEncode(eAuditType.ToString()) + ", " + DataConn.SqlEncode(sField) + ", " + DataConn.SqlEncode(sTrail) + ", "
-                    + DataConn.SqlEncode(string.IsNullOrEmpty(sUserName) ? UserNameOrAppId : sUserName) + ", " + DataConn.SqlEncode(DateTime.Now) + ")");
+                DataConn.SqlExec("INSERT INTO AUDITTRAIL (TABLENAME, ITEM_KEY, AUDITTYPE, FIELDNAME, TRAIL, USERNAME, AUDIT_DATE) VALUES (@table, @key, @type, @field, @trail, @user, @date)",
+                    Db.Index.A1_IX, "@table", sTable, "@key", sItemKey, "@type", eAuditType.ToString(), "@field", sField, "@trail", sTrail,
+                    "@user", string.IsNullOrEmpty(sUserName) ? UserNameOrAppId : sUserName, "@date", DateTime.Now);
             }
         }
 

@@ -28,9 +28,9 @@ namespace Dorneno.DornenoApp
         public string CreateToken(int iValidMinutes)
         {
             string sToken = DornenoDoc.DornenoGlobal.DornenoGetUID();
-            m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE EXPIRES<" + m_App.DataConn.DateToSql(DateTime.Now, true));
-            m_App.DataConn.SqlExec("INSERT INTO BLOBTOKEN (TOKEN, EXPIRES) VALUES (" + m_App.DataConn.SqlEncode(sToken) + ", "
-                + m_App.DataConn.DateToSql(DateTime.Now.AddMinutes(iValidMinutes), true) + ")");
+            m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE EXPIRES<@now", Db.Index.A1_IX, "@now", DateTime.Now);
+            m_App.DataConn.SqlExec("INSERT INTO BLOBTOKEN (TOKEN, EXPIRES) VALUES (@token, @expires)", Db.Index.A1_IX,
+                "@token", sToken, "@expires", DateTime.Now.AddMinutes(iValidMinutes));
             return sToken;
         }
 
@@ -41,7 +41,7 @@ namespace Dorneno.DornenoApp
         {
             foreach (string sToken in (sTokens ?? string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE TOKEN=" + m_App.DataConn.SqlEncode(sToken.Trim()));
+                m_App.DataConn.SqlExec("DELETE FROM BLOBTOKEN WHERE TOKEN=@token", Db.Index.A1_IX, "@token", sToken.Trim());
             }
         }
 

@@ -36,17 +36,17 @@ namespace Dorneno.DornenoApp
             string sKeys = string.Empty;
             try
             {
-                string sQuery = "SELECT * FROM ITEM WHERE ITEMTYPE_KEY=" + m_App.DataConn.SqlEncode(sItemType) + " AND ITEM_DELETED IS NULL";
+                string sQuery = "SELECT * FROM ITEM WHERE ITEMTYPE_KEY=@type AND ITEM_DELETED IS NULL";
                 if (!string.IsNullOrEmpty(sParentKey))
                 {
-                    sQuery += " AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey);
+                    sQuery += " AND IT_PARENT_KEY=@parent";
                 }
                 if (!string.IsNullOrEmpty(sFilter))
                 {
                     sQuery += " AND (" + sFilter + ")";
                 }
                 XPathExpression xpExpression = XPathExpression.Compile(sInputXML);
-                foreach (DataRow drItem in m_App.DataConn.GetDataTable(sQuery, Db.Index.XREF_ITEMTYPE, "ITEM").Rows)
+                foreach (DataRow drItem in m_App.DataConn.GetDataTable(sQuery, Db.Index.XREF_ITEMTYPE, "ITEM", "@type", sItemType, "@parent", sParentKey).Rows)
                 {
                     if (Complies(ItemDataXml(drItem).CreateNavigator().Evaluate(xpExpression)))
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Globalization;
@@ -89,33 +90,33 @@ namespace Dorneno.DornenoApp
         public string QueryField(string sField, string sItemKey)
         {
             FunctionDFunction(ref sField);
-            return m_App.DataConn.SqlFirstString("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            return m_App.DataConn.SqlFirstString("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=@key", Index.ITEM_PRIMKEY_IX, "@key", sItemKey ?? string.Empty);
         }
 
         /// <inheritdoc/>
         public int QueryNumericField(string sField, string sItemKey)
         {
             FunctionDFunction(ref sField);
-            return m_App.DataConn.SqlFirstNum("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            return m_App.DataConn.SqlFirstNum("SELECT " + sField + " FROM ITEM WHERE ITEM_KEY=@key", Index.ITEM_PRIMKEY_IX, "@key", sItemKey ?? string.Empty);
         }
 
         /// <inheritdoc/>
         public void UpdateItemField(string sItemKey, string sField, string sValue)
         {
             FunctionDFunction(ref sField);
-            m_App.DataConn.SqlExec("UPDATE ITEM SET " + sField + "=" + (string.IsNullOrEmpty(sValue) ? "NULL" : m_App.DataConn.SqlEncode(sValue))
-                + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET " + sField + "=@value WHERE ITEM_KEY=@key", Index.ITEM_PRIMKEY_IX,
+                "@value", string.IsNullOrEmpty(sValue) ? null : sValue, "@key", sItemKey ?? string.Empty);
         }
 
         /// <inheritdoc/>
         public bool ItemExists(string sItemKey, bool bIncludeDeleted)
         {
-            string sQuery = "SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty);
+            string sQuery = "SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY=@key";
             if (!bIncludeDeleted)
             {
                 sQuery += " AND ITEM_DELETED IS NULL";
             }
-            return m_App.DataConn.SqlFirstNum(sQuery, Index.ITEM_PRIMKEY_IX) > 0;
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ITEM_PRIMKEY_IX, "@key", sItemKey ?? string.Empty) > 0;
         }
 
         /// <inheritdoc/>
@@ -148,26 +149,29 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public bool ItemRelExists(string sParentKey, string sChildKey, string sParentType = null, string sChildType = null, string sRelType = null)
         {
-            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty)
-                + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty) + " AND ITEMREL_DELETED IS NULL"
-                + RelCondition("PARENT_TYPE", sParentType) + RelCondition("CHILD_TYPE", sChildType) + RelCondition("RELTYPE_KEY", sRelType);
-            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey) > 0;
+            List<object> lstParameters = new List<object> { "@parent", sParentKey ?? string.Empty, "@child", sChildKey ?? string.Empty };
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=@parent AND CHILD_KEY=@child AND ITEMREL_DELETED IS NULL"
+                + RelCondition("PARENT_TYPE", "@parenttype", sParentType, lstParameters) + RelCondition("CHILD_TYPE", "@childtype", sChildType, lstParameters)
+                + RelCondition("RELTYPE_KEY", "@reltype", sRelType, lstParameters);
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey, lstParameters.ToArray()) > 0;
         }
 
         /// <inheritdoc/>
         public bool HasRelItems(string sItemKey, string sRelItemType, bool bChildren, string sRelType)
         {
-            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE " + (bChildren ? "PARENT_KEY=" : "CHILD_KEY=") + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty)
-                + " AND ITEMREL_DELETED IS NULL" + RelCondition(bChildren ? "CHILD_TYPE" : "PARENT_TYPE", sRelItemType) + RelCondition("RELTYPE_KEY", sRelType);
-            return m_App.DataConn.SqlFirstNum(sQuery, bChildren ? Index.ItemRelationParentKey : Index.ItemRelationChildKey) > 0;
+            List<object> lstParameters = new List<object> { "@key", sItemKey ?? string.Empty };
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE " + (bChildren ? "PARENT_KEY=@key" : "CHILD_KEY=@key")
+                + " AND ITEMREL_DELETED IS NULL" + RelCondition(bChildren ? "CHILD_TYPE" : "PARENT_TYPE", "@type", sRelItemType, lstParameters) + RelCondition("RELTYPE_KEY", "@reltype", sRelType, lstParameters);
+            return m_App.DataConn.SqlFirstNum(sQuery, bChildren ? Index.ItemRelationParentKey : Index.ItemRelationChildKey, lstParameters.ToArray()) > 0;
         }
 
         /// <inheritdoc/>
         public string GetRelParentKey(string sChildKey, string sParentType, string sRelType)
         {
-            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=" + m_App.DataConn.SqlEncode(sChildKey ?? string.Empty)
-                + " AND ITEMREL_DELETED IS NULL" + RelCondition("PARENT_TYPE", sParentType) + RelCondition("RELTYPE_KEY", sRelType) + " ORDER BY SEQUENCE";
-            return m_App.DataConn.SqlFirstString(sQuery, Index.ItemRelationChildKey);
+            List<object> lstParameters = new List<object> { "@child", sChildKey ?? string.Empty };
+            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=@child"
+                + " AND ITEMREL_DELETED IS NULL" + RelCondition("PARENT_TYPE", "@parenttype", sParentType, lstParameters) + RelCondition("RELTYPE_KEY", "@reltype", sRelType, lstParameters) + " ORDER BY SEQUENCE";
+            return m_App.DataConn.SqlFirstString(sQuery, Index.ItemRelationChildKey, lstParameters.ToArray());
         }
 
         /// <inheritdoc/>
@@ -179,18 +183,20 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public string FindChildItem(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted)
         {
-            return m_App.DataConn.SqlFirstString("SELECT R.CHILD_KEY" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted) + " ORDER BY R.SEQUENCE", Index.ItemRelationParentKey, "R");
+            List<object> lstParameters = new List<object>();
+            return m_App.DataConn.SqlFirstString("SELECT R.CHILD_KEY" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted, lstParameters) + " ORDER BY R.SEQUENCE", Index.ItemRelationParentKey, lstParameters.ToArray());
         }
 
         /// <inheritdoc/>
         public int CountChildren(string sParentKey, string sChildType, string sRelType, string sFilter = null, bool bIncludeDeleted = false)
         {
-            string sQuery = "SELECT COUNT(*)" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted);
+            List<object> lstParameters = new List<object>();
+            string sQuery = "SELECT COUNT(*)" + ChildrenFromWhere(sParentKey, sChildType, sRelType, bIncludeDeleted, lstParameters);
             if (!string.IsNullOrEmpty(sFilter))
             {
                 sQuery += " AND (" + sFilter + ")";
             }
-            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey, "R");
+            return m_App.DataConn.SqlFirstNum(sQuery, Index.ItemRelationParentKey, lstParameters.ToArray());
         }
 
         /// <summary>
@@ -300,13 +306,13 @@ namespace Dorneno.DornenoApp
                 sActionName = DornenoGlobal.ConvertNullAndTrim(sActionName);
                 if (sActionName.Length > 0)
                 {
-                    string sNameCondition = m_App.DataConn.UpperWhenNeeded("SUBJECT1") + "=" + m_App.DataConn.SqlEncode(sActionName.ToUpper());
+                    string sNameCondition = m_App.DataConn.UpperWhenNeeded("SUBJECT1") + "=@name";
                     if (!string.IsNullOrEmpty(sItemType))
                     {
-                        sNameCondition += " AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sItemType + "ACTION");
+                        sNameCondition += " AND IT_PARENT_KEY=@parent";
                     }
-                    DataRow drAction = m_App.DataConn.SqlFirstRow("SELECT ITEM_KEY, SUBJECT1, NUM3, BOL1, NUM1, TEXT2, ITEMPROFILE_KEY, BOL2, BOL4 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND ITEM_DELETED IS NULL AND (ITEM_KEY="
-                        + m_App.DataConn.SqlEncode(sActionName) + " OR (" + sNameCondition + ")) ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey);
+                    DataRow drAction = m_App.DataConn.SqlFirstRow("SELECT ITEM_KEY, SUBJECT1, NUM3, BOL1, NUM1, TEXT2, ITEMPROFILE_KEY, BOL2, BOL4 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND ITEM_DELETED IS NULL AND (ITEM_KEY=@action"
+                        + " OR (" + sNameCondition + ")) ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey, "@name", sActionName.ToUpper(), "@parent", sItemType + "ACTION", "@action", sActionName);
                     if (drAction != null)
                     {
                         sActionInfo = string.Join("|", new string[]
@@ -334,8 +340,8 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public bool ActionTypeforManualDecisionExists(string sActionType, out string sActionCode)
         {
-            sActionCode = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND TEXT1=" + m_App.DataConn.SqlEncode(sActionType ?? string.Empty)
-                + " AND ITEM_DELETED IS NULL ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey);
+            sActionCode = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND TEXT1=@type"
+                + " AND ITEM_DELETED IS NULL ORDER BY ITEM_TIMESTAMP DESC", Index.ItemTypeKey, "@type", sActionType ?? string.Empty);
             return sActionCode.Length > 0;
         }
 
@@ -383,8 +389,8 @@ namespace Dorneno.DornenoApp
             string sFullName = string.Empty;
             try
             {
-                DataRow drUser = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=" + m_App.DataConn.SqlEncode(sUserName ?? string.Empty)
-                    + " AND ITEM_DELETED IS NULL", Index.ItemTypeKey);
+                DataRow drUser = m_App.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=@user"
+                    + " AND ITEM_DELETED IS NULL", Index.ItemTypeKey, "@user", sUserName ?? string.Empty);
                 if (drUser != null)
                 {
                     sFullName = DornenoUser.GetFullNameFromDataRow(m_App, drUser, sNameOrder);
@@ -490,8 +496,8 @@ namespace Dorneno.DornenoApp
             {
                 return string.Empty;
             }
-            return m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(DornenoItem.DornenoItemTable.C_TABLE_PARENT)
-                + " AND (ITEM_KEY=" + m_App.DataConn.SqlEncode(sAttributeName) + " OR TEXT1=" + m_App.DataConn.SqlEncode(sAttributeName) + ") AND ITEM_DELETED IS NULL ORDER BY ITEM_KEY=" + m_App.DataConn.SqlEncode(sAttributeName) + " DESC");
+            return m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND IT_PARENT_KEY=@parent"
+                + " AND (ITEM_KEY=@name OR TEXT1=@name) AND ITEM_DELETED IS NULL ORDER BY ITEM_KEY=@name DESC", Index.A1_IX, "@parent", DornenoItem.DornenoItemTable.C_TABLE_PARENT, "@name", sAttributeName);
         }
 
         /// <inheritdoc/>
@@ -512,8 +518,8 @@ namespace Dorneno.DornenoApp
             {
                 return sUnitCode;
             }
-            string sName = m_App.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sTableKey) + " AND ITEMTYPE_KEY="
-                + m_App.DataConn.SqlEncode(DornenoItem.DornenoItemTable.C_VALUE_TYPE) + " AND TEXT1=" + m_App.DataConn.SqlEncode(sUnitCode) + " AND ITEM_DELETED IS NULL", DornenoApp.Db.Index.ItemITParentKeyNumeric);
+            string sName = m_App.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=@parent AND ITEMTYPE_KEY=@type AND TEXT1=@code AND ITEM_DELETED IS NULL",
+                DornenoApp.Db.Index.ItemITParentKeyNumeric, "@parent", sTableKey, "@type", DornenoItem.DornenoItemTable.C_VALUE_TYPE, "@code", sUnitCode);
             return sName.Length > 0 ? sName : sUnitCode;
         }
 
@@ -556,21 +562,30 @@ namespace Dorneno.DornenoApp
         }
 
         /// <summary>
-        /// " AND column=value" when a value is given; empty otherwise.
+        /// " AND column=@name" when a value is given, the name and value added to lstParameters;
+        /// empty otherwise.
         /// </summary>
-        private string RelCondition(string sColumn, string sValue)
+        private string RelCondition(string sColumn, string sName, string sValue, List<object> lstParameters)
         {
-            return string.IsNullOrEmpty(sValue) ? string.Empty : " AND " + sColumn + "=" + m_App.DataConn.SqlEncode(sValue);
+            if (string.IsNullOrEmpty(sValue))
+            {
+                return string.Empty;
+            }
+            lstParameters.Add(sName);
+            lstParameters.Add(sValue);
+            return " AND " + sColumn + "=" + sName;
         }
 
         /// <summary>
         /// FROM and WHERE of the children (ITEMREL R, their ITEM rows I) of an item of a type,
-        /// through a relation type when one is given.
+        /// through a relation type when one is given; its parameters are added to lstParameters.
         /// </summary>
-        private string ChildrenFromWhere(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted)
+        private string ChildrenFromWhere(string sParentKey, string sChildType, string sRelType, bool bIncludeDeleted, List<object> lstParameters)
         {
-            return " FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey ?? string.Empty) + " AND I.ITEM_KEY=R.CHILD_KEY"
-                + RelCondition("R.CHILD_TYPE", sChildType) + RelCondition("R.RELTYPE_KEY", sRelType)
+            lstParameters.Add("@parent");
+            lstParameters.Add(sParentKey ?? string.Empty);
+            return " FROM ITEMREL R, ITEM I WHERE R.PARENT_KEY=@parent AND I.ITEM_KEY=R.CHILD_KEY"
+                + RelCondition("R.CHILD_TYPE", "@childtype", sChildType, lstParameters) + RelCondition("R.RELTYPE_KEY", "@reltype", sRelType, lstParameters)
                 + (bIncludeDeleted ? string.Empty : " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL");
         }
 
@@ -656,7 +671,7 @@ namespace Dorneno.DornenoApp
         /// </summary>
         private XmlDocument ReadMemoDocument(string sItemKey)
         {
-            string sStored = m_App.DataConn.SqlFirstString("SELECT MEMO FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            string sStored = m_App.DataConn.SqlFirstString("SELECT MEMO FROM ITEM WHERE ITEM_KEY=@key", Index.ITEM_PRIMKEY_IX, "@key", sItemKey ?? string.Empty);
             XmlDocument xdMemo = new XmlDocument();
             if (sStored.Length > 0)
             {
@@ -686,8 +701,8 @@ namespace Dorneno.DornenoApp
         private void WriteMemoDocument(string sItemKey, XmlDocument xdMemo)
         {
             string sMemoXml = xdMemo.DocumentElement.HasChildNodes ? xdMemo.DocumentElement.OuterXml : null;
-            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=" + m_App.DataConn.SqlEncode(sMemoXml) + ", ITEM_TIMESTAMP=" + m_App.DataConn.SqlEncode(DornenoGlobal.TimestampString())
-                + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey ?? string.Empty), Index.ITEM_PRIMKEY_IX);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET MEMO=@memo, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", Index.ITEM_PRIMKEY_IX,
+                "@memo", sMemoXml, "@timestamp", DornenoGlobal.TimestampString(), "@key", sItemKey ?? string.Empty);
         }
 
         /// <summary>

@@ -24,35 +24,32 @@ namespace Dorneno.DornenoApp
         {
             // One statement reserves the sequence; LAST_INSERT_ID(x) hands it back on this
             // connection whether the row is new or updated.
-            string sParent = m_App.DataConn.SqlEncode(sParentKey);
-            string sType = m_App.DataConn.SqlEncode(sItemType);
-            string sMinimum = m_App.DataConn.SqlEncode(iMinimum);
             return m_App.DataConn.SqlFirstNum("INSERT INTO DORNENO_LOCK (ITEM_KEY, CHILD_TYPE, RECORDCOUNT, LOCKVALUE)"
-                + " SELECT " + sParent + ", " + sType + ", COUNT(CASE WHEN ITEM_DELETED IS NULL THEN 1 END) + 1, LAST_INSERT_ID(GREATEST(COALESCE(MAX(IT_SEQUENCE), 0) + 1, " + sMinimum + "))"
-                + " FROM ITEM WHERE IT_PARENT_KEY=" + sParent + " AND ITEMTYPE_KEY=" + sType
-                + " ON DUPLICATE KEY UPDATE RECORDCOUNT=COALESCE(RECORDCOUNT, 0) + 1, LOCKVALUE=LAST_INSERT_ID(GREATEST(COALESCE(LOCKVALUE, 0) + 1, " + sMinimum + "));"
-                + " SELECT LAST_INSERT_ID()");
+                + " SELECT @parent, @type, COUNT(CASE WHEN ITEM_DELETED IS NULL THEN 1 END) + 1, LAST_INSERT_ID(GREATEST(COALESCE(MAX(IT_SEQUENCE), 0) + 1, @minimum))"
+                + " FROM ITEM WHERE IT_PARENT_KEY=@parent AND ITEMTYPE_KEY=@type"
+                + " ON DUPLICATE KEY UPDATE RECORDCOUNT=COALESCE(RECORDCOUNT, 0) + 1, LOCKVALUE=LAST_INSERT_ID(GREATEST(COALESCE(LOCKVALUE, 0) + 1, @minimum));"
+                + " SELECT LAST_INSERT_ID()", Db.Index.A1_IX, "@parent", sParentKey, "@type", sItemType, "@minimum", iMinimum);
         }
 
         /// <inheritdoc/>
         public void DecrementLockValue(string sParentKey, string sItemType, string sLockName, long iSequence)
         {
             m_App.DataConn.SqlExec("UPDATE DORNENO_LOCK SET RECORDCOUNT=GREATEST(COALESCE(RECORDCOUNT, 0) - 1, 0),"
-                + " LOCKVALUE=CASE WHEN LOCKVALUE=" + m_App.DataConn.SqlEncode(iSequence) + " THEN LOCKVALUE - 1 ELSE LOCKVALUE END"
-                + " WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sParentKey) + " AND CHILD_TYPE=" + m_App.DataConn.SqlEncode(sItemType));
+                + " LOCKVALUE=CASE WHEN LOCKVALUE=@sequence THEN LOCKVALUE - 1 ELSE LOCKVALUE END"
+                + " WHERE ITEM_KEY=@parent AND CHILD_TYPE=@type", Db.Index.A1_IX, "@sequence", iSequence, "@parent", sParentKey, "@type", sItemType);
         }
 
         /// <inheritdoc/>
         public void UpdateActionBookLockOnDelete(string sKeys, string sItemType, DateTime dtDeleteDate)
         {
-            string sType = m_App.DataConn.SqlEncode(sItemType);
-            DataTable dtBooks = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, COUNT(*) AS CNT FROM ITEMREL WHERE CHILD_KEY IN (" + sKeys + ") AND CHILD_TYPE=" + sType
-                + " AND PARENT_KEY LIKE 'AB\\_%' AND ITEMREL_DELETED=" + m_App.DataConn.DateToSql(dtDeleteDate, true) + " GROUP BY PARENT_KEY", Db.Index.A1_IX, "BOOKS");
+            DateTime dtDeleted = new DateTime(dtDeleteDate.Ticks - dtDeleteDate.Ticks % TimeSpan.TicksPerSecond);
+            DataTable dtBooks = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, COUNT(*) AS CNT FROM ITEMREL WHERE CHILD_KEY IN (" + sKeys + ") AND CHILD_TYPE=@type"
+                + " AND PARENT_KEY LIKE 'AB\\_%' AND ITEMREL_DELETED=@deleted GROUP BY PARENT_KEY", Db.Index.A1_IX, "BOOKS", "@type", sItemType, "@deleted", dtDeleted);
             foreach (DataRow drBook in dtBooks.Rows)
             {
                 string sBookKey = DornenoGlobal.ConvertNullAndTrim(drBook["PARENT_KEY"]);
-                m_App.DataConn.SqlExec("UPDATE DORNENO_LOCK SET RECORDCOUNT=GREATEST(COALESCE(RECORDCOUNT, 0) - " + m_App.DataConn.SqlEncode(DornenoGlobal.ConvertNullToInt32(drBook["CNT"]))
-                    + ", 0) WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sBookKey) + " AND CHILD_TYPE=" + sType);
+                m_App.DataConn.SqlExec("UPDATE DORNENO_LOCK SET RECORDCOUNT=GREATEST(COALESCE(RECORDCOUNT, 0) - @count, 0) WHERE ITEM_KEY=@book AND CHILD_TYPE=@type", Db.Index.A1_IX,
+                    "@count", DornenoGlobal.ConvertNullToInt32(drBook["CNT"]), "@book", sBookKey, "@type", sItemType);
                 m_App.Cache.ExpiringCache.Remove("PENDINGITEMCOUNT_" + sBookKey);
             }
         }

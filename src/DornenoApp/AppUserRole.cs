@@ -22,8 +22,8 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public DataTable GetAllUserRoles(string sParentKey)
         {
-            return m_App.DataConn.GetDataTable("SELECT ITEM_KEY, SUBJECT1 FROM ITEM WHERE ITEMTYPE_KEY='USRROLE' AND IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(sParentKey)
-                + " AND ITEM_DELETED IS NULL ORDER BY SUBJECT1", Db.Index.A1_IX, "ITEM");
+            return m_App.DataConn.GetDataTable("SELECT ITEM_KEY, SUBJECT1 FROM ITEM WHERE ITEMTYPE_KEY='USRROLE' AND IT_PARENT_KEY=@parent"
+                + " AND ITEM_DELETED IS NULL ORDER BY SUBJECT1", Db.Index.A1_IX, "ITEM", "@parent", sParentKey);
         }
 
         /// <inheritdoc/>

@@ -18,8 +18,8 @@ namespace Dorneno.DornenoApp
         public static void SetActionBookCount(App app, string sActiveBookKey, int iDbCount)
         {
             app.Cache.ExpiringCache[C_COUNT_CACHE_PREFIX + sActiveBookKey] = iDbCount;
-            app.DataConn.SqlExec("INSERT INTO DORNENO_LOCK (ITEM_KEY, CHILD_TYPE, RECORDCOUNT, LOCKVALUE) VALUES (" + app.DataConn.SqlEncode(sActiveBookKey) + ", 'WORKFLOWLINKINSTANCE', "
-                + app.DataConn.SqlEncode(iDbCount) + ", 0) ON DUPLICATE KEY UPDATE RECORDCOUNT=" + app.DataConn.SqlEncode(iDbCount));
+            app.DataConn.SqlExec("INSERT INTO DORNENO_LOCK (ITEM_KEY, CHILD_TYPE, RECORDCOUNT, LOCKVALUE) VALUES (@book, 'WORKFLOWLINKINSTANCE', @count, 0)"
+                + " ON DUPLICATE KEY UPDATE RECORDCOUNT=@count", Db.Index.A1_IX, "@book", sActiveBookKey, "@count", iDbCount);
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace Dorneno.DornenoApp
             object oCount = application.Cache.ExpiringCache[C_COUNT_CACHE_PREFIX + sBookKey];
             if (oCount == null)
             {
-                oCount = application.DataConn.SqlFirstRow("SELECT RECORDCOUNT FROM DORNENO_LOCK WHERE ITEM_KEY=" + application.DataConn.SqlEncode(sBookKey)
-                    + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND RECORDCOUNT IS NOT NULL")?["RECORDCOUNT"];
+                oCount = application.DataConn.SqlFirstRow("SELECT RECORDCOUNT FROM DORNENO_LOCK WHERE ITEM_KEY=@book"
+                    + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND RECORDCOUNT IS NOT NULL", Db.Index.A1_IX, "@book", sBookKey)?["RECORDCOUNT"];
                 if (oCount == null)
                 {
                     return -1;

@@ -321,8 +321,9 @@ namespace Dorneno.DornenoApp
                 if (diDocument != null && diDocument.Container != null && diDocument.Container.ChapterSetId.Length > 0)
                 {
                     Db.IDornenoDataConn conn = diDocument.Application.DataConn;
-                    DataTable dtChapters = conn.GetDataTable("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=" + conn.SqlEncode(diDocument.Container.ChapterSetId)
-                        + " AND ITEMTYPE_KEY=" + conn.SqlEncode(DornenoItemTable.C_VALUE_TYPE) + " AND ITEM_DELETED IS NULL AND (BOL1 IS NULL OR BOL1=0) ORDER BY IT_SEQUENCE, SUBJECT1", Db.Index.ItemITParentKeyNumeric, "ITEM");
+                    DataTable dtChapters = conn.GetDataTable("SELECT SUBJECT1 FROM ITEM WHERE IT_PARENT_KEY=@parent AND ITEMTYPE_KEY=@type"
+                        + " AND ITEM_DELETED IS NULL AND (BOL1 IS NULL OR BOL1=0) ORDER BY IT_SEQUENCE, SUBJECT1", Db.Index.ItemITParentKeyNumeric, "ITEM",
+                        "@parent", diDocument.Container.ChapterSetId, "@type", DornenoItemTable.C_VALUE_TYPE);
                     foreach (DataRow drChapter in dtChapters.Rows)
                     {
                         sChapters += Convert.ToString(drChapter["SUBJECT1"], CultureInfo.InvariantCulture).Trim() + "|";
@@ -346,7 +347,7 @@ namespace Dorneno.DornenoApp
         {
             string sMemoKey = "ZTCCHAPTERS|" + (sOrganizationalUnitId ?? string.Empty) + "|" + (sChapterSetId ?? string.Empty) + "|" + sChapterName;
             if (string.IsNullOrEmpty(sOrganizationalUnitId)
-                || GlobalVarConn.SqlFirstNum("SELECT COUNT(*) FROM GLOBALMEMO WHERE MEMO_KEY=" + GlobalVarConn.SqlEncode(sMemoKey)) > 0)
+                || GlobalVarConn.SqlFirstNum("SELECT COUNT(*) FROM GLOBALMEMO WHERE MEMO_KEY=@key", Db.Index.A1_IX, "@key", sMemoKey) > 0)
             {
                 return sMemoKey;
             }
@@ -359,7 +360,7 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public string GetGlobalMemo(string sMemoKey, bool bXmlEncoded)
         {
-            string sMemo = GlobalVarConn.SqlFirstString("SELECT MEMO FROM GLOBALMEMO WHERE MEMO_KEY=" + GlobalVarConn.SqlEncode(sMemoKey ?? string.Empty));
+            string sMemo = GlobalVarConn.SqlFirstString("SELECT MEMO FROM GLOBALMEMO WHERE MEMO_KEY=@key", Db.Index.A1_IX, "@key", sMemoKey ?? string.Empty);
             return bXmlEncoded ? DornenoDoc.DornenoGlobal.XmlEncode(sMemo) : sMemo;
         }
 
@@ -405,7 +406,7 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public string GetGlobalVar(string sGlobalVar, string sDefault)
         {
-            DataRow drVar = GlobalVarConn.SqlFirstRow("SELECT VARVALUE FROM GLOBALVAR WHERE VARNAME=" + GlobalVarConn.SqlEncode(sGlobalVar));
+            DataRow drVar = GlobalVarConn.SqlFirstRow("SELECT VARVALUE FROM GLOBALVAR WHERE VARNAME=@name", Db.Index.A1_IX, "@name", sGlobalVar);
             return drVar == null ? sDefault : Convert.ToString(drVar["VARVALUE"], CultureInfo.InvariantCulture);
         }
 
@@ -414,8 +415,8 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public void SetGlobalVar(string sGlobalVar, string sValue)
         {
-            GlobalVarConn.SqlExec("INSERT INTO GLOBALVAR (VARNAME, VARVALUE) VALUES (" + GlobalVarConn.SqlEncode(sGlobalVar) + ", " + GlobalVarConn.SqlEncode(sValue)
-                + ") ON DUPLICATE KEY UPDATE VARVALUE=VALUES(VARVALUE)");
+            GlobalVarConn.SqlExec("INSERT INTO GLOBALVAR (VARNAME, VARVALUE) VALUES (@name, @value)"
+                + " ON DUPLICATE KEY UPDATE VARVALUE=VALUES(VARVALUE)", Db.Index.A1_IX, "@name", sGlobalVar, "@value", sValue);
         }
 
         /// <summary>

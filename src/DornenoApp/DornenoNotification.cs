@@ -70,10 +70,10 @@ namespace Dorneno.DornenoApp
         /// </summary>
         public void Add()
         {
-            m_App.DataConn.SqlExec("INSERT INTO NOTIFICATIONS (ITEMKEY, MAINITEMKEY, RELITEMKEY, RECEIVER, USERROLEKEY, SENDER, HANDLER, NOTIFICATIONTYPE, CREATED) VALUES ("
-                + m_App.DataConn.SqlEncode(ItemKey) + ", " + m_App.DataConn.SqlEncode(MainItemKey) + ", " + m_App.DataConn.SqlEncode(RelItemKey) + ", "
-                + m_App.DataConn.SqlEncode(Receiver) + ", " + m_App.DataConn.SqlEncode(UserRoleKey) + ", " + m_App.DataConn.SqlEncode(Sender) + ", "
-                + m_App.DataConn.SqlEncode(Handler) + ", " + m_App.DataConn.SqlEncode((int)Type) + ", " + m_App.DataConn.SqlEncode(DateTime.Now) + ")", Db.Index.NOTIFICATIONS);
+            m_App.DataConn.SqlExec("INSERT INTO NOTIFICATIONS (ITEMKEY, MAINITEMKEY, RELITEMKEY, RECEIVER, USERROLEKEY, SENDER, HANDLER, NOTIFICATIONTYPE, CREATED)"
+                + " VALUES (@key, @mainkey, @relkey, @receiver, @role, @sender, @handler, @type, @created)", Db.Index.NOTIFICATIONS,
+                "@key", ItemKey, "@mainkey", MainItemKey, "@relkey", RelItemKey, "@receiver", Receiver, "@role", UserRoleKey, "@sender", Sender,
+                "@handler", Handler, "@type", (int)Type, "@created", DateTime.Now);
         }
     }
 }

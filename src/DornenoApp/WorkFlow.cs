@@ -318,9 +318,9 @@ namespace Dorneno.DornenoApp
             {
                 return string.Empty;
             }
-            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=" + application.DataConn.SqlEncode(sLinkInstanceKey)
+            string sQuery = "SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=@child"
                 + " AND RELTYPE_KEY='WFINSTANCELINK' ORDER BY CASE WHEN ITEMREL_DELETED IS NULL THEN 0 ELSE 1 END";
-            return application.DataConn.SqlFirstString(sQuery, Db.Index.ItemRelationChildKey);
+            return application.DataConn.SqlFirstString(sQuery, Db.Index.ItemRelationChildKey, "@child", sLinkInstanceKey);
         }
 
         /// <summary>
@@ -352,9 +352,9 @@ namespace Dorneno.DornenoApp
             {
                 return false;
             }
-            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE CHILD_KEY=" + application.DataConn.SqlEncode(sInstanceKey)
+            string sQuery = "SELECT COUNT(*) FROM ITEMREL WHERE CHILD_KEY=@child"
                 + " AND CHILD_TYPE='WORKFLOWINSTANCE' AND RELTYPE_KEY LIKE '%ARCHIVEWF' AND ITEMREL_DELETED IS NULL";
-            return application.DataConn.SqlFirstNum(sQuery, Db.Index.ItemRelationChildKey) > 0;
+            return application.DataConn.SqlFirstNum(sQuery, Db.Index.ItemRelationChildKey, "@child", sInstanceKey) > 0;
         }
 
         /// <summary>

@@ -42,13 +42,13 @@ namespace Dorneno.DornenoApp.Search
         {
             if (itemObject.ContainerKey == null)
             {
-                itemObject.ContainerKey = m_App.DataConn.SqlFirstString("SELECT IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(itemObject.ItemKey));
+                itemObject.ContainerKey = m_App.DataConn.SqlFirstString("SELECT IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY=@key", Db.Index.A1_IX, "@key", itemObject.ItemKey);
             }
             if (itemObject.PendingItemContainerKeys == null)
             {
                 itemObject.PendingItemContainerKeys = new List<string>();
-                DataTable dtBooks = m_App.DataConn.GetDataTable("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=" + m_App.DataConn.SqlEncode(itemObject.ItemKey)
-                    + " AND PARENT_TYPE='CONTAINER' AND ITEMREL_DELETED IS NULL", Db.Index.ItemRel, "ITEMREL");
+                DataTable dtBooks = m_App.DataConn.GetDataTable("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY=@key"
+                    + " AND PARENT_TYPE='CONTAINER' AND ITEMREL_DELETED IS NULL", Db.Index.ItemRel, "ITEMREL", "@key", itemObject.ItemKey);
                 foreach (DataRow dr in dtBooks.Rows)
                 {
                     itemObject.PendingItemContainerKeys.Add(DornenoGlobal.ConvertNullAndTrim(dr["PARENT_KEY"]));
