@@ -923,9 +923,8 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         private static void ResumePostponements(App app)
         {
-            string sQuery = "SELECT WFLINKINSTANCE_KEY, ITEM_KEY FROM POSTPONEMENT WHERE ENDDATE IS NULL AND AUTORESUME=1 AND EXPECTED_ENDDATE <= "
-                + app.DataConn.DateToSql(DateTime.Now, true);
-            foreach (DataRow dr in app.DataConn.GetDataTable(sQuery, DornenoApp.Db.Index.Postponement, "POSTPONEMENT").Rows)
+            string sQuery = "SELECT WFLINKINSTANCE_KEY, ITEM_KEY FROM POSTPONEMENT WHERE ENDDATE IS NULL AND AUTORESUME=1 AND EXPECTED_ENDDATE <= @now";
+            foreach (DataRow dr in app.DataConn.GetDataTable(sQuery, DornenoApp.Db.Index.Postponement, "POSTPONEMENT", "@now", DateTime.Now).Rows)
             {
                 IDornenoPostponement postponement = (IDornenoPostponement)DornenoObjectManager.InstantiatePluggableObject(typeof(IDornenoPostponement));
                 postponement.Application = app;

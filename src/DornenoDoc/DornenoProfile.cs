@@ -27,7 +27,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static string GetItemProfileType(string sItemProfileKey, App application)
         {
-            return application.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEMPROFILE WHERE ITEMPROFILE_KEY=" + application.DataConn.SqlEncode(sItemProfileKey ?? string.Empty));
+            return application.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY FROM ITEMPROFILE WHERE ITEMPROFILE_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sItemProfileKey ?? string.Empty);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Dorneno.DornenoDoc
             m_sUserName = sUserName ?? string.Empty;
             if (m_sUserName.Length > 0)
             {
-                m_drUser = app.DataConn.SqlFirstRow("SELECT " + C_USER_COLUMNS + " FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=" + app.DataConn.SqlEncode(m_sUserName) + " AND ITEM_DELETED IS NULL");
+                m_drUser = app.DataConn.SqlFirstRow("SELECT " + C_USER_COLUMNS + " FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=@user AND ITEM_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@user", m_sUserName);
             }
         }
 
@@ -183,7 +183,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public bool IsDelegateFor(string sHandlerUserName)
         {
-            return IsDelegateIn(m_App.DataConn.SqlFirstString("SELECT TEXT2 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=" + m_App.DataConn.SqlEncode(sHandlerUserName ?? string.Empty) + " AND ITEM_DELETED IS NULL"));
+            return IsDelegateIn(m_App.DataConn.SqlFirstString("SELECT TEXT2 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND TEXT7=@user AND ITEM_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@user", sHandlerUserName ?? string.Empty));
         }
 
         /// <summary>
@@ -211,8 +211,8 @@ namespace Dorneno.DornenoDoc
             {
                 sUserRoleKey = DornenoUserRole.GetUserRoleKeyFromName(m_App.UserRole.FromUserRoleKey18(sUserRoleKey.Substring(sUserRoleKey.LastIndexOf('_') + 1)), m_App, false);
             }
-            return UserItemKey.Length > 0 && sUserRoleKey.Length > 0 && m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sUserRoleKey)
-                + " AND CHILD_KEY=" + m_App.DataConn.SqlEncode(UserItemKey) + " AND RELTYPE_KEY='USRROLEMEMBER' AND ITEMREL_DELETED IS NULL") > 0;
+            return UserItemKey.Length > 0 && sUserRoleKey.Length > 0 && m_App.DataConn.SqlFirstNum("SELECT COUNT(*) FROM ITEMREL WHERE PARENT_KEY=@parent"
+                + " AND CHILD_KEY=@child AND RELTYPE_KEY='USRROLEMEMBER' AND ITEMREL_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@parent", sUserRoleKey, "@child", UserItemKey) > 0;
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace Dorneno.DornenoDoc
             {
                 return string.Empty;
             }
-            return m_App.DataConn.SqlFirstString("SELECT TEXT7 FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sUserItemKey) + " AND ITEMTYPE_KEY='USRINFO'");
+            return m_App.DataConn.SqlFirstString("SELECT TEXT7 FROM ITEM WHERE ITEM_KEY=@key AND ITEMTYPE_KEY='USRINFO'", DornenoApp.Db.Index.A1_IX, "@key", sUserItemKey);
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public DornenoUser FromLoginName(string sLoginName)
         {
-            string sUserName = m_App.DataConn.SqlFirstString("SELECT TEXT7 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND ITEM_DELETED IS NULL AND (TEXT7=" + m_App.DataConn.SqlEncode(sLoginName) + " OR TEXT8=" + m_App.DataConn.SqlEncode(sLoginName) + ")");
+            string sUserName = m_App.DataConn.SqlFirstString("SELECT TEXT7 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND ITEM_DELETED IS NULL AND (TEXT7=@login OR TEXT8=@login)", DornenoApp.Db.Index.A1_IX, "@login", sLoginName);
             return new DornenoUser(m_App, sUserName.Length > 0 ? sUserName : sLoginName);
         }
 
@@ -346,8 +346,8 @@ namespace Dorneno.DornenoDoc
             {
                 return null;
             }
-            return app.DataConn.SqlFirstRow("SELECT ITEM_KEY, TEXT7 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND ITEM_DELETED IS NULL AND " + C_FULLNAME_SQL + "=" + app.DataConn.SqlEncode(sFullName.Trim())
-                + (bAllowLockedUser ? string.Empty : C_NOT_LOCKED_SQL));
+            return app.DataConn.SqlFirstRow("SELECT ITEM_KEY, TEXT7 FROM ITEM WHERE ITEMTYPE_KEY='USRINFO' AND ITEM_DELETED IS NULL AND " + C_FULLNAME_SQL + "=@name"
+                + (bAllowLockedUser ? string.Empty : C_NOT_LOCKED_SQL), DornenoApp.Db.Index.A1_IX, "@name", sFullName.Trim());
         }
 
         /// <summary>

@@ -70,8 +70,8 @@ namespace Dorneno.DornenoDoc
             {
                 return string.Empty;
             }
-            return app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='USRROLE' AND SUBJECT1=" + app.DataConn.SqlEncode(sUserRoleName)
-                + (bIncludeDeleted ? " ORDER BY ITEM_DELETED IS NULL DESC" : " AND ITEM_DELETED IS NULL"));
+            return app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='USRROLE' AND SUBJECT1=@name"
+                + (bIncludeDeleted ? " ORDER BY ITEM_DELETED IS NULL DESC" : " AND ITEM_DELETED IS NULL"), DornenoApp.Db.Index.A1_IX, "@name", sUserRoleName);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Dorneno.DornenoDoc
             {
                 return string.Empty;
             }
-            return app.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sUserRoleKey) + " AND ITEMTYPE_KEY='USRROLE'");
+            return app.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE ITEM_KEY=@key AND ITEMTYPE_KEY='USRROLE'", DornenoApp.Db.Index.A1_IX, "@key", sUserRoleKey);
         }
 
         /// <summary>
@@ -114,12 +114,12 @@ namespace Dorneno.DornenoDoc
         internal static DataTable GetRoleMembers(App app, string sUserRoleKey, string sFilter, bool bIncludeLocked)
         {
             string sQuery = "SELECT I.ITEM_KEY, I.TEXT1, I.TEXT2, I.TEXT7, I.TEXT8, I.FIRSTNAME, I.PREFIX, I.SURNAME, I.EMAIL1, I.BOL1, I.BOL3 FROM ITEMREL R, ITEM I"
-                + " WHERE R.PARENT_KEY=" + app.DataConn.SqlEncode(sUserRoleKey ?? string.Empty) + " AND R.RELTYPE_KEY='USRROLEMEMBER' AND R.ITEMREL_DELETED IS NULL"
+                + " WHERE R.PARENT_KEY=@parent AND R.RELTYPE_KEY='USRROLEMEMBER' AND R.ITEMREL_DELETED IS NULL"
                 + " AND I.ITEM_KEY=R.CHILD_KEY AND I.ITEMTYPE_KEY='USRINFO' AND I.ITEM_DELETED IS NULL"
                 + (bIncludeLocked ? string.Empty : " AND (I.BOL1 IS NULL OR I.BOL1 = 0)")
                 + (string.IsNullOrEmpty(sFilter) ? string.Empty : " AND (" + sFilter + ")")
                 + " ORDER BY " + app.Config.UserSortOrder;
-            return app.DataConn.GetDataTable(sQuery, DornenoApp.Db.Index.A1_IX, "ITEM");
+            return app.DataConn.GetDataTable(sQuery, DornenoApp.Db.Index.A1_IX, "ITEM", "@parent", sUserRoleKey ?? string.Empty);
         }
     }
 }

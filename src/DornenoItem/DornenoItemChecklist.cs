@@ -41,8 +41,8 @@ namespace Dorneno.DornenoItem
             string sXml = string.Empty;
             try
             {
-                DataRow drChecklist = Application.DataConn.SqlFirstRow("SELECT ITEM_KEY, SUBJECT1 FROM ITEM WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty)
-                    + (AllowDeleted ? string.Empty : " AND ITEM_DELETED IS NULL"));
+                DataRow drChecklist = Application.DataConn.SqlFirstRow("SELECT ITEM_KEY, SUBJECT1 FROM ITEM WHERE ITEM_KEY=@key"
+                    + (AllowDeleted ? string.Empty : " AND ITEM_DELETED IS NULL"), DornenoApp.Db.Index.A1_IX, "@key", ItemKey ?? string.Empty);
                 if (drChecklist != null)
                 {
                     XmlDocument xdChecklist = new XmlDocument();
@@ -50,8 +50,8 @@ namespace Dorneno.DornenoItem
                     xdChecklist.AppendChild(xeChecklist);
                     xeChecklist.SetAttribute("key", DornenoGlobal.ConvertNullAndTrim(drChecklist["ITEM_KEY"]));
                     xeChecklist.SetAttribute("name", DornenoGlobal.ConvertNullAndTrim(drChecklist["SUBJECT1"]));
-                    DataTable dtChecks = Application.DataConn.GetDataTable("SELECT ITEM_KEY, SUBJECT1, BOL1, TEXT1 FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey)
-                        + " AND ITEMTYPE_KEY='" + C_CHECK_TYPE + "' AND ITEM_DELETED IS NULL ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM");
+                    DataTable dtChecks = Application.DataConn.GetDataTable("SELECT ITEM_KEY, SUBJECT1, BOL1, TEXT1 FROM ITEM WHERE IT_PARENT_KEY=@parent"
+                        + " AND ITEMTYPE_KEY='" + C_CHECK_TYPE + "' AND ITEM_DELETED IS NULL ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM", "@parent", ItemKey);
                     foreach (DataRow drCheck in dtChecks.Rows)
                     {
                         XmlElement xeCheck = xdChecklist.CreateElement("check");

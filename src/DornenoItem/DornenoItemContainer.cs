@@ -73,7 +73,7 @@ namespace Dorneno.DornenoItem
                 string sBookKey = DornenoGlobal.ConvertNullAndTrim(ParentItem);
                 while (sBookKey.Length > 0)
                 {
-                    DataRow drBook = Application.DataConn.SqlFirstRow("SELECT ITEMTYPE_KEY, ITEMTYPE_KEY2, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sBookKey));
+                    DataRow drBook = Application.DataConn.SqlFirstRow("SELECT ITEMTYPE_KEY, ITEMTYPE_KEY2, IT_PARENT_KEY FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sBookKey);
                     if (drBook == null || string.Compare(DornenoGlobal.ConvertNullAndTrim(drBook["ITEMTYPE_KEY"]), DECOSCOMMON.ITEM_TYPE_CONTAINER, true) != 0)
                     {
                         break;
@@ -101,7 +101,7 @@ namespace Dorneno.DornenoItem
                     string sParentKey = DornenoGlobal.ConvertNullAndTrim(ParentItem);
                     while (sParentKey.Length > 0)
                     {
-                        DataRow drBook = Application.DataConn.SqlFirstRow("SELECT IT_PARENT_KEY, BOL1 FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND ITEM_KEY=" + Application.DataConn.SqlEncode(sParentKey));
+                        DataRow drBook = Application.DataConn.SqlFirstRow("SELECT IT_PARENT_KEY, BOL1 FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sParentKey);
                         if (drBook == null || !DornenoGlobal.ConvertNullToBool(drBook["BOL1"]))
                         {
                             break;
@@ -113,8 +113,8 @@ namespace Dorneno.DornenoItem
                 else
                 {
                     // The first exclusive document book right below this book.
-                    sRootKey = Application.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND BOL1=1 AND ITEM_DELETED IS NULL AND IT_PARENT_KEY="
-                        + Application.DataConn.SqlEncode(ItemKey) + " ORDER BY IT_SEQUENCE, ITEM_KEY");
+                    sRootKey = Application.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND BOL1=1 AND ITEM_DELETED IS NULL AND IT_PARENT_KEY=@parent"
+                        + " ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.A1_IX, "@parent", ItemKey);
                 }
                 return sRootKey.Length > 0 ? new DornenoItemContainer(sRootKey, Application) : null;
             }
@@ -131,8 +131,8 @@ namespace Dorneno.DornenoItem
                 {
                     string sParentKey = lstParents[0];
                     lstParents.RemoveAt(0);
-                    DataTable dtBooks = Application.DataConn.GetDataTable("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND BOL1=1 AND ITEM_DELETED IS NULL AND IT_PARENT_KEY="
-                        + Application.DataConn.SqlEncode(sParentKey) + " ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM");
+                    DataTable dtBooks = Application.DataConn.GetDataTable("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='CONTAINER' AND BOL1=1 AND ITEM_DELETED IS NULL AND IT_PARENT_KEY=@parent"
+                        + " ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM", "@parent", sParentKey);
                     foreach (DataRow drBook in dtBooks.Rows)
                     {
                         string sBookKey = DornenoGlobal.ConvertNullAndTrim(drBook["ITEM_KEY"]);

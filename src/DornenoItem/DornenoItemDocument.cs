@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
@@ -46,13 +47,16 @@ namespace Dorneno.DornenoItem
         public DataSet GetBlobItems(string sFileType)
         {
             DataSet dsBlobs = new DataSet();
-            string sQuery = "SELECT I.* FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty)
-                + " AND I.ITEMTYPE_KEY=" + Application.DataConn.SqlEncode(DornenoObjectType.Blob) + " AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL";
+            string sQuery = "SELECT I.* FROM ITEMREL R INNER JOIN ITEM I ON I.ITEM_KEY=R.CHILD_KEY WHERE R.PARENT_KEY=@parent"
+                + " AND I.ITEMTYPE_KEY=@type AND R.ITEMREL_DELETED IS NULL AND I.ITEM_DELETED IS NULL";
+            List<object> lstParameters = new List<object> { "@parent", ItemKey ?? string.Empty, "@type", DornenoObjectType.Blob };
             if (!string.IsNullOrEmpty(sFileType))
             {
-                sQuery += " AND UPPER(I.SUBJECT2) LIKE " + Application.DataConn.SqlEncode("%." + sFileType.TrimStart('.').ToUpperInvariant());
+                sQuery += " AND UPPER(I.SUBJECT2) LIKE @filetype";
+                lstParameters.Add("@filetype");
+                lstParameters.Add("%." + sFileType.TrimStart('.').ToUpperInvariant());
             }
-            Application.DataConn.SqlQuery(sQuery + " ORDER BY R.SEQUENCE", dsBlobs, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey);
+            Application.DataConn.SqlQuery(sQuery + " ORDER BY R.SEQUENCE", dsBlobs, "ITEM", DornenoApp.Db.Index.ItemRelationParentKey, lstParameters.ToArray());
             return dsBlobs;
         }
 

@@ -47,8 +47,8 @@ namespace Dorneno.DornenoItem
             get
             {
                 ArrayList alLevels = new ArrayList();
-                DataTable dtLevels = Application.DataConn.GetDataTable("SELECT DISTINCT " + C_LEVEL_SQL + " AS TABLELEVEL FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty)
-                    + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL ORDER BY TABLELEVEL", DornenoApp.Db.Index.ItemITParentKeyNumeric, "LEVELS");
+                DataTable dtLevels = Application.DataConn.GetDataTable("SELECT DISTINCT " + C_LEVEL_SQL + " AS TABLELEVEL FROM ITEM WHERE IT_PARENT_KEY=@parent"
+                    + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL ORDER BY TABLELEVEL", DornenoApp.Db.Index.ItemITParentKeyNumeric, "LEVELS", "@parent", ItemKey ?? string.Empty);
                 foreach (DataRow drLevel in dtLevels.Rows)
                 {
                     alLevels.Add(DornenoGlobal.ConvertNullToInt32(drLevel["TABLELEVEL"]));
@@ -106,14 +106,14 @@ namespace Dorneno.DornenoItem
             dtValues.Columns.Add("SUBJECT1", typeof(string));
             dtValues.Columns.Add("TEXT1", typeof(string));
             dtValues.Columns.Add("BOL1", typeof(bool));
-            string sQuery = "SELECT ITEM_KEY, SUBJECT1, BOL1, " + C_LEVEL_SQL + " AS TABLELEVEL, " + TextColumns(C_MAX_LEVEL) + " FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty)
+            string sQuery = "SELECT ITEM_KEY, SUBJECT1, BOL1, " + C_LEVEL_SQL + " AS TABLELEVEL, " + TextColumns(C_MAX_LEVEL) + " FROM ITEM WHERE IT_PARENT_KEY=@parent"
                 + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL";
             string sFilter = Filter.GetFilterSQL(string.Empty);
             if (!string.IsNullOrEmpty(sFilter))
             {
                 sQuery += " AND (" + sFilter + ")";
             }
-            DataTable dtItems = Application.DataConn.GetDataTable(sQuery + " ORDER BY " + ValuesOrder, DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM");
+            DataTable dtItems = Application.DataConn.GetDataTable(sQuery + " ORDER BY " + ValuesOrder, DornenoApp.Db.Index.ItemITParentKeyNumeric, "ITEM", "@parent", ItemKey ?? string.Empty);
             foreach (DataRow drItem in dtItems.Rows)
             {
                 int iLevel = Math.Min(Math.Max(DornenoGlobal.ConvertNullToInt32(drItem["TABLELEVEL"]), 1), C_MAX_LEVEL);
@@ -144,8 +144,8 @@ namespace Dorneno.DornenoItem
             {
                 sTableKey = ItemKey ?? string.Empty;
             }
-            int iLevels = Application.DataConn.SqlFirstNum("SELECT MAX(" + C_LEVEL_SQL + ") FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(sTableKey)
-                + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL");
+            int iLevels = Application.DataConn.SqlFirstNum("SELECT MAX(" + C_LEVEL_SQL + ") FROM ITEM WHERE IT_PARENT_KEY=@parent"
+                + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@parent", sTableKey);
             iLevels = Math.Min(Math.Max(Math.Max(iLevels, iTableLevel), 1), C_MAX_LEVEL);
             string sQuery = "SELECT ITEM_KEY, SUBJECT1, " + C_LEVEL_SQL + " AS TABLELEVEL, BOL1, IT_SEQUENCE, " + TextColumns(iLevels);
             string sExtraFields = DornenoGlobal.ConvertNullAndTrim(DisplayContext["ExtraFields"]);
@@ -153,11 +153,14 @@ namespace Dorneno.DornenoItem
             {
                 sQuery += ", " + sExtraFields;
             }
-            sQuery += " FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(sTableKey) + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL"
+            List<object> lstParameters = new List<object> { "@parent", sTableKey };
+            sQuery += " FROM ITEM WHERE IT_PARENT_KEY=@parent AND ITEMTYPE_KEY='" + C_VALUE_TYPE + "' AND ITEM_DELETED IS NULL"
                 + (bDisabled ? " AND BOL1=1" : " AND (BOL1 IS NULL OR BOL1=0)");
             if (iTableLevel > 0)
             {
-                sQuery += " AND " + C_LEVEL_SQL + "=" + Application.DataConn.SqlEncode(iTableLevel);
+                sQuery += " AND " + C_LEVEL_SQL + "=@level";
+                lstParameters.Add("@level");
+                lstParameters.Add(iTableLevel);
             }
             if (selectedValues != null)
             {
@@ -168,11 +171,13 @@ namespace Dorneno.DornenoItem
                     {
                         break;
                     }
-                    sQuery += " AND TEXT" + iLevel + "=" + Application.DataConn.SqlEncode(sValue ?? string.Empty);
+                    sQuery += " AND TEXT" + iLevel + "=@text" + iLevel;
+                    lstParameters.Add("@text" + iLevel);
+                    lstParameters.Add(sValue ?? string.Empty);
                     iLevel++;
                 }
             }
-            Application.DataConn.SqlQuery(sQuery + " ORDER BY " + ValuesOrder, dsValues, C_VALUES_TABLE, DornenoApp.Db.Index.ItemITParentKeyNumeric);
+            Application.DataConn.SqlQuery(sQuery + " ORDER BY " + ValuesOrder, dsValues, C_VALUES_TABLE, DornenoApp.Db.Index.ItemITParentKeyNumeric, lstParameters.ToArray());
             return dsValues;
         }
 
@@ -184,22 +189,25 @@ namespace Dorneno.DornenoItem
         public string FindTableValueKey(string sParentValueKey, int iTableLevel, string sValue)
         {
             int iLevel = Math.Min(Math.Max(iTableLevel, 1), C_MAX_LEVEL);
-            string sQuery = "SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey ?? string.Empty) + " AND ITEMTYPE_KEY='" + C_VALUE_TYPE
-                + "' AND ITEM_DELETED IS NULL AND " + C_LEVEL_SQL + "=" + Application.DataConn.SqlEncode(iLevel)
-                + " AND (TEXT" + iLevel + "=" + Application.DataConn.SqlEncode(sValue ?? string.Empty) + " OR SUBJECT1=" + Application.DataConn.SqlEncode(sValue ?? string.Empty) + ")";
+            string sQuery = "SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY=@parent AND ITEMTYPE_KEY='" + C_VALUE_TYPE
+                + "' AND ITEM_DELETED IS NULL AND " + C_LEVEL_SQL + "=@level"
+                + " AND (TEXT" + iLevel + "=@value OR SUBJECT1=@value)";
+            List<object> lstParameters = new List<object> { "@parent", ItemKey ?? string.Empty, "@level", iLevel, "@value", sValue ?? string.Empty };
             if (!string.IsNullOrEmpty(sParentValueKey) && iLevel > 1)
             {
-                DataRow drParent = Application.DataConn.SqlFirstRow("SELECT " + TextColumns(iLevel - 1) + " FROM ITEM WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sParentValueKey));
+                DataRow drParent = Application.DataConn.SqlFirstRow("SELECT " + TextColumns(iLevel - 1) + " FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sParentValueKey);
                 if (drParent == null)
                 {
                     return string.Empty;
                 }
                 for (int i = 1; i < iLevel; i++)
                 {
-                    sQuery += " AND TEXT" + i + "=" + Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(drParent["TEXT" + i]));
+                    sQuery += " AND TEXT" + i + "=@text" + i;
+                    lstParameters.Add("@text" + i);
+                    lstParameters.Add(DornenoGlobal.ConvertNullAndTrim(drParent["TEXT" + i]));
                 }
             }
-            return Application.DataConn.SqlFirstString(sQuery + " ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric);
+            return Application.DataConn.SqlFirstString(sQuery + " ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.ItemITParentKeyNumeric, lstParameters.ToArray());
         }
 
         /// <summary>

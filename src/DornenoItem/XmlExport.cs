@@ -67,8 +67,8 @@ namespace Dorneno.DornenoItem
                     qParents.Enqueue(m_diItem.ItemKey);
                     while (qParents.Count > 0)
                     {
-                        DataTable dtRels = app.DataConn.GetDataTable("SELECT * FROM ITEMREL WHERE PARENT_KEY=" + app.DataConn.SqlEncode(qParents.Dequeue())
-                            + " AND ITEMREL_DELETED IS NULL ORDER BY SEQUENCE", DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL");
+                        DataTable dtRels = app.DataConn.GetDataTable("SELECT * FROM ITEMREL WHERE PARENT_KEY=@parent"
+                            + " AND ITEMREL_DELETED IS NULL ORDER BY SEQUENCE", DornenoApp.Db.Index.ItemRelationParentKey, "ITEMREL", "@parent", qParents.Dequeue());
                         foreach (DataRow drRel in dtRels.Rows)
                         {
                             AppendRow(xdExport, "ITEMREL", drRel);
@@ -76,7 +76,7 @@ namespace Dorneno.DornenoItem
                             if (!lstDone.Contains(sChildKey))
                             {
                                 lstDone.Add(sChildKey);
-                                DataRow drChild = app.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sChildKey), DornenoApp.Db.Index.ITEM_PRIMKEY_IX);
+                                DataRow drChild = app.DataConn.SqlFirstRow("SELECT * FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.ITEM_PRIMKEY_IX, "@key", sChildKey);
                                 if (drChild != null)
                                 {
                                     AppendRow(xdExport, "ITEM", drChild);
@@ -161,13 +161,14 @@ namespace Dorneno.DornenoItem
             {
                 return false;
             }
-            if (app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM " + sTable + " WHERE " + sKeyColumn + "=" + app.DataConn.SqlEncode(sKey)) > 0)
+            if (app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM " + sTable + " WHERE " + sKeyColumn + "=@key", DornenoApp.Db.Index.A1_IX, "@key", sKey) > 0)
             {
                 return true;
             }
             DataTable dtSchema = app.DataConn.GetDataTable("SELECT * FROM " + sTable + " WHERE 1=0", DornenoApp.Db.Index.A1_IX, sTable);
             List<string> lstColumns = new List<string>();
             List<string> lstValues = new List<string>();
+            List<object> lstParameters = new List<object>();
             foreach (XmlNode xnColumn in xnRow.ChildNodes)
             {
                 if (xnColumn.NodeType != XmlNodeType.Element || !dtSchema.Columns.Contains(xnColumn.Name))
@@ -185,9 +186,12 @@ namespace Dorneno.DornenoItem
                     oValue = double.Parse(xnColumn.InnerText, NumberStyles.Any, CultureInfo.InvariantCulture);
                 }
                 lstColumns.Add("`" + dc.ColumnName + "`");
-                lstValues.Add(app.DataConn.SqlEncode(oValue));
+                string sName = "@v" + lstValues.Count;
+                lstValues.Add(sName);
+                lstParameters.Add(sName);
+                lstParameters.Add(oValue);
             }
-            app.DataConn.SqlExec("INSERT INTO " + sTable + " (" + string.Join(", ", lstColumns) + ") VALUES (" + string.Join(", ", lstValues) + ")");
+            app.DataConn.SqlExec("INSERT INTO " + sTable + " (" + string.Join(", ", lstColumns) + ") VALUES (" + string.Join(", ", lstValues) + ")", DornenoApp.Db.Index.A1_IX, lstParameters.ToArray());
             return true;
         }
     }

@@ -95,7 +95,7 @@ namespace Dorneno.DornenoItems
             }
             if (bCopyFrom)
             {
-                DataRow drParent = string.IsNullOrEmpty(sParentKey) ? null : Application.DataConn.SqlFirstRow("SELECT `" + field.Field + "` FROM ITEM WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sParentKey));
+                DataRow drParent = string.IsNullOrEmpty(sParentKey) ? null : Application.DataConn.SqlFirstRow("SELECT `" + field.Field + "` FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sParentKey);
                 if (drParent != null && !drParent.IsNull(0))
                 {
                     dr[field.Field] = drParent[0];

@@ -82,8 +82,8 @@ namespace Dorneno.DornenoDoc.Ztc
                 IDornenoItemWFLink diLink = ((IDornenoItemWFLinkInstance)diMetaDataItem).WorkflowLink;
                 if (diLink != null && diLink.Workflow != null && !string.IsNullOrEmpty(diLink.Workflow.ItemKey))
                 {
-                    sCaseTypeKey = app.DataConn.SqlFirstString("SELECT C.ITEM_KEY FROM ITEM W, ITEM C WHERE W.ITEM_KEY=" + app.DataConn.SqlEncode(diLink.Workflow.ItemKey)
-                        + " AND C.ITEM_KEY=W.TITLE AND C.ITEMTYPE_KEY=" + app.DataConn.SqlEncode(C_CASETYPE) + " AND C.ITEM_DELETED IS NULL");
+                    sCaseTypeKey = app.DataConn.SqlFirstString("SELECT C.ITEM_KEY FROM ITEM W, ITEM C WHERE W.ITEM_KEY=@key"
+                        + " AND C.ITEM_KEY=W.TITLE AND C.ITEMTYPE_KEY=@type AND C.ITEM_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@key", diLink.Workflow.ItemKey, "@type", C_CASETYPE);
                 }
             }
             else
@@ -91,8 +91,8 @@ namespace Dorneno.DornenoDoc.Ztc
                 string sBookKey = diMetaDataItem.ContainerItemKey;
                 if (!string.IsNullOrEmpty(sBookKey))
                 {
-                    sCaseTypeKey = app.DataConn.SqlFirstString("SELECT C.ITEM_KEY FROM ITEM B, ITEM C WHERE B.ITEM_KEY=" + app.DataConn.SqlEncode(sBookKey)
-                        + " AND C.ITEM_KEY=B.TEXT4 AND C.ITEMTYPE_KEY=" + app.DataConn.SqlEncode(C_CASETYPE) + " AND C.ITEM_DELETED IS NULL");
+                    sCaseTypeKey = app.DataConn.SqlFirstString("SELECT C.ITEM_KEY FROM ITEM B, ITEM C WHERE B.ITEM_KEY=@key"
+                        + " AND C.ITEM_KEY=B.TEXT4 AND C.ITEMTYPE_KEY=@type AND C.ITEM_DELETED IS NULL", DornenoApp.Db.Index.A1_IX, "@key", sBookKey, "@type", C_CASETYPE);
                 }
             }
             return sCaseTypeKey.Length > 0 ? ReadCaseType(app, sCaseTypeKey) : null;
@@ -111,15 +111,15 @@ namespace Dorneno.DornenoDoc.Ztc
             {
                 return false;
             }
-            string sQuery = "SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY=" + app.DataConn.SqlEncode(table.Key) + " AND ITEM_DELETED IS NULL AND "
-                + (bIgnoreCase ? "UPPER(" + sColumn + ")=UPPER(" + app.DataConn.SqlEncode(sValue) + ")" : sColumn + "=BINARY " + app.DataConn.SqlEncode(sValue));
+            string sQuery = "SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY=@type AND ITEM_DELETED IS NULL AND "
+                + (bIgnoreCase ? "UPPER(" + sColumn + ")=UPPER(@value)" : sColumn + "=BINARY @value");
             if (!string.IsNullOrEmpty(sOrganizationalUnitId))
             {
                 sQuery += string.Compare(table.Key, C_CASETYPE, true) == 0
-                    ? " AND DEPARTMENT=" + app.DataConn.SqlEncode(sOrganizationalUnitId)
-                    : " AND IT_PARENT_KEY IN (SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY=" + app.DataConn.SqlEncode(C_CASETYPE) + " AND DEPARTMENT=" + app.DataConn.SqlEncode(sOrganizationalUnitId) + ")";
+                    ? " AND DEPARTMENT=@unit"
+                    : " AND IT_PARENT_KEY IN (SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY=@casetype AND DEPARTMENT=@unit)";
             }
-            return app.DataConn.SqlFirstNum(sQuery) > 0;
+            return app.DataConn.SqlFirstNum(sQuery, DornenoApp.Db.Index.A1_IX, "@type", table.Key, "@value", sValue, "@unit", sOrganizationalUnitId, "@casetype", C_CASETYPE) > 0;
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Dorneno.DornenoDoc.Ztc
         /// </summary>
         private static ZtcCaseTypeInfo ReadCaseType(App app, string sCaseTypeKey)
         {
-            DataRow drCaseType = app.DataConn.SqlFirstRow("SELECT COMPANY, BOL1, BOL2 FROM ITEM WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sCaseTypeKey));
+            DataRow drCaseType = app.DataConn.SqlFirstRow("SELECT COMPANY, BOL1, BOL2 FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sCaseTypeKey);
             if (drCaseType == null)
             {
                 return null;
@@ -140,9 +140,10 @@ namespace Dorneno.DornenoDoc.Ztc
             List<CaseTypeStatus> lstStatusses = new List<CaseTypeStatus>();
             List<string> lstResults = new List<string>();
             List<CaseTypeDocument> lstDocuments = new List<CaseTypeDocument>();
-            DataTable dtChildren = app.DataConn.GetDataTable("SELECT ITEM_KEY, ITEMTYPE_KEY, TEXT1, TEXT2, BOL2, DEPARTMENT, URL, SURNAME FROM ITEM WHERE IT_PARENT_KEY=" + app.DataConn.SqlEncode(sCaseTypeKey)
-                + " AND ITEMTYPE_KEY IN (" + app.DataConn.SqlEncode(C_CASETYPESTATUS) + ", " + app.DataConn.SqlEncode(C_CASETYPERESULT) + ", " + app.DataConn.SqlEncode(C_CASETYPEDOCUMENT) + ")"
-                + " AND ITEM_DELETED IS NULL ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.A1_IX, "ITEM");
+            DataTable dtChildren = app.DataConn.GetDataTable("SELECT ITEM_KEY, ITEMTYPE_KEY, TEXT1, TEXT2, BOL2, DEPARTMENT, URL, SURNAME FROM ITEM WHERE IT_PARENT_KEY=@parent"
+                + " AND ITEMTYPE_KEY IN (@status, @result, @document)"
+                + " AND ITEM_DELETED IS NULL ORDER BY IT_SEQUENCE, ITEM_KEY", DornenoApp.Db.Index.A1_IX, "ITEM",
+                "@parent", sCaseTypeKey, "@status", C_CASETYPESTATUS, "@result", C_CASETYPERESULT, "@document", C_CASETYPEDOCUMENT);
             foreach (DataRow dr in dtChildren.Rows)
             {
                 string sItemType = DornenoGlobal.ConvertNullAndTrim(dr["ITEMTYPE_KEY"]).ToUpperInvariant();
