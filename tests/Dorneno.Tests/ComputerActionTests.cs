@@ -453,8 +453,8 @@ namespace Dorneno.Tests
             string sProfile = Unique("CAPROFILE");
             foreach (string sField in new[] { "TEXT2", "TEXT3" })
             {
-                m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, TABLE_KEY, TABLELEVEL, USED_LEN, FORM_SEQUENCE) VALUES (" + m_App.DataConn.SqlEncode(sProfile)
-                    + ", " + m_App.DataConn.SqlEncode(sField) + ", " + m_App.DataConn.SqlEncode(sTable) + ", " + (sField == "TEXT2" ? 1 : 2) + ", 50, 1)");
+                m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, TABLE_KEY, TABLELEVEL, USED_LEN, FORM_SEQUENCE) VALUES (@profile, @field, @table, @level, 50, 1)",
+                    DornenoApp.Db.Index.A1_IX, "@profile", sProfile, "@field", sField, "@table", sTable, "@level", sField == "TEXT2" ? 1 : 2);
             }
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
             diCase.ItemDataRow["ITEMPROFILE_KEY"] = sProfile;

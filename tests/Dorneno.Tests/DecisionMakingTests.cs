@@ -236,7 +236,7 @@ namespace Dorneno.Tests
             Assert.Contains("Inleiding", sHtml);
             Assert.Contains("Het college besluit", sHtml);
             Assert.Contains(sSite + "img.ashx?T=" + lstTokens.First() + "&I=LOGO", sHtml);
-            Assert.Equal(0, app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=" + app.DataConn.SqlEncode(lstTokens.First())));
+            Assert.Equal(0, app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=@token", DornenoApp.Db.Index.A1_IX, "@token", lstTokens.First()));
             DornenoGlobal.StartBackgroundProcess("CREATEANDLINKPDF", "<PARAMETERS><PARAMETER KEY='DMDKEY' VALUE='" + diProposal.ItemKey + "'/></PARAMETERS>", app, null, diProposal.ItemKey, "test");
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(120)));
             DataRow drPdf = diProposal.GetBlobItems("PDF").Tables[0].Rows.Cast<DataRow>().Single();
@@ -338,7 +338,7 @@ namespace Dorneno.Tests
                 {
                     lstTokens.Add(sToken);
                 }
-                bool bValid = app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=" + app.DataConn.SqlEncode(sToken) + " AND EXPIRES>" + app.DataConn.DateToSql(DateTime.Now, true)) > 0;
+                bool bValid = app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=@token AND EXPIRES>@now", DornenoApp.Db.Index.A1_IX, "@token", sToken, "@now", DateTime.Now) > 0;
                 context.Response.StatusCode = bValid ? 200 : 404;
                 context.Response.ContentType = "image/png";
                 if (bValid)
@@ -420,8 +420,8 @@ namespace Dorneno.Tests
         /// <summary>The default text of a chapter of the chapter set, for all organisational units (a global memo).</summary>
         private static void DefaultText(App app, DornenoItemTable diChapterSet, string sChapter, string sHtml)
         {
-            app.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (" + app.DataConn.SqlEncode("ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXT" + sChapter)
-                + ", " + app.DataConn.SqlEncode(sHtml) + ")");
+            app.DataConn.SqlExec("INSERT INTO GLOBALMEMO (MEMO_KEY, MEMO) VALUES (@key, @memo)", DornenoApp.Db.Index.A1_IX,
+                "@key", "ZTCCHAPTERS||" + diChapterSet.ItemKey + "|DEFAULTTEXT" + sChapter, "@memo", sHtml);
         }
 
         /// <summary>

@@ -205,7 +205,7 @@ namespace Dorneno.Tests
             string sTable = DesignerData.NewItem(m_App, "TABLEMENU", "CONTAINER", "TEXT1", sTableName);
             string sProfile = DesignerData.Unique("P");
             m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILE (ITEMPROFILE_KEY, ITEMTYPE_KEY, PROFILE_NAME, FIXED) VALUES ("
-                + m_App.DataConn.SqlEncode(sProfile) + ", " + m_App.DataConn.SqlEncode(sType) + ", 'Intake', 1)");
+                + "@profile, @type, 'Intake', 1)", DornenoApp.Db.Index.A1_IX, "@profile", sProfile, "@type", sType);
             TelneTixDesigner designer = DesignerData.NewDesigner(m_App, sType, "Clearing");
 
             Assert.Equal(new[] { sNewAction }, designer.GetActionTypes(sType.ToLowerInvariant()).Select("SUBJECT1='Check'").Select(dr => Field(dr, "ITEM_KEY")));
@@ -217,8 +217,8 @@ namespace Dorneno.Tests
             Assert.True(designer.Save(new DesignerData(designer.Load()).Step("S", 0, "TITLE", "S1").Step("A", 2, "TITLE", "S2", "DEPARTMENT", "R1")
                 .Step("E", 3, "TITLE", "S3", "DEPARTMENT", "R2").Next("S", "A").Next("A", "E").Data));
             designer.ClearAllResultKeys();
-            Func<string> values = () => string.Join(",", m_App.DataConn.GetDataTable("SELECT NUM1, TITLE, DEPARTMENT FROM ITEM WHERE IT_PARENT_KEY=" + m_App.DataConn.SqlEncode(designer.ItemKey)
-                + " ORDER BY NUM1", DornenoApp.Db.Index.A1_IX, "ITEM").Rows.Cast<DataRow>().Select(dr => Field(dr, "NUM1") + Field(dr, "TITLE") + Field(dr, "DEPARTMENT")));
+            Func<string> values = () => string.Join(",", m_App.DataConn.GetDataTable("SELECT NUM1, TITLE, DEPARTMENT FROM ITEM WHERE IT_PARENT_KEY=@parent"
+                + " ORDER BY NUM1", DornenoApp.Db.Index.A1_IX, "ITEM", "@parent", designer.ItemKey).Rows.Cast<DataRow>().Select(dr => Field(dr, "NUM1") + Field(dr, "TITLE") + Field(dr, "DEPARTMENT")));
             Assert.Equal("0S1,2S2R1,3S3", values());
             designer.ClearAllStatusKeys();
             Assert.Equal("0,2R1,3", values());

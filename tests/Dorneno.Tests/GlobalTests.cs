@@ -64,17 +64,17 @@ namespace Dorneno.Tests
             foreach (string sKey in new[] { sDueKey, sManualKey })
             {
                 m_App.DataConn.SqlExec("INSERT INTO POSTPONEMENT (WFLINKINSTANCE_KEY, ITEM_KEY, STARTDATE, EXPECTED_ENDDATE, REASON, AUTORESUME, DONOTUPDATEDUEDATE) VALUES ("
-                    + m_App.DataConn.SqlEncode(sKey) + ", " + m_App.DataConn.SqlEncode(DornenoGlobal.DornenoGetUID()) + ", "
-                    + m_App.DataConn.DateToSql(DateTime.Now.AddDays(-3), true) + ", " + m_App.DataConn.DateToSql(DateTime.Now.AddDays(-1), false) + ", 'test', "
-                    + (sKey == sDueKey ? "1" : "0") + ", 0)");
+                    + "@key, @item, @start, @expectedend, 'test', @autoresume, 0)", DornenoApp.Db.Index.A1_IX,
+                    "@key", sKey, "@item", DornenoGlobal.DornenoGetUID(), "@start", DateTime.Now.AddDays(-3), "@expectedend", DateTime.Now.AddDays(-1).Date,
+                    "@autoresume", sKey == sDueKey ? 1 : 0);
             }
 
             Assert.True(DornenoGlobal.StartBackgroundProcess("POSTPONEMENTAUTORESUME", string.Empty, m_App, null, null, null));
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromMinutes(2)));
 
-            string sQuery = "SELECT POSTPONED_DAYS FROM POSTPONEMENT WHERE ENDDATE IS NOT NULL AND WFLINKINSTANCE_KEY=";
-            Assert.Equal(3, m_App.DataConn.SqlFirstNum(sQuery + m_App.DataConn.SqlEncode(sDueKey)));
-            Assert.Null(m_App.DataConn.SqlFirstRow(sQuery + m_App.DataConn.SqlEncode(sManualKey)));
+            string sQuery = "SELECT POSTPONED_DAYS FROM POSTPONEMENT WHERE ENDDATE IS NOT NULL AND WFLINKINSTANCE_KEY=@key";
+            Assert.Equal(3, m_App.DataConn.SqlFirstNum(sQuery, DornenoApp.Db.Index.A1_IX, "@key", sDueKey));
+            Assert.Null(m_App.DataConn.SqlFirstRow(sQuery, DornenoApp.Db.Index.A1_IX, "@key", sManualKey));
         }
     }
 }

@@ -79,10 +79,10 @@ namespace Dorneno.Tests
         {
             string sProfileKey = Unique("P");
             string sAction = Unique("Check ");
-            m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILE (ITEMPROFILE_KEY, ITEMTYPE_KEY) VALUES (" + m_App.DataConn.SqlEncode(sProfileKey) + ", 'WORKFLOWLINKINSTANCE')");
-            m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, READONLY, FORM_SEQUENCE) VALUES (" + m_App.DataConn.SqlEncode(sProfileKey) + ", 'MARK', 1, 1)");
+            m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILE (ITEMPROFILE_KEY, ITEMTYPE_KEY) VALUES (@profile, 'WORKFLOWLINKINSTANCE')", DornenoApp.Db.Index.A1_IX, "@profile", sProfileKey);
+            m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, READONLY, FORM_SEQUENCE) VALUES (@profile, 'MARK', 1, 1)", DornenoApp.Db.Index.A1_IX, "@profile", sProfileKey);
             ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "), sAction);
-            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMPROFILE_KEY=" + m_App.DataConn.SqlEncode(sProfileKey) + " WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction));
+            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMPROFILE_KEY=@profile WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=@action", DornenoApp.Db.Index.A1_IX, "@profile", sProfileKey, "@action", sAction);
             DataRow drMark = ProfileField(diActivity, "MARK");
 
             diActivity.SetFormFieldProperties(drMark, "MARK");
@@ -103,18 +103,18 @@ namespace Dorneno.Tests
             string sUserKey = WorkflowBuilder.User(m_App, sUserName, Unique("Smit"));
             m_App.User = new DornenoUser(m_App, sUserName);
             ODornenoItemWFLinkInstance diActivity = StartedActivity(null, Unique("Case "), sAction, sUserKey);
-            string sQuery = "SELECT TEXT3, TEXT7, TEXT9, URL FROM ITEM WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey);
-            object[] aoBefore = m_App.DataConn.SqlFirstRow(sQuery).ItemArray;
-            m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT3=NULL, TEXT7=NULL, TEXT9=NULL, URL=NULL WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
-            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2=NULL WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction));
+            string sQuery = "SELECT TEXT3, TEXT7, TEXT9, URL FROM ITEM WHERE ITEM_KEY=@key";
+            object[] aoBefore = m_App.DataConn.SqlFirstRow(sQuery, DornenoApp.Db.Index.A1_IX, "@key", diActivity.ItemKey).ItemArray;
+            m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT3=NULL, TEXT7=NULL, TEXT9=NULL, URL=NULL WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", diActivity.ItemKey);
+            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2=NULL WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=@action", DornenoApp.Db.Index.A1_IX, "@action", sAction);
 
             Engine.RecalcActionTypes();
             Engine.RecalcActivityActions();
             Engine.RecalcActivityHandlers();
             Engine.RecalcItemReferences();
 
-            Assert.Equal(aoBefore, m_App.DataConn.SqlFirstRow(sQuery).ItemArray);
-            Assert.Equal("DOCUMENT", m_App.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY2 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=" + m_App.DataConn.SqlEncode(sAction)));
+            Assert.Equal(aoBefore, m_App.DataConn.SqlFirstRow(sQuery, DornenoApp.Db.Index.A1_IX, "@key", diActivity.ItemKey).ItemArray);
+            Assert.Equal("DOCUMENT", m_App.DataConn.SqlFirstString("SELECT ITEMTYPE_KEY2 FROM ITEM WHERE ITEMTYPE_KEY='ACTION' AND SUBJECT1=@action", DornenoApp.Db.Index.A1_IX, "@action", sAction));
         }
 
         [Fact]
@@ -212,8 +212,8 @@ namespace Dorneno.Tests
         /// <summary>The row of a field of the item profile of the item.</summary>
         private DataRow ProfileField(ODornenoItem diItem, string sField)
         {
-            return m_App.DataConn.GetDataTable("SELECT * FROM ITEMPROFILEFIELD WHERE ITEMPROFILE_KEY=" + m_App.DataConn.SqlEncode(diItem.ItemProfileKey)
-                + " AND FIELD=" + m_App.DataConn.SqlEncode(sField), DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD").Rows[0];
+            return m_App.DataConn.GetDataTable("SELECT * FROM ITEMPROFILEFIELD WHERE ITEMPROFILE_KEY=@profile"
+                + " AND FIELD=@field", DornenoApp.Db.Index.A1_IX, "ITEMPROFILEFIELD", "@profile", diItem.ItemProfileKey, "@field", sField).Rows[0];
         }
 
         /// <summary>

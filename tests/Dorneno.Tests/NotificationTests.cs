@@ -45,7 +45,7 @@ namespace Dorneno.Tests
             string sActivityKey = DornenoGlobal.ConvertNullAndTrim(Engine.GetActiveWorkflowLinkInstances(diCase.ItemKey).Rows[0]["ITEM_KEY"]);
 
             DataRow[] adrNotifications = m_App.DataConn.GetDataTable("SELECT RECEIVER, NOTIFICATIONTYPE, USERROLEKEY, SENDER FROM NOTIFICATIONS WHERE ITEMKEY="
-                + m_App.DataConn.SqlEncode(sActivityKey) + " ORDER BY RECEIVER", DornenoApp.Db.Index.NOTIFICATIONS, "NOTIFICATIONS").Rows.Cast<DataRow>().ToArray();
+                + "@key ORDER BY RECEIVER", DornenoApp.Db.Index.NOTIFICATIONS, "NOTIFICATIONS", "@key", sActivityKey).Rows.Cast<DataRow>().ToArray();
             Assert.Equal(new[] { sReader, sNoAssignments }.OrderBy(s => s, StringComparer.Ordinal), adrNotifications.Select(dr => (string)dr["RECEIVER"]));
             Assert.Equal(new object[] { sReader, (int)NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sStarter }, adrNotifications.First(dr => (string)dr["RECEIVER"] == sReader).ItemArray);
             string sText = Engine.GetNotificationText(NotificationType.NEW_NOTIFICATION, m_App.UserRole.ToUserRoleKey18(sRoleName), sReader, sActivityKey, diCase.ItemKey, string.Empty, string.Empty);
@@ -61,7 +61,7 @@ namespace Dorneno.Tests
             string sRoleKey = WorkflowBuilder.Role(app, Unique("Team "));
             string sUserName = Unique("u");
             string sUserKey = WorkflowBuilder.User(app, sUserName, Unique("Smit"), sRoleKey);
-            app.DataConn.SqlExec("UPDATE ITEM SET BOL3=1 WHERE ITEM_KEY=" + app.DataConn.SqlEncode(sUserKey));
+            app.DataConn.SqlExec("UPDATE ITEM SET BOL3=1 WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", sUserKey);
             app.User = new DornenoUser(app, sUserName);
 
             WorkflowBuilder wf = new WorkflowBuilder(app, Unique("Review "));
@@ -90,7 +90,7 @@ namespace Dorneno.Tests
         private void Unsubscribe(string sUserName, string sRoleName, NotificationType eType)
         {
             m_App.DataConn.SqlExec("INSERT INTO UNSUBSCRIBEDNOTIFICATIONS (USERNAME, UNSUBSCRIBEDUSERS, UNSUBSCRIBEDNOTIFICATIONTYPE) VALUES ("
-                + m_App.DataConn.SqlEncode(sUserName) + ", " + m_App.DataConn.SqlEncode(m_App.UserRole.ToUserRoleKey18(sRoleName)) + ", " + m_App.DataConn.SqlEncode((int)eType) + ")");
+                + "@user, @users, @type)", DornenoApp.Db.Index.A1_IX, "@user", sUserName, "@users", m_App.UserRole.ToUserRoleKey18(sRoleName), "@type", (int)eType);
         }
 
         private AppWorkFlow Engine

@@ -120,7 +120,7 @@ namespace Dorneno.Tests
             Assert.True(diActivity.IsActive);
             Assert.False(diActivity.Postponement.ShowResume());
             Assert.Equal(dtStart.AddDays(2), DornenoGlobal.ConvertNullToDate(diActivity.ItemDataRow["DATE3"]));
-            DataRow drPostponement = m_App.DataConn.SqlFirstRow("SELECT ENDDATE, POSTPONED_DAYS FROM POSTPONEMENT WHERE WFLINKINSTANCE_KEY=" + m_App.DataConn.SqlEncode(diActivity.ItemKey));
+            DataRow drPostponement = m_App.DataConn.SqlFirstRow("SELECT ENDDATE, POSTPONED_DAYS FROM POSTPONEMENT WHERE WFLINKINSTANCE_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", diActivity.ItemKey);
             Assert.NotEqual(DateTime.MinValue, DornenoGlobal.ConvertNullToDate(drPostponement["ENDDATE"]));
             Assert.Equal(0, DornenoGlobal.ConvertNullToInt32(drPostponement["POSTPONED_DAYS"]));
             Assert.False(diActivity.Postponement.Resume());
@@ -413,7 +413,7 @@ namespace Dorneno.Tests
         /// <summary>The audit trail of an item: the trails of its audit records, one a line.</summary>
         private string AuditTrail(string sItemKey)
         {
-            DataTable dt = m_App.DataConn.GetDataTable("SELECT TRAIL FROM AUDITTRAIL WHERE ITEM_KEY=" + m_App.DataConn.SqlEncode(sItemKey), DornenoApp.Db.Index.None, "AUDITTRAIL");
+            DataTable dt = m_App.DataConn.GetDataTable("SELECT TRAIL FROM AUDITTRAIL WHERE ITEM_KEY=@key", DornenoApp.Db.Index.None, "AUDITTRAIL", "@key", sItemKey);
             string sTrail = string.Empty;
             foreach (DataRow dr in dt.Rows)
             {

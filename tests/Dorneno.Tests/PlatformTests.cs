@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Xunit;
@@ -15,12 +16,15 @@ namespace Dorneno.Tests
         {
             string sKey = DornenoGlobal.DornenoGetUID();
             string sValues = string.Empty;
-            foreach (object oValue in aoValues)
+            List<object> lstParameters = new List<object> { "@key", sKey, "@type", sItemType, "@parent", sParentKey };
+            for (int i = 0; i < aoValues.Length; i++)
             {
-                sValues += ", " + m_App.DataConn.SqlEncode(oValue);
+                sValues += ", @v" + i;
+                lstParameters.Add("@v" + i);
+                lstParameters.Add(aoValues[i]);
             }
             m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, IT_PARENT_KEY" + (sColumns == null ? string.Empty : ", " + sColumns) + ") VALUES ("
-                + m_App.DataConn.SqlEncode(sKey) + ", " + m_App.DataConn.SqlEncode(sItemType) + ", " + m_App.DataConn.SqlEncode(sParentKey) + sValues + ")");
+                + "@key, @type, @parent" + sValues + ")", DornenoApp.Db.Index.A1_IX, lstParameters.ToArray());
             return sKey;
         }
 
@@ -46,8 +50,8 @@ namespace Dorneno.Tests
             NewItem("USRINFO", "USERMENU", "TEXT7, SURNAME", Unique("x"), Unique("Stranger"));
             string sRoleKey = NewItem("USRROLE", "ROLES", "SUBJECT1", sRoleName);
             m_App.DataConn.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY) VALUES ("
-                + m_App.DataConn.SqlEncode(DornenoGlobal.DornenoGetUID()) + ", " + m_App.DataConn.SqlEncode(sRoleKey) + ", 'USRROLE', "
-                + m_App.DataConn.SqlEncode(sUserKey) + ", 'USRINFO', 'USRROLEMEMBER')");
+                + "@key, @parent, 'USRROLE', @child, 'USRINFO', 'USRROLEMEMBER')", DornenoApp.Db.Index.A1_IX,
+                "@key", DornenoGlobal.DornenoGetUID(), "@parent", sRoleKey, "@child", sUserKey);
             m_App.User = new DornenoUser(m_App, sUserName);
 
             Assert.Equal(sRoleKey, DornenoUserRole.GetUserRoleKeyFromName(sRoleName, m_App, false));

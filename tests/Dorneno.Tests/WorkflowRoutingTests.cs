@@ -352,7 +352,7 @@ namespace Dorneno.Tests
         {
             string sProfile = Unique("PROFILE");
             m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILEFIELD (ITEMPROFILE_KEY, FIELD, TABLE_KEY, TABLELEVEL, USED_LEN, FORM_SEQUENCE) VALUES ("
-                + m_App.DataConn.SqlEncode(sProfile) + ", " + m_App.DataConn.SqlEncode(sField) + ", " + m_App.DataConn.SqlEncode(sTableKey) + ", 1, 100, 1)");
+                + "@profile, @field, @table, 1, 100, 1)", DornenoApp.Db.Index.A1_IX, "@profile", sProfile, "@field", sField, "@table", sTableKey);
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
             diCase.ItemDataRow["ITEMPROFILE_KEY"] = sProfile;
             diCase.ItemDataRow[sField] = sValue;
