@@ -26,12 +26,14 @@ namespace Dorneno.Tests
             DornenoItemWFLink diEnd = wf.Link(LinkType.End);
             wf.HandledByRole(diAction, sRoleKey);
             wf.Connect(diStart, diAction, diEnd);
-            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            string sSubject = Unique("O'Brien \\ Zn ");
+            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, sSubject);
 
             Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
 
             IDornenoItemWFLinkInstance diActivity = Assert.Single(ActiveActivities(diCase.ItemKey));
             Assert.Equal(LinkType.Action, diActivity.LinkInstanceType);
+            Assert.Equal(sSubject, DornenoGlobal.ConvertNullAndTrim(diActivity.MainItem.ItemDataRow["SUBJECT1"]));
             Assert.Equal("Check the case", DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT7"]));
             Assert.False(new DornenoItemDocument(diCase.ItemKey, m_App).IsProcessed);
 
