@@ -3,7 +3,6 @@
 // PDF, converted for real by Debian's wkhtmltopdf (HTML and text files; other files are refused
 // with 415). Signing (sign=1) and text recognition (scan=1) are not done.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 
@@ -71,24 +70,13 @@ namespace Dorneno.Stubs
                 {
                     context.Request.InputStream.CopyTo(fsInput);
                 }
-                ProcessStartInfo psi = new ProcessStartInfo("wkhtmltopdf", "--quiet \"" + sInput + "\" \"" + sOutput + "\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardError = true
-                };
-                string sErrors;
-                using (Process process = Process.Start(psi))
-                {
-                    sErrors = process.StandardError.ReadToEnd();
-                    process.WaitForExit(60000);
-                }
-                if (File.Exists(sOutput) && new FileInfo(sOutput).Length > 0)
+                if (HtmlToPdfRenderer.Convert(sInput, sOutput, true, null, null, false))
                 {
                     Answer(context, 200, "application/pdf", File.ReadAllBytes(sOutput));
                 }
                 else
                 {
-                    Answer(context, 500, "text/plain", System.Text.Encoding.UTF8.GetBytes("wkhtmltopdf failed: " + sErrors));
+                    Answer(context, 500, "text/plain", System.Text.Encoding.UTF8.GetBytes("wkhtmltopdf failed"));
                 }
             }
             catch (Exception e)

@@ -97,7 +97,6 @@ namespace Dorneno.DornenoDoc
         public const string C_OUTCOME_REJECTED = "Geweigerd";
 
         private XmlNode m_xnChecklist;
-        private App m_App;
         private IDornenoItemDecisionLinkInstance m_DecisionLinkInstance;
 
         /// <summary>
@@ -106,7 +105,6 @@ namespace Dorneno.DornenoDoc
         public DornenoChecklistInstance(XmlNode xnChecklist, App application, IDornenoItemDecisionLinkInstance decisionLinkInstance)
         {
             m_xnChecklist = xnChecklist;
-            m_App = application;
             m_DecisionLinkInstance = decisionLinkInstance;
         }
 

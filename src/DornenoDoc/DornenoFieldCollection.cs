@@ -20,14 +20,6 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// Number of fields.
-        /// </summary>
-        public int Count
-        {
-            get { return m_lstFields.Count; }
-        }
-
-        /// <summary>
         /// Position of the field of a column; -1 when there is none.
         /// </summary>
         public int IndexOf(string sFieldName)

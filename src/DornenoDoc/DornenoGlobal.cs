@@ -29,9 +29,7 @@ namespace Dorneno.DornenoDoc
         public enum FilterQueryOperator
         {
             /// <summary>COLUMN = key (or COLUMN IN (keys)).</summary>
-            Equals = 0,
-            /// <summary>COLUMN &lt;&gt; key (or COLUMN NOT IN (keys)).</summary>
-            NotEquals
+            Equals = 0
         }
 
         /// <summary>The format of an item timestamp (ITEM_TIMESTAMP, <see cref="TimestampString"/>).</summary>
@@ -571,24 +569,22 @@ namespace Dorneno.DornenoDoc
         }
 
         /// <summary>
-        /// A SQL condition that compares a column with each key of a list, split into batches that
+        /// A SQL condition that the column is one of the keys of a list, split into batches that
         /// the database accepts.
         /// </summary>
         /// <param name="lstKeys">The keys.</param>
         /// <param name="dbType">The database the condition is for.</param>
         /// <param name="bEncodeKeys">The keys are SQL-encoded.</param>
         /// <param name="sColumnName">The column compared.</param>
-        /// <param name="eOperator">The comparison.</param>
-        /// <param name="sTableAlias">Alias of the table of the column, if any.</param>
+        /// <param name="eOperator">The comparison: equals.</param>
+        /// <param name="sTableAlias">Alias of the table of the column; the callers give none.</param>
         public static string GetFilterQueryFromKeyBatch(List<string> lstKeys, DornenoApp.Db.DbProvider dbType, bool bEncodeKeys, string sColumnName, FilterQueryOperator eOperator = FilterQueryOperator.Equals, string sTableAlias = null)
         {
-            bool bEquals = eOperator == FilterQueryOperator.Equals;
             if (lstKeys == null || lstKeys.Count == 0)
             {
-                // No key: nothing equals one, everything differs from all.
-                return bEquals ? "1=0" : "1=1";
+                // No key: nothing equals one.
+                return "1=0";
             }
-            string sColumn = string.IsNullOrEmpty(sTableAlias) ? sColumnName : sTableAlias + "." + sColumnName;
             List<string> lstConditions = new List<string>();
             for (int iStart = 0; iStart < lstKeys.Count; iStart += C_KEY_BATCH_SIZE)
             {
@@ -597,9 +593,9 @@ namespace Dorneno.DornenoDoc
                 {
                     lstBatch.Add(bEncodeKeys ? SqlEncodeKey(lstKeys[i], dbType) : lstKeys[i]);
                 }
-                lstConditions.Add(sColumn + (bEquals ? " IN (" : " NOT IN (") + string.Join(",", lstBatch) + ")");
+                lstConditions.Add(sColumnName + " IN (" + string.Join(",", lstBatch) + ")");
             }
-            return "(" + string.Join(bEquals ? " OR " : " AND ", lstConditions) + ")";
+            return "(" + string.Join(" OR ", lstConditions) + ")";
         }
 
         /// <summary>

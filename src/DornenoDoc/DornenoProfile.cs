@@ -13,12 +13,6 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public enum ValidateItemFormat
         {
-            /// <summary>Plain text.</summary>
-            Text = 0,
-            /// <summary>HTML.</summary>
-            Html,
-            /// <summary>XML.</summary>
-            Xml
         }
 
         /// <summary>

@@ -17,14 +17,12 @@ namespace Dorneno.DornenoDoc
             /// <summary>The fonts of the core style sheet.</summary>
             Core = 0,
             /// <summary>The fonts of the editor in the web page.</summary>
-            Html,
-            /// <summary>The fonts of PDFs.</summary>
-            Pdf
+            Html
         }
 
         /// <summary>
         /// CSS of a set of fonts: the default font and size of the editor (Config.QuillDefaultFont,
-        /// QuillDefaultFontSize) for the text of the page (Core and Pdf) or of the editor (Html).
+        /// QuillDefaultFontSize) for the text of the page (Core) or of the editor (Html).
         /// </summary>
         public static string FontsCss(App app, FontsCssStyle eStyle)
         {

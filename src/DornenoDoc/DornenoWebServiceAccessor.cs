@@ -27,15 +27,12 @@ namespace Dorneno.DornenoDoc
         private string m_sStatus = string.Empty;
 
         /// <summary>
-        /// The object a service is called through: its URL (the Url property) and its name.
+        /// The object a service is called through: its URL (the Url property).
         /// </summary>
         public class WebServiceProxy
         {
             /// <summary>URL the calls are posted to.</summary>
             public string Url { get; set; }
-
-            /// <summary>Name of the service in the WSDL.</summary>
-            public string ServiceName { get; set; }
         }
 
         /// <summary>
@@ -89,7 +86,7 @@ namespace Dorneno.DornenoDoc
         public object CreateInstance(string sServiceName)
         {
             XmlElement xeAddress = (XmlElement)Wsdl.SelectSingleNode("/wsdl:definitions/wsdl:service[@name=" + XPathLiteral(sServiceName) + "]/wsdl:port/soap:address", m_nsWsdl);
-            return new WebServiceProxy { ServiceName = sServiceName, Url = xeAddress == null ? string.Empty : xeAddress.GetAttribute("location") };
+            return new WebServiceProxy { Url = xeAddress == null ? string.Empty : xeAddress.GetAttribute("location") };
         }
 
         /// <summary>

@@ -43,50 +43,30 @@ namespace Dorneno.DornenoItem
         None,
         /// <summary>The concept of the proposal.</summary>
         Concept,
-        /// <summary>A chapter of the concept.</summary>
-        DecisionChapter,
         /// <summary>A new concept after a rejection.</summary>
         DecisionRecreateConcept,
         /// <summary>Approval of the concept.</summary>
         Approval,
-        /// <summary>Approval by a user role of the approval route.</summary>
-        DecisionApproval,
         /// <summary>Approve or reject.</summary>
         ApproveReject,
         /// <summary>Revision of the concept.</summary>
         Revision,
-        /// <summary>Approval by the board.</summary>
-        BoardApproval,
         /// <summary>An activity of the board.</summary>
         BoardActivity,
-        /// <summary>Monitor of the board approval.</summary>
-        BoardApprovalMonitor,
-        /// <summary>The secretary of the meeting.</summary>
-        SecretaryApproval,
         /// <summary>The secretary monitors the board.</summary>
         SecretaryMonitor,
         /// <summary>Putting the proposal on the agenda.</summary>
         Agenderen,
-        /// <summary>Monitor of the decision.</summary>
-        DecisionMonitor,
         /// <summary>Final monitor of the decision.</summary>
         DecisionFinalMonitor,
         /// <summary>The process meeting.</summary>
         ProcessMeeting,
-        /// <summary>An item of the process meeting.</summary>
-        ProcessMeetingItem,
-        /// <summary>The outcome of the process meeting.</summary>
-        DecisionProcessOutcome,
         /// <summary>The final outcome.</summary>
         FinalOutcome,
-        /// <summary>The final outcome of the decision.</summary>
-        DecisionFinalOutcome,
         /// <summary>Feedback on the proposal.</summary>
         Feedback,
         /// <summary>Stage: decision.</summary>
         Besluit,
-        /// <summary>Stage: objection.</summary>
-        Bezwaar,
         /// <summary>Stage: hearing.</summary>
         Hoorzitting,
         /// <summary>Stage: approval.</summary>
@@ -95,8 +75,6 @@ namespace Dorneno.DornenoItem
         ADVICE,
         /// <summary>Suggestion.</summary>
         SUGGESTION,
-        /// <summary>Authorisation.</summary>
-        AUTHORIZE,
         /// <summary>Definition.</summary>
         DEFINITION,
         /// <summary>Management.</summary>
@@ -104,8 +82,6 @@ namespace Dorneno.DornenoItem
         /// <summary>Management by proxy.</summary>
         MANAGEMENTPROXY,
         /// <summary>Transport.</summary>
-        TRANSPORT,
-        /// <summary>Pending after postponement.</summary>
-        PENDINGAFTERPOSTPONED
+        TRANSPORT
     }
 }

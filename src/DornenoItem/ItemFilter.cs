@@ -21,12 +21,10 @@ namespace Dorneno.DornenoItem
         }
 
         /// <summary>
-        /// The filter as SQL, the added conditions included; setting it replaces the whole
-        /// filter, the added conditions too.
+        /// The filter as SQL; setting it replaces the whole filter, the added conditions too.
         /// </summary>
         public string FilterSql
         {
-            get { return GetFilterSQL(string.Empty); }
             set
             {
                 m_sFilterSql = value;

@@ -17,7 +17,7 @@ using static Dorneno.DornenoApp.WorkFlow;
 namespace Dorneno.Tests
 {
     /// <summary>
-    /// Computer actions (J13): a workflow start - computer action - end runs the action of the
+    /// Computer actions: a workflow start - computer action - end runs the action of the
     /// link's WEBCALL_* memo on a case when it starts.
     /// </summary>
     public class ComputerActionTests

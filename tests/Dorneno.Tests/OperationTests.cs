@@ -13,7 +13,8 @@ using static Dorneno.DornenoApp.WorkFlow;
 namespace Dorneno.Tests
 {
     /// <summary>
-    /// The operations a user applies to an activity (jobs J14-J26), each on a running workflow
+    /// The operations a user applies to an activity (complete, skip, hold, postpone, extend, forward,
+    /// assign, cancel, reject, unlink, roll back, privileges, due dates), each on a running workflow
     /// start - check (role) - approve (role) - end, started on a new case.
     /// </summary>
     public class OperationTests

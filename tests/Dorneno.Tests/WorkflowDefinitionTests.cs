@@ -94,6 +94,11 @@ namespace Dorneno.Tests
             Assert.Equal("ERROR_INVALID_LICENSE", new ODornenoItemWorkFlow(null, m_App).ImportWorkflow(sFile));
             File.WriteAllText(sFile, System.Text.RegularExpressions.Regex.Replace(sXml, " Crc=\"[0-9A-F]+\"", string.Empty));
             Assert.Equal("ERROR_INVALID_LICENSE", new ODornenoItemWorkFlow(null, m_App).ImportWorkflow(sFile));
+            string sCrc = " Crc=\"" + System.Text.RegularExpressions.Regex.Match(sXml, " Crc=\"([0-9A-F]+)\"").Groups[1].Value + "\"";
+            string sText = sXml.Replace(sCrc, string.Empty).TrimEnd();
+            Assert.Equal(sCrc, string.Format(" Crc=\"{0:X2}\"", (int)DornenoGlobal.XMLCrc32(sText, m_App.Config.License.CompanyName)));
+            File.WriteAllText(sFile, sXml.Replace(sCrc, string.Format(" Crc=\"{0:X2}\"", (int)DornenoGlobal.XMLCrc32(sText, "Another Company"))));
+            Assert.Equal("ERROR_INVALID_LICENSE", new ODornenoItemWorkFlow(null, m_App).ImportWorkflow(sFile));
             Assert.Equal(iWorkflows, WorkFlow.GetWorkflows(sType).Tables[0].Rows.Count);
         }
 

@@ -9,23 +9,17 @@ namespace Dorneno.Ztc.ComputerActions
     /// </summary>
     public class ZtcComputerAction : IZtcComputerAction
     {
-        private App m_App;
-        private IDornenoItem m_diMainItem;
-        private IDornenoItemComputerActionLinkInstance m_ComputerActionLinkInstance;
-
         /// <summary>
         /// Creates the ZTC computer actions of an application.
         /// </summary>
         public ZtcComputerAction(App application)
         {
-            m_App = application;
         }
 
         /// <inheritdoc/>
+        /// <remarks>No computer action of this class reads the context, so it is not kept.</remarks>
         public void SetWorkflowContext(IDornenoItem diMainItem, IDornenoItemComputerActionLinkInstance computerActionLinkInstance)
         {
-            m_diMainItem = diMainItem;
-            m_ComputerActionLinkInstance = computerActionLinkInstance;
         }
     }
 }
