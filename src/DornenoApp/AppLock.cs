@@ -42,9 +42,8 @@ namespace Dorneno.DornenoApp
         /// <inheritdoc/>
         public void UpdateActionBookLockOnDelete(string sKeys, string sItemType, DateTime dtDeleteDate)
         {
-            DateTime dtDeleted = new DateTime(dtDeleteDate.Ticks - dtDeleteDate.Ticks % TimeSpan.TicksPerSecond);
             DataTable dtBooks = m_App.DataConn.GetDataTable("SELECT PARENT_KEY, COUNT(*) AS CNT FROM ITEMREL WHERE CHILD_KEY IN (" + sKeys + ") AND CHILD_TYPE=@type"
-                + " AND PARENT_KEY LIKE 'AB\\_%' AND ITEMREL_DELETED=@deleted GROUP BY PARENT_KEY", Db.Index.A1_IX, "BOOKS", "@type", sItemType, "@deleted", dtDeleted);
+                + " AND PARENT_KEY LIKE 'AB\\_%' AND ITEMREL_DELETED=@deleted GROUP BY PARENT_KEY", Db.Index.A1_IX, "BOOKS", "@type", sItemType, "@deleted", dtDeleteDate);
             foreach (DataRow drBook in dtBooks.Rows)
             {
                 string sBookKey = DornenoGlobal.ConvertNullAndTrim(drBook["PARENT_KEY"]);

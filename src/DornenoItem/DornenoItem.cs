@@ -750,11 +750,10 @@ namespace Dorneno.DornenoItem
                 {
                     dTSOfDelete = DateTime.Now;
                 }
-                DateTime dtDeleted = new DateTime(dTSOfDelete.Ticks - dTSOfDelete.Ticks % TimeSpan.TicksPerSecond);
                 string sTimestamp = DornenoGlobal.TimestampString();
-                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=@deleted, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@deleted", dtDeleted, "@timestamp", sTimestamp, "@key", m_sItemKey);
+                m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=@deleted, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@deleted", dTSOfDelete, "@timestamp", sTimestamp, "@key", m_sItemKey);
                 m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=@deleted WHERE (PARENT_KEY=@key OR CHILD_KEY=@key) AND ITEMREL_DELETED IS NULL"
-                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY NOT IN ('WFINSTANCELINK', 'WFOUTCOMETABLE'))", DornenoApp.Db.Index.A1_IX, "@deleted", dtDeleted, "@key", m_sItemKey);
+                    + " AND (RELTYPE_KEY IS NULL OR RELTYPE_KEY NOT IN ('WFINSTANCELINK', 'WFOUTCOMETABLE'))", DornenoApp.Db.Index.A1_IX, "@deleted", dTSOfDelete, "@key", m_sItemKey);
                 SetStoredValues(new DateTime(dTSOfDelete.Year, dTSOfDelete.Month, dTSOfDelete.Day, dTSOfDelete.Hour, dTSOfDelete.Minute, dTSOfDelete.Second), sTimestamp);
             }
             catch (Exception e)
@@ -774,7 +773,7 @@ namespace Dorneno.DornenoItem
                 DateTime dtDeleted = m_App.DataConn.SqlFirstDate("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey);
                 if (dtDeleted != DateTime.MinValue)
                 {
-                    m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=NULL WHERE (PARENT_KEY=@key OR CHILD_KEY=@key) AND ITEMREL_DELETED=@deleted", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey, "@deleted", new DateTime(dtDeleted.Ticks - dtDeleted.Ticks % TimeSpan.TicksPerSecond));
+                    m_App.DataConn.SqlExec("UPDATE ITEMREL SET ITEMREL_DELETED=NULL WHERE (PARENT_KEY=@key OR CHILD_KEY=@key) AND ITEMREL_DELETED=@deleted", DornenoApp.Db.Index.A1_IX, "@key", m_sItemKey, "@deleted", dtDeleted);
                 }
                 string sTimestamp = DornenoGlobal.TimestampString();
                 m_App.DataConn.SqlExec("UPDATE ITEM SET ITEM_DELETED=NULL, ITEM_TIMESTAMP=@timestamp WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@timestamp", sTimestamp, "@key", m_sItemKey);

@@ -262,14 +262,21 @@ namespace Dorneno.DornenoApp.Db
 
         /// <summary>
         /// The command of the query on the connection, with the parameters of aoParameters (names
-        /// and values in turn; null is passed as NULL).
+        /// and values in turn; null is passed as NULL, a date in whole seconds as the DATETIME
+        /// columns hold it and as SqlEncode writes it).
         /// </summary>
         private static MySqlCommand Command(string sQuery, MySqlConnection conn, object[] aoParameters)
         {
             MySqlCommand cmd = new MySqlCommand(sQuery, conn);
             for (int i = 0; i + 1 < aoParameters.Length; i += 2)
             {
-                cmd.Parameters.AddWithValue((string)aoParameters[i], aoParameters[i + 1] ?? DBNull.Value);
+                object oValue = aoParameters[i + 1] ?? DBNull.Value;
+                if (oValue is DateTime)
+                {
+                    DateTime dtValue = (DateTime)oValue;
+                    oValue = new DateTime(dtValue.Ticks - dtValue.Ticks % TimeSpan.TicksPerSecond, dtValue.Kind);
+                }
+                cmd.Parameters.AddWithValue((string)aoParameters[i], oValue);
             }
             return cmd;
         }
