@@ -217,12 +217,11 @@ namespace Dorneno.DornenoDoc
                     success = oDornenoMailing.Send(true);
 
                     // When no mail went out using the main item's recipients, one retry is made
-                    // with bUseAddress true. The retry's result is discarded, so the return value
-                    // still reflects the first attempt. Recursion stops because bUseAddress is
-                    // then true.
+                    // with bUseAddress true, and its result is returned. Recursion stops because
+                    // bUseAddress is then true.
                     if (oDornenoMailing.MailsSent == 0 && bUseAddress == false)
                     {
-                        SendHtmlEmailing(di, sEmailTemplateKey, sSubject, sReplyTo, sFrom, bIncludeFile, true, sRoleKey);                        
+                        success = SendHtmlEmailing(di, sEmailTemplateKey, sSubject, sReplyTo, sFrom, bIncludeFile, true, sRoleKey);                        
                     }
                     
                 }

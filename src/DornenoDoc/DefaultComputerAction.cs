@@ -91,9 +91,9 @@ namespace Dorneno.DornenoDoc
           string sFileName = this.MergeFile(diAnswer.ItemKey, sTemplateKey, string.Empty);
           if (sFileName.Length > 0)
           {
-            // The merged temp file is not deleted on this path, unlike in
-            // MergeWithTemplateUsingRole.
+            // LinkFileToItem stores a copy of the merged file, so the temp file can be removed here.
             LinkFileToItem(sFileName, diAnswer.ItemKey);
+            File.Delete(sFileName);
           }
         }
       }
@@ -201,6 +201,7 @@ namespace Dorneno.DornenoDoc
       catch (Exception e)
       {
         Trace.WriteLine(e);
+        sTempFileName = string.Empty;
       }
       return sTempFileName;
     } // function
@@ -222,16 +223,16 @@ namespace Dorneno.DornenoDoc
           Application = m_App
         };
         // A new BLOB child item is created under the item with a fresh unique id. Its key is
-        // returned even if a later step throws.
+        // returned only when the file was stored.
         if (blob.NewItem(sItemKey, "BLOB", DornenoGlobal.DornenoGetUID()))
         {
           sBlobItemKey = blob.ItemKey;
           var sTemplateFileName = string.Empty;
           var fileExt = System.IO.Path.GetExtension(m_sTemplateFileName);
-          // The delimiter bars make the test an exact match on the whole extension. RTF, OTT and
-          // DOTX templates were renamed in MergeFile, so their names come from the merged file's
-          // extension and not from the template name.
-          if ("|.RTF|.OTT|.DOTX|".IndexOf("|" + fileExt.ToUpper() + "|") > -1)
+          // The delimiter bars make the test an exact match on the whole extension. RTF, DOT, OTT
+          // and DOTX templates were renamed in MergeFile, so their names come from the merged
+          // file's extension and not from the template name.
+          if ("|.RTF|.DOT|.OTT|.DOTX|".IndexOf("|" + fileExt.ToUpper() + "|") > -1)
           {
             fileExt = System.IO.Path.GetExtension(sFileName);
             sTemplateFileName = System.IO.Path.GetFileName(blob.GetNewFileNameForItem(fileExt));
@@ -266,6 +267,7 @@ namespace Dorneno.DornenoDoc
       catch (Exception e)
       {
         Trace.WriteLine(e);
+        sBlobItemKey = string.Empty;
       }
       return sBlobItemKey;
     } // function
@@ -585,7 +587,9 @@ namespace Dorneno.DornenoDoc
       string sSourceItemKey, string sBookKey, string sWorkflowToStart)
     {
       bool bResult = false;
-      bool oldValue = false;
+      // The original value is saved before anything else, so the finally block restores it on
+      // every path, the early return included.
+      bool oldValue = m_App.Config.DisableAutomaticWorkflow;
       try
       {
         TraceWebServiceCall("CreateItemAndStartWorkflow", sComputeractionLinkInstance, sComputerActionPath,
@@ -626,9 +630,6 @@ namespace Dorneno.DornenoDoc
           }
         }
 
-        // The original value is saved before the flag is set, so the finally block restores it on
-        // every path, the early return included.
-        oldValue = m_App.Config.DisableAutomaticWorkflow;
         if (sSourceItemKey.Length > 0 && sBookKey.Length > 0)
         {
           // Automatic workflows stay off while the item is created, so that only the requested
@@ -742,7 +743,7 @@ namespace Dorneno.DornenoDoc
 
             // start with address first
             string sParams = string.Format("<PARAMETERS><PARAMETER KEY='MainItemKey' VALUE='{0}'/><PARAMETER KEY='FILES' VALUE='{1}'/><PARAMETER KEY='ADDRESSES' VALUE='{2}'/></PARAMETERS>",
-              sItemKey, Newtonsoft.Json.JsonConvert.SerializeObject(aFile), addressItemKey);
+              sItemKey, DornenoGlobal.XmlEncode(Newtonsoft.Json.JsonConvert.SerializeObject(aFile)), addressItemKey);
 
             if (DornenoGlobal.StartBackgroundProcess("SendDocumentsDigitally", sParams, Application, null, null, null))
             {

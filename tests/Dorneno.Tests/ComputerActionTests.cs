@@ -199,15 +199,17 @@ namespace Dorneno.Tests
         }
 
         [Fact]
-        public void CreateItemAndStartWorkflowRunsInTheBackgroundForTheWebApplication()
+        public void CreateItemAndStartWorkflowRunsInTheBackgroundForTheWebApplicationAndKeepsItsSetting()
         {
             App app = CreateApp("DECOSWEB");
+            app.Config.DisableAutomaticWorkflow = true;
             DornenoItemDocument diCase = WorkflowBuilder.Document(app, Unique("Case "));
             string sBook = Book("DOCUMENT");
 
             IDornenoItem diStep = Run(diCase, C_DEFAULT, "CreateItemAndStartWorkflow", C_CONTEXT + "=ITEM_KEY\r\n" + sBook, StartWorkflow(true), app);
 
             Assert.Equal("True", Result(diStep));
+            Assert.True(app.Config.DisableAutomaticWorkflow);
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromMinutes(2)));
             string sNewItem = Assert.Single(new DornenoItemGeneral(sBook, m_App).GetRelItemKeys("DOCUMENT", null, true));
             Assert.Equal(1, m_App.Item.CountChildren(sNewItem, "WORKFLOWINSTANCE", "DOCUMENTWF"));
@@ -228,14 +230,14 @@ namespace Dorneno.Tests
         {
             IDornenoItem diDossier = Dossier();
             string sAddress = Address(diDossier, "CAADDRESSEE", Unique("Jansen"));
-            StoreFile(diDossier.ItemKey, "decision.txt", "The decision");
+            StoreFile(diDossier.ItemKey, "decision's.txt", "The decision");
 
             IDornenoItem diStep = Run(diDossier, C_DEFAULT, "SendDocumentsDigitally", "=ITEM_KEY");
 
             Assert.Equal("True", Result(diStep));
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromMinutes(2)));
             string sMail = Assert.Single(Mails(sAddress));
-            Assert.Contains("content-disposition: attachment; filename=decision.txt", sMail, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("content-disposition: attachment; filename=decision's.txt", sMail, StringComparison.OrdinalIgnoreCase);
         }
 
         [Fact]
