@@ -318,15 +318,14 @@ namespace Dorneno.DornenoDoc
                         }
                         // DATE3 original and current versions are compared to detect a due date
                         // changed by the recalculation in memory, which forces a status update
-                        // even on a re-postpone.
+                        // even on a re-postpone; an activity that is already suspended stays so.
                         bool dueDatesChanged = DateTime.Compare(DornenoDate.StringToDate(WFLinkInstance.ItemDataRow[DOCUMENT.FIELD_DATE3, DataRowVersion.Original]),
                             DornenoDate.StringToDate(WFLinkInstance.ItemDataRow[DOCUMENT.FIELD_DATE3, DataRowVersion.Current])) != 0;
-                        if ((!WFLinkInstance.IsSuspended && !m_bRePostpone) || dueDatesChanged)
+                        if (!WFLinkInstance.IsSuspended && (!m_bRePostpone || dueDatesChanged))
                         {
                             UpdateActivityStatus();
                         }
                         UpdateWFLinkInstanceMemo();
-                        m_bRePostpone = false;
                     }
 
                     if (bSuccess && Application.Config.AuditEnabled(AuditType.atPostPoned))
@@ -341,6 +340,10 @@ namespace Dorneno.DornenoDoc
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+            }
+            finally
+            {
+                m_bRePostpone = false;
             }
 
             return bSuccess;
@@ -385,6 +388,8 @@ namespace Dorneno.DornenoDoc
 
                     // Due dates are recalculated even when the update touched no row.
                     CalculateDueDates();
+                    // The closed row is not kept, so a later PostPone starts a new postponement.
+                    m_drPostponeDataRow = null;
 
                     if (WFLinkInstance.IsSuspended && !m_bRePostpone)
                     {

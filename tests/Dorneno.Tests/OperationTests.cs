@@ -128,6 +128,22 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void PostponeActivityAfterAResumeSuspendsTheActivityAgain()
+        {
+            Case c = new Case(this, false);
+            Assert.True(Engine.PostponeActivity(c.Activity, "Waiting for the applicant", DateTime.Today.AddDays(5), false, false));
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.True(Engine.ChangeStatus(diActivity, string.Empty, "RESUME"));
+            Assert.True(Reload(diActivity).IsActive);
+
+            Assert.True(Engine.PostponeActivity(diActivity, "Waiting again", DateTime.Today.AddDays(5), false, false));
+
+            diActivity = Reload(diActivity);
+            Assert.True(diActivity.IsSuspended);
+            Assert.Equal("Waiting again", DornenoGlobal.ConvertNullAndTrim(diActivity.Postponement.PostponeDataRow["REASON"]));
+        }
+
+        [Fact]
         public void PostponementEndsByItselfThroughTheBackgroundProcess()
         {
             Case c = new Case(this, false);
