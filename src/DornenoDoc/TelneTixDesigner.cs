@@ -316,6 +316,12 @@ namespace Dorneno.DornenoDoc
                         //remove trailing comma
                         sWFLinkKeys = sWFLinkKeys.Substring(0, sWFLinkKeys.Length - 1);
                     }
+                    else
+                    {
+                        // A workflow without steps matches no relations, but its tables are
+                        // still loaded.
+                        sWFLinkKeys = Conn.SqlEncode(string.Empty);
+                    }
 
                     // Handlers are the user and role relations of each step.
                     sSql = "SELECT R.CHILD_KEY AS CHILD_KEY, R.PARENT_KEY AS PARENT_KEY FROM ITEMREL R " +
@@ -951,10 +957,12 @@ namespace Dorneno.DornenoDoc
                                                 // parent.
                                                 sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(slControlStructures[sLinkedItemKeys]);
                                             }
-                                            // A target whose step was not copied gets an empty
-                                            // child key here. A CreateItemRelQry result is never
-                                            // empty, so the insert always runs.
-                                            sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, sParentType, "WORKFLOWLINK", DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]), "1", "0");
+                                            // A target whose decision or step was not copied
+                                            // has an empty key here and is not inserted.
+                                            if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                            {
+                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, sParentType, "WORKFLOWLINK", DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]), "1", "0");
+                                            }
                                             break;
                                     }
                                     if (sSql.Length > 0) Conn.SqlExec(sSql);
@@ -1333,8 +1341,9 @@ namespace Dorneno.DornenoDoc
                 XmlDocument x = new XmlDocument();
                 if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 {
-                    // In the memo only nodes whose whole text equals the old key are replaced.
-                    string list_keys = "|" + sOldWFKey + "|";
+                    // In the memo only nodes whose whole text equals the old key or an archived
+                    // version of it are replaced.
+                    string list_keys = "|" + String.Join("|", sListKeys) + "|";
                     foreach (DataRow dRow in ds.Tables[0].Rows)
                     {
                         sMemo = DornenoGlobal.ConvertNullAndTrim(Application.Item.GetItemMemo(DornenoGlobal.ConvertNullAndTrim(dRow["ITEM_KEY"])));

@@ -194,6 +194,21 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void WorkflowWithoutStepsLoadsItsResultValues()
+        {
+            TelneTixDesigner designer = DesignerData.NewDesigner(m_App, DesignerData.Unique("T"), "Empty");
+            string sTable = DesignerData.NewItem(m_App, "TABLEMENU", "CONTAINER", "TEXT1", DesignerData.Unique("Status"));
+            DesignerData.NewItem(m_App, sTable, DornenoItemTable.C_VALUE_TYPE, "SUBJECT1", "Granted", "TEXT1", "Granted");
+            m_App.Item.UpdateItemField(designer.ItemKey, "DEPARTMENT", sTable);
+
+            DataSet ds = designer.Load();
+
+            Assert.Empty(ds.Tables["WORKFLOWLINKS"].Rows);
+            Assert.Empty(ds.Tables["DECISION"].Rows);
+            Assert.Equal(new[] { "Granted" }, ds.Tables["RESULTVALUES"].Rows.Cast<DataRow>().Select(dr => Field(dr, "SUBJECT1")));
+        }
+
+        [Fact]
         public void PickListsAndClearingTheTableValuesOfTheSteps()
         {
             string sType = DesignerData.Unique("T");
