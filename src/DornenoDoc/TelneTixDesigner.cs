@@ -320,7 +320,7 @@ namespace Dorneno.DornenoDoc
                     {
                         // A workflow without steps matches no relations, but its tables are
                         // still loaded.
-                        sWFLinkKeys = Conn.SqlEncode(string.Empty);
+                        sWFLinkKeys = "NULL";
                     }
 
                     // Handlers are the user and role relations of each step.
