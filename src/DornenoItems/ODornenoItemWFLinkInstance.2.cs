@@ -63,7 +63,7 @@ namespace Dorneno.DornenoItems
 						}
 					}
 
-					if (string.IsNullOrEmpty(UserRoleKey))
+					if (string.IsNullOrEmpty(UserRoleKey) || iUserRoleDataRow == null)
 					{
 						Trace.WriteLine(string.Concat("No user role found for item ", ItemKey));
 						return string.Empty;
@@ -78,7 +78,13 @@ namespace Dorneno.DornenoItems
 					{
 						case "DISTALGOROUNDROBIN":
 							dstUsers = GetUsersWithinRole();
-							sFirstPrevUserKey = DornenoGlobal.ConvertNullAndTrim(dstUsers.Tables[0].Rows[0]["ITEM_KEY"]);
+							if (dstUsers.Tables[0].Rows.Count > 0)
+							{
+								sFirstPrevUserKey = DornenoGlobal.ConvertNullAndTrim(dstUsers.Tables[0].Rows[0]["ITEM_KEY"]);
+							}
+							// The last pick is read from the database: a role item cached by this or
+							// another application object may hold an older one.
+							string sLastUserKey = Application.Item.QueryField("TEXT1", UserRoleKey);
 							// Loop de gebruikers af die handlingrole vervullen
 							int userindex = 0;
 							for (; userindex < dstUsers.Tables[0].Rows.Count; userindex++) // Loop through available users
@@ -87,9 +93,9 @@ namespace Dorneno.DornenoItems
 								// time. The next user in the role's list is picked after that one,
 								// wrapping to the first when the last one had it. For example,
 								// with users A, B, C and TEXT1 = C, the result is A.
-								if (DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["TEXT1"]).Equals(DornenoGlobal.ConvertNullAndTrim(dstUsers.Tables[0].Rows[userindex]["ITEM_KEY"])))
+								if (sLastUserKey.Equals(DornenoGlobal.ConvertNullAndTrim(dstUsers.Tables[0].Rows[userindex]["ITEM_KEY"])))
 								{
-									// Deze gebruiker heeft de behandeling gehad. T1 is een gecachte waarde. Op de underlying tabel kan het anders zijn.
+									// Deze gebruiker heeft de behandeling gehad.
 									userindex++;
 									if (userindex < dstUsers.Tables[0].Rows.Count) // When more available users take the next
 									{
@@ -107,14 +113,14 @@ namespace Dorneno.DornenoItems
 							{
 								// If TEXT1 is empty or no longer matches any user in the role, the
 								// first user in the list is used.
-								if (sHandlingUserKey.Length == 0 || DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["TEXT1"]).Length == 0)
+								if (sHandlingUserKey.Length == 0 || sLastUserKey.Length == 0)
 								{
 									sHandlingUserKey = sFirstPrevUserKey;
 								}
 							}
 							// The pick is written back to TEXT1 so that the next distribution
 							// continues from this user; the role's cached item is dropped so that
-							// the next distribution reads it.
+							// it is read again.
 							if (sHandlingUserKey.Length > 0)
 							{
 								// Remember the chosen user on the user role for the next distribution
@@ -532,7 +538,7 @@ namespace Dorneno.DornenoItems
 					if (actionDataRow.IsNull("NUM1") == false)
 					{
 						iDays = DornenoGlobal.ConvertNullToInt32(actionDataRow["NUM1"]);
-						iHours = (int)((System.Convert.ToDecimal(actionDataRow["NUM1"]) - iDays)*25);
+						iHours = (int)((System.Convert.ToDecimal(actionDataRow["NUM1"]) - iDays)*24);
 					}
 					if (iDays > 0 || iHours > 0)
 					{
@@ -836,9 +842,8 @@ namespace Dorneno.DornenoItems
 					if (dtbl != null && dtbl.Rows.Count > 0)
 					{
 						string sUserNames = DornenoGlobal.GetStringFromDataSet(dtbl.DataSet, "TEXT7");
-						// This is a substring test on the '|'-joined names, so a name contained
-						// inside another member's name also matches.
-						if (sUserNames.IndexOf(sUserName) >= 0)
+						// The name must be one of the '|'-joined names as a whole.
+						if (("|" + sUserNames + "|").IndexOf("|" + sUserName + "|") >= 0)
 						{
 							sNewHandlerUserName = sUserName;
 						}
