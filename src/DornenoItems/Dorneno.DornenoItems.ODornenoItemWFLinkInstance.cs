@@ -358,15 +358,14 @@ namespace Dorneno.DornenoItems
     protected bool CreateNewItemAndStartWorkflow(string sBookKey, string sBookType, string sWFKey, bool bLinkToWFLinkInstance)
     {
       bool bResult = false;
+      bool bTemp = Application.Config.DisableAutomaticWorkflow;
 
       try
       {
         if ((sBookKey != null) && (sBookKey.Length > 0))
         {
           // Automatic workflows are suppressed while the new item is created, so that only the
-          // workflow given here gets linked. The setting is restored at 332, but an exception
-          // skips that restore.
-          bool bTemp = Application.Config.DisableAutomaticWorkflow;
+          // workflow given here gets linked; the setting is restored in the finally block.
           Application.Config.DisableAutomaticWorkflow = true;
           IDornenoItem newItem = this.NewItemFromWFLinkInstance(sBookKey, sBookType);
           // The workflow is linked only when the new item was actually stored and a workflow key
@@ -389,12 +388,15 @@ namespace Dorneno.DornenoItems
 
             bResult = sWorkflowInstanceKey.Length > 0;
           }
-          Application.Config.DisableAutomaticWorkflow = bTemp;
         }
       }
       catch (Exception e)
       {
         Trace.WriteLine(e);
+      }
+      finally
+      {
+        Application.Config.DisableAutomaticWorkflow = bTemp;
       }
 
       return bResult;
@@ -679,10 +681,11 @@ namespace Dorneno.DornenoItems
     {
       try
       {
-        // The result is cached in m_iUserIsHandlerOrDelegated: -1 means not yet computed. The
-        // first user checked fixes the answer for every later call, including calls for a
-        // different user or a different bAllowDelegated.
-        if (m_iUserIsHandlerOrDelegated < 0) {
+        // The result is cached in m_iUserIsHandlerOrDelegated: -1 means not yet computed. It is
+        // worked out again for another user or another bAllowDelegated.
+        string sUserIsHandlerOrDelegatedFor = dUser.UserName + "|" + bAllowDelegated;
+        if (m_iUserIsHandlerOrDelegated < 0 || string.Compare(m_sUserIsHandlerOrDelegatedFor, sUserIsHandlerOrDelegatedFor) != 0) {
+          m_sUserIsHandlerOrDelegatedFor = sUserIsHandlerOrDelegatedFor;
           m_iUserIsHandlerOrDelegated = 0;
           string sTempParentKey = DornenoGlobal.ConvertNullAndTrim(DisplayContext["ParentKey"]);
           // A parent key that ends in "ACTIVE_" plus the user's 18-character key marks the user's

@@ -52,8 +52,8 @@ namespace Dorneno.DornenoItems
                     return string.Empty;
 
                 // A change to TEXT7 since the row was loaded clears the cached profile key, so the
-                // key is worked out again for the new action.
-                if (string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7", DataRowVersion.Original]), DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7", DataRowVersion.Current])) != 0)
+                // key is worked out again for the new action. A row not stored yet has no original version.
+                if (ItemDataRow.HasVersion(DataRowVersion.Original) && string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7", DataRowVersion.Original]), DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT7", DataRowVersion.Current])) != 0)
                     m_sWfProfileKey = string.Empty;
 
                 if (m_sWfProfileKey.Length == 0)
@@ -163,6 +163,7 @@ namespace Dorneno.DornenoItems
 		private string m_sSignerUserName = string.Empty;
 		private string m_sCalculatedHandlerKey = string.Empty;
  		private int m_iUserIsHandlerOrDelegated = -1;
+		private string m_sUserIsHandlerOrDelegatedFor = string.Empty;
 				
 		private string m_sUserRoleKey;
 		private string m_sUserRoleName;
@@ -376,8 +377,6 @@ namespace Dorneno.DornenoItems
 			if (bRet)
 			{
 				// The sequence is filled in only when the item is shown in a main-item context.
-				// Without MainItemKey in the display context this returns false even when the base
-				// fetch worked.
 				if (this.DisplayContext.Contains("MainItemKey"))
 				{				
 					if (this.DisplayContext.Contains("Sequence"))
@@ -400,7 +399,7 @@ namespace Dorneno.DornenoItems
 					return true;
 				}
 			}
-			return false;
+			return bRet;
 		}
 
         private int GetCorrectSequence()
@@ -604,7 +603,7 @@ namespace Dorneno.DornenoItems
 
                     // Ending on another decision link means a further mandatory decision is
                     // waiting, so the caller is told about it instead of getting Failed.
-                    if (ret is IDornenoItemDecisionLinkInstance)
+                    if (ret != this && ret is IDornenoItemDecisionLinkInstance)
 					{
 					    wfcr = WFCompleteResult.FinishedButAnotherMandatoryDecisionLinkExists;
                     }

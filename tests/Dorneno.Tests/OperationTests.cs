@@ -362,6 +362,16 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnActivityTellsEachUserWhetherHeMayHandleIt()
+        {
+            Case c = new Case(this, false);
+            ODornenoItemWFLinkInstance diManual = Reload(Engine.LinkManualWorkflowAction(c.MainItem));
+
+            Assert.True(diManual.CanHandleActivity(new DornenoUser(m_App, m_sHandler), true));
+            Assert.False(diManual.CanHandleActivity(new DornenoUser(m_App, m_sStranger), true));
+        }
+
+        [Fact]
         public void DueDatesCountWeekdaysWhereTheWorkflowSays()
         {
             Case c = new Case(this, false, true);

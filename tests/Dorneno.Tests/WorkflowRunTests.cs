@@ -231,6 +231,8 @@ namespace Dorneno.Tests
 
             IDornenoItemWFLinkInstance diActivity = Assert.Single(ActiveActivities(diCase.ItemKey));
             Assert.Equal("Deliver", DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT7"]));
+            IDornenoItem diDone = DornenoItem.DornenoItem.GetIDornenoItemFromKey(diDecision.ItemKey, m_App, "WORKFLOWLINKINSTANCE");
+            Assert.Equal("ACCEPTED", DornenoGlobal.ConvertNullAndTrim(diDone.ItemDataRow["TEXT5"]));
         }
 
         [Fact]
