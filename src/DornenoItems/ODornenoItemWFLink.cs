@@ -268,115 +268,122 @@ namespace Dorneno.DornenoItems
 				Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] = true; 
 			}
 
-			string sMainItemKey = diMainItem.ItemKey;
-			IDornenoItemWFLinkInstance diNewWFLinkInstance = null;
-			// Used voor gezamelijke afhandeling in de WorkflowLinkInstance;
-			string sCollectorLinkInstanceKey = "";
-			string sEveryoneLinkInstsPath = String.Empty;
-			IDornenoItemWFInstance diWorkflowInstance = (IDornenoItemWFInstance)DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(sWFInstanceKey, Application, "WORKFLOWINSTANCE");
-			// When instantiating from a WorkflowLinkInstance all previous links should be completed and/or skipped
-			if (sSourceWfLinkInstanceKey.Length == 0 || CanCreateInstance(sWFInstanceKey, diWflSourceItem, out sEveryoneLinkInstsPath))
+			try
 			{
-				if (LinkType == LinkType.Unknown) 
+				string sMainItemKey = diMainItem.ItemKey;
+				IDornenoItemWFLinkInstance diNewWFLinkInstance = null;
+				// Used voor gezamelijke afhandeling in de WorkflowLinkInstance;
+				string sCollectorLinkInstanceKey = "";
+				string sEveryoneLinkInstsPath = String.Empty;
+				IDornenoItemWFInstance diWorkflowInstance = (IDornenoItemWFInstance)DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(sWFInstanceKey, Application, "WORKFLOWINSTANCE");
+				// When instantiating from a WorkflowLinkInstance all previous links should be completed and/or skipped
+				if (sSourceWfLinkInstanceKey.Length == 0 || CanCreateInstance(sWFInstanceKey, diWflSourceItem, out sEveryoneLinkInstsPath))
 				{
-					LinkType = Application.WorkFlow.GetLinkType(DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM1"]));
-				}
-				// Link types without an instance class give null, and nothing is created.
-				diNewWFLinkInstance = Dorneno.DornenoApp.WorkFlow.GetLinkInstanceFromLinkType(LinkType);
-				if (diNewWFLinkInstance != null)
-				{
-					// #122616: Skip Com-koppeling linkinstances to undeleted (verwijderde in SBI) workflows
-					if (LinkType != LinkType.LinkTypeNotification || Application.WorkFlow.WorkflowInstanceIsHandled(diWorkflowInstance))
+					if (LinkType == LinkType.Unknown) 
 					{
-						diNewWFLinkInstance.Application = Application;
-						diNewWFLinkInstance.MainItem = diMainItem;
-						diNewWFLinkInstance.MainItemKey = sMainItemKey;
-						diNewWFLinkInstance.WorkflowLink = this;
-						diNewWFLinkInstance.WorkflowInstance = diWorkflowInstance;				
+						LinkType = Application.WorkFlow.GetLinkType(DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM1"]));
+					}
+					// Link types without an instance class give null, and nothing is created.
+					diNewWFLinkInstance = Dorneno.DornenoApp.WorkFlow.GetLinkInstanceFromLinkType(LinkType);
+					if (diNewWFLinkInstance != null)
+					{
+						// #122616: Skip Com-koppeling linkinstances to undeleted (verwijderde in SBI) workflows
+						if (LinkType != LinkType.LinkTypeNotification || Application.WorkFlow.WorkflowInstanceIsHandled(diWorkflowInstance))
+						{
+							diNewWFLinkInstance.Application = Application;
+							diNewWFLinkInstance.MainItem = diMainItem;
+							diNewWFLinkInstance.MainItemKey = sMainItemKey;
+							diNewWFLinkInstance.WorkflowLink = this;
+							diNewWFLinkInstance.WorkflowInstance = diWorkflowInstance;				
 				
-						if(LinkType == LinkType.Wait)
-						{
-							DateTime dtDueDate = ((IDornenoItemWaitPointLinkInstance)diNewWFLinkInstance).CalculateDueDate();
-							// A wait that falls due today creates no instance for the wait point.
-							// The following links are instantiated right away from the same source
-							// instance, and null is returned to the caller.
-							if ( dtDueDate != DateTime.MinValue && dtDueDate == DateTime.Today )
+							if(LinkType == LinkType.Wait)
 							{
-								//Vertraging op vandaag -> vervolglinks direct aanmaken en volledig overslaan
-								SkipZeroDayWaitLinkInstance(diMainItem, sWFInstanceKey, diWflSourceItem);
-								return null; // niet instantiëren vanuit WorkflowLinkInstance
-							}
-						}
-					
-						if(LinkType == LinkType.Collect)
-						{
-							//Kijk of er al een linkinstance bestaat zonder einddatum
-							string sQuery = "SELECT CHILD_KEY, MARK FROM ITEM, ITEMREL WHERE ITEM_KEY=CHILD_KEY AND PARENT_KEY=" + Application.DataConn.SqlEncode(sWFInstanceKey)
-								+ " AND CHILD_TYPE='WORKFLOWLINKINSTANCE'"
-								+ " AND IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey);
-							DataSet ds = new DataSet();
-							Application.DataConn.SqlQuery(sQuery, ds, "ITEM", Index.ITEM_PRIMKEY_IX);
-							if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 )
-							{
-								// The first instance of this collector whose translated status is
-								// not "Afgehandeld" (compared case-insensitively) is reused. An
-								// open collector is therefore shared by every incoming path
-								// instead of getting a new instance per path.
-								for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
+								DateTime dtDueDate = ((IDornenoItemWaitPointLinkInstance)diNewWFLinkInstance).CalculateDueDate();
+								// A wait that falls due today creates no instance for the wait point.
+								// The following links are instantiated right away from the same source
+								// instance, and null is returned to the caller.
+								if ( dtDueDate != DateTime.MinValue && dtDueDate == DateTime.Today )
 								{
-									DataRow dr = ds.Tables[0].Rows[i];
-									string mark = DornenoGlobal.ConvertNullAndTrim(dr["MARK"]);
-									if (string.Compare("Afgehandeld", Application.WorkFlow.TranslateStatus(mark), true) != 0)
+									//Vertraging op vandaag -> vervolglinks direct aanmaken en volledig overslaan
+									SkipZeroDayWaitLinkInstance(diMainItem, sWFInstanceKey, diWflSourceItem);
+									return null; // niet instantiëren vanuit WorkflowLinkInstance
+								}
+							}
+					
+							if(LinkType == LinkType.Collect)
+							{
+								//Kijk of er al een linkinstance bestaat zonder einddatum
+								string sQuery = "SELECT CHILD_KEY, MARK FROM ITEM, ITEMREL WHERE ITEM_KEY=CHILD_KEY AND PARENT_KEY=" + Application.DataConn.SqlEncode(sWFInstanceKey)
+									+ " AND CHILD_TYPE='WORKFLOWLINKINSTANCE'"
+									+ " AND IT_PARENT_KEY=" + Application.DataConn.SqlEncode(ItemKey)
+									+ " AND ITEM_DELETED IS NULL";
+								DataSet ds = new DataSet();
+								Application.DataConn.SqlQuery(sQuery, ds, "ITEM", Index.ITEM_PRIMKEY_IX);
+								if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 )
+								{
+									// The first instance of this collector whose translated status is
+									// not "Afgehandeld" (compared case-insensitively) is reused. An
+									// open collector is therefore shared by every incoming path
+									// instead of getting a new instance per path.
+									for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
 									{
-										sCollectorLinkInstanceKey = DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]);
-										break;
+										DataRow dr = ds.Tables[0].Rows[i];
+										string mark = DornenoGlobal.ConvertNullAndTrim(dr["MARK"]);
+										if (string.Compare("Afgehandeld", Application.WorkFlow.TranslateStatus(mark), true) != 0)
+										{
+											sCollectorLinkInstanceKey = DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]);
+											break;
+										}
 									}
 								}
 							}
-						}
 
-						if (LinkType != LinkType.Collect || sCollectorLinkInstanceKey.Length == 0)
-						{
-							CreateNewLinkInstance(sWFInstanceKey, diMainItem, diWflSourceItem, diNewWFLinkInstance, sEveryoneLinkInstsPath, bInstantiatedFromForwardedAction);
-						}
-						else
-						{
-							//Vanuit de CollectorLinkInstance::CollectGroups() wordt een query gedaan
-							diNewWFLinkInstance.ItemKey = sCollectorLinkInstanceKey;
-							diNewWFLinkInstance.MainItem = diMainItem;
-							IDornenoItemCollectLinkInstance diCollectorLinkInstance = (IDornenoItemCollectLinkInstance)diNewWFLinkInstance;
-							AppendLinkInstanceToWFPath(diNewWFLinkInstance, sSourceWfLinkInstanceKey);
-							if (diCollectorLinkInstance.IsCollectorCompleted() ) 
+							if (LinkType != LinkType.Collect || sCollectorLinkInstanceKey.Length == 0)
 							{
-								diNewWFLinkInstance.ItemDataRow["MARK"] = "Afgehandeld";
-								diNewWFLinkInstance.ItemDataRow["PROCESSED"] = "Y";
-								diNewWFLinkInstance.ItemDataRow["DATE2"] = DateTime.Now;
-								diNewWFLinkInstance.SkipMainItemMacroUpdate = true;
-								diNewWFLinkInstance.Commit();
+								CreateNewLinkInstance(sWFInstanceKey, diMainItem, diWflSourceItem, diNewWFLinkInstance, sEveryoneLinkInstsPath, bInstantiatedFromForwardedAction);
 							}
-						}
-						UpdateWFPath(diNewWFLinkInstance, sSourceWfLinkInstanceKey, String.Empty);
-						// Forwarded instantiations send no activity mail.
-						if (!bInstantiatedFromForwardedAction)
-							diNewWFLinkInstance.EmailActivity();
+							else
+							{
+								//Vanuit de CollectorLinkInstance::CollectGroups() wordt een query gedaan
+								diNewWFLinkInstance.ItemKey = sCollectorLinkInstanceKey;
+								diNewWFLinkInstance.MainItem = diMainItem;
+								IDornenoItemCollectLinkInstance diCollectorLinkInstance = (IDornenoItemCollectLinkInstance)diNewWFLinkInstance;
+								AppendLinkInstanceToWFPath(diNewWFLinkInstance, sSourceWfLinkInstanceKey);
+								if (diCollectorLinkInstance.IsCollectorCompleted() ) 
+								{
+									diNewWFLinkInstance.ItemDataRow["MARK"] = "Afgehandeld";
+									diNewWFLinkInstance.ItemDataRow["PROCESSED"] = "Y";
+									diNewWFLinkInstance.ItemDataRow["DATE2"] = DateTime.Now;
+									diNewWFLinkInstance.SkipMainItemMacroUpdate = true;
+									diNewWFLinkInstance.Commit();
+								}
+							}
+							if (sCollectorLinkInstanceKey.Length == 0)
+								UpdateWFPath(diNewWFLinkInstance, sSourceWfLinkInstanceKey, sEveryoneLinkInstsPath);
+							// Forwarded instantiations send no activity mail.
+							if (!bInstantiatedFromForwardedAction)
+								diNewWFLinkInstance.EmailActivity();
 
-						// #122100: Distribution algorithm 'Iedereen'
-						if (!bInstantiatedFromForwardedAction && UsesDistAlgoEveryone) 
-						{
-							CreateEveryoneDistributionLinks(sWFInstanceKey, diMainItem, diWflSourceItem, diNewWFLinkInstance, sEveryoneLinkInstsPath);
+							// #122100: Distribution algorithm 'Iedereen'
+							if (!bInstantiatedFromForwardedAction && UsesDistAlgoEveryone) 
+							{
+								CreateEveryoneDistributionLinks(sWFInstanceKey, diMainItem, diWflSourceItem, diNewWFLinkInstance, sEveryoneLinkInstsPath);
+							}
 						}
 					}
 				}
-			}
 
-			if (bRestoreAlreadyInstantiatingWfAction)
+				return diNewWFLinkInstance;
+			}
+			finally
 			{
-				Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] = false;
-				TimeSpan durationBetween = DateTime.Now.Subtract(startOfInstantiatingSubLinks);
-				Application.Performance.SubmitTimespanToPerformanceCounter(DornenoDoc.PerformanceCounters.DornenoPerformanceCounterType.Furturama, durationBetween);
+				if (bRestoreAlreadyInstantiatingWfAction)
+				{
+					Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] = false;
+					TimeSpan durationBetween = DateTime.Now.Subtract(startOfInstantiatingSubLinks);
+					Application.Performance.SubmitTimespanToPerformanceCounter(DornenoDoc.PerformanceCounters.DornenoPerformanceCounterType.Furturama, durationBetween);
+				}
 			}
-
-			return diNewWFLinkInstance;
 		}
 
 		private void SkipZeroDayWaitLinkInstance(IDornenoItem diMainItem, string sWFInstanceKey, IDornenoItemWFLinkInstance diWflSourceItem)
@@ -384,8 +391,8 @@ namespace Dorneno.DornenoItems
 			try
 			{
 				// Every following link is instantiated with the original source, so those links
-				// take their path from it. An exception stops the remaining links and is only
-				// traced.
+				// take their path from it. An exception stops the remaining links and is traced
+				// and passed on.
 				string[] asLinks = Application.WorkFlow.GetNextLinksForLink(this);
 				if (asLinks != null)
 				{
@@ -400,6 +407,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine(ex);
+				throw;
 			}
 		}
 
@@ -451,6 +459,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine(ex);
+				throw;
 			}
 		}
 		/// <summary>
@@ -633,6 +642,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine(ex);
+				throw;
 			}
 		}
 

@@ -43,7 +43,32 @@ namespace Dorneno.Tests
             Assert.Equal(new[] { "Right" }, Titles(Active(diCase)));
             Handle(Active(diCase, "Right"));
             Assert.Equal(new[] { "After" }, Titles(Active(diCase)));
-            Assert.Single(Instances(diCase, diCollect));
+            IDornenoItemWFLinkInstance diCollector = Assert.Single(Instances(diCase, diCollect));
+            Assert.Contains(Assert.Single(Instances(diCase, diLeft)).ItemKey, Engine.GetPath(diCollector.ItemKey).Split(','));
+            Assert.Contains(Assert.Single(Instances(diCase, diRight)).ItemKey, Engine.GetPath(diCollector.ItemKey).Split(','));
+        }
+
+        [Fact]
+        public void ACollectorDeletedBeforeItIsHandledIsNotTakenUpAgain()
+        {
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), bParallel: true);
+            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
+            DornenoItemWFLink diLeft = wf.Link(LinkType.Action, "Left", 1);
+            DornenoItemWFLink diRight = wf.Link(LinkType.Action, "Right", 1);
+            DornenoItemWFLink diCollect = wf.Link(LinkType.Collect);
+            wf.Connect(diStart, diLeft, diCollect, wf.Link(LinkType.Action, "After", 1));
+            wf.Connect(diStart, diRight, diCollect);
+            DornenoItemDocument diCase = Start(wf);
+            Handle(Active(diCase, "Left"));
+            IDornenoItemWFLinkInstance diDeleted = Assert.Single(Instances(diCase, diCollect));
+            diDeleted.DeleteItem();
+
+            Handle(Active(diCase, "Right"));
+
+            IDornenoItemWFLinkInstance diCollector = Assert.Single(Instances(diCase, diCollect));
+            Assert.NotEqual(diDeleted.ItemKey, diCollector.ItemKey);
+            Assert.True(diCollector.IsCompleted);
+            Assert.Equal(new[] { "After" }, Titles(Active(diCase)));
         }
 
         [Fact]
@@ -72,6 +97,8 @@ namespace Dorneno.Tests
             Assert.Equal(new[] { "Advise" }, Titles(Active(diCase)));
             Handle(lstAdvice[2]);
             Assert.Equal(new[] { "Decide" }, Titles(Active(diCase)));
+            string[] asPath = Engine.GetPath(Active(diCase, "Decide").ItemKey).Split(',');
+            Assert.All(lstAdvice, d => Assert.Contains(d.ItemKey, asPath));
         }
 
         [Fact]
@@ -81,6 +108,7 @@ namespace Dorneno.Tests
             DornenoItemDocument diCase = Start(WaitWorkflow(WaitingType.UntilDate, dr => dr["DATE1"] = DateTime.Today, out diToday));
             Assert.Empty(Instances(diCase, diToday));
             Assert.Equal(new[] { "After the wait" }, Titles(Active(diCase)));
+            Assert.False(DornenoGlobal.ConvertNullToBool(m_App.Cache.ExpiringCache[m_App.User.UserName + "AlreadyInstantiatingWfAction"]));
 
             DateTime dtUntil = DateTime.Today.AddDays(3).AddHours(9);
             IDornenoItemWFLinkInstance diWait = WaitPoint(WaitingType.UntilDate, dr => { dr["DATE1"] = dtUntil; dr["BOL1"] = "1"; });
