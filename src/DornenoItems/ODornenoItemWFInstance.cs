@@ -372,7 +372,7 @@ namespace Dorneno.DornenoItems {
 					// reflects the whole visible list, even when the saved filter hides some rows.
 					if (sSavedFilter != null && sSavedFilter.Length > 0) {
 						Filter.FilterSql = sSavedFilter + " AND " + sFilter;
-						SetItemFromParent(Dorneno.DornenoDoc.DornenoItemType.WORKFLOWLINKINSTANCE, Dorneno.DornenoDoc.RelationType.WFINSTANCELINK, bIncludeDeleted
+						SetItemFromParent(Dorneno.DornenoDoc.DornenoItemType.WORKFLOWLINKINSTANCE, Dorneno.DornenoDoc.RelationType.WFINSTANCELINK, (this.IsDeleted || bIncludeDeleted)
 							? Dorneno.DornenoItem.DornenoItem.ItemIncludeDeletedRecords.Latest | Dorneno.DornenoItem.DornenoItem.ItemIncludeDeletedRecords.Deleted
 							: Dorneno.DornenoItem.DornenoItem.ItemIncludeDeletedRecords.Latest);
 						dsWorkflowLinkInstances = ItemDataSet;

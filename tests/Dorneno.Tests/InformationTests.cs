@@ -63,6 +63,25 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void ADeletedWorkflowInstanceShowsItsHandledActivitiesAlsoThroughAFilter()
+        {
+            ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "));
+            Handle(diActivity);
+            string sInstanceKey = diActivity.WorkflowInstanceKey;
+            foreach (ODornenoItemWFLinkInstance diLinkInstance in WorkflowBuilder.Activities(m_App, new ODornenoItemWFInstance(sInstanceKey, m_App).GetInstantiatedLinks()))
+            {
+                diLinkInstance.DeleteItem();
+            }
+            new ODornenoItemWFInstance(sInstanceKey, m_App).DeleteItem();
+
+            ODornenoItemWFInstance diInstance = new ODornenoItemWFInstance(sInstanceKey, m_App);
+            Assert.True(diInstance.IsDeleted);
+            diInstance.Filter.AddFilter("TEXT7", "Check the case");
+            DataRow drShown = Assert.Single(diInstance.GetVisibleWorkflowLinkInstances().Tables[0].Rows.Cast<DataRow>());
+            Assert.Equal(diActivity.ItemKey, drShown["ITEM_KEY"]);
+        }
+
+        [Fact]
         public void TheHandlersAndTheWorkQueueGraphShowAnOpenActivity()
         {
             string sRoleName = Handler();
