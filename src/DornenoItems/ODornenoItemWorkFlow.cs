@@ -419,13 +419,12 @@ namespace Dorneno.DornenoItems
                     }
                 }
 
-                // The total time is scaled into whole hours and then split into days and remaining
-                // hours. For example, 2.5 gives 62 hours, which becomes 2 days and 14 hours; the
-                // cast drops any fraction of an hour.
-                int iHours = (int)(dTotalTime / 0.04);
-                int iDays = iHours - iHours % 24;
-                iDays /= 24;
-                iHours %= 24;
+                // The total time is split into whole days and hours, the fraction counting an
+                // hour per 0.04 as in the due dates of the link instances. For example, 2.08
+                // becomes 2 days and 2 hours.
+                int iDays = 0;
+                int iHours = 0;
+                DornenoGlobal.GetDaysAndHoursFromProcessingTime(dTotalTime, ref iDays, ref iHours);
 
                 DateTime dtStartDate = GetWorkflowStartDateFromMainItem(diSourceItem);
                 DateTime dtEndDate;
@@ -444,6 +443,7 @@ namespace Dorneno.DornenoItems
                 // skipped.
                 if (!DornenoGlobal.ConvertNullToBool(((IDictionary)diSourceItem.DisplayContext)["IsFromCreateNewItemAndStartWorkflow"]) && !diSourceItem.CanLinkWorkflow(true))
                 {
+                    WorkflowLinkErrorMessage |= WorkflowLinkError.CannotLinkWorkflow;
                     return null;
                 }
 
@@ -1000,19 +1000,19 @@ namespace Dorneno.DornenoItems
 
                                 string sZtcStatusId = DornenoGlobal.GetAttributeValueFromNode(xnLink, "ZtcStatusId", string.Empty);
                                 if (sZtcStatusId.Length > 0)
-                                    sZtcWorkflowInformation = "<ztcstatusid>" + sZtcStatusId + "</ztcstatusid> ";
+                                    sZtcWorkflowInformation = "<ztcstatusid>" + DornenoGlobal.XmlEncode(sZtcStatusId) + "</ztcstatusid> ";
 
                                 string sUserRoleName = DornenoGlobal.GetAttributeValueFromNode(xnLink, "UserRoleName", string.Empty);
                                 if (sUserRoleName.Length > 0)
-                                    sZtcWorkflowInformation += " <userrolename>" + sUserRoleName + "</userrolename>";
+                                    sZtcWorkflowInformation += " <userrolename>" + DornenoGlobal.XmlEncode(sUserRoleName) + "</userrolename>";
 
                                 string sUserRoleCustomerId = DornenoGlobal.GetAttributeValueFromNode(xnLink, "UserRoleCustomerId", string.Empty);
                                 if (sUserRoleCustomerId.Length > 0)
-                                    sZtcWorkflowInformation += " <userrolecustomerid>" + sUserRoleCustomerId + "</userrolecustomerid>";
+                                    sZtcWorkflowInformation += " <userrolecustomerid>" + DornenoGlobal.XmlEncode(sUserRoleCustomerId) + "</userrolecustomerid>";
 
                                 string sUserRoleCustomerName = DornenoGlobal.GetAttributeValueFromNode(xnLink, "UserRoleCustomerName", string.Empty);
                                 if (sUserRoleCustomerName.Length > 0)
-                                    sZtcWorkflowInformation += " <userrolecustomername>" + sUserRoleCustomerName + "</userrolecustomername>";
+                                    sZtcWorkflowInformation += " <userrolecustomername>" + DornenoGlobal.XmlEncode(sUserRoleCustomerName) + "</userrolecustomername>";
 
                                 if (!string.IsNullOrWhiteSpace(sZtcWorkflowInformation)) { this.Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sZtcWorkflowInformation); }
 

@@ -32,6 +32,8 @@ namespace Dorneno.Tests
             Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
 
             IDornenoItemWFLinkInstance diActivity = Assert.Single(ActiveActivities(diCase.ItemKey));
+            IDornenoItem diStarted = DornenoItem.DornenoItem.GetIDornenoItemFromKey(diActivity.WorkflowInstanceKey, m_App, "WORKFLOWINSTANCE");
+            Assert.Equal(DornenoGlobal.ConvertNullToDate(diStarted.ItemDataRow["DATE1"]).AddDays(10), DornenoGlobal.ConvertNullToDate(diStarted.ItemDataRow["DATE2"]));
             Assert.Equal(LinkType.Action, diActivity.LinkInstanceType);
             Assert.Equal(sSubject, DornenoGlobal.ConvertNullAndTrim(diActivity.MainItem.ItemDataRow["SUBJECT1"]));
             Assert.Equal("Check the case", DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT7"]));
@@ -78,8 +80,11 @@ namespace Dorneno.Tests
             diCase = new DornenoItemDocument(diCase.ItemKey, m_App);
 
             string sMessage = Engine.LinkWorkflow(diCase, wf.Key);
+            WorkflowLinkError eError;
+            Assert.Null(wf.Workflow.AddInstanceToItem(diCase, out eError));
 
             Assert.Equal(m_App.LoadString("WORKFLOWLINKERROR_CANNOTLINKWORKFLOW").Replace("%1", "document"), sMessage);
+            Assert.Equal(WorkflowLinkError.CannotLinkWorkflow, eError);
             Assert.Equal(0, m_App.Item.CountChildren(diCase.ItemKey, "WORKFLOWINSTANCE", "DOCUMENTWF", string.Empty, false));
         }
 
