@@ -241,11 +241,11 @@ namespace Dorneno.DornenoItems
 
                         if (bRet && bOutComePresent)
                         {
-                            // The path is a comma list. Spaces are removed and a comma is put in
-                            // front of both sides, so a key only matches at the start of an
-                            // element. For example, "A1, B2" becomes ",A1,B2", which contains
-                            // ",B2".
-                            bRet = ("," + this.Application.WorkFlow.GetPath(this.ItemDataRow).Replace(" ", String.Empty)).IndexOf("," + sDecisionLIKey) >= 0;
+                            // The path is a comma list. Spaces are removed and a comma is put
+                            // around both sides, so a key only matches a whole element. For
+                            // example, "A1, B2" becomes ",A1,B2,", which contains ",B2," but not
+                            // ",B,".
+                            bRet = ("," + this.Application.WorkFlow.GetPath(this.ItemDataRow).Replace(" ", String.Empty) + ",").IndexOf("," + sDecisionLIKey + ",") >= 0;
                         }
                     }
                 }

@@ -1180,12 +1180,13 @@ namespace Dorneno.DornenoItems
             {
                 // For a completed checklist the outcome in the row is replaced by its translation
                 // into the user's language.
-                if (base.FetchItemData() && DecisionType == Dorneno.DornenoItem.LinkDecisionType.Checklist && IsCompleted)
+                bool bFetched = base.FetchItemData();
+                if (bFetched && DecisionType == Dorneno.DornenoItem.LinkDecisionType.Checklist && IsCompleted)
                 {
                     string sTempValue = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT5"]);
                     ItemDataRow["TEXT5"] = Application.WorkFlow.TranslateChekclistOutcome(sTempValue, Application.User.Language);
                 }
-                result = true;
+                result = bFetched;
             }
             catch (System.Exception e)
             {

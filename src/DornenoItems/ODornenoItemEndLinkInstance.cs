@@ -43,8 +43,8 @@ namespace Dorneno.DornenoItems
 		#region "Public Methods"
 
 		/// <summary>
-		/// Handling fields are refreshed before the base commit so they are saved with it. Any
-		/// failure is only traced, so a failed commit never reaches the caller.
+		/// Handling fields are refreshed before the base commit so they are saved with it. A
+		/// failure is traced and passed on to the caller.
 		/// </summary>
 		public override void Commit()
 		{
@@ -56,6 +56,7 @@ namespace Dorneno.DornenoItems
 			catch (System.Exception e)
 			{
 				System.Diagnostics.Trace.Write(e);
+				throw;
 			}
 		}
 

@@ -86,9 +86,9 @@ namespace Dorneno.DornenoItems
 		{
 			DateTime dtDueDate = DateTime.MinValue;
 			DateTime dtStart = DateTime.MinValue;
-			// The start time is the instance's DATE1; the current time is used only when there is
-			// no row or the column value is a null reference.
-			if (this.ItemDataRow != null && this.ItemDataRow["DATE1"] != null)
+			// The start time is the instance's DATE1; the current time is used when there is no
+			// row or DATE1 is empty.
+			if (this.ItemDataRow != null && !this.ItemDataRow.IsNull("DATE1"))
 			{
 				dtStart = DornenoGlobal.ConvertNullToDate(this.ItemDataRow["DATE1"]);
 			}
