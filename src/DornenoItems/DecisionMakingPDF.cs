@@ -181,7 +181,8 @@ namespace Dorneno.DornenoItems
                             // Replace whole Chapter Html with your new chapter Html
                             if (pdfHtml.ToString().Contains(sChapterPlaceholder1))
                             {
-                                pdfHtml.Append("</br></br>");
+                                chaptersCaptured = chaptersCaptured + "|" + itemKey + "|";
+                                pdfHtml.Replace(sChapterPlaceholder1, "</br></br>" + sChapterPlaceholder1);
 
                                 if (m_App.Config.UseDefaultFontOfHtmlEditorForDecisionMakingPDF)
                                 {
@@ -261,6 +262,7 @@ namespace Dorneno.DornenoItems
 
                         pdfHtml.Replace("%TABLEOFCONTENTS%", tocHtml);
                         pdfHtml.Replace("%CHAPTERS%", chaptersHtml.ToString());
+                    }
 
                         // First handle any image tokens and store images as files
                         // Store converted HTML as Unicode UTF-16 with BOM
@@ -284,7 +286,7 @@ namespace Dorneno.DornenoItems
                                     string sFinalHtml = pdfHtml.ToString();
 
                                     // Remove img tags pointing to a missing link: Aspose will output error downloading link to stream
-                                    RemoveInvalidImgSrc(ref sFinalHtml);
+                                    RemoveInvalidImgSrc(ref sFinalHtml, m_App.Config.AspxSite);
 
                                     int askStyleDel = sFinalHtml.IndexOf("</style>", StringComparison.InvariantCultureIgnoreCase);
                                     if (askStyleDel > 0)
@@ -363,7 +365,6 @@ namespace Dorneno.DornenoItems
                                 }
                             }
                         }
-                    }
                 }
             }
             catch (Exception e)
@@ -447,7 +448,7 @@ namespace Dorneno.DornenoItems
             }
         }
 
-        private static void RemoveInvalidImgSrc(ref string sHtml)
+        private static void RemoveInvalidImgSrc(ref string sHtml, string sSite)
         {
             int iImgPos = 0;
             do
@@ -455,13 +456,13 @@ namespace Dorneno.DornenoItems
                 iImgPos = sHtml.IndexOf("<img ", iImgPos);
                 if (iImgPos > 0)
                 {
-                    int iImgTagEndPos = sHtml.IndexOf(" />", iImgPos + "<img ".Length);
+                    int iImgTagEndPos = sHtml.IndexOf(">", iImgPos + "<img ".Length);
                     if (iImgTagEndPos <= iImgPos)
                     {
                         break;
                     }
 
-                    iImgTagEndPos += " />".Length;
+                    iImgTagEndPos += ">".Length;
 
                     int iSrcPos = sHtml.IndexOf(" src=\"", iImgPos);
                     bool bValidSrcUrl = false;
@@ -473,7 +474,10 @@ namespace Dorneno.DornenoItems
                         int iSrcEndPos = sHtml.IndexOf('"', iSrcPos);
                         if (iSrcEndPos > 0 && iSrcEndPos < iImgTagEndPos)
                         {
-                            bValidSrcUrl = URLExists(sHtml.Substring(iSrcPos, iSrcEndPos - iSrcPos));
+                            // Only images of the program's own site are asked for; any other source is not valid
+                            Uri uriSite, uriSrc;
+                            bValidSrcUrl = Uri.TryCreate(sSite, UriKind.Absolute, out uriSite) && Uri.TryCreate(sHtml.Substring(iSrcPos, iSrcEndPos - iSrcPos), UriKind.Absolute, out uriSrc)
+                                && uriSite.IsBaseOf(uriSrc) && URLExists(uriSrc.AbsoluteUri);
                         }
                     }
 
@@ -496,13 +500,13 @@ namespace Dorneno.DornenoItems
         {
             bool result = false;
 
-            HttpWebResponse response = null;
+            WebResponse response = null;
 
             try
             {
                 WebRequest webRequest = WebRequest.Create(url);
                 webRequest.Timeout = 600; // miliseconds
-                response = (HttpWebResponse)webRequest.GetResponse();
+                response = webRequest.GetResponse();
                 result = true;
             }
             catch

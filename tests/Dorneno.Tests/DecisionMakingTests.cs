@@ -211,23 +211,29 @@ namespace Dorneno.Tests
         [Fact]
         public void ProposalPdfHoldsTheChaptersWithTheirImagesAndTheBackgroundProcessLinksIt()
         {
-            System.Net.Sockets.TcpListener tlPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            System.Net.Sockets.TcpListener tlPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0), tlOtherPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             tlPort.Start();
+            tlOtherPort.Start();
             string sSite = "http://127.0.0.1:" + ((System.Net.IPEndPoint)tlPort.LocalEndpoint).Port + "/dorneno/";
+            string sOtherSite = "http://127.0.0.1:" + ((System.Net.IPEndPoint)tlOtherPort.LocalEndpoint).Port + "/dorneno/";
             tlPort.Stop();
+            tlOtherPort.Stop();
             App app = AppWith("AspxSite", sSite, "DMKeepIntermediateFiles", "true");
             NewCurrentUser(app);
             DornenoItemTable diChapterSet = ChapterSet(app, "Inleiding");
-            DefaultText(app, diChapterSet, "Inleiding", "<p>Het college besluit</p><img src=\"img.ashx?I=LOGO\" />");
+            DefaultText(app, diChapterSet, "Inleiding", "<p>Het college besluit</p><img src=\"img.ashx?I=LOGO\" /><img src=\"" + sOtherSite + "img.ashx?I=LOGO\"><p>De kosten</p><br />");
             DornenoItemDocument diProposal = Proposal(app, diChapterSet.ItemKey, null, false);
             new DecisionMakingWFLink(app).CreateDecisionChapterItems(diProposal);
-            List<string> lstTokens = new List<string>();
+            List<string> lstTokens = new List<string>(), lstOtherTokens = new List<string>();
             string sPdf;
-            using (System.Net.HttpListener hlImages = new System.Net.HttpListener())
+            using (System.Net.HttpListener hlImages = new System.Net.HttpListener(), hlOtherImages = new System.Net.HttpListener())
             {
                 hlImages.Prefixes.Add(sSite);
                 hlImages.Start();
+                hlOtherImages.Prefixes.Add(sOtherSite);
+                hlOtherImages.Start();
                 System.Threading.Tasks.Task.Run(() => ServeImages(app, hlImages, lstTokens));
+                System.Threading.Tasks.Task.Run(() => ServeImages(app, hlOtherImages, lstOtherTokens));
                 sPdf = ((AppWorkFlow)app.WorkFlow).CreateProposalPdf(diProposal.ItemKey);
             }
 
@@ -236,12 +242,37 @@ namespace Dorneno.Tests
             Assert.Contains("Inleiding", sHtml);
             Assert.Contains("Het college besluit", sHtml);
             Assert.Contains(sSite + "img.ashx?T=" + lstTokens.First() + "&I=LOGO", sHtml);
+            // An image of another site is left out unasked; the text after it stays.
+            Assert.Empty(lstOtherTokens);
+            Assert.DoesNotContain(sOtherSite, sHtml);
+            Assert.Contains("De kosten", sHtml);
             Assert.Equal(0, app.DataConn.SqlFirstNum("SELECT COUNT(*) FROM BLOBTOKEN WHERE TOKEN=@token", DornenoApp.Db.Index.A1_IX, "@token", lstTokens.First()));
             DornenoGlobal.StartBackgroundProcess("CREATEANDLINKPDF", "<PARAMETERS><PARAMETER KEY='DMDKEY' VALUE='" + diProposal.ItemKey + "'/></PARAMETERS>", app, null, diProposal.ItemKey, "test");
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(120)));
             DataRow drPdf = diProposal.GetBlobItems("PDF").Tables[0].Rows.Cast<DataRow>().Single();
             Assert.Equal("PROPOSALPDF", Field(drPdf, "ITEMTYPE_KEY2"));
             Assert.StartsWith("%PDF", System.IO.File.ReadAllText(app.Blob.GetFilePath(Field(drPdf, "URL"))));
+        }
+
+        [Fact]
+        public void NumberedChapterPlaceholdersHoldTheirChapterOnceWithOrWithoutThePlaceOfTheOtherChapters()
+        {
+            App app = AppWith("DotRoot", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Unique("templates-dm-")), "DMKeepIntermediateFiles", "true");
+            NewCurrentUser(app);
+            DornenoItemTable diChapterSet = ChapterSet(app, "Inleiding", "Besluit");
+            DefaultText(app, diChapterSet, "Inleiding", "<p>Het college besluit</p>");
+            DornenoItemDocument diProposal = Proposal(app, diChapterSet.ItemKey, null, false);
+            new DecisionMakingWFLink(app).CreateDecisionChapterItems(diProposal);
+
+            ProposalTemplate(app, diProposal, "<html><body>%CHAPTER1%<hr/>%CHAPTERS%</body></html>");
+            string sPdf = ((AppWorkFlow)app.WorkFlow).CreateProposalPdf(diProposal.ItemKey);
+            string sHtml = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(sPdf), diProposal.ItemKey + ".html"), System.Text.Encoding.Unicode);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(sHtml, "Het college besluit"));
+            Assert.Contains(">Besluit<", sHtml.Substring(sHtml.IndexOf("<hr/>")));
+
+            ProposalTemplate(app, diProposal, "<html><body>%CHAPTER1%%CHAPTER2%</body></html>");
+            sPdf = ((AppWorkFlow)app.WorkFlow).CreateProposalPdf(diProposal.ItemKey);
+            Assert.StartsWith("%PDF", System.IO.File.ReadAllText(sPdf));
         }
 
         [Fact]
@@ -347,6 +378,28 @@ namespace Dorneno.Tests
                 }
                 context.Response.Close();
             }
+        }
+
+        /// <summary>
+        /// The proposal template (under DotRoot) of the proposal's book: a template linked to the book, whose customer
+        /// (a book over a case type) is linked to it too, as the template lookup needs.
+        /// </summary>
+        private static void ProposalTemplate(App app, DornenoItemDocument diProposal, string sHtml)
+        {
+            DornenoItemGeneral diBook = new DornenoItemGeneral(diProposal.ParentItem, app);
+            if (diBook.GetRelItemKeys("TEMPLATE", "EXCLDOCBOOKCUSTTEMPLATE", true).Length == 0)
+            {
+                DornenoItemGeneral diCustomer = new DornenoItemGeneral(null, app), diTemplate = new DornenoItemGeneral(null, app);
+                diCustomer.NewItem("BOOKS", "CONTAINER");
+                diCustomer.ItemDataRow["TEXT4"] = WorkflowBuilder.CaseType(app, Unique("Proposals "), out _);
+                diCustomer.Commit();
+                diCustomer.LinkItemByKey(diBook.ItemKey, "FOLDEXCLDOCBOOK", false, "CONTAINER");
+                diTemplate.NewItem("TEMPLATES", "TEMPLATE");
+                diBook.LinkItemByKey(diTemplate.ItemKey, "EXCLDOCBOOKCUSTTEMPLATE", false, "TEMPLATE");
+            }
+            string sFolder = System.IO.Path.Combine(app.Config.DotRoot, "decisions", "proposal", diBook.GetRelItemKeys("TEMPLATE", "EXCLDOCBOOKCUSTTEMPLATE", true)[0]);
+            System.IO.Directory.CreateDirectory(sFolder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(sFolder, "proposaltemplate.html"), sHtml);
         }
 
         /// <summary>A new user in the role; returns the login name.</summary>
