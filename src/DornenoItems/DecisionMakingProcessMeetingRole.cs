@@ -35,6 +35,7 @@ namespace Dorneno.DornenoItems
             catch (Exception e)
             {
                 Trace.WriteLine(e);
+                throw;
             }
         }
     }

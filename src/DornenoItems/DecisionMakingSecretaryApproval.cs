@@ -123,6 +123,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                throw;
             }
         }
 

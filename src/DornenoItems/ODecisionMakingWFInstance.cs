@@ -59,9 +59,10 @@ namespace Dorneno.DornenoItems
             }
             catch (Exception ex)
             {
-                // Failures are traced and swallowed, so a partly created chapter activity can
+                // Failures are traced and passed on; a partly created chapter activity can
                 // remain.
                 Trace.WriteLine(ex);
+                throw;
             }
         }
 

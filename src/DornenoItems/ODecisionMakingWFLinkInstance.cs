@@ -181,15 +181,16 @@ namespace Dorneno.DornenoItems
                         MainItem.Commit();
                         break;
                 }
-
-                //Bust cahce when item gets handeled.
-                this.Application.Cache.InMemoryCache.Remove($"EndDates_{this.MainItemKey}");
             }
             catch (Exception ex)
             {
-                // Exceptions are only traced, so callers cannot tell a failed handle from a
-                // successful one.
                 Trace.WriteLine(ex);
+                throw;
+            }
+            finally
+            {
+                //Bust cahce when item gets handeled.
+                this.Application.Cache.InMemoryCache.Remove($"EndDates_{this.MainItemKey}");
             }
 
         }
@@ -275,6 +276,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                throw;
             }
 
         }
@@ -326,6 +328,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                throw;
             }
         }
 
@@ -460,8 +463,7 @@ namespace Dorneno.DornenoItems
 
                 // FetchItemData turns a numeric TEXT5 into text unless this flag is set. It must
                 // be set before base.Commit so the outcome stays a code while saving. It is
-                // removed only after base.Commit returns, so if base.Commit throws, the flag stays
-                // in DisplayContext.
+                // removed again when the commit ends, also when it fails.
                 this.DisplayContext["DONOTTRANSLATE_OUTCOME"] = "1"; // Outcome is gonna be saved as numeric.
 
                 if (string.Compare(sNewState, sOldState, true) != 0 && string.Compare(sOldState, "Afgehandeld", true) == 0) //Mark on last activity
@@ -543,17 +545,18 @@ namespace Dorneno.DornenoItems
 
                 // Notes are written before base.Commit so the updated Memo is saved with the link.
                 base.Commit();
-
-                if (this.DisplayContext.Contains("DONOTTRANSLATE_OUTCOME"))
-                {
-                    this.DisplayContext.Remove("DONOTTRANSLATE_OUTCOME");
-                }
-
-
             }
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                throw;
+            }
+            finally
+            {
+                if (this.DisplayContext.Contains("DONOTTRANSLATE_OUTCOME"))
+                {
+                    this.DisplayContext.Remove("DONOTTRANSLATE_OUTCOME");
+                }
             }
         }
 
@@ -753,6 +756,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex);
+                throw;
             }
         }
 
@@ -865,6 +869,7 @@ namespace Dorneno.DornenoItems
             {
 
                 Trace.Write(ex);
+                throw;
             }
         }
 
@@ -953,10 +958,11 @@ namespace Dorneno.DornenoItems
             // Fetch data from database; will also raise callbacks capable of modifying data and form fields, based on current value of DisplayMode
             base.FetchItemData();
 
-            // Translation happens only when the flag is absent, both columns exist and TEXT5 is
-            // numeric, so an outcome that is already text is left alone. The base result is
-            // ignored and the method always returns true.
+            // Translation happens only when the flag is absent, the row was loaded, both columns
+            // exist and TEXT5 is numeric, so an outcome that is already text is left alone. The
+            // method always returns true.
             if (!DornenoGlobal.ConvertNullToBool(this.DisplayContext["DONOTTRANSLATE_OUTCOME"])
+                && this.ItemDataRow != null
                 && this.ItemDataRow.Table.Columns.Contains("TEXT5")
                 && this.ItemDataRow.Table.Columns.Contains("ITEMTYPE_KEY2")
                 && DornenoGlobal.IsNumeric(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["TEXT5"])))
