@@ -1141,7 +1141,7 @@ namespace Dorneno.DornenoApp
                 string sQuery = "SELECT ITEM_KEY" + (bIncludeDetails ? ",TEXT6, TEXT3, TEXT7, DATE1, DATE3" : string.Empty) +
                     " FROM ITEMREL R1, ITEMREL R2, ITEM WHERE R1.PARENT_KEY=" + m_App.DataConn.SqlEncode(sItemKey) +
                     " AND R1.CHILD_TYPE='WORKFLOWINSTANCE' AND R1.RELTYPE_KEY IN (" + sRelTypes + ") AND R1.CHILD_KEY=R2.PARENT_KEY AND R2.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND ITEM_DELETED IS NULL AND R2.CHILD_KEY=ITEM_KEY AND NUM1 IN (1,2,10,11)" +
-                    (!bIncludeHandled ? " AND (PROCESSED <> 'Y' AND PROCESSED <> 'J')" : "") +
+                    (!bIncludeHandled ? " AND (PROCESSED IS NULL OR (PROCESSED <> 'Y' AND PROCESSED <> 'J'))" : "") +
                     " AND R1.ITEMREL_DELETED IS NULL AND R2.ITEMREL_DELETED IS NULL ORDER BY R1.SEQUENCE, R2.SEQUENCE";
                 sQuery = m_App.DataConn.AddIndexHint(sQuery, Db.Index.ItemRelationParentKey, "R1");
                 sQuery = m_App.DataConn.AddIndexHint(sQuery, Db.Index.ItemRelationParentKey, "R2");

@@ -75,6 +75,16 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnOpenActivityWithoutAProcessedValueIsStillActive()
+        {
+            ODornenoItemWFLinkInstance diActivity = StartedActivity(Handler(), Unique("Case "));
+            m_App.DataConn.SqlExec("UPDATE ITEM SET PROCESSED=NULL WHERE ITEM_KEY=@key", DornenoApp.Db.Index.A1_IX, "@key", diActivity.ItemKey);
+
+            Assert.True(Engine.HasActiveWorkflowLinks(diActivity.MainItemKey));
+            Assert.Equal(diActivity.ItemKey, Assert.Single(Active(diActivity.MainItemKey)).ItemKey);
+        }
+
+        [Fact]
         public void TheFormFieldsOfAnActivityFollowWhetherItCanBeHandled()
         {
             string sProfileKey = Unique("P");
