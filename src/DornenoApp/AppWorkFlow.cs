@@ -1418,6 +1418,7 @@ namespace Dorneno.DornenoApp
             }
             catch
             {
+                throw;
             }
             return sWorkflowKeys;
         }
@@ -2686,9 +2687,8 @@ namespace Dorneno.DornenoApp
             System.Web.UI.WebControls.ListItemCollection ActionResults = Application.WorkFlow.GetApprovalListItemCollection(eLinkType);
             if (ActionResults != null && ActionResults.Count > 0)
             {
-                // FindByValue returns null for an unknown outcome. That throws here because there
-                // is no try block.
-                sResultReturn = ActionResults.FindByValue(iOutcome.ToString()).Text;
+                // FindByValue returns null for an unknown outcome, which gives no text.
+                sResultReturn = ActionResults.FindByValue(iOutcome.ToString())?.Text ?? string.Empty;
             }
             return sResultReturn;
         }
