@@ -97,12 +97,14 @@ namespace Dorneno.DornenoItems
 			catch (Exception Ex)
 			{
 				Trace.Write(Ex);
+				throw;
 			}
 
 		} //Commit
 
 		protected override void Handle()
 		{
+			bool bFirstExecutionPath = false;
 			try
 			{
 				//	get the link data from the link instance item
@@ -121,9 +123,9 @@ namespace Dorneno.DornenoItems
 				else //Proceed with executing a computer action
 				{
 					// Only the outermost computer action in a chain finds the path empty. That
-					// outermost action clears the path after the call, so nested actions keep
-					// extending the same path. The path is used to detect cycles.
-					bool bFirstExecutionPath = ((Application.WorkFlow.ComputerActionPath == null || Application.WorkFlow.ComputerActionPath.Length == 0));
+					// outermost action clears the path after the call, also when it fails, so
+					// nested actions keep extending the same path. The path is used to detect cycles.
+					bFirstExecutionPath = ((Application.WorkFlow.ComputerActionPath == null || Application.WorkFlow.ComputerActionPath.Length == 0));
 					Application.WorkFlow.ComputerActionPathAppend(WorkflowLink.ItemKey);
 					bool bNeedToCheckItemIntegrity;
 					// This call passes no bInstantiateDirectly, so it returns true only for a
@@ -162,6 +164,10 @@ namespace Dorneno.DornenoItems
 			catch (Exception ex)
 			{
 				Trace.Write(ex);
+				if (bFirstExecutionPath)
+				{
+					Application.WorkFlow.ComputerActionPath = string.Empty;
+				}
 			}//catch 
 		} //Handle()
 
@@ -473,6 +479,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception Ex)
 			{
 				Trace.Write(Ex);
+				StoreResultStatus(sReturnValue, Ex.Message);
 			}
 		}//end CallWebService()
 
@@ -540,13 +547,13 @@ namespace Dorneno.DornenoItems
 						DornenoMacro dMacro = InitDornenoMacroObject();
 						for (int i = 0; i < oEvaluatedParameters.Length; i++)
 						{
-							// Sanitize the parameters to remove potentially unsafe HTML elements
-							strParamForAssignment = Sanitizer.GetSafeHtmlFragment(oEvaluatedParameters[i].ToString());
+							strParamForAssignment = oEvaluatedParameters[i].ToString();
 
 							if (strParamForAssignment.Length > 0)
 								strParamForAssignment = EvaluateItemMacro(dMacro, strParamForAssignment);
 
-							URL = URL.Replace("<" + (i + 1) + ">", strParamForAssignment);
+							// The value is URL-encoded, so it cannot change the query or path of the URL
+							URL = URL.Replace("<" + (i + 1) + ">", Uri.EscapeDataString(strParamForAssignment ?? string.Empty));
 						}
 					}
 				} //if (Parameters.Length > 0)
@@ -576,6 +583,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception Ex)
 			{
 				Trace.Write(Ex);
+				StoreResultStatus(sReturnValue, Ex.Message);
 			}
 		} // CallWebsite()
 
@@ -948,7 +956,7 @@ namespace Dorneno.DornenoItems
 
 						if (sURL.IndexOf(strParam) > 0)
 						{
-							sURL = sURL.Replace(strParam, EvaluatedParameters[i].ToString());
+							sURL = sURL.Replace(strParam, Uri.EscapeDataString(EvaluatedParameters[i].ToString()));
 						}
 					} //for (int i = 0; i < EvaluatedParameters.Length; i++)
 

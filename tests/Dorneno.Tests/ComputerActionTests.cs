@@ -324,14 +324,14 @@ namespace Dorneno.Tests
         }
 
         [Fact]
-        public void WebCallPutsTheSanitisedParametersIntoTheUrl()
+        public void WebCallPutsTheEncodedParametersIntoTheUrl()
         {
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case"));
             using (Listener site = new Listener(request => "name=" + request.QueryString["name"] + ";city=" + request.QueryString["city"]))
             {
                 IDornenoItem diStep = Run(diCase, site.Url + "call?name=<1>&city=<2>", string.Empty, "=SUBJECT1\r\nUtrecht<script>alert(1)</script>", iWebCallType: 1);
 
-                Assert.Equal("name=" + Subject(diCase) + ";city=Utrecht", Result(diStep));
+                Assert.Equal("name=" + Subject(diCase) + ";city=Utrecht<script>alert(1)</script>", Result(diStep));
                 Assert.Contains(" - OK", diStep.Memo);
             }
         }
