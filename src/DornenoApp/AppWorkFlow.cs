@@ -1741,7 +1741,7 @@ namespace Dorneno.DornenoApp
                 if (sWfInstanceKey != null && sWfInstanceKey.Length > 0 && m_App != null)
                 {
                     // The end instance must be a handled and processed link of type 3.
-                    string sQuery = "SELECT ITEM_KEY FROM ITEMREL, ITEM WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sWfInstanceKey) + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND CHILD_KEY=ITEM_KEY AND ITEMREL_DELETED IS NULL AND NUM1=3 AND " + m_App.DataConn.UpperWhenNeeded("MARK") + " = 'AFGEHANDELD' AND PROCESSED='Y' AND ITEM_DELETED IS NULL";
+                    string sQuery = "SELECT ITEM_KEY FROM ITEMREL, ITEM WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sWfInstanceKey) + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND CHILD_KEY=ITEM_KEY AND ITEMREL_DELETED IS NULL AND NUM1=3 AND " + m_App.DataConn.UpperWhenNeeded("MARK") + " = 'AFGEHANDELD' AND PROCESSED IN ('Y','J') AND ITEM_DELETED IS NULL";
                     string sEndLinkInstanceKey = m_App.DataConn.SqlFirstString(sQuery, Db.Index.ItemRelationParentKey);
                     if (sEndLinkInstanceKey.Length > 0)
                     {

@@ -187,6 +187,35 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void ASubWorkflowThatEndsAtOnceGivesItsResultToTheDecisionOfADutchUser()
+        {
+            string sUserName = Unique("u");
+            DornenoItemGeneral diUser = new DornenoItemGeneral(WorkflowBuilder.User(m_App, sUserName, Unique("de Vries")), m_App);
+            diUser.ItemDataRow["TEXT1"] = "NL";
+            diUser.Commit();
+            m_App.User = new DornenoUser(m_App, sUserName);
+            WorkflowBuilder sub = new WorkflowBuilder(m_App, Unique("Sub "));
+            DornenoItemWFLink diSubEnd = sub.Link(LinkType.End);
+            diSubEnd.ItemDataRow["DEPARTMENT"] = TableValue("Approved");
+            diSubEnd.Commit();
+            sub.Connect(sub.Link(LinkType.Start), diSubEnd);
+
+            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parent "));
+            DornenoItemWFLink diDecision = wf.DecisionLink(false, "Sub-workflow");
+            diDecision.ItemDataRow["ITEMTYPE_KEY2"] = "WORKFLOWINSTANCE";
+            diDecision.ItemDataRow["TEXT1"] = sub.Key;
+            diDecision.ItemDataRow["TEXT2"] = diCase.ParentItem;
+            diDecision.Commit();
+            DornenoItemWFLink diApproved = wf.Link(LinkType.Action, "Approved", 1);
+            wf.Connect(wf.Link(LinkType.Start), diDecision);
+            wf.Decision(diDecision, "<decision><actionResult><is>Approved</is></actionResult></decision>", diApproved);
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+
+            Assert.Equal(new[] { "Approved" }, Titles(Active(diCase)));
+        }
+
+        [Fact]
         public void TheLinksUserOrTheCasesHandlerOrThePreviousHandlerHandlesTheActivityFromTheirActionBook()
         {
             string sUserName = Unique("u");
