@@ -1141,7 +1141,7 @@ namespace Dorneno.DornenoApp
                 string sQuery = "SELECT ITEM_KEY" + (bIncludeDetails ? ",TEXT6, TEXT3, TEXT7, DATE1, DATE3" : string.Empty) +
                     " FROM ITEMREL R1, ITEMREL R2, ITEM WHERE R1.PARENT_KEY=" + m_App.DataConn.SqlEncode(sItemKey) +
                     " AND R1.CHILD_TYPE='WORKFLOWINSTANCE' AND R1.RELTYPE_KEY IN (" + sRelTypes + ") AND R1.CHILD_KEY=R2.PARENT_KEY AND R2.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND ITEM_DELETED IS NULL AND R2.CHILD_KEY=ITEM_KEY AND NUM1 IN (1,2,10,11)" +
-                    (!bIncludeHandled ? " AND (PROCESSED <> 'Y' AND PROCESSED <> 'J')" : "") +
+                    (!bIncludeHandled ? " AND (PROCESSED IS NULL OR (PROCESSED <> 'Y' AND PROCESSED <> 'J'))" : "") +
                     " AND R1.ITEMREL_DELETED IS NULL AND R2.ITEMREL_DELETED IS NULL ORDER BY R1.SEQUENCE, R2.SEQUENCE";
                 sQuery = m_App.DataConn.AddIndexHint(sQuery, Db.Index.ItemRelationParentKey, "R1");
                 sQuery = m_App.DataConn.AddIndexHint(sQuery, Db.Index.ItemRelationParentKey, "R2");
@@ -1418,6 +1418,7 @@ namespace Dorneno.DornenoApp
             }
             catch
             {
+                throw;
             }
             return sWorkflowKeys;
         }
@@ -1740,7 +1741,7 @@ namespace Dorneno.DornenoApp
                 if (sWfInstanceKey != null && sWfInstanceKey.Length > 0 && m_App != null)
                 {
                     // The end instance must be a handled and processed link of type 3.
-                    string sQuery = "SELECT ITEM_KEY FROM ITEMREL, ITEM WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sWfInstanceKey) + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND CHILD_KEY=ITEM_KEY AND ITEMREL_DELETED IS NULL AND NUM1=3 AND " + m_App.DataConn.UpperWhenNeeded("MARK") + " = 'AFGEHANDELD' AND PROCESSED='Y' AND ITEM_DELETED IS NULL";
+                    string sQuery = "SELECT ITEM_KEY FROM ITEMREL, ITEM WHERE PARENT_KEY=" + m_App.DataConn.SqlEncode(sWfInstanceKey) + " AND CHILD_TYPE='WORKFLOWLINKINSTANCE' AND CHILD_KEY=ITEM_KEY AND ITEMREL_DELETED IS NULL AND NUM1=3 AND " + m_App.DataConn.UpperWhenNeeded("MARK") + " = 'AFGEHANDELD' AND PROCESSED IN ('Y','J') AND ITEM_DELETED IS NULL";
                     string sEndLinkInstanceKey = m_App.DataConn.SqlFirstString(sQuery, Db.Index.ItemRelationParentKey);
                     if (sEndLinkInstanceKey.Length > 0)
                     {
@@ -2686,9 +2687,8 @@ namespace Dorneno.DornenoApp
             System.Web.UI.WebControls.ListItemCollection ActionResults = Application.WorkFlow.GetApprovalListItemCollection(eLinkType);
             if (ActionResults != null && ActionResults.Count > 0)
             {
-                // FindByValue returns null for an unknown outcome. That throws here because there
-                // is no try block.
-                sResultReturn = ActionResults.FindByValue(iOutcome.ToString()).Text;
+                // FindByValue returns null for an unknown outcome, which gives no text.
+                sResultReturn = ActionResults.FindByValue(iOutcome.ToString())?.Text ?? string.Empty;
             }
             return sResultReturn;
         }
