@@ -107,7 +107,7 @@ namespace Dorneno.DornenoDoc
 
         /// <summary>
         /// The value as an integer; 0 for null, DBNull and text that is no number. Fractions are
-        /// dropped: a duration of 2.52 days is 2 days (and 0.52 * 25 = 13 hours, as
+        /// dropped: a duration of 2.5 days is 2 days (and 0.5 * 24 = 12 hours, as
         /// ODornenoItemWFLinkInstance reads it).
         /// </summary>
         public static int ConvertNullToInt32(object oValue)
@@ -270,10 +270,9 @@ namespace Dorneno.DornenoDoc
         /// </summary>
         public static void GetDaysAndHoursFromProcessingTime(double dProcessingTime, ref int iDays, ref int iHours)
         {
-            // The fraction counts hours in steps of 0.04 (fraction * 25), as the action durations
-            // are read in ODornenoItemWFLinkInstance: 2.08 is 2 days and 2 hours.
+            // The fraction is a part of a day of 24 hours: 2.5 is 2 days and 12 hours.
             iDays = (int)Math.Truncate(dProcessingTime);
-            iHours = (int)Math.Round((dProcessingTime - iDays) * 25);
+            iHours = (int)Math.Round((dProcessingTime - iDays) * 24);
         }
 
         /// <summary>

@@ -419,9 +419,8 @@ namespace Dorneno.DornenoItems
                     }
                 }
 
-                // The total time is split into whole days and hours, the fraction counting an
-                // hour per 0.04 as in the due dates of the link instances. For example, 2.08
-                // becomes 2 days and 2 hours.
+                // The total time is split into whole days and hours, as in the due dates of the
+                // link instances. For example, 2.5 becomes 2 days and 12 hours.
                 int iDays = 0;
                 int iHours = 0;
                 DornenoGlobal.GetDaysAndHoursFromProcessingTime(dTotalTime, ref iDays, ref iHours);
