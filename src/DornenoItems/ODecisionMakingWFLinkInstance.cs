@@ -956,13 +956,11 @@ namespace Dorneno.DornenoItems
         protected override bool FetchItemData()
         {
             // Fetch data from database; will also raise callbacks capable of modifying data and form fields, based on current value of DisplayMode
-            base.FetchItemData();
+            bool bRet = base.FetchItemData();
 
-            // Translation happens only when the flag is absent, the row was loaded, both columns
-            // exist and TEXT5 is numeric, so an outcome that is already text is left alone. The
-            // method always returns true.
-            if (!DornenoGlobal.ConvertNullToBool(this.DisplayContext["DONOTTRANSLATE_OUTCOME"])
-                && this.ItemDataRow != null
+            // Translation happens only when the row was loaded, the flag is absent, both columns
+            // exist and TEXT5 is numeric, so an outcome that is already text is left alone.
+            if (bRet && !DornenoGlobal.ConvertNullToBool(this.DisplayContext["DONOTTRANSLATE_OUTCOME"])
                 && this.ItemDataRow.Table.Columns.Contains("TEXT5")
                 && this.ItemDataRow.Table.Columns.Contains("ITEMTYPE_KEY2")
                 && DornenoGlobal.IsNumeric(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["TEXT5"])))
@@ -970,7 +968,7 @@ namespace Dorneno.DornenoItems
                 this.ItemDataRow["TEXT5"] = this.Application.WorkFlow.TranslateOutcome(this.DecisionMakingLinkInstanceType, DornenoGlobal.ConvertNullToInt32(this.ItemDataRow["TEXT5"]));
             }
 
-            return true;
+            return bRet;
         }
 
 
