@@ -18,7 +18,6 @@ using Dorneno.DornenoItem;
 
 using System.Web.Hosting;
 using System.Security.Permissions;
-using Microsoft.Security.Application;
 using Dorneno.Ztc.ComputerActions;
 
 namespace Dorneno.DornenoItems
