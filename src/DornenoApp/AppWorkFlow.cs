@@ -851,15 +851,13 @@ namespace Dorneno.DornenoApp
             Db.DbProvider dbType = m_App.DataConn.DbType;
             if (dbType == Db.DbProvider.MySql)
             {
-                sSmallSeq = "CONCAT(D.TEXT1, ' - ', RIGHT(CONCAT('     ',C.SEQUENCE),8))";
+                sSmallSeq = "CONCAT(D.TEXT1, ' - ', RIGHT(CONCAT('        ',C.SEQUENCE),8))";
                 sBigSeq = "CONCAT(D.TEXT1, ' - ', C.SEQUENCE)";
             }
             else if (dbType == Db.DbProvider.SqlServer)
             {
-                // On SQL Server the sequence is right-padded in a string eight characters wide.
-                // Since only five spaces are added, sequences shorter than eight digits are padded
-                // to at most five leading spaces.
-                sSmallSeq = sBigSeq + "RIGHT('     ' " + m_App.DataConn.SqlConcat + " CONVERT(VARCHAR,C.SEQUENCE),8)";
+                // On SQL Server the sequence is right-aligned in a string eight characters wide.
+                sSmallSeq = sBigSeq + "RIGHT('        ' " + m_App.DataConn.SqlConcat + " CONVERT(VARCHAR,C.SEQUENCE),8)";
                 sBigSeq = sBigSeq + "CONVERT(VARCHAR,C.SEQUENCE)";
             }
             else

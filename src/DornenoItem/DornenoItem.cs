@@ -1082,7 +1082,7 @@ namespace Dorneno.DornenoItem
         /// <summary>
         /// The reference text of the item as activities show it (their TEXT9): the title of its
         /// book (TEXT1 of the parent), " - " and its sequence (IT_SEQUENCE, right-aligned in 8
-        /// with at most 5 spaces below 100000), or for a FOLDER with the setting UseMark its MARK.
+        /// below 100000), or for a FOLDER with the setting UseMark its MARK.
         /// </summary>
         public virtual string GetActItemReference()
         {
@@ -1101,7 +1101,7 @@ namespace Dorneno.DornenoItem
                     sNumber = lSequence.ToString(CultureInfo.InvariantCulture);
                     if (lSequence < 100000)
                     {
-                        sNumber = "     " + sNumber;
+                        sNumber = "        " + sNumber;
                         sNumber = sNumber.Substring(Math.Max(0, sNumber.Length - 8));
                     }
                 }
