@@ -2361,7 +2361,7 @@ namespace Dorneno.DornenoApp
                     ZtcCaseTypeInfo info = ZtcCommon.GetZtcCaseTypeInfo(containerControl.MetaDataItem);
                     string sCustomer = info.CaseType.CustomerName;
                     string[] sTemplates = diDec.GetRelItemKeys("TEMPLATE", "EXCLDOCBOOKCUSTTEMPLATE", true);
-                    sTemplateFolder = (sTemplates == null ? null : GetTemplateFolder(sTemplates[0], sDotDecisionsFolder));
+                    sTemplateFolder = (sTemplates == null || sTemplates.Length == 0 ? null : GetTemplateFolder(sTemplates[0], sDotDecisionsFolder));
                     if (sTemplateFolder != null)
                     {
                         // Can be overriden at organization-unit level

@@ -381,23 +381,21 @@ namespace Dorneno.Tests
         }
 
         /// <summary>
-        /// The proposal template (under DotRoot) of the proposal's book: a template linked to the book, whose customer
-        /// (a book over a case type) is linked to it too, as the template lookup needs.
+        /// The proposal template that the decisions folder under DotRoot holds for every book; the book of the proposal
+        /// gets a customer (a book over a case type) and no template of its own.
         /// </summary>
         private static void ProposalTemplate(App app, DornenoItemDocument diProposal, string sHtml)
         {
             DornenoItemGeneral diBook = new DornenoItemGeneral(diProposal.ParentItem, app);
-            if (diBook.GetRelItemKeys("TEMPLATE", "EXCLDOCBOOKCUSTTEMPLATE", true).Length == 0)
+            if (diBook.GetRelItemKeys("CONTAINER", "FOLDEXCLDOCBOOK", false).Length == 0)
             {
-                DornenoItemGeneral diCustomer = new DornenoItemGeneral(null, app), diTemplate = new DornenoItemGeneral(null, app);
+                DornenoItemGeneral diCustomer = new DornenoItemGeneral(null, app);
                 diCustomer.NewItem("BOOKS", "CONTAINER");
                 diCustomer.ItemDataRow["TEXT4"] = WorkflowBuilder.CaseType(app, Unique("Proposals "), out _);
                 diCustomer.Commit();
                 diCustomer.LinkItemByKey(diBook.ItemKey, "FOLDEXCLDOCBOOK", false, "CONTAINER");
-                diTemplate.NewItem("TEMPLATES", "TEMPLATE");
-                diBook.LinkItemByKey(diTemplate.ItemKey, "EXCLDOCBOOKCUSTTEMPLATE", false, "TEMPLATE");
             }
-            string sFolder = System.IO.Path.Combine(app.Config.DotRoot, "decisions", "proposal", diBook.GetRelItemKeys("TEMPLATE", "EXCLDOCBOOKCUSTTEMPLATE", true)[0]);
+            string sFolder = System.IO.Path.Combine(app.Config.DotRoot, "decisions", "proposal");
             System.IO.Directory.CreateDirectory(sFolder);
             System.IO.File.WriteAllText(System.IO.Path.Combine(sFolder, "proposaltemplate.html"), sHtml);
         }
