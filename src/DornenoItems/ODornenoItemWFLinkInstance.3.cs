@@ -277,6 +277,7 @@ namespace Dorneno.DornenoItems
                     if (!bDeleted && sCurrentHandler.Length > 0 && sCurrentHandler.Contains(";")) 
                     {
                         LinkMultipleHandler(sCurrentHandler);
+                        sCurrentHandler = DornenoGlobal.ConvertNullAndTrim(ItemDataRow[HANDLERFIELD]);
                     }
                     // Verdict steps (the first action of a jurisprudence action) never take a role
                     // assignment from the handler.

@@ -258,6 +258,29 @@ namespace Dorneno.Tests
             Assert.True(new DornenoItemDocument(diCase.ItemKey, m_App).IsProcessed);
         }
 
+        [Fact]
+        public void AManualActivityForSeveralRolesKeepsTheFirstAndGivesEachOtherRoleACopy()
+        {
+            RoleWithCurrentUser();
+            string sFirstRole = Unique("Lawyers ");
+            string sSecondRole = Unique("Clerks ");
+            WorkflowBuilder.Role(m_App, sFirstRole);
+            WorkflowBuilder.Role(m_App, sSecondRole);
+            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            DornenoItemActionLinkInstance diManual = Engine.LinkManualWorkflowAction(diCase);
+
+            diManual.ItemDataRow["TEXT3"] = sFirstRole + ";" + sSecondRole;
+            diManual.Commit();
+
+            List<IDornenoItemWFLinkInstance> lstOpen = ActiveActivities(diCase.ItemKey);
+            Assert.Equal(2, lstOpen.Count);
+            Assert.Equal(sSecondRole, DornenoGlobal.ConvertNullAndTrim(lstOpen.Find(d => d.ItemKey != diManual.ItemKey).ItemDataRow["TEXT3"]));
+            IDornenoItem diFirst = DornenoItem.DornenoItem.GetIDornenoItemFromKey(diManual.ItemKey, m_App, "WORKFLOWLINKINSTANCE");
+            Assert.Equal(sFirstRole, DornenoGlobal.ConvertNullAndTrim(diFirst.ItemDataRow["TEXT3"]));
+            Assert.True(m_App.Item.ItemRelExists("AB_ACTIVE_" + m_App.UserRole.ToUserRoleKey18(sFirstRole), diManual.ItemKey));
+            Assert.DoesNotContain(sFirstRole + ";", diFirst.Memo);
+        }
+
         private AppWorkFlow Engine
         {
             get { return (AppWorkFlow)m_App.WorkFlow; }
