@@ -121,8 +121,8 @@ namespace Dorneno.DornenoItems
                     if (Application.Item.ItemRelExists(sBookKey, ItemKey))
                     {
                         RemoveFromAssignedBook(false, sBookKey, sUserKey18); // Unlink oude verdeling
-                        RemoveFromWaitPostponedBook(sUserKey18);
                     }
+                    RemoveFromWaitPostponedBook(sUserKey18);
                 }
 
                 // Current row version gives the book of the new assignee; when the assignee is
@@ -224,10 +224,10 @@ namespace Dorneno.DornenoItems
                         if (sUserKey18 != null)
                         {
                             string sUserName = Application.User.FromUserKey18(sUserKey18, true);
-                            if (!string.IsNullOrEmpty(sUserName))
+                            if (!string.IsNullOrEmpty(sUserName) && string.Compare(DornenoGlobal.ConvertNullAndTrim(ItemDataRow[ASSIGNEEFIELD]), sUserFullName, true) == 0)
                             {
-                                // Writes the recovered full name back so later lookups on this row
-                                // resolve to the same user.
+                                // Writes the recovered full name back, while the assignee is not
+                                // being changed, so later lookups on this row resolve to the same user.
                                 ItemDataRow[ASSIGNEEFIELD] = Application.Item.GetFullNameFromUserName(sUserName);
                             }
                         }

@@ -224,6 +224,40 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnActivityAssignedToAUserWhoWasRenamedGoesBackToTheRole()
+        {
+            Case c = new Case(this, false);
+            string sUserItemKey;
+            Assert.True(Engine.AssignActivity(c.Activity, string.Empty, m_sColleagueName, out sUserItemKey));
+            DornenoItemGeneral diColleague = new DornenoItemGeneral(sUserItemKey, m_App);
+            diColleague.ItemDataRow["SURNAME"] = Unique("Married ");
+            diColleague.Commit();
+
+            Assert.True(Engine.BackToUserRole(Reload(c.Activity), "On holiday"));
+
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.Equal(string.Empty, DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT6"]));
+            Assert.False(m_App.Item.ItemRelExists("AB_ASSIGN_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
+        }
+
+        [Fact]
+        public void ASuspendedActivityGivenAnotherAssigneeLeavesTheFormerAssigneesInactiveBook()
+        {
+            Case c = new Case(this, false);
+            string sUserItemKey;
+            Assert.True(Engine.AssignActivity(c.Activity, string.Empty, m_sColleagueName, out sUserItemKey));
+            Assert.True(Engine.ChangeStatus(Reload(c.Activity), "Waiting for papers", "WAIT"));
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.True(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
+
+            diActivity.ItemDataRow["TEXT6"] = m_sHandlerName;
+            diActivity.Commit();
+
+            Assert.True(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sHandler), diActivity.ItemKey));
+            Assert.False(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
+        }
+
+        [Fact]
         public void CancelItemEndsTheWorkflowAndClosesTheCase()
         {
             Case c = new Case(this, true);
