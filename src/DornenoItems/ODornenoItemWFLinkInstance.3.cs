@@ -708,6 +708,7 @@ namespace Dorneno.DornenoItems
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e);
+                throw;
             }
    
         }
@@ -804,6 +805,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex);
+                throw;
             }
         }
 
