@@ -250,7 +250,10 @@ namespace Dorneno.DornenoItems
                             // Until the signature is given, the submitted status is replaced by
                             // the stored one, and handler and date are blanked, so this save does
                             // not complete the activity.
-                            xdItemData.FirstChild["MARK"].InnerText = Application.WorkFlow.TranslateStatus(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK"]), Application.User.Language);
+                            if (xdItemData.FirstChild["MARK"] != null)
+                            {
+                                xdItemData.FirstChild["MARK"].InnerText = Application.WorkFlow.TranslateStatus(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK"]), Application.User.Language);
+                            }
                             if (xdItemData.FirstChild["TEXT5"] != null)
                             {
                                 xdItemData.FirstChild["TEXT5"].InnerText = string.Empty;
@@ -386,8 +389,11 @@ namespace Dorneno.DornenoItems
                                     if (sMsg.IndexOf("|") > 0)
                                     {
                                         sMsg = sMsg.Replace(Application.LoadString("IGNOREMESSAGE"), string.Empty).Replace("|ALLOWIGNORE", string.Empty);
-                                        ignoreString = sMsg.Substring(sMsg.IndexOf("|"));
-                                        sMsg = sMsg.Replace(ignoreString, string.Empty);
+                                        if (sMsg.IndexOf("|") >= 0)
+                                        {
+                                            ignoreString = sMsg.Substring(sMsg.IndexOf("|"));
+                                            sMsg = sMsg.Replace(ignoreString, string.Empty);
+                                        }
                                     }
                                 }
                                 // DATE2 is always appended to the field list, so the handle date
@@ -472,7 +478,7 @@ namespace Dorneno.DornenoItems
                                 {
                                     // Only decision-making links collect the rolled-back action
                                     // codes for the audit record.
-                                    sbRollbackItemKeys.AppendFormat("<WFLINKINSTANCE>" + wfLinkInstance.ItemDataRow["TEXT7"]?.ToString() + "</WFLINKINSTANCE>");
+                                    sbRollbackItemKeys.Append("<WFLINKINSTANCE>" + wfLinkInstance.ItemDataRow["TEXT7"]?.ToString() + "</WFLINKINSTANCE>");
                                 }
                             }
                             // Records that at least one following activity was rolled back, so the

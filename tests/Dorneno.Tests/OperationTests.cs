@@ -379,6 +379,23 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnEditFormNamingTheHandlerOfAnActivityThatNeedsASignatureAsksForItAndSavesTheRest()
+        {
+            Case c = new Case(this, false);
+            DornenoItemGeneral diAction = new DornenoItemGeneral(m_App.Item.GetActionInfo(c.CheckAction, "DOCUMENT").Split('|')[0], m_App);
+            diAction.ItemDataRow["BOL4"] = "1";
+            diAction.Commit();
+            XmlDocument xdForm = new XmlDocument();
+            xdForm.LoadXml("<ITEM><TEXT7>" + c.CheckAction + "</TEXT7><TEXT5>" + m_sHandlerName + "</TEXT5><MEMO>Papers are complete</MEMO></ITEM>");
+
+            Assert.True(c.Activity.UpdateByEditFormXml(xdForm));
+
+            Assert.True(c.Activity.ShowAuthenticationWindows);
+            Assert.Equal(string.Empty, DornenoGlobal.ConvertNullAndTrim(c.Activity.ItemDataRow["TEXT5"]));
+            Assert.Equal("Papers are complete", c.Activity.Memo);
+        }
+
+        [Fact]
         public void TheCreatorAndTheRoleOfAManualActivityMayChangeItsHandlerAndAStrangerMayNot()
         {
             Case c = new Case(this, false);
