@@ -62,13 +62,6 @@ namespace Dorneno.DornenoItems
 
           if (aStatusTable != null)
           {
-            // A workflow without a TITLE key returns an empty list with the flag still false, even
-            // though case-type statuses were found.
-            if (((DornenoItem)WorkflowLink.Workflow).ItemDataRow["TITLE"].ConvertNullAndTrim().Length == 0)
-            {
-              return lstStatusses;
-            }
-           
             bStatusDefinedByZtc = true;
 
             foreach (CaseTypeStatus cfsStatus in aStatusTable)
@@ -500,6 +493,7 @@ namespace Dorneno.DornenoItems
       catch (Exception ex)
       {
         Trace.WriteLine(ex);
+        throw;
       }
     }
 

@@ -63,6 +63,21 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void TheStatusesOfTheCaseTypeAreListedWhenTheWorkflowNamesNoCaseType()
+        {
+            string[] asStatusKeys;
+            string sCaseTypeKey = WorkflowBuilder.CaseType(m_App, Unique("Permit "), out asStatusKeys, "Intake", "Decision");
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Permit "), "FOLDER");
+            wf.Connect(wf.Link(LinkType.Start), Action(wf, "Intake", Handler(), asStatusKeys[0]), wf.Link(LinkType.End));
+            DornenoItemFolder diCase = WorkflowBuilder.Folder(m_App, Unique("Case "), sCaseTypeKey);
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+
+            bool bByZtc;
+            Assert.Equal(new[] { "Intake", "Decision" }, Assert.Single(Active(diCase.ItemKey)).GetStatusList(out bByZtc));
+            Assert.True(bByZtc);
+        }
+
+        [Fact]
         public void TheHandlersAndTheWorkQueueGraphShowAnOpenActivity()
         {
             string sRoleName = Handler();
