@@ -134,11 +134,10 @@ namespace Dorneno.DornenoItems
                     // counted in whole days, for example start 3 May, expected end 10 May gives 7
                     // days. Only the first such row is used.
                     System.Data.DataRow drPostponement = Application.DataConn.SqlFirstRow(sQuery, Index.Postponement);
-                    if (drPostponement != null)
+                    // A postponement without an expected end date adds no days.
+                    if (drPostponement != null && DornenoGlobal.ConvertNullToDate(drPostponement["EXPECTED_ENDDATE"]) != DateTime.MinValue)
                     {
                         DateTime dtStartDate = DornenoGlobal.ConvertNullToDate(drPostponement["STARTDATE"]);
-                        // With no expected end date the end converts to MinValue, so the
-                        // difference is a large negative number of days.
                         int iPostponementDays = DornenoGlobal.ConvertNullToInt32(DornenoGlobal.ConvertNullToDate(drPostponement["EXPECTED_ENDDATE"]).Date.Subtract(dtStartDate.Date).TotalDays);
                         dtReferenceDate = dtReferenceDate.AddDays(iPostponementDays);
                     }

@@ -128,6 +128,19 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnActivityPostponedWithoutAnEndDateKeepsItsDueDate()
+        {
+            Case c = new Case(this, false);
+            DateTime dtStart = DornenoGlobal.ConvertNullToDate(c.Activity.ItemDataRow["DATE1"]);
+            Assert.True(Engine.PostponeActivity(c.Activity, "Until the applicant answers", DateTime.MinValue, false, false));
+
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.True(diActivity.CalculateDueDate());
+
+            Assert.Equal(dtStart.AddDays(2), DornenoGlobal.ConvertNullToDate(Reload(c.Activity).ItemDataRow["DATE3"]));
+        }
+
+        [Fact]
         public void PostponementEndsByItselfThroughTheBackgroundProcess()
         {
             Case c = new Case(this, false);
