@@ -277,6 +277,7 @@ namespace Dorneno.DornenoItems
                     if (!bDeleted && sCurrentHandler.Length > 0 && sCurrentHandler.Contains(";")) 
                     {
                         LinkMultipleHandler(sCurrentHandler);
+                        sCurrentHandler = DornenoGlobal.ConvertNullAndTrim(ItemDataRow[HANDLERFIELD]);
                     }
                     // Verdict steps (the first action of a jurisprudence action) never take a role
                     // assignment from the handler.
@@ -707,6 +708,7 @@ namespace Dorneno.DornenoItems
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e);
+                throw;
             }
    
         }
@@ -803,6 +805,7 @@ namespace Dorneno.DornenoItems
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex);
+                throw;
             }
         }
 

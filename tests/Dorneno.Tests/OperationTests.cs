@@ -144,6 +144,19 @@ namespace Dorneno.Tests
         }
 
         [Fact]
+        public void AnActivityPostponedWithoutAnEndDateKeepsItsDueDate()
+        {
+            Case c = new Case(this, false);
+            DateTime dtStart = DornenoGlobal.ConvertNullToDate(c.Activity.ItemDataRow["DATE1"]);
+            Assert.True(Engine.PostponeActivity(c.Activity, "Until the applicant answers", DateTime.MinValue, false, false));
+
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.True(diActivity.CalculateDueDate());
+
+            Assert.Equal(dtStart.AddDays(2), DornenoGlobal.ConvertNullToDate(Reload(c.Activity).ItemDataRow["DATE3"]));
+        }
+
+        [Fact]
         public void PostponementEndsByItselfThroughTheBackgroundProcess()
         {
             Case c = new Case(this, false);
@@ -237,6 +250,40 @@ namespace Dorneno.Tests
             Assert.False(m_App.Item.ItemRelExists("AB_ASSIGN_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
             Assert.Contains("On holiday", c.MainItem.Memo);
             Assert.False(Engine.BackToUserRole(diActivity, string.Empty));
+        }
+
+        [Fact]
+        public void AnActivityAssignedToAUserWhoWasRenamedGoesBackToTheRole()
+        {
+            Case c = new Case(this, false);
+            string sUserItemKey;
+            Assert.True(Engine.AssignActivity(c.Activity, string.Empty, m_sColleagueName, out sUserItemKey));
+            DornenoItemGeneral diColleague = new DornenoItemGeneral(sUserItemKey, m_App);
+            diColleague.ItemDataRow["SURNAME"] = Unique("Married ");
+            diColleague.Commit();
+
+            Assert.True(Engine.BackToUserRole(Reload(c.Activity), "On holiday"));
+
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.Equal(string.Empty, DornenoGlobal.ConvertNullAndTrim(diActivity.ItemDataRow["TEXT6"]));
+            Assert.False(m_App.Item.ItemRelExists("AB_ASSIGN_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
+        }
+
+        [Fact]
+        public void ASuspendedActivityGivenAnotherAssigneeLeavesTheFormerAssigneesInactiveBook()
+        {
+            Case c = new Case(this, false);
+            string sUserItemKey;
+            Assert.True(Engine.AssignActivity(c.Activity, string.Empty, m_sColleagueName, out sUserItemKey));
+            Assert.True(Engine.ChangeStatus(Reload(c.Activity), "Waiting for papers", "WAIT"));
+            ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
+            Assert.True(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
+
+            diActivity.ItemDataRow["TEXT6"] = m_sHandlerName;
+            diActivity.Commit();
+
+            Assert.True(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sHandler), diActivity.ItemKey));
+            Assert.False(m_App.Item.ItemRelExists("AB_INACTIVE_" + DornenoUser.ToUserKey18(m_sColleague), diActivity.ItemKey));
         }
 
         [Fact]
@@ -358,6 +405,23 @@ namespace Dorneno.Tests
             diAdmin.ItemDataRow["BOL2"] = "1";
             diAdmin.Commit();
             Assert.True(diHandled.CanHandleActivity(new DornenoUser(m_App, sAdmin), true));
+        }
+
+        [Fact]
+        public void AnEditFormNamingTheHandlerOfAnActivityThatNeedsASignatureAsksForItAndSavesTheRest()
+        {
+            Case c = new Case(this, false);
+            DornenoItemGeneral diAction = new DornenoItemGeneral(m_App.Item.GetActionInfo(c.CheckAction, "DOCUMENT").Split('|')[0], m_App);
+            diAction.ItemDataRow["BOL4"] = "1";
+            diAction.Commit();
+            XmlDocument xdForm = new XmlDocument();
+            xdForm.LoadXml("<ITEM><TEXT7>" + c.CheckAction + "</TEXT7><TEXT5>" + m_sHandlerName + "</TEXT5><MEMO>Papers are complete</MEMO></ITEM>");
+
+            Assert.True(c.Activity.UpdateByEditFormXml(xdForm));
+
+            Assert.True(c.Activity.ShowAuthenticationWindows);
+            Assert.Equal(string.Empty, DornenoGlobal.ConvertNullAndTrim(c.Activity.ItemDataRow["TEXT5"]));
+            Assert.Equal("Papers are complete", c.Activity.Memo);
         }
 
         [Fact]
