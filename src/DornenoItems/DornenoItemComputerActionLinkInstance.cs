@@ -167,6 +167,7 @@ namespace Dorneno.DornenoItems
 				{
 					Application.WorkFlow.ComputerActionPath = string.Empty;
 				}
+				throw;
 			}//catch 
 		} //Handle()
 

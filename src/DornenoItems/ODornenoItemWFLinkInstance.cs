@@ -538,6 +538,7 @@ namespace Dorneno.DornenoItems
 			catch (Exception ex)
 			{
 				Trace.Write(ex);
+				throw;
 			}
 		}
 
