@@ -2050,7 +2050,8 @@ namespace Dorneno.DornenoApp
                     {
                         foreach (DataRow row in dtReturnValue.Tables[0].Rows)
                         {
-                            if (row != null)
+                            // A postponement without an expected end date adds no days.
+                            if (row != null && DornenoGlobal.ConvertNullToDate(row["EXPECTED_ENDDATE"]) != DateTime.MinValue)
                             {
                                 DateTime dtStatDate = DornenoGlobal.ConvertNullToDate(row["STARTDATE"]);
                                 DateTime dtExpEndDate = DornenoGlobal.ConvertNullToDate(row["EXPECTED_ENDDATE"]);

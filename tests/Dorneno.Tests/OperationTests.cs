@@ -152,6 +152,9 @@ namespace Dorneno.Tests
 
             ODornenoItemWFLinkInstance diActivity = Reload(c.Activity);
             Assert.True(diActivity.CalculateDueDate());
+            ODornenoItemWFInstance diInstance = new ODornenoItemWFInstance(diActivity.WorkflowInstanceKey, m_App);
+            Assert.True(diInstance.CalculateDueDate());
+            Assert.Equal(DornenoGlobal.ConvertNullToDate(diInstance.ItemDataRow["DATE1"]).AddDays(10), DornenoGlobal.ConvertNullToDate(diInstance.ItemDataRow["DATE2"]));
 
             Assert.Equal(dtStart.AddDays(2), DornenoGlobal.ConvertNullToDate(Reload(c.Activity).ItemDataRow["DATE3"]));
         }
