@@ -341,40 +341,21 @@ namespace Dorneno.Tests
             Assert.Equal(lstMembers[1], Active(diCase, "Again").ActionHandlerKey);
 
             Assert.Equal(lstMembers[2], Active(Start(wfQueue), "Shortest queue").ActionHandlerKey);
-        }
 
-        [Fact]
-        public void RoundRobinGoesOnFromTheMemberABackgroundStartPicked()
-        {
-            string sRoleKey = RoleWithMembers(2);
-            List<string> lstMembers = new List<string>();
-            foreach (DataRow dr in new DornenoUserRole(m_App, sRoleKey).GetUsersWithinRole().Tables[0].Rows)
-            {
-                lstMembers.Add(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]));
-            }
-            WorkflowBuilder wfQueue = new WorkflowBuilder(m_App, Unique("Shortest queue "));
-            DornenoItemWFLink diQueue = wfQueue.Link(LinkType.Action, "Shortest queue", 1);
-            wfQueue.HandledByRole(diQueue, sRoleKey, "DISTALGOEMPTYQUEUE");
-            wfQueue.Connect(wfQueue.Link(LinkType.Start), diQueue, wfQueue.Link(LinkType.End));
-            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Distributed "));
-            DornenoItemWFLink diRoundRobin = wf.Link(LinkType.Action, "In turn", 1);
-            wf.HandledByRole(diRoundRobin, sRoleKey, "DISTALGOROUNDROBIN");
-            wf.Connect(wf.Link(LinkType.Start), diRoundRobin, wf.Link(LinkType.End));
+            // A start in the background, with an application of its own, goes on in turn, and so does the next start
+            // here, although this application has the role cached from the shortest queue.
             WorkflowBuilder wfBackground = new WorkflowBuilder(m_App, Unique("Distributed in the background "));
             DornenoItemWFLink diBackground = wfBackground.Link(LinkType.Action, "In turn", 1);
             wfBackground.HandledByRole(diBackground, sRoleKey, "DISTALGOROUNDROBIN");
             wfBackground.Connect(wfBackground.Link(LinkType.Start), diBackground, wfBackground.Link(LinkType.End));
             wfBackground.Workflow.ASyncStartSetting = ASyncSettings.Asynchronous;
             wfBackground.Workflow.Commit();
-            Start(wfQueue);
-
-            DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
+            DornenoItemDocument diBackgroundCase = WorkflowBuilder.Document(m_App, Unique("Case "));
             WorkflowLinkError eError;
-            Assert.Null(wfBackground.Workflow.AddInstanceToItem(diCase, out eError));
+            Assert.Null(wfBackground.Workflow.AddInstanceToItem(diBackgroundCase, out eError));
             Assert.True(DornenoGlobal.WaitForBackgroundProcesses(TimeSpan.FromSeconds(60)));
-            Assert.Equal(lstMembers[0], Active(diCase, "In turn").ActionHandlerKey);
-
-            Assert.Equal(lstMembers[1], Active(Start(wf), "In turn").ActionHandlerKey);
+            Assert.Equal(lstMembers[2], Active(diBackgroundCase, "In turn").ActionHandlerKey);
+            Assert.Equal(lstMembers[0], Active(Start(wf), "In turn").ActionHandlerKey);
         }
 
         [Fact]
