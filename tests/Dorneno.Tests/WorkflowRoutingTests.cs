@@ -28,15 +28,8 @@ namespace Dorneno.Tests
         [Fact]
         public void ParallelBranchesGoOnOnlyWhenTheCollectorHasAllOfThem()
         {
-            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), bParallel: true);
-            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
-            DornenoItemWFLink diLeft = wf.Link(LinkType.Action, "Left", 1);
-            DornenoItemWFLink diRight = wf.Link(LinkType.Action, "Right", 1);
-            DornenoItemWFLink diCollect = wf.Link(LinkType.Collect);
-            DornenoItemWFLink diAfter = wf.Link(LinkType.Action, "After", 1);
-            wf.Connect(diStart, diLeft, diCollect, diAfter);
-            wf.Connect(diStart, diRight, diCollect);
-            DornenoItemDocument diCase = Start(wf);
+            DornenoItemWFLink diLeft, diRight, diCollect;
+            DornenoItemDocument diCase = Start(ParallelWorkflow(out diLeft, out diRight, out diCollect));
 
             Assert.Equal(new[] { "Left", "Right" }, Titles(Active(diCase)));
             Handle(Active(diCase, "Left"));
@@ -51,14 +44,8 @@ namespace Dorneno.Tests
         [Fact]
         public void ACollectorDeletedBeforeItIsHandledIsNotTakenUpAgain()
         {
-            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), bParallel: true);
-            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
-            DornenoItemWFLink diLeft = wf.Link(LinkType.Action, "Left", 1);
-            DornenoItemWFLink diRight = wf.Link(LinkType.Action, "Right", 1);
-            DornenoItemWFLink diCollect = wf.Link(LinkType.Collect);
-            wf.Connect(diStart, diLeft, diCollect, wf.Link(LinkType.Action, "After", 1));
-            wf.Connect(diStart, diRight, diCollect);
-            DornenoItemDocument diCase = Start(wf);
+            DornenoItemWFLink diLeft, diRight, diCollect;
+            DornenoItemDocument diCase = Start(ParallelWorkflow(out diLeft, out diRight, out diCollect));
             Handle(Active(diCase, "Left"));
             IDornenoItemWFLinkInstance diDeleted = Assert.Single(Instances(diCase, diCollect));
             diDeleted.DeleteItem();
@@ -374,6 +361,19 @@ namespace Dorneno.Tests
         }
 
         // ---------------------------------------------------------------------------------
+
+        /// <summary>Two parallel actions, Left and Right, their collector and then the action After.</summary>
+        private WorkflowBuilder ParallelWorkflow(out DornenoItemWFLink diLeft, out DornenoItemWFLink diRight, out DornenoItemWFLink diCollect)
+        {
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parallel "), bParallel: true);
+            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
+            diLeft = wf.Link(LinkType.Action, "Left", 1);
+            diRight = wf.Link(LinkType.Action, "Right", 1);
+            diCollect = wf.Link(LinkType.Collect);
+            wf.Connect(diStart, diLeft, diCollect, wf.Link(LinkType.Action, "After", 1));
+            wf.Connect(diStart, diRight, diCollect);
+            return wf;
+        }
 
         /// <summary>
         /// The wait point instance of a new case with a workflow of <see cref="WaitWorkflow"/>;
