@@ -176,19 +176,7 @@ namespace Dorneno.Tests
             sub.Connect(diSubStart, diSubTask, diSubEnd);
 
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
-            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parent "));
-            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
-            DornenoItemWFLink diDecision = wf.DecisionLink(false, "Sub-workflow");
-            diDecision.ItemDataRow["ITEMTYPE_KEY2"] = "WORKFLOWINSTANCE";
-            diDecision.ItemDataRow["TEXT1"] = sub.Key;
-            diDecision.ItemDataRow["TEXT2"] = diCase.ParentItem;
-            diDecision.Commit();
-            DornenoItemWFLink diApproved = wf.Link(LinkType.Action, "Approved", 1);
-            DornenoItemWFLink diOther = wf.Link(LinkType.Action, "Other", 1);
-            wf.Connect(diStart, diDecision);
-            wf.Decision(diDecision, "<decision><actionResult><is>Approved</is></actionResult></decision>", diApproved);
-            wf.Decision(diDecision, "<decision><actionResult><is>DECOSDOC_ALL_OTHER_CASES</is></actionResult></decision>", diOther);
-            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, SubWorkflowCaller(sub.Key, diCase).Key));
 
             IDornenoItemWFLinkInstance diWaiting = Assert.Single(Active(diCase));
             string sSubInstanceKey = Assert.Single(diWaiting.GetRelItemKeys("WORKFLOWINSTANCE", "SUBWORKFLOWINSTANCE", true));
@@ -216,16 +204,7 @@ namespace Dorneno.Tests
             sub.Connect(sub.Link(LinkType.Start), diSubEnd);
 
             DornenoItemDocument diCase = WorkflowBuilder.Document(m_App, Unique("Case "));
-            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parent "));
-            DornenoItemWFLink diDecision = wf.DecisionLink(false, "Sub-workflow");
-            diDecision.ItemDataRow["ITEMTYPE_KEY2"] = "WORKFLOWINSTANCE";
-            diDecision.ItemDataRow["TEXT1"] = sub.Key;
-            diDecision.ItemDataRow["TEXT2"] = diCase.ParentItem;
-            diDecision.Commit();
-            DornenoItemWFLink diApproved = wf.Link(LinkType.Action, "Approved", 1);
-            wf.Connect(wf.Link(LinkType.Start), diDecision);
-            wf.Decision(diDecision, "<decision><actionResult><is>Approved</is></actionResult></decision>", diApproved);
-            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, wf.Key));
+            Assert.Equal(string.Empty, Engine.LinkWorkflow(diCase, SubWorkflowCaller(sub.Key, diCase).Key));
 
             Assert.Equal(new[] { "Approved" }, Titles(Active(diCase)));
         }
@@ -361,6 +340,27 @@ namespace Dorneno.Tests
         }
 
         // ---------------------------------------------------------------------------------
+
+        /// <summary>
+        /// A workflow whose decision starts the sub-workflow on a new case in the book of diCase, and goes on with
+        /// "Approved" when the sub-workflow ends with that result, else with "Other".
+        /// </summary>
+        private WorkflowBuilder SubWorkflowCaller(string sSubKey, DornenoItemDocument diCase)
+        {
+            WorkflowBuilder wf = new WorkflowBuilder(m_App, Unique("Parent "));
+            DornenoItemWFLink diStart = wf.Link(LinkType.Start);
+            DornenoItemWFLink diDecision = wf.DecisionLink(false, "Sub-workflow");
+            diDecision.ItemDataRow["ITEMTYPE_KEY2"] = "WORKFLOWINSTANCE";
+            diDecision.ItemDataRow["TEXT1"] = sSubKey;
+            diDecision.ItemDataRow["TEXT2"] = diCase.ParentItem;
+            diDecision.Commit();
+            DornenoItemWFLink diApproved = wf.Link(LinkType.Action, "Approved", 1);
+            DornenoItemWFLink diOther = wf.Link(LinkType.Action, "Other", 1);
+            wf.Connect(diStart, diDecision);
+            wf.Decision(diDecision, "<decision><actionResult><is>Approved</is></actionResult></decision>", diApproved);
+            wf.Decision(diDecision, "<decision><actionResult><is>DECOSDOC_ALL_OTHER_CASES</is></actionResult></decision>", diOther);
+            return wf;
+        }
 
         /// <summary>Two parallel actions, Left and Right, their collector and then the action After.</summary>
         private WorkflowBuilder ParallelWorkflow(out DornenoItemWFLink diLeft, out DornenoItemWFLink diRight, out DornenoItemWFLink diCollect)
