@@ -264,107 +264,107 @@ namespace Dorneno.DornenoItems
                         pdfHtml.Replace("%CHAPTERS%", chaptersHtml.ToString());
                     }
 
-                        // First handle any image tokens and store images as files
-                        // Store converted HTML as Unicode UTF-16 with BOM
+                    // First handle any image tokens and store images as files
+                    // Store converted HTML as Unicode UTF-16 with BOM
+                    {
+
+                        // Create local file (required by charting extension)
+                        string sPDFHtmlFile = sTempPath + diMainItem.ItemKey + ".html";
                         {
 
-                            // Create local file (required by charting extension)
-                            string sPDFHtmlFile = sTempPath + diMainItem.ItemKey + ".html";
+                            // Insert imgtokens as img src paths and remember generated token files (id's)
+                            string sImgTokens = m_App.WorkFlow.InsertImgToken(diMainItem, pdfHtml);
+
+                            // Make sure img tags start on a new line
+                            // Prevents Aspose.HTML from replacing " />" in src path details into " reconvert/>" duplicating the attribute value
+                            pdfHtml.Replace(@"><br />", ">\r\n<br />");
+
+                            // Clear default white space and replace with empty string
+                            pdfHtml.Replace("<img alt=\"\" src=\"null\" />", string.Empty);
+
                             {
+                                string sFinalHtml = pdfHtml.ToString();
 
-                                // Insert imgtokens as img src paths and remember generated token files (id's)
-                                string sImgTokens = m_App.WorkFlow.InsertImgToken(diMainItem, pdfHtml);
+                                // Remove img tags pointing to a missing link: Aspose will output error downloading link to stream
+                                RemoveInvalidImgSrc(ref sFinalHtml, m_App.Config.AspxSite);
 
-                                // Make sure img tags start on a new line
-                                // Prevents Aspose.HTML from replacing " />" in src path details into " reconvert/>" duplicating the attribute value
-                                pdfHtml.Replace(@"><br />", ">\r\n<br />");
-
-                                // Clear default white space and replace with empty string
-                                pdfHtml.Replace("<img alt=\"\" src=\"null\" />", string.Empty);
-
+                                int askStyleDel = sFinalHtml.IndexOf("</style>", StringComparison.InvariantCultureIgnoreCase);
+                                if (askStyleDel > 0)
                                 {
-                                    string sFinalHtml = pdfHtml.ToString();
 
-                                    // Remove img tags pointing to a missing link: Aspose will output error downloading link to stream
-                                    RemoveInvalidImgSrc(ref sFinalHtml, m_App.Config.AspxSite);
+                                    // Append core styling to the HTML
+                                    var styleCore = DornenoQuill.FontsCss(m_App, DornenoQuill.FontsCssStyle.Core);
 
-                                    int askStyleDel = sFinalHtml.IndexOf("</style>", StringComparison.InvariantCultureIgnoreCase);
-                                    if (askStyleDel > 0)
+                                    // Do not append PDF-FONTS anymore, since we can not securely determine config availability for downwards compatibility
+                                    // (may be useful, since it differs greatly from HTML-FONTS)
+
+                                    // Append PDF-CORE and any global Quill table cell formattings
+                                    var styleQuill = DornenoQuill.CoreCss(m_App);
+
+                                    sFinalHtml = sFinalHtml.Substring(0, askStyleDel) +
+                                        Environment.NewLine +
+                                        styleCore +
+                                        styleQuill +
+                                        sFinalHtml.Substring(askStyleDel);
+
+                                    // Only for Decisionmaking, since PDF-qCore / PDF-qChart css define a overriding font-family today
+                                    // Use highest priority for these delivered styles, but with respect to apply it only to tableData-cells
+                                    StringBuilder assembleStyling = new StringBuilder();
+
+                                    // Add overriding styling (allows user to override base and other core styling at own risk)
+                                    // Borders
+                                    if (!string.IsNullOrWhiteSpace(m_App.Config.QuillTableGridlineStyle))
                                     {
+                                        assembleStyling.AppendFormat("\r\n .chaptervalues th, .chaptervalues td {{ border: {0}; padding: 4pt; }}", m_App.Config.QuillTableGridlineStyle);
+                                    }
 
-                                        // Append core styling to the HTML
-                                        var styleCore = DornenoQuill.FontsCss(m_App, DornenoQuill.FontsCssStyle.Core);
+                                    // Font family
+                                    assembleStyling.AppendFormat("\r\n .chaptervalues td {{ font-family: {0} }}", m_App.Config.QuillDefaultFont);
 
-                                        // Do not append PDF-FONTS anymore, since we can not securely determine config availability for downwards compatibility
-                                        // (may be useful, since it differs greatly from HTML-FONTS)
+                                    // Font sizes
+                                    if (m_App.Config.UseDefaultFontOfHtmlEditorForDecisionMakingPDF)
+                                    {
+                                        // Use the same font-size as the text editor
+                                        assembleStyling.AppendFormat("\r\n .chaptervalues, .chaptervalues td {{ font-size: {0} }}", m_App.Config.QuillDefaultFontSize);
+                                        assembleStyling.AppendFormat("\r\n table {{ font-size : {0} }}", m_App.Config.QuillDefaultFontSize);
+                                    }
 
-                                        // Append PDF-CORE and any global Quill table cell formattings
-                                        var styleQuill = DornenoQuill.CoreCss(m_App);
+                                    if (assembleStyling.Length > 0)
+                                    {
+                                        // Make sure it starts on a new line (overlaps with or after styleFonts</style>)
+                                        assembleStyling.AppendLine();
 
                                         sFinalHtml = sFinalHtml.Substring(0, askStyleDel) +
-                                            Environment.NewLine +
-                                            styleCore +
-                                            styleQuill +
+                                            assembleStyling.ToString() +
                                             sFinalHtml.Substring(askStyleDel);
-
-                                        // Only for Decisionmaking, since PDF-qCore / PDF-qChart css define a overriding font-family today
-                                        // Use highest priority for these delivered styles, but with respect to apply it only to tableData-cells
-                                        StringBuilder assembleStyling = new StringBuilder();
-
-                                        // Add overriding styling (allows user to override base and other core styling at own risk)
-                                        // Borders
-                                        if (!string.IsNullOrWhiteSpace(m_App.Config.QuillTableGridlineStyle))
-                                        {
-                                            assembleStyling.AppendFormat("\r\n .chaptervalues th, .chaptervalues td {{ border: {0}; padding: 4pt; }}", m_App.Config.QuillTableGridlineStyle);
-                                        }
-
-                                        // Font family
-                                        assembleStyling.AppendFormat("\r\n .chaptervalues td {{ font-family: {0} }}", m_App.Config.QuillDefaultFont);
-
-                                        // Font sizes
-                                        if (m_App.Config.UseDefaultFontOfHtmlEditorForDecisionMakingPDF)
-                                        {
-                                            // Use the same font-size as the text editor
-                                            assembleStyling.AppendFormat("\r\n .chaptervalues, .chaptervalues td {{ font-size: {0} }}", m_App.Config.QuillDefaultFontSize);
-                                            assembleStyling.AppendFormat("\r\n table {{ font-size : {0} }}", m_App.Config.QuillDefaultFontSize);
-                                        }
-
-                                        if (assembleStyling.Length > 0)
-                                        {
-                                            // Make sure it starts on a new line (overlaps with or after styleFonts</style>)
-                                            assembleStyling.AppendLine();
-
-                                            sFinalHtml = sFinalHtml.Substring(0, askStyleDel) +
-                                                assembleStyling.ToString() +
-                                                sFinalHtml.Substring(askStyleDel);
-                                        }
                                     }
-
-
-
-                                    File.WriteAllText(sPDFHtmlFile, sFinalHtml, Encoding.Unicode);
-
-                                    // Genereer de PDF met Aspose.Pdf
-                                    sFilePath = DornenoGlobal.AssemblePath(sTempPath, GetFileName(diMainItem, diBlob));
-                                    string sHeaderLogoPath = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "decisionheaderlogo.png", string.Empty);
-                                    string sHeaderTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionheadertemplate.html");
-                                    string sFooterTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionfootertemplate.html");
-
-                                    GC.Collect();
-                                    if (!DornenoAspose.CreateHtmlToPdf(sPDFHtmlFile, sFilePath, true, sHeaderLogoPath, false, false, m_App, sHeaderTemplate, sFooterTemplate))
-                                    {
-                                        System.Diagnostics.Trace.WriteLine(string.Format("Failed to create PDF from {0}, HTML page will be copied to {1} instead", sPDFHtmlFile, sFilePath), "WARNING");
-                                        DornenoFSO.CopyFile(sPDFHtmlFile, sFilePath, true);
-                                    }
-
-                                    if (!m_App.Config.DMKeepIntermediateFiles)
-                                    {
-                                        DornenoFSO.DeleteFile(sPDFHtmlFile);
-                                    }
-                                    m_App.Blob.RemoveToken(sImgTokens);
                                 }
+
+
+
+                                File.WriteAllText(sPDFHtmlFile, sFinalHtml, Encoding.Unicode);
+
+                                // Genereer de PDF met Aspose.Pdf
+                                sFilePath = DornenoGlobal.AssemblePath(sTempPath, GetFileName(diMainItem, diBlob));
+                                string sHeaderLogoPath = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, di, "decisionheaderlogo.png", string.Empty);
+                                string sHeaderTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionheadertemplate.html");
+                                string sFooterTemplate = CreateItemMetaData(diMainItem, m_App, sTempPath, "decisionfootertemplate.html");
+
+                                GC.Collect();
+                                if (!DornenoAspose.CreateHtmlToPdf(sPDFHtmlFile, sFilePath, true, sHeaderLogoPath, false, false, m_App, sHeaderTemplate, sFooterTemplate))
+                                {
+                                    System.Diagnostics.Trace.WriteLine(string.Format("Failed to create PDF from {0}, HTML page will be copied to {1} instead", sPDFHtmlFile, sFilePath), "WARNING");
+                                    DornenoFSO.CopyFile(sPDFHtmlFile, sFilePath, true);
+                                }
+
+                                if (!m_App.Config.DMKeepIntermediateFiles)
+                                {
+                                    DornenoFSO.DeleteFile(sPDFHtmlFile);
+                                }
+                                m_App.Blob.RemoveToken(sImgTokens);
                             }
                         }
+                    }
                 }
             }
             catch (Exception e)
