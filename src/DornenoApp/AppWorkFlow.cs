@@ -31,7 +31,7 @@ namespace Dorneno.DornenoApp
         /// object.
         /// </summary>
         private StringDictionary m_sdLookup = new StringDictionary();
-        private Action<object> SendNotificiationAction;
+        private Action<object> m_SendNotificationAction;
         #endregion
 
         #region Constructor
@@ -41,7 +41,7 @@ namespace Dorneno.DornenoApp
             m_sdLookup = new StringDictionary();
             // Fallback notification delivery on a background thread. Exceptions are traced so the
             // task never faults.
-            SendNotificiationAction = new Action<object>(osnp =>
+            m_SendNotificationAction = new Action<object>(osnp =>
             {
                 try
                 {
@@ -734,10 +734,10 @@ namespace Dorneno.DornenoApp
             }
         }
 
-        private void CheckAndReindexPendingActivity(string sUserOrUserRoleName, bool bIsUserRole = false)
+        private void CheckAndReindexPendingActivity(string sUserOrUserRoleKey18, bool bIsUserRole = false)
         {
-            string sActiveBookKey = "AB_ACTIVE_" + sUserOrUserRoleName;
-            string sAssignBookKey = "AB_ASSIGN_" + sUserOrUserRoleName;
+            string sActiveBookKey = "AB_ACTIVE_" + sUserOrUserRoleKey18;
+            string sAssignBookKey = "AB_ASSIGN_" + sUserOrUserRoleKey18;
             string sItemKey = string.Empty;
             try
             {
@@ -771,11 +771,11 @@ namespace Dorneno.DornenoApp
                     // unnoticed.
                     if (iDbCount != iIndexCount)
                     {
-                        Trace.WriteLine(string.Format("Reindexing missing pending activities for User/UserRole : {0}", sUserOrUserRoleName));
+                        Trace.WriteLine(string.Format("Reindexing missing pending activities for User/UserRole : {0}", sUserOrUserRoleKey18));
                         foreach (DataRow drPendingItem in dsPendingItems.Tables["ITEM"].Rows)
                         {
                             sItemKey = DornenoGlobal.ConvertNullAndTrim(drPendingItem["ITEM_KEY"]);
-                            Trace.WriteLine(string.Format("Reindexing missing pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleName));
+                            Trace.WriteLine(string.Format("Reindexing missing pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleKey18));
                             m_App.ExternalSearchEngineServiceClient.AddOrUpdateItem(new IndexItemObject() { ItemKey = sItemKey, ItemType = "WORKFLOWLINKINSTANCE", IndexChildRecords = false });
                             // Every row found in the database is removed from the index result.
                             // Whatever is left afterwards exists only in the search index and is
@@ -784,7 +784,7 @@ namespace Dorneno.DornenoApp
                         }
                         if (bookSearchResult.SearchResult.Count > 0)
                         {
-                            Trace.WriteLine(string.Format("There are some extra index present on elastic for {0}. Processing them.", sUserOrUserRoleName));
+                            Trace.WriteLine(string.Format("There are some extra index present on elastic for {0}. Processing them.", sUserOrUserRoleKey18));
                             foreach (SearchItemResult searchItemResult in bookSearchResult.SearchResult)
                             {
                                 sItemKey = DornenoGlobal.ConvertNullAndTrim(searchItemResult.ItemKey);
@@ -799,25 +799,25 @@ namespace Dorneno.DornenoApp
                                 if (DornenoGlobal.ConvertNullToInt32(m_App.DataConn.SqlFirstString(sbCountQuery.ToString())) > 0)
                                 {
                                     m_App.ExternalSearchEngineServiceClient.AddOrUpdateItem(new IndexItemObject() { ItemKey = sItemKey, ItemType = "WORKFLOWLINKINSTANCE", IndexChildRecords = false });
-                                    Trace.WriteLine(string.Format("Reindexing missing pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleName));
+                                    Trace.WriteLine(string.Format("Reindexing missing pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleKey18));
                                 }
                                 else
                                 {
                                     m_App.ExternalSearchEngineServiceClient.DeleteItem(new IndexItemObject() { ItemKey = sItemKey, ItemType = "WORKFLOWLINKINSTANCE" }, false);
-                                    Trace.WriteLine(string.Format("Deleting pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleName));
+                                    Trace.WriteLine(string.Format("Deleting pending activity with itemkey : {0} for User/UserRole : {1}", sItemKey, sUserOrUserRoleKey18));
                                 }
                             }
                         }
                     }
                     else
                     {
-                        Trace.WriteLine(string.Format("Count of Pending Activity is same in database and elastic so skipping reindexing pending activities for User/UserRole : {0}", sUserOrUserRoleName));
+                        Trace.WriteLine(string.Format("Count of Pending Activity is same in database and elastic so skipping reindexing pending activities for User/UserRole : {0}", sUserOrUserRoleKey18));
                     }
                 }
             }
             catch (Exception e)
             {
-                Trace.WriteLine(string.Format("Some error occured while reindexing pending item for User/UserRole : {0}. So skipping it for now", sUserOrUserRoleName));
+                Trace.WriteLine(string.Format("Some error occured while reindexing pending item for User/UserRole : {0}. So skipping it for now", sUserOrUserRoleKey18));
                 Trace.WriteLine(e);
             }
         }
@@ -867,7 +867,7 @@ namespace Dorneno.DornenoApp
             }
         }
 
-        private void RecalcActivityItemReferencesMark(string sFields, string sFields1)
+        private void RecalcActivityItemReferencesMark(string sBigSeq, string sSmallSeq)
         {
             string sWhere, sHints, sMarkRef;
             if (m_App.DataConn.DbType == Db.DbProvider.MySql)
@@ -880,15 +880,15 @@ namespace Dorneno.DornenoApp
             }
             // Column names are moved to IT_SEQUENCE. The second Replace undoes the double prefix
             // on any name that already had IT_.
-            sFields = sFields.Replace("SEQUENCE", "IT_SEQUENCE").Replace("IT_IT_SEQUENCE", "IT_SEQUENCE");
-            sFields1 = sFields1.Replace("SEQUENCE", "IT_SEQUENCE").Replace("IT_IT_SEQUENCE", "IT_SEQUENCE");
+            sBigSeq = sBigSeq.Replace("SEQUENCE", "IT_SEQUENCE").Replace("IT_IT_SEQUENCE", "IT_SEQUENCE");
+            sSmallSeq = sSmallSeq.Replace("SEQUENCE", "IT_SEQUENCE").Replace("IT_IT_SEQUENCE", "IT_SEQUENCE");
             sHints = "INDEX(B) INDEX(C) INDEX(D)";
             sWhere = " WHERE B.ITEMTYPE_KEY='WORKFLOWLINKINSTANCE' AND E.CHILD_KEY=B.ITEM_KEY AND E.PARENT_TYPE='WORKFLOWINSTANCE' AND F.CHILD_KEY=E.PARENT_KEY AND F.PARENT_TYPE='FOLDER' AND C.ITEM_KEY=F.PARENT_KEY AND D.ITEM_KEY=C.IT_PARENT_KEY AND (B.TEXT9 IS NULL OR B.TEXT9 <> " + sMarkRef + ") AND D.TEXT1 IS NOT NULL AND B.ITEM_DELETED IS NULL AND D.ITEM_DELETED IS NULL AND C.ITEM_DELETED IS NULL AND E.ITEMREL_DELETED IS NULL AND F.ITEMREL_DELETED IS NULL";
             m_App.DataConn.UpdateSqlView("B", " ITEM B, ITEM C, ITEM D, ITEMREL E, ITEMREL F", "SET B.URL=C.ITEM_KEY, B.TEXT9 = " + sMarkRef, sWhere, "URL, TEXT9", "C.ITEM_KEY, " + sMarkRef + " AS ITEMREF, B.ITEM_KEY", "ITEM", "ITEM_KEY", sHints, true);
-            sWhere = " WHERE B.ITEMTYPE_KEY='WORKFLOWLINKINSTANCE' AND E.CHILD_KEY=B.ITEM_KEY AND E.PARENT_TYPE='WORKFLOWINSTANCE' AND F.CHILD_KEY=E.PARENT_KEY AND F.PARENT_TYPE IN ('DOCUMENT','ADDRESS') AND C.ITEM_KEY=F.PARENT_KEY AND C.IT_SEQUENCE < 100000  AND D.ITEM_KEY=C.IT_PARENT_KEY AND (B.TEXT9 IS NULL OR B.TEXT9 <> " + sFields1 + ") AND D.TEXT1 IS NOT NULL AND B.ITEM_DELETED IS NULL AND D.ITEM_DELETED IS NULL AND C.ITEM_DELETED IS NULL";
-            m_App.DataConn.UpdateSqlView("B", " ITEM B, ITEM C, ITEM D, ITEMREL E, ITEMREL F", "SET B.URL=C.ITEM_KEY, B.TEXT9 = " + sFields1, sWhere, "URL, TEXT9", "C.ITEM_KEY, " + sFields1 + " AS ITEMREF, B.ITEM_KEY, C.IT_PARENT_KEY AS BOOKKEY", "ITEM", "ITEM_KEY", sHints, true);
-            sWhere = " WHERE B.ITEMTYPE_KEY='WORKFLOWLINKINSTANCE' AND E.CHILD_KEY=B.ITEM_KEY AND E.PARENT_TYPE='WORKFLOWINSTANCE' AND F.CHILD_KEY=E.PARENT_KEY AND F.PARENT_TYPE IN ('DOCUMENT','ADDRESS') AND C.ITEM_KEY=F.PARENT_KEY AND C.IT_SEQUENCE >= 100000  AND D.ITEM_KEY=C.IT_PARENT_KEY AND (B.TEXT9 IS NULL OR B.TEXT9 <> " + sFields + ") AND D.TEXT1 IS NOT NULL AND B.ITEM_DELETED IS NULL AND D.ITEM_DELETED IS NULL AND C.ITEM_DELETED IS NULL";
-            m_App.DataConn.UpdateSqlView("B", " ITEM B, ITEM C, ITEM D, ITEMREL E, ITEMREL F", "SET B.URL=C.ITEM_KEY, B.TEXT9 = " + sFields, sWhere, "URL, TEXT9", "C.ITEM_KEY, " + sFields + " AS ITEMREF, B.ITEM_KEY", "ITEM", "ITEM_KEY", sHints, true);
+            sWhere = " WHERE B.ITEMTYPE_KEY='WORKFLOWLINKINSTANCE' AND E.CHILD_KEY=B.ITEM_KEY AND E.PARENT_TYPE='WORKFLOWINSTANCE' AND F.CHILD_KEY=E.PARENT_KEY AND F.PARENT_TYPE IN ('DOCUMENT','ADDRESS') AND C.ITEM_KEY=F.PARENT_KEY AND C.IT_SEQUENCE < 100000  AND D.ITEM_KEY=C.IT_PARENT_KEY AND (B.TEXT9 IS NULL OR B.TEXT9 <> " + sSmallSeq + ") AND D.TEXT1 IS NOT NULL AND B.ITEM_DELETED IS NULL AND D.ITEM_DELETED IS NULL AND C.ITEM_DELETED IS NULL";
+            m_App.DataConn.UpdateSqlView("B", " ITEM B, ITEM C, ITEM D, ITEMREL E, ITEMREL F", "SET B.URL=C.ITEM_KEY, B.TEXT9 = " + sSmallSeq, sWhere, "URL, TEXT9", "C.ITEM_KEY, " + sSmallSeq + " AS ITEMREF, B.ITEM_KEY, C.IT_PARENT_KEY AS BOOKKEY", "ITEM", "ITEM_KEY", sHints, true);
+            sWhere = " WHERE B.ITEMTYPE_KEY='WORKFLOWLINKINSTANCE' AND E.CHILD_KEY=B.ITEM_KEY AND E.PARENT_TYPE='WORKFLOWINSTANCE' AND F.CHILD_KEY=E.PARENT_KEY AND F.PARENT_TYPE IN ('DOCUMENT','ADDRESS') AND C.ITEM_KEY=F.PARENT_KEY AND C.IT_SEQUENCE >= 100000  AND D.ITEM_KEY=C.IT_PARENT_KEY AND (B.TEXT9 IS NULL OR B.TEXT9 <> " + sBigSeq + ") AND D.TEXT1 IS NOT NULL AND B.ITEM_DELETED IS NULL AND D.ITEM_DELETED IS NULL AND C.ITEM_DELETED IS NULL";
+            m_App.DataConn.UpdateSqlView("B", " ITEM B, ITEM C, ITEM D, ITEMREL E, ITEMREL F", "SET B.URL=C.ITEM_KEY, B.TEXT9 = " + sBigSeq, sWhere, "URL, TEXT9", "C.ITEM_KEY, " + sBigSeq + " AS ITEMREF, B.ITEM_KEY", "ITEM", "ITEM_KEY", sHints, true);
         }
 
         public void RecalcItemReferences()
@@ -1706,7 +1706,7 @@ namespace Dorneno.DornenoApp
                 {
                     // Type 1 is the decision link type, so the object can be cast to a decision
                     // instance.
-                    checklistInstance = ((IDornenoItemDecisionLinkInstance)m_App.Item.InstantiateLinkInstanceObject(sDecisionWFLinkInstanceKey, 1)).ChecklistInstance;
+                    checklistInstance = ((IDornenoItemDecisionLinkInstance)m_App.Item.InstantiateLinkInstanceObject(sDecisionWFLinkInstanceKey, (int)WorkFlow.LinkType.Decision)).ChecklistInstance;
                 }
             }
             catch (Exception e)
@@ -2044,20 +2044,20 @@ namespace Dorneno.DornenoApp
                     string sQuery = string.Empty;
                     sQuery = "SELECT STARTDATE, EXPECTED_ENDDATE FROM POSTPONEMENT WHERE (" + Dorneno.DornenoDoc.DornenoGlobal.GetFilterQueryFromKeyBatch(lstLinkInstKey, this.Application.DataConn.DbType, true, "WFLINKINSTANCE_KEY", DornenoGlobal.FilterQueryOperator.Equals, string.Empty) + ") AND ENDDATE IS NULL";
 
-                    DataSet dtReturnValue = new DataSet();
-                    this.Application.DataConn.SqlQuery(sQuery, dtReturnValue, "POSTPONEMENT", Db.Index.WfLinkInstPostponementIdx);
-                    if (dtReturnValue != null && dtReturnValue.Tables.Count > 0 && dtReturnValue.Tables[0].Rows.Count > 0)
+                    DataSet dsPostponements = new DataSet();
+                    this.Application.DataConn.SqlQuery(sQuery, dsPostponements, "POSTPONEMENT", Db.Index.WfLinkInstPostponementIdx);
+                    if (dsPostponements != null && dsPostponements.Tables.Count > 0 && dsPostponements.Tables[0].Rows.Count > 0)
                     {
-                        foreach (DataRow row in dtReturnValue.Tables[0].Rows)
+                        foreach (DataRow row in dsPostponements.Tables[0].Rows)
                         {
                             // A postponement without an expected end date adds no days.
                             if (row != null && DornenoGlobal.ConvertNullToDate(row["EXPECTED_ENDDATE"]) != DateTime.MinValue)
                             {
-                                DateTime dtStatDate = DornenoGlobal.ConvertNullToDate(row["STARTDATE"]);
+                                DateTime dtStartDate = DornenoGlobal.ConvertNullToDate(row["STARTDATE"]);
                                 DateTime dtExpEndDate = DornenoGlobal.ConvertNullToDate(row["EXPECTED_ENDDATE"]);
                                 // Each open postponement adds its whole-day span. Example: 3 March
                                 // to 10 March adds 7.
-                                iCount = iCount + DornenoGlobal.ConvertNullToInt32((dtExpEndDate.Date - dtStatDate.Date).TotalDays);
+                                iCount = iCount + DornenoGlobal.ConvertNullToInt32((dtExpEndDate.Date - dtStartDate.Date).TotalDays);
                             }    
                         }
                     }
@@ -2148,7 +2148,7 @@ namespace Dorneno.DornenoApp
                 }
                 if (diDecisionMakingWfInstance != null)
                 {
-                    IDecisionMakingWFInstance diDecisionMakingManWfInstance = diDecisionMakingWfInstance as IDecisionMakingWFInstance;
+                    IDecisionMakingWFInstance diDecisionMakingManWfInstance = diDecisionMakingWfInstance;
                     if (diDecisionMakingManWfInstance != null)
                     {
                         diDecisionMakingWfLinkInstanceReturn = diDecisionMakingManWfInstance.AddDecisionMakingActivity(eDMLinkType);
@@ -2162,7 +2162,7 @@ namespace Dorneno.DornenoApp
         {
             try
             {
-                SendEmailParameter sendEmailParameterReturn = new SendEmailParameter();
+                SendEmailParameter sendEmailParameter = new SendEmailParameter();
                 // Empty names are dropped. One parameter object is reused for every recipient.
                 string[] sNames = sUsers.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -2170,8 +2170,8 @@ namespace Dorneno.DornenoApp
                 {
                     DornenoUser decUser = DornenoUser.GetUserFromFullName(sName, Application);
 
-                    sendEmailParameterReturn.To = decUser.EmailAddress;
-                    sendEmailParameterReturn.From = Application.User.EmailAddress.Length > 0 ? Application.User.EmailAddress : Application.Email.DornenoMailBoxAddress();
+                    sendEmailParameter.To = decUser.EmailAddress;
+                    sendEmailParameter.From = Application.User.EmailAddress.Length > 0 ? Application.User.EmailAddress : Application.Email.DornenoMailBoxAddress();
 
                     string sSubjectDetails = diAli.MainItem.GetActItemReference() + " : " + DornenoGlobal.ConvertNullAndTrim(diAli.MainItem.ItemDataRow["SUBJECT1"]);
                     string sFromUser = Application.Item.GetFullNameFromUserName(Application.User.UserName, "FIRSTNAME");
@@ -2182,8 +2182,8 @@ namespace Dorneno.DornenoApp
                     sMailSubject = sMailSubject.Replace("%2", sSubjectDetails);
                     sMailSubject = sMailSubject.Replace("%USER%", sToUser);
 
-                    sendEmailParameterReturn.Subject = sMailSubject;
-                    sendEmailParameterReturn.SkipSpamDetection = true;
+                    sendEmailParameter.Subject = sMailSubject;
+                    sendEmailParameter.SkipSpamDetection = true;
 
                     string sHTMLEMailBody = string.Empty;
                     string sUrlForwardPage = DornenoGlobal.AssembleURL(Application.Config.BaseUrl, "DecisionMakingDetails.aspx?I=") + diAli.ItemKey;
@@ -2212,9 +2212,9 @@ namespace Dorneno.DornenoApp
                         sHTMLEMailBody = sHTMLEMailBody.Replace("%URL%", sUrlForwardPage);
                         sHTMLEMailBody = sHTMLEMailBody.Replace("%REMARKS%", sRemarks);
 
-                        sendEmailParameterReturn.HtmlBodyText = sHTMLEMailBody;
+                        sendEmailParameter.HtmlBodyText = sHTMLEMailBody;
                     }
-                    Application.Email.SendEmail(sendEmailParameterReturn);
+                    Application.Email.SendEmail(sendEmailParameter);
                 }
             }
             catch (Exception e)
@@ -2746,13 +2746,13 @@ namespace Dorneno.DornenoApp
                 string tableKey = field.TableKey;
                 if (tableKey.Length > 0)
                 {
-                    DornenoItemTable dt = new DornenoItemTable(tableKey, Application);
-                    if (dt != null && field != null)
+                    DornenoItemTable diTable = new DornenoItemTable(tableKey, Application);
+                    if (diTable != null && field != null)
                     {
                         diMainItem.ItemDataRow[field.Field] = null;
 
                         // visit the fields corresponding to the sublevels
-                        int iSubLevelCount = dt.SubLevels.Count;
+                        int iSubLevelCount = diTable.SubLevels.Count;
                         for (int i = 0; i < iSubLevelCount; i++)
                         {
                             DornenoField field2 = diMainItem.FormFields.GetFieldFromTableKey(tableKey, i);
@@ -2928,7 +2928,7 @@ namespace Dorneno.DornenoApp
             try
             {
                 string sQuery = string.Format("SELECT PARENT_KEY FROM ITEMREL WHERE CHILD_KEY={0} AND PARENT_TYPE='WORKFLOWLINK' AND RELTYPE_KEY='WFOUTCOMETABLE' AND ITEMREL_DELETED IS NULL", m_App.DataConn.SqlEncode(sTableKey));
-                List<string> itWfLinks = new List<string>();
+                List<string> lstWfLinkKeys = new List<string>();
                 using (DataSet ds = new DataSet())
                 {
                     m_App.DataConn.SqlQuery(sQuery, ds, "ITEM", Db.Index.ItemRelationChildKey);
@@ -2937,15 +2937,15 @@ namespace Dorneno.DornenoApp
                     {
                         foreach (DataRow dr in ds.Tables[0].Rows)
                         {
-                            itWfLinks.Add(DornenoGlobal.ConvertNullAndTrim(dr[0]));
+                            lstWfLinkKeys.Add(DornenoGlobal.ConvertNullAndTrim(dr[0]));
                         }
                     }
                 }
 
-                if (itWfLinks.Count > 0)
+                if (lstWfLinkKeys.Count > 0)
                 {
                     sQuery = "SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='DECISION' AND MEMO IS NOT NULL AND ITEM_DELETED IS NULL AND " +
-                        DornenoGlobal.GetFilterQueryFromKeyBatch(itWfLinks, m_App.DataConn.DbType, true, "IT_PARENT_KEY", DornenoGlobal.FilterQueryOperator.Equals, string.Empty);
+                        DornenoGlobal.GetFilterQueryFromKeyBatch(lstWfLinkKeys, m_App.DataConn.DbType, true, "IT_PARENT_KEY", DornenoGlobal.FilterQueryOperator.Equals, string.Empty);
                     using (DataSet ds = new DataSet())
                     {
                         m_App.DataConn.SqlQuery(sQuery, ds, "ITEM", Db.Index.ItemITParentKeyNumeric);
@@ -2962,11 +2962,11 @@ namespace Dorneno.DornenoApp
                                     sMemo.IndexOf("DECOSDOC_ALL_OTHER_CASES") < 0)
                                 {
                                     xmlDocument.LoadXml(sMemo);
-                                    XmlNode xmlNOdeChangeValue = xmlDocument.SelectSingleNode("//decision/actionResult/is");
+                                    XmlNode xmlNodeChangeValue = xmlDocument.SelectSingleNode("//decision/actionResult/is");
                                     string newValue;
-                                    if (xmlNOdeChangeValue != null && dssChangedValues.TryGetValue(xmlNOdeChangeValue.InnerText, out newValue))
+                                    if (xmlNodeChangeValue != null && dssChangedValues.TryGetValue(xmlNodeChangeValue.InnerText, out newValue))
                                     {
-                                        xmlNOdeChangeValue.InnerText = newValue;
+                                        xmlNodeChangeValue.InnerText = newValue;
                                         m_App.Item.SetItemMemo(sDecisionKey, xmlDocument.OuterXml);
                                     }
                                 }
@@ -3003,8 +3003,8 @@ namespace Dorneno.DornenoApp
                                     diMainItem.ItemDataRow["TITLE"] = WFLinkInstance.Application.LoadString("WFENDLINKINSTANCE_CANCEL_STATUS");
                                     // The column is named DFUNCTION on SQL Server and FUNCTION
                                     // elsewhere.
-                                    var sBootstrap = m_App.DataConn.DbType == Db.DbProvider.SqlServer ? "DFUNCTION" : "FUNCTION";
-                                    diMainItem.ItemDataRow[sBootstrap] = WFLinkInstance.Application.LoadString("WFENDLINKINSTANCE_CANCEL_RESULT");
+                                    var sFunctionColumn = m_App.DataConn.DbType == Db.DbProvider.SqlServer ? "DFUNCTION" : "FUNCTION";
+                                    diMainItem.ItemDataRow[sFunctionColumn] = WFLinkInstance.Application.LoadString("WFENDLINKINSTANCE_CANCEL_RESULT");
                                     diMainItem.ItemDataRow["PHONE3"] = "1";
                                     diMainItem.ItemDataRow["EMAIL2"] = m_App.LoadString("WFENDLINKINSTANCE_CANCEL2_RESULT");
                                     diMainItem.ItemDataRow["RECEIVED_DATE"] = DateTime.Today;
@@ -3043,7 +3043,7 @@ namespace Dorneno.DornenoApp
                 }
                 else
                 {
-                    DecisionMakingWFLink diManWFLink = new DecisionMakingWFLink(m_App);
+                    DecisionMakingWFLink diDecisionMakingLink = new DecisionMakingWFLink(m_App);
                     string sReasonToCancel = DornenoGlobal.ConvertNullAndTrim(sReason);
 
                     // Decision-making documents are marked "Vervallen" and committed before all
@@ -3051,7 +3051,7 @@ namespace Dorneno.DornenoApp
                     WFLinkInstance.ItemDataRow["TEXT5"] = "Vervallen";
                     WFLinkInstance.Commit();
 
-                    ((IDecisionMakingWFLink)diManWFLink).CancelAllWorkflowLinkInstance(WFLinkInstance, sReasonToCancel, true);
+                    diDecisionMakingLink.CancelAllWorkflowLinkInstance(WFLinkInstance, sReasonToCancel, true);
                 }
                 return true;
             }
@@ -3266,7 +3266,7 @@ namespace Dorneno.DornenoApp
             try
             {
                 // Provides an ultimate protection against loops.
-                List<string> vistiedLinks = new List<string>();
+                List<string> lstVisitedLinks = new List<string>();
                 // Each pass hands the activity to HandleCaseTypeWorkflow, which returns the next
                 // link instance. The loop repeats only while the result stored in
                 // DisplayContext["WFCompleteResult"] is SigningRequired. Any other value, or no
@@ -3276,7 +3276,7 @@ namespace Dorneno.DornenoApp
                     // The list of visited workflow links is what stops endless chains. A link seen
                     // a second time ends the loop and sets the result from its decision type, not
                     // from the handling.
-                    if (AlreadyVisitedLink(diWFLinkInstance, vistiedLinks, ref wfcr))
+                    if (AlreadyVisitedLink(diWFLinkInstance, lstVisitedLinks, ref wfcr))
                     {
                         break;
                     }
@@ -3475,13 +3475,13 @@ namespace Dorneno.DornenoApp
             {
                 if (WFLinkInstance != null && WFLinkInstance.ItemDataRow != null && sNewUserOrUserRole.Length > 0)
                 {
-                    string isUserRole = DornenoUserRole.GetUserRoleKeyFromName(sNewUserOrUserRole, m_App, true);
-                    if (isUserRole.Length == 0)
+                    string sUserRoleKey = DornenoUserRole.GetUserRoleKeyFromName(sNewUserOrUserRole, m_App, true);
+                    if (sUserRoleKey.Length == 0)
                     {   // Is at least user, may also be a user with right to forward/assign to userroles... 
                         if (m_App.User.ItemKeyFromFullName(sNewUserOrUserRole).Length == 0)
                             return false;
                     }
-                    else if (sNewUser.Length > 0 && string.IsNullOrEmpty(m_App.UserRole.GetUserItemKeyLinkedWithRole(sNewUser, isUserRole, false)))
+                    else if (sNewUser.Length > 0 && string.IsNullOrEmpty(m_App.UserRole.GetUserItemKeyLinkedWithRole(sNewUser, sUserRoleKey, false)))
                     {
                         // FormatException is the signal that the user is not in the chosen role.
                         // It is rethrown below while all other errors are only logged.
@@ -3495,10 +3495,10 @@ namespace Dorneno.DornenoApp
                         WFLinkInstance.ItemDataRow["TEXT3"] = sNewUserOrUserRole;
                         WFLinkInstance.ItemDataRow["MARK"] = "Actief";
                         if (WFLinkInstance.WorkflowLink != null &&
-                            WFLinkInstance.WorkflowLink.ForwardType == WorkFlow.ForwardType.AutoStartVnUser && isUserRole.Length > 0)
+                            WFLinkInstance.WorkflowLink.ForwardType == WorkFlow.ForwardType.AutoStartVnUser && sUserRoleKey.Length > 0)
                         {
                             // Asign to userrolw when configured. For back compatibility, not set here.
-                            WFLinkInstance.ItemDataRow["ITEMPROFILE_KEY2"] = isUserRole;
+                            WFLinkInstance.ItemDataRow["ITEMPROFILE_KEY2"] = sUserRoleKey;
                         }
                         WFLinkInstance.DisableUpdateLinkedMathMacros = true;
                     }
@@ -3765,14 +3765,14 @@ namespace Dorneno.DornenoApp
             DornenoDate DecDate = null;
             string sPendingItemKey = string.Empty;
             string sDateValue = string.Empty;
-            string sUserRoleName = string.Empty;
+            string sActCode = string.Empty;
             ArrayList al = null;
             try
             {
                 if (sUser.Length > 0 && drWfLinkInstance != null)
                 {
                     sPendingItemKey = DornenoGlobal.ConvertNullAndTrim(drWfLinkInstance["ITEM_KEY"]);
-                    sUserRoleName = DornenoGlobal.ConvertNullAndTrim(drWfLinkInstance["TEXT7"]);
+                    sActCode = DornenoGlobal.ConvertNullAndTrim(drWfLinkInstance["TEXT7"]);
                     dtStartDate = DornenoGlobal.ConvertNullToDate(drWfLinkInstance["DATE1"]);
                     DecDate = new DornenoDate(dtStartDate);
                     sDateValue = DecDate.ToString(m_App.User.Language, DornenoDate.HasTimePart(dtStartDate));
@@ -3785,7 +3785,7 @@ namespace Dorneno.DornenoApp
                     }
                     // Each entry is "key|code|dates". The end date is only added when it is set
                     // and differs from the start.
-                    string sValue = sPendingItemKey + "|" + sUserRoleName + "|" + sDateValue;
+                    string sValue = sPendingItemKey + "|" + sActCode + "|" + sDateValue;
                     if (!lstActiveHandlers.ContainsKey(sUser))
                     {
                         al = new ArrayList();
@@ -4024,7 +4024,7 @@ namespace Dorneno.DornenoApp
                             m_App.UpdateNotificationCountCacheKey(sUserNameOrRoleName);
                         }                        
                     }else
-                        Task.Factory.StartNew(SendNotificiationAction, sendNotificationParameters, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
+                        Task.Factory.StartNew(m_SendNotificationAction, sendNotificationParameters, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
                 }
             }
             catch (Exception e)
@@ -4044,10 +4044,10 @@ namespace Dorneno.DornenoApp
                 bresult = unSubscribedNotifTypes.Count() == 0;
                 if (!bresult)
                 {
-                    DataRowView unSubscibedRow = unSubscribedNotifTypes.ToList()[0];
-                    if (unSubscibedRow["UNSUBSCRIBEDNOTIFICATIONTYPE"] != null)
+                    DataRowView unSubscribedRow = unSubscribedNotifTypes.ToList()[0];
+                    if (unSubscribedRow["UNSUBSCRIBEDNOTIFICATIONTYPE"] != null)
                     {
-                        int iUnsubscribedtype = DornenoGlobal.ConvertNullToInt32(unSubscibedRow["UNSUBSCRIBEDNOTIFICATIONTYPE"]);
+                        int iUnsubscribedtype = DornenoGlobal.ConvertNullToInt32(unSubscribedRow["UNSUBSCRIBEDNOTIFICATIONTYPE"]);
                         // The unsubscribed type is a bit mask. Sending is still allowed when the
                         // notification type's bits are not all in that mask.
                         if (iUnsubscribedtype > 0 && ((int)entNotificationType & iUnsubscribedtype) != (int)entNotificationType)
@@ -4179,16 +4179,16 @@ namespace Dorneno.DornenoApp
 
         public Dictionary<string, string> GetEndDateList(IDecisionMakingWFLinkInstance PendingItem)
         {
-            Dictionary<string, string> dsEndDates = new Dictionary<string, string>();
+            Dictionary<string, string> dssEndDates = new Dictionary<string, string>();
             try
             {
                 string sCacheKey = "EndDates_" + PendingItem.MainItemKey;
                 // End dates are cached per main item in memory, with no expiry, and only when link
                 // instances exist.
-                dsEndDates = m_App.Cache.InMemoryCache[sCacheKey] as Dictionary<string, string>;
-                if (dsEndDates == null)
+                dssEndDates = m_App.Cache.InMemoryCache[sCacheKey] as Dictionary<string, string>;
+                if (dssEndDates == null)
                 {
-                    dsEndDates = new Dictionary<string, string>();
+                    dssEndDates = new Dictionary<string, string>();
                     if (PendingItem.WorkflowInstance != null)
                     {
                         DataSet dsLinkInstances = PendingItem.WorkflowInstance.GetVisibleWorkflowLinkInstances(false);
@@ -4203,7 +4203,7 @@ namespace Dorneno.DornenoApp
                                     if (dtEndDate > DateTime.MinValue)
                                     {
                                         DornenoDate decDate = new DornenoDate(dtEndDate);
-                                        dsEndDates.Add("CONCEPT", decDate.ToString(m_App.User.Language, false));
+                                        dssEndDates.Add("CONCEPT", decDate.ToString(m_App.User.Language, false));
                                     }
                                 }
                             }
@@ -4217,7 +4217,7 @@ namespace Dorneno.DornenoApp
                                     if (dtEndDate > DateTime.MinValue)
                                     {
                                         DornenoDate decDate = new DornenoDate(dtEndDate);
-                                        dsEndDates.Add("ACCORDEREN", decDate.ToString(m_App.User.Language, false));
+                                        dssEndDates.Add("ACCORDEREN", decDate.ToString(m_App.User.Language, false));
                                     }
                                 }
                             }
@@ -4230,7 +4230,7 @@ namespace Dorneno.DornenoApp
                                     if (dtEndDate > DateTime.MinValue)
                                     {
                                         DornenoDate decDate = new DornenoDate(dtEndDate);
-                                        dsEndDates.Add("AGENDEREN", decDate.ToString(m_App.User.Language, false));
+                                        dssEndDates.Add("AGENDEREN", decDate.ToString(m_App.User.Language, false));
                                     }
                                 }
                             }
@@ -4243,7 +4243,7 @@ namespace Dorneno.DornenoApp
                                     if (dtEndDate > DateTime.MinValue)
                                     {
                                         DornenoDate decDate = new DornenoDate(dtEndDate);
-                                        dsEndDates.Add("VERGADEREN", decDate.ToString(m_App.User.Language, false));
+                                        dssEndDates.Add("VERGADEREN", decDate.ToString(m_App.User.Language, false));
                                     }
                                 }
                             }
@@ -4256,11 +4256,11 @@ namespace Dorneno.DornenoApp
                                     if (dtEndDate > DateTime.MinValue)
                                     {
                                         DornenoDate decDate = new DornenoDate(dtEndDate);
-                                        dsEndDates.Add("BESLUIT DEFINITIEF", decDate.ToString(m_App.User.Language, false));
+                                        dssEndDates.Add("BESLUIT DEFINITIEF", decDate.ToString(m_App.User.Language, false));
                                     }
                                 }
                             }
-                            m_App.Cache.InMemoryCache.Add(sCacheKey, dsEndDates);
+                            m_App.Cache.InMemoryCache.Add(sCacheKey, dssEndDates);
                         }
                     }
                 }
@@ -4269,7 +4269,7 @@ namespace Dorneno.DornenoApp
             {
                 Trace.WriteLine(e);
             }
-            return dsEndDates;
+            return dssEndDates;
         }
 
         public bool ValidatePrivilegeForActions(IDornenoItemWFLinkInstance WFLinkInstance, string sCurrentSelection)
@@ -4388,7 +4388,7 @@ namespace Dorneno.DornenoApp
             if (WFLinkInstance != null && !string.IsNullOrWhiteSpace(sUsers))
             {
                 DecisionMakingWFLink diFeedbackLink = new DecisionMakingWFLink();
-                ((IDornenoItem)diFeedbackLink).Application = Application;
+                diFeedbackLink.Application = Application;
                 string sComment = Application.LoadString("FEEDBACK_COMMENT");
                 sComment = sComment.Replace("%1", Application.User.FullName).Replace("%2", sUsers.Replace(";", "; "));
                 if (!string.IsNullOrEmpty(sRemarks) && sRemarks.Length > 0)
@@ -4399,7 +4399,7 @@ namespace Dorneno.DornenoApp
                 {
                     AddRemarksInItemComment(sComment, WFLinkInstance);
                 }
-                ((IDecisionMakingWFLink)diFeedbackLink).AssignFeedBackActivity(WFLinkInstance.MainItem, sUsers, sRemarks, bAllowEditProposal);
+                diFeedbackLink.AssignFeedBackActivity(WFLinkInstance.MainItem, sUsers, sRemarks, bAllowEditProposal);
                 return true;
             }
             return false;
