@@ -116,7 +116,7 @@ namespace Dorneno.DornenoDoc
                         }
                     }
 
-                    ((IDornenoItem)oWFLinkInstance).DisplayContext["SKIPBLOB"] = !bCopyFiles;
+                    oWFLinkInstance.DisplayContext["SKIPBLOB"] = !bCopyFiles;
                     // Empty or "ALL" (any case) means no specific role is passed.
                     if (sRoleKey.Length > 0 && string.Compare(sRoleKey, "ALL", true) != 0)
                     {

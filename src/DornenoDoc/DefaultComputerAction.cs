@@ -227,7 +227,7 @@ namespace Dorneno.DornenoDoc
         if (blob.NewItem(sItemKey, "BLOB", DornenoGlobal.DornenoGetUID()))
         {
           sBlobItemKey = blob.ItemKey;
-          var sTemplateFileName = string.Empty;
+          var sStoredFileName = string.Empty;
           var fileExt = System.IO.Path.GetExtension(m_sTemplateFileName);
           // The delimiter bars make the test an exact match on the whole extension. RTF, DOT, OTT
           // and DOTX templates were renamed in MergeFile, so their names come from the merged
@@ -235,29 +235,29 @@ namespace Dorneno.DornenoDoc
           if ("|.RTF|.DOT|.OTT|.DOTX|".IndexOf("|" + fileExt.ToUpper() + "|") > -1)
           {
             fileExt = System.IO.Path.GetExtension(sFileName);
-            sTemplateFileName = System.IO.Path.GetFileName(blob.GetNewFileNameForItem(fileExt));
+            sStoredFileName = System.IO.Path.GetFileName(blob.GetNewFileNameForItem(fileExt));
           }
           else
           {
             string sFormula = blob.CalculateFileNameMacro(sItemKey);
             if (sFormula.Length == 0)
             {
-              sTemplateFileName = m_sTemplateFileName;
+              sStoredFileName = m_sTemplateFileName;
             }
             else
             {
               // A file name macro set on the blob wins over the template's own name. The
               // template's extension is added to it.
-              sTemplateFileName = sFormula + fileExt;
+              sStoredFileName = sFormula + fileExt;
             }
 
           }
 
-          string newFilePath = DornenoGlobal.AssemblePath(System.IO.Path.GetDirectoryName(sFileName), sTemplateFileName);
+          string newFilePath = DornenoGlobal.AssemblePath(System.IO.Path.GetDirectoryName(sFileName), sStoredFileName);
           // The file is copied under its final name so that StoreFile records that name. The copy
           // is removed right after it is stored.
           DornenoFSO.CopyFile(sFileName, newFilePath);
-          blob.StoreFile(sItemKey, newFilePath, sTemplateFileName);
+          blob.StoreFile(sItemKey, newFilePath, sStoredFileName);
           DornenoFSO.DeleteFile(newFilePath);
           // TEXT7 records which template produced the file.
           blob.ItemDataRow["TEXT7"] = m_sTemplateFileName;
@@ -309,14 +309,14 @@ namespace Dorneno.DornenoDoc
         // The book is taken from the source item's parent, because this action mails an existing
         // item instead of creating one.
         ComputerActionBook oBook = new ComputerActionBook(sComputeractionLinkInstance, sComputerActionPath, m_App.Item.GetItemParent(sSourceItemKey), m_App);
-        IDornenoItem diAnswer = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sSourceItemKey, m_App);
-        if (diAnswer != null)
+        IDornenoItem diSourceItem = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sSourceItemKey, m_App);
+        if (diSourceItem != null)
         {
           // With no reply-to given, the application mailbox address is used.
           if (sReplyTo.Length == 0)
             sReplyTo = m_App.Email.DornenoMailBoxAddress();
 
-          bResult = oBook.CreateHtmlEmailing(diAnswer, sEmailTemplateKey, sSubject, sReplyTo, sFrom, bIncludeFile, sRoleKey);
+          bResult = oBook.CreateHtmlEmailing(diSourceItem, sEmailTemplateKey, sSubject, sReplyTo, sFrom, bIncludeFile, sRoleKey);
         }
       }
       catch (System.Exception se)

@@ -114,8 +114,8 @@ namespace Dorneno.DornenoDoc
             DataRow drRow;
             string sDecisionTitleKey = string.Empty;
             string sStatusTablekey = string.Empty;
-            string sEntryNumber = string.Empty;
-            string sLinkedItemKeys = string.Empty;
+            string sWebcallMemo = string.Empty;
+            string sLinkedItemKey = string.Empty;
 
             // A blank key returns an empty data set without touching the database.
             if (sWFKey.Trim().Length > 0)
@@ -132,16 +132,16 @@ namespace Dorneno.DornenoDoc
                         //Get the status and result tablekeys from the workflow
                         sDecisionTitleKey = DornenoGlobal.ConvertNullAndTrim(m_dsWorkflow.Tables["GENERALINFO"].Rows[0]["TITLE"]);
                         sStatusTablekey = DornenoGlobal.ConvertNullAndTrim(m_dsWorkflow.Tables["GENERALINFO"].Rows[0]["DEPARTMENT"]);
-                        int iHorizontalOrientation = DornenoGlobal.ConvertNullToInt32(m_dsWorkflow.Tables[0].Rows[0]["NUM2"]);
+                        int iOrientation = DornenoGlobal.ConvertNullToInt32(m_dsWorkflow.Tables[0].Rows[0]["NUM2"]);
                         // Any stored value other than horizontal, including a missing one, is
                         // shown as vertical, so the designer only ever sees the two orientations.
-                        if (iHorizontalOrientation != (int)WFOrientation.WFHORIZONTAL)
+                        if (iOrientation != (int)WFOrientation.WFHORIZONTAL)
                         {
-                            iHorizontalOrientation = (int)WFOrientation.WFVERTICAL;
+                            iOrientation = (int)WFOrientation.WFVERTICAL;
                         }
                         // The normalised value is written back into the row, and the AcceptChanges
                         // further down keeps it from counting as an edit.
-                        m_dsWorkflow.Tables[0].Rows[0]["NUM2"] = iHorizontalOrientation;
+                        m_dsWorkflow.Tables[0].Rows[0]["NUM2"] = iOrientation;
                     }
 
                     //determine the design screen size
@@ -191,14 +191,14 @@ namespace Dorneno.DornenoDoc
                         {
                             try
                             {
-                                sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(drLinks["ITEM_KEY"]);
+                                sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(drLinks["ITEM_KEY"]);
                                 // Every loaded step key is collected encoded for the IN lists of
                                 // the following queries.
-                                sWFLinkKeys += Conn.SqlEncode(sLinkedItemKeys) + ",";
+                                sWFLinkKeys += Conn.SqlEncode(sLinkedItemKey) + ",";
                                 iType = DornenoGlobal.ConvertNullToInt32(drLinks["NUM1"]);
 
                                 //Retrieve the good information for the webcalls from the workflowlink items
-                                sEntryNumber = string.Empty;
+                                sWebcallMemo = string.Empty;
                                 // Steps of other types keep their NUM1 as stored.
                                 switch (iType)
                                 {
@@ -224,11 +224,11 @@ namespace Dorneno.DornenoDoc
                                     case (int)WFDocType.WF_WEBCALL:
                                         // Only webcall steps read the webcall memo. An empty memo
                                         // leaves the webcall columns null.
-                                        sEntryNumber = Application.Item.GetMemoDataFromXml(sLinkedItemKeys, DornenoApp.Item.MemoNode.WEBCALL, string.Empty);
-                                        if (sEntryNumber.Length > 0)
+                                        sWebcallMemo = Application.Item.GetMemoDataFromXml(sLinkedItemKey, DornenoApp.Item.MemoNode.WEBCALL, string.Empty);
+                                        if (sWebcallMemo.Length > 0)
                                         {
                                             XmlDocument xmlMemo = new XmlDocument();
-                                            xmlMemo.LoadXml(sEntryNumber);
+                                            xmlMemo.LoadXml(sWebcallMemo);
                                             foreach (XmlNode xnPos in xmlMemo.DocumentElement.ChildNodes)
                                             {
                                                 try
@@ -277,7 +277,7 @@ namespace Dorneno.DornenoDoc
                                                                 //Sometimes it is possible that the linked workflow gets changed when resolving linked items. We need to check for this and if the links are
                                                                 //changed, the webcall parameters need to be updated also and be resaved to make sure we pass the correct linked item key in this webcall. Otherwise the
                                                                 //item will get linked to the old workflow
-                                                                string[] sWfStartLinks = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(sLinkedItemKeys, m_app).GetRelItemKeys("WORKFLOW", "WFLINKSTARTWF", true);
+                                                                string[] sWfStartLinks = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(sLinkedItemKey, m_app).GetRelItemKeys("WORKFLOW", "WFLINKSTARTWF", true);
                                                                 if (sWfStartLinks != null && sWfStartLinks.Length > 0)
                                                                 {
                                                                     // The fifth parameter line holds the key of the
@@ -381,7 +381,7 @@ namespace Dorneno.DornenoDoc
                                     {
                                         try
                                         {
-                                            sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(drHandlerRow["CHILD_KEY"]);
+                                            sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(drHandlerRow["CHILD_KEY"]);
 
                                              foreach (DataRow dr in m_dsWorkflow.Tables["HANDLERNAMES"].Rows)
                                             {
@@ -392,7 +392,7 @@ namespace Dorneno.DornenoDoc
                                                     // Names are matched case-insensitively and the first
                                                     // match wins. A handler with no matching user keeps
                                                     // a null HANDLER.
-                                                    if (String.Compare(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), sLinkedItemKeys, true) == 0)
+                                                    if (String.Compare(DornenoGlobal.ConvertNullAndTrim(dr["ITEM_KEY"]), sLinkedItemKey, true) == 0)
                                                     {
                                                         // The full name is XML-corrected, so a name with
                                                         // markup characters can still go into the designer's
@@ -566,12 +566,12 @@ namespace Dorneno.DornenoDoc
                     //Fix for 34942: Workflow horizontal / Vertical (after 9.2)
                     if (m_dsWorkflow != null && m_dsWorkflow.Tables.Count > 0 && m_dsWorkflow.Tables[0].Rows.Count > 0)
                     {
-                        int iHorizontalOrientation = DornenoGlobal.ConvertNullToInt32(m_dsWorkflow.Tables[0].Rows[0]["NUM2"]);
-                        if (iHorizontalOrientation != (int)WFOrientation.WFHORIZONTAL)
+                        int iOrientation = DornenoGlobal.ConvertNullToInt32(m_dsWorkflow.Tables[0].Rows[0]["NUM2"]);
+                        if (iOrientation != (int)WFOrientation.WFHORIZONTAL)
                         {
-                            iHorizontalOrientation = (int)WFOrientation.WFVERTICAL;
+                            iOrientation = (int)WFOrientation.WFVERTICAL;
                         }
-                        m_dsWorkflow.Tables[0].Rows[0]["NUM2"] = iHorizontalOrientation;
+                        m_dsWorkflow.Tables[0].Rows[0]["NUM2"] = iOrientation;
                         m_dsWorkflow.AcceptChanges();
 
                     }
@@ -596,15 +596,15 @@ namespace Dorneno.DornenoDoc
         public bool Save(DataSet dsWorkflow, bool bArchive)
         {
             string sSql = string.Empty;
-            string sWorkFlowItemKey;
+            string sNewWFLinkKey;
             DornenoItemWorkFlow diWorkFlow;
             DornenoItemWFLink diWFLink;
-            Dorneno.DornenoItem.DornenoItem diOtherItem;
+            Dorneno.DornenoItem.DornenoItem diDecision;
             DataRow drGeneral;
-            StringBuilder sbDecisionChanges;
+            StringBuilder sbWebcallMemo;
                         
             //Maps the original item keys to the newly created item keys
-            SortedList slControlStructures = new SortedList();
+            SortedList slNewItemKeys = new SortedList();
             string sDornenoConfigFieldsToExclude = "|ITEM_KEY|ITEMTYPE_KEY2|IT_PARENT_KEY|IT_SEQUENCE|ITEM_CREATED|ITEM_CREATED_BY|ITEM_TIMESTAMP|ITEMREL_KEY|";
             string sDornenoConfigFields = "|WEBCALL_TYPE|WEBCALL_URL|WEBCALL_METHODNAME|WEBCALL_PARAMETERS|BOOK_TEXT|ITEM_PROFILE_KEY|IS_MACRO|FIELD_TYPE|";
             bool bProblemSaving = false;
@@ -676,9 +676,9 @@ namespace Dorneno.DornenoDoc
                     // save the workflow links
                     if ((dsWorkflow.Tables["WORKFLOWLINKS"] != null) && (dsWorkflow.Tables["WORKFLOWLINKS"].Rows.Count > 0))
                     {
-                        string sCurrentSeq;
-                        string sLinkedItemKeys = string.Empty;
-                        string sEntryNumber = string.Empty;
+                        string sOldWFLinkKey;
+                        string sLinkedItemKey = string.Empty;
+                        string sNewParentKey = string.Empty;
                         bool bIsChecklist = false;
                         string[] saParams = null;
 
@@ -692,11 +692,11 @@ namespace Dorneno.DornenoDoc
                                 //give the new workflowlink a new unique item_key to avoid some undesired links                             
                                 if (diWFLink.NewItem(diWorkFlow.ItemKey, "WORKFLOWLINK"))
                                 {
-                                    sCurrentSeq = DornenoGlobal.ConvertNullAndTrim(drLinks["ITEM_KEY"]);
+                                    sOldWFLinkKey = DornenoGlobal.ConvertNullAndTrim(drLinks["ITEM_KEY"]);
                                     //With this mapping we keep track which links are copied
-                                    slControlStructures.Add(sCurrentSeq, diWFLink.ItemKey);
+                                    slNewItemKeys.Add(sOldWFLinkKey, diWFLink.ItemKey);
 
-                                    sbDecisionChanges = new StringBuilder();
+                                    sbWebcallMemo = new StringBuilder();
                                     bIsChecklist = false;
 
                                     // Preprocess this link to handle some webcall resolution or other things, before porcessing the colums.
@@ -779,7 +779,7 @@ namespace Dorneno.DornenoDoc
                                                     
                                                     // Each webcall column becomes one element of the
                                                     // memo fragment, named after the column.
-                                                    sbDecisionChanges.Append("<" + dc.ColumnName + ">" + DornenoGlobal.Parse(dc.ColumnName, drLinks[dc.ColumnName]) + "</" + dc.ColumnName + ">");
+                                                    sbWebcallMemo.Append("<" + dc.ColumnName + ">" + DornenoGlobal.Parse(dc.ColumnName, drLinks[dc.ColumnName]) + "</" + dc.ColumnName + ">");
                                                 }
                                             }
                                         }
@@ -787,11 +787,11 @@ namespace Dorneno.DornenoDoc
 
                                     // Only webcall steps produce memo content. Other steps skip
                                     // the memo write.
-                                    if (sbDecisionChanges.ToString().Length > 0)
+                                    if (sbWebcallMemo.ToString().Length > 0)
                                     {
                                         // The memo is written by key before the commit of the
                                         // step.
-                                        Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sbDecisionChanges.ToString());
+                                        Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sbWebcallMemo.ToString());
                                     }
                                     diWFLink.Commit();
                                 }
@@ -807,10 +807,10 @@ namespace Dorneno.DornenoDoc
 
                         // One item object is reused for all decisions; each NewItem starts the
                         // next decision.
-                        diOtherItem = new DornenoItemGeneral();
-                        diOtherItem.Application = Application;
-                        OptimizeItemObjectForWorkflowStorage(diOtherItem);
-                        sEntryNumber = string.Empty;
+                        diDecision = new DornenoItemGeneral();
+                        diDecision.Application = Application;
+                        OptimizeItemObjectForWorkflowStorage(diDecision);
+                        sNewParentKey = string.Empty;
                         //save the decisions
                         if (dsWorkflow.Tables["DECISION"] != null)
                         {
@@ -827,13 +827,13 @@ namespace Dorneno.DornenoDoc
                                         // of its parent step taken from the map. A decision whose
                                         // parent step was not copied gets an empty key here and is
                                         // skipped.
-                                        sWorkFlowItemKey = DornenoGlobal.ConvertNullAndTrim(slControlStructures[parentKey]);
-                                        if ((sWorkFlowItemKey.Length > 0) && diOtherItem.NewItem(sWorkFlowItemKey, "DECISION"))
+                                        sNewWFLinkKey = DornenoGlobal.ConvertNullAndTrim(slNewItemKeys[parentKey]);
+                                        if ((sNewWFLinkKey.Length > 0) && diDecision.NewItem(sNewWFLinkKey, "DECISION"))
                                         {
-                                            slControlStructures.Add(DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]), diOtherItem.ItemKey);
+                                            slNewItemKeys.Add(DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]), diDecision.ItemKey);
                                             // The decision memo is set on the new item as it is
                                             // created.
-                                            diOtherItem.Memo = DornenoGlobal.ConvertNullAndTrim(drRel["MEMO"]);
+                                            diDecision.Memo = DornenoGlobal.ConvertNullAndTrim(drRel["MEMO"]);
                                         }
                                     }
                                 }
@@ -847,23 +847,23 @@ namespace Dorneno.DornenoDoc
                         }
                         
                         //save role/action/algo/handlers
-                        sEntryNumber = string.Empty;
-                        sLinkedItemKeys = string.Empty;
+                        sNewParentKey = string.Empty;
+                        sLinkedItemKey = string.Empty;
                         if (dsWorkflow.Tables["HANDLERS"] !=null )
                         {
                             foreach (DataRow drRel in dsWorkflow.Tables["HANDLERS"].Rows)
                             {
                                 try
                                 {
-                                    sEntryNumber = DornenoGlobal.ConvertNullAndTrim(slControlStructures[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
-                                    sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]);
+                                    sNewParentKey = DornenoGlobal.ConvertNullAndTrim(slNewItemKeys[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
+                                    sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]);
 
-                                    if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                    if (sNewParentKey.Length > 0 && sLinkedItemKey.Length > 0)
                                     {
                                         // The match is case-sensitive. Any other key is stored as
                                         // a user relation.
-                                        string sChildType = string.Compare(sLinkedItemKeys, "%USERROLE%", StringComparison.CurrentCulture) == 0 ? "USRROLE" : "USRINFO";
-                                        sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, "WORKFLOWLINK", sChildType, "WFLINKHANDLINGUSR", "1", "0");
+                                        string sChildType = string.Compare(sLinkedItemKey, "%USERROLE%", StringComparison.CurrentCulture) == 0 ? "USRROLE" : "USRINFO";
+                                        sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, "WORKFLOWLINK", sChildType, "WFLINKHANDLINGUSR", "1", "0");
                                         // Handler relations are inserted directly with sequence 1
                                         // and non-primary.
                                         if (sSql.Length > 0) Conn.SqlExec(sSql);
@@ -884,27 +884,27 @@ namespace Dorneno.DornenoDoc
                             {
                                 try
                                 {
-                                    sEntryNumber = DornenoGlobal.ConvertNullAndTrim(slControlStructures[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
-                                    sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(drRel["ITEM_KEY"]);
+                                    sNewParentKey = DornenoGlobal.ConvertNullAndTrim(slNewItemKeys[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
+                                    sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(drRel["ITEM_KEY"]);
                                     sSql = string.Empty;
 
-                                    if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                    if (sNewParentKey.Length > 0 && sLinkedItemKey.Length > 0)
                                     {
                                         // Child types outside the four listed produce no SQL and
                                         // are dropped.
                                         switch (DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_TYPE"]).ToUpper())
                                         {
                                             case "USRROLE":
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, "WORKFLOWLINK", "USRROLE", "WFLINKHANDLINGROLE", "1", "0");
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, "WORKFLOWLINK", "USRROLE", "WFLINKHANDLINGROLE", "1", "0");
                                                 break;
                                             case "ACTION":
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, "WORKFLOWLINK", "ACTION", "WORKFLOWLINKACTION", "1", "0");
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, "WORKFLOWLINK", "ACTION", "WORKFLOWLINKACTION", "1", "0");
                                                 break;
                                             case "DISTRIBUTIONALGORITHM":
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, "WORKFLOWLINK", "DISTRIBUTIONALGORITHM", "WFLINKDISTALGO", "1", "0");
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, "WORKFLOWLINK", "DISTRIBUTIONALGORITHM", "WFLINKDISTALGO", "1", "0");
                                                 break;
                                             case "CHECKLIST":
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, "WORKFLOWLINK", "CHECKLIST", "WFLINKCHECKLIST", "1", "0");
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, "WORKFLOWLINK", "CHECKLIST", "WFLINKCHECKLIST", "1", "0");
                                                 break;
                                         }
                                         
@@ -932,8 +932,8 @@ namespace Dorneno.DornenoDoc
                                     // the first decision pass added to the map. For
                                     // step-to-decision rows the parent is a step key, which the
                                     // link loop added.
-                                    sEntryNumber = DornenoGlobal.ConvertNullAndTrim(slControlStructures[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
-                                    sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]);
+                                    sNewParentKey = DornenoGlobal.ConvertNullAndTrim(slNewItemKeys[DornenoGlobal.ConvertNullAndTrim(drRel["PARENT_KEY"])]);
+                                    sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_KEY"]);
                                     sSql = string.Empty;
                                     sChildType = DornenoGlobal.ConvertNullAndTrim(drRel["CHILD_TYPE"]).ToUpper();
                                     sRelType = DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]).ToUpper();
@@ -941,27 +941,27 @@ namespace Dorneno.DornenoDoc
                                     switch (sChildType)
                                     {
                                         case "CONTAINER":
-                                            if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                            if (sNewParentKey.Length > 0 && sLinkedItemKey.Length > 0)
                                             {                                                    
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, sParentType, sChildType, sRelType , "1", "0");                                                    
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, sParentType, sChildType, sRelType , "1", "0");                                                    
                                             }
                                             break;
                                         case "WORKFLOWLINK":
                                             //get new connected key
-                                            if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                            if (sNewParentKey.Length > 0 && sLinkedItemKey.Length > 0)
                                             {
                                                 // Decision targets are remapped from an old step key
                                                 // to the new step key. The decision itself was
                                                 // mapped in the first decision pass, so that pass
                                                 // must run before this one or targets lose their
                                                 // parent.
-                                                sLinkedItemKeys = DornenoGlobal.ConvertNullAndTrim(slControlStructures[sLinkedItemKeys]);
+                                                sLinkedItemKey = DornenoGlobal.ConvertNullAndTrim(slNewItemKeys[sLinkedItemKey]);
                                             }
                                             // A target whose decision or step was not copied
                                             // has an empty key here and is not inserted.
-                                            if (sEntryNumber.Length > 0 && sLinkedItemKeys.Length > 0)
+                                            if (sNewParentKey.Length > 0 && sLinkedItemKey.Length > 0)
                                             {
-                                                sSql = CreateItemRelQry(sEntryNumber, sLinkedItemKeys, sParentType, "WORKFLOWLINK", DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]), "1", "0");
+                                                sSql = CreateItemRelQry(sNewParentKey, sLinkedItemKey, sParentType, "WORKFLOWLINK", DornenoGlobal.ConvertNullAndTrim(drRel["RELTYPE_KEY"]), "1", "0");
                                             }
                                             break;
                                     }
@@ -1002,11 +1002,11 @@ namespace Dorneno.DornenoDoc
                     }
 
                     //get the sub-workflow relations and correct any versionstrings, if  any
-                    string sAssocidateSubWorkflowRels = "UPDATE ITEMREL SET CHILD_KEY = " + Conn.SqlEncode(diWorkFlow.ItemKey) + " WHERE CHILD_KEY = " + Conn.SqlEncode(this.ItemKey) + " AND PARENT_TYPE='WORKFLOWLINK' AND RELTYPE_KEY = 'WFLINKSTARTWF'";
+                    string sAssociateSubWorkflowRels = "UPDATE ITEMREL SET CHILD_KEY = " + Conn.SqlEncode(diWorkFlow.ItemKey) + " WHERE CHILD_KEY = " + Conn.SqlEncode(this.ItemKey) + " AND PARENT_TYPE='WORKFLOWLINK' AND RELTYPE_KEY = 'WFLINKSTARTWF'";
 
                     // Sub-workflow start relations that point at the old key are moved to the new
                     // key, whatever the archive and error outcome.
-                    Conn.SqlExec(sAssocidateSubWorkflowRels);   
+                    Conn.SqlExec(sAssociateSubWorkflowRels);   
 
 
                     // Setting the key drops the cached data set and workflow item, so later calls
@@ -1135,13 +1135,13 @@ namespace Dorneno.DornenoDoc
                     xeWorkflow.InnerText = sWorkflowKey;
 
                     //Sets the subject and statustablekey attributes
-                    DornenoItemWorkFlow diWFLink = new DornenoItemWorkFlow(sWorkflowKey, Application);
+                    DornenoItemWorkFlow diSubWorkflow = new DornenoItemWorkFlow(sWorkflowKey, Application);
                     xa = xdParams.CreateAttribute("title");
-                    xa.Value = DornenoGlobal.FirstUpper(DornenoGlobal.ConvertNullAndTrim(diWFLink.ItemDataRow["SUBJECT1"]));
+                    xa.Value = DornenoGlobal.FirstUpper(DornenoGlobal.ConvertNullAndTrim(diSubWorkflow.ItemDataRow["SUBJECT1"]));
                     xeWorkflow.Attributes.Append(xa);
 
                     xa = xdParams.CreateAttribute("statustablekey");
-                    xa.Value = DornenoGlobal.ConvertNullAndTrim(diWFLink.ItemDataRow["DEPARTMENT"]);
+                    xa.Value = DornenoGlobal.ConvertNullAndTrim(diSubWorkflow.ItemDataRow["DEPARTMENT"]);
                     xeWorkflow.Attributes.Append(xa);
 
                     xeParams.AppendChild(xeBook);
@@ -1327,23 +1327,23 @@ namespace Dorneno.DornenoDoc
             {
                 // Settings that point at the old key or at any archived version of it are all
                 // moved to the new key.
-                List<string> sListKeys = Application.WorkFlow.GetArchivedWorkflowKeys(sOldWFKey);
-                sListKeys.Add(sOldWFKey);
+                List<string> lstOldWFKeys = Application.WorkFlow.GetArchivedWorkflowKeys(sOldWFKey);
+                lstOldWFKeys.Add(sOldWFKey);
 
                 // The case for Team Profile Setting
                 Conn.SqlExec("UPDATE ITEM SET TEXT1=" + Conn.SqlEncode(sNewWFKey) + " WHERE ITEMTYPE_KEY='DEFAULTWORKFLOWSETTING' AND TEXT1 IN (" 
-                    + String.Join(",", sListKeys.Select(sKey => Conn.SqlEncode(sKey))) + ") AND ITEM_DELETED IS NULL");
+                    + String.Join(",", lstOldWFKeys.Select(sKey => Conn.SqlEncode(sKey))) + ") AND ITEM_DELETED IS NULL");
 
                 // The case for default WF in User Profiles
                 DataSet ds = new DataSet(); 
                 // Settings with an empty TEXT1 hold their workflow keys in the memo instead.
                 Conn.SqlQuery("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='DEFAULTWORKFLOWSETTING' AND TEXT1 IS NULL AND ITEM_DELETED IS NULL", ds, "ITEM");
-                XmlDocument x = new XmlDocument();
+                XmlDocument xdMemo = new XmlDocument();
                 if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 {
                     // In the memo only nodes whose whole text equals the old key or an archived
                     // version of it are replaced.
-                    string list_keys = "|" + String.Join("|", sListKeys) + "|";
+                    string sOldWFKeys = "|" + String.Join("|", lstOldWFKeys) + "|";
                     foreach (DataRow dRow in ds.Tables[0].Rows)
                     {
                         sMemo = DornenoGlobal.ConvertNullAndTrim(Application.Item.GetItemMemo(DornenoGlobal.ConvertNullAndTrim(dRow["ITEM_KEY"])));
@@ -1351,16 +1351,16 @@ namespace Dorneno.DornenoDoc
                         {
                             // A memo that is not valid XML throws, which ends the whole fix-up and
                             // returns false.
-                            x.LoadXml(sMemo);
-                            foreach (XmlNode xnPos in x.DocumentElement.ChildNodes)
+                            xdMemo.LoadXml(sMemo);
+                            foreach (XmlNode xnPos in xdMemo.DocumentElement.ChildNodes)
                             {
-                                if (list_keys.IndexOf("|" + xnPos.InnerText + "|") >= 0)
+                                if (sOldWFKeys.IndexOf("|" + xnPos.InnerText + "|") >= 0)
                                 {
                                     xnPos.InnerText = sNewWFKey;
                                 }
                             }
                             // The memo is rewritten even when no node changed.
-                            Application.Item.SetItemMemo(DornenoGlobal.ConvertNullAndTrim(dRow["ITEM_KEY"]), x.InnerXml);
+                            Application.Item.SetItemMemo(DornenoGlobal.ConvertNullAndTrim(dRow["ITEM_KEY"]), xdMemo.InnerXml);
                         }
                     }
                 }
