@@ -48,7 +48,7 @@ namespace Dorneno.DornenoItems
         private string m_sResultLinkKey;
         private string m_sItemKey = string.Empty;
         private string m_sWorkflowType = string.Empty;
-        private string sImportError = string.Empty;
+        private string m_sImportError = string.Empty;
         private ArrayList m_alLinkKeys = null;
         private ArrayList m_alDecisionKeys = null;
         // -1 means not yet evaluated
@@ -153,8 +153,8 @@ namespace Dorneno.DornenoItems
                             // check the archived workflows too
                             if (!bIsZtcWorkflow && !this.Application.IsAdminApp)
                             {
-                                List<string> sArrayOfArchivedWorkflowKeys = this.Application.WorkFlow.GetArchivedWorkflowKeys(sLatestWorkflow);
-                                foreach (string sArchivedWorkflowKey in sArrayOfArchivedWorkflowKeys)
+                                List<string> lstArchivedWorkflowKeys = this.Application.WorkFlow.GetArchivedWorkflowKeys(sLatestWorkflow);
+                                foreach (string sArchivedWorkflowKey in lstArchivedWorkflowKeys)
                                 {
                                     bIsZtcWorkflow = this.Application.Item.MappedInZtcDataSet("casetype", "workflowitemkey", sArchivedWorkflowKey, null, true);
                                     if (bIsZtcWorkflow) { break; }
@@ -320,9 +320,9 @@ namespace Dorneno.DornenoItems
             try
             {
                 IDornenoItemWFInstance diInstance = (IDornenoItemWFInstance)DornenoItem.DornenoItem.GetIDornenoItemFromType("WORKFLOWINSTANCE");
-                ((IDornenoItem)diInstance).Application = this.Application;
+                diInstance.Application = this.Application;
                 diInstance.MainItemKey = sMainItemKey;
-                ((IDornenoItem)diInstance).NewItem("DECOSMANUALWORKFLOW", "WORKFLOWINSTANCE");
+                diInstance.NewItem("DECOSMANUALWORKFLOW", "WORKFLOWINSTANCE");
                 diInstance.CreateLinks(DateTime.Now, DateTime.Now);
                 if (bAddFirstAction)
                 {
@@ -447,10 +447,10 @@ namespace Dorneno.DornenoItems
                 }
 
                 IDornenoItemWFInstance diInstance = (IDornenoItemWFInstance)DornenoItem.DornenoItem.GetIDornenoItemFromType("WORKFLOWINSTANCE");
-                ((IDornenoItem)diInstance).Application = this.Application;
+                diInstance.Application = this.Application;
                 diInstance.MainItemKey = sMainItemKey;
                 diInstance.MainItem = diSourceItem;
-                ((IDornenoItem)diInstance).NewItem(this.ItemKey, "WORKFLOWINSTANCE");
+                diInstance.NewItem(this.ItemKey, "WORKFLOWINSTANCE");
                 diInstance.CreateLinks(dtStartDate, dtEndDate);
 
                 // The result field is cleared first and then the status field. Both are cleared
@@ -463,7 +463,7 @@ namespace Dorneno.DornenoItems
                 // empty and the cast or the Instantiate call fails into the catch below, so null
                 // is returned.
                 IDornenoItemWFLink diStartLink = (IDornenoItemWFLink)DornenoItem.DornenoItem.GetIDornenoItemFromKey(StartPoint, this.Application, "WORKFLOWLINK");
-                IDornenoItemWFLinkInstance diLinkInstance = diStartLink.Instantiate(((IDornenoItem)diInstance).ItemKey, diSourceItem, null, false);
+                IDornenoItemWFLinkInstance diLinkInstance = diStartLink.Instantiate(diInstance.ItemKey, diSourceItem, null, false);
                 diLinkInstance.MainItem = diSourceItem;
                 diLinkInstance.UpdateItemDataRowForHandling();
                 diLinkInstance.SkipMainItemMacroUpdate = false;
@@ -652,8 +652,8 @@ namespace Dorneno.DornenoItems
         {
             get
             {
-                string startLink = "SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='WORKFLOWLINK' AND IT_PARENT_KEY=" + this.Application.DataConn.SqlEncode(this.ItemKey) + " AND NUM1=0";
-                return this.Application.DataConn.SqlFirstString(startLink, Db.Index.XREF_ITEMTYPE);
+                string sQueryText = "SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='WORKFLOWLINK' AND IT_PARENT_KEY=" + this.Application.DataConn.SqlEncode(this.ItemKey) + " AND NUM1=0";
+                return this.Application.DataConn.SqlFirstString(sQueryText, Db.Index.XREF_ITEMTYPE);
             }
         }
 
@@ -697,9 +697,9 @@ namespace Dorneno.DornenoItems
                 {
                     // Every active default workflow setting whose TEXT1 points at this workflow is
                     // deleted. An empty key skips the lookup.
-                    string SqlQueryText = "SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='DEFAULTWORKFLOWSETTING' AND ITEM_DELETED IS NULL" + " AND TEXT1=" + this.Application.DataConn.SqlEncode(sWorkflowKey);
+                    string sSqlQueryText = "SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='DEFAULTWORKFLOWSETTING' AND ITEM_DELETED IS NULL" + " AND TEXT1=" + this.Application.DataConn.SqlEncode(sWorkflowKey);
                     DataSet dsDefWfSettings = new DataSet();
-                    this.Application.DataConn.SqlQuery(SqlQueryText, dsDefWfSettings, "DEFWFSETTINGKEYS", Db.Index.W_SUBJECT);
+                    this.Application.DataConn.SqlQuery(sSqlQueryText, dsDefWfSettings, "DEFWFSETTINGKEYS", Db.Index.W_SUBJECT);
                     if (dsDefWfSettings.Tables.Count > 0 && dsDefWfSettings.Tables["DEFWFSETTINGKEYS"].Rows.Count > 0)
                     {
                         foreach (DataRow drDefWfSetting in dsDefWfSettings.Tables["DEFWFSETTINGKEYS"].Rows)
@@ -749,7 +749,7 @@ namespace Dorneno.DornenoItems
             {
                 // The result starts as IMPORT_ERROR, so an exception or a missing file returns
                 // that value.
-                sImportError = "IMPORT_ERROR";
+                m_sImportError = "IMPORT_ERROR";
                 if (DornenoFSO.FileExists(sWFXmlFile))
                 {
                     string sWFXml = string.Empty;
@@ -778,15 +778,15 @@ namespace Dorneno.DornenoItems
                             // built from it, as in "<Type>WORKFLOWS".
                             if (xnWF.Attributes["Type"] == null)
                             {
-                                sImportError = "INVALID_XML";
-                                return sImportError;
+                                m_sImportError = "INVALID_XML";
+                                return m_sImportError;
                             }
 
                             sworkflowType = xnWF.Attributes["Type"].Value.Trim();
                             if (sworkflowType.Length == 0)
                             {
-                                sImportError = "INVALID_XML";
-                                return sImportError;
+                                m_sImportError = "INVALID_XML";
+                                return m_sImportError;
                             }
 
                             this.WorkflowType = xnWF.Attributes["Type"].Value.Trim();
@@ -863,21 +863,21 @@ namespace Dorneno.DornenoItems
                                 xnlConnections = xnWF.SelectNodes("Connection");
                                 ImportWFLinkConnections(xnlConnections);
 
-                                sImportError = "IMPORT_SUCCESS";
+                                m_sImportError = "IMPORT_SUCCESS";
                             }
                             else
                             {
-                                sImportError = "IMPORT_ERROR";
+                                m_sImportError = "IMPORT_ERROR";
                             }
                         }
                         else
                         {
-                            sImportError = "ERROR_INVALID_LICENSE";
+                            m_sImportError = "ERROR_INVALID_LICENSE";
                         }
                     }
                     else
                     {
-                        sImportError = "ERROR_INVALID_LICENSE";
+                        m_sImportError = "ERROR_INVALID_LICENSE";
                     }
                 }
             }
@@ -894,7 +894,7 @@ namespace Dorneno.DornenoItems
                     DornenoFSO.DeleteFile(sWFXmlFile);
                 }
             }
-            return sImportError;
+            return m_sImportError;
         }
 
         /// <summary>
@@ -908,8 +908,8 @@ namespace Dorneno.DornenoItems
             try
             {
                 string sItemFieldValue = string.Empty;
-                double dMaxWidth, dMaxHeight;
-                dMaxWidth = dMaxHeight = 0;
+                double dXPos, dYPos;
+                dXPos = dYPos = 0;
                 double dStartX, dStartY;
                 dStartX = dStartY = 1500;
 
@@ -944,20 +944,20 @@ namespace Dorneno.DornenoItems
                             }
                             if (string.Compare(xnLink.Attributes["XPos"].Value, "AUTO", true) == 0)
                             {
-                                dMaxWidth = dStartX;
+                                dXPos = dStartX;
                             }
                             else
                             {
-                                dMaxWidth = DornenoGlobal.ConvertStrToNum(xnLink.Attributes["XPos"].Value);
+                                dXPos = DornenoGlobal.ConvertStrToNum(xnLink.Attributes["XPos"].Value);
                             }
 
                             if (string.Compare(xnLink.Attributes["YPos"].Value, "AUTO", true) == 0)
                             {
-                                dMaxHeight = dStartY;
+                                dYPos = dStartY;
                             }
                             else
                             {
-                                dMaxHeight = DornenoGlobal.ConvertStrToNum(xnLink.Attributes["YPos"].Value);
+                                dYPos = DornenoGlobal.ConvertStrToNum(xnLink.Attributes["YPos"].Value);
                             }
                             #endregion
 
@@ -965,8 +965,8 @@ namespace Dorneno.DornenoItems
                             LinkType typeLink = (LinkType)iLinkType;
                             // Link Type Workflow Link
                             diWFLink.ItemDataRow["NUM1"] = iLinkType;
-                            diWFLink.ItemDataRow["NUM2"] = dMaxWidth;
-                            diWFLink.ItemDataRow["NUM3"] = dMaxHeight;
+                            diWFLink.ItemDataRow["NUM2"] = dXPos;
+                            diWFLink.ItemDataRow["NUM3"] = dYPos;
                             // Only link types that can have an action handler read term,
                             // forwarding, profile and handler fields. Computer actions and other
                             // link types take the branches below.
@@ -1027,7 +1027,7 @@ namespace Dorneno.DornenoItems
                                     }
                                     else if (DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnLink, "IsSubWorkflow", "0")))
                                     {
-                                        ImportSubWorkfowFromNode(xnLink, diWFLink);
+                                        ImportSubWorkflowFromNode(xnLink, diWFLink);
                                     }
                                     
                                 }
@@ -1039,9 +1039,9 @@ namespace Dorneno.DornenoItems
                                 {
                                     // The computer action info is XML-decoded. Then the hex
                                     // line-feed marker written on export is turned back into CRLF.
-                                    string sHTMLDecodeInnerXmlData = DornenoGlobal.XmlDecode(DornenoGlobal.ConvertNullAndTrim(xnCompActionInfo.InnerXml));
-                                    sHTMLDecodeInnerXmlData = sHTMLDecodeInnerXmlData.Replace(LineFeedHexValue, "\r\n");
-                                    this.Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sHTMLDecodeInnerXmlData);
+                                    string sCompActionInfoXml = DornenoGlobal.XmlDecode(DornenoGlobal.ConvertNullAndTrim(xnCompActionInfo.InnerXml));
+                                    sCompActionInfoXml = sCompActionInfoXml.Replace(LineFeedHexValue, "\r\n");
+                                    this.Application.Item.AppendXmlDataInToMemo(diWFLink.ItemKey, sCompActionInfoXml);
                                 }
                             }
                             else
@@ -1131,7 +1131,7 @@ namespace Dorneno.DornenoItems
         /// </summary>
         /// <param name="xnLink"></param>
         /// <param name="diWFLink"></param>
-        private void ImportSubWorkfowFromNode(XmlNode xnLink, DornenoItemWFLink diWFLink)
+        private void ImportSubWorkflowFromNode(XmlNode xnLink, DornenoItemWFLink diWFLink)
         {
             try
             {
@@ -1165,21 +1165,21 @@ namespace Dorneno.DornenoItems
         /// <summary>
         /// Imports the references of an workflow link like table, action, decision etc.
         /// </summary>
-        /// <param name="dWFLink"></param>
+        /// <param name="diWFLink"></param>
         /// <param name="xnWFLink"></param>
-        private void ImportWFLinkChilds(DornenoItemWFLink dWFLink, XmlNode xnWFLink)
+        private void ImportWFLinkChilds(DornenoItemWFLink diWFLink, XmlNode xnWFLink)
         {
             try
             {
                 // Each child importer checks for its own XML element and does nothing when that
                 // element is missing.
-                ImportUserFromNode(dWFLink, xnWFLink);
-                ImportUserRoleFromNode(dWFLink, xnWFLink);
-                ImportActionFromNode(dWFLink, xnWFLink);
-                ImportDecisionTableFromNode(dWFLink, xnWFLink);
-                ImportDistributionFromNode(dWFLink, xnWFLink);
-                ImportDecisionFromNode(dWFLink, xnWFLink);
-                ImportChecklistFromNode(dWFLink, xnWFLink);
+                ImportUserFromNode(diWFLink, xnWFLink);
+                ImportUserRoleFromNode(diWFLink, xnWFLink);
+                ImportActionFromNode(diWFLink, xnWFLink);
+                ImportDecisionTableFromNode(diWFLink, xnWFLink);
+                ImportDistributionFromNode(diWFLink, xnWFLink);
+                ImportDecisionFromNode(diWFLink, xnWFLink);
+                ImportChecklistFromNode(diWFLink, xnWFLink);
             }
             catch (Exception ex)
             {
@@ -1250,28 +1250,28 @@ namespace Dorneno.DornenoItems
         /// <summary>
         /// Imports the checklist related to a WFLink.
         /// </summary>
-        /// <param name="dWFLink"></param>
+        /// <param name="diWFLink"></param>
         /// <param name="xnWFLink"></param>
-        private void ImportChecklistFromNode(DornenoItemWFLink dWFLink, XmlNode xnWFLink)
+        private void ImportChecklistFromNode(DornenoItemWFLink diWFLink, XmlNode xnWFLink)
         {
             try
             {
-                XmlNode xnSelectSingleNode = xnWFLink.SelectSingleNode("Checklist");
-                if (xnSelectSingleNode != null && xnSelectSingleNode.ChildNodes.Count > 0)
+                XmlNode xnChecklist = xnWFLink.SelectSingleNode("Checklist");
+                if (xnChecklist != null && xnChecklist.ChildNodes.Count > 0)
                 {
                     XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.LoadXml(xnSelectSingleNode.InnerXml);
+                    xmlDoc.LoadXml(xnChecklist.InnerXml);
                     // If 0 then there was an error importing the node.
                     if (this.Xml.Import(xmlDoc) == 0)
                     {
-                        System.Diagnostics.Trace.WriteLine("Unable to Import Checklist for [" + dWFLink.ItemKey + "].");
+                        System.Diagnostics.Trace.WriteLine("Unable to Import Checklist for [" + diWFLink.ItemKey + "].");
                         return;
                     }
-                    string sChecklistItemKey = DornenoGlobal.GetAttributeValueFromNode(xnSelectSingleNode, "ItemKey", string.Empty);
+                    string sChecklistItemKey = DornenoGlobal.GetAttributeValueFromNode(xnChecklist, "ItemKey", string.Empty);
 
-                    if (sChecklistItemKey.Length > 0 && !this.Application.Item.ItemRelExists(dWFLink.ItemKey, sChecklistItemKey, dWFLink.ItemType))
+                    if (sChecklistItemKey.Length > 0 && !this.Application.Item.ItemRelExists(diWFLink.ItemKey, sChecklistItemKey, diWFLink.ItemType))
                     {
-                        dWFLink.LinkItemByKey(sChecklistItemKey, "WFLINKCHECKLIST", false, "CHECKLIST");
+                        diWFLink.LinkItemByKey(sChecklistItemKey, "WFLINKCHECKLIST", false, "CHECKLIST");
                     }
                 }
             }
@@ -1379,17 +1379,17 @@ namespace Dorneno.DornenoItems
                         }
                         string sValue = string.Empty;
                         IDornenoItemTable diTable = new DornenoItemTable(string.Empty, this.Application);
-                        bool bValueExists = false;
+                        bool bContainerMissing = false;
                         if (sContainerKey.Length > 0)
                         {
-                            ((IDornenoItem)diTable).ItemKey = sContainerKey;
+                            diTable.ItemKey = sContainerKey;
                             // The flag is true when the container key does not exist. In that case
                             // a new table is created, as when no key was found.
-                            bValueExists = !((IDornenoItem)diTable).Exists;
+                            bContainerMissing = !diTable.Exists;
                         }
-                        if ((sContainerKey.Length == 0 || bValueExists) && diTable.NewItem(sKey, sContainerName))
+                        if ((sContainerKey.Length == 0 || bContainerMissing) && diTable.NewItem(sKey, sContainerName))
                         {
-                            sContainerKey = ((IDornenoItem)diTable).ItemKey;
+                            sContainerKey = diTable.ItemKey;
                         }
                         if (sContainerKey.Length > 0)
                         {
@@ -1491,41 +1491,41 @@ namespace Dorneno.DornenoItems
                         {
                             //Create a new action here within our workflow.
                             IDornenoItemAction diAction = (IDornenoItemAction)DornenoItem.DornenoItem.GetIDornenoItemFromType("ACTION");
-                            ((IDornenoItem)diAction).Application = this.Application;
+                            diAction.Application = this.Application;
                             if (diAction.NewItem(WorkflowType + "ACTION", "ACTION"))
                             {
-                                sActionKey = ((IDornenoItem)diAction).ItemKey;
-                                ((IDornenoItem)diAction).ItemDataRow["SUBJECT1"] = sActionName;
+                                sActionKey = diAction.ItemKey;
+                                diAction.ItemDataRow["SUBJECT1"] = sActionName;
 
-                                ((IDornenoItem)diAction).ItemDataRow["NUM1"] = DornenoGlobal.ConvertStrToNum(DornenoGlobal.GetAttributeValueFromNode(xnAction, "DefaultTerm", "0"));
+                                diAction.ItemDataRow["NUM1"] = DornenoGlobal.ConvertStrToNum(DornenoGlobal.GetAttributeValueFromNode(xnAction, "DefaultTerm", "0"));
 
-                                ((IDornenoItem)diAction).Memo = DornenoGlobal.GetAttributeValueFromNode(xnAction, "ProcessDescription", string.Empty);
+                                diAction.Memo = DornenoGlobal.GetAttributeValueFromNode(xnAction, "ProcessDescription", string.Empty);
 
                                 string sRappelDate = DornenoGlobal.GetAttributeValueFromNode(xnAction, "SetRappelDate", string.Empty);
                                 if (sRappelDate.Length > 0)
                                 {
-                                    ((IDornenoItem)diAction).ItemDataRow["TEXT2"] = sRappelDate;
+                                    diAction.ItemDataRow["TEXT2"] = sRappelDate;
                                 }
 
-                                ((IDornenoItem)diAction).ItemDataRow["NUM2"] = DornenoGlobal.ConvertStrToNum(DornenoGlobal.GetAttributeValueFromNode(xnAction, "MinimalTerm", "0"));
+                                diAction.ItemDataRow["NUM2"] = DornenoGlobal.ConvertStrToNum(DornenoGlobal.GetAttributeValueFromNode(xnAction, "MinimalTerm", "0"));
 
                                 // The default is "0", which is non-empty, so NUM3 is always
                                 // written when the action is created.
                                 string sRappelWorkflow = DornenoGlobal.GetAttributeValueFromNode(xnAction, "Workflow", "0");
                                 if (sRappelWorkflow.Length > 0)
                                 {
-                                    ((IDornenoItem)diAction).ItemDataRow["NUM3"] = DornenoGlobal.ConvertStrToNum(sRappelWorkflow);
+                                    diAction.ItemDataRow["NUM3"] = DornenoGlobal.ConvertStrToNum(sRappelWorkflow);
                                 }
 
-                                ((IDornenoItem)diAction).ItemDataRow["BOL2"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "Workdays", "0"));
+                                diAction.ItemDataRow["BOL2"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "Workdays", "0"));
 
-                                ((IDornenoItem)diAction).ItemDataRow["BOL3"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "Informative", "0"));
+                                diAction.ItemDataRow["BOL3"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "Informative", "0"));
 
-                                ((IDornenoItem)diAction).ItemDataRow["BOL4"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "RequireAuthentication", "0"));
+                                diAction.ItemDataRow["BOL4"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "RequireAuthentication", "0"));
 
-                                ((IDornenoItem)diAction).ItemDataRow["BOL5"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "CompleteAfterSigning", "0"));
+                                diAction.ItemDataRow["BOL5"] = DornenoGlobal.ConvertNullToBool(DornenoGlobal.GetAttributeValueFromNode(xnAction, "CompleteAfterSigning", "0"));
 
-                                ((IDornenoItem)diAction).Commit();
+                                diAction.Commit();
                             }
                         }
                     }
@@ -1712,17 +1712,17 @@ namespace Dorneno.DornenoItems
         /// <summary>
         /// Sets the previoushandler=true for a Link.
         /// </summary>
-        /// <param name="dWFLink"></param>
+        /// <param name="diWFLink"></param>
         /// <param name="bUsePreviousHandler"></param>
-        private void SetUsePreviousHandlerForLink(DornenoItemWFLink dWFLink, bool bUsePreviousHandler)
+        private void SetUsePreviousHandlerForLink(DornenoItemWFLink diWFLink, bool bUsePreviousHandler)
         {
             try
             {
                 if (bUsePreviousHandler)
                 {
-                    if (!this.Application.Item.ItemRelExists(dWFLink.ItemKey, "%PREVHANDLER%", dWFLink.ItemType))
+                    if (!this.Application.Item.ItemRelExists(diWFLink.ItemKey, "%PREVHANDLER%", diWFLink.ItemType))
                     {
-                        dWFLink.LinkItemByKey("%PREVHANDLER%", "WFLINKHANDLINGUSR", false, "USRINFO");
+                        diWFLink.LinkItemByKey("%PREVHANDLER%", "WFLINKHANDLINGUSR", false, "USRINFO");
                     }
                 }
             }
@@ -1738,7 +1738,7 @@ namespace Dorneno.DornenoItems
         /// <param name="xnlConnections"></param>
         private void ImportWFLinkConnections(XmlNodeList xnlConnections)
         {
-            DornenoItemWFLink WFLink = null;
+            DornenoItemWFLink diFromItem = null;
             try
             {
                 foreach (XmlNode xnConnection in xnlConnections)
@@ -1756,13 +1756,13 @@ namespace Dorneno.DornenoItems
                             // are skipped.
                             if (iFromId < m_alDecisionKeys.Count && iToId < m_alLinkKeys.Count)
                             {
-                                WFLink = new DornenoItemWFLink(m_alDecisionKeys[iFromId].ToString(), this.Application);
+                                diFromItem = new DornenoItemWFLink(m_alDecisionKeys[iFromId].ToString(), this.Application);
                                 string sConnectKey = m_alLinkKeys[iToId].ToString();
                                 // Existing relations are not duplicated, so a connection repeated
                                 // in the XML is linked only once.
-                                if (!this.Application.Item.ItemRelExists(WFLink.ItemKey, sConnectKey, WFLink.ItemType))
+                                if (!this.Application.Item.ItemRelExists(diFromItem.ItemKey, sConnectKey, diFromItem.ItemType))
                                 {
-                                    WFLink.LinkItemByKey(sConnectKey, "DECISIONTARGET", false, "WORKFLOWLINK");
+                                    diFromItem.LinkItemByKey(sConnectKey, "DECISIONTARGET", false, "WORKFLOWLINK");
                                 }
                             }
                         }
@@ -1775,11 +1775,11 @@ namespace Dorneno.DornenoItems
                             iToId = DornenoGlobal.ConvertNullToInt32(xnConnection.Attributes["ToLink"].Value);
                             if (iFromId < m_alLinkKeys.Count && iToId < m_alLinkKeys.Count)
                             {
-                                WFLink = new DornenoItemWFLink(m_alLinkKeys[iFromId].ToString(), this.Application);
+                                diFromItem = new DornenoItemWFLink(m_alLinkKeys[iFromId].ToString(), this.Application);
                                 string sConnectKey = m_alLinkKeys[iToId].ToString();
-                                if (!this.Application.Item.ItemRelExists(WFLink.ItemKey, sConnectKey, WFLink.ItemType))
+                                if (!this.Application.Item.ItemRelExists(diFromItem.ItemKey, sConnectKey, diFromItem.ItemType))
                                 {
-                                    WFLink.LinkItemByKey(sConnectKey, "WFNEXTLINK", false, "WORKFLOWLINK");
+                                    diFromItem.LinkItemByKey(sConnectKey, "WFNEXTLINK", false, "WORKFLOWLINK");
                                 }
                             }
                         }
@@ -1910,18 +1910,17 @@ namespace Dorneno.DornenoItems
                     ExportSubWorkflows(alSubWorkflows, xnWFSettings);
                 }
 
-                XmlNode xnExportRoot = xnWFSettings;
                 if (xdWf.DocumentElement != null)
                 {
-                    string sResultRootRowsOuterXML = string.Empty;
+                    string sWFOuterXml = string.Empty;
                     // The CRC is computed over the VB6-compatible text of this element before the
                     // Crc attribute is set. The import side removes the attribute before it checks
                     // the CRC.
-                    sResultRootRowsOuterXML = xnExportRoot.OuterXml;
-                    sResultRootRowsOuterXML = DornenoGlobal.GetVB6CompatibleXML(sResultRootRowsOuterXML);
+                    sWFOuterXml = xnWFSettings.OuterXml;
+                    sWFOuterXml = DornenoGlobal.GetVB6CompatibleXML(sWFOuterXml);
                     if (xnWFSettings != null)
                     {
-                        iCrc = (int)DornenoGlobal.XMLCrc32(sResultRootRowsOuterXML, this.Application.Config.License.CompanyName);
+                        iCrc = (int)DornenoGlobal.XMLCrc32(sWFOuterXml, this.Application.Config.License.CompanyName);
                         // The format "X2" is hex with at least two digits. A negative int prints
                         // as eight hex digits because of the two's complement.
                         xnWFSettings.SetAttribute("Crc", string.Format("{0:X2}", iCrc));
@@ -2003,12 +2002,12 @@ namespace Dorneno.DornenoItems
                 // xmldata is written and an empty key is returned.
                 if (sSubWorkflowKey.Length > 0 && sSubWorkflowBookKey.Length > 0)
                 {
-                    string sArchivedWorkflow = this.Application.WorkFlow.GetOriginalWorkflowFromArchived(sSubWorkflowKey);
-                    string sParameterValueOuterXML = "<book>" + sSubWorkflowBookKey + "</book><workflow>" + sArchivedWorkflow + "</workflow>";
+                    string sOriginalWorkflow = this.Application.WorkFlow.GetOriginalWorkflowFromArchived(sSubWorkflowKey);
+                    string sParameterValueOuterXML = "<book>" + sSubWorkflowBookKey + "</book><workflow>" + sOriginalWorkflow + "</workflow>";
                     XmlElement xmlDataNode = xnWFLink.OwnerDocument.CreateElement("xmldata");
                     xmlDataNode.InnerXml = sParameterValueOuterXML;
                     xnWFLink.AppendChild(xmlDataNode);
-                    sSubWorkflow = sArchivedWorkflow;
+                    sSubWorkflow = sOriginalWorkflow;
                 }
             }
             catch (Exception ex)
@@ -2132,19 +2131,19 @@ namespace Dorneno.DornenoItems
         /// <summary>
         /// Gets the string list containing the itemkeys
         /// </summary>
-        /// <param name="alArrayList"></param>
+        /// <param name="alItemKeys"></param>
         /// <returns></returns>
-        private string GetLinkOrDecisionInSql(ArrayList alArrayList)
+        private string GetLinkOrDecisionInSql(ArrayList alItemKeys)
         {
             string sInList = string.Empty;
             try
             {
-                if (alArrayList != null)
+                if (alItemKeys != null)
                 {
                     DornenoStringList saItemsForSQL = new DornenoStringList(true, false, ',');
-                    foreach (string sSplitField in alArrayList)
+                    foreach (string sItemKey in alItemKeys)
                     {
-                        saItemsForSQL.AddStringToList(this.Application.DataConn.SqlEncode(sSplitField));
+                        saItemsForSQL.AddStringToList(this.Application.DataConn.SqlEncode(sItemKey));
                     }
                     if (saItemsForSQL.HasValues)
                     {
@@ -2177,8 +2176,8 @@ namespace Dorneno.DornenoItems
         private void AddWorkflowLinksXml(XmlDocument xdWf, XmlElement xnWFMainNode, ArrayList alSubWorkflows)
         {
             XmlElement xmlLink = null;
-            XmlElement xmlNode = null;
-            XmlDocument xmlDoc4WeekDates = null;
+            XmlElement xmlCompActionInfo = null;
+            XmlDocument xmlCompActionDoc = null;
             try
             {
                 if (xdWf != null)
@@ -2189,8 +2188,8 @@ namespace Dorneno.DornenoItems
                     this.Application.DataConn.SqlQuery(sQueryText, dsLinks, "LINKS", Db.Index.W);
                     if (dsLinks.Tables.Count > 0 && dsLinks.Tables["LINKS"].Rows.Count > 0)
                     {
-                        string sItemKey2Export = string.Empty;
-                        string sItemKey2ExportAttribute = string.Empty;
+                        string sLinkId = string.Empty;
+                        string sItemTypeKey2 = string.Empty;
                         foreach (DataRow drLink in dsLinks.Tables["LINKS"].Rows)
                         {
                             string sLinkKey = DornenoGlobal.ConvertNullAndTrim(drLink["CHILD_KEY"]);
@@ -2201,7 +2200,7 @@ namespace Dorneno.DornenoItems
                             }
                             // This registers the link's position, which becomes its exported Id
                             // and the index that connections use.
-                            sItemKey2Export = FindOrInsertItemKey(sLinkKey, m_alLinkKeys);
+                            sLinkId = FindOrInsertItemKey(sLinkKey, m_alLinkKeys);
 
                             sQueryText = "SELECT ITEMTYPE_KEY2, TEXT1, TEXT2, NUM1, NUM2, NUM3, NUM4, NUM5, NUM6, BOL1, BOL3, BOL6, BOL7, TEXT5, TEXT7, DATE1, PHONE1, PHONE2, " +
                                          StatusField + ", " + ResultTableField +
@@ -2214,7 +2213,7 @@ namespace Dorneno.DornenoItems
                                 xmlLink = xdWf.CreateElement("Link");
 
                                 // Add Link Key
-                                xmlLink.SetAttribute("Id", sItemKey2Export);
+                                xmlLink.SetAttribute("Id", sLinkId);
 
                                 // Base Link information
                                 xmlLink.SetAttribute("LinkType", DornenoGlobal.ConvertNumToStr(drLayoutLinkData["NUM1"]));
@@ -2259,12 +2258,12 @@ namespace Dorneno.DornenoItems
                                             xmlLink.SetAttribute("DecisionDescription", DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT7"]));
                                             xmlLink.SetAttribute("ProfileKey", DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT5"]));
 
-                                            sItemKey2ExportAttribute = DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["ITEMTYPE_KEY2"]);
-                                            xmlLink.SetAttribute("IsChecklist", (string.Compare("CHECKLIST", sItemKey2ExportAttribute, true) == 0) ? "1" : "0");
+                                            sItemTypeKey2 = DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["ITEMTYPE_KEY2"]);
+                                            xmlLink.SetAttribute("IsChecklist", (string.Compare("CHECKLIST", sItemTypeKey2, true) == 0) ? "1" : "0");
 
                                             // The subworkflow key is collected for recursive
                                             // export once all links of this workflow are written.
-                                            if (string.Compare(sItemKey2ExportAttribute, "WORKFLOWINSTANCE", true) == 0 && alSubWorkflows != null)
+                                            if (string.Compare(sItemTypeKey2, "WORKFLOWINSTANCE", true) == 0 && alSubWorkflows != null)
                                             {
                                                 xmlLink.SetAttribute("IsSubWorkflow", "1");
                                                 alSubWorkflows.Add(ResolveSubWorkflowParameters(DornenoGlobal.ConvertNullAndTrim(drLayoutLinkData["TEXT1"]),
@@ -2318,17 +2317,17 @@ namespace Dorneno.DornenoItems
                                         string sComputerActionValues = this.Application.Item.GetMemoDataFromXml(sLinkKey, Dorneno.DornenoApp.Item.MemoNode.xmlLinkCalculationAction, string.Empty);
                                         if (sComputerActionValues.Length > 0)
                                         {
-                                            xmlDoc4WeekDates = new XmlDocument();
-                                            xmlDoc4WeekDates.LoadXml(sComputerActionValues);
-                                            xmlNode = xdWf.CreateElement("CompActionInfo");
+                                            xmlCompActionDoc = new XmlDocument();
+                                            xmlCompActionDoc.LoadXml(sComputerActionValues);
+                                            xmlCompActionInfo = xdWf.CreateElement("CompActionInfo");
                                             sComputerActionValues = string.Empty;
-                                            if (xmlDoc4WeekDates != null)
+                                            if (xmlCompActionDoc != null)
                                             {
                                                 //Forced the line feed to be a hex value, otherwise will not be imported.
-                                                sComputerActionValues = xmlDoc4WeekDates.DocumentElement.InnerXml.Replace("\r\n", LineFeedHexValue);
+                                                sComputerActionValues = xmlCompActionDoc.DocumentElement.InnerXml.Replace("\r\n", LineFeedHexValue);
                                             }
-                                            xmlNode.InnerXml += DornenoGlobal.XmlEncode(sComputerActionValues);
-                                            xmlLink.AppendChild(xmlNode);
+                                            xmlCompActionInfo.InnerXml += DornenoGlobal.XmlEncode(sComputerActionValues);
+                                            xmlLink.AppendChild(xmlCompActionInfo);
                                         }
                                         break;
                                 }
@@ -2350,7 +2349,7 @@ namespace Dorneno.DornenoItems
             }
         }
 
-        private void AddWorkflowLinkInfo(XmlDocument xdWf, XmlElement xLinkNodes, string sLinkKey)
+        private void AddWorkflowLinkInfo(XmlDocument xdWf, XmlElement xmlLink, string sLinkKey)
         {
             XmlElement xmlLinkInfo = null;
             try
@@ -2381,19 +2380,19 @@ namespace Dorneno.DornenoItems
                             {
                                 xmlLinkInfo = xdWf.CreateElement("HandlingUser");
                                 xmlLinkInfo.SetAttribute("Key", "%HANDLER%");
-                                xLinkNodes.AppendChild(xmlLinkInfo);
+                                xmlLink.AppendChild(xmlLinkInfo);
                             }
                             else if (string.Compare(sLinkInfoItemKey, "%PREVHANDLER%", true) == 0)
                             {
                                 xmlLinkInfo = xdWf.CreateElement("HandlingUser");
                                 xmlLinkInfo.SetAttribute("Key", "%PREVHANDLER%");
-                                xLinkNodes.AppendChild(xmlLinkInfo);
+                                xmlLink.AppendChild(xmlLinkInfo);
                             }
                             else if (string.Compare(sLinkInfoItemKey, "%USERROLE%", true) == 0)
                             {
                                 xmlLinkInfo = xdWf.CreateElement("HandlingUser");
                                 xmlLinkInfo.SetAttribute("Key", "%USERROLE%");
-                                xLinkNodes.AppendChild(xmlLinkInfo);
+                                xmlLink.AppendChild(xmlLinkInfo);
                             }
                             sQueryText = "SELECT"
                                             + " TEXT2, NUM1, NUM2, NUM3, BOL3, BOL2, BOL4, BOL5, SUBJECT1, TEXT1, FIRSTNAME, SURNAME, PREFIX"
@@ -2487,7 +2486,7 @@ namespace Dorneno.DornenoItems
                                 }
                                 // An unknown child type leaves the element from an earlier row in
                                 // place, and that element is appended again.
-                                xLinkNodes.AppendChild(xmlLinkInfo);
+                                xmlLink.AppendChild(xmlLinkInfo);
                             }
                         }
                     }
@@ -2829,9 +2828,9 @@ namespace Dorneno.DornenoItems
                 this.Application.DataConn.SqlQuery(sQueryText, dsTemp, "WFLINKKEYS", Db.Index.XREF_ITEMTYPE);
                 if (dsTemp != null && dsTemp.Tables.Count > 0 && dsTemp.Tables[0].Rows.Count > 0)
                 {
-                    for (int iItemKey = 0; iItemKey < dsTemp.Tables[0].Rows.Count; iItemKey++)
+                    for (int iRow = 0; iRow < dsTemp.Tables[0].Rows.Count; iRow++)
                     {
-                        DataRow drItemKey = dsTemp.Tables[0].Rows[iItemKey];
+                        DataRow drItemKey = dsTemp.Tables[0].Rows[iRow];
                         DornenoGlobal.AddStringToList(ref sWorkflowLinkKeys, this.Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(drItemKey["ITEM_KEY"])), ",");
                     }
                 }
