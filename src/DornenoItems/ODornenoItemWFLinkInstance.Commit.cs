@@ -189,8 +189,8 @@ namespace Dorneno.DornenoItems
                     if (bIgnoreMemoUpdate && bAssignedUser)
                     {
                         //#279255: (update of link-instance when assigned field unchanged passed) ignore memo update with role action assigned to a user within a role
-                        string sParentKey = DornenoUserRole.GetUserRoleKeyFromName(sCurrentHandler, Application, true);
-                        if (string.Compare(sOriginalActionHandlerKey, sParentKey, true) == 0)
+                        string sHandlerRoleKey = DornenoUserRole.GetUserRoleKeyFromName(sCurrentHandler, Application, true);
+                        if (string.Compare(sOriginalActionHandlerKey, sHandlerRoleKey, true) == 0)
                         {
                             bIgnoreMemoUpdate = false;
                         }
@@ -258,7 +258,7 @@ namespace Dorneno.DornenoItems
                     }
 
                     bool bCurrentlyHandling = (string.Compare(sCurrentStatus, "Actief", true) == 0);
-                    bool bCurrentlyHandling_Handler_1 = (string.Compare(sOriginalStatus, "Actief", true) == 0);
+                    bool bOriginallyHandling = (string.Compare(sOriginalStatus, "Actief", true) == 0);
                     // A forward copy whose status gave no book relation above still gets one from
                     // its current status. Without it, no action book would be linked for it.
                     if (CreatedFromForwardedAction && sStatus.Length == 0 && sDestinationHandler.Length == 0)
@@ -269,7 +269,7 @@ namespace Dorneno.DornenoItems
                     }
                     #endregion
                     #region handling handler check
-                    bool bIsAssignedTo = false;
+                    bool bCurrentIsUserRole = false;
                     bool bOriginalIsUserRole = false;
                     // A handler list separated by ";" splits the action. LinkMultipleHandler
                     // commits this instance again with the first handler before the rest of this
@@ -283,31 +283,31 @@ namespace Dorneno.DornenoItems
                     // assignment from the handler.
                     if (sCurrentHandler.Length > 0 && LinkInstanceType != LinkType.Verdict) //no 1st action of jurisprudence action
                     {
-                        string sParentKey = DornenoUserRole.GetUserRoleKeyFromName(sCurrentHandler, Application, true);
-                        if (sParentKey.Length > 0)
+                        string sHandlerRoleKey = DornenoUserRole.GetUserRoleKeyFromName(sCurrentHandler, Application, true);
+                        if (sHandlerRoleKey.Length > 0)
                         {
                             // On a forward the role key is kept, so the closed action stays with
                             // the role of the original handler.
-                            if (string.Compare(UserRoleKey, sParentKey, true) != 0 && string.Compare(sStatus, "FORWARDED") != 0)
-                                UserRoleKey = sParentKey;
-                            if (string.Compare(UserRoleKey, sParentKey, true) == 0)
-                                bIsAssignedTo = true;
+                            if (string.Compare(UserRoleKey, sHandlerRoleKey, true) != 0 && string.Compare(sStatus, "FORWARDED") != 0)
+                                UserRoleKey = sHandlerRoleKey;
+                            if (string.Compare(UserRoleKey, sHandlerRoleKey, true) == 0)
+                                bCurrentIsUserRole = true;
                         }
                     }
 
                     // bOriginalIsUserRole is true when the original handler resolves to the
                     // current role or to the stored handler key. If the handler is unchanged, it
-                    // follows bIsAssignedTo.
+                    // follows bCurrentIsUserRole.
                     if (sOriginalHandler.Length > 0)
                     {
                         if (string.Compare(sOriginalHandler, sCurrentHandler, true) == 0)
-                            bOriginalIsUserRole = bIsAssignedTo;
+                            bOriginalIsUserRole = bCurrentIsUserRole;
                         else
                         {
-                            string sParentKey = DornenoUserRole.GetUserRoleKeyFromName(sOriginalHandler, Application, true);
-                            if (sParentKey.Length > 0)
+                            string sOriginalRoleKey = DornenoUserRole.GetUserRoleKeyFromName(sOriginalHandler, Application, true);
+                            if (sOriginalRoleKey.Length > 0)
                             {
-                                if (string.Compare(UserRoleKey, sParentKey, true) == 0 || string.Compare(sOriginalActionHandlerKey, sParentKey, true) == 0)
+                                if (string.Compare(UserRoleKey, sOriginalRoleKey, true) == 0 || string.Compare(sOriginalActionHandlerKey, sOriginalRoleKey, true) == 0)
                                     bOriginalIsUserRole = true;
                             }
                         }
@@ -318,7 +318,7 @@ namespace Dorneno.DornenoItems
                     if (sOriginalHandler.Length > 0 && sCurrentHandler.Length == 0)
                     {
                         // handler is cleared: delete old actionbook and pendingitems for that handler.
-                        sFormerName = GetOldHandlerName(bOriginalIsUserRole, sOriginalHandler, bIsAssignedTo);
+                        sFormerName = GetOldHandlerName(bOriginalIsUserRole, sOriginalHandler, bCurrentIsUserRole);
                         UnlinkItemByKey("AB_" + sStatus + "_" + (bOriginalIsUserRole ? Application.UserRole.ToUserRoleKey18(sFormerName) : DornenoUser.ToUserKey18(sFormerName)), "WFPENDINGITEM", true);
                     }
                     // Books and links are only rebuilt when the handler or the status actually
@@ -332,7 +332,7 @@ namespace Dorneno.DornenoItems
                             if (sOriginalStatus.Length > 0 || string.Compare(sStatus, "ACTIVE", true) != 0)
                             {
                                 // when status is 'Afgehandeld' or status is not actief, the action is manual distributed and refused by the end user (PSM)
-                                if (sAssignedTo.Length == 0 && sCurrentHandler.Length > 0 && !bIsAssignedTo)
+                                if (sAssignedTo.Length == 0 && sCurrentHandler.Length > 0 && !bCurrentIsUserRole)
                                 {
                                     sAssignedTo = GetUserItemKeyFromHandlerFullName(sCurrentHandler);
                                 }
@@ -381,7 +381,7 @@ namespace Dorneno.DornenoItems
                             {
                                 sFormerName = Application.User.UserNameFromItemKey(sAssignedTo);
                             }
-                            else if(sAssignedTo.Length == 0 && (bIsAssignedTo || bOriginalIsUserRole))
+                            else if(sAssignedTo.Length == 0 && (bCurrentIsUserRole || bOriginalIsUserRole))
                             {
                                 sAssignedTo = UserRoleKey;
                                 sFormerName = DornenoUserRole.ReplaceIllegalCharacters(UserRoleName,string.Empty);
@@ -448,7 +448,7 @@ namespace Dorneno.DornenoItems
                                     }
                                 }
                             }
-                            else if (bIsAssignedTo)
+                            else if (bCurrentIsUserRole)
                             {
                                 sTarget += Application.UserRole.ToUserRoleKey18(sCurrentHandler);
                                 DornenoUserRole currentRole = new DornenoUserRole(Application, this.UserRoleKey);
@@ -474,19 +474,19 @@ namespace Dorneno.DornenoItems
                                 #region activity assignment
                                 if (bAssignedUser)
                                 {
-                                    string sParentKey;
-                                    GetParentKeyForAssignedUser(DataRowVersion.Original, out sParentKey);
-                                    if (!string.IsNullOrEmpty(sParentKey))
+                                    string sAssignedUserKey18;
+                                    GetParentKeyForAssignedUser(DataRowVersion.Original, out sAssignedUserKey18);
+                                    if (!string.IsNullOrEmpty(sAssignedUserKey18))
                                     {
-                                        sOtherUserKey = sParentKey;
+                                        sOtherUserKey = sAssignedUserKey18;
                                         // When an assigned action goes from active to waiting, it
                                         // moves from the assigned book to the inactive book of the
                                         // role.
-                                        if (bCurrentlyHandling_Handler_1 && string.Compare(sCurrentStatus, "WACHT", true) == 0) //unlink from active
+                                        if (bOriginallyHandling && string.Compare(sCurrentStatus, "WACHT", true) == 0) //unlink from active
                                         {
                                             RemoveFromAssignedBook(false);
-                                            string assignedTo = AB_INACTIVE_ + sParentKey;
-                                            LinkItemByKey(assignedTo, sDestinationHandler, true, "CONTAINER");
+                                            string sInactiveBookKey = AB_INACTIVE_ + sAssignedUserKey18;
+                                            LinkItemByKey(sInactiveBookKey, sDestinationHandler, true, "CONTAINER");
                                         }
                                         else if (string.Compare(sOriginalStatus, "WACHT", true) == 0 & bCurrentlyHandling)
                                         {
@@ -501,7 +501,7 @@ namespace Dorneno.DornenoItems
                                 if (Application.Config.EnableNotifications && (string.Compare(Application.WorkFlow.TranslateStatus(sCurrentStatus), "AFGEHANDELD", true) == 0))
                                 {
                                     WFActionHandlerType handlerType = WFActionHandlerType.None;
-                                    if (bIsAssignedTo)
+                                    if (bCurrentIsUserRole)
                                         handlerType = WFActionHandlerType.UserRole;
                                     else
                                         handlerType = WFActionHandlerType.User;
@@ -522,11 +522,11 @@ namespace Dorneno.DornenoItems
 
                         // Cached counts are only adjusted while the expiring cache exists and the
                         // action was active before or is active now.
-                        if (bToBeUpdCachedData && Application.Cache.ExpiringCache != null && (bCurrentlyHandling || bCurrentlyHandling_Handler_1))
+                        if (bToBeUpdCachedData && Application.Cache.ExpiringCache != null && (bCurrentlyHandling || bOriginallyHandling))
                         {
                             if (sOtherUserKey == null)
                             {
-                                if (bIsAssignedTo)
+                                if (bCurrentIsUserRole)
                                     sOtherUserKey = Application.UserRole.ToUserRoleKey18(sCurrentHandler);
                                 else
                                     sOtherUserKey = DornenoUser.ToUserKey18(sFormerName);
@@ -538,10 +538,10 @@ namespace Dorneno.DornenoItems
                             {
                                 if (bCurrentlyHandling)
                                     iUpdActionNrOther = 1;
-                                if (bCurrentlyHandling_Handler_1)
+                                if (bOriginallyHandling)
                                     iUpdActionNrPending = -1;
                             }
-                            else if (bCurrentlyHandling_Handler_1 != bCurrentlyHandling)
+                            else if (bOriginallyHandling != bCurrentlyHandling)
                             {
                                 iUpdActionNrOther = bCurrentlyHandling ? 1 : -1;
                             }
@@ -601,9 +601,9 @@ namespace Dorneno.DornenoItems
                             //if actionbook was recreated and pendingitem for old handler is not removed, remove it
                             if (sOriginalHandler.Length > 0)
                             {
-                                sFormerName = GetOldHandlerName(bOriginalIsUserRole, sOriginalHandler, bIsAssignedTo);
+                                sFormerName = GetOldHandlerName(bOriginalIsUserRole, sOriginalHandler, bCurrentIsUserRole);
                                 UnlinkItemByKey("AB_" + sStatus + "_" + (bOriginalIsUserRole ? Application.UserRole.ToUserRoleKey18(sFormerName) : DornenoUser.ToUserKey18(sFormerName)), "WFPENDINGITEM", true);
-                                if (bIsAssignedTo)
+                                if (bCurrentIsUserRole)
                                 {
                                     sOtherUserKey = Application.UserRole.ToUserRoleKey18(sCurrentHandler);
                                 }
@@ -677,7 +677,7 @@ namespace Dorneno.DornenoItems
                     // text fields were filled.
                     bAddToExternalSearch = true;
                     if (bOriginalIsUserRole && !bManualDistribution && 
-                        bCurrentlyHandling && bCurrentlyHandling_Handler_1 && 
+                        bCurrentlyHandling && bOriginallyHandling && 
                         ItemDataRow.IsNull(ASSIGNEEFIELD) &&
                         string.Compare(sCurrentHandler, sOriginalHandler, true) != 0)
                     {
@@ -838,15 +838,15 @@ namespace Dorneno.DornenoItems
         /// </summary>
         private void CorrectLinkInstanceForwardedFromRole(string sOldHandler)
         {
-            string s = Application.UserRole.ToUserRoleKey18(sOldHandler);
-            if (!string.IsNullOrEmpty(s))
+            string sRoleKey18 = Application.UserRole.ToUserRoleKey18(sOldHandler);
+            if (!string.IsNullOrEmpty(sRoleKey18))
             {
-                UnlinkItemByKey(AB_ACTIVE_ + s, "WFPENDINGITEM", true);
+                UnlinkItemByKey(AB_ACTIVE_ + sRoleKey18, "WFPENDINGITEM", true);
             }
         }
         private bool CorrectAssignedHandledLinkInstance()
         {
-            bool r = false;
+            bool bRet = false;
             if (IsCompleted)
             {
                 using (DataSet dataSet = new DataSet())
@@ -856,12 +856,12 @@ namespace Dorneno.DornenoItems
                     {
                         foreach (DataRow dr in dataSet.Tables[0].Rows)
                         {
-                            if (CorrectAssignedHandledLink(DornenoGlobal.ConvertNullAndTrim(dr[0]), DornenoGlobal.ConvertNullAndTrim(dr[1])))  r = true;                           
+                            if (CorrectAssignedHandledLink(DornenoGlobal.ConvertNullAndTrim(dr[0]), DornenoGlobal.ConvertNullAndTrim(dr[1])))  bRet = true;                           
                         }
                     }
                 }
             }
-            return r;
+            return bRet;
         }
         /// <summary>
         /// Moves the relation from the assign or active book to the matching "AB_HANDLED_" book,
@@ -869,24 +869,24 @@ namespace Dorneno.DornenoItems
         /// </summary>
         private bool CorrectAssignedHandledLink(string sItemRelKey, string sAssignedBookKey)
         {
-            string key, txt;
+            string sBookPrefix, sStateText;
             if(sAssignedBookKey.StartsWith(AB_ASSIGN_))
             {
-                key = AB_ASSIGN_;
-                txt = "assigned to";
+                sBookPrefix = AB_ASSIGN_;
+                sStateText = "assigned to";
             }
             else
             {
-                key = AB_ACTIVE_;
-                txt = "active in";
+                sBookPrefix = AB_ACTIVE_;
+                sStateText = "active in";
             }
-            string user = sAssignedBookKey.Substring(key.Length);
-            System.Diagnostics.Trace.WriteLine(string.Format("Activity {0} is handled but still {1} {2}", ItemKey, txt, user),"WARNING");
+            string sUserKey18 = sAssignedBookKey.Substring(sBookPrefix.Length);
+            System.Diagnostics.Trace.WriteLine(string.Format("Activity {0} is handled but still {1} {2}", ItemKey, sStateText, sUserKey18),"WARNING");
             // Replace works on every occurrence of the prefix. With an ordinary key the prefix
             // appears only at the start.
-            string sNewParentKey = Application.DataConn.SqlEncode(sAssignedBookKey.Replace(key, "AB_HANDLED_"));
+            string sNewParentKey = Application.DataConn.SqlEncode(sAssignedBookKey.Replace(sBookPrefix, "AB_HANDLED_"));
             Application.DataConn.SqlExec(string.Format("UPDATE ITEMREL SET PARENT_KEY={0} WHERE ITEMREL_KEY={1}", sNewParentKey, Application.DataConn.SqlEncode(sItemRelKey)));
-            UpdateCachedPendingItemsCount(user, -1, true, true);
+            UpdateCachedPendingItemsCount(sUserKey18, -1, true, true);
             Application.DataConn.SqlExec("DELETE FROM DORNENO_LOCK WHERE ITEM_KEY="+ sNewParentKey);
             return true;
         }

@@ -31,9 +31,9 @@ namespace Dorneno.DornenoItems
 			string sHandlingUserKey = string.Empty;
 
 			DataSet dstUsers = null;
-			DataRow iUserRoleDataRow = null;
+			DataRow drUserRole = null;
 			string sFirstPrevUserKey = string.Empty;
-			StringBuilder sbDornenoMeter = new StringBuilder();
+			StringBuilder sbSql = new StringBuilder();
 
 			string sHandler = WorkflowLink != null ? WorkflowLink.UserItemKey : string.Empty;
 			if (sHandler.Length == 0)
@@ -41,12 +41,12 @@ namespace Dorneno.DornenoItems
 				IDornenoItemUserRole iUserRoleItem = UserRoleItem();
 				if (iUserRoleItem != null && iUserRoleItem.ItemDataRow != null)
 				{
-					iUserRoleDataRow = iUserRoleItem.ItemDataRow;
+					drUserRole = iUserRoleItem.ItemDataRow;
 				}
 				string sAlgorithm = WorkflowLink != null ? WorkflowLink.DistributionAlgorithm : string.Empty;
 				if (sAlgorithm.Length > 0)
 				{
-					if (iUserRoleDataRow == null)
+					if (drUserRole == null)
 					{
 						// The step has no role of its own, so it borrows the role of the last
 						// earlier step that had a handler.
@@ -57,20 +57,20 @@ namespace Dorneno.DornenoItems
 							iUserRoleItem = UserRoleItem();
 							if (iUserRoleItem != null && iUserRoleItem.ItemDataRow != null)
 							{
-								iUserRoleDataRow = iUserRoleItem.ItemDataRow;
+								drUserRole = iUserRoleItem.ItemDataRow;
 							}
 							Trace.WriteLine(string.Concat("Using previous handling role as the current action does not have a user role: ", UserRoleKey));
 						}
 					}
 
-					if (string.IsNullOrEmpty(UserRoleKey) || iUserRoleDataRow == null)
+					if (string.IsNullOrEmpty(UserRoleKey) || drUserRole == null)
 					{
 						Trace.WriteLine(string.Concat("No user role found for item ", ItemKey));
 						return string.Empty;
 					}
 
 					// Normalises UserRoleKey to the trimmed key stored on the role row.
-					UserRoleKey = DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]);
+					UserRoleKey = DornenoGlobal.ConvertNullAndTrim(drUserRole["ITEM_KEY"]);
 
 					// Each case leaves sHandlingUserKey empty when it cannot choose anyone, and
 					// the caller then files the step with nobody.
@@ -124,9 +124,9 @@ namespace Dorneno.DornenoItems
 							if (sHandlingUserKey.Length > 0)
 							{
 								// Remember the chosen user on the user role for the next distribution
-								string sUpdateSQL = "UPDATE ITEM SET TEXT1=" + Application.DataConn.SqlEncode(sHandlingUserKey) + " WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]));
+								string sUpdateSQL = "UPDATE ITEM SET TEXT1=" + Application.DataConn.SqlEncode(sHandlingUserKey) + " WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(DornenoGlobal.ConvertNullAndTrim(drUserRole["ITEM_KEY"]));
 								Application.DataConn.SqlExec(sUpdateSQL);
-								DornenoItem.DornenoItem.RemoveIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]), Application);
+								DornenoItem.DornenoItem.RemoveIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(drUserRole["ITEM_KEY"]), Application);
 							}
 							break;
 						case "DISTALGOEMPTYQUEUE":
@@ -158,73 +158,73 @@ namespace Dorneno.DornenoItems
 						case "DISTALGOPREVIOUSHANDLER":
 							string sWFInstanceKey = Application.WorkFlow.GetWorkflowFromItem(MainItemKey);
 							int iSequence = GetLinkSequence(ItemKey);
-							string sHandlingUserRoleKey = DornenoGlobal.ConvertNullAndTrim(iUserRoleDataRow["ITEM_KEY"]);
+							string sHandlingUserRoleKey = DornenoGlobal.ConvertNullAndTrim(drUserRole["ITEM_KEY"]);
 							// The four queries return the same rows. They differ only in each
 							// database's syntax for index hints and lock hints.
 							switch (Application.DataConn.DbType)
 							{
 								case DbProvider.SqlServer:
-								    sbDornenoMeter.Clear();
-									sbDornenoMeter.Append("SELECT");
-									sbDornenoMeter.Append(" R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1 WITH(INDEX(ITEMREL_IDX2),NOLOCK)");
-									sbDornenoMeter.Append(", ITEMREL R2 WITH(INDEX(ITEMREL_IDX3),NOLOCK)");
-									sbDornenoMeter.Append(", ITEM I WITH(NOLOCK)");
-									sbDornenoMeter.Append(" WHERE R1.PARENT_KEY=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
-									sbDornenoMeter.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
-									sbDornenoMeter.Append(iSequence);
-									sbDornenoMeter.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
-									sbDornenoMeter.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
-									sbDornenoMeter.Append(" AND I.ITEM_DELETED IS NULL");
+								    sbSql.Clear();
+									sbSql.Append("SELECT");
+									sbSql.Append(" R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1 WITH(INDEX(ITEMREL_IDX2),NOLOCK)");
+									sbSql.Append(", ITEMREL R2 WITH(INDEX(ITEMREL_IDX3),NOLOCK)");
+									sbSql.Append(", ITEM I WITH(NOLOCK)");
+									sbSql.Append(" WHERE R1.PARENT_KEY=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
+									sbSql.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
+									sbSql.Append(iSequence);
+									sbSql.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
+									sbSql.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
+									sbSql.Append(" AND I.ITEM_DELETED IS NULL");
 									// Descending sequence order puts the nearest earlier step
 									// first, so the loop below stops at the closest one that has a
 									// handler.
-									sbDornenoMeter.Append(" ORDER BY R1.SEQUENCE DESC");
+									sbSql.Append(" ORDER BY R1.SEQUENCE DESC");
 									break;
 								case DbProvider.Oracle:
-								    sbDornenoMeter.Clear();
-									sbDornenoMeter.Append("SELECT /*+ INDEX(R1 ITEMREL_IDX2) INDEX(R2 ITEMREL_IDX3) */ R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1, ITEMREL R2, ITEM I");
-									sbDornenoMeter.Append(" WHERE R1.PARENT_KEY=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
-									sbDornenoMeter.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
-									sbDornenoMeter.Append(iSequence);
-									sbDornenoMeter.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
-									sbDornenoMeter.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
-									sbDornenoMeter.Append(" AND I.ITEM_DELETED IS NULL");
-									sbDornenoMeter.Append(" ORDER BY R1.SEQUENCE DESC");
+								    sbSql.Clear();
+									sbSql.Append("SELECT /*+ INDEX(R1 ITEMREL_IDX2) INDEX(R2 ITEMREL_IDX3) */ R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1, ITEMREL R2, ITEM I");
+									sbSql.Append(" WHERE R1.PARENT_KEY=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
+									sbSql.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
+									sbSql.Append(iSequence);
+									sbSql.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
+									sbSql.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
+									sbSql.Append(" AND I.ITEM_DELETED IS NULL");
+									sbSql.Append(" ORDER BY R1.SEQUENCE DESC");
 									break;
 								case DbProvider.MySql:
-								    sbDornenoMeter.Clear();
-									sbDornenoMeter.Append("SELECT R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1 USE INDEX(ITEMREL_IDX2), ITEMREL R2 USE INDEX(ITEMREL_IDX3), ITEM I USE INDEX(PRIMARY)");
-									sbDornenoMeter.Append(" WHERE R1.PARENT_KEY=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
-									sbDornenoMeter.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
-									sbDornenoMeter.Append(iSequence);
-									sbDornenoMeter.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
-									sbDornenoMeter.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
-									sbDornenoMeter.Append(" AND I.ITEM_DELETED IS NULL");
-									sbDornenoMeter.Append(" ORDER BY R1.SEQUENCE DESC");
+								    sbSql.Clear();
+									sbSql.Append("SELECT R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1 USE INDEX(ITEMREL_IDX2), ITEMREL R2 USE INDEX(ITEMREL_IDX3), ITEM I USE INDEX(PRIMARY)");
+									sbSql.Append(" WHERE R1.PARENT_KEY=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
+									sbSql.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
+									sbSql.Append(iSequence);
+									sbSql.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
+									sbSql.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
+									sbSql.Append(" AND I.ITEM_DELETED IS NULL");
+									sbSql.Append(" ORDER BY R1.SEQUENCE DESC");
 									break;
 								default:
-								    sbDornenoMeter.Clear();
-									sbDornenoMeter.Append("SELECT R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1, ITEMREL R2, ITEM I");
-									sbDornenoMeter.Append(" WHERE R1.PARENT_KEY=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
-									sbDornenoMeter.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
-									sbDornenoMeter.Append(iSequence);
-									sbDornenoMeter.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
-									sbDornenoMeter.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
-									sbDornenoMeter.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
-									sbDornenoMeter.Append(" AND I.ITEM_DELETED IS NULL");
-									sbDornenoMeter.Append(" ORDER BY R1.SEQUENCE DESC");
+								    sbSql.Clear();
+									sbSql.Append("SELECT R2.CHILD_KEY, R1.SEQUENCE FROM ITEMREL R1, ITEMREL R2, ITEM I");
+									sbSql.Append(" WHERE R1.PARENT_KEY=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sWFInstanceKey));
+									sbSql.Append(" AND R1.CHILD_TYPE='WORKFLOWLINKINSTANCE' AND R1.SEQUENCE < ");
+									sbSql.Append(iSequence);
+									sbSql.Append(" AND R1.ITEMREL_DELETED IS NULL AND R2.CHILD_KEY=R1.CHILD_KEY AND R2.PARENT_TYPE='WORKFLOWLINK' AND R2.ITEMREL_DELETED IS NULL");
+									sbSql.Append(" AND I.ITEM_KEY=R2.CHILD_KEY AND I.ITEMPROFILE_KEY2=");
+									sbSql.Append(this.Application.DataConn.SqlEncode(sHandlingUserRoleKey));
+									sbSql.Append(" AND I.ITEM_DELETED IS NULL");
+									sbSql.Append(" ORDER BY R1.SEQUENCE DESC");
 									break;
 							}
 
 							DataSet dsRel = new DataSet();
-							Application.DataConn.SqlQuery(sbDornenoMeter.ToString(), dsRel, "ITEMREL");
+							Application.DataConn.SqlQuery(sbSql.ToString(), dsRel, "ITEMREL");
 
 							if (dsRel.Tables.Count > 0)
 							{
@@ -277,13 +277,13 @@ namespace Dorneno.DornenoItems
 				if (string.Compare(sHandler, "%HANDLER%", true) == 0)
 				{
 					string sHandlerField = DornenoGlobal.ConvertNullAndTrim(WorkflowLink.ItemDataRow["TEXT2"]);
-					DornenoField actionTypeField = null;
+					DornenoField dfHandlerField = null;
 					// Get the main item action handler
 					IDornenoItem mainItem = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(MainItemKey, Application, null);
 					if (sHandlerField.Length > 0)
 					{
-						actionTypeField = mainItem.FormFields.FindField(sHandlerField);
-						if (actionTypeField == null || (actionTypeField != null && string.Compare(actionTypeField.TableKey, "USERMENU", true) != 0))
+						dfHandlerField = mainItem.FormFields.FindField(sHandlerField);
+						if (dfHandlerField == null || (dfHandlerField != null && string.Compare(dfHandlerField.TableKey, "USERMENU", true) != 0))
 						{
 							Trace.WriteLine(string.Format("Handler field [{0}] not found in main item profile, check if profile contains field with user table", sHandlerField), "WARNING");
 						}
@@ -291,22 +291,22 @@ namespace Dorneno.DornenoItems
 					// When no field is named, the first field that uses the USERMENU table is
 					// used. A named field that fails the check above is still used if it was
 					// found.
-					if (actionTypeField == null && sHandlerField.Length == 0)
+					if (dfHandlerField == null && sHandlerField.Length == 0)
 					{
 						// Sometimes the action handler field isn't specified
 						foreach (DornenoField field in mainItem.FormFields)
 						{
 							if (string.Compare(field.TableKey, "USERMENU", true) == 0)
 							{
-								actionTypeField = field;
+								dfHandlerField = field;
 								break;
 							}
 						}
 					}
 
-					if (actionTypeField != null)
+					if (dfHandlerField != null)
 					{
-						string sHandlerFullName = mainItem.ItemDataRow[actionTypeField.Field].ToString();
+						string sHandlerFullName = mainItem.ItemDataRow[dfHandlerField.Field].ToString();
 						sHandlingUserKey = GetUserItemKeyFromHandlerFullName(sHandlerFullName, false);
 					}
 				}
@@ -626,7 +626,7 @@ namespace Dorneno.DornenoItems
 				if (System.DateTime.Compare(System.DateTime.MinValue, DornenoGlobal.ConvertNullToDate(base.ItemDataRow["DATE1"])) == 0)
 				{
 					// Do not override the already filled in date fields for nolegalanddateservice with the system date!
-					if (LinkInstanceType == LinkType.EventNodeActionLink || ((System.Collections.IDictionary)MainItem.DisplayContext)["NOLEGALANDSERVICEDATE"] == null)
+					if (LinkInstanceType == LinkType.EventNodeActionLink || MainItem.DisplayContext["NOLEGALANDSERVICEDATE"] == null)
 					{
 						base.ItemDataRow["DATE1"] = System.DateTime.Now;
 					}
@@ -696,7 +696,7 @@ namespace Dorneno.DornenoItems
 								base.LinkItemByKey(AB_ACTIVE_ + sUserKey18, "WFPENDINGITEM", true);
 								// On an existing item the step is moved out of the inactive book.
 								// A new item was never in that book.
-								if (!DornenoGlobal.ConvertNullToBool(((System.Collections.IDictionary)base.DisplayContext)["NewItem"]))
+								if (!DornenoGlobal.ConvertNullToBool(base.DisplayContext["NewItem"]))
                                     UnlinkItemByKey(AB_INACTIVE_ + sUserKey18, "WFINACTIVEPENDINGITEM", true);
 							}
 							else
@@ -714,7 +714,7 @@ namespace Dorneno.DornenoItems
 									{
 										sUserKey18 = DornenoUser.ToUserKey18(sTokenKey);
 										base.LinkItemByKey(AB_ACTIVE_ + sUserKey18, "WFPENDINGITEM", true);
-										if (!DornenoGlobal.ConvertNullToBool(((System.Collections.IDictionary)base.DisplayContext)["NewItem"]))
+										if (!DornenoGlobal.ConvertNullToBool(base.DisplayContext["NewItem"]))
 											UnlinkItemByKey(AB_INACTIVE_ + sUserKey18, "WFINACTIVEPENDINGITEM", true);
 									}
 								}
@@ -744,8 +744,8 @@ namespace Dorneno.DornenoItems
 				bool bUpdateWFMacros = true;
 				// When the main item is being moved, macros are copied only if UPDATEWFMACROS asks
 				// for it.
-				if (DornenoGlobal.ConvertNullToBool(((System.Collections.IDictionary)MainItem.DisplayContext)["MOVEITEM"]) == true
-					&& !DornenoGlobal.ConvertNullToBool(((System.Collections.IDictionary)MainItem.DisplayContext)["UPDATEWFMACROS"]))
+				if (DornenoGlobal.ConvertNullToBool(MainItem.DisplayContext["MOVEITEM"]) == true
+					&& !DornenoGlobal.ConvertNullToBool(MainItem.DisplayContext["UPDATEWFMACROS"]))
 				{
 					bUpdateWFMacros = false;
 				}

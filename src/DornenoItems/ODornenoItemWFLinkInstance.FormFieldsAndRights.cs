@@ -143,7 +143,7 @@ namespace Dorneno.DornenoItems
             { //act name
               // The operator precedence matters: && binds tighter than ||. So the item creator
               // always enters this branch, whatever their action rights or partner role. The
-              // partner-role check at 125 still applies after that.
+              // partner-role check still applies after that.
               if (
                 Application.User.CheckActionButtonRight(DornenoUser.DornenoActionButtonRights.ERightWorkflowAction)
                 && (LinkInstanceType != LinkType.Manual || Application.Item.HasRelItems(ItemKey, "ACTION", true, "WFINSTANCELINKACTION"))
@@ -358,7 +358,7 @@ namespace Dorneno.DornenoItems
     protected bool CreateNewItemAndStartWorkflow(string sBookKey, string sBookType, string sWFKey, bool bLinkToWFLinkInstance)
     {
       bool bResult = false;
-      bool bTemp = Application.Config.DisableAutomaticWorkflow;
+      bool bOldDisableAutomaticWorkflow = Application.Config.DisableAutomaticWorkflow;
 
       try
       {
@@ -396,7 +396,7 @@ namespace Dorneno.DornenoItems
       }
       finally
       {
-        Application.Config.DisableAutomaticWorkflow = bTemp;
+        Application.Config.DisableAutomaticWorkflow = bOldDisableAutomaticWorkflow;
       }
 
       return bResult;
@@ -416,7 +416,7 @@ namespace Dorneno.DornenoItems
             if (item != null) {
               // An empty ResultTableValueKey leaves the decision result empty, but the link is
               // still marked as handled.
-              string decisionLibraryItem = ((IDornenoItemWFLinkInstance)item).WorkflowLink.ResultTableValueKey;
+              string decisionLibraryItem = item.WorkflowLink.ResultTableValueKey;
               string result = string.Empty; //default result
               if (decisionLibraryItem.Length > 0) {
                 // read library TABLECON item key from tablevalue
@@ -424,7 +424,7 @@ namespace Dorneno.DornenoItems
               }
 
               decisionLink.DecisionResult = result;
-              ((IDornenoItem)decisionLink).ItemDataRow["MARK"] = "Afgehandeld";
+              decisionLink.ItemDataRow["MARK"] = "Afgehandeld";
             }
           }
         }
@@ -698,11 +698,11 @@ namespace Dorneno.DornenoItems
             string sDornenoAltUserName = dUser.AlternateUserName;
             string sWFInstanceCreator = DornenoGlobal.ConvertNullAndTrim(ItemDataRow["ITEM_CREATED_BY"]);
 
-            bool bIsDecisionMakingLInkInstance = this is IDecisionMakingWFLinkInstance;
+            bool bIsDecisionMakingLinkInstance = this is IDecisionMakingWFLinkInstance;
 
             // The creator of a manual, non-decision-making link counts as its handler. Creator
             // names are compared case-sensitively here, unlike in CheckHandlerOrDelegate.
-            if (!bIsDecisionMakingLInkInstance && ((string.Compare(sWFInstanceCreator, sDornenoUserName) == 0 || (!string.IsNullOrEmpty(sDornenoAltUserName) && string.Compare(sWFInstanceCreator, sDornenoAltUserName) == 0)) && IsManual))
+            if (!bIsDecisionMakingLinkInstance && ((string.Compare(sWFInstanceCreator, sDornenoUserName) == 0 || (!string.IsNullOrEmpty(sDornenoAltUserName) && string.Compare(sWFInstanceCreator, sDornenoAltUserName) == 0)) && IsManual))
               // auto mode norml link; user did start workflow; user is by def. handler of first link
               m_iUserIsHandlerOrDelegated = 1;
             else {
@@ -875,11 +875,10 @@ namespace Dorneno.DornenoItems
         }
 
         // execute macros if (when the profile of the action has changed)
-        string sOldActionKey = Application.WorkFlow.GetProfileFromActionCodeKey(sActionKey);
-        // The variable names are swapped: sOldActionKey holds the new action's profile and
-        // sCurrentActionKey the old one. Macros run when the two differ.
-        string sCurrentActionKey = Application.WorkFlow.GetProfileFromActionName(sOldActionName, MainItem.ItemType);
-        if (string.Compare(sOldActionKey, sCurrentActionKey) != 0) {
+        string sNewActionProfileKey = Application.WorkFlow.GetProfileFromActionCodeKey(sActionKey);
+        // Macros run when the profiles of the new and the old action differ.
+        string sOldActionProfileKey = Application.WorkFlow.GetProfileFromActionName(sOldActionName, MainItem.ItemType);
+        if (string.Compare(sNewActionProfileKey, sOldActionProfileKey) != 0) {
           this.EvaluateMacros();
         }
 

@@ -944,11 +944,11 @@ namespace Dorneno.DornenoItems
     {
       get
       {
-        if (m_alInstantiatedWFLinInstances == null)
+        if (m_alInstantiatedWFLinkInstances == null)
         {
-          m_alInstantiatedWFLinInstances = new ArrayList();
+          m_alInstantiatedWFLinkInstances = new ArrayList();
         }
-        return m_alInstantiatedWFLinInstances;
+        return m_alInstantiatedWFLinkInstances;
       }
     }
 

@@ -64,11 +64,11 @@ namespace Dorneno.DornenoItems
                     // The action info is a '|'-separated string. Field 6 holds the profile key
                     // when present. Shorter strings or an empty field fall back to the default
                     // profile.
-                    string[] ActionItemInfo = Application.Item.GetActionInfo(sActionKeyOrName, sItemType).Split(new char[] { '|' });
+                    string[] asActionInfo = Application.Item.GetActionInfo(sActionKeyOrName, sItemType).Split(new char[] { '|' });
 
-                    if ((ActionItemInfo.Length > 6) && (ActionItemInfo[6].Length > 0))
+                    if ((asActionInfo.Length > 6) && (asActionInfo[6].Length > 0))
                     {
-                        m_sWfProfileKey = ActionItemInfo[6];
+                        m_sWfProfileKey = asActionInfo[6];
                     }
 
                     if (m_sWfProfileKey.Length ==0)
@@ -547,9 +547,9 @@ namespace Dorneno.DornenoItems
             return ((this is ODornenoItemComputerActionLinkInstance) && ((ODornenoItemComputerActionLinkInstance)this).IsStandardComputerAction);
         }
 
-        public string[] GetNextLinksForInstanceForSkip(IDornenoItemWFLink WorkflowLink)
+        public string[] GetNextLinksForInstanceForSkip(IDornenoItemWFLink diWFLink)
         {
-           return Application.WorkFlow.GetNextLinksForLink(WorkflowLink);
+           return Application.WorkFlow.GetNextLinksForLink(diWFLink);
         }
     
 		internal bool InstantiateResultLink
@@ -733,14 +733,14 @@ namespace Dorneno.DornenoItems
 					IDornenoItem dec_ItemTab = DornenoItem.GetIDornenoItemFromExpiringCache(sTableValueKey, base.Application, "TABLECON");
 					if ((dec_ItemTab != null) && (dec_ItemTab.ItemDataRow != null))
 					{
-						string statusBuzzer = DornenoGlobal.ConvertNullAndTrim(dec_ItemTab.ItemDataRow["SUBJECT1"]);
+						string sStatusTitle = DornenoGlobal.ConvertNullAndTrim(dec_ItemTab.ItemDataRow["SUBJECT1"]);
 
 						// The TITLE shown comes from SUBJECT1 and falls back to TEXT1 when that is
 						// empty.
-						if (String.IsNullOrEmpty(statusBuzzer))
-							statusBuzzer = DornenoGlobal.ConvertNullAndTrim(dec_ItemTab.ItemDataRow["TEXT1"]);
+						if (String.IsNullOrEmpty(sStatusTitle))
+							sStatusTitle = DornenoGlobal.ConvertNullAndTrim(dec_ItemTab.ItemDataRow["TEXT1"]);
 
-						this.ItemDataRow["TITLE"] = statusBuzzer;
+						this.ItemDataRow["TITLE"] = sStatusTitle;
 
 						return true;
 					}
@@ -779,8 +779,8 @@ namespace Dorneno.DornenoItems
 						}
 						MainItem.ItemDataRow[fieldLevel0.Field] = sColumn0;
 
-			            string ParentTableKey   = dec_ItemTab.ParentItem;
-                        int iItemTablcCount     = dec_ItemTable.SubLevels.Count;
+			            string sParentTableKey   = dec_ItemTab.ParentItem;
+                        int iSubLevelCount     = dec_ItemTable.SubLevels.Count;
 			            int i                   = 1;
 
                         LinkedList<string> higherLevelValues = new LinkedList<string>();
@@ -789,15 +789,15 @@ namespace Dorneno.DornenoItems
 			            // i+1, filtered by every value picked so far. For a three-level table it
 			            // asks for level 2 with one value, then level 3 with two values. It stops
 			            // at the first level that has no TEXT column or no form field.
-			            for (i = 1; i <= iItemTablcCount; i++)
+			            for (i = 1; i <= iSubLevelCount; i++)
 			            {		
-                            DataSet dsRecord = dec_ItemTable.GetTableValuesWithKey(ParentTableKey, i+1, higherLevelValues, false);
+                            DataSet dsRecord = dec_ItemTable.GetTableValuesWithKey(sParentTableKey, i+1, higherLevelValues, false);
 				            if(dsRecord.Tables.Count > 0 && dsRecord.Tables[0].Rows.Count > 0)
 				            {
                                 if (!dsRecord.Tables[0].Columns.Contains("TEXT"+(i+1).ToString()))
                                     break;
 					            string sColumn = DornenoGlobal.ConvertNullAndTrim(dsRecord.Tables[0].Rows[0]["TEXT"+(i+1).ToString()]);
-                                DornenoField fieldLevel = this.MainItem.FormFields.GetFieldFromTableKey(ParentTableKey, i+1);
+                                DornenoField fieldLevel = this.MainItem.FormFields.GetFieldFromTableKey(sParentTableKey, i+1);
 					            higherLevelValues.AddLast(sColumn); // copy every loop, since LinkedLists are easier and faster than arrays
 					            if (fieldLevel != null)
 					            {				
@@ -813,11 +813,11 @@ namespace Dorneno.DornenoItems
 						// When the loop stops early, the main item's fields for the levels after
 						// the stop point are set to null. This keeps them from holding values that
 						// belonged to an earlier status.
-						if (i < iItemTablcCount)
+						if (i < iSubLevelCount)
 						{
-                            for (int j = i + 1; j <= iItemTablcCount; j++)
+                            for (int j = i + 1; j <= iSubLevelCount; j++)
 							{
-                                fieldLevel0 = this.MainItem.FormFields.GetFieldFromTableKey(ParentTableKey, j);
+                                fieldLevel0 = this.MainItem.FormFields.GetFieldFromTableKey(sParentTableKey, j);
                                 if (fieldLevel0 != null)
                                 {
                                     MainItem.ItemDataRow[fieldLevel0.Field] = null;
@@ -880,7 +880,7 @@ namespace Dorneno.DornenoItems
 	
 		private List<string> StatusList { get; set; }
 
-		System.Collections.ArrayList m_alInstantiatedWFLinInstances;
+		System.Collections.ArrayList m_alInstantiatedWFLinkInstances;
 
 		public bool AssignedToUserRole
 		{
