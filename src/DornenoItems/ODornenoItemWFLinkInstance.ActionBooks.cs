@@ -129,10 +129,10 @@ namespace Dorneno.DornenoItems
                 // empty this returns an empty key and nothing is linked.
                 sBookKey = GetParentKeyForAssignedUser(DataRowVersion.Current, out sUserKey18);
                 bool bIsInactive = false;
-                int iRecordCount = 1;
+                int iCountIncrement = 1;
                 if (IsSuspended)
                 {
-                    iRecordCount = 0;
+                    iCountIncrement = 0;
                     sRelType = "WFINACTIVEPENDINGITEM";
                     bIsInactive = true;
                     // A suspended step goes to the inactive book instead of the assign book, so
@@ -158,12 +158,12 @@ namespace Dorneno.DornenoItems
                             string sActiveBookKey = AB_ACTIVE_ + sBookKey.Substring(AB_ASSIGN_.Length);
                             if (Application.Item.ItemRelExists(sActiveBookKey, ItemKey))
                             {
-                                iRecordCount = 0;
+                                iCountIncrement = 0;
                             }
                             Application.Item.InitActionBook("ASSIGN", "Toewijzen", sUserName, false);
                         }
                         LinkItemByKey(sBookKey, sRelType, true, "CONTAINER");
-                        UpdateCachedPendingItemsCount(sUserKey18, iRecordCount, false);
+                        UpdateCachedPendingItemsCount(sUserKey18, iCountIncrement, false);
                         if (Application.Config.EnableNotifications && bSendNotification)
                             Application.WorkFlow.SendNotification(WFActionHandlerType.UserRole, NotificationType.TaskAssigned, ItemKey, MainItemKey, UserRoleName, string.Empty, sUserName);
                     }
@@ -359,7 +359,7 @@ namespace Dorneno.DornenoItems
                 if (IsSuspended)
                 {
                     string sUserKey18;
-                    string sPostponedBookKey = GetParentKeyForAssignedUser(DataRowVersion.Original, out sUserKey18);
+                    string sAssignedBookKey = GetParentKeyForAssignedUser(DataRowVersion.Original, out sUserKey18);
                     RemoveFromWaitPostponedBook(sUserKey18);
                 }
             }
@@ -388,12 +388,12 @@ namespace Dorneno.DornenoItems
             }
         }
 
-        private void ResetLockData(string sActiveBookKey, int iRecordCount)
+        private void ResetLockData(string sBookKey, int iRecordCount)
         {
              // Deletes cached lock rows for the book whose stored record count no longer matches,
              // forcing them to be rebuilt; with a negative count all rows for the book are
              // removed.
-             string sSQL = "DELETE FROM DORNENO_LOCK WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sActiveBookKey) +
+             string sSQL = "DELETE FROM DORNENO_LOCK WHERE ITEM_KEY=" + Application.DataConn.SqlEncode(sBookKey) +
                           " AND CHILD_TYPE='WORKFLOWLINKINSTANCE'";
             if (iRecordCount >= 0)
                 sSQL += " AND RECORDCOUNT<>" + Application.DataConn.SqlEncode(iRecordCount);
@@ -660,7 +660,7 @@ namespace Dorneno.DornenoItems
                                             }
                                         }
                                     }
-                                    if (iExecTypeNext == 1)
+                                    if (iExecTypeNext == (int)ActionExecutionType.Manual)
                                     {
                                         // We hebben nu een manuele processtap gevonden als direct vervolgtaak
                                         break;

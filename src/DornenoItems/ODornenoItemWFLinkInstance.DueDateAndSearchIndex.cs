@@ -40,7 +40,7 @@ namespace Dorneno.DornenoItems
                 // item again.
                 m_bDontResetMainItem = false;
 
-                ((System.Collections.IDictionary)DisplayContext)["NewItem"] = true;
+                DisplayContext["NewItem"] = true;
                 return bResult;
             }
             catch (Exception eX)

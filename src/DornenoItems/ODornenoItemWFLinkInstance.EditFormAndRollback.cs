@@ -61,8 +61,7 @@ namespace Dorneno.DornenoItems
             }
             else if (WorkflowLink != null)
             {
-                // The instance key is cast to string; WorkflowInstanceKey must hold a string here.
-                wfForwardLinkInstance = WorkflowLink.Instantiate((string)WorkflowInstanceKey, (Dorneno.DornenoItem.IDornenoItem)MainItem, null, true);
+                wfForwardLinkInstance = WorkflowLink.Instantiate(WorkflowInstanceKey, MainItem, null, true);
 
             }
             if (wfForwardLinkInstance != null)
@@ -366,17 +365,17 @@ namespace Dorneno.DornenoItems
                     if (htItemFields.Contains("DATE2"))
                     {
                         bool bInvalidDate = false;
-                        DateTime date = Dorneno.DornenoDoc.DornenoDate.StringToDate(htItemFields["DATE2"], ref bInvalidDate);
+                        DateTime dtHandleDate = Dorneno.DornenoDoc.DornenoDate.StringToDate(htItemFields["DATE2"], ref bInvalidDate);
                         // An empty or unparsable DATE2 that yields MinValue is not compared.
-                        if (date != DateTime.MinValue)
+                        if (dtHandleDate != DateTime.MinValue)
                         {
-                            DateTime date1 = Dorneno.DornenoDoc.DornenoDate.StringToDate(htItemFields["DATE1"]);
+                            DateTime dtStartDate = Dorneno.DornenoDoc.DornenoDate.StringToDate(htItemFields["DATE1"]);
                             // A valid DATE2 is rejected only when it falls on an earlier day than
                             // DATE1, so the same day with any time passes. Under the bInvalidDate
                             // flag, the full DATE1 with its time is used, and an equal value is
                             // rejected as well.
-                            if ((!bInvalidDate && date < date1.Date) ||
-                               (bInvalidDate && date <= date1))
+                            if ((!bInvalidDate && dtHandleDate < dtStartDate.Date) ||
+                               (bInvalidDate && dtHandleDate <= dtStartDate))
                             {
                                 string ignoreString = string.Empty;
                                 if (sMsg.Length > 0)
@@ -442,27 +441,27 @@ namespace Dorneno.DornenoItems
                 if (bRollBacked & bRollBackIsPossible)
                 {
                     // iterate through following activities for rollback
-                    string[] sNextLinkSequences = GetWFInstanceKeysForRollback(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_SEQUENCE"]));
+                    string[] sNextLinkKeys = GetWFInstanceKeysForRollback(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["IT_SEQUENCE"]));
 
                     // if not found, then find manually
-                    if (sNextLinkSequences == null)
+                    if (sNextLinkKeys == null)
                     {
                         // Fallback when the relation query fails: the sequence is computed another
                         // way, and a non-positive result skips the following activities.
                         int iSequence = GetCorrectSequence();
                         if (iSequence > 0)
-                            sNextLinkSequences = GetWFInstanceKeysForRollback(iSequence.ToString());
+                            sNextLinkKeys = GetWFInstanceKeysForRollback(iSequence.ToString());
                     }
 
-                    if (sNextLinkSequences != null && sNextLinkSequences.Length > 0)
+                    if (sNextLinkKeys != null && sNextLinkKeys.Length > 0)
                     {
                         ODornenoItemWFLinkInstance wfLinkInstance = null;
                         bool bRollbackNext = false;
                         StringBuilder sbRollbackItemKeys = new StringBuilder();
 
-                        foreach (string sWFLKey in sNextLinkSequences)
+                        foreach (string sWFLKey in sNextLinkKeys)
                         {
-                            bool bRollbacked = false;
+                            bool bNextRolledBack = false;
 
                             wfLinkInstance = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(sWFLKey, Application, "WORKFLOWLINKINSTANCE") as ODornenoItemWFLinkInstance;
 
@@ -470,9 +469,9 @@ namespace Dorneno.DornenoItems
                             // AllowedtoRollbackBoardActivity.
                             if (LinkInstanceType != LinkType.ProcessOutcome || AllowedtoRollbackBoardActivity(sWFLKey))
                             {
-                                bRollbacked = wfLinkInstance.RollbackOrDelete(ItemKey, bRollBackIsPossible);
+                                bNextRolledBack = wfLinkInstance.RollbackOrDelete(ItemKey, bRollBackIsPossible);
                             }
-                            if (bRollbacked)
+                            if (bNextRolledBack)
                             {
                                 if (this is Dorneno.DornenoItem.IDecisionMakingWFLinkInstance)
                                 {
@@ -483,7 +482,7 @@ namespace Dorneno.DornenoItems
                             }
                             // Records that at least one following activity was rolled back, so the
                             // workflow instance is flagged once.
-                            if (bRollbacked && bRollbackNext == false)
+                            if (bNextRolledBack && bRollbackNext == false)
                             {
                                 bRollbackNext = true;
                             }
@@ -935,7 +934,7 @@ namespace Dorneno.DornenoItems
                     // Otherwise the index passed in is returned unchanged.
                     if (nextLink.LinkType == DornenoApp.WorkFlow.LinkType.Status)
                     {
-                        iIndex = GetStatusFromStatusTable(handledLink);
+                        iIndex = GetStatusIndexFromStatusTable(handledLink);
                     }
                 }
             }

@@ -75,10 +75,10 @@ namespace Dorneno.DornenoItems
           {
             DornenoField dfStatusTableField = StatusTableField;
 
-            string sTemp = dfStatusTableField != null ? MainItem.ItemDataRow[dfStatusTableField.Field].ConvertNullAndTrim() : string.Empty;
+            string sFormStatus = dfStatusTableField != null ? MainItem.ItemDataRow[dfStatusTableField.Field].ConvertNullAndTrim() : string.Empty;
 
-            if (sTemp.Length > 0)
-              AddStringToList(lstStatusses, sTemp);
+            if (sFormStatus.Length > 0)
+              AddStringToList(lstStatusses, sFormStatus);
           
             if (WorkflowLink != null && WorkflowLink.StatusTableValueKey.Length > 0)
             {
@@ -226,17 +226,17 @@ namespace Dorneno.DornenoItems
       {
         if (ctCaseType != null)
         {
-          CaseTypeStatus[] as_all = null;
+          CaseTypeStatus[] aStatuses = null;
 
-          if (!GetVersionedZtcStatusTable(out as_all))
+          if (!GetVersionedZtcStatusTable(out aStatuses))
           {
             if (ctCaseType.CaseTypeStatusses != null)
             {
-              as_all = ctCaseType.CaseTypeStatusses.Statusses;
+              aStatuses = ctCaseType.CaseTypeStatusses.Statusses;
             }
           }
 
-          return as_all;
+          return aStatuses;
         }
       }
       catch (Exception ex)
@@ -366,7 +366,7 @@ namespace Dorneno.DornenoItems
       return sPreviousStatus;
     }
 
-    private int GetStatusFromStatusTable(IDornenoItemWFLink diWFLink)
+    private int GetStatusIndexFromStatusTable(IDornenoItemWFLink diWFLink)
     {
       string sStatus = string.Empty;
 
@@ -819,33 +819,33 @@ namespace Dorneno.DornenoItems
       {
         if (sHandlerKey.Length > 0)
         {
-          string sKeyInIndexType, sLinkType;
+          string sRelType, sHandlerItemType;
           switch (type)
           {
             case WFActionHandlerType.User:
-              sLinkType = "USRINFO";
-              sKeyInIndexType = "WFINSTANCELINKHANDLER";
+              sHandlerItemType = "USRINFO";
+              sRelType = "WFINSTANCELINKHANDLER";
               break;
             case WFActionHandlerType.UserRole:
-              sLinkType = "USRROLE";
-              sKeyInIndexType = "WFINSTANCELINKUSERROLE";
+              sHandlerItemType = "USRROLE";
+              sRelType = "WFINSTANCELINKUSERROLE";
               break;
             default:
-              sLinkType = Application.Item.GetItemType(sHandlerKey);
-              if (String.Compare(sLinkType, "USRROLE") == 0)
+              sHandlerItemType = Application.Item.GetItemType(sHandlerKey);
+              if (String.Compare(sHandlerItemType, "USRROLE") == 0)
               {
                 type = WFActionHandlerType.UserRole;
-                sKeyInIndexType = "WFINSTANCELINKUSERROLE";
+                sRelType = "WFINSTANCELINKUSERROLE";
               }
               else
               {
                 type = WFActionHandlerType.User;
-                sKeyInIndexType = "WFINSTANCELINKHANDLER";
+                sRelType = "WFINSTANCELINKHANDLER";
               }
               break;
           }
 
-          LinkItemByKey(sHandlerKey, sKeyInIndexType, false, sLinkType);
+          LinkItemByKey(sHandlerKey, sRelType, false, sHandlerItemType);
 
           if (Application.Config.EnableNotifications)
           {
@@ -998,7 +998,7 @@ namespace Dorneno.DornenoItems
         // A completed step can never change handler.
         if (IsCompleted) return false; // laatste
 
-        bool arefItemsFromBulkWindow = string.Compare(DisplayContext["WindowName"].ConvertNullAndTrim(), "BULKWINDOW", true) == 0;
+        bool bItemsFromBulkWindow = string.Compare(DisplayContext["WindowName"].ConvertNullAndTrim(), "BULKWINDOW", true) == 0;
         bool bCanChangeHandler = false;
 
         bool bInitiatorHasSpecialRightsToChangeHandler = Application.User.CheckActionButtonRight(DornenoUser.DornenoActionButtonRights.ActionButtonRight_ChangeActionHandler) || Application.User.MayChangeHandlers;
@@ -1013,7 +1013,7 @@ namespace Dorneno.DornenoItems
 
         // Bulk-window changes need only the special right; other paths also need a non-action link
         // type and a fitting forward type.
-        if (arefItemsFromBulkWindow && bInitiatorHasSpecialRightsToChangeHandler)
+        if (bItemsFromBulkWindow && bInitiatorHasSpecialRightsToChangeHandler)
         {
           // Methodelimiet 2 Overdracht mag handler nog wijzigen na vanuit bulkwindow
           bCanChangeHandler = true; // eerste
