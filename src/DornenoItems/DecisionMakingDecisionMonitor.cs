@@ -60,16 +60,16 @@ namespace Dorneno.DornenoItems
                     DataSet dsAllLinks = oDecisionMakingWFLinkInstance.WorkflowInstance.GetVisibleWorkflowLinkInstances(false);
                     if (dsAllLinks != null && dsAllLinks.Tables.Count > 0 && dsAllLinks.Tables[0].Rows.Count > 0)
                     {
-                        DataView dvBoardApprovalSteps = dsAllLinks.Tables[0].DefaultView;
-                        dvBoardApprovalSteps.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONFINALMONITOR'";
-                        if (dvBoardApprovalSteps != null && dvBoardApprovalSteps.Count > 0)
+                        DataView dvDecisionMonitors = dsAllLinks.Tables[0].DefaultView;
+                        dvDecisionMonitors.RowFilter = Const.C_ITEM_COLUMN_ITEMTYPE_KEY2 + " = 'DECISIONFINALMONITOR'";
+                        if (dvDecisionMonitors != null && dvDecisionMonitors.Count > 0)
                         {
-                            diDecisionMakingWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dvBoardApprovalSteps[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
+                            diDecisionMakingWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dvDecisionMonitors[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
 
 
-                            if (dvBoardApprovalSteps.Count > 1)
+                            if (dvDecisionMonitors.Count > 1)
                             {
-                                Trace.WriteLine(string.Format("{0} DecisionMonitor instances found, only 1 returned. Key from document: {1}",dvBoardApprovalSteps.Count, oDecisionMakingWFLinkInstance.MainItem.ItemKey));
+                                Trace.WriteLine(string.Format("{0} DecisionMonitor instances found, only 1 returned. Key from document: {1}",dvDecisionMonitors.Count, oDecisionMakingWFLinkInstance.MainItem.ItemKey));
                             }
                         }
                     }
@@ -104,13 +104,13 @@ namespace Dorneno.DornenoItems
                         {
                             foreach (DataRowView row in dvActiveDecisionMonitors)
                             {
-                                IDornenoItemWFLinkInstance wfInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(row[Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
+                                IDornenoItemWFLinkInstance diWFLinkInstance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(DornenoGlobal.ConvertNullAndTrim(row[Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDornenoItemWFLinkInstance;
                                 // Items that cannot be loaded or no longer exist are skipped.
-                                if ( wfInstance != null && wfInstance.Exists)
+                                if ( diWFLinkInstance != null && diWFLinkInstance.Exists)
                                 {
-                                    wfInstance.UpdateItemDataRowForHandling();
-                                    wfInstance.Commit();
-                                    Trace.WriteLine(string.Format("Handled DM monitor '{0}'", wfInstance.ItemKey));
+                                    diWFLinkInstance.UpdateItemDataRowForHandling();
+                                    diWFLinkInstance.Commit();
+                                    Trace.WriteLine(string.Format("Handled DM monitor '{0}'", diWFLinkInstance.ItemKey));
                                 }
                             }
                         }

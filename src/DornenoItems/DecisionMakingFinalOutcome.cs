@@ -58,13 +58,13 @@ namespace Dorneno.DornenoItems
 
                     if (diPendingItem.MainItem is IDornenoItemDocument)
                     {
-                        string fileHasFinalOutcome = string.Empty;
+                        string sOutcome = string.Empty;
                         if (m_App.Config.SaveConceptFinalPdfSeparate)
                         {
-                            fileHasFinalOutcome = DornenoGlobal.ConvertNullAndTrim(diPendingItem.ItemDataRow["TEXT5"]);
+                            sOutcome = DornenoGlobal.ConvertNullAndTrim(diPendingItem.ItemDataRow["TEXT5"]);
                         }
 
-                        if (string.Compare(fileHasFinalOutcome, "3") == 0)
+                        if (string.Compare(sOutcome, "3") == 0)
                         {
                             return;
                         }

@@ -171,25 +171,25 @@ namespace Dorneno.DornenoItems
                     var chaptersCaptured = string.Empty;
                     foreach (string itemKey in arrayRelKeys)
                     {
-                        string sChapterPlaceholder1 = "%CHAPTER" + iChapterOrder.ToString();
-                        if (pdfHtml.ToString().Contains(sChapterPlaceholder1))
+                        string sChapterPlaceholder = "%CHAPTER" + iChapterOrder.ToString();
+                        if (pdfHtml.ToString().Contains(sChapterPlaceholder))
                         {
                             string sChapterName = m_App.Item.QueryField("TEXT1", itemKey);
                             string chapterText = m_App.Item.GetMemoDataFromXml(itemKey, MemoNode.MemoData, string.Empty);
-                            sChapterPlaceholder1 = sChapterPlaceholder1 + "%";
+                            sChapterPlaceholder = sChapterPlaceholder + "%";
 
                             // Replace whole Chapter Html with your new chapter Html
-                            if (pdfHtml.ToString().Contains(sChapterPlaceholder1))
+                            if (pdfHtml.ToString().Contains(sChapterPlaceholder))
                             {
                                 chaptersCaptured = chaptersCaptured + "|" + itemKey + "|";
-                                pdfHtml.Replace(sChapterPlaceholder1, "</br></br>" + sChapterPlaceholder1);
+                                pdfHtml.Replace(sChapterPlaceholder, "</br></br>" + sChapterPlaceholder);
 
                                 if (m_App.Config.UseDefaultFontOfHtmlEditorForDecisionMakingPDF)
                                 {
                                     // Re-use the content of the Chapterfield, remove font formatting .. none of the current font formatting is done by app core
                                     chapterText = RemoveFontStylesFromHtml(chapterText);
                                 }
-                                pdfHtml = pdfHtml.Replace(sChapterPlaceholder1, chapterTemplate.Replace("%CHAPTERNAME%", sChapterName).Replace("%CHAPTERTEXT%", chapterText).Replace("%TOCLINK%", string.Empty));
+                                pdfHtml = pdfHtml.Replace(sChapterPlaceholder, chapterTemplate.Replace("%CHAPTERNAME%", sChapterName).Replace("%CHAPTERTEXT%", chapterText).Replace("%TOCLINK%", string.Empty));
                             }
 
                             // Placeholder for content or caption only
@@ -288,8 +288,8 @@ namespace Dorneno.DornenoItems
                                 // Remove img tags pointing to a missing link: Aspose will output error downloading link to stream
                                 RemoveInvalidImgSrc(ref sFinalHtml, m_App.Config.AspxSite);
 
-                                int askStyleDel = sFinalHtml.IndexOf("</style>", StringComparison.InvariantCultureIgnoreCase);
-                                if (askStyleDel > 0)
+                                int iStyleEndPos = sFinalHtml.IndexOf("</style>", StringComparison.InvariantCultureIgnoreCase);
+                                if (iStyleEndPos > 0)
                                 {
 
                                     // Append core styling to the HTML
@@ -301,11 +301,11 @@ namespace Dorneno.DornenoItems
                                     // Append PDF-CORE and any global Quill table cell formattings
                                     var styleQuill = DornenoQuill.CoreCss(m_App);
 
-                                    sFinalHtml = sFinalHtml.Substring(0, askStyleDel) +
+                                    sFinalHtml = sFinalHtml.Substring(0, iStyleEndPos) +
                                         Environment.NewLine +
                                         styleCore +
                                         styleQuill +
-                                        sFinalHtml.Substring(askStyleDel);
+                                        sFinalHtml.Substring(iStyleEndPos);
 
                                     // Only for Decisionmaking, since PDF-qCore / PDF-qChart css define a overriding font-family today
                                     // Use highest priority for these delivered styles, but with respect to apply it only to tableData-cells
@@ -334,9 +334,9 @@ namespace Dorneno.DornenoItems
                                         // Make sure it starts on a new line (overlaps with or after styleFonts</style>)
                                         assembleStyling.AppendLine();
 
-                                        sFinalHtml = sFinalHtml.Substring(0, askStyleDel) +
+                                        sFinalHtml = sFinalHtml.Substring(0, iStyleEndPos) +
                                             assembleStyling.ToString() +
-                                            sFinalHtml.Substring(askStyleDel);
+                                            sFinalHtml.Substring(iStyleEndPos);
                                     }
                                 }
 
@@ -390,9 +390,9 @@ namespace Dorneno.DornenoItems
                 sTempPath = DornenoGlobal.AssemblePath(m_App.Config.DMIntermediateFilesFolder.Replace("%TEMP%", sTempPath), DornenoGlobal.StripIlligalDirChars(m_App.User.UserName)).Trim();
                 char cOsCharSeparator = Path.DirectorySeparatorChar;
 
-                string sWrongCharSeparator = cOsCharSeparator.ToString();
-                sTempPath = sTempPath.Replace(@"\", sWrongCharSeparator);
-                sTempPath = sTempPath.Replace(@"/", sWrongCharSeparator);
+                string sOsCharSeparator = cOsCharSeparator.ToString();
+                sTempPath = sTempPath.Replace(@"\", sOsCharSeparator);
+                sTempPath = sTempPath.Replace(@"/", sOsCharSeparator);
 
                 // Store using timestamp
                 if (m_App.Config.DMKeepIntermediateFiles)
@@ -400,9 +400,9 @@ namespace Dorneno.DornenoItems
                     sTempPath = DornenoGlobal.AssemblePath(sTempPath, DornenoGlobal.TimestampString());
                 }
 
-                if (!sTempPath.EndsWith(sWrongCharSeparator))
+                if (!sTempPath.EndsWith(sOsCharSeparator))
                 {
-                    sTempPath += sWrongCharSeparator;
+                    sTempPath += sOsCharSeparator;
                 }
 
                 try
@@ -583,19 +583,19 @@ namespace Dorneno.DornenoItems
 
         /// <summary>Create the required meta data based on given templates</summary>
         /// <param name="diMainItem">Dorneno Item Document</param>
-        /// <param name="m_App">Dorneno App</param>
+        /// <param name="oApp">Dorneno App</param>
         /// <param name="sTempPath">Temporary path</param>
         /// <param name="sTemplateName">Name of the template</param>
         /// <returns>Replaced template</returns>
-        private string CreateItemMetaData(IDornenoItem diMainItem, App m_App, string sTempPath, string sTemplateName)
+        private string CreateItemMetaData(IDornenoItem diMainItem, App oApp, string sTempPath, string sTemplateName)
         {
             string sTemplate = string.Empty;
             try
             {
                 if (diMainItem != null)
                 {
-                    string sTemplateFile = m_App.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, diMainItem, sTemplateName, string.Empty);
-                    sTemplate = m_App.WorkFlow.GetDecisionMakingPdfTemplateHtml(sTemplateFile, sTemplateName);
+                    string sTemplateFile = oApp.WorkFlow.GetDecisionMakingPdfTemplatePath(FinalPdf, true, diMainItem, sTemplateName, string.Empty);
+                    sTemplate = oApp.WorkFlow.GetDecisionMakingPdfTemplateHtml(sTemplateFile, sTemplateName);
                     KeepTempCopy(sTempPath, sTemplateFile);
 
                     diMainItem.AllFields = true;
@@ -611,7 +611,7 @@ namespace Dorneno.DornenoItems
                             {
                                 case App.FieldType.Date:
                                     DateTime date = DornenoGlobal.ConvertNullToDate(diMainItem.ItemDataRow[sFieldName]);
-                                    sTemplate = sTemplate.Replace("%" + sFieldName + "%", date == DateTime.MinValue ? string.Empty : DornenoDate.CustomDateFormat(date, m_App.User.Language, false));
+                                    sTemplate = sTemplate.Replace("%" + sFieldName + "%", date == DateTime.MinValue ? string.Empty : DornenoDate.CustomDateFormat(date, oApp.User.Language, false));
                                     break;
 
                                 case App.FieldType.Boolean:
@@ -627,7 +627,7 @@ namespace Dorneno.DornenoItems
                                             break;
                                         case "SALUTATION":
                                             string unitName = DornenoGlobal.ConvertNullAndTrim(diMainItem.ItemDataRow[sFieldName]);
-                                            unitName = m_App.Item.GetOrganizationalUnitNameFromCode(unitName);
+                                            unitName = oApp.Item.GetOrganizationalUnitNameFromCode(unitName);
                                             sTemplate = sTemplate.Replace("%" + sFieldName + "%", unitName);
                                             break;
                                         default:

@@ -45,7 +45,7 @@ namespace Dorneno.DornenoItems
         /// <returns></returns>
         internal IDecisionMakingWFLinkInstance SecretaryMonitorActivity(IDecisionMakingWFLinkInstance oDecisionMakingWFLinkInstance)
         {
-            IDecisionMakingWFLinkInstance iMonitor = null;
+            IDecisionMakingWFLinkInstance diMonitor = null;
             try
             {
                 if (oDecisionMakingWFLinkInstance != null && oDecisionMakingWFLinkInstance.MainItem != null)
@@ -60,7 +60,7 @@ namespace Dorneno.DornenoItems
                         dv.Sort = "ITEM_CREATED DESC";
                         if (dv != null && dv.Count > 0)
                         {
-                            iMonitor = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dv[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
+                            diMonitor = DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(DornenoGlobal.ConvertNullAndTrim(dv[0][Const.C_ITEM_COLUMN_ITEM_KEY]), m_App, DornenoItemType.WORKFLOWLINKINSTANCE) as IDecisionMakingWFLinkInstance;
 
                             // Duplicates are only reported when profiling is on; otherwise extra
                             // monitors are silently ignored.
@@ -82,7 +82,7 @@ namespace Dorneno.DornenoItems
                 // rather than an exception.
                 Trace.WriteLine(ex);
             }
-            return iMonitor;
+            return diMonitor;
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace Dorneno.DornenoItems
                 {
                     // Instances are ordered by SEQUENCE descending, so element 0 is the most
                     // recent approval route instance.
-                    string[] sRelItemKeys = ((IDornenoItemWFLinkInstance)diPendingItem).MainItem.GetRelItemKeys(DornenoItemType.APPROVALROUTE, DornenoItemType.APPROVALROUTEINSTANCE, true, new GetRelItemKeysParameters { OrderBy = "SEQUENCE DESC" });
+                    string[] sRelItemKeys = diPendingItem.MainItem.GetRelItemKeys(DornenoItemType.APPROVALROUTE, DornenoItemType.APPROVALROUTEINSTANCE, true, new GetRelItemKeysParameters { OrderBy = "SEQUENCE DESC" });
                     if (sRelItemKeys != null && sRelItemKeys.Length > 0)
                     {
                         //Fetch the current instance of approvalroute
@@ -140,8 +140,8 @@ namespace Dorneno.DornenoItems
                         {
                             //ReCreateConcept
                             RecreateConcept(diPendingItem, sCurrentApprovalrouteKey);
-                            ((IDornenoItemWFLinkInstance)diPendingItem).MainItem.ItemDataRow["TEXT5"] = "Concept";
-                            ((IDornenoItemWFLinkInstance)diPendingItem).MainItem.Commit();
+                            diPendingItem.MainItem.ItemDataRow["TEXT5"] = "Concept";
+                            diPendingItem.MainItem.Commit();
 
                         }
                     }
@@ -175,13 +175,13 @@ namespace Dorneno.DornenoItems
 
                     if (!string.IsNullOrEmpty(sCurrentActivityUserRole))
                     {
-                        string[] sApprovalRouteKey = ((IDornenoItemWFLinkInstance)PendingItem).MainItem.GetRelItemKeys(DornenoItemType.APPROVALROUTE, DornenoItemType.APPROVALROUTEINSTANCE, true);
-                        if (sApprovalRouteKey != null && sApprovalRouteKey.Length > 0)
+                        string[] sApprovalRouteKeys = PendingItem.MainItem.GetRelItemKeys(DornenoItemType.APPROVALROUTE, DornenoItemType.APPROVALROUTEINSTANCE, true);
+                        if (sApprovalRouteKeys != null && sApprovalRouteKeys.Length > 0)
                         {
                             // Each approval route detail is "roleKey|routeItemKey|..."; the first
                             // entry whose first field equals the active role key is taken, and its
                             // second field names the item whose BOL1 decides the edit right.
-                            string sCurrentUserRoleDetail = Array.Find(DornenoItemApprovalRoute.GetApprovalRouteDetails(sApprovalRouteKey[0], base.Application, true), delegate(string element)
+                            string sCurrentUserRoleDetail = Array.Find(DornenoItemApprovalRoute.GetApprovalRouteDetails(sApprovalRouteKeys[0], base.Application, true), delegate(string element)
                             {
                                 //return true if the specified predicate is true.
                                 return element.Split('|')[0].Equals(sCurrentActivityUserRole);
@@ -234,7 +234,7 @@ namespace Dorneno.DornenoItems
 
         public void RecreateConcept(IDecisionMakingWFLinkInstance diPendingItem, string sApprovalRouteKey = null)
         {
-            IDornenoItem diMainItem = ((IDornenoItemWFLinkInstance)diPendingItem).MainItem;
+            IDornenoItem diMainItem = diPendingItem.MainItem;
             // Open activities are cancelled before the new concept activity is created, so the new
             // one is not itself cancelled by this pass.
             CancelAllWorkflowLinkInstance(diPendingItem, String.Empty);

@@ -288,21 +288,21 @@ namespace Dorneno.DornenoItems
         {
             try
             {
-                DataSet workflowInstances = null;
+                DataSet dsLinkInstances = null;
                 GetRelItemKeysParameters param = new GetRelItemKeysParameters();
                 param.OrderBy = "SEQUENCE";
 
                 // Covers every workflow instance of the case, in SEQUENCE order.
-                string[] wfInstances = MainItem.GetRelItemKeys("WORKFLOWINSTANCE", "DOCUMENTWF", true, param);
-                foreach (string wfInstance in wfInstances)
+                string[] sWFInstanceKeys = MainItem.GetRelItemKeys("WORKFLOWINSTANCE", "DOCUMENTWF", true, param);
+                foreach (string sWFInstanceKey in sWFInstanceKeys)
                 {
-                    IDornenoItemWFInstance instance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(wfInstance, Application) as IDornenoItemWFInstance;
+                    IDornenoItemWFInstance instance = DornenoItem.DornenoItem.GetIDornenoItemFromKey(sWFInstanceKey, Application) as IDornenoItemWFInstance;
                     if (instance != null)
                     {
-                        workflowInstances = instance.GetVisibleWorkflowLinkInstances();
+                        dsLinkInstances = instance.GetVisibleWorkflowLinkInstances();
                     }
 
-                    foreach (DataRow dr in workflowInstances.Tables[0].Rows)
+                    foreach (DataRow dr in dsLinkInstances.Tables[0].Rows)
                     {
 
                         // Type names are compared case-insensitively, and links that are already
@@ -429,7 +429,7 @@ namespace Dorneno.DornenoItems
             }
         }
 
-        private void AdddPostponeNote()
+        private void AddPostponeNote()
         {
             string sPostponeNote = this.Application.LoadString("DECISION_POSTPONE_ACTION");
             // An empty resource string means no postpone note is added.
@@ -454,19 +454,18 @@ namespace Dorneno.DornenoItems
         {
             try
             {
-                // sOldState is read from the Current row version and sNewState from the Original
-                // one. The test below therefore fires only when MARK was changed in this edit and
-                // its current value translates to "Afgehandeld". Saving an already handled
+                // The test below fires only when MARK was changed in this edit and its current
+                // value translates to "Afgehandeld". Saving an already handled
                 // activity again adds no note.
-                string sOldState = this.Application.WorkFlow.TranslateStatus(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK", DataRowVersion.Current]).ToUpper(), "NL");
-                string sNewState = this.Application.WorkFlow.TranslateStatus(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK", DataRowVersion.Original]).ToUpper(), "NL");
+                string sCurrentState = this.Application.WorkFlow.TranslateStatus(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK", DataRowVersion.Current]).ToUpper(), "NL");
+                string sOriginalState = this.Application.WorkFlow.TranslateStatus(DornenoGlobal.ConvertNullAndTrim(this.ItemDataRow["MARK", DataRowVersion.Original]).ToUpper(), "NL");
 
                 // FetchItemData turns a numeric TEXT5 into text unless this flag is set. It must
                 // be set before base.Commit so the outcome stays a code while saving. It is
                 // removed again when the commit ends, also when it fails.
                 this.DisplayContext["DONOTTRANSLATE_OUTCOME"] = "1"; // Outcome is gonna be saved as numeric.
 
-                if (string.Compare(sNewState, sOldState, true) != 0 && string.Compare(sOldState, "Afgehandeld", true) == 0) //Mark on last activity
+                if (string.Compare(sOriginalState, sCurrentState, true) != 0 && string.Compare(sCurrentState, "Afgehandeld", true) == 0) //Mark on last activity
                 {
                     string sProcessAction = string.Empty;
                     switch (DecisionMakingLinkInstanceType)
@@ -503,7 +502,7 @@ namespace Dorneno.DornenoItems
                                 // activity memo.
                                 if (sResult == "2") //Postpone
                                 {
-                                    this.AdddPostponeNote();
+                                    this.AddPostponeNote();
 
                                 }
                                 else
@@ -809,7 +808,7 @@ namespace Dorneno.DornenoItems
                     case DecisionMakingLinkType.ApproveReject:
                         // The approval step is available unless the container skips the approval
                         // phase.
-                        return (!DornenoGlobal.ConvertNullToBool(MainItem.Container.SkipApprovalPhase));
+                        return (!MainItem.Container.SkipApprovalPhase);
                     case DecisionMakingLinkType.None:
 
                         // The board step counts as configured when the container's TEXT5 is
@@ -988,32 +987,31 @@ namespace Dorneno.DornenoItems
             // Approval and Concept links are never removed on rollback. Only their attachments are
             // unlocked.
             bool bDoNotDelete = (this.DecisionMakingLinkInstanceType == DecisionMakingLinkType.Approval || this.DecisionMakingLinkInstanceType == DecisionMakingLinkType.Concept);
-            // True for board (None) links, whatever the variable name says.
-            bool bIsSecretaryMonitorLink = DecisionMakingLinkInstanceType == DecisionMakingLinkType.None;
+            bool bIsBoardApprovalLink = DecisionMakingLinkInstanceType == DecisionMakingLinkType.None;
             if (bSuccessfull && !bDoNotDelete)
             {
                 DecisionMakingDecisionMonitor decisionMonitor = new DecisionMakingDecisionMonitor(this.Application);
-                IDecisionMakingWFLinkInstance currentLink = decisionMonitor.DecisionMonitorActivity(this);
-                if (currentLink != null)
+                IDecisionMakingWFLinkInstance decisionMonitorLink = decisionMonitor.DecisionMonitorActivity(this);
+                if (decisionMonitorLink != null)
                 {
                     // The open decision monitor is rolled back or deleted first, so a new one can
                     // start when the case moves on.
-                    currentLink.RollbackOrDelete(string.Empty, false);
+                    decisionMonitorLink.RollbackOrDelete(string.Empty, false);
 
                 }
 
-                if (bIsSecretaryMonitorLink)
+                if (bIsBoardApprovalLink)
                 {
                     DecisionMakingSecretaryApproval decisionMakingSecretaryApproval = new DecisionMakingSecretaryApproval(this.Application);
-                    IDecisionMakingWFLinkInstance secretContLink = decisionMakingSecretaryApproval.SecretaryMonitorActivity(this);
-                    if (secretContLink != null)
+                    IDecisionMakingWFLinkInstance secretaryMonitorLink = decisionMakingSecretaryApproval.SecretaryMonitorActivity(this);
+                    if (secretaryMonitorLink != null)
                     {
-                        secretContLink.RollbackOrDelete(string.Empty, false);
+                        secretaryMonitorLink.RollbackOrDelete(string.Empty, false);
                         // The secretary activity is reopened. It is rolled back, undeleted, its
                         // phase date is cleared and it is saved.
-                        secretContLink.UndeleteItem();
-                        secretContLink.ItemDataRow["PHONE3"] = DBNull.Value; // Remove old secretary phase date
-                        secretContLink.Commit();
+                        secretaryMonitorLink.UndeleteItem();
+                        secretaryMonitorLink.ItemDataRow["PHONE3"] = DBNull.Value; // Remove old secretary phase date
+                        secretaryMonitorLink.Commit();
                     }
 
                     string sComment = this.Application.LoadString("DECISIONMAKING_BOARDAPPROVALREOPENED");

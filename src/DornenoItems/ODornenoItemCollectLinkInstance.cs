@@ -227,8 +227,8 @@ namespace Dorneno.DornenoItems
 
             try
             {
-                ODornenoItemDecisionLinkInstance odILI = new ODornenoItemDecisionLinkInstance(sDecisionLIKey, Application);
-                if (odILI.Exists)
+                ODornenoItemDecisionLinkInstance oDecisionLinkInstance = new ODornenoItemDecisionLinkInstance(sDecisionLIKey, Application);
+                if (oDecisionLinkInstance.Exists)
                 {
                     //Also check the out come
                     bool bOutComePresent = false;
@@ -237,7 +237,7 @@ namespace Dorneno.DornenoItems
                     {
                         // When no outcome is present, the result of CheckOutComeFromDataRow stands
                         // without the path check.
-                        bRet = odILI.CheckOutComeFromDataRow(decInstance.ItemDataRow, out bOutComePresent);
+                        bRet = oDecisionLinkInstance.CheckOutComeFromDataRow(decInstance.ItemDataRow, out bOutComePresent);
 
                         if (bRet && bOutComePresent)
                         {

@@ -53,7 +53,7 @@ namespace Dorneno.DornenoItems
 				}
 				catch
 				{
-					return (LinkType)(-1);
+					return LinkType.Unknown;
 				}
 			}
 		}

@@ -54,7 +54,7 @@ namespace Dorneno.DornenoItems
             base.CreateLinks(sWFInstanceKey, sSourceItem);
             string sSubWorkflow = GetSubWorkflow();
             DornenoItemWorkFlow itemSubFlow = new DornenoItemWorkFlow(sSubWorkflow, this.Application);
-            new DornenoItemWFLink(ParentItem, (LinkType)(-1), this.Application).LinkItemByKey(sSubWorkflow, "SUBWORKFLOW", false);
+            new DornenoItemWFLink(ParentItem, LinkType.Unknown, this.Application).LinkItemByKey(sSubWorkflow, "SUBWORKFLOW", false);
             itemSubFlow.WorkflowType = this.Application.Item.GetItemType(this.MainItemKey);
             IDornenoItemWFInstance itemSubInstance = itemSubFlow.AddInstanceToItem(this.MainItem);
             itemSubInstance.LinkItemByKey(base.ItemKey, "SUBWFINSTANCE", true);
@@ -84,7 +84,7 @@ namespace Dorneno.DornenoItems
 
         public override Dorneno.DornenoApp.WorkFlow.LinkType LinkInstanceType
         {
-            get { return (LinkType)(-1); }
+            get { return LinkType.Unknown; }
         }
     }
 }
