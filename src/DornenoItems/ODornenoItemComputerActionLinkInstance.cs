@@ -138,7 +138,7 @@ namespace Dorneno.DornenoItems
 
 					switch (WebCallType)
 					{
-						case 1:
+						case (int)WFWEBCALLType.WEBCALLWebsite:
 							CallWebsite();
 							break;
 						default:
@@ -254,7 +254,7 @@ namespace Dorneno.DornenoItems
 					// prepended at those places where needed.
 					if (!string.IsNullOrEmpty(MethodName))
 					{
-						Parameters = CorrectParemeterlistforBackwardCompatible(MethodName);
+						Parameters = CorrectParameterListForBackwardCompatibility(MethodName);
 					}
 				}
 			}
@@ -269,7 +269,7 @@ namespace Dorneno.DornenoItems
 		/// CreateNewItemAndHtmlEmailingUsingRole; for every other method the stored Parameters
 		/// string is returned unchanged. The method name comparison is case-sensitive.
 		/// </summary>
-		private string CorrectParemeterlistforBackwardCompatible(string sMethodName)
+		private string CorrectParameterListForBackwardCompatibility(string sMethodName)
 		{
 			string strParamlistNew = string.Empty;
 
@@ -370,12 +370,12 @@ namespace Dorneno.DornenoItems
 				{
 					try
 					{
-						IZtcComputerAction oDefaultCompAction = new ZtcComputerAction(Application);
-						if (oDefaultCompAction != null)
+						IZtcComputerAction oZtcCompAction = new ZtcComputerAction(Application);
+						if (oZtcCompAction != null)
 						{
 							//Get the type from the instantiated object
-							Type compActionType = oDefaultCompAction.GetType();
-							oDefaultCompAction.SetWorkflowContext(this.MainItem, this);
+							Type compActionType = oZtcCompAction.GetType();
+							oZtcCompAction.SetWorkflowContext(this.MainItem, this);
 							//if there's no match, then oInfo would be null
 							//https://msdn.microsoft.com/en-us/library/bt2bys96(v=vs.110).aspx
 							MethodInfo oMI = compActionType.GetMethod(MethodName);
@@ -384,7 +384,7 @@ namespace Dorneno.DornenoItems
 								ParameterInfo[] parameterInfoCollection = oMI.GetParameters();
 								object[] oParams = parameterInfoCollection;
 								EvaluatedParameters = GetEvaluatedParams(oParams);
-								oResult = compActionType.InvokeMember(MethodName, BindingFlags.InvokeMethod, null, oDefaultCompAction, EvaluatedParameters);
+								oResult = compActionType.InvokeMember(MethodName, BindingFlags.InvokeMethod, null, oZtcCompAction, EvaluatedParameters);
 								sStatus = "Invoked " + MethodName + " " + GetParameters();
 								bMethodExecutedViaReflection = true;
 							}
@@ -401,17 +401,17 @@ namespace Dorneno.DornenoItems
 					//attempt to use a computer action specified in DornenoPDFConversion.asmx
 					try
 					{
-						IPDFConvertorComputerAction oDefaultCompAction = new PDFConvertorComputerAction(Application);
-						if (oDefaultCompAction != null)
+						IPDFConvertorComputerAction oPdfCompAction = new PDFConvertorComputerAction(Application);
+						if (oPdfCompAction != null)
 						{
-							Type actionType = oDefaultCompAction.GetType();
+							Type actionType = oPdfCompAction.GetType();
 							MethodInfo oMI = actionType.GetMethod(MethodName);
 							if (oMI != null)
 							{
 								ParameterInfo[] pParameters = oMI.GetParameters();
 								object[] oParams = pParameters;
 								EvaluatedParameters = GetEvaluatedParams(oParams);
-								oResult = actionType.InvokeMember(MethodName, BindingFlags.InvokeMethod, null, oDefaultCompAction, EvaluatedParameters);
+								oResult = actionType.InvokeMember(MethodName, BindingFlags.InvokeMethod, null, oPdfCompAction, EvaluatedParameters);
 								sStatus = "Invoked " + MethodName + " " + GetParameters();
 								bMethodExecutedViaReflection = true;
 							}
@@ -540,7 +540,7 @@ namespace Dorneno.DornenoItems
 					Parameters = Parameters.Replace('\r', '\n');
 					object[] oParams = Parameters.Split('\n');
 
-					oEvaluatedParameters = (object[])oParams;
+					oEvaluatedParameters = oParams;
 
 					if (oEvaluatedParameters != null && oEvaluatedParameters.Length > 0)
 					{
@@ -718,7 +718,7 @@ namespace Dorneno.DornenoItems
 					Parameters = Parameters.Replace('\r', '\n');
 					object[] oPars = Parameters.Split('\n');
 
-					oParams = (object[])oPars;
+					oParams = oPars;
 				}
 
 				// When nothing is configured but the method takes parameters, every argument is
@@ -944,7 +944,7 @@ namespace Dorneno.DornenoItems
 						// an empty entry between the two values. This array is not what reaches
 						// GetEvaluatedParams, which receives oParams as the method-parameter list.
 						object[] oPars = Parameters.Split("\r\n".ToCharArray());
-						oParams = (object[])oPars;
+						oParams = oPars;
 					}
 
 					EvaluatedParameters = GetEvaluatedParams(oParams);
@@ -1025,8 +1025,7 @@ namespace Dorneno.DornenoItems
 		/// </summary>
 		public override string[] GetNextLinksForInstance()
 		{
-			string[] sNextLinkInstances = new string[0];
-			return sNextLinkInstances;
+			return new string[0];
 		}//GetNextLinksForInstance()
 
 		public override LinkType LinkInstanceType

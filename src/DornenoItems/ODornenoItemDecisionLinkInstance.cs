@@ -38,8 +38,7 @@ namespace Dorneno.DornenoItems
 			get 
 			{
 				// ItemType2 is checked before BOL1, so checklists and sub-workflows never count as
-				// manual or automatic. When neither applies, the value is -1, which matches no
-				// named type.
+				// manual or automatic. When neither applies, the value is None.
 				if (string.Compare(ItemType2,"CHECKLIST",true) == 0)
 				{
 					return Dorneno.DornenoItem.LinkDecisionType.Checklist;
@@ -56,7 +55,7 @@ namespace Dorneno.DornenoItems
 				{
 					return Dorneno.DornenoItem.LinkDecisionType.Automatic;
 				}
-				return (Dorneno.DornenoItem.LinkDecisionType)(-1);
+				return Dorneno.DornenoItem.LinkDecisionType.None;
 			}
 		}
 		private string m_sDecisionResult = string.Empty;
@@ -74,7 +73,7 @@ namespace Dorneno.DornenoItems
 		protected override void Handle(string sWFInstanceKey)
 		{
 			bool bFetchAllForSkip=false;
-			string sCondXPath="";
+			string sOtherCasesLinkKey="";
 			bool bOutCome = false;
 			System.Data.DataSet ds = new System.Data.DataSet();
 			int nLastLinkUsedInHandleLinks = -1;
@@ -105,7 +104,7 @@ namespace Dorneno.DornenoItems
 			}
 			
 			bool bSucces = false;
-			bool bLinkType = false;
+			bool bDecisionIsOtherCase = false;
 			bool bUnlink = false;
 			
 			if (DisplayContext != null && Dorneno.DornenoDoc.DornenoGlobal.ConvertNullToBool(DisplayContext["UNLINKWORKFLOW"]))
@@ -118,8 +117,8 @@ namespace Dorneno.DornenoItems
 				{
 					if (bSucces)
 						break;
-					bLinkType = false;
-					bOutCome=CheckOutComeFromDataRow(dRow, out bLinkType);
+					bDecisionIsOtherCase = false;
+					bOutCome=CheckOutComeFromDataRow(dRow, out bDecisionIsOtherCase);
 
 					// In the refetch-for-skip case the first row is forced to succeed. Clearing
 					// sSkipCondition makes the per-row skip branch below run for no row at all, so
@@ -139,10 +138,10 @@ namespace Dorneno.DornenoItems
 						//Get the link for this instance
 						Dorneno.DornenoItem.IDornenoItemWFLink dornenoItemWFLink = new Dorneno.DornenoItem.DornenoItemWFLink(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(dRow["CHILD_KEY"]),(Dorneno.DornenoApp.WorkFlow.LinkType)nLastLinkUsedInHandleLinks,Application);
 						//Check if this instance has more than 1 instantiated link
-						string[] sLinkedInstances=GetNextLinksForInstanceForSkip(dornenoItemWFLink);
-						if (sLinkedInstances.Length > 0)
+						string[] asNextLinks=GetNextLinksForInstanceForSkip(dornenoItemWFLink);
+						if (asNextLinks.Length > 0)
 						{
-                            oLink=Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(sLinkedInstances[0], Application) as Dorneno.DornenoItem.IDornenoItemWFLink;
+                            oLink=Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromExpiringCache(asNextLinks[0], Application) as Dorneno.DornenoItem.IDornenoItemWFLink;
 							// For a sub-workflow next link the current row's link is instantiated
 							// instead of the found one.
 							if(oLink.LinkType == Dorneno.DornenoApp.WorkFlow.LinkType.SubWorkflow)
@@ -156,7 +155,7 @@ namespace Dorneno.DornenoItems
 							break;
 						}
 					}
-					// A row for "all other cases" is only remembered in sCondXPath and the loop
+					// A row for "all other cases" is only remembered in sOtherCasesLinkKey and the loop
 					// goes on. A later explicit match wins over it, and the remembered link is
 					// used only when nothing else matched.
 					if(bOutCome)
@@ -165,9 +164,9 @@ namespace Dorneno.DornenoItems
 						// an other-cases row, so the fallback below is instantiated with that
 						// row's NUM1.
 						nLastLinkUsedInHandleLinks=Dorneno.DornenoDoc.DornenoGlobal.ConvertNullToInt32(dRow["NUM1"]);
-						if(bLinkType ) 
+						if(bDecisionIsOtherCase ) 
 						{
-							sCondXPath=Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(dRow["CHILD_KEY"]);
+							sOtherCasesLinkKey=Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(dRow["CHILD_KEY"]);
 						}
 						else
 						{
@@ -180,9 +179,9 @@ namespace Dorneno.DornenoItems
 				}
 			}
 			// Fallback: no explicit outcome matched, but an "all other cases" link was seen.
-			if (!bSucces && sCondXPath.Length > 0)
+			if (!bSucces && sOtherCasesLinkKey.Length > 0)
 			{
-				Dorneno.DornenoItem.DornenoItemWFLink oLink=new Dorneno.DornenoItem.DornenoItemWFLink(sCondXPath,(Dorneno.DornenoApp.WorkFlow.LinkType)nLastLinkUsedInHandleLinks,Application);
+				Dorneno.DornenoItem.DornenoItemWFLink oLink=new Dorneno.DornenoItem.DornenoItemWFLink(sOtherCasesLinkKey,(Dorneno.DornenoApp.WorkFlow.LinkType)nLastLinkUsedInHandleLinks,Application);
 				InstantiatedWFLinkInstances.Add(oLink.Instantiate(sWFInstanceKey,MainItem, this, false));
 			}
 		}
@@ -515,9 +514,9 @@ namespace Dorneno.DornenoItems
 			{
 				string sInput = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(sSQLCondition);
 				string[] sConds = null;
-				string[] sAChCondArr=null;
+				string[] arrsConditions=null;
 				string sOperator=string.Empty;
-				string sResult=string.Empty;
+				string sSeparator=string.Empty;
 				if (sInput.Length>0)
 				{
 					if ((sInput.IndexOf(" AND ")>0)
@@ -529,13 +528,13 @@ namespace Dorneno.DornenoItems
 					{
 						if(sInput.IndexOf(" AND ")>0)
 						{
-							sResult=" AND ";
+							sSeparator=" AND ";
 						}
 						else
 						{
-							sResult=" OR ";
+							sSeparator=" OR ";
 						}
-						sConds=sInput.Replace(sResult,"|").Split('|');
+						sConds=sInput.Replace(sSeparator,"|").Split('|');
 						sInput=string.Empty;
 						for (int i = 0; i < sConds.Length; i++)
 						{
@@ -548,35 +547,35 @@ namespace Dorneno.DornenoItems
 								//Replace the operator in the statement with the | operator so we can get the first and second substatement
 								sCondStatement = sCondStatement.Replace(sOperator, "|");
 								//Split statement into substatement
-								sAChCondArr = sCondStatement.Split('|');
-								if (sAChCondArr.Length != 0)
+								arrsConditions = sCondStatement.Split('|');
+								if (arrsConditions.Length != 0)
 								{
-									string s1 = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(sAChCondArr[0]);
-									if(s1.Length>0)
+									string sFieldName = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(arrsConditions[0]);
+									if(sFieldName.Length>0)
 									{
-										sAChCondArr[0] = Application.DataConn.UpperWhenNeeded(s1);
+										arrsConditions[0] = Application.DataConn.UpperWhenNeeded(sFieldName);
 									}
-									if(sAChCondArr.Length > 1)
+									if(arrsConditions.Length > 1)
 									{
-										string s2 = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(sAChCondArr[1]);
+										string sValue = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(arrsConditions[1]);
 										// Same quoted-value repair as in CompliesWithSQL: a value
 										// cut by the separator is joined with the next part. The
 										// index is then moved on so that part is not processed
 										// twice.
-										if (s2.StartsWith("'") && !s2.EndsWith("'") && sConds.Length > i + 1 && sConds[i + 1].EndsWith("'")) {
-										    sConds[i] = sAChCondArr[0] + " " + sOperator + " " + s2.ToUpper() + sResult + sConds[i + 1].ToUpper();
+										if (sValue.StartsWith("'") && !sValue.EndsWith("'") && sConds.Length > i + 1 && sConds[i + 1].EndsWith("'")) {
+										    sConds[i] = arrsConditions[0] + " " + sOperator + " " + sValue.ToUpper() + sSeparator + sConds[i + 1].ToUpper();
 										    nextIsPartOfLikeStatement = true;
 										}
 										else {
-										    sConds[i] = sAChCondArr[0] + " " + sOperator + " " +s2.ToUpper();
+										    sConds[i] = arrsConditions[0] + " " + sOperator + " " +sValue.ToUpper();
 										}
 									}
 									else
 									{
-										sConds[i] = sAChCondArr[0] + " " + sOperator ;
+										sConds[i] = arrsConditions[0] + " " + sOperator ;
 									}
 								}
-								Dorneno.DornenoDoc.DornenoGlobal.AddStringToList(ref sInput,sConds[i],sResult);
+								Dorneno.DornenoDoc.DornenoGlobal.AddStringToList(ref sInput,sConds[i],sSeparator);
 								if (nextIsPartOfLikeStatement)
 								    i++; //Forward i for being part of a like statement, so we do not 'Upper' twice (for part of the like statement and the exact compare)
 							}
@@ -659,12 +658,12 @@ namespace Dorneno.DornenoItems
 		{
 			// BOL1 and ITEMTYPE_KEY2 are copied from the workflow link before anything else.
 			// DecisionType is derived from them, and everything after this depends on it.
-			ItemDataRow["BOL1"] = ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemDataRow["BOL1"];
-			ItemDataRow["ITEMTYPE_KEY2"] = ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemDataRow["ITEMTYPE_KEY2"];
+			ItemDataRow["BOL1"] = WorkflowLink.ItemDataRow["BOL1"];
+			ItemDataRow["ITEMTYPE_KEY2"] = WorkflowLink.ItemDataRow["ITEMTYPE_KEY2"];
 			base.CreateLinks(sWFInstanceKey, sSourceItem);
             if (DecisionType != Dorneno.DornenoItem.LinkDecisionType.Automatic)
             {
-				ItemDataRow["TEXT7"] = ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemDataRow["TEXT7"];
+				ItemDataRow["TEXT7"] = WorkflowLink.ItemDataRow["TEXT7"];
             }
 			if (DecisionType == Dorneno.DornenoItem.LinkDecisionType.Checklist)
 			{
@@ -672,8 +671,8 @@ namespace Dorneno.DornenoItems
 			}
 			else if (DecisionType == Dorneno.DornenoItem.LinkDecisionType.SubWorkflow)
 			{
-				ItemDataRow["TEXT1"] = ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemDataRow["TEXT1"];  
-				ItemDataRow["TEXT2"] = ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemDataRow["TEXT2"]; 
+				ItemDataRow["TEXT1"] = WorkflowLink.ItemDataRow["TEXT1"];  
+				ItemDataRow["TEXT2"] = WorkflowLink.ItemDataRow["TEXT2"]; 
 				StartSubWorkflowProcess();
 			}
 			// An instance created from a forwarded action is not committed here.
@@ -699,17 +698,17 @@ namespace Dorneno.DornenoItems
 				// returned as an empty string.
 				if (Exists == true)
 				{
-					string sChkCache = "CheckListXml_" + ((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemKey;
+					string sChkCache = "CheckListXml_" + WorkflowLink.ItemKey;
 					string sXml = Application.Cache.ExpiringCache[sChkCache] as string;
 					if (!string.IsNullOrEmpty(sXml))
 					{
 						return sXml;
 					}
-					Dorneno.DornenoItem.IDornenoItemWFLink oWfLink = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(((Dorneno.DornenoItem.IDornenoItem)WorkflowLink).ItemKey,Application,"WORKFLOWLINK") as Dorneno.DornenoItem.IDornenoItemWFLink;
+					Dorneno.DornenoItem.IDornenoItemWFLink oWfLink = Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(WorkflowLink.ItemKey,Application,"WORKFLOWLINK") as Dorneno.DornenoItem.IDornenoItemWFLink;
 					if (oWfLink != null)
 					{
-						((Dorneno.DornenoItem.IDornenoItem)oWfLink).SetItemFromParent("CHECKLIST","WFLINKCHECKLIST", Dorneno.DornenoItem.DornenoItem.ItemIncludeDeletedRecords.IncludeDeletedItems);
-						System.Data.DataSet dSet = ((Dorneno.DornenoItem.IDornenoItem)oWfLink).ItemDataSet;
+						oWfLink.SetItemFromParent("CHECKLIST","WFLINKCHECKLIST", Dorneno.DornenoItem.DornenoItem.ItemIncludeDeletedRecords.IncludeDeletedItems);
+						System.Data.DataSet dSet = oWfLink.ItemDataSet;
 						if (dSet != null && dSet.Tables.Count > 0 && dSet.Tables["ITEM"].Rows.Count > 0)
 						{
 							string sKeyCkl = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(dSet.Tables["ITEM"].Rows[0]["ITEM_KEY"]);
@@ -790,10 +789,10 @@ namespace Dorneno.DornenoItems
 		{
 			try
 			{
-				string s = ChecklistInstance.OutCome();
-				if (string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT5"]),s) != 0)
+				string sOutcome = ChecklistInstance.OutCome();
+				if (string.Compare(Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(ItemDataRow["TEXT5"]),sOutcome) != 0)
 				{
-					ItemDataRow["TEXT5"] = s;
+					ItemDataRow["TEXT5"] = sOutcome;
 					RecalcAndCommitMathMacros(true);
 				}
 			}
@@ -824,7 +823,7 @@ namespace Dorneno.DornenoItems
 						if (!Application.Item.ItemExists(WorkflowLink.DecisionTableKey, true))
 						{
 							System.Diagnostics.Trace.WriteLine("Undeleting table " + WorkflowLink.DecisionTableKey + " since we still need it for succesfully running workflow for item " + ItemKey);
-							((Dorneno.DornenoItem.IDornenoItem)(Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(WorkflowLink.DecisionTableKey, Application,"TABLE") as Dorneno.DornenoItem.IDornenoItemTable)).UndeleteItem();
+							(Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(WorkflowLink.DecisionTableKey, Application,"TABLE") as Dorneno.DornenoItem.IDornenoItemTable).UndeleteItem();
 							Application.Cache.InMemoryCache["ItemExists_" + WorkflowLink.DecisionTableKey] = true;
 						}
 						drField["MANDATORY"]="0";
@@ -887,12 +886,10 @@ namespace Dorneno.DornenoItems
 							if (DecisionType == Dorneno.DornenoItem.LinkDecisionType.Checklist)
 							{
 								System.Xml.XmlNode xnChecklist = xdItemData.SelectSingleNode("/ITEM/CHECKLIST");
-								bool bCalculateOutcomeOrHandle = false;
-								// Despite the variable's name, a true attribute stores the checks
-								// without handling the activity.
+								bool bDoNotCalculateOutcomeOrHandle = false;
 								if (xnChecklist != null && Dorneno.DornenoDoc.DornenoGlobal.ConvertNullToBool(Dorneno.DornenoDoc.DornenoGlobal.GetAttributeValue(ref xnChecklist,"doNotCalculateOutcomeOrHandle")))
 								{
-									bCalculateOutcomeOrHandle=true;
+									bDoNotCalculateOutcomeOrHandle=true;
 								}
 								bool bHandle=!Dorneno.DornenoDoc.DornenoGlobal.ConvertNullToBool(DisplayContext["UpdateItemDataFromEditForm"]);
 								//dus ook bij generic transition nodes (met is=FData gedeelte) wordt er wel gehandeld, en bij deze wordt er niks mee gedaan
@@ -940,12 +937,12 @@ namespace Dorneno.DornenoItems
 											XmlData = Dorneno.DornenoDoc.DornenoGlobal.XmlEncode(ChecklistInstance.ChecklistNode.OuterXml);
 										}
 									}
-									if (bCalculateOutcomeOrHandle)
+									if (bDoNotCalculateOutcomeOrHandle)
 									{
 										XmlData=Dorneno.DornenoDoc.DornenoGlobal.XmlEncode(ChecklistInstance.ChecklistNode.OuterXml);
 									}
 								}
-								if (bHandle && !bCalculateOutcomeOrHandle)
+								if (bHandle && !bDoNotCalculateOutcomeOrHandle)
 								{
 									HandleChecklistActivity(xdItemData);
 								}

@@ -230,7 +230,7 @@ namespace Dorneno.DornenoItems {
 							// Flag the parent workflow link so that activity handling can tell the
 							// call comes from an unlink.
 							workflowLink.DisplayContext["UNLINKWORKFLOW"] = true;
-							Application.EditFormService.HandleActivity(du.UserName, du, sKeys.Replace("\'", "").ToString(), false, true);
+							Application.EditFormService.HandleActivity(du.UserName, du, sKeys.Replace("\'", ""), false, true);
 						}
 					}
 					else {
@@ -601,8 +601,7 @@ namespace Dorneno.DornenoItems {
 						wfli = null;
 						dt.Rows.Add(drNew);
 					}
-					DataSet dsPostponementTable = new DataSet() { Tables = { dt } };
-					return dsPostponementTable;
+					return new DataSet() { Tables = { dt } };
 				} catch (Exception e) {
 					Trace.WriteLine(e);
 					// Null means the query failed. An empty table means there are no

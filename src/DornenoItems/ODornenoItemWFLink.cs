@@ -171,12 +171,12 @@ namespace Dorneno.DornenoItems
 		/// Test if this link can be started (if a previous link has not instatiated it)
 		/// </summary>
 		/// <param name="sWFInstanceKey">The workflow instance</param>
-		/// <param name="diWFLinkInstancey">The destination linkinstance</param>
+		/// <param name="diWFLinkInstance">The destination linkinstance</param>
 		/// <returns>True when the LinkInstance can be created</returns>
-		private bool CanCreateInstance( string sWFInstanceKey, IDornenoItemWFLinkInstance diWFLinkInstancey ) 
+		private bool CanCreateInstance( string sWFInstanceKey, IDornenoItemWFLinkInstance diWFLinkInstance ) 
 		{
 			string sEveryoneLinkInstsPath;
-			return this.CanCreateInstance(sWFInstanceKey, diWFLinkInstancey, out sEveryoneLinkInstsPath);
+			return this.CanCreateInstance(sWFInstanceKey, diWFLinkInstance, out sEveryoneLinkInstsPath);
 		}
 
 		/// <summary>
@@ -217,10 +217,10 @@ namespace Dorneno.DornenoItems
 			// action.
 			if (sItemPath != null && sItemPath.Length > 0)
 			{
-				DateTime dItemCreated = Application.DataConn.SqlFirstDate("SELECT ITEM_CREATED FROM ITEM WHERE ITEM_KEY =" + Application.DataConn.SqlEncode(diWFLinkInstance.ItemKey) + " AND ITEM_CREATED IS NOT NULL");
-				if (dItemCreated != DateTime.MinValue)
+				DateTime dtItemCreated = Application.DataConn.SqlFirstDate("SELECT ITEM_CREATED FROM ITEM WHERE ITEM_KEY =" + Application.DataConn.SqlEncode(diWFLinkInstance.ItemKey) + " AND ITEM_CREATED IS NOT NULL");
+				if (dtItemCreated != DateTime.MinValue)
 				{
-					sDateFilter = " AND (ITEM_CREATED >= " + Application.DataConn.DateToSql(dItemCreated, true) + ")";
+					sDateFilter = " AND (ITEM_CREATED >= " + Application.DataConn.DateToSql(dtItemCreated, true) + ")";
 				}
 				// Each key is encoded on its own so the list can be used in the NOT IN clause.
 				string[] asPathKeys = sItemPath.Split(',');
@@ -252,12 +252,12 @@ namespace Dorneno.DornenoItems
 		/// <returns>The LinkInstance</returns>
 		public IDornenoItemWFLinkInstance Instantiate(string sWFInstanceKey, IDornenoItem diMainItem, IDornenoItemWFLinkInstance diWflSourceItem, bool bInstantiatedFromForwardedAction = false)
 		{
-			string sWFInstanceWorkflowKey = Application.User.UserName + "AlreadyInstantiatingWfAction";
+			string sAlreadyInstantiatingCacheKey = Application.User.UserName + "AlreadyInstantiatingWfAction";
 			// True only for the outermost Instantiate call of this user. The zero-day wait path
 			// re-enters Instantiate and finds the cache flag already set, so only the outer call
 			// sets the flag, clears it again and reports the elapsed time to the performance
 			// counter.
-			bool bRestoreAlreadyInstantiatingWfAction = Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] == null || !(DornenoGlobal.ConvertNullToBool(Application.Cache.ExpiringCache[sWFInstanceWorkflowKey]));
+			bool bRestoreAlreadyInstantiatingWfAction = Application.Cache.ExpiringCache[sAlreadyInstantiatingCacheKey] == null || !(DornenoGlobal.ConvertNullToBool(Application.Cache.ExpiringCache[sAlreadyInstantiatingCacheKey]));
 			DateTime startOfInstantiatingSubLinks = DateTime.Now;
 			string sSourceWfLinkInstanceKey = string.Empty;
 			if (diWflSourceItem != null) 
@@ -265,7 +265,7 @@ namespace Dorneno.DornenoItems
 
 			if (bRestoreAlreadyInstantiatingWfAction)
 			{
-				Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] = true; 
+				Application.Cache.ExpiringCache[sAlreadyInstantiatingCacheKey] = true; 
 			}
 
 			try
@@ -379,7 +379,7 @@ namespace Dorneno.DornenoItems
 			{
 				if (bRestoreAlreadyInstantiatingWfAction)
 				{
-					Application.Cache.ExpiringCache[sWFInstanceWorkflowKey] = false;
+					Application.Cache.ExpiringCache[sAlreadyInstantiatingCacheKey] = false;
 					TimeSpan durationBetween = DateTime.Now.Subtract(startOfInstantiatingSubLinks);
 					Application.Performance.SubmitTimespanToPerformanceCounter(DornenoDoc.PerformanceCounters.DornenoPerformanceCounterType.Furturama, durationBetween);
 				}
@@ -513,15 +513,15 @@ namespace Dorneno.DornenoItems
 					// instance of that decision. The delay is that instance's stored delay plus
 					// the days from its start to this start (or to now when DATE1 is empty). A
 					// stored delay of 2 and a first start 5 days earlier gives 7.
-					DataRow linkInstance = GetDataRowForFirstInstanceOfLink(diNewWfLinkInstance, new string[] { "DATE1", "DATE3", sWorkflowDelayFieldName });
-					if (linkInstance != null)
+					DataRow drFirstInstance = GetDataRowForFirstInstanceOfLink(diNewWfLinkInstance, new string[] { "DATE1", "DATE3", sWorkflowDelayFieldName });
+					if (drFirstInstance != null)
 					{
-						diNewWfLinkInstance.ItemDataRow["DATE3"] = linkInstance["DATE3"];
-						dOvertime = DornenoGlobal.ConvertNullToDouble(linkInstance[sWorkflowDelayFieldName]);
+						diNewWfLinkInstance.ItemDataRow["DATE3"] = drFirstInstance["DATE3"];
+						dOvertime = DornenoGlobal.ConvertNullToDouble(drFirstInstance[sWorkflowDelayFieldName]);
 						DateTime dtDate1 = DornenoGlobal.ConvertNullToDate(diNewWfLinkInstance.ItemDataRow["DATE1"]);
 						if (dtDate1 == DateTime.MinValue)
 							dtDate1 = DateTime.Now;
-						DateTime dtStartOfCycle = DornenoGlobal.ConvertNullToDate(linkInstance["DATE1"]);
+						DateTime dtStartOfCycle = DornenoGlobal.ConvertNullToDate(drFirstInstance["DATE1"]);
 						dOvertime += dtDate1.Subtract(dtStartOfCycle).TotalDays;
 					}
 				}
@@ -719,8 +719,8 @@ namespace Dorneno.DornenoItems
 		/// <returns>Double containing the number of days this link must take (including late)</returns>
 		public double GetTotalTime(string sWFInstanceKey, bool bIncludeTooLate, bool bIncludeSubLinks) 
 		{
-			string[] m_asBaseKeyList = null;
-			return GetTotalTime(sWFInstanceKey, bIncludeTooLate, bIncludeSubLinks, ref m_asBaseKeyList);
+			string[] asPreviousKeys = null;
+			return GetTotalTime(sWFInstanceKey, bIncludeTooLate, bIncludeSubLinks, ref asPreviousKeys);
 		}
 
 		/// <summary>
@@ -729,31 +729,31 @@ namespace Dorneno.DornenoItems
 		/// <param name="sWFInstanceKey">Key of the WorkflowInstance</param>
 		/// <param name="bIncludeTooLate">Switch to determine if you want to take to late in the calculation</param>
 		/// <param name="bIncludeSubLinks">Switch to determine if you want to take the sub links and decisions in account (optional false)</param>
-		/// <param name="sPreviousKeys">List containing all linkkeys that have been analized, to prevent rescanning</param>
+		/// <param name="asPreviousKeys">List containing all linkkeys that have been analized, to prevent rescanning</param>
 		/// <returns>Double containing the number of days this link must take (including late)</returns>
-		public double GetTotalTime(string sWFInstanceKey, bool bIncludeTooLate, bool bIncludeSubLinks, ref string[] sPreviousKeys) 
+		public double GetTotalTime(string sWFInstanceKey, bool bIncludeTooLate, bool bIncludeSubLinks, ref string[] asPreviousKeys) 
 		{
-			double dNormalTime = 0, dMaxTime = 0, dChildTime = 0;
+			double dNormalTime = 0, dSubLinkTime = 0, dMaxChildTime = 0;
 			
 			//Check for recursiveness
-			if (sPreviousKeys != null && Array.IndexOf(sPreviousKeys, ItemKey) >= 0) return (0);
+			if (asPreviousKeys != null && Array.IndexOf(asPreviousKeys, ItemKey) >= 0) return (0);
 			
 			int iDim=1;
-			if ( sPreviousKeys == null )
+			if ( asPreviousKeys == null )
 			{
-				sPreviousKeys = new string[1];
-				sPreviousKeys[0] = ItemKey;
+				asPreviousKeys = new string[1];
+				asPreviousKeys[0] = ItemKey;
 			}
 			else
 			{
 				// The array grows by one per visited link and is handed back by ref, so sibling
 				// branches see the keys added below them.
-				iDim = sPreviousKeys.Length + 1;
+				iDim = asPreviousKeys.Length + 1;
 				string[] asCopy = new string[iDim];
-				Array.Copy(sPreviousKeys, 0, asCopy, 0, iDim-1);
-				sPreviousKeys = asCopy;
+				Array.Copy(asPreviousKeys, 0, asCopy, 0, iDim-1);
+				asPreviousKeys = asCopy;
 				asCopy = null;
-				sPreviousKeys[iDim-1] = ItemKey;
+				asPreviousKeys[iDim-1] = ItemKey;
 			}
 
 			//Verify if the standard field NUM5 has been filled in  (Saldo)
@@ -769,27 +769,27 @@ namespace Dorneno.DornenoItems
 				foreach ( DataRow dr in GetSubLinks().Tables[0].Rows)
 				{
 					//Determine the time for this new link
-					dMaxTime = new DornenoItemWFLink(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]), Application).GetTotalTime(sWFInstanceKey, bIncludeTooLate, bIncludeSubLinks, ref sPreviousKeys);
+					dSubLinkTime = new DornenoItemWFLink(DornenoGlobal.ConvertNullAndTrim(dr["CHILD_KEY"]), Application).GetTotalTime(sWFInstanceKey, bIncludeTooLate, bIncludeSubLinks, ref asPreviousKeys);
 					//Determine if we should use the max time or the normal time
 					if (LinkType == LinkType.Decision)
 					{
 						//Use the maximum time	
-						if (dMaxTime > dChildTime)
+						if (dSubLinkTime > dMaxChildTime)
 						{
 							//Check which decision has the biggest potential chance of continueing the workflow
-							dChildTime = dMaxTime;
+							dMaxChildTime = dSubLinkTime;
 						}
 					}
 					else
 					{
 						//Just add the time
-						dNormalTime += dMaxTime;
+						dNormalTime += dSubLinkTime;
 					}
 				}
 				if (LinkType == LinkType.Decision)
 				{
 					//Add all children 
-					dNormalTime += dChildTime;
+					dNormalTime += dMaxChildTime;
 				}
 			}
 			return dNormalTime;
@@ -909,7 +909,7 @@ namespace Dorneno.DornenoItems
 				// For other link types the value comes from an earlier load, if one happened.
 				if (DornenoApp.WorkFlow.LinkTypeCanHaveActionHandler(LinkType))
 				{
-					FetchWUserRoleActionCodeAndDistAlgoDetail();
+					FetchUserRoleActionCodeAndDistAlgoDetail();
 				}
 				return this.m_sUserRoleKey;
 			}
@@ -924,7 +924,7 @@ namespace Dorneno.DornenoItems
 			{
 				if (DornenoApp.WorkFlow.LinkTypeCanHaveActionHandler(LinkType))
 				{
-					FetchWUserRoleActionCodeAndDistAlgoDetail();
+					FetchUserRoleActionCodeAndDistAlgoDetail();
 				}
 				return m_sUserRoleName;
 			}
@@ -937,7 +937,7 @@ namespace Dorneno.DornenoItems
 		{
 			get 
 			{
-				FetchWUserRoleActionCodeAndDistAlgoDetail();
+				FetchUserRoleActionCodeAndDistAlgoDetail();
 				return m_sActionCodeKey;
 			}
 		}
@@ -949,7 +949,7 @@ namespace Dorneno.DornenoItems
 		{
 			get 
 			{
-				FetchWUserRoleActionCodeAndDistAlgoDetail();
+				FetchUserRoleActionCodeAndDistAlgoDetail();
 				return (m_sActionCodeName); }
 		}
 
@@ -960,7 +960,7 @@ namespace Dorneno.DornenoItems
 		{
 			get 
 			{
-				FetchWUserRoleActionCodeAndDistAlgoDetail();
+				FetchUserRoleActionCodeAndDistAlgoDetail();
 				return m_sDistributionAlgo; 
 			}
 		}
@@ -996,7 +996,7 @@ namespace Dorneno.DornenoItems
 			get { return (ForwardType)DornenoGlobal.ConvertNullToInt32(ItemDataRow["NUM6"]); }
 		}
 
-        private void FetchWUserRoleActionCodeAndDistAlgoDetail()
+        private void FetchUserRoleActionCodeAndDistAlgoDetail()
         {
             try
             {

@@ -291,8 +291,8 @@ namespace Dorneno.DornenoItems
                                 return false;
 						case WaitingType.UntilNextDayOfWeek:
 							dtStart = DornenoGlobal.ConvertNullToDate(dr["STARTDATE"]);
-							Workflow.DayOfWeek dtOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
-							dtWaitUntil = CalcDueDateForTypeUntilNextDayOfWeek(dtStart, dtOfWeek);
+							Workflow.DayOfWeek eDayOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
+							dtWaitUntil = CalcDueDateForTypeUntilNextDayOfWeek(dtStart, eDayOfWeek);
 							return (dtComparisonDateTime >= dtWaitUntil);
 						case WaitingType.UntilNextDayOfMonth:
 							int iDayOfMonth = DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
@@ -301,8 +301,8 @@ namespace Dorneno.DornenoItems
 							return dtComparisonDateTime.Day == iDayOfMonth;
 						case WaitingType.UntilNextWeekOfDay:
 							Workflow.WeekOfMonth eWeekOfMonth = (Workflow.WeekOfMonth) DornenoGlobal.ConvertNullToInt32(dr["NUM5"]);
-							dtOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(dr["NUM6"]);
-							return IsWeekdayOfWeekInMonth(dtComparisonDateTime, dtOfWeek, eWeekOfMonth);
+							eDayOfWeek = (Workflow.DayOfWeek) DornenoGlobal.ConvertNullToInt32(dr["NUM6"]);
+							return IsWeekdayOfWeekInMonth(dtComparisonDateTime, eDayOfWeek, eWeekOfMonth);
 						case WaitingType.UntilDateInDatefield:
 							string sDateFieldToUse = DornenoGlobal.ConvertNullAndTrim(dr["TEXT2"]);
 							DateTime dtLinkInstanceDate3 = DornenoGlobal.ConvertNullToDate(dr["DATE3"]);
