@@ -21,7 +21,7 @@ namespace Dorneno.DornenoItems
   {
     #region Fields
 
-    private const int ACTIONTYPE_COMPUTERACTION = 9;
+    private const int ACTIONTYPE_COMPUTERACTION = (int)LinkType.ComputerAction;
 
     #endregion
 
